@@ -1,0 +1,16 @@
+using MelviRix.Test.Base;
+
+namespace MelviRix.Test.Navigation
+{
+    public delegate void DropNodeHandler(Node srcNode, Node srcParentNode, Node dstNode, Node dstParentNode, ItemDropActions action);
+
+    /// <summary>
+    /// What a drop does: nothing, reorder among siblings, or move a project to a new parent.
+    /// </summary>
+    public enum ItemDropActions
+    {
+        None,
+        ChangeOrder,
+        ChangeProjectParent,
+    }
+}
