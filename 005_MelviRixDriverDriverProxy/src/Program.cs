@@ -144,7 +144,7 @@ namespace MelviRix.Driver.DriverProxy
 
             LogWriter.SetPath(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName) + @"\log\", string.Format("Log_{0}.txt", logId));
 
-            LogWriter.LogAppendedEvent += delegate(Log log)
+            LogWriter.LogAppendedEvent += delegate(MelviRix.Log.Log log)
             {
             };
         }

@@ -33,7 +33,7 @@ namespace MelviRix.Data.Engine
 
 		public DAQTask(TestSetting testSetting, List<DeviceSetting> deviceSettings, List<IDevice> devices)
 		{
-			LogWriter.LogAppendedEvent = new LogAppendedHandler(log => {});
+			LogWriter.LogAppendedEvent += new LogAppendedHandler(log => {});
 			this.testSetting = testSetting;
 			this.deviceSettings = deviceSettings;
 			this.devices = devices;

@@ -5,6 +5,7 @@ using MelviRix.Driver.Interface;
 using MelviRix.Data.Core;
 using MelviRix.Driver.Core;
 using MelviRix.Log;
+using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 using MelviRix.Proxy;
 using System.Diagnostics;
 

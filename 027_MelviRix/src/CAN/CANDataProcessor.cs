@@ -68,7 +68,7 @@ namespace MelviRix.CAN
             bool ret = false;
             try
             {
-                ret = LoadSymbol(path, out canAdapterSetting, out reachMaxSignalNum);
+                ret = LoadSymbol(path, out canAdapterSetting, out reachMaxSignalNum) && !reachMaxSignalNum;
                 // A file that hits the signal limit is rejected as a whole rather than converted
                 // with a truncated list.
                 if (ret && canAdapterSetting != null && !reachMaxSignalNum)

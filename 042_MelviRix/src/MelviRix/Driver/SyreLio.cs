@@ -4,6 +4,7 @@ using MelviRix.CAN;
 using MelviRix.Data.Core;
 using MelviRix.Device.CAN;
 using MelviRix.Log;
+using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
