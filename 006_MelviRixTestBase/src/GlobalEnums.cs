@@ -29,7 +29,9 @@ namespace MelviRix.Test.Base
     {
         Chinese = 0,
         English,
-        Japanese
+        Japanese,
+        // Used by 008 App (splash image); GetSystemLanguage never returns it.
+        Korean = 3
     }
 
     /// <summary>
@@ -56,6 +58,19 @@ namespace MelviRix.Test.Base
         SearchFolder = 15,
         OfflineData = 16,
         Test = 17,
+        // Kinds used by 008's tree code (MainWindow) that the list above does not hold.
+        MONITOR_SETTING = 19,
+        TREND_VIEW_SETTING = 20,
+        WAVE_VIEW_SETTING = 21,
+        DIGITAL_VIEW_SETTING = 22,
+        THREAD = 23,
+        UNIT = 24,
+        OFFLINE_DIR = 25,
+        /// <summary>
+        /// Not a kind: the fixed ID of the offline-data tree node (036 offlineDataNodeID), which 008
+        /// compares with a node's ID.
+        /// </summary>
+        SubOffline = 8,
 
         Custom = 1000
     }
@@ -67,6 +82,8 @@ namespace MelviRix.Test.Base
         Created = 0x0001, Running = 0x0002, Finished = 0x0004, Abnormal = 0x0008,
         StopConditionMatched = 0x0010, StartConditionMatched = 0x0020,
         TestPausing = 0x0040,
+        // The test stopped because a device failed (018 CheckStopCondition).
+        StopByDevice = 0x0080,
         RunMask = 0x000F,
         ConditionMask = 0x00F0
     };
@@ -110,6 +127,8 @@ namespace MelviRix.Test.Base
         ManageCondition,
         ManageSystemSetting,
         Backup,
-        ManagePermission
+        ManagePermission,
+        // The schedule items of 008's tree menu.
+        TIME_SCHEDULE_MANAGE
     }
 }

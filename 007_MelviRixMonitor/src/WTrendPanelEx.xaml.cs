@@ -473,7 +473,7 @@ namespace MelviRix.Monitor
             DateTime cursorTime = DateTime.MinValue;
             // Setup must have set dataProvider first. If the provider leaves the value untouched,
             // DateTime.MinValue is returned.
-            this.dataProvider.GetTime(cursor, ref cursorTime);
+            this.dataProvider.GetTime(cursor, out cursorTime);
             return cursorTime;
         }
 

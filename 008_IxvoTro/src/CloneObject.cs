@@ -167,11 +167,11 @@ namespace IxvoTro
 
             // A test setting whose ParentID is 0 has no parent to paste into, so it cannot be
             // copied; other types defer to their handler.
-            if (activeNode.Type == (long)NodeType.TEST_DIRECTORY
-                || activeNode.Type == (long)NodeType.TEST_PROJECT
-                || ((activeNode.Type == (long)NodeType.TEST_SETTING_SETTING)
+            if (activeNode.Type == (long)NodeType.ProjectSubFolder
+                || activeNode.Type == (long)NodeType.Project
+                || ((activeNode.Type == (long)NodeType.Test)
                  && (activeNode.ParentID != 0))
-                || nodeHandler != null && nodeHandler.CanDoAction(activeNode, NodeActionType.COPY, null))
+                || nodeHandler != null && nodeHandler.CanDoAction(activeNode, NodeActionType.Copy, null))
             {
                 canCopy = true;
             }
@@ -189,7 +189,7 @@ namespace IxvoTro
 
             if (this.cloneProject != null)
             {
-                if (activeNode.ParentType == (long)NodeType.TEST_DIRECTORY || activeNode.ParentType == (long)NodeType.ROOT)
+                if (activeNode.ParentType == (long)NodeType.ProjectSubFolder || activeNode.ParentType == (long)NodeType.Root)
                 {
                     canPaste = true;
                 }
@@ -197,7 +197,7 @@ namespace IxvoTro
 
             if (this.cloneTestDirectory != null)
             {
-                if (activeNode.ParentType == (long)NodeType.TEST_DIRECTORY || activeNode.ParentType == (long)NodeType.ROOT)
+                if (activeNode.ParentType == (long)NodeType.ProjectSubFolder || activeNode.ParentType == (long)NodeType.Root)
                 {
                     canPaste = true;
                 }
@@ -205,7 +205,7 @@ namespace IxvoTro
 
             if (this.cloneTestSetting != null)
             {
-                if (activeNode.ParentType == (long)NodeType.TEST_PROJECT || activeNode.Type == (long)NodeType.TEST_PROJECT)
+                if (activeNode.ParentType == (long)NodeType.Project || activeNode.Type == (long)NodeType.Project)
                 {
                     canPaste = true;
                 }
@@ -218,12 +218,12 @@ namespace IxvoTro
             if (this.cloneNode != null)
             {
                 if (activeNode.Type == this.cloneNode.Type
-                    && nodeHandler != null && nodeHandler.CanDoAction(activeNode, NodeActionType.PASTE, cloneNode))
+                    && nodeHandler != null && nodeHandler.CanDoAction(activeNode, NodeActionType.PasteSiblingNode, cloneNode))
                 {
                     canPaste = true;
                 }
                 else if ((nodeHandler != null && nodeHandler.GetSubNodeType() == this.cloneNode.Type)
-                    && nodeHandler.CanDoAction(activeNode, NodeActionType.ADDSUB, cloneNode))
+                    && nodeHandler.CanDoAction(activeNode, NodeActionType.PasteSubNode, cloneNode))
                 {
                     canPaste = true;
                 }
@@ -261,7 +261,7 @@ namespace IxvoTro
 
                 if (error == ErrorCode.SUCCESS)
                 {
-                    pastedNodeType = NodeType.TEST_DIRECTORY;
+                    pastedNodeType = NodeType.ProjectSubFolder;
                 }
             }
             else if (this.cloneProject != null)
@@ -280,7 +280,7 @@ namespace IxvoTro
 
                 if (error == ErrorCode.SUCCESS)
                 {
-                    pastedNodeType = NodeType.TEST_PROJECT;
+                    pastedNodeType = NodeType.Project;
                 }
             }
             else if (this.cloneTestSetting != null)
@@ -290,12 +290,12 @@ namespace IxvoTro
                 this.cloneTestSetting.OwnerID = TestServerDataModel.DataModel.CurrentUser.ID;
                 // On a test setting the copy becomes its sibling; on a project RefID is taken as
                 // the parent, matching the node paste branch.
-                if (activeNode.Type == (long)NodeType.TEST_SETTING_SETTING)
+                if (activeNode.Type == (long)NodeType.Test)
                 {
                     this.cloneTestSetting.ParentID = activeNode.ParentID;
                     this.cloneTestSetting.ParentType = activeNode.ParentType;
                 }
-                else if (activeNode.Type == (long)NodeType.TEST_PROJECT)
+                else if (activeNode.Type == (long)NodeType.Project)
                 {
                     this.cloneTestSetting.ParentID = activeNode.RefID;
                     this.cloneTestSetting.ParentType = activeNode.Type;

@@ -35,7 +35,7 @@ namespace IxvoTro
         {
             long id = -1;
             if (this.navigator.SelectedItem != null
-                && (this.navigator.SelectedItem.Node.Type == (long)NodeType.TEST_PROJECT
+                && (this.navigator.SelectedItem.Node.Type == (long)NodeType.Project
                 ))
             {
                 id = this.navigator.SelectedItem.Node.ID;
@@ -50,7 +50,7 @@ namespace IxvoTro
         {
             string name = "";
             if (this.navigator.SelectedItem != null
-                && (this.navigator.SelectedItem.Node.Type == (long)NodeType.TEST_PROJECT
+                && (this.navigator.SelectedItem.Node.Type == (long)NodeType.Project
                 ))
             {
                 name = this.navigator.SelectedItem.Node.Name;
@@ -87,7 +87,7 @@ namespace IxvoTro
         private void UnfoldTraversalNode(Node node)
         {
             Stack<Node> stack = new Stack<Node>();
-            while (node.Type != (long)MelviRix.Test.Base.NodeType.ROOT)
+            while (node.Type != (long)MelviRix.Test.Base.NodeType.Root)
             {
                 TestDirectory dir = null;
                 if (TestServiceExecutor.Execute(delegate(TestServiceClient client)

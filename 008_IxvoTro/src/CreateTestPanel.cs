@@ -95,7 +95,7 @@ namespace IxvoTro
                 // Copying needs a TEST node selected in the tree; its class name finds the
                 // template, and its ID is returned even when no template matches.
                 if (navigator.SelectedItem != null &&
-                      navigator.SelectedItem.Node.Type == NodeType.TEST)
+                      navigator.SelectedItem.Node.Type == NodeType.Test)
                 {
                     TestNode node = navigator.SelectedItem.Node as TestNode;
                     testJObject = TestConfigFile.FindTest(node.ClassName);
@@ -116,7 +116,7 @@ namespace IxvoTro
         {
             long selectedTestId = -1;
             if (navigator.SelectedItem != null &&
-                      navigator.SelectedItem.Node.Type == NodeType.TEST)
+                      navigator.SelectedItem.Node.Type == NodeType.Test)
             {
                 selectedTestId = navigator.SelectedItem.Node.ID;
             }
@@ -151,7 +151,7 @@ namespace IxvoTro
                     // A test is also left out when no editor work panel is registered for its
                     // class name.
                     if (canCreate)
-                        canCreate = workPanelSelector.FindWorkPanel(NodeType.TEST, WorkPanelMode.EDITOR, typeClassName) != null;
+                        canCreate = workPanelSelector.FindWorkPanel(NodeType.Test, WorkPanelMode.EDITOR, typeClassName) != null;
 
                     if (canCreate)
                         TestItems.Add(nameValueItem);
@@ -204,7 +204,7 @@ namespace IxvoTro
         {
             Stack<Node> stackNode = new Stack<Node>();
 
-            while (node.Type != NodeType.PROJECT)
+            while (node.Type != NodeType.Project)
             {
                 TestDirectory dir = null;
                 if (TestServiceExecutor.Execute((client) =>
@@ -352,8 +352,8 @@ namespace IxvoTro
                 ParentID = -1,
                 Name = hostName,
                 DisplayName = "",
-                Type = NodeType.USER,
-                ParentType = NodeType.ROOT,
+                Type = NodeType.User,
+                ParentType = NodeType.Root,
                 OwnerID = -1
             };
 
@@ -387,7 +387,7 @@ namespace IxvoTro
                         {
                             children.Add(new CustomItemDataModel(dir, this));
                         }
-                        else if (dir.Type == NodeType.PROJECT)
+                        else if (dir.Type == NodeType.Project)
                         {
                             children.Add(new TestManagerItemDataModel(dir, this));
                         }

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using CustomWindow;
-using LibDataCore;
 using Newtonsoft.Json.Linq;
 using MelviRix.Log;
 using MelviRix.Message;
@@ -42,10 +41,10 @@ namespace IxvoTro
             // other node type falls back to its handler's Copy action under the new-test
             // permission.
             if (cloneObj.CanCopyExecute(activeNode) &&
-                ((TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.InitialPermission) && activeNode.Type == (long)NodeType.Dir) ||
-                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.NewTestPermission) && activeNode.Type == (long)NodeType.Proj) ||
-                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TestScriptSetting) && activeNode.Type == (long)NodeType.Script) ||
-                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.NewTestPermission) && handler != null && handler.CanDoAction(activeNode, NodeActionType.Copy, null))) )
+                ((TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder) && activeNode.Type == (long)NodeType.ProjectSubFolder) ||
+                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) && activeNode.Type == (long)NodeType.Project) ||
+                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageTest) && activeNode.Type == (long)NodeType.Test) ||
+                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) && handler != null && handler.CanDoAction(activeNode, NodeActionType.Copy, null))) )
                 e.CanExecute = true;
             else
                 e.CanExecute = false;
@@ -68,10 +67,10 @@ namespace IxvoTro
             // Paste mirrors the copy rule, except that for handler-backed node types it only
             // requires that a handler exists.
             if (cloneObj.CanPasteExecute(activeNode) &&
-                ((TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.InitialPermission) && activeNode.Type == (long)NodeType.Dir) ||
-                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.NewTestPermission) && activeNode.Type == (long)NodeType.Proj) ||
-                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TestScriptSetting) && activeNode.Type == (long)NodeType.Script) ||
-                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.NewTestPermission) && handler != null)))
+                ((TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder) && activeNode.Type == (long)NodeType.ProjectSubFolder) ||
+                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) && activeNode.Type == (long)NodeType.Project) ||
+                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageTest) && activeNode.Type == (long)NodeType.Test) ||
+                (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) && handler != null)))
                 e.CanExecute = true;
             else
                 e.CanExecute = false;
@@ -98,7 +97,7 @@ namespace IxvoTro
             string tip = "Home";
             // Opens the search view under the "Home" tip; the second argument is passed through to
             // the navigator unchanged as the node id for the search root.
-            this.navigator.UpdateDataModel((long)NodeType.Search, 5394084392306783923L, false, tip);
+            this.navigator.UpdateDataModel((long)NodeType.SearchFolder, 5394084392306783923L, false, tip);
         }
 
         private void CommandBinding_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -606,8 +605,8 @@ namespace IxvoTro
 
         private void OnCloseData(object sender, RoutedEventArgs e)
         {
-            navigator.SetOfflineDataTestType(NodeType.NotSpecified, "", "");
-            navigator.UpdateDataModel((long)NodeType.NotSpecified, 8, false, "Home");
+            navigator.SetOfflineDataTestType(NodeType.None, "", "");
+            navigator.UpdateDataModel((long)NodeType.None, 8, false, "Home");
         }
 
         private void OnChangePassword(object s, RoutedEventArgs e)
@@ -678,7 +677,7 @@ namespace IxvoTro
         private void OnCreateDir(object sender, RoutedEventArgs e)
         {
             TestDirectory dir = new TestDirectory();
-            dir.Type = (long)NodeType.Dir;
+            dir.Type = (long)NodeType.ProjectSubFolder;
             dir.ParentID = activeNode.RefID;
             dir.ParentType = activeNode.Type;
             dir.DisplayName = "";
@@ -723,11 +722,11 @@ namespace IxvoTro
                         WorkPanelMode.EditSetting);
                 }
             }
-            else if (this.activeNode.Type == (long)NodeType.Server || this.activeNode.Type == (long)NodeType.Dir)
+            else if (this.activeNode.Type == (long)NodeType.Root || this.activeNode.Type == (long)NodeType.ProjectSubFolder)
             {
                 this.OnCreateProject(sender, e);
             }
-            else if(this.activeNode.Type == (long)NodeType.Proj)
+            else if(this.activeNode.Type == (long)NodeType.Project)
             {
                 this.OnCreateTest(sender, e);
             }
@@ -735,12 +734,12 @@ namespace IxvoTro
             {
                 Node node = null;
                 if (this.activeNode.Type == (long)NodeType.Bench)
-                    node = CreateSubNode((long)NodeType.Column, "Bench01");
-                else if (this.activeNode.Type == (long)NodeType.Workstation)
+                    node = CreateSubNode((long)NodeType.Bench, "Bench01");
+                else if (this.activeNode.Type == (long)NodeType.DeviceFolder)
                     node = CreateSubNode((long)NodeType.Device, "Device01");
-                else if (this.activeNode.Type == (long)NodeType.UserGroup)
+                else if (this.activeNode.Type == (long)NodeType.UserFolder)
                     node = CreateSubNode((long)NodeType.User, "User01");
-                else if (this.activeNode.Type == (long)NodeType.RoleGroup)
+                else if (this.activeNode.Type == (long)NodeType.RoleFolder)
                     node = CreateSubNode((long)NodeType.Role, "Role01");
                 if (node != null)
                     this.workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, 
@@ -788,7 +787,7 @@ namespace IxvoTro
             }
             if (confirm)
             {
-                Node node = CreateTestNode((long)NodeType.Proj, testName, testName, className, simpleName, detailDescription, 0);
+                Node node = CreateTestNode((long)NodeType.Project, testName, testName, className, simpleName, detailDescription, 0);
                 IWorkPanel panel2 = this.workPanelSelector.ShowPanel(
                     TestServerDataModel.DataModel, node, null, WorkPanelMode.EditSetting);
                 if (panel2 != null && !className.Equals("TempUpProjectSetting"))

@@ -253,7 +253,7 @@ namespace IxvoTro
             SystemSetting setting = TestServerDataModel.DataModel.SystemSetting.Clone();
             // Users without the global-setting permission can still change their local app
             // preferences. Only the server-side system setting is skipped for them.
-            var allowModifyingSystemSetting = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ModifyGlobalSetting);
+            var allowModifyingSystemSetting = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageSystemSetting);
             var panel = new SystemSettingPanel(setting, allowModifyingSystemSetting);
             panel.IsAlarmSound = TestServerDataModel.DataModel.AppSetting.AlarmSound;
             panel.IsHideDataLoadProcess = TestServerDataModel.DataModel.AppSetting.HideDataLoadProcess;
@@ -350,7 +350,7 @@ namespace IxvoTro
             UpdateGroupTestOperation((NodeType)activeNode.Type);
             // A task directly under the root cannot be viewed, edited or deleted. This runs after
             // the group updates so it overrides the state they set.
-            if ((activeNode.Type == (long)NodeType.TASK) && (activeNode.ParentType == (long)NodeType.ROOT))
+            if ((activeNode.Type == (long)NodeType.Test) && (activeNode.ParentType == (long)NodeType.Root))
             {
                 ButtonView.IsEnabled = false;
                 ButtonEdit.IsEnabled = false;
@@ -358,7 +358,7 @@ namespace IxvoTro
             }
             // A stopping test can still be viewed but not edited or deleted. This comes last so it
             // wins over every earlier setting of these buttons.
-            if ((activeNode is TestNode) && (activeNode as TestNode).Status == TestRunStatus.STOPPING)
+            if ((activeNode is TestNode) && (activeNode as TestNode).Status == TestRunStatus.Running)
             {
                 ButtonView.IsEnabled = true;
                 ButtonEdit.IsEnabled = false;
@@ -392,25 +392,25 @@ namespace IxvoTro
             INodeHandler handler = GetNodeHandler(activeNode.Type);
             if (handler == null)
             {
-                ButtonCreateDir.Visibility = (type == NodeType.DIR_ROOT || type == NodeType.DIR_USER) ? Visibility.Visible : Visibility.Collapsed;
-                ButtonCreateSubItem.Visibility = (type == NodeType.DIR_USER || type == NodeType.PROJECT || type == NodeType.TEMPLATE || type == NodeType.USER || type == NodeType.OFFLINE_ROOT || type == NodeType.OFFLINE_DIR)
+                ButtonCreateDir.Visibility = (type == NodeType.ProjectFolder || type == NodeType.ProjectSubFolder) ? Visibility.Visible : Visibility.Collapsed;
+                ButtonCreateSubItem.Visibility = (type == NodeType.ProjectSubFolder || type == NodeType.Project || type == NodeType.TempupProject || type == NodeType.User || type == NodeType.OfflineData || type == NodeType.OFFLINE_DIR)
                     ? Visibility.Visible : Visibility.Collapsed;
                 int nDisableProjectReport = 0;
                 // A missing or non-numeric "DisableReport" leaves the value at 0, which keeps the
                 // project report visible.
                 int.TryParse(System.Configuration.ConfigurationManager.AppSettings["DisableReport"], out nDisableProjectReport);
-                ButtonProjectReport.Visibility = (type == NodeType.PROJECT && subType != nameof(TempUpProjectSetting) && nDisableProjectReport == 0) ? Visibility.Visible : Visibility.Collapsed;
+                ButtonProjectReport.Visibility = (type == NodeType.Project && subType != nameof(TempUpProjectSetting) && nDisableProjectReport == 0) ? Visibility.Visible : Visibility.Collapsed;
                 // Export follows the project report's visibility, so this must run after that
                 // visibility is set.
-                MenuItemExportData.IsEnabled = ButtonProjectReport.Visibility == Visibility.Visible || type == NodeType.OFFLINE_PROJECT || type == NodeType.DIR_USER;
-                MenuItemImportData.IsEnabled = type == NodeType.OFFLINE_PROJECT || type == NodeType.DIR_USER;
+                MenuItemExportData.IsEnabled = ButtonProjectReport.Visibility == Visibility.Visible || type == NodeType.PermitFolder || type == NodeType.ProjectSubFolder;
+                MenuItemImportData.IsEnabled = type == NodeType.PermitFolder || type == NodeType.ProjectSubFolder;
             }
             else
             {
                 ButtonCreateDir.Visibility = (handler.GetSubFolderType() > 0) ? Visibility.Visible : Visibility.Collapsed;
                 ButtonCreateSubItem.Visibility = (handler.GetSubNodeType() > 0) ? Visibility.Visible : Visibility.Collapsed;
-                MenuItemExportData.IsEnabled = handler.CanDoAction(activeNode, NodeActionType.EXPORT);
-                MenuItemImportData.IsEnabled = handler.CanDoAction(activeNode, NodeActionType.IMPORT);
+                MenuItemExportData.IsEnabled = handler.CanDoAction(activeNode, NodeActionType.Export);
+                MenuItemImportData.IsEnabled = handler.CanDoAction(activeNode, NodeActionType.Import);
             }
         }
         private void UpdateGroupTestOperation(NodeType type)
@@ -422,7 +422,7 @@ namespace IxvoTro
                 ITestRunner runner = workPanelSelector.ActivePanel as ITestRunner;
                 TestRunStatus status = runner.GetStatus();
 
-                ButtonStartTest.IsEnabled = status.IsTestCreated() && logined && (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest));
+                ButtonStartTest.IsEnabled = status.IsTestCreated() && logined && (TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop));
                 int nAutoStartNextTest = 0;
                 // A missing or unparsable "AutoStartNextTest" value counts as 0, which is off.
                 int.TryParse(System.Configuration.ConfigurationManager.AppSettings["AutoStartNextTest"], out nAutoStartNextTest);
@@ -435,8 +435,8 @@ namespace IxvoTro
                 ITestRecoverable recoverable = workPanelSelector.ActivePanel as ITestRecoverable;
                 if (recoverable != null)
                 {
-                    ButtonPauseTest.IsEnabled = recoverable.CanPause() && status.IsTestRunning() && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest));
-                    ButtonResumeTest.IsEnabled = recoverable.CanPause() && status.IsTestPausing() && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest));
+                    ButtonPauseTest.IsEnabled = recoverable.CanPause() && status.IsTestRunning() && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop));
+                    ButtonResumeTest.IsEnabled = recoverable.CanPause() && status.IsTestPausing() && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop));
                     // Both buttons are collapsed first and then only the one matching the current
                     // state is shown. This way pause and resume never appear together.
                     ButtonPauseTest.Visibility = Visibility.Collapsed;
@@ -444,11 +444,11 @@ namespace IxvoTro
 
                     if (recoverable.CanPause())
                     {
-                        if (status.IsTestRunning() && logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest))
+                        if (status.IsTestRunning() && logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop))
                         {
                             ButtonPauseTest.Visibility = Visibility.Visible;
                         }
-                        if (status.IsTestPausing() && logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest))
+                        if (status.IsTestPausing() && logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop))
                         {
                             ButtonResumeTest.Visibility = Visibility.Visible;
                         }
@@ -467,15 +467,15 @@ namespace IxvoTro
                     if (TestServerDataModel.DataModel.ProductMode == "UL")
                     {
                         ButtonCancelTest.IsEnabled = ((status.IsTestRunning() && !IsOfflineNodeSelected() &&
-                        (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest))) ||
+                        (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop))) ||
                         (status.IsTestFinished() && !IsOfflineNodeSelected() &&
                         (logined && TestServerDataModel.DataModel.CurrentUser.IsAdmin)));
                     }
                     else
                     {
-                        ButtonCancelTest.IsEnabled = (status.IsTestRunning() || status.IsTestFinished()) && !IsOfflineNodeSelected() && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest));
+                        ButtonCancelTest.IsEnabled = (status.IsTestRunning() || status.IsTestFinished()) && !IsOfflineNodeSelected() && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop));
                     }
-                    ButtonStopTest.IsEnabled = (status.IsTestRunning()) && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartOrStopTest));
+                    ButtonStopTest.IsEnabled = (status.IsTestRunning()) && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.StartStop));
                 }
                 else
                 {
@@ -495,15 +495,15 @@ namespace IxvoTro
                 // The low four bits of the status hold the run state, so masking with 15 compares
                 // only that state and ignores any flag bits above it. For example, FINISHED with a
                 // high flag set still equals FINISHED after the mask.
-                ButtonReport.IsEnabled = (((int)status & 15) == (int)TestRunStatus.FINISHED || ((int)status & 15) == (int)TestRunStatus.LOCKED) && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.Reports));
+                ButtonReport.IsEnabled = (((int)status & 15) == (int)TestRunStatus.Finished || ((int)status & 15) == (int)TestRunStatus.Abnormal) && (logined && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.CreateReport));
                 ButtonReport.Visibility = (runner as ITestRunner).CanMakeReport() ? Visibility.Visible : Visibility.Collapsed;
                 // Statistics are hidden while a test is only created or is stopping, and for
                 // offline nodes, even when the runner supports them.
-                ButtonStatistic.Visibility = ((int)status & 15) != (int)TestRunStatus.CREATED && ((int)status & 15) != (int)TestRunStatus.STOPPING && (runner as ITestRunner).CanMakeStatistic() && !IsOfflineNodeSelected() ? Visibility.Visible : Visibility.Collapsed;
+                ButtonStatistic.Visibility = ((int)status & 15) != (int)TestRunStatus.Created && ((int)status & 15) != (int)TestRunStatus.Running && (runner as ITestRunner).CanMakeStatistic() && !IsOfflineNodeSelected() ? Visibility.Visible : Visibility.Collapsed;
                 // Range math is offered once the run state is finished, locked or stopping, and
                 // only for online nodes.
-                ButtonMath.Visibility = (((int)status & 15) == (int)TestRunStatus.FINISHED || ((int)status & 15) == (int)TestRunStatus.LOCKED ||
-                    ((int)status & 15) == (int)TestRunStatus.STOPPING) && ((runner as ITestRunner).CanMakeRangeMath()
+                ButtonMath.Visibility = (((int)status & 15) == (int)TestRunStatus.Finished || ((int)status & 15) == (int)TestRunStatus.Abnormal ||
+                    ((int)status & 15) == (int)TestRunStatus.Running) && ((runner as ITestRunner).CanMakeRangeMath()
                     && !IsOfflineNodeSelected()) ? Visibility.Visible : Visibility.Collapsed;
                 // Edit is blocked while a test is running and always for offline nodes. Delete
                 // builds on this.

@@ -48,25 +48,25 @@ namespace IxvoTro
             {
                 // View, Edit and Delete are only enabled while the work panel is in TEST mode or
                 // NONE mode.
-                ButtonView.IsEnabled = handler.CanDoAction(activeNode,NodeActionType.VIEW_TYPE, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonView.IsEnabled = handler.CanDoAction(activeNode,NodeActionType.View, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
                 // Folder nodes need PROJECT_MANAGE; test-group nodes and all other handler nodes
                 // need TEST_SUIT_MANAGE. The handler must also allow the edit.
-                ButtonEdit.IsEnabled = ((type == NodeType.EDIT_O_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.PROJECT_MANAGE)) ||(type == NodeType.TEST_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_SUIT_MANAGE))||(type != NodeType.EDIT_O_GROUP && type != NodeType.TEST_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_SUIT_MANAGE))) && handler.CanDoAction(activeNode, NodeActionType.EDIT_TYPE, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
-                ButtonDelete.IsEnabled = ((type == NodeType.EDIT_O_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.PROJECT_MANAGE)) || (type == NodeType.TEST_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_SUIT_MANAGE)) || (type != NodeType.EDIT_O_GROUP && type != NodeType.TEST_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_SUIT_MANAGE))) && handler.CanDoAction(activeNode, NodeActionType.REMOVE_TYPE, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
-                ButtonCreateDir.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.PROJECT_MANAGE);
+                ButtonEdit.IsEnabled = ((type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder)) ||(type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))||(type != NodeType.ProjectSubFolder && type != NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))) && handler.CanDoAction(activeNode, NodeActionType.Edit, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonDelete.IsEnabled = ((type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder)) || (type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject)) || (type != NodeType.ProjectSubFolder && type != NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))) && handler.CanDoAction(activeNode, NodeActionType.Delete, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonCreateDir.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder);
                 // A sub-item can only be created when the handler names a sub-node type greater
                 // than NO_INFO.
-                ButtonCreateSubItem.IsEnabled = handler.GetSubNodeType() > NodeType.NO_INFO && handler.CanDoAction(activeNode, NodeActionType.TO_DO, null);
+                ButtonCreateSubItem.IsEnabled = handler.GetSubNodeType() > NodeType.None && handler.CanDoAction(activeNode, NodeActionType.CreateSubNode, null);
             }
             else
             {
                 // Nodes without a handler: only the listed types can be viewed.
-                ButtonView.IsEnabled = (type == NodeType.EDIT_O_GROUP || type == NodeType.TEST_G_GROUP || type == NodeType.LINEDB_R_TABLE || type == NodeType.DEVICE_R_TABLE || type == NodeType.TEST || type == NodeType.USER || type == NodeType.ROLE) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
-                ButtonEdit.IsEnabled = (type == NodeType.EDIT_O_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.PROJECT_MANAGE) || type == NodeType.TEST_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_SUIT_MANAGE) || type == NodeType.LINEDB_R_TABLE && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.LINEDB_MANAGE) || type == NodeType.DEVICE_R_TABLE && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.DEVICE_MANAGE) || type == NodeType.TEST && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_MANAGE) || type == NodeType.USER && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.USER_MANAGE) || type == NodeType.ROLE && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.USER_MANAGE)) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonView.IsEnabled = (type == NodeType.ProjectSubFolder || type == NodeType.Project || type == NodeType.Bench || type == NodeType.Device || type == NodeType.Test || type == NodeType.User || type == NodeType.Role) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonEdit.IsEnabled = (type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder) || type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) || type == NodeType.Bench && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageBench) || type == NodeType.Device && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageDevice) || type == NodeType.Test && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageTest) || type == NodeType.User && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission) || type == NodeType.Role && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission)) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
                 // Delete follows the same permission rule as Edit.
                 ButtonDelete.IsEnabled = ButtonEdit.IsEnabled;
-                ButtonCreateDir.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.PROJECT_MANAGE);
-                ButtonCreateSubItem.IsEnabled = type == NodeType.ROOT && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_SUIT_MANAGE) || type == NodeType.EDIT_O_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_SUIT_MANAGE) || type == NodeType.TEST_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TEST_MANAGE) || type == NodeType.LINEDB_R_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.LINEDB_MANAGE) || type == NodeType.DEVICE_R_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.DEVICE_MANAGE) || type == NodeType.USER_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.USER_MANAGE) || type == NodeType.ROLE_G_GROUP && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.USER_MANAGE);
+                ButtonCreateDir.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder);
+                ButtonCreateSubItem.IsEnabled = type == NodeType.Root && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) || type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) || type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageTest) || type == NodeType.BenchFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageBench) || type == NodeType.DeviceFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageDevice) || type == NodeType.UserFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission) || type == NodeType.RoleFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission);
             }
             // The label and icon are only updated while the button is enabled; a disabled button
             // keeps its last label.
@@ -74,7 +74,7 @@ namespace IxvoTro
             {
                 if (handler == null)
                 {
-                    if (type == NodeType.ROOT || type == NodeType.EDIT_O_GROUP)
+                    if (type == NodeType.Root || type == NodeType.ProjectSubFolder)
                     {
                         ButtonCreateSubItem.Label = Resource.IDS_NewProject;
                         // Icons come from MergedDictionaries[0], which InitSkin replaces. The
@@ -82,27 +82,27 @@ namespace IxvoTro
                         // non-ImageBrush resource gives a NullReferenceException.
                         ButtonCreateSubItem.LargeImageSource = (System.Windows.Application.Current.Resources.MergedDictionaries[0]["project_add_32"] as ImageBrush).ImageSource;
                     }
-                    else if (type == NodeType.TEST_G_GROUP || type == NodeType.TEST_SUITE)
+                    else if (type == NodeType.Project || type == NodeType.Project)
                     {
                         ButtonCreateSubItem.Label = Resource.IDS_NewTest;
                         ButtonCreateSubItem.LargeImageSource = (System.Windows.Application.Current.Resources.MergedDictionaries[0]["test_add_32"] as ImageBrush).ImageSource;
                     }
-                    else if (type == NodeType.LINEDB_R_GROUP)
+                    else if (type == NodeType.BenchFolder)
                     {
                         ButtonCreateSubItem.Label = Resource.IDS_NewBench;
                         ButtonCreateSubItem.LargeImageSource = (System.Windows.Application.Current.Resources.MergedDictionaries[0]["table_add_32"] as ImageBrush).ImageSource;
                     }
-                    else if (type == NodeType.DEVICE_R_GROUP)
+                    else if (type == NodeType.DeviceFolder)
                     {
                         ButtonCreateSubItem.Label = Resource.IDS_NewDevice;
                         ButtonCreateSubItem.LargeImageSource = (System.Windows.Application.Current.Resources.MergedDictionaries[0]["device_add_32"] as ImageBrush).ImageSource;
                     }
-                    else if (type == NodeType.USER_G_GROUP)
+                    else if (type == NodeType.UserFolder)
                     {
                         ButtonCreateSubItem.Label = Resource.IDS_NewUser;
                         ButtonCreateSubItem.LargeImageSource = (System.Windows.Application.Current.Resources.MergedDictionaries[0]["user_add_32"] as ImageBrush).ImageSource;
                     }
-                    else if (type == NodeType.ROLE_G_GROUP)
+                    else if (type == NodeType.RoleFolder)
                     {
                         ButtonCreateSubItem.Label = Resource.IDS_NewRole;
                         ButtonCreateSubItem.LargeImageSource = (System.Windows.Application.Current.Resources.MergedDictionaries[0]["role_add_32"] as ImageBrush).ImageSource;
@@ -121,7 +121,7 @@ namespace IxvoTro
             // Refresh depends on the login flag, not on permissions.
             ButtonRefresh.IsEnabled = logined;
             ButtonSetting.IsEnabled = true;
-            ButtonBackup.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.SYSTEM_MANAGE);
+            ButtonBackup.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.Backup);
         }
 
         private void UpdateContextMenuVisibility(NodeType type)
@@ -138,8 +138,8 @@ namespace IxvoTro
                 int startIndex = 0;
                 (cm.Items[startIndex] as MenuItem).Visibility = ButtonCreateDir.Visibility;
                 (cm.Items[startIndex + 1] as MenuItem).Visibility = ButtonCreateSubItem.Visibility;
-                (cm.Items[startIndex + 2] as MenuItem).Visibility = activeNode.Type == (int)NodeType.TEST_G_GROUP ? ButtonCreateSubItem.Visibility : Visibility.Collapsed;
-                (cm.Items[startIndex + 3] as MenuItem).Visibility = activeNode.Type == (int)NodeType.EDIT_O_GROUP ? ButtonCreateSubItem.Visibility : Visibility.Collapsed;
+                (cm.Items[startIndex + 2] as MenuItem).Visibility = activeNode.Type == (int)NodeType.Project ? ButtonCreateSubItem.Visibility : Visibility.Collapsed;
+                (cm.Items[startIndex + 3] as MenuItem).Visibility = activeNode.Type == (int)NodeType.ProjectSubFolder ? ButtonCreateSubItem.Visibility : Visibility.Collapsed;
 
                 (cm.Items[startIndex] as MenuItem).IsEnabled = ButtonCreateDir.IsEnabled;
                 (cm.Items[startIndex + 1] as MenuItem).IsEnabled = ButtonCreateSubItem.IsEnabled;
@@ -221,8 +221,8 @@ namespace IxvoTro
                 (cm.Items[startIndex + 2] as MenuItem).IsEnabled = ButtonView.IsEnabled;
                 (cm.Items[startIndex + 3] as MenuItem).IsEnabled = ButtonEdit.IsEnabled;
                 (cm.Items[startIndex + 4] as MenuItem).IsEnabled = ButtonDelete.IsEnabled;
-                (cm.Items[startIndex + 5] as MenuItem).Visibility = activeNode.Type == (int)NodeType.DEVICE_R_GROUP ? Visibility.Visible : Visibility.Collapsed;
-                (cm.Items[startIndex + 5] as MenuItem).IsEnabled = activeNode.Type == (int)NodeType.DEVICE_R_GROUP;
+                (cm.Items[startIndex + 5] as MenuItem).Visibility = activeNode.Type == (int)NodeType.DeviceFolder ? Visibility.Visible : Visibility.Collapsed;
+                (cm.Items[startIndex + 5] as MenuItem).IsEnabled = activeNode.Type == (int)NodeType.DeviceFolder;
                 (cm.Items[startIndex + 6] as Separator).Visibility = Visibility.Collapsed;
                 for (int i = startIndex; i < startIndex + 6; i++)
                 {
@@ -237,7 +237,7 @@ namespace IxvoTro
                 // Only the first schedule item can become visible: it needs a root, folder or
                 // test-group node and TIME_SCHEDULE_MANAGE. Items 22-24 are always collapsed.
                 startIndex = 21;
-                (cm.Items[startIndex] as MenuItem).Visibility = (activeNode.Type == (int)NodeType.ROOT || activeNode.Type == (int)NodeType.EDIT_O_GROUP || activeNode.Type == (int)NodeType.TEST_G_GROUP) && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TIME_SCHEDULE_MANAGE) ? Visibility.Visible : Visibility.Collapsed;
+                (cm.Items[startIndex] as MenuItem).Visibility = (activeNode.Type == (int)NodeType.Root || activeNode.Type == (int)NodeType.ProjectSubFolder || activeNode.Type == (int)NodeType.Project) && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.TIME_SCHEDULE_MANAGE) ? Visibility.Visible : Visibility.Collapsed;
                 (cm.Items[startIndex + 1] as MenuItem).Visibility = Visibility.Collapsed;
                 (cm.Items[startIndex + 2] as MenuItem).Visibility = Visibility.Collapsed;
                 (cm.Items[startIndex + 3] as MenuItem).Visibility = Visibility.Collapsed;
@@ -297,7 +297,7 @@ namespace IxvoTro
         {
             // Both sides are cast to int, so this is a plain numeric comparison of the enum
             // values.
-            return (int)type == (int)NodeType.TEST;
+            return (int)type == (int)NodeType.Test;
         }
         #endregion
 

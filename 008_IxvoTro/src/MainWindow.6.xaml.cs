@@ -831,7 +831,7 @@ namespace IxvoTro
 
             switch ((NodeType)this.activeNode.Type)
             {
-                case NodeType.TestDir:
+                case NodeType.ProjectSubFolder:
                     {
                         this.cloneObj.CloneTestDirectory(this.activeNode);
                         return;

@@ -122,7 +122,7 @@ namespace IxvoTro
                 {
                     ids.Add(activeNode.ID);
                 }
-                else if (activeNode.Type == (long)NodeType.ProjectList
+                else if (activeNode.Type == (long)NodeType.ProjectSubFolder
                     && selectedNodes != null && selectedNodes.Count > 0)
                 {
                     foreach (var node in selectedNodes)
@@ -137,13 +137,13 @@ namespace IxvoTro
                 // Projects are exported only when at least one project id was collected. For a
                 // project list, only the selected nodes of type Project count.
                 if ((activeNode.Type == (long)NodeType.Project
-                    || activeNode.Type == (long)NodeType.ProjectList) && ids.Count > 0)
+                    || activeNode.Type == (long)NodeType.ProjectSubFolder) && ids.Count > 0)
                 {
                     ExportProjects(ids);
                 }
                 // The permit branch is checked after the project branch. Both cannot match,
                 // because the active node has only one type.
-                if (activeNode.Type == (int)NodeType.Root_Permit)
+                if (activeNode.Type == (int)NodeType.PermitFolder)
                 {
                     ExportPermits();
                     return;
@@ -163,12 +163,12 @@ namespace IxvoTro
             {
                 // Import of permits and of projects each needs a specific active node type. Any
                 // other type with no handler does nothing.
-                if (activeNode.Type == (long)NodeType.Root_Permit)
+                if (activeNode.Type == (long)NodeType.PermitFolder)
                 {
                     ImportPermits();
                     return;
                 }
-                if (activeNode.Type == (long)NodeType.ProjectList)
+                if (activeNode.Type == (long)NodeType.ProjectSubFolder)
                 {
                     ImportProjects();
                     return;

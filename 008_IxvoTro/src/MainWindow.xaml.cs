@@ -448,9 +448,9 @@ namespace IxvoTro
                     };
                 }
 
-                if (activeNode.Type == (long)NodeType.Waveform) 
+                if (activeNode.Type == (long)NodeType.SearchFolder) 
                 {
-                    CreateSubNode((long)NodeType.Waveform, "Search001");
+                    CreateSubNode((long)NodeType.SearchFolder, "Search001");
                     // The Waveform panel is shown a second time in NotCacheMode, replacing the
                     // cached panel from the call above.
                     workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, WorkPanelMode.NotCacheMode);
@@ -489,7 +489,7 @@ namespace IxvoTro
 
         private bool OnCanDropNode(Node node)
         {
-            return TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.Edit);
+            return TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder);
         }
 
         private void OnDropNode(Node srcNode, Node srcParentNode, Node dstNode, Node dstParentNode, ItemDropActions action)
@@ -665,7 +665,7 @@ namespace IxvoTro
 
         private void OnTestStatusChanged(object sender, long testID)
         {
-            this.navigator.ReloadDataModel((long)NodeType.TASK, testID);
+            this.navigator.ReloadDataModel((long)NodeType.Test, testID);
 
             if (workPanelSelector.ActivePanel != null && workPanelSelector.ActivePanel is WorkPanelTestList)
             {
@@ -685,28 +685,28 @@ namespace IxvoTro
         {
             switch (type)
             {
-                case NodeType.PROJECT:
-                case NodeType.TASK:
+                case NodeType.Project:
+                case NodeType.Test:
                 case NodeType.MONITOR_SETTING:
                 case NodeType.TREND_VIEW_SETTING:
                 case NodeType.WAVE_VIEW_SETTING:
                 case NodeType.DIGITAL_VIEW_SETTING:
-                case NodeType.BRANCH_FOLDER:
+                case NodeType.PermitFolder:
                     break;
-                case NodeType.DEVICE_FOLDER:
-                case NodeType.DEVICE:
+                case NodeType.DeviceFolder:
+                case NodeType.Device:
                     TestServerDataModel.DataModel.LoadDevices();
                     break;
-                case NodeType.BENCH_FOLDER:
-                case NodeType.BENCH:
+                case NodeType.BenchFolder:
+                case NodeType.Bench:
                     TestServerDataModel.DataModel.LoadBenches();
                     break;
-                case NodeType.USER_FOLDER:
-                case NodeType.USER:
+                case NodeType.UserFolder:
+                case NodeType.User:
                     TestServerDataModel.DataModel.LoadUsers();
                     break;
-                case NodeType.ROLE_FOLDER:
-                case NodeType.ROLE:
+                case NodeType.RoleFolder:
+                case NodeType.Role:
                     TestServerDataModel.DataModel.LoadRoles();
                     break;
             }
@@ -722,19 +722,19 @@ namespace IxvoTro
 
             // A task whose parent is a thread is retyped to UNIT in place. The caller's node
             // object is changed, and the traversal branch below then treats it as a plain node.
-            if (node.Type == (long)NodeType.TASK && node.ParentType == (long)NodeType.THREAD)
+            if (node.Type == (long)NodeType.Test && node.ParentType == (long)NodeType.THREAD)
             {
                 node.Type = (long)NodeType.UNIT;
             }
 
-            if ((node.Type == (long)NodeType.TASK && node.ParentType != (long)NodeType.THREAD) || node.Type == (long)NodeType.TEST_TEMPLATE_FOLDER ||
-                node.Type == (long)NodeType.LOOPNODE)
+            if ((node.Type == (long)NodeType.Test && node.ParentType != (long)NodeType.THREAD) || node.Type == (long)NodeType.ProjectSubFolder ||
+                node.Type == (long)NodeType.Project)
             {
                 // This condition is true for every node type, because no node can equal both
                 // folder types at once. Only the break inside ends this loop: a failed call, a
                 // missing parent, or a parent whose type differs from the node's recorded
                 // ParentType.
-                while (node.Type != (long)NodeType.THREADFOLDER || node.Type != (long)NodeType.TEST_TEMPLATE_FOLDER)
+                while (node.Type != (long)NodeType.ProjectFolder || node.Type != (long)NodeType.ProjectSubFolder)
                 {
                     stack.Push(node);
 
@@ -760,7 +760,7 @@ namespace IxvoTro
                 // Climbs the rest of the way to the thread folder and pushes each ancestor. The
                 // loop also ends as soon as the server returns no parent, so it cannot run forever
                 // on a broken chain.
-                while (node.Type != (long)NodeType.THREADFOLDER)
+                while (node.Type != (long)NodeType.ProjectFolder)
                 {
                     Node foundNode = null;
 
@@ -781,16 +781,16 @@ namespace IxvoTro
                     stack.Push(node);
                 }
             }
-            else if (node.Type == (long)NodeType.USER || node.Type == (long)NodeType.ROLE)
+            else if (node.Type == (long)NodeType.User || node.Type == (long)NodeType.Role)
             {
                 stack.Push(node);
                 // For a user or role, the parent folder and the fixed branch folder are pushed
                 // after the node, so they are expanded first.
                 stack.Push(new Node { Type = node.ParentType, ID = node.ParentID });
-                stack.Push(new Node { Type = (long)NodeType.BRANCH_FOLDER, ID = 5117951380561823377 });
+                stack.Push(new Node { Type = (long)NodeType.PermitFolder, ID = 5117951380561823377 });
             }
-            else if (node.Type == (long)NodeType.BENCH || node.Type == (long)NodeType.DEVICE ||
-                node.Type == (long)NodeType.USER_FOLDER || node.Type == (long)NodeType.ROLE_FOLDER)
+            else if (node.Type == (long)NodeType.Bench || node.Type == (long)NodeType.Device ||
+                node.Type == (long)NodeType.UserFolder || node.Type == (long)NodeType.RoleFolder)
             {
                 stack.Push(node);
                 stack.Push(new Node { Type = node.ParentType, ID = node.ParentID });

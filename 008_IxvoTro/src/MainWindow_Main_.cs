@@ -209,7 +209,7 @@ namespace IxvoTro
                     string orgTestName = testName;
                     // In English, every new test starts from the base name "NewTest" instead of
                     // the selected type's name.
-                    if (SystemSetting.Setting.GetSystemLanguage() == SystemLanguage.EN)
+                    if (SystemSetting.Setting.GetSystemLanguage() == SystemLanguage.English)
                         orgTestName = "NewTest";
                     string name = orgTestName;
 
@@ -415,7 +415,7 @@ namespace IxvoTro
             {
                 switch (activeNode.Type)
                 {
-                    case (long)NodeType.Directory:
+                    case (long)NodeType.ProjectSubFolder:
                     if (MessageDialog.ShowWarning(this, WarningCode.ConfirmDeleteDirectory, activeNode.Name))
                             DeleteDir();
                         break;
@@ -423,7 +423,7 @@ namespace IxvoTro
                         if (MessageDialog.ShowWarning(this, WarningCode.ConfirmDeleteProject, activeNode.Name))
                             DeleteProject();
                         break;
-                    case (long)NodeType.BenchInfo:
+                    case (long)NodeType.Device:
                         if (MessageDialog.ShowWarning(this, WarningCode.ConfirmDeleteDevice, activeNode.Name))
                         {
                             DeleteDevice();

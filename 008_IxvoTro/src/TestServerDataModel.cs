@@ -190,7 +190,7 @@ namespace IxvoTro
                     LoadServerData();
 
                     CurrentUser = UserList.Where(u => u.Name == userName).FirstOrDefault();
-                    NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.FOUR_CHANNEL, CurrentUser, SystemSetting.Setting.GetSystemLCID());
+                    NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.Terminal, CurrentUser, SystemSetting.Setting.GetSystemLCID());
                     TestServiceExecutor.FatalErrorEvent = (a, b) =>
                     {
                         OnTestServerFatalError();
@@ -563,7 +563,7 @@ namespace IxvoTro
 
         public void LoadNavigationRootData()
         {
-            NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.FOUR_CHANNEL, CurrentUser, SystemSetting.Setting.GetSystemLCID());
+            NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.Terminal, CurrentUser, SystemSetting.Setting.GetSystemLCID());
         }
 
         private void OnTestServerFatalError()

@@ -16,7 +16,7 @@ namespace MelviRix.Test.Panel
             LoginUser = "admin";
             AlarmSound = false;
             HideDataLoadProcess = true;
-            TrendGraphTimeMode = TrendTimeMode.CheckAll;
+            TrendGraphTimeMode = TrendTimeMode.Absolute;
             ChLableMode = Data.Core.LabelMode.Number;
             SelectedNodeId = 0;
 

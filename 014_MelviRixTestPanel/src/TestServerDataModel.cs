@@ -116,7 +116,7 @@ namespace MelviRix.Test.Panel
                 LoadServerData();
                 CurrentUser = UserList.Where(u => u.Name == userName).FirstOrDefault();
 
-                NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.ChannelNumber, CurrentUser,2052);
+                NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.Terminal, CurrentUser,2052);
 
                 TestServiceExecutor.FatalErrorEvent = (s, e) => { OnTestServerFatalError(); };
                 TestServiceExecutor.Execute(client => client.GetServerInfo(out serverInfo));
@@ -367,7 +367,7 @@ namespace MelviRix.Test.Panel
 
         public void LoadNavigationRootData()
         {
-            NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.ChannelNumber, CurrentUser,2052);
+            NavigatorRoot = new RootItemDataModel("home", false, "Offline", SystemSetting.ChIdentifier == ChannelIdentifiers.Terminal, CurrentUser,2052);
         }
 
        

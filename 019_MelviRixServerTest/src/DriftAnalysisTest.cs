@@ -93,7 +93,8 @@ namespace MelviRix.Server.Test
 								startNo = endNo - 100;
 								if (startNo < fileDataProvider.OriginNo)
 									startNo = fileDataProvider.OriginNo;
-								fileDataProvider.GetData(startNo, endNo, out data);
+								data = null;
+								fileDataProvider.GetData(startNo, endNo, ref data);
 							}
 							else
 							{
@@ -941,7 +942,7 @@ namespace MelviRix.Server.Test
                                 endNo = fullDataProvider.NextNo - 1;
                             if (endNo >= startNo)
                             {
-                                fullDataProvider.GetData(startNo, endNo, out data);
+                                fullDataProvider.GetData(startNo, endNo, ref data);
                                 if (data != null)
                                 {
                                     startNo = data.OriginNo;

@@ -182,7 +182,7 @@ namespace MelviRix.Data.Engine
 
         public DeviceCommStatus GetCommStatus()
         {
-            DeviceCommStatus status = DeviceCommStatus.Disconnected;
+            DeviceCommStatus status = DeviceCommStatus.None;
             using (new ReaderLockWrapper(rwLock, lockTimeout))
             {
                 status = this.commStatus;
@@ -307,14 +307,14 @@ namespace MelviRix.Data.Engine
         {
             try
             {
-                if (GetCommStatus() == DeviceCommStatus.Connected)
+                if (GetCommStatus() == DeviceCommStatus.Normal)
                 {
                     // A skipped tick does no reading; a failed read disconnects and switches the
                     // timer to the reconnect interval, and the next tick tries to connect.
                     if (!skip && !DoUpdateData())
                     {
                         LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, string.Format("Device[{0}] update data failed!", deviceSetting.Name));
-                        SetCommStatus(DeviceCommStatus.Failed);
+                        SetCommStatus(DeviceCommStatus.Error);
                         device.Disconnect();
                         OnDeviceDisconnected();
                         scanThread.Interval = this.reconnectInterval;
@@ -327,7 +327,7 @@ namespace MelviRix.Data.Engine
                     var ret = this.ConnectDevice(!this.firstToConnect);
                     if (ret)
                     {
-                        SetCommStatus(DeviceCommStatus.Connected);
+                        SetCommStatus(DeviceCommStatus.Normal);
                         // After connecting, polling switches from the reconnect interval to half
                         // the data interval.
                         scanThread.Interval = CalcUpdateInterval();
@@ -347,11 +347,11 @@ namespace MelviRix.Data.Engine
         }
         private void OnStop(object sender, EventArgs args)
         {
-            if (GetCommStatus() == DeviceCommStatus.Connected)
+            if (GetCommStatus() == DeviceCommStatus.Normal)
             {
                 var ret = device.Disconnect();
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, string.Format("Device[{0}] disconnected, ret: {1}.", deviceSetting.Name, ret));
-                SetCommStatus(DeviceCommStatus.Disconnected);
+                SetCommStatus(DeviceCommStatus.None);
                 OnDeviceDisconnected();
             }
         }
@@ -607,7 +607,7 @@ namespace MelviRix.Data.Engine
         private bool SyncExecute(Action act)
         {
             bool ret = false;
-            if ((scanThread != null) && (this.GetCommStatus() == DeviceCommStatus.Connected))
+            if ((scanThread != null) && (this.GetCommStatus() == DeviceCommStatus.Normal))
             {
                 scanThread.SyncExecute(act);
                 ret = true;
@@ -622,13 +622,13 @@ namespace MelviRix.Data.Engine
             if ((device != null) && device.Connect(reconnect))
             {
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, string.Format("Device[{0}] connect succeed.", deviceSetting.Name));
-                SetCommStatus(DeviceCommStatus.Connected);
+                SetCommStatus(DeviceCommStatus.Normal);
                 ret = OnDeviceConnected();
             }
             else
             {
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Device[{0}] connect failed!", deviceSetting.Name) + (device == null ? " device is null." : ""));
-                SetCommStatus(DeviceCommStatus.Failed);
+                SetCommStatus(DeviceCommStatus.Error);
             }
             return ret;
         }
@@ -704,7 +704,7 @@ namespace MelviRix.Data.Engine
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Device[{0}] can't load device setting!", deviceSetting.Name));
                 device.Disconnect();
                 OnDeviceDisconnected();
-                SetCommStatus(DeviceCommStatus.Failed);
+                SetCommStatus(DeviceCommStatus.Error);
             }
 
             return ret;
@@ -1041,7 +1041,7 @@ namespace MelviRix.Data.Engine
         private long deviceInterval = 1000000;
         private bool isTimeCalib = false;
         private bool fifoMode = false;
-        private DeviceCommStatus commStatus = DeviceCommStatus.Disconnected;
+        private DeviceCommStatus commStatus = DeviceCommStatus.None;
         private DateTime originTime = DateTime.MinValue;
         private DateTime originDevTime = DateTime.MinValue;
         private List<bool> channelValids = new List<bool>();

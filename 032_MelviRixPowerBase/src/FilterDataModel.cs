@@ -226,7 +226,7 @@ namespace MelviRix.Power.Base
             ushort ch12Data = 0;
             for (dataIndex = 0; dataIndex < dataNum; ++dataIndex)
             {
-                provider.GetData(tagIndex, NextNo + dataIndex, out outdata, out ch12Data);
+                provider.GetData(tagIndex, NextNo + dataIndex, ref outdata, ref ch12Data);
                 if (NullManager != null)
                 {
                     if (NullManager.IsNullOn && NullManager.IsReady)

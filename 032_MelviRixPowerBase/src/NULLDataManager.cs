@@ -203,7 +203,7 @@ namespace MelviRix.Power.Base
               {
                 double tempvalue = 0;
                 ushort dataStatus = 0;
-                provider.GetData(tNo, j, out tempvalue, out dataStatus);
+                provider.GetData(tNo, j, ref tempvalue, ref dataStatus);
                 // Only samples with status 0 are added, yet every point still counts toward
                 // NullAnalyzeNum.
                 if (dataStatus == 0)

@@ -319,7 +319,7 @@ namespace MelviRix.Test.Navigation
             ItemDropActions action = ItemDropActions.None;
             if (sourceItem.Node.Type == targetItem.Node.Type && sourceItem.Node.ParentID == targetItem.Node.ParentID && sourceItem.Node.ID != targetItem.Node.ID)
                 action = ItemDropActions.ChangeOrder;
-            else if (sourceItem.Node.Type == (long)NodeType.project && targetItem.Node.Type == (long)NodeType.directory && sourceItem.Node.ParentID != targetItem.Node.RefID)
+            else if (sourceItem.Node.Type == (long)NodeType.Project && targetItem.Node.Type == (long)NodeType.ProjectSubFolder && sourceItem.Node.ParentID != targetItem.Node.RefID)
                 action = ItemDropActions.ChangeProjectParent;
             else
                 action = ItemDropActions.None;
@@ -350,9 +350,9 @@ namespace MelviRix.Test.Navigation
             if (canDrop == true)
             {
                 NodeType type = (NodeType)item.Node.Type;
-                if (type != NodeType.home && type != NodeType.Favorites && type != NodeType.benches && type != NodeType.systemConditions
-                        && type != NodeType.accessManager && type != NodeType.stationManager && type != NodeType.stationSetting && type != NodeType.search
-                        && !(type == NodeType.offline))
+                if (type != NodeType.Root && type != NodeType.ProjectFolder && type != NodeType.BenchFolder && type != NodeType.DeviceFolder
+                        && type != NodeType.PermitFolder && type != NodeType.UserFolder && type != NodeType.RoleFolder && type != NodeType.SearchFolder
+                        && !(type == NodeType.OfflineData))
                 {
                     canDrop = true;
                 }

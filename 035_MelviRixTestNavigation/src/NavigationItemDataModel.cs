@@ -51,8 +51,8 @@ namespace MelviRix.Test.Navigation
         {
             get
             {
-                // A missing node reports virtualRoot.
-                NodeType type = NodeType.virtualRoot;
+                // A missing node reports None.
+                NodeType type = NodeType.None;
                 if (node != null)
                 {
                     type = (NodeType)(node.Type);
@@ -265,7 +265,7 @@ namespace MelviRix.Test.Navigation
             : base(null, null, false, lcid)
         {
             // The root node has ID 0 and ParentID -1; its children are requested with ID 0.
-            node = new Node() { ID = 0, ParentID = -1, Name = hostName, DisplayName = "", Type = (long)NodeType.home, ParentType = (long)NodeType.virtualRoot, OwnerID = (long)OwnerType.system};
+            node = new Node() { ID = 0, ParentID = -1, Name = hostName, DisplayName = "", Type = (long)NodeType.Root, ParentType = (long)NodeType.None, OwnerID = (long)OwnerType.system};
             this.showBenchNode = showBenchNode;
             this.user = user;
             
@@ -297,23 +297,23 @@ namespace MelviRix.Test.Navigation
             {
                 if(showBenchNode == false)
                 {
-                    TestDirectory bench = dirList.Where(b => b.Type == (long)NodeType.benches).FirstOrDefault();
+                    TestDirectory bench = dirList.Where(b => b.Type == (long)NodeType.BenchFolder).FirstOrDefault();
                     if (bench != null)
                         dirList.Remove(bench);
                 }
 
                 // Throws when user is null and the server returned directories; the default
                 // constructor argument is only usable offline.
-                if (user.IsPermitted(PermissionType.execution) == false)
+                if (user.IsPermitted(PermissionType.ManagePermission) == false)
                 {
-                    TestDirectory acess = dirList.Where(p => p.Type == (long)NodeType.accessManager).FirstOrDefault();
+                    TestDirectory acess = dirList.Where(p => p.Type == (long)NodeType.PermitFolder).FirstOrDefault();
                     if (acess != null)
                         dirList.Remove(acess);
                 }
 
-                if(user.IsPermitted(PermissionType.viewOnly) == false)
+                if(user.IsPermitted(PermissionType.SearchData) == false)
                 {
-                    TestDirectory search = dirList.Where(p => p.Type == (long)NodeType.search).FirstOrDefault();
+                    TestDirectory search = dirList.Where(p => p.Type == (long)NodeType.SearchFolder).FirstOrDefault();
                     if (search != null)
                         dirList.Remove(search);
                 }
@@ -328,30 +328,30 @@ namespace MelviRix.Test.Navigation
                     {
                         children.Add(new CustomItemDataModel(d, this, true));
                     }
-                    else if (d.Type == (long)NodeType.benches)
+                    else if (d.Type == (long)NodeType.BenchFolder)
                     {
                         children.Add(new BenchesItemDataModel(d, this, true, lcid));
                     }
-                    else if (d.Type == (long)NodeType.systemConditions)
+                    else if (d.Type == (long)NodeType.DeviceFolder)
                     {
                         children.Add(new DevicesItemDataModel(d, this, true, lcid));
                     }
-                    else if (d.Type == (long)NodeType.accessManager)
+                    else if (d.Type == (long)NodeType.PermitFolder)
                     {
                         children.Add(new AccessItemDataModel(d, user, this, true, lcid));
                     }
-                    else if (d.Type == (long)NodeType.search)
+                    else if (d.Type == (long)NodeType.SearchFolder)
                     {
                         children.Add(new SearchItemDataModel(d, this, false, lcid));
                     }
-                    else if (d.Type == (long)NodeType.offline)
+                    else if (d.Type == (long)NodeType.OfflineData)
                     {
                         // The offline entry gets a fresh TestNode with a fixed ID so
                         // SetOfflineDataTestType can later change its type.
-                        Node node = new TestNode() { ID = (long)OfflineTypeID.offlineID + (long)OfflineDataType.unknown, ParentID = this.node.ID, Name = d.Name, DisplayName = d.DisplayName, Type = (long)NodeType.offline, ParentType = this.node.Type, OwnerID = (long)OwnerType.system, CreateTime = DateTime.Now, UpdateTime = DateTime.Now, ClassName = "", InnerName = "" };
+                        Node node = new TestNode() { ID = (long)OfflineTypeID.offlineID + (long)OfflineDataType.unknown, ParentID = this.node.ID, Name = d.Name, DisplayName = d.DisplayName, Type = (long)NodeType.OfflineData, ParentType = this.node.Type, OwnerID = (long)OwnerType.system, CreateTime = DateTime.Now, UpdateTime = DateTime.Now, ClassName = "", InnerName = "" };
                         children.Add(new OfflineItemDataModel(node, this, false, lcid));
                     }
-                    else if (d.Type == (long)NodeType.Favorites)
+                    else if (d.Type == (long)NodeType.ProjectFolder)
                     {
                         children.Add(new TestManagerItemDataModel(d, this, true, lcid));
                     }
@@ -363,7 +363,7 @@ namespace MelviRix.Test.Navigation
         {
             base.LoadChildren();
 
-            Node node = new TestNode() { ID = (long)OfflineTypeID.offlineID + (long)OfflineDataType.unknown, ParentID = this.node.ID, Name = offlineItemName, DisplayName = "", Type = (long)NodeType.offline, ParentType = this.node.Type, OwnerID = (long)OwnerType.system, CreateTime = DateTime.Now, UpdateTime = DateTime.Now, ClassName = "", InnerName = "" };
+            Node node = new TestNode() { ID = (long)OfflineTypeID.offlineID + (long)OfflineDataType.unknown, ParentID = this.node.ID, Name = offlineItemName, DisplayName = "", Type = (long)NodeType.OfflineData, ParentType = this.node.Type, OwnerID = (long)OwnerType.system, CreateTime = DateTime.Now, UpdateTime = DateTime.Now, ClassName = "", InnerName = "" };
             childNodes.Add(node);
             // Uses code 2052 rather than the root's lcid.
             children.Add(new OfflineItemDataModel(node, this, false, 2052));
@@ -437,7 +437,7 @@ namespace MelviRix.Test.Navigation
                             {
                                 children.Add(new CustomItemDataModel(t, this, true));
                             }
-                            else if (t.Type == (long)NodeType.project)
+                            else if (t.Type == (long)NodeType.Project)
                             {
                                 children.Add(new ProjectItemDataModel(t, this, true));
                             }

@@ -36,7 +36,7 @@ namespace MelviRix.Test.Navigation
                 userList.Remove(userList.Where(u => u.ID == User.AllUserID).First());
                 // When the viewer holds the Admin permission, the first user with IsAdmin is
                 // removed. First() throws if there is none.
-                if (user != null && user.IsPermitted(PermissionType.Admin))
+                if (user != null && user.IsPermitted(PermissionType.ManagePermission))
                     userList.Remove(userList.Where(u => u.IsAdmin == true).First());
             }
 

@@ -34,7 +34,7 @@ namespace MelviRix.Test.Panel
             LoginUser = "admin";
             AlarmSound = false;
             HideDataLoadProcess = true;
-            TrendGraphTimeMode = TrendTimeMode.X_Uniform;
+            TrendGraphTimeMode = TrendTimeMode.Absolute;
             ChLableMode = LabelMode.TagComment;
             SelectedNodeId = 0;
         }
@@ -49,7 +49,7 @@ namespace MelviRix.Test.Panel
             writer.SetParam("HideDataBlock", HideDataLoadProcess ? 1 : 0);
             // Written as 0 for X_Uniform and 1 otherwise. On load, 0 maps back to X_Uniform and
             // any other number maps to T_Uniform.
-            writer.SetParam("TrendTimeMode", TrendGraphTimeMode == TrendTimeMode.X_Uniform ? 0 : 1);
+            writer.SetParam("TrendTimeMode", TrendGraphTimeMode == TrendTimeMode.Absolute ? 0 : 1);
             // Stored by enum name, so renaming a LabelMode member makes older files keep the
             // current mode.
             writer.SetParam("LabelMode", ChLableMode.ToString());
@@ -96,7 +96,7 @@ namespace MelviRix.Test.Panel
 
                 if (reader.GetParam("TrendTimeMode", ref intTrendTimeMode))
                 {
-                    TrendGraphTimeMode = intTrendTimeMode==0?TrendTimeMode.X_Uniform:TrendTimeMode.T_Uniform;
+                    TrendGraphTimeMode = intTrendTimeMode==0?TrendTimeMode.Absolute:TrendTimeMode.Relative;
                 }
 
                 if (reader.GetParam("LabelMode", ref strLabelMode))

@@ -415,7 +415,7 @@ namespace MelviRix.Test.Panel
 
             switch (SystemSetting.Setting.ChIdentifier)
             {
-                case ChannelIdentifiers.ByDevice:
+                case ChannelIdentifiers.Channel:
                     ObservableCollection<DeviceSetting> devices = serverDataModel.DeviceList;
                     if (devices != null)
                     {
@@ -435,7 +435,7 @@ namespace MelviRix.Test.Panel
                     Name = testChannelSetting.Name;
                     chInfo = testChannelSetting.Channel.Channel;
                     break;
-                case ChannelIdentifiers.ByBench:
+                case ChannelIdentifiers.Terminal:
                     ObservableCollection<BenchSetting> benches = serverDataModel.BencheList;
                     if (benches != null)
                     {

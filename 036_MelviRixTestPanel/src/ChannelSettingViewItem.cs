@@ -89,7 +89,7 @@ namespace MelviRix.Test.Panel
             ChannelIdentifiers channelIdentifier = SystemSetting.Setting.ChIdentifier;
             switch (channelIdentifier)
             {
-                case ChannelIdentifiers.ChannelNo:
+                case ChannelIdentifiers.Channel:
 
                     if (serverDataModel.DeviceList != null)
                     {

@@ -180,7 +180,7 @@ namespace MelviRix.Test.Panel
             ChannelIdentifiers channelIdentifier = SystemSetting.Setting.ChIdentifier;
             switch (channelIdentifier)
             {
-                case ChannelIdentifiers.ChannelNo:
+                case ChannelIdentifiers.Channel:
                     this.dgcDevice.Header = rs.GetString("IDS_Device");
                     this.dgcDevice.Binding = new Binding("DeviceName");
                     this.dgcChannelNo.Header = rs.GetString("IDS_ChannelNo");

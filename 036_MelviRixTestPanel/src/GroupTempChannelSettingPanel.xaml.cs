@@ -347,13 +347,13 @@ new List<NameValuePair<string>>
             // Any other mode keeps the bindings defined in the XAML.
             switch( SystemSetting.Setting.ChIdentifier )
             {
-                case ChannelIdentifiers.BenchInfo:
+                case ChannelIdentifiers.Channel:
                     this.dgcDevice.Header = resMgr.GetString( "IDS_Device" );
                     this.dgcDevice.Binding = new Binding( "DeviceName" );
                     this.dgcChannelNo.Header = resMgr.GetString( "IDS_ChannelNo" );
                     this.dgcChannelNo.Binding = new Binding( "ChannelNo" );
                     break;
-                case ChannelIdentifiers.TerminalNo:
+                case ChannelIdentifiers.Terminal:
                     this.dgcDevice.Header = resMgr.GetString("IDS_Bench");
                     this.dgcDevice.Binding = new Binding( "BenchName" );
                     this.dgcChannelNo.Header = resMgr.GetString( "IDS_TerminalNo" );

@@ -374,7 +374,7 @@ namespace MelviRix.Test.Panel
                 else
                 {
                     str = steadyStateTempers[index].ToString(string.Format("F{0}", channel.deciPos));
-                    if (sysData.timeMode == TrendTimeMode.ElaspedTime)
+                    if (sysData.timeMode == TrendTimeMode.Relative)
                     {
                         if (index < steadyStateHours.Length)
                         {

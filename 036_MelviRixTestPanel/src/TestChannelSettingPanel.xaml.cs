@@ -62,7 +62,7 @@ namespace MelviRix.Test.Panel
             // In bench-terminal mode every stored group channel must already carry its Terminal.
             // If one does not, setup stops here with false, before any pruning, list building or
             // event wiring.
-            if (SystemSetting.Setting.ChIdentifier == ChannelIdentifiers.BenchTerminal)
+            if (SystemSetting.Setting.ChIdentifier == ChannelIdentifiers.Terminal)
             {
                 for (int index = 0; index < groupNum; index++)
                 {
@@ -102,7 +102,7 @@ namespace MelviRix.Test.Panel
             }
             switch (SystemSetting.Setting.ChIdentifier)
             {
-                case ChannelIdentifiers.DeviceChannel:
+                case ChannelIdentifiers.Channel:
                     //删除设备中不能匹配的设置
                     if (panelMode != WorkPanelMode.View)
                     {
@@ -128,7 +128,7 @@ namespace MelviRix.Test.Panel
                         }
                     }
                     break;
-                case ChannelIdentifiers.BenchTerminal:
+                case ChannelIdentifiers.Terminal:
                     // Same pruning for terminals, which must match on channel ID, BenchID and
                     // terminal ID. Iterating backwards keeps the indexes valid after RemoveAt.
                     if (panelMode != WorkPanelMode.View)
@@ -252,7 +252,7 @@ namespace MelviRix.Test.Panel
             bool used = false;
             switch (SystemSetting.Setting.ChIdentifier)
             {
-                case ChannelIdentifiers.DeviceChannel:
+                case ChannelIdentifiers.Channel:
                     deviceSetting = deviceSettings[combobAllChannels.SelectedIndex];
                     int nDevType = 0;
                     int.TryParse(deviceSetting.DeviceType, out nDevType);
@@ -293,7 +293,7 @@ namespace MelviRix.Test.Panel
                         }
                     }
                     break;
-                case ChannelIdentifiers.BenchTerminal:
+                case ChannelIdentifiers.Terminal:
                     benchSetting = benchSettings[combobAllChannels.SelectedIndex];
                     channelListForView.Clear();
                     errCode = TestServiceExecutor.Execute(
@@ -344,7 +344,7 @@ namespace MelviRix.Test.Panel
             TestChannelSetting testCh = null;
             switch (SystemSetting.Setting.ChIdentifier)
             {
-                case ChannelIdentifiers.DeviceChannel:
+                case ChannelIdentifiers.Channel:
                     foreach (var v in selc)
                     {
                         testCh = new TestChannelSetting
@@ -375,7 +375,7 @@ namespace MelviRix.Test.Panel
                         groupPanels[tab].AddChannel(testCh, serverDataModel);
                     }
                     break;
-                case ChannelIdentifiers.BenchTerminal:
+                case ChannelIdentifiers.Terminal:
                     for (int i = 0; i < selc.Count; i++)
                     {
                         testCh = new TestChannelSetting
@@ -421,7 +421,7 @@ namespace MelviRix.Test.Panel
             TestChannelSetting testCh = null;
             switch (SystemSetting.Setting.ChIdentifier)
             {
-                case ChannelIdentifiers.DeviceChannel:
+                case ChannelIdentifiers.Channel:
                     foreach (var v in selc)
                     {
                         testCh = new TestChannelSetting
@@ -447,7 +447,7 @@ namespace MelviRix.Test.Panel
                         groupPanels[tab].AddChannel(testCh, serverDataModel);
                     }
                     break;
-                case ChannelIdentifiers.BenchTerminal:
+                case ChannelIdentifiers.Terminal:
                     for (int i = 0; i < selc.Count; i++)
                     {
                         testCh = new TestChannelSetting
@@ -507,10 +507,10 @@ namespace MelviRix.Test.Panel
             }
             switch (SystemSetting.Setting.ChIdentifier)
             {
-                case ChannelIdentifiers.DeviceChannel:
+                case ChannelIdentifiers.Channel:
                     lbDeviceOrBench.Content = Resource.IDS_DeviceChannelList;
                     break;
-                case ChannelIdentifiers.BenchTerminal:
+                case ChannelIdentifiers.Terminal:
                     lbDeviceOrBench.Content = Resource.IDS_BenchTerminalList;
                     break;
             }
@@ -548,14 +548,14 @@ namespace MelviRix.Test.Panel
         {
             switch (SystemSetting.Setting.ChIdentifier)
             {
-                case ChannelIdentifiers.DeviceChannel:
+                case ChannelIdentifiers.Channel:
                     combobAllChannels.ItemsSource = deviceSettings;
                     d1.Header = Resource.IDS_ChannelNo;
                     d1.Binding = new Binding("ChannelNo");
                     d2.Header = Resource.IDS_Status;
                     d2.Binding = new Binding("Status");
                     break;
-                case ChannelIdentifiers.BenchTerminal:
+                case ChannelIdentifiers.Terminal:
                     combobAllChannels.ItemsSource = benchSettings;
                     d1.Header = Resource.IDS_TerminalNo;
                     d1.Binding = new Binding("TerminalNo");
@@ -764,7 +764,7 @@ namespace MelviRix.Test.Panel
         private void AddToChannelList(TestChannelSetting testCh)
         {
             bool used = false;
-            if (SystemSetting.Setting.ChIdentifier == ChannelIdentifiers.DeviceChannel)
+            if (SystemSetting.Setting.ChIdentifier == ChannelIdentifiers.Channel)
             {
                 // This reuses the counts fetched at the last reload, so usage changes made since
                 // then are not reflected.

@@ -26,7 +26,7 @@ namespace MelviRix.Test.Panel
                 // with fewer than two parts, shows "Test".
                 string[] types = TestSetting.SplitSettingParam(this.Node.InnerName);
                 string typeName = "Test";
-                if (SystemSetting.Setting.GetSystemLanguage() == SystemLanguage.en_GB && types != null && types.Length > 1)
+                if (SystemSetting.Setting.GetSystemLanguage() == SystemLanguage.English && types != null && types.Length > 1)
                 {
                     typeName = types[1];
                 }

@@ -49,7 +49,7 @@ namespace MelviRix.Test.Panel
         public bool IsSupportedNodeType(long nodeType)
         {
             // Only user groups are handled, and only in Work mode.
-            return nodeType == (long)NodeType.USER_GROUP;
+            return nodeType == (long)NodeType.UserFolder;
         }
 
         /// <summary>

@@ -422,7 +422,7 @@ namespace MelviRix.Test.Panel
         /// <returns>対応できない場合はfalse</returns>
         public Boolean IsSupportedNodeType(long nodeType)
         {
-            return (nodeType == (long)NodeType.TestBench);
+            return (nodeType == (long)NodeType.Bench);
         }
 
         /// <summary>
@@ -462,7 +462,7 @@ namespace MelviRix.Test.Panel
         {
             BenchSetting bench = new BenchSetting();
             bench.Name = "Bench01";
-            bench.Type = (long)NodeType.TestBench;
+            bench.Type = (long)NodeType.Bench;
             bench.ParentID = node.ParentID;
             bench.ParentType = node.ParentType;
             bench.Terminals = new ObservableCollection<BenchTerminalSetting>();

@@ -76,7 +76,7 @@ namespace MelviRix.Test.Panel
             this.DataContext = dataModel;
         }
 
-        public bool IsSupportedNodeType(Int64 nodeType) { return nodeType == (Int64)NodeType.DeviceList; }
+        public bool IsSupportedNodeType(Int64 nodeType) { return nodeType == (Int64)NodeType.DeviceFolder; }
         public bool IsSupportedPanelMode(WorkPanelMode mode) { return mode == WorkPanelMode.Work; }
         public bool IsSupportedSubType(string subType) { return true; }
         public bool CanClose() { return true; }

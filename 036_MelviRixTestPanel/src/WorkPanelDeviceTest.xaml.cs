@@ -344,7 +344,7 @@ namespace MelviRix.Test.Panel
         public bool IsSupportedNodeType(long nodeType)
         {
             // Only device nodes are supported; the enum is compared through its int value.
-            return (nodeType == (int)NodeType.DEVICE);
+            return (nodeType == (int)NodeType.Device);
         }
 
         /// <summary>

@@ -196,7 +196,7 @@ namespace MelviRix.Test.Panel
                 EndTime = DateTime.MinValue,
                 Comment = "comment01",
                 Interval = 1.0,
-                Status = TestRunStatus.ReadyForTest,
+                Status = TestRunStatus.Created,
                 Groups = new ObservableCollection<TestGroupSetting>(),
             };
 

@@ -148,7 +148,7 @@ namespace MelviRix.Test.Panel
         /// </summary>
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)NodeType.DualIntervalTest;
+            return nodeType == (long)NodeType.Test;
         }
 
 
@@ -258,7 +258,7 @@ namespace MelviRix.Test.Panel
             DualIntervalTestSetting testSetting = new DualIntervalTestSetting();
             
             // 测试配置的信息在 Setting 对象中
-            testSetting.Setting.Type = (long)NodeType.DualIntervalTest;
+            testSetting.Setting.Type = (long)NodeType.Test;
             testSetting.Setting.ParentID = node.ParentID;          
             testSetting.Setting.ParentType = node.ParentType;          
             testSetting.Setting.DisplayName = "";
@@ -280,7 +280,7 @@ namespace MelviRix.Test.Panel
             testSetting.Setting.EndTime = DateTime.MinValue;
             testSetting.Setting.Comment = "";
             testSetting.Setting.Interval = SystemSetting.Setting.DefaultInterval;
-            testSetting.Setting.Status = TestRunStatus.New;
+            testSetting.Setting.Status = TestRunStatus.Created;
             testSetting.Setting.ClassName = "DualIntervalTestSetting";
             testSetting.Setting.InnerName = splitRst.Length>2 ? TestSetting.JoinSettingParam(new string[] { splitRst[1], splitRst[2] }) : "";
             testSetting.Setting.AccessableUserIDs.Add(User.AllUserID);

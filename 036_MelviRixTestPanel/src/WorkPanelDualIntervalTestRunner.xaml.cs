@@ -714,14 +714,14 @@ namespace MelviRix.Test.Panel {
         /// again by alarm events.
         /// </summary>
         private void UpdateTestStatus(TestRunStatus status) {
-            if ((status & TestRunStatus.T_Mask) == TestRunStatus.T_NoTest) {
+            if ((status & TestRunStatus.RunMask) == TestRunStatus.Created) {
                 labelStartTestTip.Visibility = Visibility.Visible;
                 panelTitleBar.Visibility = Visibility.Collapsed;
                 monitorPanel.Visibility = Visibility.Collapsed;
                 dataGridResult.Visibility = Visibility.Collapsed;
                 btnSave.Visibility = Visibility.Collapsed;
-            } else if ((status & TestRunStatus.T_Mask) == TestRunStatus.T_Done ||
-                       (status & TestRunStatus.T_Mask) == TestRunStatus.T_Cancelled) {
+            } else if ((status & TestRunStatus.RunMask) == TestRunStatus.Finished ||
+                       (status & TestRunStatus.RunMask) == TestRunStatus.Abnormal) {
                 labelStartTestTip.Visibility = Visibility.Collapsed;
                 panelTitleBar.Visibility = Visibility.Visible;
                 monitorPanel.Visibility = Visibility.Visible;
@@ -764,8 +764,8 @@ namespace MelviRix.Test.Panel {
         }
 
         private void CheckStopCondition(TestRunStatus status) { // 检查手动停止条件
-            if ((status & TestRunStatus.T_Mask) == TestRunStatus.T_Running &&
-                (status & TestRunStatus.S_Mask) == TestRunStatus.S_Manual) {
+            if ((status & TestRunStatus.RunMask) == TestRunStatus.Running &&
+                (status & TestRunStatus.ConditionMask) == TestRunStatus.StopConditionMatched) {
                 MessageDialog.ShowMessage(Application.Current.MainWindow, MessageCode.INFO_StandardCallTestEnded);
             }
         }
@@ -773,7 +773,7 @@ namespace MelviRix.Test.Panel {
         private bool CanAppendMark() {
             bool permitted = false;
             if (dataModel.ServerDataModel.CurrentUser != null) {                               // 查看当前用户的权限(有权限才可以添加标记
-                permitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.P_Mark);
+                permitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AddMark);
             }
             return permitted;
         }
@@ -781,7 +781,7 @@ namespace MelviRix.Test.Panel {
         private bool CanAckAlarm() {
             bool permitted = false;
             if (dataModel.ServerDataModel.CurrentUser != null) {
-                permitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.P_Ack);
+                permitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AckAlarm);
             }
             return permitted;
         }
@@ -896,7 +896,7 @@ namespace MelviRix.Test.Panel {
         public void Close() {
             trendMonitor.Stop();
             dataModel.CloseTest();
-            UpdateTestStatus(TestRunStatus.T_NoTest);
+            UpdateTestStatus(TestRunStatus.Created);
             trendMonitor.Reset();
 
             if (statisticsPanel != null) {
@@ -933,7 +933,7 @@ namespace MelviRix.Test.Panel {
                 // A jump straight from T_None to a finished state, made by changing the status by
                 // hand, skips the states in between, so the layout is updated here as well. The
                 // first block may already have done this; running it twice is harmless.
-                if (oldStatus == TestRunStatus.T_None && TestRunnerStatusHelper.IsTestFinished(newStatus)) {
+                if (oldStatus == TestRunStatus.None && TestRunnerStatusHelper.IsTestFinished(newStatus)) {
                     // 从开始状态 => 完成状态(手动修改状态) 忽略中间状态
                     UpdateTestStatus(dataModel.TestStatus);
                     if (StatusChanged != null) {

@@ -288,7 +288,7 @@ namespace MelviRix.Test.Panel
             hsSetting.Setting.EndTime = DateTime.MinValue;
             hsSetting.Setting.Comment = "";
             hsSetting.Setting.Interval = SystemSetting.Setting.DefaultInterval;
-            hsSetting.Setting.Status = TestRunStatus.Inited;
+            hsSetting.Setting.Status = TestRunStatus.Created;
             hsSetting.Setting.ClassName = "HighSpeedOfflineManualTestSetting";
             hsSetting.Setting.InnerName = strs.Length > 2 ? TestSetting.JoinSettingParam(strs[1], strs[2]) : "";
             // 填充可访问用户范围，初始可访问所有用户

@@ -276,7 +276,7 @@ namespace MelviRix.Test.Panel
             manualTestSetting.Setting.EndTime = DateTime.MinValue;
             manualTestSetting.Setting.Comment = "";
             manualTestSetting.Setting.Interval = SystemSetting.Setting.DefaultInterval;
-            manualTestSetting.Setting.Status = TestRunStatus.Wait;
+            manualTestSetting.Setting.Status = TestRunStatus.Created;
             // InnerName is built only when the node's inner name splits into at least three parts.
             // Otherwise it is empty.
             manualTestSetting.Setting.InnerName = param.Length > 2 ? TestSetting.JoinSettingParam(param[1], param[2]) : "";

@@ -174,7 +174,7 @@ namespace MelviRix.Test.Panel
         //接口函数：是否支持某种类型节点的显示
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)Base.NodeType.Multi_Interval_Test;
+            return nodeType == (long)Base.NodeType.Test;
         }
         //check whether support panelMode
         public bool IsSupportedPanelMode(WorkPanelMode mode)
@@ -304,7 +304,7 @@ namespace MelviRix.Test.Panel
             // empty.
             string[] arrName = Base.TestSetting.SplitSettingParam(((Base.TestNode)node).InnerName);
             Logic.MultiIntervalTestSetting ret = new Logic.MultiIntervalTestSetting();
-            ret.Setting.Type = (long)Base.NodeType.Multi_Interval_Test;
+            ret.Setting.Type = (long)Base.NodeType.Test;
             ret.Setting.ParentID = node.ParentID;
             ret.Setting.ParentType = node.ParentType;
             ret.Setting.DisplayName = "";

@@ -723,7 +723,7 @@ namespace MelviRix.Test.Panel
         /// </summary>
         private void UpdateTestStatus(TestRunStatus status)
         {
-            if ((status & TestRunStatus.EndMask) == TestRunStatus.Ready)
+            if ((status & TestRunStatus.RunMask) == TestRunStatus.Created)
             {
                 labelStartTestTip.Visibility = Visibility.Visible;
                 panelTitleBar.Visibility = Visibility.Collapsed;
@@ -731,7 +731,7 @@ namespace MelviRix.Test.Panel
                 dataGridResult.Visibility = Visibility.Collapsed;
                 btnSave.Visibility = Visibility.Collapsed;
             }
-            else if ((status & TestRunStatus.EndMask) == TestRunStatus.Pass || (status & TestRunStatus.EndMask) == TestRunStatus.Fail)
+            else if ((status & TestRunStatus.RunMask) == TestRunStatus.Finished || (status & TestRunStatus.RunMask) == TestRunStatus.Abnormal)
             {
                 labelStartTestTip.Visibility = Visibility.Collapsed;
                 panelTitleBar.Visibility = Visibility.Visible;
@@ -789,9 +789,9 @@ namespace MelviRix.Test.Panel
         /// </summary>
         private void CheckStopCondition(TestRunStatus status)
         {
-            if ((status & TestRunStatus.OperationMask) == TestRunStatus.Stop)
+            if ((status & TestRunStatus.RunMask) == TestRunStatus.Finished)
             {
-                if ((status & TestRunStatus.StopFlagMask) == TestRunStatus.StopByCondition)
+                if ((status & TestRunStatus.ConditionMask) == TestRunStatus.StopConditionMatched)
                 {
                     MessageDialog.ShowMessage(Application.Current.MainWindow, MessageCode.TestStoppedByCondition);
                 }
@@ -806,7 +806,7 @@ namespace MelviRix.Test.Panel
             bool isPermitted = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                isPermitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.Mark);
+                isPermitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AddMark);
             }
             return isPermitted;
         }
@@ -816,7 +816,7 @@ namespace MelviRix.Test.Panel
             bool isPermitted = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                isPermitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AlarmAck);
+                isPermitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AckAlarm);
             }
             return isPermitted;
         }
@@ -968,7 +968,7 @@ namespace MelviRix.Test.Panel
         {
             trendMonitor.Stop();
             dataModel.CloseTest();
-            UpdateTestStatus(TestRunStatus.Ready);
+            UpdateTestStatus(TestRunStatus.Created);
             trendMonitor.Reset();
 
             if (statisticsPanel != null)
@@ -1001,7 +1001,7 @@ namespace MelviRix.Test.Panel
                 // When a finished test is first opened (the old status is Invalid) with a valid
                 // wave device, the wave file list is loaded, except in LowSpeed mode, which has no
                 // wave data.
-                if (oldStatus == TestRunStatus.Invalid && TestRunnerStatusHelper.IsTestFinished(newStatus) && dataModel.IsWaveDeviceValid())
+                if (oldStatus == TestRunStatus.None && TestRunnerStatusHelper.IsTestFinished(newStatus) && dataModel.IsWaveDeviceValid())
                 {
                     UpdateTestStatus(dataModel.TestStatus);
                     if (StatusChanged != null)
@@ -1088,7 +1088,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == NodeType.TestMultiIntervalWithStatistic;
+            return nodeType == NodeType.Test;
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
@@ -1172,10 +1172,10 @@ namespace MelviRix.Test.Panel
             // HighSpeed mode sets Pass and the start and end times here before saving.
             if (dataModel.TestMode == MultiIntervalTestMode.HighSpeed)
             {
-                (dataModel.MISetting as TrendStatisticTestSetting).Setting.Status = TestRunStatus.Pass;
+                (dataModel.MISetting as TrendStatisticTestSetting).Setting.Status = TestRunStatus.Finished;
                 (dataModel.MISetting as TrendStatisticTestSetting).Setting.StartTime = testStartTime;
                 (dataModel.MISetting as TrendStatisticTestSetting).Setting.EndTime = DateTime.Now;
-                dataModel.TestStatus = TestRunStatus.Pass;
+                dataModel.TestStatus = TestRunStatus.Finished;
             }
             if (messageDialog != null)
             {

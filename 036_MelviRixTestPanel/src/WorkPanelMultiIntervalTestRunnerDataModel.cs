@@ -2040,7 +2040,7 @@ namespace MelviRix.Test.Panel
             }
             this.waveDispSetting.dimensionAutoConvert = false;
             this.waveDispSetting.labelMode = base.ServerDataModel.AppSetting.ChLableMode;
-            this.waveDispSetting.timeMode = ((base.ServerDataModel.AppSetting.TrendGraphTimeMode == TrendTimeMode.RealTime) ? 0 : 1);
+            this.waveDispSetting.timeMode = ((base.ServerDataModel.AppSetting.TrendGraphTimeMode == TrendTimeMode.Absolute) ? 0 : 1);
             this.waveDispSetting.showAlarm = false;
             int num = 1;
             if (this.waveDataProvider != null)

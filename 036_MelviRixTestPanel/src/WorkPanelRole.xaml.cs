@@ -198,7 +198,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return (nodeType == (long)NodeType.ROLE);
+            return (nodeType == (long)NodeType.Role);
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)

@@ -75,7 +75,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return (nodeType == (long)NodeType.TESTRESULT_MGR);
+            return (nodeType == (long)NodeType.SearchFolder);
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
@@ -268,7 +268,7 @@ namespace MelviRix.Test.Panel
             // 如果是管理员登录，可以查看所有条目
             if (dataModel.ServerDataModel.CurrentUser.IsAdmin != true)
             {
-                while (node.Type != (long)NodeType.TESTITEM || node.Type != (long)NodeType.TESTDEVICE)
+                while (node.Type != (long)NodeType.ProjectFolder || node.Type != (long)NodeType.ProjectSubFolder)
                 {
                     TestServiceExecutor.Execute((client) =>
                     {
@@ -292,7 +292,7 @@ namespace MelviRix.Test.Panel
 
                 // Second pass over directory ancestors. It makes one server call per level and
                 // stops at a test item or when no directory is returned.
-                while (node.Type != (long)NodeType.TESTITEM)
+                while (node.Type != (long)NodeType.ProjectFolder)
                 {
                     TestServiceExecutor.Execute((client) =>
                     {

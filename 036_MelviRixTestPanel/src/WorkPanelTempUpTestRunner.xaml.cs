@@ -269,14 +269,14 @@ namespace MelviRix.Test.Panel
         /// </summary>
         private void UpdateTestStatus(TestRunStatus status)
         {
-            if (status.GetState() == TestRunStatus.StatusNew)
+            if (status.GetState() == TestRunStatus.Created)
             {
                 labelStartTestTip.Visibility = Visibility.Visible;
                 panelTitleBar.Visibility = Visibility.Collapsed;
                 monitorPanel.Visibility = Visibility.Collapsed;
             }
-            else if (status.GetState() == TestRunStatus.StatusRunning ||
-                     status.GetState() == TestRunStatus.StatusPaused)
+            else if (status.GetState() == TestRunStatus.Running ||
+                     status.GetState() == TestRunStatus.TestPausing)
             {
                 labelStartTestTip.Visibility = Visibility.Collapsed;
                 panelTitleBar.Visibility = Visibility.Visible;
@@ -346,8 +346,8 @@ namespace MelviRix.Test.Panel
         {
             // Only a stop caused by a channel condition shows the message; other stop reasons stay
             // silent.
-            if (status.GetState() == TestRunStatus.StatusStopped &&
-                status.GetStopReason() == TestRunStatus.ReasonChCondition)
+            if (status.GetState() == TestRunStatus.Finished &&
+                status.GetStopReason() == TestRunStatus.StopConditionMatched)
             {
                 MessageDialog.ShowMessage(Application.Current.MainWindow, MessageCode.Message1005);
             }
@@ -358,7 +358,7 @@ namespace MelviRix.Test.Panel
             bool ret = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                ret = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.MarkAppend);
+                ret = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AddMark);
             }
             return ret;
         }
@@ -368,7 +368,7 @@ namespace MelviRix.Test.Panel
             bool ret = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                ret = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AlarmAck);
+                ret = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AckAlarm);
             }
             return ret;
         }
@@ -401,7 +401,7 @@ namespace MelviRix.Test.Panel
             // provider being released.
             trendMonitor.Stop();
             dataModel.CloseTest();
-            UpdateTestStatus(TestRunStatus.StatusNew);
+            UpdateTestStatus(TestRunStatus.Created);
             trendMonitor.Reset();
             if (statisticsPanel != null)
             {

@@ -142,7 +142,7 @@ namespace MelviRix.Test.Panel
             : base(serverDataModel, node, mode)
         {
             WorkFolder = serverDataModel.WorkFolder;
-            testStatus = TestRunStatus.UNKNOWN;
+            testStatus = TestRunStatus.None;
             deviceStatusList = new List<DeviceCommStatus>();
 
             provider = null;
@@ -243,7 +243,7 @@ namespace MelviRix.Test.Panel
                     Dispatcher.CurrentDispatcher.BeginInvoke(
                         new Action(() =>
                         {
-                            SetStatus(TestRunStatus.FINISHED);
+                            SetStatus(TestRunStatus.Finished);
                         }), DispatcherPriority.ContextIdle, null);
                 }
             }
@@ -1352,7 +1352,7 @@ namespace MelviRix.Test.Panel
             if (oldStatus != status)
             {
                 //テスト完了
-                if (oldStatus == TestRunStatus.UNKNOWN && TestRunnerStatusHelper.IsTestFinished(status))
+                if (oldStatus == TestRunStatus.None && TestRunnerStatusHelper.IsTestFinished(status))
                 {
                     //履歴データプロバイダを構築(状態取得前にサーバ側で削除されると実施できない)
                     IDataProvider newProvider = null;
@@ -1510,7 +1510,7 @@ namespace MelviRix.Test.Panel
         /// <returns>エラーコード</returns>
         public ErrorCode UpdateTestStatus()
         {
-            TestRunStatus status = TestRunStatus.UNKNOWN;
+            TestRunStatus status = TestRunStatus.None;
             ErrorCode errorCode = TestServiceExecutor.Execute(client => errorCode = client.GetTestStatus(Setting.ID, ref status));
             if (errorCode == ErrorCode.Suscess)
             {
@@ -1960,8 +1960,8 @@ namespace MelviRix.Test.Panel
         /// <param name="setting">表示設定</param>
         protected void CopyAppSettingToDisplaySetting(DisplaySetting setting)
         {
-            displaySetting.timeMode = ServerDataModel.AppSetting.TrendGraphTimeMode == TrendTimeMode.TRENDTIME ? 
-                (short)TrendTimeMode.TRENDTIME : (short)TrendTimeMode.ABSOLUTETIME;
+            displaySetting.timeMode = ServerDataModel.AppSetting.TrendGraphTimeMode == TrendTimeMode.Relative ? 
+                (short)TrendTimeMode.Relative : (short)TrendTimeMode.Absolute;
             displaySetting.labelMode = ServerDataModel.AppSetting.ChLableMode;
         }
 

@@ -516,13 +516,13 @@ namespace MelviRix.Test.Panel
                     ret = DeviceCommStatus.Error;
                     break;
                 case CommStatus.Busy:
-                    ret = DeviceCommStatus.Busy;
+                    ret = DeviceCommStatus.Normal;
                     break;
                 case CommStatus.Ready:
-                    ret = DeviceCommStatus.Unavailable;
+                    ret = DeviceCommStatus.None;
                     break;
                 default:
-                    ret = DeviceCommStatus.Unavailable;
+                    ret = DeviceCommStatus.None;
                     break;
             }
             return ret;

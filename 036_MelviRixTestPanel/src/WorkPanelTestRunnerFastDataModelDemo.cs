@@ -173,7 +173,7 @@ namespace MelviRix.Test.Panel
         /// <returns>各個設備的狀態。</returns>
         public override List<DeviceCommStatus> GetDeviceStatus()
         {
-            DeviceCommStatus[] arry = { DeviceCommStatus.Running };
+            DeviceCommStatus[] arry = { DeviceCommStatus.Normal };
 
             return new List<DeviceCommStatus>(arry);
         }

@@ -600,7 +600,7 @@ namespace MelviRix.Test.Panel
             bool permitted = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                permitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AppendMark);
+                permitted = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AddMark);
             }
             return permitted;
         }
@@ -864,7 +864,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)NodeType.TrendStatisticTest;
+            return nodeType == (long)NodeType.Test;
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)

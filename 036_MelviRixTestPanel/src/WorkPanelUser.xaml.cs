@@ -103,7 +103,7 @@ namespace MelviRix.Test.Panel
         /// <returns>true:可處理，false:不可處理。</returns>
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)NodeType.USER;
+            return nodeType == (long)NodeType.User;
         }
 
         /// <summary>

@@ -162,7 +162,7 @@ namespace MelviRix.Test.Logic
         /// </summary>
         public virtual void ResetStatusInfo()
         {
-            this.Setting.Status = TestRunStatus.待测试;
+            this.Setting.Status = TestRunStatus.Created;
             this.Setting.Confirmor = "";
             this.Setting.CreateTime = DateTime.Now;
             this.Setting.UpdateTime = DateTime.Now;

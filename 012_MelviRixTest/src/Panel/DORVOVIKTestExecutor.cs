@@ -6,7 +6,6 @@ using MelviRix.EB.Core;
 using MelviRix.EB.Core.Filters;
 using MelviRix.EB.Core.Domain;
 using MelviRix.Data.Core;
-using MelviRix.Data.Core.Filters;
 using MelviRix.Log;
 using System.Collections.Concurrent;
 using MelviRix.Mapper;

@@ -241,7 +241,7 @@ namespace  MelviRix.Test.Panel
             monitorPanel.Stop();
             monitorPanel.Reset();
             dataModel.CloseTest();
-            UpdateTestStatus(TestRunStatus.Unknown);
+            UpdateTestStatus(TestRunStatus.None);
             soundPlayer?.Stop();
             soundPlayer = null;
             if (statisticsPanel != null)
@@ -261,7 +261,7 @@ namespace  MelviRix.Test.Panel
         public bool IsSupportedNodeType(long nodeType)
         {
             bool supported = false;
-            if (nodeType == NodeType.DORVOVIK_AUTO_TEST)
+            if (nodeType == NodeType.Test)
             {
                 supported = true;
             }
@@ -661,7 +661,7 @@ namespace  MelviRix.Test.Panel
             bool canAppend = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                canAppend = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.APPEND_MARK);
+                canAppend = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AddMark);
             }
             return canAppend;
         }
@@ -670,7 +670,7 @@ namespace  MelviRix.Test.Panel
             bool canAck = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                canAck = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.ACK_ALARM);
+                canAck = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AckAlarm);
             }
             return canAck;
         }
@@ -747,8 +747,8 @@ namespace  MelviRix.Test.Panel
         {
             for (int i = startIndex; i <= endIndex; i++)
             {
-                DataMark mark;
-                if (dataModel.GetDataProvider().GetMark(i, out mark))
+                DataMark mark = new DataMark();
+                if (dataModel.GetDataProvider().GetMark(i, ref mark))
                     monitorPanel.AppendMark(mark);
             }
         }

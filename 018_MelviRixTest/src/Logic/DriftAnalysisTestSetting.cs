@@ -75,7 +75,7 @@ namespace MelviRix.Test.Logic
 
         override public void ResetStatusInfo()
         {
-            Setting.Status = TestRunStatus.Ready;
+            Setting.Status = TestRunStatus.Created;
             Setting.Confirmor = "";
             Setting.CreateTime = DateTime.Now;
             Setting.UpdateTime = DateTime.Now;

@@ -268,7 +268,7 @@ namespace MelviRix.Test.Panel
             setting.StatisticInterval = 1;
             setting.RawFileSplitInterval = 1200;
             setting.Setting.Interval = SystemSetting.Setting.DefaultInterval;
-            setting.Setting.Status = TestRunStatus.NoStarted;
+            setting.Setting.Status = TestRunStatus.Created;
             setting.Setting.ClassName = "DriftAnalysisTestSetting";
             setting.Setting.InnerName = ps.Length > 2 ? TestSetting.JoinSettingParam(new string[] { ps[1], ps[2] }) : "";
 

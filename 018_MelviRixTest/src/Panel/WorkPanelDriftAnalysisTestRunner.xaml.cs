@@ -586,7 +586,7 @@ namespace MelviRix.Test.Panel
         {
             // Only the data bits of the status select the layout. Init hides everything except the
             // start tip.
-            if ((status & TestRunStatus.DataMask) == TestRunStatus.DataInit)
+            if ((status & TestRunStatus.RunMask) == TestRunStatus.Created)
             {
                 labelStartTestTip.Visibility = Visibility.Visible;
                 panelTitleBar.Visibility = Visibility.Collapsed;
@@ -595,8 +595,8 @@ namespace MelviRix.Test.Panel
                 spAction.Visibility = Visibility.Collapsed;
                 btnSave.Visibility = Visibility.Collapsed;
             }
-            else if ((status & TestRunStatus.DataMask) == TestRunStatus.DataFinished ||
-                    (status & TestRunStatus.DataMask) == TestRunStatus.DataCanceled)
+            else if ((status & TestRunStatus.RunMask) == TestRunStatus.Finished ||
+                    (status & TestRunStatus.RunMask) == TestRunStatus.Abnormal)
             {
                 labelStartTestTip.Visibility = Visibility.Collapsed;
                 panelTitleBar.Visibility = Visibility.Visible;
@@ -696,8 +696,8 @@ namespace MelviRix.Test.Panel
         {
             // The message is shown only when the test stopped and the stop reason bits say it was
             // a device stop.
-            if ((status & TestRunStatus.DataMask) == TestRunStatus.DataStopped &&
-                (status & TestRunStatus.StopMask) == TestRunStatus.StopByDevice
+            if ((status & TestRunStatus.RunMask) == TestRunStatus.Finished &&
+                (status & TestRunStatus.ConditionMask) == TestRunStatus.StopByDevice
                 )
             {
                 MessageDialog.ShowMessage(Application.Current.MainWindow, MessageCode.DeviceStop);
@@ -709,7 +709,7 @@ namespace MelviRix.Test.Panel
             bool result = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                result = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.Comment);
+                result = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AddMark);
             }
             return result;
         }
@@ -719,7 +719,7 @@ namespace MelviRix.Test.Panel
             bool result = false;
             if (dataModel.ServerDataModel.CurrentUser != null)
             {
-                result = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.ControlAndAck);
+                result = dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AckAlarm);
             }
             return result;
         }
@@ -870,7 +870,7 @@ namespace MelviRix.Test.Panel
             trendMonitor.Stop();
             dataModel.CloseTest();
 
-            UpdateTestStatus(TestRunStatus.DataInit);
+            UpdateTestStatus(TestRunStatus.Created);
             trendMonitor.Reset();
 
             if (statisticsPanel != null)
@@ -975,7 +975,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)NodeType.WorkSheet;
+            return nodeType == (long)NodeType.Test;
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
@@ -1080,14 +1080,14 @@ namespace MelviRix.Test.Panel
             // Other modes are stored as stopped.
             if (dataModel.TestMode == MultiIntervalTestMode.WaveOnly)
             {
-                dataModel.MISetting.Setting.Status = TestRunStatus.DataFinished;
+                dataModel.MISetting.Setting.Status = TestRunStatus.Finished;
                 dataModel.MISetting.Setting.StartTime = testStartTime;
                 dataModel.MISetting.Setting.EndTime = DateTime.Now;
-                dataModel.TestStatus = TestRunStatus.DataFinished;
+                dataModel.TestStatus = TestRunStatus.Finished;
             }
             else
             {
-                dataModel.MISetting.Setting.Status = TestRunStatus.DataStopped;
+                dataModel.MISetting.Setting.Status = TestRunStatus.Finished;
             }
 
             if (messageDialog != null)

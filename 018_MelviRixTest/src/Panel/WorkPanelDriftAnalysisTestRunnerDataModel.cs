@@ -1658,7 +1658,7 @@ namespace MelviRix.Test.Panel
 			}
 			waveDispSetting.dimensionAutoConvert = false;
 			waveDispSetting.labelMode = base.ServerDataModel.AppSetting.ChLableMode;
-			waveDispSetting.timeMode = ((base.ServerDataModel.AppSetting.TrendGraphTimeMode == TrendTimeMode.ELAPSED) ? TgTimeMode.ELAPSED : TgTimeMode.DATE_TIME);
+			waveDispSetting.timeMode = ((base.ServerDataModel.AppSetting.TrendGraphTimeMode == TrendTimeMode.Relative) ? TgTimeMode.ELAPSED : TgTimeMode.DATE_TIME);
 			waveDispSetting.showAlarm = false;
 			int num = 1;
 			if (waveDataProvider != null)

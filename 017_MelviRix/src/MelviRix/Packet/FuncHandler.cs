@@ -921,7 +921,7 @@ namespace MelviRix.Packet
                     ErrorCode ret1 = client.GetProject(param.testID, out pjt);
                     if (ret1 == ErrorCode.Success)
                     {
-                        pjt.Status = TestRunStatus.Watch;
+                        pjt.Status = TestRunStatus.Created;
                         pjt.Confirmor = "";
                         pjt.UpdateTime = DateTime.Now;
                         pjt.StartTime = DateTime.MinValue;

@@ -1,4 +1,3 @@
-using LibDataCore.TestDataLogic;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using LibDataCore.TestDataLogic;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
