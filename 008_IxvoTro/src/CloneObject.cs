@@ -422,7 +422,7 @@ namespace IxvoTro
                     // the temp file.
                     tmpFile = Path.GetTempFileName();
                     tmpFile = Path.ChangeExtension(tmpFile, ".pts");
-                    if (FileServiceHelper.DownloadFile(Path.ChangeExtension(testSetting.MakeTrendDataFilePath(), ".pts"), tmpFile) == FileErrorCode.SUCCESS)
+                    if (FileServiceHelper.DownloadFile(Path.ChangeExtension(testSetting.MakeTrendDataFilePath(), ".pts"), tmpFile) == FileErrorCode.None)
                     {
                         dispSetting = new DisplaySetting(50, DataHelper.NUM_WavePerGroup);
                         if (DisplaySettingHelper.LoadDisplaySetting(dispSetting, tmpFile))
@@ -482,7 +482,7 @@ namespace IxvoTro
                         if (dispSetting != null
                             && DisplaySettingHelper.SaveDisplaySetting(dispSetting, tmpFile))
                         {
-                            if (FileServiceHelper.UploadFile(tmpFile, destFile) == FileErrorCode.SUCCESS)
+                            if (FileServiceHelper.UploadFile(tmpFile, destFile) == FileErrorCode.None)
                             {
                                 ret = true;
                             }

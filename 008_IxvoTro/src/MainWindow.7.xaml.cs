@@ -442,14 +442,14 @@ namespace IxvoTro
                 }
             });
 
-            return exception == FileErrorCode.SUCCESS && ret;
+            return exception == FileErrorCode.None && ret;
         }
 
         private bool UploadLocalZipToRemoteFolder(string localZipFullPath, string password, string virtualDataFolder, string virtualDataFile)
         {
             // A missing local file returns false without contacting the file service.
             bool ret = File.Exists(localZipFullPath);
-            FileErrorCode exception = FileErrorCode.SUCCESS;
+            FileErrorCode exception = FileErrorCode.None;
             if (ret)
             {
                 exception = FileServiceExecutor.Execute((client) =>
@@ -469,7 +469,7 @@ namespace IxvoTro
                     ret = client.UnZipFolder(virtualDataFolder, virtualDataFile, password);
                 });
             }
-            return exception == FileErrorCode.SUCCESS && ret;
+            return exception == FileErrorCode.None && ret;
         }
 
         /// <summary>
@@ -485,7 +485,7 @@ namespace IxvoTro
                 ret = client.DeleteFolder(virtualDataFolder);
             });
 
-            return exception == FileErrorCode.SUCCESS && ret;
+            return exception == FileErrorCode.None && ret;
         }
 
         private void LoadPlugin()
@@ -573,7 +573,7 @@ namespace IxvoTro
                 {
                     var folder = client.GetBaseFolder();
                 });
-                if (ret == FileErrorCode.SUCCESS)
+                if (ret == FileErrorCode.None)
                 {
                     FileServiceExecutor.Execute((client) =>
                     {

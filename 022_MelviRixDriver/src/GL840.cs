@@ -373,7 +373,7 @@ namespace MelviRix.Driver
             bool isOk = SendOneLine(comm, ":MEAS:OUTP:ONE?");
             // If the block is not received, dataDict stays empty. At most 2048 bytes are read into
             // _recvBuffer.
-            if (isOk && comm.ReceiveSCPIBlock(ref _recvBuffer, 0, 1024 * 2))
+            if (isOk && comm.ReceiveSCPIBlock(out _recvBuffer, 0, 1024 * 2))
             {
                 for (int i = 0; i < _channels.Count; i++)
                 {

@@ -68,7 +68,7 @@ namespace MelviRix.Driver
         /// </summary>
         public bool SetConfig(IComm comm, CommParam param, TimeSpan interval, List<ChannelInfo> channels)
         {
-            param.CommType = CommType.Com;
+            param.CommType = CommType.RS232;
             _commParam = param;
             _channels = channels;
 

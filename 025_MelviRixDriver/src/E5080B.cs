@@ -40,7 +40,7 @@ namespace MelviRix.Driver
             bool result = false;
             if (_commParam != null)
             {
-                _commParam.CommType = CommType.LAN;
+                _commParam.CommType = CommType.TM_CTL_VXI11;
                 // The VXI-11 address has to be copied from the Ethernet host or the device does
                 // not respond.
                 _commParam.VXI11.Address = _commParam.Ethernet.Host;    //必须加，不然会无响应
@@ -307,7 +307,7 @@ namespace MelviRix.Driver
             dataList = new List<double>();
 
             byte[] value = null;
-            bool result = comm.ReceiveSCPIBlock(ref value, 0, 1024 * 2);
+            bool result = comm.ReceiveSCPIBlock(out value, 0, 1024 * 2);
             if (result && value != null)
             {
                 for (int i = 0; i < value.Length; i += 4)

@@ -50,7 +50,7 @@ namespace MelviRix.Driver
             }
             // Socket links replace the SyncTMComm set up above, so for sockets only the SyncSocket
             // is opened and the earlier Setup call has no effect on the link used.
-            if (_commParam != null && _commParam.CommType == CommType.Socket)
+            if (_commParam != null && _commParam.CommType == CommType.SOCKET)
             {
                 tmComm = new SyncSocket(_commParam.Ethernet.Host, (int)_commParam.Ethernet.Port, 5000, _commParam);
             }
@@ -440,19 +440,19 @@ namespace MelviRix.Driver
                 }
                 // 8N2 is the default; only one stop bit with None, Even or Odd parity picks
                 // another format.
-                param.TMRS232.Format = TMFormat.RS232_8N2;
+                param.TMRS232.Format = TMFormat.BIT_8None;
                 if (param.RS232.StopBits == StopBits.One)
                 {
                     switch (param.RS232.Parity)
                     {
                         case Parity.None:
-                            param.TMRS232.Format = TMFormat.RS232_8N1;
+                            param.TMRS232.Format = TMFormat.BIT_8_None;
                             break;
                         case Parity.Even:
                             param.TMRS232.Format = TMFormat.RS232_8E1;
                             break;
                         case Parity.Odd:
-                            param.TMRS232.Format = TMFormat.RS232_8O1;
+                            param.TMRS232.Format = TMFormat.BIT_8_Odd;
                             break;
                         case Parity.Mark:
                         case Parity.Space:
@@ -460,7 +460,7 @@ namespace MelviRix.Driver
                             break;
                     }
                 }
-                param.TMRS232.HandShake = TMHandShake.RTSCTS;
+                param.TMRS232.HandShake = TMHandShake.CTS_RTS;
                 param.TMRS232.BaudRate = tmRate;
             }
             _channels = channels;
@@ -491,7 +491,7 @@ namespace MelviRix.Driver
         /// </summary>
         private bool SendOneLineString(IComm comm, string command)
         {
-            if (_commParam.CommType == CommType.Socket)
+            if (_commParam.CommType == CommType.SOCKET)
             {
                 return comm.SendString(command + "\n");
             }
@@ -505,7 +505,7 @@ namespace MelviRix.Driver
         {
             dataValue = "";
             byte[] buffer = null;
-            if (comm.ReceiveSCPIBlock(ref buffer, 0, 1024 * 2) && buffer != null)
+            if (comm.ReceiveSCPIBlock(out buffer, 0, 1024 * 2) && buffer != null)
             {
                 dataValue = Encoding.ASCII.GetString(buffer, 0, buffer.Length);
                 return true;
@@ -520,7 +520,7 @@ namespace MelviRix.Driver
         private bool RecvOneLineString(IComm comm, out string dataValue)
         {
             bool res = false;
-            if (_commParam.CommType == CommType.Socket)
+            if (_commParam.CommType == CommType.SOCKET)
             {
                 res= comm.RecvString(out dataValue, headTrimBytes, (byte[])null);
             }

@@ -397,7 +397,7 @@ namespace MelviRix.Data.Engine
                 Dictionary<int, List<double>> dataDict = null;
                 bool startReading = false;
                 bool sessionChanged = false;
-                ret = device.ReadData(ref devTime, ref dataDict, ref startReading, ref sessionChanged);
+                ret = device.ReadData(out devTime, out dataDict, out startReading, out sessionChanged);
                 if (ret)
                 {
                     if (startReading)
@@ -639,8 +639,8 @@ namespace MelviRix.Data.Engine
             var fifoMode = false;
             var isClockCalibration = false;
             var newChannels = new List<ChannelInfo>();
-            var ret = device.ReadBasicInfo(ref serialNo, ref deviceInterval, ref fifoMode, ref isClockCalibration) &&
-                device.ReadChannelInfo(ref newChannels);
+            var ret = device.ReadBasicInfo(out serialNo, out deviceInterval, out fifoMode, out isClockCalibration) &&
+                device.ReadChannelInfo(out newChannels);
 
             if (ret)
             {
@@ -716,7 +716,7 @@ namespace MelviRix.Data.Engine
         {
             LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, string.Format("Device[{0}] OnDeviceConfigChanged", this.deviceSetting.Name));
             List<ChannelInfo> newChannels = new List<ChannelInfo>();
-            var ret = device.ReadChannelInfo(ref newChannels);
+            var ret = device.ReadChannelInfo(out newChannels);
             if (ret && (newChannels != null))
             {
                 device.UpdateChannelInfo(newChannels);
@@ -842,7 +842,7 @@ namespace MelviRix.Data.Engine
             deviceName = "";
             var param = new CommParam()
             {
-                CommType = CommType.commTypeNone
+                CommType = CommType.None
             };
 
             var addressType = " ";
@@ -861,7 +861,7 @@ namespace MelviRix.Data.Engine
                     string host = null, name = null, protoType = null, polarity = null, order = null;
                     int port = 0, unitId = 0, wordOrder = 0, timeout = 0; //unitId is the MODBUS unit address
                     DeviceHelper.ParseModbusAddress(address, ref addressType, ref host, ref port, ref name, ref unitId, ref timeout, ref wordOrder, ref protoType, ref polarity, ref order);
-                    param.CommType = CommType.commTypeEthernet;
+                    param.CommType = CommType.SOCKET;
                     param.Ethernet.Host = host;
                     param.Ethernet.Port = (ushort)port;
                     param.ExtData = string.Format("{0},{1},{2},{3}", name, unitId, timeout, wordOrder);
@@ -872,7 +872,7 @@ namespace MelviRix.Data.Engine
                     string host = null, device = null;
                     int port = 0;
                     DeviceHelper.ParseCustomAddress(address, ref addressType, ref host, ref port, ref device);
-                    param.CommType = CommType.commTypeEthernet;
+                    param.CommType = CommType.SOCKET;
                     param.Ethernet.Host = host;
                     param.Ethernet.Port = (ushort)port;
                     param.ExtData = string.Format("{0},{1},{2},{3}", device, setting.UserName, setting.UserID, setting.Password);
@@ -887,7 +887,7 @@ namespace MelviRix.Data.Engine
                     string port = null, parity = null, protoType = null, polarity = null, name = null, order = null;
                     int baudRate = 0, stopBit = 0, port_no = 0, unit_id = 0, timeout = 0, wordOrder = 0;
                     DeviceHelper.ParseModbusAddress(address, ref addressType, ref port, ref port_no, ref baudRate, ref parity, ref stopBit, ref name, ref unit_id, ref timeout, ref wordOrder, ref protoType, ref polarity, ref order);
-                    param.CommType = CommType.commTypeRS232;
+                    param.CommType = CommType.RS232;
                     param.RS232.Port = string.Format("COM{0}", port_no);
                     param.RS232.BaudRate = baudRate;
                     if (parity == "EVEN")
@@ -925,7 +925,7 @@ namespace MelviRix.Data.Engine
                     string port = null, parity = null, device = null;
                     int baudRate = 0, stopBit = 0, port_no = 0;
                     DeviceHelper.ParseCustomAddress(address, ref addressType, ref port, ref port_no, ref baudRate, ref parity, ref stopBit, ref device);
-                    param.CommType = CommType.commTypeRS232;
+                    param.CommType = CommType.RS232;
                     param.RS232.Port = string.Format("COM{0}", port_no);
                     param.RS232.BaudRate = baudRate;
                     if (parity == "EVEN")
@@ -961,7 +961,7 @@ namespace MelviRix.Data.Engine
             {
                 string host = null, device = null; int Port = 0;
                 DeviceHelper.ParseCustomAddress(address, ref addressType, ref host, ref Port, ref device);
-                param.CommType = CommType.commTypeGpib;
+                param.CommType = CommType.TM_CTL_GPIB;
                 param.Gpib.Address = Port;
                 param.ExtData = string.Format("{0},{1}", device, Port);
                 deviceName = device;

@@ -22,6 +22,7 @@ namespace MelviRix.Driver
         /// チャネルのデータ
         /// </summary>
         protected Dictionary<int, double> chValueDict = new Dictionary<int, double>();
+        private Random random = new Random();
         /// <summary>
         /// チャネル情報
         /// </summary>
@@ -59,7 +60,7 @@ namespace MelviRix.Driver
             chValueDict.Clear();
             foreach (var ch in channels)
             {
-                // Every channel starts at 0, which is what Zero waves report until WriteData sets
+                // Every channel starts at 0, which is what Const waves report until WriteData sets
                 // a value.
                 chValueDict.Add(ch.no, 0);
             }
@@ -104,13 +105,14 @@ namespace MelviRix.Driver
         }
 
         /// <summary>
-        /// The "Zero" wave returns the last written value. The others depend on chNo and dataNo,
+        /// The Const wave returns the last written value and Random draws between min and max. The
+        /// others depend on chNo and dataNo,
         /// and chNo offsets each channel's phase.
         /// </summary>
         protected double CalcData(WaveType waveType, int chNo, double min, double max, long dataNo, int period)
         {
             double value = 0;
-            if (waveType == WaveType.Zero)
+            if (waveType == WaveType.Const)
             {
                 if (this.chValueDict.ContainsKey(chNo))
                 {
@@ -178,6 +180,10 @@ namespace MelviRix.Driver
                 int maxPeriod = 50000;
                 // Every 50000 samples the modulo gives 0 and Log(0) is negative infinity.
                 value = (max - min) * Math.Log((chNo * 3 + dataNo + 1) % maxPeriod) / Math.Log(maxPeriod) + min;
+            }
+            else if (waveType == WaveType.Random)
+            {
+                value = (max - min) * random.NextDouble() + min;
             }
 
             return value;

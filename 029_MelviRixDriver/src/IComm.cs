@@ -22,6 +22,16 @@ namespace MelviRix.Driver
 
         SOCKET = 11,
         RS232 = 12,
+
+        // Links named by single drivers: Uart (025, taken as RS232), Simulator (047, no link),
+        // CT_TCP_NV200 (043 login order), Auto, VXI11Auto and HiSLIP (048, resolved from its
+        // setting file or the port; HiSLIP is passed to TMCTL as it is).
+        Uart = 13,
+        Simulator = 14,
+        CT_TCP_NV200 = 15,
+        Auto = 16,
+        VXI11Auto = 17,
+        HiSLIP = 18,
     }
 
     /// <summary>

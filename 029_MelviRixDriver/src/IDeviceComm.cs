@@ -30,7 +30,8 @@ namespace MelviRix.Driver
         /// Same meaning as BIT_8_None under a different code; both values are kept as distinct
         /// members.
         /// </summary>
-        BIT_8None = 5  //<! 8 data bits, no parity
+        BIT_8None = 5,  //<! 8 data bits, no parity
+        RS232_8E1 = 6   //<! 8 data bits, even parity, 1 stop bit
     }
 
     public enum TMHandShake
@@ -47,7 +48,9 @@ namespace MelviRix.Driver
         Triangle,
         Square,
         Slope,
-        Ln
+        Ln,
+        Random,
+        Off
     }
 
     /// <summary>

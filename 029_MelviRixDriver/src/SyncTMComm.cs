@@ -96,7 +96,7 @@ namespace MelviRix.Driver
             buf = null;
             if (comm != null)
             {
-                result = comm.ReceiveBlockData(ref buf, param.TMTrimTailSize, batchDataSize);
+                result = comm.ReceiveBlockData(out buf, param.TMTrimTailSize, batchDataSize);
                 if (result)
                 {
                     // Dumps happen only after success, so failed traffic is never shown.

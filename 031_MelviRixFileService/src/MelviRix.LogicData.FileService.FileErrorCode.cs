@@ -10,6 +10,10 @@ namespace MelviRix.FileService
         OpenDataFileFailed,
         NotExist,
         CommunicationWithServerError,
-        WriteFailed
+        WriteFailed,
+        // Mapped by 017 and 036 (ConvertErrorCode) to their own error codes; the service sends
+        // neither.
+        FileSizeExceeded,
+        PostFileStreeingFlagExist
     }
 }

@@ -554,7 +554,7 @@ namespace MelviRix.Test.Panel
             ErrorCode ret = ErrorCode.OK;
             if (!IsOfflineData())
             {
-                ret = ConvertErrorCode(FileServiceExecutor.Execute(delegate (FileServiceClient client) { client.ReadDataFileInfo(relativePath, ref tags, ref originNo, ref originTime, ref interval, ref dataNum); }));
+                ret = ConvertErrorCode(FileServiceExecutor.Execute(delegate (FileServiceClient client) { client.ReadDataFileInfo(relativePath, out tags, out originNo, out originTime, out interval, out dataNum); }));
             }
             else
             {
@@ -709,7 +709,7 @@ namespace MelviRix.Test.Panel
                     }
                     else
                     {
-                        result = ConvertErrorCode(FileServiceExecutor.Execute(delegate (FileServiceClient client) { client.ReadScanData(virtualPath, ref startNo, ref endNo, ref dataBuffer); }));
+                        result = ConvertErrorCode(FileServiceExecutor.Execute(delegate (FileServiceClient client) { client.ReadScanData(virtualPath, ref startNo, ref endNo, out dataBuffer); }));
                     }
                     if (result == ErrorCode.OK)
                     {

@@ -2098,7 +2098,7 @@ namespace MelviRix.Test.Panel
             ErrorCode errorCode = ErrorCode.Suscess;
             if (!IsOfflineData())
             {
-                errorCode = ConvertErrorCode(FileServiceExecutor.Execute(client => client.ReadDataFileInfo(relativePath, ref tags, ref originNo, ref originTime, ref interval, ref dataNum)));
+                errorCode = ConvertErrorCode(FileServiceExecutor.Execute(client => client.ReadDataFileInfo(relativePath, out tags, out originNo, out originTime, out interval, out dataNum)));
             }
             //モバイルデータならファイルを読み込む
             else
@@ -2315,7 +2315,7 @@ namespace MelviRix.Test.Panel
                     //OVER NETWORK
                     else
                     {
-                        errorCode = ConvertErrorCode(FileServiceExecutor.Execute(client => client.ReadScanData(virtualPath, ref startNo, ref endNo, ref dataBuffer)));
+                        errorCode = ConvertErrorCode(FileServiceExecutor.Execute(client => client.ReadScanData(virtualPath, ref startNo, ref endNo, out dataBuffer)));
                     }
 
                     //成功
@@ -2775,16 +2775,16 @@ namespace MelviRix.Test.Panel
             ErrorCode errorCode = ErrorCode.Suscess;
             switch (code)
             {
-                case FileErrorCode.NOT_EXIST:
+                case FileErrorCode.NotExist:
                     errorCode = ErrorCode.PathNotFound;
                     break;
-                case FileErrorCode.LOAD_ERROR:
+                case FileErrorCode.OpenDataFileFailed:
                     errorCode = ErrorCode.LoadFailed;
                     break;
-                case FileErrorCode.POSTFILE_ERROR:
+                case FileErrorCode.WriteFailed:
                     errorCode = ErrorCode.ClientStorageCapacityFull;
                     break;
-                case FileErrorCode.POSTFILE_STREEING_FLAGE_EXIST:
+                case FileErrorCode.PostFileStreeingFlagExist:
                     errorCode = ErrorCode.PostFileStreeingFlagExist;
                     break;
                 // Any file-service code not listed here, success included, maps to Suscess.
@@ -2917,7 +2917,7 @@ namespace MelviRix.Test.Panel
         /// <returns>ファイルをアップロードできたかどうか</returns>
         public bool UploadFileHandler(object sender, string virtualPath, string localFilePath)
         {
-            FileErrorCode errorcode = FileErrorCode.Suscess;
+            FileErrorCode errorcode = FileErrorCode.None;
             string ext = Path.GetExtension(virtualPath).ToLower();
             // The .pts companion is uploaded before the main file and its result is ignored. For
             // .wvf the .hdr must upload first, and the main file is sent only if that succeeds.
@@ -2942,7 +2942,7 @@ namespace MelviRix.Test.Panel
 
                 string hdr = Path.ChangeExtension(virtualPath, ".hdr");
                 errorcode = FileServiceHelper.UploadFile(Path.ChangeExtension(localFilePath, ".hdr"), hdr);
-                if (errorcode == FileErrorCode.Suscess)
+                if (errorcode == FileErrorCode.None)
                 {
                     errorcode = FileServiceHelper.UploadFile(localFilePath, virtualPath);
                 }
@@ -2951,7 +2951,7 @@ namespace MelviRix.Test.Panel
             {
                 errorcode = FileServiceHelper.UploadFile(localFilePath, virtualPath);
             }
-            return errorcode == FileErrorCode.Suscess;
+            return errorcode == FileErrorCode.None;
         }
 
         /// <summary>
@@ -2962,7 +2962,7 @@ namespace MelviRix.Test.Panel
         /// <returns>ダウンロードできたかどうか</returns>
         protected FileErrorCode DownloadFile(string virtualPath, string localFilePath)
         {
-            FileErrorCode errorcode = FileErrorCode.Suscess;
+            FileErrorCode errorcode = FileErrorCode.None;
             string ext = Path.GetExtension(virtualPath).ToLower();
             // For .wvf the .hdr header is downloaded first, and the waveform file is fetched only
             // if the header download succeeds.
@@ -2971,7 +2971,7 @@ namespace MelviRix.Test.Panel
                 string hdr = Path.ChangeExtension(virtualPath, ".hdr");
                 string localHdr = Path.ChangeExtension(localFilePath, ".hdr");
                 errorcode = FileServiceHelper.DownloadFile(hdr, localHdr);
-                if (errorcode == FileErrorCode.Suscess)
+                if (errorcode == FileErrorCode.None)
                 {
                     errorcode = FileServiceHelper.DownloadFile(virtualPath, localFilePath);
                 }

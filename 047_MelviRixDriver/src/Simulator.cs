@@ -43,7 +43,7 @@ namespace MelviRix.Driver
             {
                 if (i < 5) waves.Add(WaveType.Random);
                 else if (i < 10) waves.Add(WaveType.Square);
-                else if (i < 15) waves.Add(WaveType.Sine);
+                else if (i < 15) waves.Add(WaveType.Sin);
                 else if (i < 20) waves.Add(WaveType.Triangle);
                 else waves.Add(WaveType.Off);
             }

@@ -60,12 +60,12 @@ namespace MelviRix.Driver
             {
                 // The incoming comm is replaced here. The transport is chosen by the CommType that
                 // SetConfig already resolved.
-                if (_commParam.CommType == CommType.Auto || _commParam.CommType == CommType.Usb || _commParam.CommType == CommType.VXI11Link || _commParam.CommType == CommType.HiSLIP)
+                if (_commParam.CommType == CommType.Auto || _commParam.CommType == CommType.TM_CTL_USB || _commParam.CommType == CommType.TM_CTL_VXI11 || _commParam.CommType == CommType.HiSLIP)
                 {
                     comm = new SyncTMComm();
                     ((SyncTMComm)comm).Setup(_commParam, 5000);
                 }
-                else if (_commParam.CommType == CommType.SocketTCP || _commParam.CommType == CommType.TCP)
+                else if (_commParam.CommType == CommType.TM_CTL_SOCKET)
                 {
                     comm = new SyncTMCommProxy();
                     ((SyncTMCommProxy)comm).Setup(_commParam, 5000);
@@ -324,7 +324,7 @@ namespace MelviRix.Driver
                         {
                             // Auto and Usb are replaced with the CommType and USB ID from the
                             // definition file.
-                            if (_commParam.CommType == CommType.Auto || _commParam.CommType == CommType.Usb)
+                            if (_commParam.CommType == CommType.Auto || _commParam.CommType == CommType.TM_CTL_USB)
                             {
                                 _commParam.CommType = _setting.Param.CommType;
                                 _commParam.Usb.ID = _setting.Param.Usb.ID;
@@ -335,12 +335,12 @@ namespace MelviRix.Driver
                                 // 0. Otherwise it becomes raw TCP on that port.
                                 if (_commParam.Ethernet.Port == 0)
                                 {
-                                    _commParam.CommType = CommType.VXI11Link;
+                                    _commParam.CommType = CommType.TM_CTL_VXI11;
                                     _commParam.VXI11.Address = _commParam.Ethernet.Host;
                                 }
                                 else
                                 {
-                                    _commParam.CommType = CommType.TCP;
+                                    _commParam.CommType = CommType.TM_CTL_SOCKET;
                                 }
                             }
                             LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("Succeed to load DefineFile:{0}, ExtData:{1}", path, _commParam.ExtData));

@@ -834,7 +834,7 @@ namespace MelviRix.Driver
             bool result = comm.SendString(command);
             if (result == true)
             {
-                result = comm.RecvString(ref response, new Byte[] { 0x0D, 0x0A }, null);
+                result = comm.RecvString(out response, new Byte[] { 0x0D, 0x0A }, null);
             }
             if (result == false)
             {
@@ -868,7 +868,7 @@ namespace MelviRix.Driver
         protected bool RecvBlockData(IComm comm, Byte[] blockData, ref Int32 blockSize)
         {
             Byte[] data = null;
-            bool result = comm.ReceiveSCPIBlock(ref data, 0, 2048);
+            bool result = comm.ReceiveSCPIBlock(out data, 0, 2048);
             if (result == true && data != null)
             {
                 blockSize = (data.Length > blockData.Length ? blockData.Length : data.Length);

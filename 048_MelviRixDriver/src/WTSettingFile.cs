@@ -31,9 +31,9 @@ namespace MelviRix.Driver
                         if (strItemList[3].StartsWith("USB,") || strItemList[3].StartsWith("VISAUSB,"))
                         {
                             if (strItemList[3].StartsWith("USB,"))
-                                setting.Param.CommType = CommType.Usb;
+                                setting.Param.CommType = CommType.TM_CTL_USB;
                             else
-                                setting.Param.CommType = CommType.VisaUsb;
+                                setting.Param.CommType = CommType.TM_CTL_VISAUSB;
                             // "USB,3" gives ID 3. With no comma the ID defaults to 1.
                             string[] strs = strItemList[3].Split(',');
                             if (strs.Length > 1)

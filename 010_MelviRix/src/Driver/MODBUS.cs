@@ -93,7 +93,7 @@ namespace MelviRix.Driver
                             String.Format("Failed to crate serial modbus RTU in Connect(), comm:{0}", _commParam.RS232.Port));
                     }
                 }
-                else if (_commParam.CommType == CommType.ETHERNET)
+                else if (_commParam.CommType == CommType.SOCKET)
                 {
                     isSuccessful = OpenTcpComm();
                     if (isSuccessful && comTCP != null)
@@ -163,7 +163,7 @@ namespace MelviRix.Driver
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information,
                         String.Format("Succeed to disconnect device, comm:{0}", _commParam.RS232.Port));
             }
-            else if (_commParam.CommType == CommType.ETHERNET)
+            else if (_commParam.CommType == CommType.SOCKET)
             {
                 CloseTcpComm();
 

@@ -90,11 +90,11 @@ namespace MelviRix.ZentaNex
         public FileUploadResult PutFile(FileUploadMessage msg)
         {
             // Combine runs outside the try, so a path outside DataFolder throws to the client
-            // instead of returning WIRTE_FILE.
+            // instead of returning WriteFailed.
             string path = Combine(DataFolder, msg.VirtualPath);
             string folder = Path.GetDirectoryName(path);
 
-            FileErrorCode result = FileErrorCode.Success;
+            FileErrorCode result = FileErrorCode.None;
             try
             {
                 if (!Directory.Exists(folder))
@@ -111,7 +111,7 @@ namespace MelviRix.ZentaNex
             }
             catch (Exception ex)
             {
-                result = FileErrorCode.WIRTE_FILE;
+                result = FileErrorCode.WriteFailed;
 
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Failed to upload in PutFile({0}). Exception:{1}", msg.VirtualPath, ex));
             }
@@ -179,7 +179,7 @@ namespace MelviRix.ZentaNex
 
         public FileErrorCode ReadDataFileInfo(string virtualPath, out List<TagInfo> tags, out long originNo, out DateTime originTime, out double interval, out int dataNum)
         {
-            FileErrorCode result = FileErrorCode.Success;
+            FileErrorCode result = FileErrorCode.None;
 
             // These defaults are what callers get when the file is missing or cannot be read.
             tags = null;
@@ -216,21 +216,21 @@ namespace MelviRix.ZentaNex
                     
                     if (operation)
                     {
-                        result = FileErrorCode.Success;
+                        result = FileErrorCode.None;
                     }
                     else
                     {
-                        result =  FileErrorCode.READ_FILE;
+                        result =  FileErrorCode.OpenDataFileFailed;
                     }
                 }
                 else
                 {
-                    result = FileErrorCode.READ_FILE;
+                    result = FileErrorCode.OpenDataFileFailed;
                 }
             }
             else
             {
-                result = FileErrorCode.NOT_EXIST_FILE;
+                result = FileErrorCode.NotExist;
             }
 
             return result;
@@ -238,7 +238,7 @@ namespace MelviRix.ZentaNex
 
         public FileErrorCode ReadScanData(string virtualPath, ref long startNo, ref long endNo, out byte[] data)
         {
-            FileErrorCode result = FileErrorCode.Success;
+            FileErrorCode result = FileErrorCode.None;
 
             data = null;
             string path = Combine(DataFolder, virtualPath);
@@ -272,21 +272,21 @@ namespace MelviRix.ZentaNex
 
                     if (operation)
                     {
-                        result = FileErrorCode.Success;
+                        result = FileErrorCode.None;
                     }
                     else
                     {
-                        result = FileErrorCode.READ_FILE;
+                        result = FileErrorCode.OpenDataFileFailed;
                     }
                 }
                 else
                 {
-                    result = FileErrorCode.READ_FILE;
+                    result = FileErrorCode.OpenDataFileFailed;
                 }
             }
             else
             {
-                result = FileErrorCode.NOT_EXIST_FILE;
+                result = FileErrorCode.NotExist;
             }
 
             return result;
@@ -294,7 +294,7 @@ namespace MelviRix.ZentaNex
 
         public FileErrorCode ReadDataMarks(string virtualPath, out List<DataMark> marks)
         {
-            FileErrorCode result = FileErrorCode.Success;
+            FileErrorCode result = FileErrorCode.None;
 
 
             marks = null;
@@ -324,21 +324,21 @@ namespace MelviRix.ZentaNex
 
                     if (operation)
                     {
-                        result = FileErrorCode.Success;
+                        result = FileErrorCode.None;
                     }
                     else
                     {
-                        result = FileErrorCode.READ_FILE;
+                        result = FileErrorCode.OpenDataFileFailed;
                     }
                 }
                 else
                 {
-                    result = FileErrorCode.READ_FILE;
+                    result = FileErrorCode.OpenDataFileFailed;
                 }
             }
             else
             {
-                result = FileErrorCode.NOT_EXIST_FILE;
+                result = FileErrorCode.NotExist;
             }
 
             return result;

@@ -1069,7 +1069,7 @@ namespace MelviRix.Packet
 
             FileErrorCode fileret = FileServiceExecutor.Execute((FileServiceClient client) =>
             {
-                client.ReadScanData(param.relativeFilePath, out param.startNo, out param.endNo, out data);
+                client.ReadScanData(param.relativeFilePath, ref param.startNo, ref param.endNo, out data);
             });
             ErrorCode ret = ConvertErrorCode(fileret);
 
@@ -1875,13 +1875,13 @@ namespace MelviRix.Packet
             var ret = ErrorCode.Success;
             switch (code)
             {
-                case FileErrorCode.FileNotExist:
+                case FileErrorCode.NotExist:
                     ret = ErrorCode.UserNotExist;
                     break;
-                case FileErrorCode.FailedToAccessFile:
+                case FileErrorCode.OpenDataFileFailed:
                     ret = ErrorCode.FailedToAccessFile;
                     break;
-                case FileErrorCode.FailedToConnectFileServer:
+                case FileErrorCode.CommunicationWithServerError:
                     ret = ErrorCode.FailedToConnectTestServer;
                     break;
                 case FileErrorCode.FileSizeExceeded:
