@@ -371,15 +371,15 @@ namespace MelviRix.Driver
             sessionChanged = false;
 
             bool isOk = SendOneLine(comm, ":MEAS:OUTP:ONE?");
-            // If the block is not received, dataDict stays empty. At most 2048 bytes are read into
-            // _recvBuffer.
-            if (isOk && comm.ReceiveSCPIBlock(out _recvBuffer, 0, 1024 * 2))
+            // If the block is not received, dataDict stays empty. The block gets its own array, so
+            // _recvBuffer keeps its size for the line replies.
+            if (isOk && comm.ReceiveSCPIBlock(out byte[] block, 0, 1024 * 2) && block != null)
             {
                 for (int i = 0; i < _channels.Count; i++)
                 {
                     // Each channel takes two bytes in the block, in channel order. Channel i is
                     // read from offset i*2, and the dictionary key is the 1-based channel number.
-                    short rawVal = ConvertBufferData(_recvBuffer, i * 2);
+                    short rawVal = ConvertBufferData(block, i * 2);
                     double eng = ConvertChADData(i, rawVal);
                     dataDict.Add(i + 1, new List<double> { eng });
                 }
