@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using TalbeVan.CAN;
 using MelviRix.CAN;
 using MelviRix.Data.Core;
 using MelviRix.Device.CAN;
@@ -172,7 +173,7 @@ namespace ZLG
                 var symbol = GetSymbolFilePath();
                 // ret is true only when a symbol path exists and the symbol file parses. Channel
                 // numbering depends on the parsed signal list.
-                ret = symbol.Length > 0 && canProcessor.Setup(symbol, ref canAdapterSetting, ref canSignalList);
+                ret = symbol.Length > 0 && canProcessor.Setup(symbol, out canAdapterSetting, out canSignalList);
 
                 // important: 如果是CAN通讯，首先调用this.canProcessor.Setup解析符号文件，接下里将使用canProcessoer处理收发数据
                 if (ret)
@@ -243,7 +244,7 @@ namespace ZLG
 
                 List<CANSignalSetting> updateSignals = null;
 
-                if (canProcessor.ParseCANMsg(msgid, can_data1, len1, ref updateSignals) && updateSignals != null)
+                if (canProcessor.ParseCANMsg(msgid, can_data1, len1, out updateSignals) && updateSignals != null)
                 {
                     foreach (var signal in updateSignals)
                     {
@@ -403,11 +404,11 @@ namespace ZLG
                         byte ldtmp = 0;
                         byte[] datagram = null;
                         var s = canSignalList.First(t => t.MessageID + "_" + t.SignalName == msgid);
-                        if (canProcessor.GetCANMsg(s, ref idtmp, ref datagram, ref ldtmp))
+                        if (canProcessor.GetCANMsg(s, out idtmp, out datagram, out ldtmp))
                         {
                             // 0 means a standard frame and 1 means an extended frame, as passed to
                             // SendMsg.
-                            int type = (s.FrameFormat == CANFrameFormat.Standard) ? 0 : 1;
+                            int type = (s.FrameFormat == CANFrameFormat.STD) ? 0 : 1;
                             outCanMsgList[idtmp] = new CanData()
                             {
                                 Data = datagram,

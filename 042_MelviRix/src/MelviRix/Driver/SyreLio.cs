@@ -84,7 +84,7 @@ namespace MelviRix.Driver
 
             CANAdapterSetting pDevSetting = default(CANAdapterSetting);
             bool result = (symbolFilePath.Length > 0 &&
-                this.canProcessor.Setup(symbolFilePath, ref pDevSetting, ref canSignalList));
+                this.canProcessor.Setup(symbolFilePath, out pDevSetting, out canSignalList));
             if (result)
             {
                 // Channel numbers are list position plus one, so this order fixes the channel
@@ -421,7 +421,7 @@ namespace MelviRix.Driver
             bool processed = false;
 
             List<CANFrame> frameList = null;
-            if(canComm.Read(ref frameList) && frameList != null && frameList.Count > 0)
+            if(canComm.Read(out frameList) && frameList != null && frameList.Count > 0)
             {
                 foreach (CANFrame frame in frameList)
                 {
@@ -543,7 +543,7 @@ namespace MelviRix.Driver
 
                     byte canLen = 0;
                     byte[] canData = null;
-                    if (canProcessor.GetCANMsg(canID, ref canData, ref canLen))
+                    if (canProcessor.GetCANMsg(canID, out canData, out canLen))
                     {
                         CANFrame frame = new CANFrame(canID, canData, canLen, 0, canXTD);
                         canComm?.Write(frame);
@@ -563,7 +563,7 @@ namespace MelviRix.Driver
             List<CANSignalSetting> recvedSignals = null;
             // Matches by message ID and name, so signals with the same name in different messages
             // stay separate.
-            if (canProcessor.ParseCANMsg(frame.id, frame.data, (byte)frame.length, ref recvedSignals))
+            if (canProcessor.ParseCANMsg(frame.id, frame.data, (byte)frame.length, out recvedSignals))
             {
                 if (recvedSignals != null)
                 {
