@@ -1,4 +1,3 @@
-using MelviRix.Comm;
 using MelviRix.Data.Core;
 using MelviRix.Log;
 using System;

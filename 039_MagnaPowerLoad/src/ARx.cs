@@ -32,6 +32,11 @@ namespace MagnaPowerLoad
             if (result)
             {
                 result = Login(comm);
+                // A refused login closes the link again, so the next Connect can open it.
+                if (!result)
+                {
+                    comm.Close();
+                }
             }
             else
             {

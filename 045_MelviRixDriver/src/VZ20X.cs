@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using LibDriverBase;
 using MelviRix.Log;
 using MelviRix.Data.Core;
 using MelviRix.Driver.VZ;

@@ -203,7 +203,7 @@ namespace MelviRix.Driver
                 // The reversing branch puts byte 0 of each group in position 3, and so on.
                 // BitConverter then reads tmp in the host's byte order, so this branch is the one
                 // to use when the instrument's byte order is opposite to the host's.
-                if (cmdByteOrder == WTCmdByteOrders.LSB_TO_MSB)
+                if (cmdByteOrder == WTCmdByteOrders.MSB_First)
                 {
                     for (int l = 0; l < 4; ++l)
                     {

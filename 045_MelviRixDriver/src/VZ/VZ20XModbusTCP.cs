@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 using MelviRix.Log;
+using MelviRix.WDFFileAccess;
 
 
 namespace MelviRix.Driver.VZ

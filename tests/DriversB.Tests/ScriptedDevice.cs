@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using MelviRix.Data.Core;
+using MelviRix.Driver;
+using Xunit;
+
+namespace DriversB.Tests
+{
+    /// <summary>
+    /// A scripted instrument on 127.0.0.1, reached by the drivers through their own transports
+    /// (SyncSocket, or TMCTL's stand-in, which speaks TCP). It takes connections one after
+    /// another, cuts what arrives into requests and writes back in one piece what the script
+    /// answers (null: no answer). Text devices get commands (lines ended by LF, a CR before it
+    /// dropped), recorded in Commands; text is Latin-1, so binary blocks pass as chars 0-255.
+    /// </summary>
+    sealed class ScriptedDevice : IDisposable
+    {
+        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly Func<List<byte>, int> requestLength;
+        readonly Func<byte[], byte[]> answer;
+        readonly List<string> commands = new List<string>();
+        TcpClient client;
+
+        /// <summary>
+        /// A device of binary requests: requestLength gives the length of the whole request at the
+        /// start of the bytes received so far, or 0 while it is incomplete.
+        /// </summary>
+        public ScriptedDevice(Func<List<byte>, int> requestLength, Func<byte[], byte[]> answer)
+        {
+            this.requestLength = requestLength;
+            this.answer = answer;
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public ScriptedDevice(Func<string, string> script)
+            : this(received => received.IndexOf((byte)'\n') + 1, null)
+        {
+            answer = request =>
+            {
+                string command = Latin1.GetString(request, 0, request.Length - 1).TrimEnd('\r');
+                lock (commands) commands.Add(command);
+                string reply = script(command);
+                return reply == null ? null : Latin1.GetBytes(reply);
+            };
+        }
+
+        /// <summary>A device answering each command found in the table with its reply.</summary>
+        public ScriptedDevice(Dictionary<string, string> replies)
+            : this(command => replies.ContainsKey(command) ? replies[command] : null)
+        {
+        }
+
+        public int Port
+        {
+            get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        }
+
+        /// <summary>Every command received so far, in order, without its line end.</summary>
+        public List<string> Commands
+        {
+            get { lock (commands) return new List<string>(commands); }
+        }
+
+        /// <summary>The link 028 would set up for a socket device at this port.</summary>
+        public CommParam Param(CommType type = CommType.SOCKET, string extData = "")
+        {
+            var param = new CommParam { CommType = type, Timeout = 3000, ExtData = extData };
+            param.Ethernet.Host = "127.0.0.1";
+            param.Ethernet.Port = (ushort)Port;
+            return param;
+        }
+
+        /// <summary>An IEEE-488.2 definite-length block of the given bytes.</summary>
+        public static string Block(byte[] data)
+        {
+            string len = data.Length.ToString();
+            return "#" + len.Length + len + Latin1.GetString(data);
+        }
+
+        void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    using (client = listener.AcceptTcpClient())
+                    {
+                        NetworkStream stream = client.GetStream();
+                        var received = new List<byte>();
+                        var buf = new byte[4096];
+                        int n, length;
+                        while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+                        {
+                            received.AddRange(new ArraySegment<byte>(buf, 0, n));
+                            while (received.Count > 0 && (length = requestLength(received)) > 0)
+                            {
+                                byte[] request = received.GetRange(0, length).ToArray();
+                                received.RemoveRange(0, length);
+                                byte[] reply = answer(request);
+                                if (reply != null)
+                                {
+                                    stream.Write(reply, 0, reply.Length);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Dispose stopped the listener or closed the link.
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            if (client != null)
+            {
+                client.Close();
+            }
+        }
+    }
+
+    /// <summary>What one connection of 028's DeviceRunner gets from a driver.</summary>
+    sealed class DeviceJob
+    {
+        public DeviceBase Device = new DeviceBase();
+        public string SerialNo;
+        public TimeSpan Interval;
+        public List<ChannelInfo> Channels;
+        public DateTime DataTime;
+        public Dictionary<int, List<double>> Data;
+
+        /// <summary>
+        /// Drives the driver through 029's DeviceBase in 028 DeviceRunner's order: Setup (SetConfig),
+        /// Connect, ReadBasicInfo, ReadChannelInfo, UpdateChannelInfo, CheckChannelConfig and
+        /// ReadData, each of which must succeed; the device is left connected.
+        /// </summary>
+        public static DeviceJob Connect(IDeviceComm driver, CommParam param, List<ChannelInfo> channels = null)
+        {
+            var job = new DeviceJob();
+            Assert.True(job.Device.Setup(param, driver, channels ?? new List<ChannelInfo>()));
+            Assert.True(job.Device.Connect(false));
+            bool fifoMode, timeCalib;
+            Assert.True(job.Device.ReadBasicInfo(out job.SerialNo, out job.Interval, out fifoMode, out timeCalib));
+            Assert.True(job.Device.ReadChannelInfo(out job.Channels));
+            job.Device.UpdateChannelInfo(job.Channels);
+            var valids = job.Channels.ConvertAll(c => false);
+            job.Device.CheckChannelConfig(job.Channels, valids);
+            Assert.All(valids, Assert.True);
+            Assert.True(job.Read());
+            return job;
+        }
+
+        public bool Read()
+        {
+            bool configChanged, sessionChanged;
+            return Device.ReadData(out DataTime, out Data, out configChanged, out sessionChanged);
+        }
+
+        /// <summary>The single value read for each channel, in channel order.</summary>
+        public double[] Values()
+        {
+            var values = new List<double>();
+            for (int no = 1; Data.ContainsKey(no); no++)
+            {
+                values.Add(Data[no][0]);
+            }
+            return values.ToArray();
+        }
+    }
+}
