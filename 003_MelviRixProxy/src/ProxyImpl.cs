@@ -224,9 +224,7 @@ namespace MelviRix.Proxy
             int ret = DAQDA100.toChannelUnitDA100(daqda100, chType, chNo, _recvBuffer, _bufSize);
             if (ret > 0)
             {
-                // The whole buffer length is converted, not the returned count, so the unit string
-                // runs to the full buffer size.
-                unit = ProxyImpl.Convert(_recvBuffer, _bufSize);
+                unit = ProxyImpl.Convert(_recvBuffer, ret);
                 return ret;
             }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
-using MelviRix.Driver.Interface;
 using MelviRix.Data.Core;
-using MelviRix.Driver.Core;
 using MelviRix.Log;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 using MelviRix.Proxy;
