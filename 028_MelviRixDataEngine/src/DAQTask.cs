@@ -292,7 +292,7 @@ namespace MelviRix.Data.Engine
 			DateTime time = DataProviderHelper.CalcIntegralTime(BaseTime.GetCurrTime(), this.testSetting.Interval);
 			IDataProvider provider = (IDataProvider)null;
 			if (!this.fastMode)
-				provider = this.synchronizer.Setup(time, this.testSetting.Interval, (IEnumerable<IDataProvider>)providers);
+				provider = this.synchronizer.Setup(time, this.testSetting.Interval, providers);
 			List<int> chIndexList = (List<int>)null;
 			List<string> chNames = (List<string>)null;
 			List<string> tagNos = (List<string>)null;

@@ -860,7 +860,7 @@ namespace MelviRix.Data.Engine
                 {
                     string host = null, name = null, protoType = null, polarity = null, order = null;
                     int port = 0, unitId = 0, wordOrder = 0, timeout = 0; //unitId is the MODBUS unit address
-                    DeviceHelper.ParseModbusAddress(address, ref addressType, ref host, ref port, ref name, ref unitId, ref timeout, ref wordOrder, ref protoType, ref polarity, ref order);
+                    DeviceHelper.ParseModbusAddress(address, out addressType, out host, out port, out name, out unitId, out timeout, out wordOrder, out protoType, out polarity, out order);
                     param.CommType = CommType.SOCKET;
                     param.Ethernet.Host = host;
                     param.Ethernet.Port = (ushort)port;
@@ -871,7 +871,7 @@ namespace MelviRix.Data.Engine
                 {
                     string host = null, device = null;
                     int port = 0;
-                    DeviceHelper.ParseCustomAddress(address, ref addressType, ref host, ref port, ref device);
+                    DeviceHelper.ParseCustomAddress(address, out addressType, out host, out port, out device);
                     param.CommType = CommType.SOCKET;
                     param.Ethernet.Host = host;
                     param.Ethernet.Port = (ushort)port;
@@ -886,7 +886,7 @@ namespace MelviRix.Data.Engine
                 {
                     string port = null, parity = null, protoType = null, polarity = null, name = null, order = null;
                     int baudRate = 0, stopBit = 0, port_no = 0, unit_id = 0, timeout = 0, wordOrder = 0;
-                    DeviceHelper.ParseModbusAddress(address, ref addressType, ref port, ref port_no, ref baudRate, ref parity, ref stopBit, ref name, ref unit_id, ref timeout, ref wordOrder, ref protoType, ref polarity, ref order);
+                    DeviceHelper.ParseModbusAddress(address, out addressType, out port, out port_no, out baudRate, out parity, out stopBit, out name, out unit_id, out timeout, out wordOrder, out protoType, out polarity, out order);
                     param.CommType = CommType.RS232;
                     param.RS232.Port = string.Format("COM{0}", port_no);
                     param.RS232.BaudRate = baudRate;
@@ -924,7 +924,7 @@ namespace MelviRix.Data.Engine
                 {
                     string port = null, parity = null, device = null;
                     int baudRate = 0, stopBit = 0, port_no = 0;
-                    DeviceHelper.ParseCustomAddress(address, ref addressType, ref port, ref port_no, ref baudRate, ref parity, ref stopBit, ref device);
+                    DeviceHelper.ParseCustomAddress(address, out addressType, out port, out port_no, out baudRate, out parity, out stopBit, out device);
                     param.CommType = CommType.RS232;
                     param.RS232.Port = string.Format("COM{0}", port_no);
                     param.RS232.BaudRate = baudRate;
@@ -960,7 +960,7 @@ namespace MelviRix.Data.Engine
             else if (addressType == "GPIB")
             {
                 string host = null, device = null; int Port = 0;
-                DeviceHelper.ParseCustomAddress(address, ref addressType, ref host, ref Port, ref device);
+                DeviceHelper.ParseCustomAddress(address, out addressType, out host, out Port, out device);
                 param.CommType = CommType.TM_CTL_GPIB;
                 param.Gpib.Address = Port;
                 param.ExtData = string.Format("{0},{1}", device, Port);

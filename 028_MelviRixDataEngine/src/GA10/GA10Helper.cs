@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using MelviRix.Log;
 using MelviRix.Test.Base;
-using MelviRix.Test.Driver;
 
 namespace MelviRix.Data.Engine.GA10
 {

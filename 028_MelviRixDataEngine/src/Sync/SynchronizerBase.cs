@@ -4,7 +4,6 @@ using System.Configuration;
 
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
-using MelviRix.Data.Log;
 
 namespace MelviRix.Data.Engine.Sync {
     /// <summary>

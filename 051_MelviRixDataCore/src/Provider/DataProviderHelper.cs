@@ -86,10 +86,27 @@ namespace MelviRix.Data.Provider
             return tags;
         }
 
-        /// <summary>A copy of one scan, or null when the provider does not hold it.</summary>
+        /// <summary>
+        /// A copy of one scan; a scan the provider does not hold (e.g. a timed-out device's next
+        /// one) comes back with every channel marked invalid.
+        /// </summary>
         public static byte[] MakeScanData(IDataProvider provider, long dataNo)
         {
-            return provider.GetScanData(dataNo);
+            return provider.GetScanData(dataNo) ?? MakeInvalidScanData(provider);
+        }
+
+        /// <summary>One scan of the provider's layout with every channel marked invalid.</summary>
+        public static byte[] MakeInvalidScanData(IDataProvider provider)
+        {
+            byte[] scan = new byte[provider.GetScanSize()];
+            int pos = 0;
+            for (int i = 0; i < provider.TagNum; i++)
+            {
+                byte[] part = provider.GetChannel(i).ConvertToDataBuffer(0, DataStatus.DataInvalid, 0);
+                Array.Copy(part, 0, scan, pos, part.Length);
+                pos += part.Length;
+            }
+            return scan;
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace MelviRix.Data.Provider
                     byte[] scan = GetScanData(no);
                     if (scan == null)
                     {
-                        scan = invalid ?? (invalid = MakeInvalidScanData());
+                        scan = invalid ?? (invalid = DataProviderHelper.MakeInvalidScanData(this));
                     }
                     writer.Write(scan, 0, scan.Length);
                 }
@@ -537,19 +537,6 @@ namespace MelviRix.Data.Provider
                 BitConverter.GetBytes(header.Length).CopyTo(header, 28);
                 return header;
             }
-        }
-
-        private byte[] MakeInvalidScanData()
-        {
-            byte[] scan = new byte[GetScanSize()];
-            int pos = 0;
-            for (int i = 0; i < TagNum; i++)
-            {
-                byte[] part = GetChannel(i).ConvertToDataBuffer(0, DataStatus.DataInvalid, 0);
-                Array.Copy(part, 0, scan, pos, part.Length);
-                pos += part.Length;
-            }
-            return scan;
         }
 
         /// <summary>Takes header size and scan count from an existing file header.</summary>

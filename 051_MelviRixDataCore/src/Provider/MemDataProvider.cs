@@ -476,7 +476,7 @@ namespace MelviRix.Data.Provider
                 }
                 else
                 {
-                    byte[] invalid = MakeInvalidScan();
+                    byte[] invalid = DataProviderHelper.MakeInvalidScanData(this);
                     while (nextNo < dataNo)
                     {
                         WriteSlot(nextNo, invalid, 0, false);
@@ -522,17 +522,6 @@ namespace MelviRix.Data.Provider
         private int Slot(long dataNo)
         {
             return (int)(((dataNo % capacity) + capacity) % capacity) * scanSize;
-        }
-
-        private byte[] MakeInvalidScan()
-        {
-            byte[] scan = new byte[scanSize];
-            for (int i = 0; i < channels.Length; i++)
-            {
-                byte[] part = channels[i].ConvertToDataBuffer(0, DataStatus.DataInvalid, 0);
-                Array.Copy(part, 0, scan, channelPos[i], part.Length);
-            }
-            return scan;
         }
 
         private void SetupChannels()

@@ -233,7 +233,7 @@ namespace MelviRix.Data.Provider
                 byte[] invalid = null;
                 for (long no = startNo; no <= endNo; no++)
                 {
-                    byte[] scan = GetScanData(no) ?? invalid ?? (invalid = MakeInvalidScan());
+                    byte[] scan = GetScanData(no) ?? invalid ?? (invalid = DataProviderHelper.MakeInvalidScanData(this));
                     copy.AppendData(no, scan);
                 }
                 marks.Where(m => m.dataNo >= startNo && m.dataNo <= endNo).ToList().ForEach(m => copy.AppendMark(m));
@@ -550,17 +550,6 @@ namespace MelviRix.Data.Provider
                     }
                 }
             }
-        }
-
-        private byte[] MakeInvalidScan()
-        {
-            byte[] scan = new byte[scanSize];
-            for (int i = 0; i < channels.Length; i++)
-            {
-                byte[] part = channels[i].ConvertToDataBuffer(0, DataStatus.DataInvalid, 0);
-                Array.Copy(part, 0, scan, channelPos[i], part.Length);
-            }
-            return scan;
         }
 
         private class Block
