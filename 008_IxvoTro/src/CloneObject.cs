@@ -37,7 +37,7 @@ namespace IxvoTro
 
             ErrorCode error = TestServiceExecutor.Execute(delegate(TestServiceClient client)
             {
-                client.GetDirectory(activeNode.ID, ref dir, 2052L);
+                client.GetDirectory(activeNode.ID, out dir, 2052L);
             });
 
             if (error == ErrorCode.SUCCESS && dir != null)
@@ -256,7 +256,7 @@ namespace IxvoTro
 
                 error = TestServiceExecutor.Execute(delegate(TestServiceClient client)
                 {
-                    client.AddDirectory(this.cloneTestDirectory, ref id);
+                    client.AddDirectory(this.cloneTestDirectory, out id);
                 });
 
                 if (error == ErrorCode.SUCCESS)
@@ -275,7 +275,7 @@ namespace IxvoTro
 
                 error = TestServiceExecutor.Execute(delegate(TestServiceClient client)
                 {
-                    client.AddTest(this.cloneProject, ref id);
+                    client.AddTest(this.cloneProject, out id);
                 });
 
                 if (error == ErrorCode.SUCCESS)
@@ -318,7 +318,7 @@ namespace IxvoTro
                             // added only once that project fetch succeeds.
                             cloneTestSetting.Ext05 = TestSetting.JoinSettingParam(project.Ext05, cloneTestSetting.Name);
 
-                            error = client.AddTest(cloneTestSetting, ref id);
+                            error = client.AddTest(cloneTestSetting, out id);
                             if (cloneDispSetting != null)
                             {
                                 // The setting is read back from the server after adding, so the

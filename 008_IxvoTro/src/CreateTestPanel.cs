@@ -209,7 +209,7 @@ namespace IxvoTro
                 TestDirectory dir = null;
                 if (TestServiceExecutor.Execute((client) =>
                 {
-                    client.GetDirectoryByNodeID(node.ParentID, out dir);
+                    client.GetDirectoryByNodeID(node.ParentID, ref dir);
                 }) == ErrorCode.Success)
                 {
                     if (dir != null)

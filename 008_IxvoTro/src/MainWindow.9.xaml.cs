@@ -188,7 +188,7 @@ namespace IxvoTro
 					Node node = null;
 					// The node is read fresh by RefID with locale 2052 so the update is sent on
 					// the server's copy, carrying only the new order and parent.
-					errorCode = client.GetNode(srcNode.RefID, ref node, 2052L);
+					errorCode = client.GetNode(srcNode.RefID, out node, 2052L);
 					if (errorCode == ErrorCode.NoError && node != null)
 					{
 						node.OrderNo = srcNode.OrderNo;
@@ -207,7 +207,7 @@ namespace IxvoTro
 		{
 			Node foundNode = null;
 			executor.RunHandler((TestServiceClient client) => {
-				client.GetNode(node.ParentID, ref foundNode, 2052L);
+				client.GetNode(node.ParentID, out foundNode, 2052L);
 			});
 		}
 
@@ -215,7 +215,7 @@ namespace IxvoTro
 		{
 			Node foundNode = null;
 			executor.RunHandler((TestServiceClient client) => {
-				client.GetNode(node.ParentID, ref foundNode, 2052L);
+				client.GetNode(node.ParentID, out foundNode, 2052L);
 			});
 		}
 
@@ -223,7 +223,7 @@ namespace IxvoTro
 		{
 			ServerInfo info = null;
 			executor.RunHandler((TestServiceClient client) => {
-				client.GetServerInfo(ref info);
+				client.GetServerInfo(out info);
 			});
 		}
 
@@ -235,7 +235,7 @@ namespace IxvoTro
 		{
 			Node node = null;
 			executor.RunHandler((TestServiceClient client) => {
-				client.GetNode(MelviRix.TestServerDataModel.DataModel.AppSetting.SelectedNodeId, ref node, (long)SystemSetting.Setting.GetSystemLCID());
+				client.GetNode(MelviRix.TestServerDataModel.DataModel.AppSetting.SelectedNodeId, out node, (long)SystemSetting.Setting.GetSystemLCID());
 			});
 			NodeSelected(node, null);
 		}
@@ -273,7 +273,7 @@ namespace IxvoTro
 
 						List<TestNode> settingList = null;
 						executor.RunHandler((TestServiceClient client) => {
-							client.GetTestList(setting.RefID, ref settingList);
+							client.GetTestList(setting.RefID, out settingList);
 						});
 
 						// The new setting is placed after all existing ones: the highest OrderNo

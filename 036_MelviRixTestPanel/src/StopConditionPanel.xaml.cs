@@ -457,7 +457,7 @@ namespace MelviRix.Test.Panel
 			if (panel.IsModified)
 			{
 				ObservableCollection<ConditionSetting> serverConditionList = null;
-				if (TestServiceExecutor.Execute(client => client.GetConditionList(ref serverConditionList)) == ErrorCode.NONE && serverConditionList != null)
+				if (TestServiceExecutor.Execute(client => client.GetConditionList(out serverConditionList)) == ErrorCode.NONE && serverConditionList != null)
 				{
 					this.serverDataModel.ConditionList = serverConditionList;
 					this.SetupConditionList(serverConditionList);

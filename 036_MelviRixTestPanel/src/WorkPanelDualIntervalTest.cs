@@ -215,8 +215,8 @@ namespace MelviRix.Test.Panel
                     // the stored value carries both the prefix taken from InnerName and the name
                     // as the user finally entered it.
                     tsSetting.Setting.Ext05 = TestSetting.JoinSettingParam(new string[] { tsSetting.Setting.Ext05, tsSetting.Setting.Name });                    
-                    client.AddTest(tsSetting.GetCompleteSetting(), ref testID);
-                    // AddTest fills testID through ref; the node takes this ID so the AddNode
+                    client.AddTest(tsSetting.GetCompleteSetting(), out testID);
+                    // AddTest fills testID; the node takes this ID so the AddNode
                     // event raised below refers to the server's new test. If the call fails the
                     // node keeps its old ID, because the event is only raised on OK.
                     dataModel.Node.ID = testID;     // 更新 nodeID

@@ -234,7 +234,7 @@ namespace MelviRix.Test.Panel
                 {
                     // On create, the setting name is appended to Ext05 before the test is added.
                     setting.Ext05 = Base.TestSetting.JoinSettingParam(new string[] { setting.Ext05, setting.Name });
-                    client.AddTest(setting, ref testID);
+                    client.AddTest(setting, out testID);
                     dataModel.Node.ID = testID;
                 }
                 else if (dataModel.PanelMode == WorkPanelMode.Edit)

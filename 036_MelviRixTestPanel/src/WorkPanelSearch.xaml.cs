@@ -272,7 +272,7 @@ namespace MelviRix.Test.Panel
                 {
                     TestServiceExecutor.Execute((client) =>
                     {
-                        client.GetItemByRefID(node.ParentID, ref testSetting);
+                        client.GetItemByRefID(node.ParentID, out testSetting);
                     });
                     // Stops when there is no parent or when the fetched item's type differs from
                     // the node's ParentType, which marks the end of the test-setting part of the

@@ -222,7 +222,7 @@ namespace MelviRix.Test.Panel
                     // save, and it is then joined into the extra data of every test entry created
                     // below.
                     dataModel.StatisticProjSetting.Setting.Ext05 = dataModel.StatisticProjSetting.Setting.Name;
-                    client.AddTest(dataModel.StatisticProjSetting.GetCompleteSetting(), ref addedID);
+                    client.AddTest(dataModel.StatisticProjSetting.GetCompleteSetting(), out addedID);
                     TestNode projectNode;
                     client.GetTestNode(addedID, out projectNode);
                     // The test entries are parented to the project node's RefID, read back from
@@ -643,7 +643,7 @@ namespace MelviRix.Test.Panel
             long id = -1;
             ErrorCode errCode = TestServiceExecutor.Execute((client) =>
             {
-                client.AddTest(setting, ref id);
+                client.AddTest(setting, out id);
             });
             if (errCode == ErrorCode.SUCCESS)
             {

@@ -253,7 +253,7 @@ namespace MelviRix.Test.Panel
                     // took from the node's InnerName. The server fills testID and the node takes
                     // it, so the Created event carries the new ID.
                     tempUpTestSetting.Setting.Ext05 = TestSetting.JoinSettingParam(new string[] { tempUpTestSetting.Setting.Ext05, tempUpTestSetting.Setting.Name });
-                    client.AddTest(tempUpTestSetting.GetCompleteSetting(), ref testID);
+                    client.AddTest(tempUpTestSetting.GetCompleteSetting(), out testID);
                     dataModel.Node.ID = testID;
                     return;
                 }

@@ -13,7 +13,8 @@ namespace MelviRix.TestServer
     /// ErrorCode that TestServiceClient keeps in LastErrorCode. Login opens a session and gives its
     /// id; every other operation carries that id first and gets ErrorCode.NotConnected when the id
     /// names no open session. TestServiceClient shapes these operations into the forms its callers
-    /// use.
+    /// use. A Node parameter carries a plain Node: the serializer knows no class derived from it
+    /// there (TestServiceClient copies the node fields of the navigator's folders and tests).
     /// </summary>
     [ServiceContract]
     public interface ITestService

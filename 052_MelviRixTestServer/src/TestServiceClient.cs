@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Condition;
@@ -40,32 +39,37 @@ namespace MelviRix.TestServer
         /// connection).
         /// </summary>
         public TestServiceClient(string uri, Guid sessionID)
-            : base(CreateBinding(), new EndpointAddress(uri))
+            : base(TestServiceBinding.Create(), new EndpointAddress(uri))
         {
             LastErrorCode = ErrorCode.Success;
             SessionID = sessionID;
         }
 
         /// <summary>
-        /// net.tcp without security and with quotas large enough for whole test settings, device
-        /// lists and data blocks; the server's App.config binding TestServiceTcpBinding has the same
-        /// values.
+        /// The node fields of node as a plain Node, which is what the contract carries where a
+        /// Node is asked for (the navigator hands folders, projects and tests).
         /// </summary>
-        public static Binding CreateBinding()
+        private static Node Plain(Node node)
         {
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            binding.MaxReceivedMessageSize = int.MaxValue;
-            binding.MaxBufferSize = int.MaxValue;
-            binding.MaxBufferPoolSize = 524288;
-            binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
-            binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-            binding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
-            binding.ReaderQuotas.MaxDepth = 64;
-            binding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
-            binding.OpenTimeout = TimeSpan.FromSeconds(10);
-            binding.SendTimeout = TimeSpan.FromMinutes(1);
-            binding.ReceiveTimeout = TimeSpan.FromHours(24);
-            return binding;
+            if (node == null || node.GetType() == typeof(Node))
+            {
+                return node;
+            }
+            return new Node
+            {
+                ID = node.ID,
+                Type = node.Type,
+                ParentID = node.ParentID,
+                ParentType = node.ParentType,
+                DisplayName = node.DisplayName,
+                Name = node.Name,
+                CreateTime = node.CreateTime,
+                UpdateTime = node.UpdateTime,
+                OwnerID = node.OwnerID,
+                OrderNo = node.OrderNo,
+                AccessableUserIDs = node.AccessableUserIDs,
+                RefID = node.RefID
+            };
         }
 
         private ErrorCode Done(ErrorCode code)
@@ -280,13 +284,13 @@ namespace MelviRix.TestServer
 
         public int GetParentNode(Node node, out Node parent)
         {
-            return (int)Done(Channel.GetParentNode(SessionID, node, out parent));
+            return (int)Done(Channel.GetParentNode(SessionID, Plain(node), out parent));
         }
 
         /// <summary>Stores the node fields of node (found by its RefID): name, order, parent, ...</summary>
         public ErrorCode UpdateNode(Node node)
         {
-            return Done(Channel.UpdateNode(SessionID, node));
+            return Done(Channel.UpdateNode(SessionID, Plain(node)));
         }
 
         /// <summary>
@@ -294,7 +298,7 @@ namespace MelviRix.TestServer
         /// </summary>
         public int MoveNode(Node src, Node dst, out bool updated)
         {
-            return (int)Done(Channel.MoveNode(SessionID, src, dst, out updated));
+            return (int)Done(Channel.MoveNode(SessionID, Plain(src), Plain(dst), out updated));
         }
 
         /// <summary>Copies the item srcID (with what it holds) under the item dstID.</summary>

@@ -133,10 +133,7 @@ namespace MelviRix.TestServer
             }
             catch (Exception ex)
             {
-                if (newClient != null)
-                {
-                    newClient.Abort();
-                }
+                Abort(newClient);
                 newClient = null;
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("TestServiceExecutor.Open failed. Message:{0}", ex.Message));
             }
@@ -151,7 +148,7 @@ namespace MelviRix.TestServer
                 lastSessionID = failed.SessionID;
                 if (abort)
                 {
-                    failed.Abort();
+                    Abort(failed);
                 }
             }
             if (client == failed)
@@ -174,17 +171,36 @@ namespace MelviRix.TestServer
             }
             catch (CommunicationException)
             {
-                old.Abort();
+                Abort(old);
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, "WCF communication error happened.");
             }
             catch (TimeoutException)
             {
-                old.Abort();
+                Abort(old);
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, "WCF timeout happened.");
             }
             catch (Exception e)
             {
                 LogWriter.Instance.WriteToLog(e);
+            }
+        }
+
+        /// <summary>
+        /// Under Mono, aborting a client whose channel never opened makes the channel first, which
+        /// connects again and throws when the server is still out of reach.
+        /// </summary>
+        private static void Abort(TestServiceClient failed)
+        {
+            if (failed == null)
+            {
+                return;
+            }
+            try
+            {
+                failed.Abort();
+            }
+            catch (Exception)
+            {
             }
         }
 

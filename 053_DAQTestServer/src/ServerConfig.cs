@@ -15,6 +15,7 @@ namespace MelviRix.TestServer
     public class ServerConfig
     {
         private readonly Configuration file;
+        private readonly object sync = new object();
 
         public string DataFolder { get; private set; }
         public BackupSetting Backup { get; private set; }
@@ -59,19 +60,25 @@ namespace MelviRix.TestServer
 
         public void SetDataFolder(string dataFolder)
         {
-            DataFolder = dataFolder;
-            Write("DataFolder", dataFolder);
-            Save();
+            lock (sync)
+            {
+                DataFolder = dataFolder;
+                Write("DataFolder", dataFolder);
+                Save();
+            }
         }
 
         public void SetBackup(BackupSetting backup)
         {
-            Backup = backup.Clone();
-            Write("BackupFolder", backup.BackupFolder ?? "");
-            Write("AutoBackup", backup.AutoBackup.ToString());
-            Write("BackupStartTime", backup.StartTime == DateTime.MinValue ? "" : backup.StartTime.ToString("o", CultureInfo.InvariantCulture));
-            Write("BackupInterval", backup.Interval.ToString(CultureInfo.InvariantCulture));
-            Save();
+            lock (sync)
+            {
+                Backup = backup.Clone();
+                Write("BackupFolder", backup.BackupFolder ?? "");
+                Write("AutoBackup", backup.AutoBackup.ToString());
+                Write("BackupStartTime", backup.StartTime == DateTime.MinValue ? "" : backup.StartTime.ToString("o", CultureInfo.InvariantCulture));
+                Write("BackupInterval", backup.Interval.ToString(CultureInfo.InvariantCulture));
+                Save();
+            }
         }
 
         private static string Read(Configuration file, string key)

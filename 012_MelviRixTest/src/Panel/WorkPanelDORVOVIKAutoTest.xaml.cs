@@ -122,7 +122,7 @@ namespace MelviRix.Test.Panel
                     {
                         // In New mode the server assigns the ID through testID, which starts at -1
                         // and is copied onto the node so the host receives it with the New event.
-                        client.AddTest(setting, ref testID);
+                        client.AddTest(setting, out testID);
                         dataModel.Node.ID = testID;
                     }
                     else if (dataModel.PanelMode == WorkPanelMode.Modify)

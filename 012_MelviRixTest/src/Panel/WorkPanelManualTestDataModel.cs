@@ -120,7 +120,7 @@ namespace MelviRix.Test.Panel
             TestSetting ts = null;
             ErrorCode result = TestServiceExecutor.Execute(client =>
             {
-                client.GetProject(Setting.ID, ref ts);
+                client.GetProject(Setting.ID, out ts);
             });
             // The setting is only replaced when the call succeeds and returns a project; otherwise
             // the current one is kept.

@@ -283,7 +283,7 @@ namespace MelviRix.Packet
                 param.svrInfo = info;
                 ret = executor.Execute((TestServiceClient client) =>
                 {
-                    client.GetSystemSetting(ref sysSetting);
+                    client.GetSystemSetting(out sysSetting);
                 });
                 if(ret == ErrorCode.Success)
                 {

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.ObjectModel;
+using MelviRix.Message;
+using MelviRix.Test.Base;
+using MelviRix.Test.DBAccess;
+
+namespace MelviRix.TestServer
+{
+    public partial class TestService
+    {
+        #region Devices
+        public ErrorCode GetDeviceList(Guid sessionID, out ObservableCollection<DeviceSetting> devices)
+        {
+            ObservableCollection<DeviceSetting> result = null;
+            ErrorCode code = Run(sessionID, context =>
+            {
+                DBDevice.GetItems(context, out result);
+                return ErrorCode.Success;
+            });
+            devices = result;
+            return code;
+        }
+
+        public ErrorCode GetDevice(Guid sessionID, long id, out DeviceSetting device)
+        {
+            DeviceSetting result = null;
+            ErrorCode code = Run(sessionID, context => Found(DBDevice.GetItem(context, id, out result)));
+            device = result;
+            return code;
+        }
+
+        public ErrorCode AddDevice(Guid sessionID, DeviceSetting device, out long addedID)
+        {
+            long id = -1;
+            ErrorCode code = Run(sessionID, context => Added(DBDevice.Add(context, device, out id)));
+            addedID = id;
+            return code;
+        }
+
+        /// <summary>Stores the device with its channels.</summary>
+        public ErrorCode UpdateDevice(Guid sessionID, DeviceSetting device)
+        {
+            return Run(sessionID, context => Saved(DBDevice.Update(context, device)));
+        }
+
+        /// <summary>Stores the device without its channels.</summary>
+        public ErrorCode UpdateDeviceInfo(Guid sessionID, DeviceSetting device)
+        {
+            return Run(sessionID, context => Saved(DBDevice.UpdateInfo(context, device)));
+        }
+
+        public ErrorCode DeleteDevice(Guid sessionID, long id)
+        {
+            return Run(sessionID, context => Found(DBDevice.Delete(context, id)));
+        }
+        #endregion
+
+        #region Benches
+        public ErrorCode GetBenchList(Guid sessionID, out ObservableCollection<BenchSetting> benches)
+        {
+            ObservableCollection<BenchSetting> result = null;
+            ErrorCode code = Run(sessionID, context =>
+            {
+                DBBench.GetItems(context, out result);
+                return ErrorCode.Success;
+            });
+            benches = result;
+            return code;
+        }
+
+        public ErrorCode GetBench(Guid sessionID, long id, out BenchSetting bench)
+        {
+            BenchSetting result = null;
+            ErrorCode code = Run(sessionID, context => Found(DBBench.GetItem(context, id, out result)));
+            bench = result;
+            return code;
+        }
+
+        public ErrorCode AddBench(Guid sessionID, BenchSetting bench, out long addedID)
+        {
+            long id = -1;
+            ErrorCode code = Run(sessionID, context => Added(DBBench.Add(context, bench, out id)));
+            addedID = id;
+            return code;
+        }
+
+        public ErrorCode UpdateBench(Guid sessionID, BenchSetting bench)
+        {
+            return Run(sessionID, context => Saved(DBBench.Update(context, bench)));
+        }
+
+        public ErrorCode DeleteBench(Guid sessionID, long id)
+        {
+            return Run(sessionID, context => Found(DBBench.Delete(context, id)));
+        }
+        #endregion
+
+        /// <summary>
+        /// The devices that the driver plug-ins support. They come from the data engine
+        /// (DataEngine.GetSupportedModbusDeviceList over the drivers it loads), which joins the
+        /// server with the running of tests; until then no driver is loaded and the list is empty.
+        /// </summary>
+        public ErrorCode GetSupportedModbusDevList(Guid sessionID, out ObservableCollection<ModbusDeviceInfo> devices)
+        {
+            ObservableCollection<ModbusDeviceInfo> result = null;
+            ErrorCode code = RunSession(sessionID, session =>
+            {
+                result = new ObservableCollection<ModbusDeviceInfo>();
+                return ErrorCode.Success;
+            });
+            devices = result;
+            return code;
+        }
+    }
+}
