@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelviRix.Driver.LibDriverProxyContract;
 using MelviRix.Log;
+using NetNamedPipe;
 
 namespace MelviRix.Driver.DriverProxy
 {
@@ -55,7 +56,7 @@ namespace MelviRix.Driver.DriverProxy
                     binding.SendTimeout = new TimeSpan(0, 3, 0);
                     binding.ReceiveTimeout = new TimeSpan(0, 3, 0);
 
-                    proxyService.AddServiceEndpoint(typeof(IDriverProxyService), binding, strPipeAddr);
+                    proxyService.AddServiceEndpoint(typeof(IDriverProxyService), PipeTransport.Binding(binding), PipeTransport.Address(strPipeAddr));
 
                     proxyService.Open();
 

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using MelviRix.Driver.LibDriverProxyContract;
 using MelviRix.Data.Core;
+using NetNamedPipe;
 
 
 
@@ -17,7 +18,7 @@ namespace MelviRix.Driver.LibDriverProxyClient
     public class DriverProxyClient : ClientBase<IDriverProxyService>
     {
         public DriverProxyClient(string namePipeAddr) : 
-            base(MakeBinding(), new EndpointAddress(namePipeAddr))
+            base(PipeTransport.Binding(MakeBinding()), new EndpointAddress(PipeTransport.Address(namePipeAddr)))
         {
 
         }

@@ -233,7 +233,15 @@ namespace MelviRix.Driver.LibDriverProxyClient
                         }
                         catch (Exception)
                         {
-                            _proxyClient.Abort();
+                            try
+                            {
+                                _proxyClient.Abort();
+                            }
+                            catch (Exception)
+                            {
+                                // Under Mono a client whose Open failed builds its channel again
+                                // on Abort, which fails as Open did.
+                            }
                             _proxyClient = null;
                         }
 

@@ -17,6 +17,7 @@ using Modbus.IO;
 using Modbus.Message;
 using Modbus.Utility;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
+using DataType = MelviRix.Modbus.DataType;
 
 namespace MelviRix.Driver
 {

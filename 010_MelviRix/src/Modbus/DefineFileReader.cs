@@ -469,9 +469,9 @@ namespace MelviRix.Modbus
         private static ushort ConvertModbusAddress(byte funcCode, Int64 refAddr)
         {
             ushort result = 0x00;
-            if(funcCode == ModbusDefine.FUNC_WRITE_SINGLE_REGISTER 
-                || funcCode == ModbusDefine.FUNC_READ_HOLDING_REGISTER 
-                || funcCode == ModbusDefine.FUNC_WRITE_MULTI_REGISTERS)
+            if(funcCode == ModbusDefine.MRVALUE_FCWriteSingleReg 
+                || funcCode == ModbusDefine.MRVALUE_FCReadHoldReg 
+                || funcCode == ModbusDefine.MRVALUE_FCWriteMultiReg)
             {
                 // The order matters. Testing 4001 first would turn 40001 into 36000.
                 if (refAddr >= 400001)
@@ -527,7 +527,7 @@ namespace MelviRix.Modbus
             {
                 // When the function code is outside this range, the register fields are already
                 // filled but the result stays 2. This stops the register loop.
-                if (reg.functionCode >= ModbusDefine.FUNC_READ_HOLDING_REGISTER && reg.functionCode <= ModbusDefine.FUNC_WRITE_MULTI_REGISTERS)
+                if (reg.functionCode >= ModbusDefine.MRVALUE_FCReadHoldReg && reg.functionCode <= ModbusDefine.MRVALUE_FCWriteMultiReg)
                 {
                     if (address < 1)
                     {

@@ -105,6 +105,21 @@ namespace MelviRix.Modbus
         public byte functionCode;
         public ushort address;
         public int dataType;
+
+        /// <summary>dataType codes, as DefineFileReader gives them.</summary>
+        public static class DATATYPE
+        {
+            public const int TINT16 = ModbusDefine.MRDATATYPE_Int16;
+            public const int TUINT16 = ModbusDefine.MRDATATYPE_UInt16;
+            public const int TINT32B = ModbusDefine.MRDATATYPE_Int32B;
+            public const int TINT32L = ModbusDefine.MRDATATYPE_Int32L;
+            public const int TUINT32B = ModbusDefine.MRDATATYPE_UInt32B;
+            public const int TUINT32L = ModbusDefine.MRDATATYPE_UInt32L;
+            public const int TFLOATB = ModbusDefine.MRDATATYPE_FloatB;
+            public const int TFLOATL = ModbusDefine.MRDATATYPE_FloatL;
+            public const int TDOUBLEB = ModbusDefine.MRDATATYPE_DoubleB;
+            public const int TDOUBLEL = ModbusDefine.MRDATATYPE_DoubleL;
+        }
     }
 
     // 定義ファイル(MODBUS定義.def)の読み込み結果で、変換テーブル定義情報をあらわす構造
@@ -119,6 +134,13 @@ namespace MelviRix.Modbus
         public int transNum;
         public int[] from;
         public string[] to;
+
+        /// <summary>toDataType codes, as DefineFileReader gives them.</summary>
+        public static class DATATYPE
+        {
+            public const int TLONG = ModbusDefine.MRTRANSTYPE_Int;
+            public const int TSTRING = ModbusDefine.MRTRANSTYPE_String;
+        }
     }
 
 }
