@@ -1,8 +1,11 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
+using MelviRix.Data.Engine;
 using MelviRix.Log;
+using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
 
 namespace MelviRix.TestServer
@@ -34,6 +37,7 @@ namespace MelviRix.TestServer
 
             ServiceHost host = null;
             TestService service = null;
+            DataEngine engine = null;
             try
             {
                 // Read once and handed to every context (ConfigdataEntities(string)).
@@ -46,7 +50,13 @@ namespace MelviRix.TestServer
                 ServerConfig config = ServerConfig.Load(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None), programFolder);
                 CreateDataFolder(config.DataFolder);
 
-                service = new TestService(connectionString, config);
+                // The data engine runs as the same trial as GetServerInfo reports; it loads the
+                // driver plug-ins in Drivers\, whose devices the server's DeviceHelper then knows.
+                engine = new DataEngine();
+                engine.Setup(TestService.TrialEndUserName, new byte[TestService.ProductInfoLength]);
+                DeviceHelper.Setup(TestService.SupportedDevices(engine).ToList());
+
+                service = new TestService(connectionString, config, engine);
                 host = new ServiceHost(service);
                 host.AddServiceEndpoint(typeof(ITestService), TestServiceBinding.WithoutTransactionFlow(new NetTcpBinding("TestServiceTcpBinding")), address);
                 host.Open();
@@ -57,6 +67,7 @@ namespace MelviRix.TestServer
 
                 host.Close();
                 service.Close();
+                engine.Finalizer();
                 Console.WriteLine(string.Format("DAQTestServer is stopping. address:{0}", address));
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "DAQTestServer stopped.");
             }
@@ -65,6 +76,10 @@ namespace MelviRix.TestServer
                 if (host != null)
                 {
                     host.Abort();
+                }
+                if (engine != null)
+                {
+                    engine.Finalizer();
                 }
                 Console.WriteLine("DAQTestServer start failed. address:{0}, Exception:{1}", address, e.Message);
                 LogWriter.Instance.WriteToLog(e);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using MelviRix.Data.Engine;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
@@ -96,20 +97,31 @@ namespace MelviRix.TestServer
         #endregion
 
         /// <summary>
-        /// The devices that the driver plug-ins support. They come from the data engine
-        /// (DataEngine.GetSupportedModbusDeviceList over the drivers it loads), which joins the
-        /// server with the running of tests; until then no driver is loaded and the list is empty.
+        /// The devices that the driver plug-ins support, as the data engine lists them from the
+        /// drivers it loaded; empty without an engine.
         /// </summary>
         public ErrorCode GetSupportedModbusDevList(Guid sessionID, out ObservableCollection<ModbusDeviceInfo> devices)
         {
             ObservableCollection<ModbusDeviceInfo> result = null;
             ErrorCode code = RunSession(sessionID, session =>
             {
-                result = new ObservableCollection<ModbusDeviceInfo>();
+                result = new ObservableCollection<ModbusDeviceInfo>(SupportedDevices(engine));
                 return ErrorCode.Success;
             });
             devices = result;
             return code;
+        }
+
+        /// <summary>The devices of the engine's drivers (none without an engine).</summary>
+        public static ModbusDeviceInfo[] SupportedDevices(DataEngine engine)
+        {
+            ModbusDeviceInfo[] infos = new ModbusDeviceInfo[0];
+            int num = 0;
+            if (engine != null)
+            {
+                engine.GetSupportedModbusDeviceList(out infos, ref num);
+            }
+            return infos;
         }
     }
 }

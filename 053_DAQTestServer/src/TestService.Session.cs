@@ -17,6 +17,9 @@ namespace MelviRix.TestServer
         /// </summary>
         public const int ProductInfoLength = 64;
 
+        /// <summary>The trial's end user: none.</summary>
+        public const string TrialEndUserName = "";
+
         /// <summary>The server's version, which a client's major and minor version must match.</summary>
         public static Version ServerVersion
         {
@@ -112,7 +115,7 @@ namespace MelviRix.TestServer
                 {
                     MajorVersion = version.Major,
                     SubVersion = version.Minor,
-                    EndUserName = "",
+                    EndUserName = TrialEndUserName,
                     TrialOverdueStatus = false,
                     ProductInfo = new byte[ProductInfoLength],
                     OnlineClientNum = OnlineClientNum,

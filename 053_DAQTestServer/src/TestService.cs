@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using MelviRix.Data.Engine;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Test.DBAccess;
@@ -24,14 +25,20 @@ namespace MelviRix.TestServer
 
         private readonly string connectionString;
         private readonly ServerConfig config;
+        private readonly DataEngine engine;
         private readonly Dictionary<Guid, Session> sessions = new Dictionary<Guid, Session>();
         private readonly object sessionsSync = new object();
 
-        /// <summary>connectionString: the ConfigdataEntities connection string of a created database.</summary>
-        public TestService(string connectionString, ServerConfig config)
+        /// <summary>
+        /// connectionString: the ConfigdataEntities connection string of a created database; engine:
+        /// the data engine, set up with the trial licence data, whose drivers give the supported
+        /// devices.
+        /// </summary>
+        public TestService(string connectionString, ServerConfig config, DataEngine engine = null)
         {
             this.connectionString = connectionString;
             this.config = config;
+            this.engine = engine;
         }
 
         /// <summary>Closes every session (at the end of the program).</summary>

@@ -28,11 +28,13 @@ namespace TestServer.Tests
         [Fact]
         public void ServerCreatesItsDatabaseServesALoginAndEndsOnExit()
         {
-            Directory.CreateDirectory(folder);
-            string build = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string file in Directory.GetFiles(build, "*.dll").Concat(Directory.GetFiles(build, "DAQTestServer.exe*")))
+            // The program's own build folder, with its Drivers\ and native stand-ins.
+            string build = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "053_DAQTestServer", "bin", "Debug"));
+            foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".db3")))
             {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                string target = Path.Combine(folder, file.Substring(build.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
             int port = TestServerTests.FreePort();
             string config = Path.Combine(folder, "DAQTestServer.exe.config");
@@ -65,6 +67,10 @@ namespace TestServer.Tests
                     ServerStatus status = new ServerStatus();
                     Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.QueryServerStatus(out status)));
                     Assert.True(status.HardDiskFreeSpace > 0);
+                    // The data engine loaded the driver plug-ins of Drivers\ under the trial.
+                    System.Collections.ObjectModel.ObservableCollection<ModbusDeviceInfo> devices = null;
+                    Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.GetSupportedModbusDevList(out devices)));
+                    Assert.Contains(devices, d => d.description.devName == "Simulator" && d.portNo == 30000);
                     Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.Logout()));
 
                     server.StandardInput.WriteLine("exit");
