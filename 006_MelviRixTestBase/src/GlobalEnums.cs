@@ -75,6 +75,26 @@ namespace MelviRix.Test.Base
         Custom = 1000
     }
 
+    /// <summary>The owner of the nodes the system makes (ownerId 0 in the database).</summary>
+    public enum OwnerType
+    {
+        system = 0
+    }
+
+    /// <summary>
+    /// The offline-data tree node's ID is offlineID plus the data type (035); for unknown data it
+    /// is NodeType.SubOffline, which 008 and 036 compare with.
+    /// </summary>
+    public enum OfflineTypeID : long
+    {
+        offlineID = NodeType.SubOffline
+    }
+
+    public enum OfflineDataType : long
+    {
+        unknown = 0
+    }
+
     [Flags]
     public enum TestRunStatus
     {

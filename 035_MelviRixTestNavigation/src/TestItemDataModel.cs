@@ -28,20 +28,20 @@ namespace MelviRix.Test.Navigation
                 // The low nibble of Status is the run state and the high nibble holds extra flags.
                 // For example, Complete with the Pause bits set shows the pause icon. That check
                 // must come before plain Complete or it is never reached.
-                if (((int)test.Status & 0x0F) == (int)TestResult.Running)
+                if (((int)test.Status & 0x0F) == (int)TestRunStatus.Running)
                 {
                     img = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_run_16_100"]).ImageSource;
                 }
-                else if (((int)test.Status & 0x0F) == (int)TestResult.Complete
-                      && ((int)test.Status & 0xF0) == (int)TestResult.Pause)
+                else if (((int)test.Status & 0x0F) == (int)TestRunStatus.Finished
+                      && ((int)test.Status & 0xF0) == (int)TestRunStatus.TestPausing)
                 {
                     img = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_pause_16_100"]).ImageSource;
                 }
-                else if (((int)test.Status & 0x0F) == (int)TestResult.Complete)
+                else if (((int)test.Status & 0x0F) == (int)TestRunStatus.Finished)
                 {
                     img = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_done_16_100"]).ImageSource;
                 }
-                else if (((int)test.Status & 0x0F) == (int)TestResult.Cancel)
+                else if (((int)test.Status & 0x0F) == (int)TestRunStatus.Abnormal)
                 {
                     img = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_abnormal_16_100"]).ImageSource;
                 }
