@@ -7,23 +7,18 @@ using MelviRix.Data.Core;
 using MelviRix.Data.Engine;
 using MelviRix.Data.Provider;
 using MelviRix.Test.Base;
+using Tests.Shared;
 using Xunit;
 
 namespace DataEngine.Tests
 {
     /// <summary>
     /// The engine as the test server drives it. DataEngine.Setup loads drivers from Drivers\ beside
-    /// the entry assembly, and xunit's domain has none; so these tests run in a domain that first
-    /// executes this assembly (bin/.../DataEngine.Tests.exe, beside bin/.../Drivers/Simulator.dll),
+    /// the entry assembly, so these tests run in an EntryDomain (beside bin/.../Drivers/Simulator.dll),
     /// which also gives each test its own engine statics (task limit, clock, driver list).
     /// </summary>
     public class EngineTests
     {
-        /// <summary>The entry point the engine domains execute; it has nothing to do.</summary>
-        static void Main()
-        {
-        }
-
         /// <summary>
         /// The server's trial licence data (DESIGN.md): no end-user name and product info of zero
         /// bytes, long enough for every driver id up to 40055.
@@ -31,39 +26,6 @@ namespace DataEngine.Tests
         static byte[] TrialProductInfo()
         {
             return new byte[55];
-        }
-
-        static void InEngineHost(CrossAppDomainDelegate body)
-        {
-            AppDomain domain = AppDomain.CreateDomain("EngineHost", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.ExecuteAssembly(typeof(EngineTests).Assembly.Location);
-                domain.DoCallBack(new HostCall { Body = body }.Run);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-        }
-
-        /// <summary>xunit's assertion exceptions cannot cross domains; their text can.</summary>
-        [Serializable]
-        class HostCall
-        {
-            public CrossAppDomainDelegate Body;
-
-            public void Run()
-            {
-                try
-                {
-                    Body();
-                }
-                catch (Exception ex)
-                {
-                    throw new Exception(ex.ToString());
-                }
-            }
         }
 
         /// <summary>
@@ -83,7 +45,7 @@ namespace DataEngine.Tests
         [Fact]
         public void SetupWithTrialLicenceOffersTheSimulatorAndTenTests()
         {
-            InEngineHost(SetupWithTrialLicence);
+            EntryDomain.Run(SetupWithTrialLicence);
         }
 
         static void SetupWithTrialLicence()
@@ -107,7 +69,7 @@ namespace DataEngine.Tests
         [Fact]
         public void TestOnTheSimulatorAcquiresItsChannelsIntoATrendDataFile()
         {
-            InEngineHost(RunTestOnSimulator);
+            EntryDomain.Run(RunTestOnSimulator);
         }
 
         static void RunTestOnSimulator()
@@ -222,7 +184,7 @@ namespace DataEngine.Tests
         [Fact]
         public void TrialRunsTenTestsAtOnceAndANamedUserWithoutTestsNone()
         {
-            InEngineHost(TrialLimit);
+            EntryDomain.Run(TrialLimit);
         }
 
         static void TrialLimit()

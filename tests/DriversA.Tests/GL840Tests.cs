@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversA.Tests

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversA.Tests

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversA.Tests

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversB.Tests

@@ -1,36 +1,18 @@
 using System;
 using System.Linq;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversB.Tests
 {
-    /// <summary>
-    /// DriverHelper looks for Drivers\ beside the entry assembly, and xunit's test domain has none.
-    /// So the loading test runs in a domain that first executes this assembly
-    /// (bin/.../DriversB.Tests.exe, beside bin/.../Drivers/), which makes it the entry assembly
-    /// there, as DAQTestServer.exe is in the server.
-    /// </summary>
+    /// <summary>Loading runs in an EntryDomain, beside bin/.../Drivers/.</summary>
     public class LoadingTests
     {
-        /// <summary>The entry point the driver domain executes; it has nothing to do.</summary>
-        static void Main()
-        {
-        }
-
         [Fact]
         public void LoadDriversAdmitsEveryDriverOfTheseFolders()
         {
-            AppDomain domain = AppDomain.CreateDomain("DriverHost", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.ExecuteAssembly(typeof(LoadingTests).Assembly.Location);
-                domain.DoCallBack(LoadWithTheTrialProductInfo);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            EntryDomain.Run(LoadWithTheTrialProductInfo);
         }
 
         static void LoadWithTheTrialProductInfo()

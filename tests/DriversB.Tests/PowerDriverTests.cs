@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MagnaPowerLoad;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversB.Tests

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversB.Tests

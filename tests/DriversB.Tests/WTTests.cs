@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace DriversB.Tests
@@ -51,7 +52,7 @@ namespace DriversB.Tests
                 : command == ":NUMeric:VALue?" ? ScriptedDevice.Block(Floats(true, 230.1f, 4.5f, 1035.4f)) + "\n"
                 : null))
             {
-                var job = DeviceJob.Connect(new WT(), dev.Param(CommType.VXI11Auto, DefineFile("WT1800")));
+                var job = DeviceJob.Connect(new WT(), dev.Param(DefineFile("WT1800"), CommType.VXI11Auto));
                 Assert.Equal("91K000001", job.SerialNo);
                 Assert.Equal(TimeSpan.FromMilliseconds(200), job.Interval);
                 Assert.Equal(new[] { "E1:URMS", "E1:IRMS", "SIGMA:P", "Send_Command", "ReadBack_Result" }, job.Channels.ConvertAll(c => c.tagNo));
@@ -82,13 +83,13 @@ namespace DriversB.Tests
                 return null;
             }))
             {
-                var param = dev.Param(CommType.VXI11Auto, DefineFile("WT5000"));
+                var param = dev.Param(DefineFile("WT5000"), CommType.VXI11Auto);
                 var first = DeviceJob.Connect(new WT(), param);
                 Assert.Equal(new double[] { 230.1f, double.NaN, double.MaxValue, 0, 0 }, first.Values());
                 first.Device.Disconnect();
 
                 // The next run gets the channels the device reported, Send_Command (4) among them.
-                var job = DeviceJob.Connect(new WT(), dev.Param(CommType.VXI11Auto, param.ExtData), first.Channels);
+                var job = DeviceJob.Connect(new WT(), dev.Param(param.ExtData, CommType.VXI11Auto), first.Channels);
                 Assert.Equal(1, job.Device.WriteData(new Dictionary<int, double> { { 4, 9904 } }));
                 Assert.True(job.Read());
                 Assert.Equal(1.0, job.Data[5][0]);

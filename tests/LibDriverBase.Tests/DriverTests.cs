@@ -2,66 +2,24 @@ using System;
 using System.Collections.Generic;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace LibDriverBase.Tests
 {
-    /// <summary>
-    /// DriverHelper looks for Drivers\ beside the entry assembly, and xunit's test domain has none.
-    /// So the driver tests run in a domain that first executes this assembly
-    /// (bin/.../LibDriverBase.Tests.exe, beside bin/.../Drivers/Simulator.dll), which makes it the
-    /// entry assembly there, as DAQTestServer.exe is in the server.
-    /// </summary>
+    /// <summary>The driver tests run in an EntryDomain, beside bin/.../Drivers/Simulator.dll.</summary>
     public class DriverTests
     {
-        /// <summary>The entry point the driver domains execute; it has nothing to do.</summary>
-        static void Main()
-        {
-        }
-
         /// <summary>The server's trial product info (DESIGN.md): zero bytes for every driver id up to 40055.</summary>
         static byte[] TrialProductInfo()
         {
             return new byte[55];
         }
 
-        static void InDriverHost(CrossAppDomainDelegate body)
-        {
-            AppDomain domain = AppDomain.CreateDomain("DriverHost", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.ExecuteAssembly(typeof(DriverTests).Assembly.Location);
-                domain.DoCallBack(new HostCall { Body = body }.Run);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-        }
-
-        /// <summary>xunit's assertion exceptions cannot cross domains; their text can.</summary>
-        [Serializable]
-        class HostCall
-        {
-            public CrossAppDomainDelegate Body;
-
-            public void Run()
-            {
-                try
-                {
-                    Body();
-                }
-                catch (Exception ex)
-                {
-                    throw new Exception(ex.ToString());
-                }
-            }
-        }
-
         [Fact]
         public void LoadDriversAdmitsTheSimulatorOnlyWhenTheProductInfoHasRoomForItsId()
         {
-            InDriverHost(LoadDriversWithAndWithoutRoom);
+            EntryDomain.Run(LoadDriversWithAndWithoutRoom);
         }
 
         static void LoadDriversWithAndWithoutRoom()
@@ -81,7 +39,7 @@ namespace LibDriverBase.Tests
         [Fact]
         public void SimulatorCreatedByNameConnectsAndItsWavesMoveFromReadToRead()
         {
-            InDriverHost(ReadSimulatorAsTheDataEngineDoes);
+            EntryDomain.Run(ReadSimulatorAsTheDataEngineDoes);
         }
 
         static void ReadSimulatorAsTheDataEngineDoes()

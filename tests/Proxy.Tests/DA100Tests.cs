@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace Proxy.Tests
@@ -41,7 +42,7 @@ namespace Proxy.Tests
         {
             using (var device = new ScriptedDevice(Recorder))
             {
-                DeviceJob job = DeviceJob.Run(new DA100(), device.Param(DA100Port));
+                DeviceJob job = DeviceJob.Run(new DA100(), device.Param(defaultPort: DA100Port));
 
                 Assert.Equal(TimeSpan.FromMilliseconds(500), job.Interval);
                 Assert.Equal(new[] { 11, 12 }, job.Channels.ConvertAll(c => c.no));
@@ -75,7 +76,7 @@ namespace Proxy.Tests
             Dictionary<int, List<double>> data;
             bool configChanged, sessionChanged;
             var device = new ScriptedDevice(Recorder);
-            recorder.Setup(device.Param(DA100Port), driver, new List<ChannelInfo>());
+            recorder.Setup(device.Param(defaultPort: DA100Port), driver, new List<ChannelInfo>());
             Assert.True(recorder.Connect(true));
             try
             {

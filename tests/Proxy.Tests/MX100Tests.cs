@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace Proxy.Tests
@@ -62,7 +63,7 @@ namespace Proxy.Tests
         {
             using (var device = new ScriptedDevice(c => Recorder(c)))
             {
-                DeviceJob job = DeviceJob.Run(new MX100(), device.Param(MX100Port));
+                DeviceJob job = DeviceJob.Run(new MX100(), device.Param(defaultPort: MX100Port));
 
                 Assert.Equal("S5N700001", job.SerialNo);
                 Assert.Equal(TimeSpan.FromMilliseconds(250), job.Interval);
@@ -92,7 +93,7 @@ namespace Proxy.Tests
             using (var device = new ScriptedDevice(c => Recorder(c, serial, measure)))
             {
                 var recorder = new DeviceBase();
-                recorder.Setup(device.Param(MX100Port), new MX100(), new List<ChannelInfo>());
+                recorder.Setup(device.Param(defaultPort: MX100Port), new MX100(), new List<ChannelInfo>());
                 Assert.True(recorder.Connect(false));
                 try
                 {

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using MelviRix.Proxy;
+using Tests.Shared;
 using Xunit;
 
 namespace Proxy.Tests

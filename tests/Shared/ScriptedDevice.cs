@@ -8,22 +8,24 @@ using MelviRix.Data.Core;
 using MelviRix.Driver;
 using Xunit;
 
-namespace DriversB.Tests
+namespace Tests.Shared
 {
     /// <summary>
     /// A scripted instrument on 127.0.0.1, reached by the drivers through their own transports
-    /// (SyncSocket, or TMCTL's stand-in, which speaks TCP). It takes connections one after
-    /// another, cuts what arrives into requests and writes back in one piece what the script
-    /// answers (null: no answer). Text devices get commands (lines ended by LF, a CR before it
-    /// dropped), recorded in Commands; text is Latin-1, so binary blocks pass as chars 0-255.
+    /// (SyncSocket, TMCTL's stand-in, which speaks TCP, or a proxy given "host:port"). It takes
+    /// connections one after another, optionally greets each, cuts what arrives into requests and
+    /// writes back in one piece what the script answers (null: no answer). Text devices get
+    /// commands (lines ended by LF, a CR before it dropped), recorded in Commands; text is Latin-1,
+    /// so binary blocks pass as chars 0-255.
     /// </summary>
     sealed class ScriptedDevice : IDisposable
     {
-        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly Func<List<byte>, int> requestLength;
         readonly Func<byte[], byte[]> answer;
+        readonly string greeting;
         readonly List<string> commands = new List<string>();
         TcpClient client;
 
@@ -39,9 +41,11 @@ namespace DriversB.Tests
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        public ScriptedDevice(Func<string, string> script)
+        /// <summary>A text device; the greeting, if any, is sent on each connection first.</summary>
+        public ScriptedDevice(Func<string, string> script, string greeting = null)
             : this(received => received.IndexOf((byte)'\n') + 1, null)
         {
+            this.greeting = greeting;
             answer = request =>
             {
                 string command = Latin1.GetString(request, 0, request.Length - 1).TrimEnd('\r');
@@ -68,12 +72,16 @@ namespace DriversB.Tests
             get { lock (commands) return new List<string>(commands); }
         }
 
-        /// <summary>The link 028 would set up for a socket device at this port.</summary>
-        public CommParam Param(CommType type = CommType.SOCKET, string extData = "")
+        /// <summary>
+        /// The link 028 would set up for a device at this port. With a defaultPort the host carries
+        /// the port ("127.0.0.1:port", for drivers that hand the host to a device API taking
+        /// "host:port") and Ethernet.Port is the defaultPort.
+        /// </summary>
+        public CommParam Param(string extData = "", CommType type = CommType.SOCKET, ushort defaultPort = 0)
         {
             var param = new CommParam { CommType = type, Timeout = 3000, ExtData = extData };
-            param.Ethernet.Host = "127.0.0.1";
-            param.Ethernet.Port = (ushort)Port;
+            param.Ethernet.Host = defaultPort == 0 ? "127.0.0.1" : "127.0.0.1:" + Port;
+            param.Ethernet.Port = defaultPort == 0 ? (ushort)Port : defaultPort;
             return param;
         }
 
@@ -93,6 +101,11 @@ namespace DriversB.Tests
                     using (client = listener.AcceptTcpClient())
                     {
                         NetworkStream stream = client.GetStream();
+                        if (greeting != null)
+                        {
+                            byte[] hello = Latin1.GetBytes(greeting);
+                            stream.Write(hello, 0, hello.Length);
+                        }
                         var received = new List<byte>();
                         var buf = new byte[4096];
                         int n, length;
@@ -142,21 +155,38 @@ namespace DriversB.Tests
         /// <summary>
         /// Drives the driver through 029's DeviceBase in 028 DeviceRunner's order: Setup (SetConfig),
         /// Connect, ReadBasicInfo, ReadChannelInfo, UpdateChannelInfo, CheckChannelConfig and
-        /// ReadData, each of which must succeed; the device is left connected.
+        /// ReadData, each of which must succeed; the device is left connected (but disconnected
+        /// when a step after Connect fails, which also ends a proxy).
         /// </summary>
         public static DeviceJob Connect(IDeviceComm driver, CommParam param, List<ChannelInfo> channels = null)
         {
             var job = new DeviceJob();
             Assert.True(job.Device.Setup(param, driver, channels ?? new List<ChannelInfo>()));
             Assert.True(job.Device.Connect(false));
-            bool fifoMode, timeCalib;
-            Assert.True(job.Device.ReadBasicInfo(out job.SerialNo, out job.Interval, out fifoMode, out timeCalib));
-            Assert.True(job.Device.ReadChannelInfo(out job.Channels));
-            job.Device.UpdateChannelInfo(job.Channels);
-            var valids = job.Channels.ConvertAll(c => false);
-            job.Device.CheckChannelConfig(job.Channels, valids);
-            Assert.All(valids, Assert.True);
-            Assert.True(job.Read());
+            try
+            {
+                bool fifoMode, timeCalib;
+                Assert.True(job.Device.ReadBasicInfo(out job.SerialNo, out job.Interval, out fifoMode, out timeCalib));
+                Assert.True(job.Device.ReadChannelInfo(out job.Channels));
+                job.Device.UpdateChannelInfo(job.Channels);
+                var valids = job.Channels.ConvertAll(c => false);
+                job.Device.CheckChannelConfig(job.Channels, valids);
+                Assert.All(valids, Assert.True);
+                Assert.True(job.Read());
+            }
+            catch
+            {
+                job.Device.Disconnect();
+                throw;
+            }
+            return job;
+        }
+
+        /// <summary>Connect, then Disconnect, which must succeed too.</summary>
+        public static DeviceJob Run(IDeviceComm driver, CommParam param)
+        {
+            DeviceJob job = Connect(driver, param);
+            Assert.True(job.Device.Disconnect());
             return job;
         }
 
