@@ -78,15 +78,6 @@ namespace CANDrivers.Tests
             return frame;
         }
 
-        static Dictionary<int, List<double>> ReadData(DeviceBase device)
-        {
-            DateTime time;
-            Dictionary<int, List<double>> data;
-            bool configChanged, sessionChanged;
-            Assert.True(device.ReadData(out time, out data, out configChanged, out sessionChanged));
-            return data;
-        }
-
         [Fact]
         public void ConnectsAndReadsChannelsAndValuesDecodedFromCANETFrames()
         {
@@ -113,7 +104,7 @@ namespace CANDrivers.Tests
 
                     // Speed 1500 (DC 05), Temp -20 (EC), in one standard frame 0x100.
                     canet.Send(Frame(false, 0x100, 0xDC, 0x05, 0xEC, 0x00));
-                    var data = Poll.Until(() => ReadData(device), d => !double.IsNaN(d[1][0]) && !double.IsNaN(d[2][0]));
+                    var data = Poll.Until(() => Poll.ReadData(device), d => !double.IsNaN(d[1][0]) && !double.IsNaN(d[2][0]));
                     Assert.Equal(new[] { -20.0, 1500.0 }, new[] { data[1][0], data[2][0] });
                     Assert.True(double.IsNaN(data[4][0]));
                 }
@@ -135,7 +126,7 @@ namespace CANDrivers.Tests
                 try
                 {
                     canet.Send(Frame(false, 0x100, 0xE8, 0x03, 0x00, 0x00));        // Speed 1000
-                    Poll.Until(() => ReadData(device), d => d[2][0] == 1000);
+                    Poll.Until(() => Poll.ReadData(device), d => d[2][0] == 1000);
                     device.WriteData(new Dictionary<int, double> { { 3, 1234 }, { 4, 7 } });
 
                     byte[] setpoint = Frame(true, 0x18FF0200, 0xE8, 0x03, 0, 0, 0, 0, 0, 0);   // held at Speed

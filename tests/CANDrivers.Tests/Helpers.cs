@@ -216,6 +216,16 @@ namespace CANDrivers.Tests
 
     static class Poll
     {
+        /// <summary>One ReadData of the driver through DeviceBase, which must succeed.</summary>
+        public static Dictionary<int, List<double>> ReadData(MelviRix.Driver.DeviceBase device)
+        {
+            DateTime time;
+            Dictionary<int, List<double>> data;
+            bool configChanged, sessionChanged;
+            Assert.True(device.ReadData(out time, out data, out configChanged, out sessionChanged));
+            return data;
+        }
+
         /// <summary>Calls read until accept holds (or 5 s pass) and returns the last value.</summary>
         public static T Until<T>(Func<T> read, Func<T, bool> accept)
         {

@@ -48,15 +48,6 @@ namespace CANDrivers.Tests
             return param;
         }
 
-        static Dictionary<int, List<double>> ReadData(DeviceBase device)
-        {
-            DateTime time;
-            Dictionary<int, List<double>> data;
-            bool configChanged, sessionChanged;
-            Assert.True(device.ReadData(out time, out data, out configChanged, out sessionChanged));
-            return data;
-        }
-
         [Fact]
         public void ConnectsAndReadsChannelsAndValuesDecodedFromGatewayFrames()
         {
@@ -92,7 +83,7 @@ namespace CANDrivers.Tests
 
                     // Speed 1500 (DC 05 little-endian), Temp -20 (EC).
                     gateway.Send("t1004DC05EC00\r");
-                    var data = Poll.Until(() => ReadData(device), d => !double.IsNaN(d[1][0]) && !double.IsNaN(d[2][0]));
+                    var data = Poll.Until(() => Poll.ReadData(device), d => !double.IsNaN(d[1][0]) && !double.IsNaN(d[2][0]));
                     Assert.Equal(new[] { -20.0, 1500.0 }, new[] { data[1][0], data[2][0] });
                     Assert.True(double.IsNaN(data[3][0]));     // nothing received for Setpoint yet
                 }
@@ -149,7 +140,7 @@ namespace CANDrivers.Tests
                 Assert.True(device.Setup(Param("0-500K", 200, kvaserType), new SyreLio(), new List<ChannelInfo>()));
                 Assert.True(device.Connect(false));
                 Assert.True(bus.Write(new MelviRix.CAN.CANFrame(0x100, new byte[] { 0xDC, 0x05, 0xEC, 0x00 }, 4, 0, false)));
-                var data = Poll.Until(() => ReadData(device), d => !double.IsNaN(d[1][0]) && !double.IsNaN(d[2][0]));
+                var data = Poll.Until(() => Poll.ReadData(device), d => !double.IsNaN(d[1][0]) && !double.IsNaN(d[2][0]));
                 Assert.Equal(new[] { -20.0, 1500.0 }, new[] { data[1][0], data[2][0] });
             }
             finally
@@ -179,17 +170,17 @@ namespace CANDrivers.Tests
                     Assert.True(fifoMode);
 
                     gateway.Send("t100401000000\rt300100\rt100402000000\rt300101\rt100403000000\r");
-                    var data = Poll.Until(() => ReadData(device), d => d != null);
+                    var data = Poll.Until(() => Poll.ReadData(device), d => d != null);
                     var rows = new List<Dictionary<int, List<double>>> { data };
                     while (rows.Sum(r => r[1].Count) < 2)
                     {
-                        rows.Add(Poll.Until(() => ReadData(device), d => d != null));
+                        rows.Add(Poll.Until(() => Poll.ReadData(device), d => d != null));
                     }
                     // Two cycle frames, two rows; the Status frame after the second row waits for
                     // the next cycle.
                     Assert.Equal(new[] { 1.0, 2.0 }, rows.SelectMany(r => r[2]));
                     Assert.Equal(new[] { 0.0, 1.0 }, rows.SelectMany(r => r[4]));
-                    Assert.Null(ReadData(device));
+                    Assert.Null(Poll.ReadData(device));
                 }
                 finally
                 {
