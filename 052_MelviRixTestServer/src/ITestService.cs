@@ -17,7 +17,7 @@ namespace MelviRix.TestServer
     /// there (TestServiceClient copies the node fields of the navigator's folders and tests).
     /// </summary>
     [ServiceContract]
-    public interface ITestService
+    public partial interface ITestService
     {
         #region Session
         [OperationContract]

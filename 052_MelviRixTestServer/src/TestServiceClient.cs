@@ -14,7 +14,7 @@ namespace MelviRix.TestServer
     /// TestServiceExecutor and 017's DAQTestServiceExecutor return after the action, and carries
     /// SessionID, which Login sets and Logout clears.
     /// </summary>
-    public class TestServiceClient : ClientBase<ITestService>
+    public partial class TestServiceClient : ClientBase<ITestService>
     {
         /// <summary>The address the client uses when none is given: the server on this machine.</summary>
         public const string DefaultUri = "net.tcp://localhost:6000";

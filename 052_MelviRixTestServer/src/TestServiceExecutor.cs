@@ -11,7 +11,7 @@ namespace MelviRix.TestServer
     /// DAQTestServiceExecutor per connection instead. A lost connection is dropped and reopened on
     /// the next call with the same session, so a server that is still running keeps the login.
     /// </summary>
-    public class TestServiceExecutor
+    public partial class TestServiceExecutor
     {
         static TestServiceClient client = null;
         static string serverUri = "";
