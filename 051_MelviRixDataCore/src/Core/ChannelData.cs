@@ -10,6 +10,8 @@ namespace MelviRix.Data.Core
     public class ChannelData
     {
         internal const short DefaultDataType = (short)DataType.Trend;
+        /// <summary>Storage of a scaled (wave) channel: the raw 2-byte signed sample.</summary>
+        internal const short WaveSampleType = 0x0002;
 
         private readonly IDataProvider owner;
         private readonly int tagIndex;
@@ -20,14 +22,18 @@ namespace MelviRix.Data.Core
         private readonly double offset;
         private byte heldAlarm;
 
-        public ChannelData(IDataProvider owner, int tagIndex, TagInfo tag, bool dataStatusExist, double gain = 1.0, double offset = 0.0)
+        /// <summary>
+        /// With scaled the channel holds raw 2-byte signed samples (wave data) standing for
+        /// sample × gain + offset; the tag's dataType is then the type of the scaled value.
+        /// </summary>
+        public ChannelData(IDataProvider owner, int tagIndex, TagInfo tag, bool dataStatusExist, double gain = 1.0, double offset = 0.0, bool scaled = false)
         {
             this.owner = owner;
             this.tagIndex = tagIndex;
             this.DataStatusExist = dataStatusExist;
-            this.dataType = StorageType(tag.dataType);
+            this.dataType = scaled ? WaveSampleType : StorageType(tag.dataType);
             this.valueSize = dataType & 0xFF;
-            this.decimalScale = IsFloat(dataType) ? 1.0 : Math.Pow(10, tag.decimalPoint);
+            this.decimalScale = IsFloat(dataType) || scaled ? 1.0 : Math.Pow(10, tag.decimalPoint);
             this.gain = gain;
             this.offset = offset;
         }

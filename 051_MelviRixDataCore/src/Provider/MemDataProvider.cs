@@ -53,8 +53,8 @@ namespace MelviRix.Data.Provider
 
         /// <summary>
         /// An empty provider whose first scan will be data number originNo at originTime.
-        /// Without dataStatusExist scans hold values only. With scaled, a stored value v of tag i
-        /// stands for v × gains[i] + offsets[i] (raw wave data).
+        /// Without dataStatusExist scans hold values only. With scaled, scans hold raw 2-byte
+        /// wave samples and a sample v of tag i stands for v × gains[i] + offsets[i].
         /// </summary>
         public MemDataProvider(List<TagInfo> tags, long originNo, DateTime originTime, double interval, int maxDataNum,
             bool dataStatusExist = true, bool scaled = false, List<double> gains = null, List<double> offsets = null)
@@ -547,7 +547,7 @@ namespace MelviRix.Data.Provider
         /// <summary>Makes the channel object of one tag; derived providers may use their own kind.</summary>
         protected virtual ChannelData CreateChannel(int tagIndex, TagInfo tag, bool statusExist, double gain, double offset)
         {
-            return new ChannelData(this, tagIndex, tag, statusExist, gain, offset);
+            return new ChannelData(this, tagIndex, tag, statusExist, gain, offset, scaled);
         }
     }
 }

@@ -26,6 +26,7 @@ namespace MelviRix.Data.Provider
         private int[] channelPos;
         private int scanSize;
         private readonly bool dataStatusExist;
+        private readonly bool scaled;
         private readonly int blockDataNum;
         private long originNo = -1;
         private long nextNo = -1;
@@ -49,13 +50,16 @@ namespace MelviRix.Data.Provider
 
         /// <summary>
         /// A provider of dataNum scans from originNo at originTime on, none of them loaded yet.
-        /// With scaled, a stored value v of tag i stands for v × gains[i] + offsets[i].
+        /// With scaled, scans hold raw 2-byte wave samples, a sample v of tag i stands for
+        /// v × gains[i] + offsets[i], and the blocks fetched come channel after channel (each
+        /// tag's samples of the block one after another), as a wave file holds them.
         /// </summary>
         public VirtualDataProvider(List<TagInfo> tags, long originNo, DateTime originTime, double interval, long dataNum,
             int blockDataNum, bool dataStatusExist = true, bool scaled = false, List<double> gains = null, List<double> offsets = null)
         {
             this.tags = tags ?? new List<TagInfo>();
             this.dataStatusExist = dataStatusExist;
+            this.scaled = scaled;
             this.blockDataNum = Math.Max(1, blockDataNum);
             this.originNo = originNo;
             this.nextNo = originNo < 0 ? -1 : originNo + Math.Max(0, dataNum);
@@ -67,7 +71,7 @@ namespace MelviRix.Data.Provider
             {
                 double gain = scaled && gains != null && i < gains.Count ? gains[i] : 1.0;
                 double offset = scaled && offsets != null && i < offsets.Count ? offsets[i] : 0.0;
-                channels[i] = new ChannelData(this, i, this.tags[i], dataStatusExist, gain, offset);
+                channels[i] = new ChannelData(this, i, this.tags[i], dataStatusExist, gain, offset, scaled);
                 channelPos[i] = scanSize;
                 scanSize += channels[i].GetScanSize();
             }
@@ -457,7 +461,7 @@ namespace MelviRix.Data.Provider
                         lock (sync)
                         {
                             int num = (int)Math.Min(reqEnd - reqStart + 1, data.Length / Math.Max(scanSize, 1));
-                            Store(reqStart, data, num, false);
+                            Store(reqStart, scaled ? ScansFromChannels(data, data.Length / Math.Max(scanSize, 1)) : data, num, false);
                         }
                         done += end - start + 1;
                         start = end + 1;
@@ -517,6 +521,23 @@ namespace MelviRix.Data.Provider
             }
             pos = (int)((dataNo - originNo) % blockDataNum);
             return block.Present[pos] ? block : null;
+        }
+
+        /// <summary>Scans of a block that holds num samples of each channel, channel after channel.</summary>
+        private byte[] ScansFromChannels(byte[] data, int num)
+        {
+            byte[] scans = new byte[(long)num * scanSize];
+            int channelStart = 0;
+            for (int c = 0; c < channels.Length; c++)
+            {
+                int size = channels[c].GetScanSize();
+                for (int i = 0; i < num; i++)
+                {
+                    Array.Copy(data, channelStart + i * size, scans, i * scanSize + channelPos[c], size);
+                }
+                channelStart += num * size;
+            }
+            return scans;
         }
 
         private void Store(long dataNo, byte[] data, int num, bool live)
