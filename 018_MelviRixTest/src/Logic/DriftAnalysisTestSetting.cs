@@ -1,4 +1,3 @@
-using LibTestLogic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MelviRix.Test.Base;
