@@ -99,15 +99,28 @@ namespace MelviRix.Test.Logic
             return list;
         }
 
+        /// <summary>HasFormula, then the metric and parameter lists as JSON (with their formula classes).</summary>
+        protected void WriteLists(BinaryWriter bw)
+        {
+            var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
+            bw.Write(HasFormula);
+            bw.Write(JsonConvert.SerializeObject(dataSource, settings));
+            bw.Write(JsonConvert.SerializeObject(paramSource, settings));
+        }
+
+        protected void ReadLists(BinaryReader br)
+        {
+            HasFormula = br.ReadBoolean();
+            dataSource = SerializerHelper.DeserializeParamList<TestMetricItem>(br.ReadString());
+            paramSource = SerializerHelper.DeserializeParamList<TestParamItem>(br.ReadString());
+        }
+
         public override void StoreExtData()
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter bw = new BinaryWriter(ms);
-            var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
             bw.Write(0);
-            bw.Write(HasFormula);
-            bw.Write(JsonConvert.SerializeObject(dataSource, settings));
-            bw.Write(JsonConvert.SerializeObject(paramSource, settings));
+            WriteLists(bw);
             ms.Close();
             Setting.ExtSetting = ms.ToArray();
         }
@@ -121,9 +134,7 @@ namespace MelviRix.Test.Logic
                 BinaryReader br = new BinaryReader(ms);
                 if (br.ReadInt32() == 0)
                 {
-                    HasFormula = br.ReadBoolean();
-                    dataSource = SerializerHelper.DeserializeParamList<TestMetricItem>(br.ReadString());
-                    paramSource = SerializerHelper.DeserializeParamList<TestParamItem>(br.ReadString());
+                    ReadLists(br);
                 }
                 br.Close();
                 ms.Close();
