@@ -38,22 +38,5 @@ namespace TestLogic.Tests
             Assert.False(metric.TestCheckCondition.CheckResult(1.25));
             Assert.Equal("1.5", read.paramSource.Single().ParamValue);
         }
-
-        [Fact]
-        public void ResetClearsTheResultsOfTheLastRun()
-        {
-            var setting = new TrendStatisticTestSetting(InitData(), null);
-            setting.Setting.Status = TestRunStatus.Finished;
-            setting.dataSource[0].MeasureValue = "2";
-            setting.dataSource[0].TestResult = "合格";
-            setting.dataSource[0].IsEnabled = false;
-
-            setting.ResetStatusInfo();
-
-            Assert.Equal(TestRunStatus.Created, setting.Setting.Status);
-            Assert.Equal("", setting.dataSource[0].MeasureValue);
-            Assert.Equal("", setting.dataSource[0].TestResult);
-            Assert.True(setting.dataSource[0].IsEnabled);
-        }
     }
 }

@@ -1,14 +1,6 @@
 using System.IO;
-using System.Windows;
 
-using MelviRix.WSupport;
 using MelviRix.Data.Core;
-using MelviRix.Math;
-using MelviRix.Osci;
-using MelviRix.Osci.Data.Cmn;
-using MelviRix.Osci.Data.Provider;
-using MelviRix.Osci.SettingX;
-using MelviRix.Test.Editor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
 using Newtonsoft.Json.Linq;
