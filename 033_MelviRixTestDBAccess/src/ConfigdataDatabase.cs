@@ -66,6 +66,21 @@ namespace MelviRix.Test.DBAccess
             return true;
         }
 
+        /// <summary>
+        /// Creates the tables alone, without the first data, in the new SQLite file of an entity
+        /// connection string: the files that export and import hand over.
+        /// </summary>
+        public static void CreateTables(string entityConnectionString)
+        {
+            string storeConnectionString = new EntityConnectionStringBuilder(entityConnectionString).ProviderConnectionString;
+            using (SQLiteConnection connection = new SQLiteConnection(storeConnectionString))
+            using (SQLiteCommand schema = new SQLiteCommand(ReadSchema(), connection))
+            {
+                connection.Open();
+                schema.ExecuteNonQuery();
+            }
+        }
+
         private static string ReadSchema()
         {
             using (Stream stream = typeof(ConfigdataDatabase).Assembly.GetManifestResourceStream("ConfigdataSchema.sql"))

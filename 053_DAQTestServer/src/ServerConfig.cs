@@ -12,7 +12,7 @@ namespace MelviRix.TestServer
     /// config file's appSettings (DataFolder, BackupFolder, AutoBackup, BackupStartTime,
     /// BackupInterval); without a file they live only in memory.
     /// </summary>
-    public class ServerConfig
+    public partial class ServerConfig
     {
         private readonly Configuration file;
         private readonly object sync = new object();
