@@ -1,7 +1,4 @@
 using System.Runtime.Serialization;
-using MelviRix.Power.Data;
-using OptionEnum = MelviRix.Power.Data.OptionEnum;
-using MelviRix.Power.Constdef;
 
 namespace MelviRix.Power.Base
 {

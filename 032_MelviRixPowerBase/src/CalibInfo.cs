@@ -1,5 +1,7 @@
 namespace MelviRix.Power.Base
 {
+    // CalibProperty, CommStatus and OsciDeviceType are MelviRix.Osci's (061): one type each for
+    // this library and the oscilloscope callers.
     /// <summary>
     /// 电压平均类型
     /// </summary>
@@ -12,32 +14,6 @@ namespace MelviRix.Power.Base
         Off,//关闭
         Exp,//指数
         Lin//线性
-    }
-    /// <summary>
-    /// 档位属性类型
-    /// </summary>
-    public enum CalibProperty
-    {
-        URange,//电压量程
-        IRange,//电流量程
-        IExtRatio,//电流可用分流器
-        IResistance,//旁路电阻值
-        IProbeRatio,//探头量程
-        Synchronize,//功率同步
-        Pll,//PLL信号
-        LineFilter,//线滤波器
-        Wiring//接线方式
-    }
-    /// <summary>
-    /// 通道通讯状态
-    /// </summary>
-    public enum CommStatus
-    {
-        None,//通道无效
-        NotOpen,//未打开
-        Normal,//正常
-        Error,//异常
-        End//响应完成
     }
     /// <summary>
     /// 一次值改变事件
@@ -223,25 +199,6 @@ namespace MelviRix.Power.Base
         OFF, //关闭
         OK,  //打开，正常
         NG   //打开，错误
-    }
-    /// <summary>
-    /// 测试页面类型
-    /// </summary>
-    public enum OsciDeviceType
-    {
-        /// <summary>
-        /// Members use implicit values in declaration order. Adding a member anywhere but the end
-        /// renumbers the ones after it.
-        /// </summary>
-        None,//Undefined
-        SL1000,//SL1010 and SL1040
-        DL350,
-        DPO4054B,
-        DL850,
-        TestData,
-        WT5000,
-        DL950,
-        WDFView
     }
     /// <summary>
     /// 标称功率一次值改变事件

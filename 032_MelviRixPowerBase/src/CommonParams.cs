@@ -1,8 +1,6 @@
 using System;
 using System.Xml.Serialization;
-using MelviRix.Power.Constdef;
 using System.Windows;
-using MelviRix.Power.Data;
 using MelviRix.Log;
 
 namespace MelviRix.Power.Base

@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using MelviRix.Osci;
 
 namespace MelviRix.Power.Base
 {

@@ -319,16 +319,16 @@ namespace MelviRix.Power.Base
                     sumFreq += (exactAddrList[i + 2] - exactAddrList[i]);
                     cntFreq++;
                 }
-                // Assumes 100000 samples per second regardless of sampRate; an average period of
-                // 2000 samples gives 50 Hz.
-                freq = 100000.0 / (sumFreq / cntFreq);
+                // Samples per second over the average period; at 100000 samples per second a
+                // period of 2000 samples gives 50 Hz.
+                freq = (double)sampRate / (sumFreq / cntFreq);
 
                 this.FreqIns = freq;
                 this.FreqHis.RemoveAt(0);
                 this.FreqHis.Add(freq);
 
                 // 当前模式为开始同步的模式，频率选择基准不应参看前方不确定点，所以使用瞬时频率
-                double freqOk = CommonFunc.PhiBackIIRDouble(100000, freq, this.FreqCutoff);
+                double freqOk = CommonFunc.PhiBackIIRDouble(sampRate, freq, this.FreqCutoff);
                 // The smoothed frequency, in samples, is used as the offset that shifts crossings
                 // earlier, together with preCnt.
                 int freqCalc = (int)freqOk;
@@ -511,7 +511,7 @@ namespace MelviRix.Power.Base
                 {
                     addr = 12;
                 }
-                else if (iecMode == IECFreqModes.Freq50Hz60Hz)
+                else if (iecMode == IECFreqModes.FreqAuto)
                 {
                     if (freq >= 42.5 && freq < 55)
                     {

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using MelviRix.Type;
-using MelviRix.Drawing;
 using System.ComponentModel;
 using MelviRix.Osci;
 using System.Collections.ObjectModel;

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
+using MelviRix.Osci;
 namespace MelviRix.Power.Base
 {
     /// <summary>

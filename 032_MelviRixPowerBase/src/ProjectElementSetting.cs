@@ -27,6 +27,8 @@ namespace MelviRix.Power.Base
         public bool UNull { get; set; }//电压开关状态，真：关闭，假：打开
         public double URealRange { get; set; }//电压实际量程
         [DataMember]
+        public int UseVoltSensor { get; set; }//电压是否经传感器输入：0为直接输入（NULL上限×0.6），其它为传感器（×1.92）
+        [DataMember]
         public string IChannelNo { get; set; }//电流通道接口
         [DataMember]
         public int IRange { get; set; }//用户设定电流档位
@@ -43,6 +45,8 @@ namespace MelviRix.Power.Base
         [DataMember]
         public bool INull { get; set; }//电流开关状态，真：关闭，假：打开
         public double IRealRange { get; set; }//电流实际量程
+        [DataMember]
+        public int UseCurSensor { get; set; }//电流是否经传感器输入：0为直接输入（NULL上限÷2），其它为传感器（÷4）
 
         [DataMember]
         public int LineFilter { get; set; }// 线路滤波器设置

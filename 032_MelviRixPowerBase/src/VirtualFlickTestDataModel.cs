@@ -163,7 +163,7 @@ namespace MelviRix.Power.Base
                     psi = null;
                     this.OnPropertyChanged("strPsi");
 
-                    if(this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角)
+                    if(this.baseparam== VirtualFlickBaseParams.阻抗角)
                     {
                         this.Clear();
                     }
@@ -234,7 +234,7 @@ namespace MelviRix.Power.Base
                     }
                     // This runs even when the value did not change. An unparsable entry over an
                     // empty base angle clears the dependent values as well.
-                    if (this.baseparam == VirtualFlickBaseParams.电压闪变对应阻抗角 && !IsValid(this.psi))
+                    if (this.baseparam == VirtualFlickBaseParams.阻抗角 && !IsValid(this.psi))
                     {
                         this.Clear();
                     }
@@ -289,7 +289,7 @@ namespace MelviRix.Power.Base
                         {
                             // With the angle as the base: at 0° the reactance must be 0, and a
                             // nonzero angle cannot have X = 0.
-                            if(this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角)
+                            if(this.baseparam== VirtualFlickBaseParams.阻抗角)
                             {
                                 if(IsValid(psi) && psi != 0 && newvalue == 0)
                                 {
@@ -305,7 +305,7 @@ namespace MelviRix.Power.Base
                             // X = 0 implies 0°. A nonzero X cannot keep an angle of 0, so the
                             // angle is invalidated for recalculation. The angle is only touched
                             // when it is not the base.
-                            if (this.baseparam != VirtualFlickBaseParams.电压闪变对应阻抗角)
+                            if (this.baseparam != VirtualFlickBaseParams.阻抗角)
                             {
                                 if (xfic == 0)
                                     this.psi = 0;
@@ -368,7 +368,7 @@ namespace MelviRix.Power.Base
 
                             // With the angle as the base: 90° forces R = 0, and any other valid
                             // angle rejects R = 0.
-                            if(this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角)
+                            if(this.baseparam== VirtualFlickBaseParams.阻抗角)
                             {
                                 if(IsValid(psi) && psi != 90 && newvalue == 0)
                                 {
@@ -385,7 +385,7 @@ namespace MelviRix.Power.Base
 
                             // R = 0 implies 90°. A nonzero R leaves 90° invalid. This is skipped
                             // when the angle is the base.
-                            if (this.baseparam != VirtualFlickBaseParams.电压闪变对应阻抗角)
+                            if (this.baseparam != VirtualFlickBaseParams.阻抗角)
                             {
                                 if (rfic == 0)
                                     this.psi = 90;
@@ -508,7 +508,7 @@ namespace MelviRix.Power.Base
             if (IsValid(psi) && IsValid(rate) && IsValid(rfic) && IsValid(xfic))
             {
                 //当配置角和短路比已知
-                if (this.baseparam == VirtualFlickBaseParams.电压闪变对应阻抗角 || this.baseparam == VirtualFlickBaseParams.短路比)
+                if (this.baseparam == VirtualFlickBaseParams.阻抗角 || this.baseparam == VirtualFlickBaseParams.短路比)
                 {
                     // The angle and the ratio do not depend on the ratings, so R and X are
                     // rederived from them.
@@ -607,11 +607,11 @@ namespace MelviRix.Power.Base
         {
             // The base value decides which pair gets derived. Non-base inputs only recalculate
             // when the base is valid.
-            if (this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角 && !IsValid(this.psi))
+            if (this.baseparam== VirtualFlickBaseParams.阻抗角 && !IsValid(this.psi))
             {
                 this.Clear();
             }
-            else if(this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角&& IsValid(this.psi))
+            else if(this.baseparam== VirtualFlickBaseParams.阻抗角&& IsValid(this.psi))
             {
                 // With the angle fixed, the first other valid value is used as the second known
                 // quantity, in this order: ratio, R, X.
@@ -669,7 +669,7 @@ namespace MelviRix.Power.Base
                     CalcPsiRate();
                 }
             }
-            else if(this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角 && IsValid(psi))
+            else if(this.baseparam== VirtualFlickBaseParams.阻抗角 && IsValid(psi))
             {
                 CalcXficRate();
             }
@@ -710,7 +710,7 @@ namespace MelviRix.Power.Base
                     CalcPsiRfic();
                 }
             }
-            else if(this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角 && IsValid(psi))
+            else if(this.baseparam== VirtualFlickBaseParams.阻抗角 && IsValid(psi))
             {
                 CalcRficRate();
             }
@@ -754,7 +754,7 @@ namespace MelviRix.Power.Base
                     CalcPsiRfic();
                 }
             }
-            else if(this.baseparam== VirtualFlickBaseParams.电压闪变对应阻抗角 && IsValid(psi))
+            else if(this.baseparam== VirtualFlickBaseParams.阻抗角 && IsValid(psi))
             {
                 CalcRficXfic();
             }

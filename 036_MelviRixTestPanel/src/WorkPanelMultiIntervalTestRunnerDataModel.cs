@@ -1870,7 +1870,7 @@ namespace MelviRix.Test.Panel
             }
             else if (num == 537985287)
             {
-                osciDeviceType = OsciDeviceType.DL950;
+                osciDeviceType = OsciDeviceType.WT5000;
             }
             else if (num == 537985286)
             {
@@ -1909,7 +1909,7 @@ namespace MelviRix.Test.Panel
                     }
                     else
                     {
-                        if (osciDeviceType == OsciDeviceType.DL950)
+                        if (osciDeviceType == OsciDeviceType.WT5000)
                         {
                             osciDeviceComm = new WT5000Comm();
                         }
@@ -1938,10 +1938,10 @@ namespace MelviRix.Test.Panel
             if (osciDeviceComm != null && osciDeviceComm.Open(host))
             {
                 osciDeviceComm.Device = dev;
-                if (osciDeviceType == OsciDeviceType.DL950)
+                if (osciDeviceType == OsciDeviceType.WT5000)
                 {
                     string text = "";
-                    osciDeviceComm.TestCommand(":UPDATE:RATE?", ref text);
+                    osciDeviceComm.TestCommand(":UPDATE:RATE?", out text);
                     double num = 1.0;
                     if (this.ParseValue<double>(text, new WorkPanelMultiIntervalTestRunnerDataModel.ParseFun<double>(double.TryParse), ref num))
                     {

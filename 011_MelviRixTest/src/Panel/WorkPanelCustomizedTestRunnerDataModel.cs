@@ -308,7 +308,7 @@ namespace MelviRix.Test.Panel
                             // The waveform is read only once the oscilloscope reports that single
                             // acquisition has ended (isAcq false). If the state query fails, this
                             // tick does nothing and the next tick asks again.
-                            if (controller.GetAcqState(ref isAcq))
+                            if (controller.GetAcqState(out isAcq))
                             {
                                 if (!isAcq)
                                 {
@@ -1135,7 +1135,7 @@ namespace MelviRix.Test.Panel
                 bool isAcq = false;
                 // Acquisition is stopped only if it is still running, but the controller is always
                 // closed outside demo mode.
-                if (controller.GetAcqState(ref isAcq))
+                if (controller.GetAcqState(out isAcq))
                 {
                     if (isAcq)
                     {

@@ -117,6 +117,10 @@ public class FastMonitorDataModel : IMonitorDataModel
         {
             this.comm = new PICO2000Comm();
         }
+        else if (deviceType == OsciDeviceType.TestData)
+        {
+            this.comm = new TestDataComm();
+        }
         this.splitDataMinutes = splitDataMinutes;
         this.fileSampleRate = fileSampleRate;
         // Samples per split file at the file rate; fileSampleRate is in kHz, so 100 kHz for 1
@@ -556,7 +560,7 @@ public class FastMonitorDataModel : IMonitorDataModel
     {
         min = 0;
         max = 100;
-        if (ch.Range == OsciRange.RANGE200m || ch.Range == OsciRange.RANGE500m)
+        if (ch.Range == RangeType.Range200mV || ch.Range == RangeType.Range500mV)
         {
             var range = (int)ch.Range;
             min = -range;
