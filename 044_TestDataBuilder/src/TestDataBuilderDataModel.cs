@@ -124,7 +124,7 @@ namespace TestDataBuilder
             {
                 for (int i = 0; i < Tags.Count; i++)
                 {
-                    Tags[i].SetInfo(IsFlickModel);
+                    Tags[i].SetInfo(IsFlickModel, DParamsModel);
                 }
             }
         }
@@ -187,7 +187,7 @@ namespace TestDataBuilder
                     Tags[i].Range = (int)dev.Channels[i].Range / 1000d;
                     Tags[i].Scale = Math.Ceiling(Tags[i].Range * scaleRate) / 30000;
 
-                    Tags[i].SetInfo(IsFlickModel);
+                    Tags[i].SetInfo(IsFlickModel, DParamsModel);
                 }
             }
         }
