@@ -32,7 +32,7 @@ namespace DataEngine.Tests
         /// As the server starts: the engine with the trial licence data, then the device types of
         /// the loaded drivers handed to DeviceHelper, which DeviceRunner looks its driver up in.
         /// </summary>
-        static MelviRix.Data.Engine.DataEngine StartEngine(out ModbusDeviceInfo[] infos)
+        internal static MelviRix.Data.Engine.DataEngine StartEngine(out ModbusDeviceInfo[] infos)
         {
             var engine = new MelviRix.Data.Engine.DataEngine();
             engine.Setup("", TrialProductInfo());
@@ -53,7 +53,9 @@ namespace DataEngine.Tests
             ModbusDeviceInfo[] infos;
             var engine = StartEngine(out infos);
 
-            var simulator = infos.Single();
+            // The Simulator, and EX1401's proxy driver (the direct one, id 0, is not admitted).
+            Assert.Equal(new[] { "EX1401Proxy", "Simulator" }, infos.Select(i => i.description.options01).OrderBy(n => n));
+            var simulator = infos.Single(i => i.description.options01 == "Simulator");
             Assert.Equal("Simulator", simulator.description.devName);
             Assert.Equal("Simulator", simulator.description.options01);
             Assert.Equal(30000, simulator.portNo);

@@ -3,6 +3,11 @@ using System.Runtime.InteropServices;
 
 namespace Ivi.Driver.Interop
 {
+    [TypeIdentifier(), Guid("47ED5184-A398-11D4-BA58-000064657374"), ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IIviDriver
+    {
+    }
+
     [TypeIdentifier(), Guid("47ED5189-A398-11D4-BA58-000064657374"), ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IIviDriverUtility
     {

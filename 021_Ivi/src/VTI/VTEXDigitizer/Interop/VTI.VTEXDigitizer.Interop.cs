@@ -21,6 +21,15 @@ namespace VTI.VTEXDigitizer.Interop
         VTEXDigitizerMeasurementStateWaitingForTrigger = 0x3ec
     }
 
+    /// <summary>
+    /// The coclass interface that `new VTEXDigitizer()` creates: C# compiles it to
+    /// `new VTEXDigitizerClass()`, the digitizer of the VTEXDigitizer assembly (stubs/VTEXDigitizer).
+    /// </summary>
+    [TypeIdentifier, Guid("04449AB5-87D5-4C88-A05F-37C9CB919F4B"), CoClass(typeof(VTEXDigitizerClass)), ComImport]
+    public interface VTEXDigitizer : IVTEXDigitizer
+    {
+    }
+
     [TypeIdentifier, Guid("04449AB5-87D5-4C88-A05F-37C9CB919F4B"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), ComImport]
     public interface IVTEXDigitizer : Ivi.Driver.Interop.IIviDriver
     {
