@@ -9,6 +9,7 @@ using MelviRix.Data.Core;
 using MelviRix.Test.Base;
 using MelviRix.Test.Script;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 
 namespace MelviRix.Monitor
 {

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using MelviRix.Core;
 using MelviRix.Data.Core;
 using System.IO;
 using System.Windows.Interop;
 using MelviRix.Graph.Trend;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using MelviRix.Message;
@@ -18,7 +18,6 @@ using MelviRix.Log;
 using System.Windows.Threading;
 using MelviRix.Test.Script;
 using CustomWindow;
-using MelviRix.Setting.Core;
 
 namespace MelviRix.Monitor
 {
