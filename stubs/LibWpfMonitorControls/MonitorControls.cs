@@ -426,3 +426,24 @@ namespace MelviRix.WPF.Controls.Monitor
         }
     }
 }
+
+namespace MelviRix.Wpf.Controls
+{
+    /// <summary>Stand-in for the maker's touch-friendly DataGrid: a plain WPF DataGrid.</summary>
+    public class DataGridTouchable : DataGrid
+    {
+    }
+}
+
+namespace MelviRix.Controls
+{
+    /// <summary>Stand-in for the maker's Windows Forms grid base: a plain DataGridView without row headers.</summary>
+    public class UserDataGridView : System.Windows.Forms.DataGridView
+    {
+        public UserDataGridView()
+        {
+            this.RowHeadersVisible = false;
+            this.AllowUserToAddRows = false;
+        }
+    }
+}

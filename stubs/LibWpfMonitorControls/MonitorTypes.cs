@@ -71,6 +71,19 @@ namespace MelviRix.WPF.Controls.Monitor
         }
     }
 
+    /// <summary>Colours and font size of the trend monitors, set by the client's skin.</summary>
+    public static class TrendDrawingConfig
+    {
+        public static System.Drawing.Color Back = System.Drawing.Color.White;
+        public static System.Drawing.Color Fore = System.Drawing.Color.Black;
+        public static System.Drawing.Color Grid = System.Drawing.Color.Gray;
+        public static System.Drawing.Color Cursor = System.Drawing.Color.Blue;
+        public static System.Drawing.Color Splitter = System.Drawing.Color.Gray;
+        public static System.Drawing.Color Scroll = System.Drawing.Color.DarkGray;
+        public static System.Drawing.Color mark = System.Drawing.Color.Orange;
+        public static int FontSize = 12;
+    }
+
     /// <summary>A device shown on the device status page.</summary>
     public class DeviceInfo
     {

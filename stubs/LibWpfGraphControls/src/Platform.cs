@@ -36,4 +36,10 @@ namespace MelviRix.Platform
             this.Owner = owner;
         }
     }
+
+    /// <summary>Drawing options the renderer reads.</summary>
+    public static class DrawSetting
+    {
+        public static string fontName = "Arial";
+    }
 }
