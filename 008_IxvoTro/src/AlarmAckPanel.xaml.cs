@@ -291,6 +291,7 @@ namespace IxvoTro
             if (!AlarmAckPanels.Contains(alarmAckPanel))
             {
                 AlarmAckPanels.Add(alarmAckPanel);
+                alarmAckPanel.AlarmAckChangedHandler += AlarmAckPanel_AlarmAckChangedHandler;
             }
         }
         /// <summary>

@@ -17,7 +17,6 @@ using MelviRix.Test.Navigation;
 using MelviRix.Test.Panel;
 using MelviRix.TestServer;
 using Xceed.Wpf.Toolkit;
-using CategoryManager = MelviRix.Test.Base.CategoryManager;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using Resource = IxvoTro.Properties.Resources;

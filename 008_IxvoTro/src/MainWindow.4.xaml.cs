@@ -12,14 +12,9 @@ using System.Windows.Threading;
 using System.Configuration;
 
 using MelviRix.Test.Base;
-using MelviRix.Test.Client;
 using MelviRix.Test.Panel;
-using MelviRix.Test.WorkPanel;
-using MelviRix.Test.MonitorPanel;
 using MelviRix.Test.Navigation;
-using MelviRix.Test.Server;
 using MelviRix.Test.Condition;
-using MelviRix.Test.Lang;
 using CustomWindow;
 
 namespace IxvoTro

@@ -6,46 +6,29 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 
+using CustomWindow;
+
 using Xceed.Wpf.Toolkit;
 
-using MelviRix.Ribbon.Backstage;
 using MelviRix.Log;
 using MelviRix.Message;
-using MelviRix.Modbus;
 using MelviRix.Platform;
 using MelviRix.Test.Base;
 using MelviRix.Test.Editor;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Login;
 using MelviRix.Test.Navigation;
 using MelviRix.Test.Panel;
-using MelviRix.Test.Launch;
-using MelviRix.Test.Server;
 using MelviRix.Test.Script;
-using MelviRix.Wpf.Monitoring;
-using Melvirix.DAQReport;
 using IxvoTro.Report;
 
-using NotificationMessage = MelviRix.Message.IMessageSender<MelviRix.Message.Notification>;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 
 using Timer = System.Windows.Forms.Timer;
 using Path = System.IO.Path;
 using File = System.IO.File;
-using LinksToAzureAzureRespond = MelviRix.Test.Base.LinkToCloud.LinksToAzureAzureRespond;
-using LinksToAzureFile         = MelviRix.Test.Base.LinkToCloud.LinksToAzureFile;
-using TestFile                 = MelviRix.Test.Login.TestFile;
-using MelviRix.Test.LogViewer.Detail;
 using System.Linq;
 
-using ModbusSlave = MelviRix.Modbus.Slave;
-using MelviRix.Log.File;
-using OfflineDataManager = MelviRix.Graph.Monitoring.OfflineDataManager;
-using FrameDataReceiver = MelviRix.Graph.Monitoring.FrameDataReceiver;
-using SyncSocketReceiver = MelviRix.Graph.Monitoring.SyncSocketReceiver;
-using ConstraintData = MelviRix.Graph.Monitoring.ConstraintData;
-using MelviRix.Wpf.Monitoring.Repository;
 using System.IO;
 
 namespace IxvoTro

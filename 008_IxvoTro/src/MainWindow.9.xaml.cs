@@ -15,9 +15,6 @@ using MelviRix.Message;
 using MelviRix.TestServer;
 using MelviRix.Test.Editor;
 using MelviRix.Test.Condition;
-using MelviRix.Tool.Setting;
-using MelviRix.File.Server;
-using MelviRix.TestServerDataModel;
 
 namespace IxvoTro
 {
@@ -235,7 +232,7 @@ namespace IxvoTro
 		{
 			Node node = null;
 			executor.RunHandler((TestServiceClient client) => {
-				client.GetNode(MelviRix.TestServerDataModel.DataModel.AppSetting.SelectedNodeId, out node, (long)SystemSetting.Setting.GetSystemLCID());
+				client.GetNode(IxvoTro.TestServerDataModel.DataModel.AppSetting.SelectedNodeId, out node, (long)SystemSetting.Setting.GetSystemLCID());
 			});
 			NodeSelected(node, null);
 		}

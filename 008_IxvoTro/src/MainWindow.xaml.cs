@@ -12,38 +12,26 @@ using System.Threading;
 using System.ComponentModel;
 using System.Configuration;
 using Microsoft.Win32;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using MelviRix.TestServer;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Display;
-using MelviRix.Test.Statistics;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Navigation;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Condition;
 using MelviRix.Test.Script;
-using MelviRix.Common;
 using MelviRix.Message;
 using MelviRix.FileService;
-using MelviRix.Settings;
-using MelviRix.ExportService;
-using MelviRix.Report;
-using MelviRix.Support;
-using MelviRix.Upgrade;
 using MelviRix.Data.Core;
 using MelviRix.ZENTATIX.LibAlarm;
 
-using LibTestPanelDefA.Base;
 
-using MelviRix.Monitor.Wpf.Setting;
-using MelviRix.Monitor.Wpf.Packets;
 
 using MelviRix.Log;
-using MelviRix.Crypto;
 
 using CustomWindow;
 using MelviRix.Monitor;

@@ -1,7 +1,4 @@
 using CustomWindow;
-using LibFileService;
-using LibLog;
-using LibMessage;
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Message;
@@ -12,8 +9,6 @@ using MelviRix.Test.Navigation;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
-using Report;
-using ReportWrapper;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -24,6 +24,16 @@ namespace MelviRix.ZENTATIX.LibAlarm
     public class AlarmDevManager
     {
         /// <summary>
+        /// The result of SetAlarm.
+        /// </summary>
+        public enum ErrorCode
+        {
+            None,
+            Unconnected,
+            Failed,
+        }
+
+        /// <summary>
         /// Stays false until SetOpen(true) is called; while false, non-master calls change only the
         /// stored state and never touch the device.
         /// </summary>
