@@ -151,7 +151,7 @@ namespace IxvoTro
                     // A test is also left out when no editor work panel is registered for its
                     // class name.
                     if (canCreate)
-                        canCreate = workPanelSelector.FindWorkPanel(NodeType.Test, WorkPanelMode.EDITOR, typeClassName) != null;
+                        canCreate = workPanelSelector.FindWorkPanel(NodeType.Test, WorkPanelMode.Create, typeClassName) != null;
 
                     if (canCreate)
                         TestItems.Add(nameValueItem);

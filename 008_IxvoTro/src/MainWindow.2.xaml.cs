@@ -706,7 +706,7 @@ namespace IxvoTro
                     dir.AccessableUserIDs.Add(TestServerDataModel.DataModel.CurrentUser.ID);
             }
             this.workPanelSelector.ShowPanel(TestServerDataModel.DataModel, dir, null, 
-                WorkPanelMode.EditSetting);
+                WorkPanelMode.Create);
         }
 
         private void OnCreateSubItem(object sender, RoutedEventArgs e)
@@ -718,7 +718,7 @@ namespace IxvoTro
                 if (node != null)
                 {
                     this.workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null,
-                        WorkPanelMode.EditSetting);
+                        WorkPanelMode.Create);
                 }
             }
             else if (this.activeNode.Type == (long)NodeType.Root || this.activeNode.Type == (long)NodeType.ProjectSubFolder)
@@ -742,7 +742,7 @@ namespace IxvoTro
                     node = CreateSubNode((long)NodeType.Role, "Role01");
                 if (node != null)
                     this.workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, 
-                        WorkPanelMode.EditSetting);
+                        WorkPanelMode.Create);
             }
         }
 
@@ -788,7 +788,7 @@ namespace IxvoTro
             {
                 Node node = CreateTestNode((long)NodeType.Project, testName, testName, className, simpleName, detailDescription, 0);
                 IWorkPanel panel2 = this.workPanelSelector.ShowPanel(
-                    TestServerDataModel.DataModel, node, null, WorkPanelMode.EditSetting);
+                    TestServerDataModel.DataModel, node, null, WorkPanelMode.Create);
                 if (panel2 != null && !className.Equals("TempUpProjectSetting"))
                 {
                     // Selected test items are applied only when the dialog was shown and the

@@ -64,7 +64,7 @@ namespace IxvoTro
             var reportFilePath = dlg.FileName;
             // The document kind comes from the chosen extension alone: ".pdf" in any case gives
             // PDF, and anything else, including no extension, gives a Word document.
-            var kind = Path.GetExtension(reportFilePath).ToUpper() == ".PDF" ? DocKind.PDF : DocKind.WORD;
+            var kind = Path.GetExtension(reportFilePath).ToUpper() == ".PDF" ? DocKind.PDF : DocKind.Word;
             if (result == System.Windows.Forms.DialogResult.OK && workPanelSelector.ActivePanel != null)
             {
                 if (workPanelSelector.ActivePanel != null && workPanelSelector.ActivePanel is ITestRunner)
@@ -75,14 +75,14 @@ namespace IxvoTro
                     {
                         // The report is named after the parent of the selected navigator node, so
                         // a node must be selected and must have a parent.
-                        MakeTestReportAsync(runner, TemplateKind.GENERAL_VERIFICATION_TEST, navigator.SelectedItem.Parent.Name,
+                        MakeTestReportAsync(runner, TemplateKind.Report, navigator.SelectedItem.Parent.Name,
                             reportFilePath, templateFilePath, kind);
                     }
                     else
                     {
                         // Offline nodes are reported from the locally held offline test setting
                         // rather than from the server.
-                        MakeOfflineTestReportAsync(runner, OfflineDataModel.DataModel.OfflineTestSetting, TemplateKind.GENERAL_VERIFICATION_TEST, navigator.SelectedItem.Parent.Name,
+                        MakeOfflineTestReportAsync(runner, OfflineDataModel.DataModel.OfflineTestSetting, TemplateKind.Report, navigator.SelectedItem.Parent.Name,
                             reportFilePath, templateFilePath, kind);
                     }
                 }
@@ -115,7 +115,7 @@ namespace IxvoTro
                          Environment.SpecialFolder.Personal);
                 var result = dlg.ShowDialog();
                 var reportFilePath = dlg.FileName;
-                var kind = Path.GetExtension(reportFilePath).ToUpper() == ".PDF" ? DocKind.PDF : DocKind.WORD;
+                var kind = Path.GetExtension(reportFilePath).ToUpper() == ".PDF" ? DocKind.PDF : DocKind.Word;
 
                 if (result == System.Windows.Forms.DialogResult.OK && workPanelSelector.ActivePanel != null)
                 {
@@ -125,12 +125,12 @@ namespace IxvoTro
 
                         if (!IsOfflineNodeSelected())
                         {
-                            MakeTestReportAsync(runner, TemplateKind.GENERAL_VERIFICATION_TEST, navigator.SelectedItem.Parent.Name,
+                            MakeTestReportAsync(runner, TemplateKind.Report, navigator.SelectedItem.Parent.Name,
                                 reportFilePath, templateFilePath, kind);
                         }
                         else
                         {
-                            MakeOfflineTestReportAsync(runner, OfflineDataModel.DataModel.OfflineTestSetting, TemplateKind.GENERAL_VERIFICATION_TEST, navigator.SelectedItem.Parent.Name,
+                            MakeOfflineTestReportAsync(runner, OfflineDataModel.DataModel.OfflineTestSetting, TemplateKind.Report, navigator.SelectedItem.Parent.Name,
                                 reportFilePath, templateFilePath, kind);
                         }
                     }
@@ -161,7 +161,7 @@ namespace IxvoTro
             dlg.FileName = "TestReport";
             var result = dlg.ShowDialog();
             var reportFilePath = dlg.FileName;
-            var kind = Path.GetExtension(reportFilePath).ToUpper() == ".PDF" ? DocKind.PDF : DocKind.WORD;
+            var kind = Path.GetExtension(reportFilePath).ToUpper() == ".PDF" ? DocKind.PDF : DocKind.Word;
             if (result == System.Windows.Forms.DialogResult.OK && workPanelSelector.ActivePanel != null)
             {
                 if (workPanelSelector.ActivePanel != null && workPanelSelector.ActivePanel is ITestRunner)
@@ -170,12 +170,12 @@ namespace IxvoTro
 
                     if (!IsOfflineNodeSelected())
                     {
-                        MakeTestReportAsync(runner, TemplateKind.GENERAL_TEST_RECORD, navigator.SelectedItem.Parent.Name,
+                        MakeTestReportAsync(runner, TemplateKind.Record, navigator.SelectedItem.Parent.Name,
                             reportFilePath, templateFilePath, kind);
                     }
                     else
                     {
-                        MakeOfflineTestReportAsync(runner, OfflineDataModel.DataModel.OfflineTestSetting, TemplateKind.GENERAL_TEST_RECORD, navigator.SelectedItem.Parent.Name,
+                        MakeOfflineTestReportAsync(runner, OfflineDataModel.DataModel.OfflineTestSetting, TemplateKind.Record, navigator.SelectedItem.Parent.Name,
                             reportFilePath, templateFilePath, kind);
                     }
                 }

@@ -521,7 +521,7 @@ namespace IxvoTro {
         /// progress indicator is hidden when the work ends, and an error dialog appears only on
         /// failure.
         /// </summary>
-        void MakeTestReportAsync(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.MsExcel) {
+        void MakeTestReportAsync(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Word) {
             Thread thd = new Thread(delegate() {
                 ErrorCode result = MakeTestReport(runner, tempKind, projectName, reportFilePath, reportTempPath, docKind);
                 Dispatcher.BeginInvoke(new Action(() => {
@@ -547,7 +547,7 @@ namespace IxvoTro {
         /// 10 after loading, 20 after the data, 30 after pre-make, 80 after exec and 100 at the
         /// end. Each maker stage runs only if the one before it returned NoError.
         /// </summary>
-        ErrorCode MakeTestReport(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.MsExcel) {
+        ErrorCode MakeTestReport(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Word) {
             Node projectNode = this.activeNode;
 
             TestSetting testSetting = null;
@@ -617,7 +617,7 @@ namespace IxvoTro {
         }
 
         void MakeOfflineTestReportAsync(ITestRunner runner, TestSetting testSetting,
-            TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.MsExcel) {
+            TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Word) {
             Thread thd = new Thread(delegate() {
                 ErrorCode result = MakeOfflineTestReport(runner, testSetting, tempKind, projectName, reportFilePath, reportTempPath, docKind);
                 Dispatcher.BeginInvoke(new Action(() => {

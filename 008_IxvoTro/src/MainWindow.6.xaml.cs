@@ -44,7 +44,7 @@ namespace IxvoTro
         /// bar moves through 10, 20, 30, 80 and 100. Each later stage runs only while errorCode is
         /// still OK.
         /// </summary>
-        private MelviRix.Message.ErrorCode MakeOfflineTestReport(ITestRunner runner, TestSetting testSetting, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Pdf)
+        private MelviRix.Message.ErrorCode MakeOfflineTestReport(ITestRunner runner, TestSetting testSetting, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.PDF)
         {
             ErrorCode errorCode = ErrorCode.OK;
 
@@ -125,7 +125,7 @@ namespace IxvoTro
         /// progress indicator and to open and close test panels when asked to through the
         /// Dispatcher.
         /// </summary>
-        private void MakeProjectReportAsync(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.Pdf)
+        private void MakeProjectReportAsync(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.PDF)
         {
             Thread t = new Thread(new ThreadStart(delegate()
             {
@@ -170,7 +170,7 @@ namespace IxvoTro
         /// Builds the project part first. It then builds one report per sub node and attaches each
         /// as a file handle to the project maker before the final document is written.
         /// </summary>
-        private MelviRix.Message.ErrorCode MakeProjectReport(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.Pdf)
+        private MelviRix.Message.ErrorCode MakeProjectReport(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.PDF)
         {
             ReportMakerBase reportMaker = null;
             TestSetting projSetting = null;
@@ -312,7 +312,7 @@ namespace IxvoTro
         /// Builds a single project document. Each finished sub test is written as a child of
         /// root["试验"] instead of being a separate attached report.
         /// </summary>
-        private MelviRix.Message.ErrorCode MakeProjectReportAlone(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.Pdf)
+        private MelviRix.Message.ErrorCode MakeProjectReportAlone(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.PDF)
         {
             ReportMakerBase reportMaker = null;
             TestSetting projSetting = null;
@@ -386,7 +386,7 @@ namespace IxvoTro
                                         base.Dispatcher.Invoke(new Action(() =>
                                         {
                                             testPanel = workPanelSelector.OpenPanel(TestServerDataModel.DataModel,
-                                                testSetting, null, WorkPanelMode.Test);
+                                                testSetting, null, WorkPanelMode.Work);
 
                                             if (testPanel != null)
                                             {

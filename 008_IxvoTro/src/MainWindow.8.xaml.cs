@@ -103,7 +103,7 @@ namespace IxvoTro
             var pureInnerName = TestSetting.SplitSettingParam(testSetting.InnerName);
             JToken test = TestConfigFile.GetTest(pureInnerName[0], pureInnerName[1]);
             ITestExtendable setting = TestSettingFactory.CreateTestSetting(testSetting);
-            ReportMakerBase reportMaker = ReportMakerFactory.CreateReportMaker(test, TemplateKind.A5);
+            ReportMakerBase reportMaker = ReportMakerFactory.CreateReportMaker(test, TemplateKind.Report);
             string reportExt = Path.GetExtension(reportFilePath);
 
             if (setting != null && reportMaker != null)
@@ -143,11 +143,11 @@ namespace IxvoTro
 				if (result == ErrorCode.None)
 				{
 					// 产生文件至硬盘
-					DocKind docKind = DocKind.Xlsx;
+					DocKind docKind = DocKind.Word;
 					// Only a ".pdf" extension, in any letter case, gives a PDF. Every other
 					// extension, including none, gives Xlsx.
 					if (reportExt.ToUpper() == ".PDF")
-						docKind = DocKind.Pdf;
+						docKind = DocKind.PDF;
 					result = reportMaker.PostMakeReport(dataFolder, docKind, false);
 				}
 

@@ -414,11 +414,11 @@ namespace IxvoTro
                 // and from the server model otherwise.
                 if (IsTestNode((NodeType)activeNode.Type) && IsOfflineNodeSelected())
                 {
-                    workPanelSelector.ShowPanel(OfflineDataModel.DataModel, node, subNodes, WorkPanelMode.NormalMode);
+                    workPanelSelector.ShowPanel(OfflineDataModel.DataModel, node, subNodes, WorkPanelMode.Work);
                 }
                 else
                 {
-                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, subNodes, WorkPanelMode.NormalMode);
+                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, subNodes, WorkPanelMode.Work);
                 }
 
                 if (IsTestNode((NodeType)activeNode.Type))
@@ -439,9 +439,9 @@ namespace IxvoTro
                 if (activeNode.Type == (long)NodeType.SearchFolder) 
                 {
                     CreateSubNode((long)NodeType.SearchFolder, "Search001");
-                    // The Waveform panel is shown a second time in NotCacheMode, replacing the
-                    // cached panel from the call above.
-                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, WorkPanelMode.NotCacheMode);
+                    // The search panel is shown a second time, replacing the panel from the
+                    // call above.
+                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, WorkPanelMode.Work);
 
                 }
 
@@ -482,7 +482,7 @@ namespace IxvoTro
 
         private void OnDropNode(Node srcNode, Node srcParentNode, Node dstNode, Node dstParentNode, ItemDropActions action)
         {
-            if (action == ItemDropActions.Move)
+            if (action == ItemDropActions.ChangeOrder || action == ItemDropActions.ChangeProjectParent)
             {
                 Node src = srcNode;
                 Node dst = dstNode;
@@ -542,11 +542,11 @@ namespace IxvoTro
 
         private void OnPanelEvent(object sender, WorkPanelEventType eventType, object param)
         {
-            if (eventType == WorkPanelEventType.DataModified)
+            if (eventType == WorkPanelEventType.EditSave)
             {
                 navigator.UpdateDataModel(activeNode.Type, activeNode.ID, false);
             }
-            else if (eventType == WorkPanelEventType.DataCreated)
+            else if (eventType == WorkPanelEventType.CreateSave)
             {
                 // The type and ID are captured before the reload, because the node can be
                 // refreshed from the parent folder after LoadNewestData.
@@ -593,7 +593,7 @@ namespace IxvoTro
                     TabTest.IsSelected = true;
                 }
             }
-            else if (eventType == WorkPanelEventType.ListSelectionChanged)
+            else if (eventType == WorkPanelEventType.SelectNode)
             {
                 // A single Node clears the multi-selection. A list makes its first element the
                 // active node and keeps the whole list as selectedNodes. An empty list only clears
@@ -626,7 +626,7 @@ namespace IxvoTro
 
                 UpdateToolBar();
             }
-            else if (eventType == WorkPanelEventType.Traverse)
+            else if (eventType == WorkPanelEventType.TraversalNode)
             {
                 if (param != null)
                 {

@@ -848,9 +848,9 @@ namespace IxvoTro
             // falls back to Excel.
             string extension = Path.GetExtension(fileName).ToUpper();
 
-            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.EXCEL);
+            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.Word);
             if (result)
-                MakeProjectReportAsync(TemplateKind.Public, fileName, kind);
+                MakeProjectReportAsync(TemplateKind.Report, fileName, kind);
         }
 
         /// <summary>
@@ -867,9 +867,9 @@ namespace IxvoTro
             // Same as OnMakeProjectReport but with the private template.
             string extension = Path.GetExtension(fileName).ToUpper();
 
-            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.EXCEL);
+            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.Word);
             if (result)
-                MakeProjectReportAsync(TemplateKind.Private, fileName, kind);
+                MakeProjectReportAsync(TemplateKind.Record, fileName, kind);
         }
     }
 }
