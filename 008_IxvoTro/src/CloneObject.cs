@@ -110,7 +110,7 @@ namespace IxvoTro
                 // with no layout the slot is cleared so an older one is not reused.
                 if (dispSetting != null)
                 {
-                    this.cloneDispSetting = MelviRix.Monitor.DisplaySettingHelper.Clone(dispSetting);
+                    this.cloneDispSetting = DisplaySettingHelper.Clone(dispSetting);
                 }
                 else
                 {
@@ -140,7 +140,7 @@ namespace IxvoTro
             bool visited = false;
             if (handler != null)
             {
-                visited = handler.CopyNode(activeNode.ID, ref cloneNode);
+                visited = handler.CopyNode(activeNode.ID, out cloneNode);
             }
 
             if (visited)
@@ -368,11 +368,11 @@ namespace IxvoTro
                 {
                     // A handler that declines the paste is tried again with a plain add before the
                     // failure error is set.
-                    if (nodeHandler.PasteNode(this.cloneNode, ref id))
+                    if (nodeHandler.PasteNode(this.cloneNode, out id))
                     {
                         pastedNodeType = (NodeType)this.cloneNode.Type;
                     }
-                    else if (nodeHandler.AddNode(this.cloneNode, ref id))
+                    else if (nodeHandler.AddNode(this.cloneNode, out id))
                     {
                         pastedNodeType = (NodeType)this.cloneNode.Type;
                     }
@@ -405,7 +405,7 @@ namespace IxvoTro
                     tmpFile = Path.ChangeExtension(tmpFile, ".pts");
 
                     dispSetting = new DisplaySetting(50, DataHelper.NUM_WavePerGroup);
-                    if (DisplaySettingHelper.LoadDisplaySetting(dispSetting, tmpFile))
+                    if (dispSetting.Load(tmpFile))
                     {
                         dispSetting.ResetMarks();
                         result = true;
@@ -424,7 +424,7 @@ namespace IxvoTro
                     if (FileServiceHelper.DownloadFile(Path.ChangeExtension(testSetting.MakeTrendDataFilePath(), ".pts"), tmpFile) == FileErrorCode.None)
                     {
                         dispSetting = new DisplaySetting(50, DataHelper.NUM_WavePerGroup);
-                        if (DisplaySettingHelper.LoadDisplaySetting(dispSetting, tmpFile))
+                        if (dispSetting.Load(tmpFile))
                         {
                             dispSetting.ResetMarks();
                             result = true;
@@ -463,7 +463,7 @@ namespace IxvoTro
                             Directory.CreateDirectory(dirName);
                         }
                         if (dispSetting != null
-                            && DisplaySettingHelper.SaveDisplaySetting(dispSetting, tmpFile))
+                            && dispSetting.Save(tmpFile))
                         {
                             ret = true;
                         }
@@ -479,7 +479,7 @@ namespace IxvoTro
                         destFile = Path.ChangeExtension(destFile, ".pts");
 
                         if (dispSetting != null
-                            && DisplaySettingHelper.SaveDisplaySetting(dispSetting, tmpFile))
+                            && dispSetting.Save(tmpFile))
                         {
                             if (FileServiceHelper.UploadFile(tmpFile, destFile) == FileErrorCode.None)
                             {

@@ -1,6 +1,7 @@
 using MelviRix.Test.Base;
 using MelviRix.Test.Navigation;
 using MelviRix.TestServer;
+using MelviRix.Message;
 using System;
 using System.Collections.Generic;
 using System.Windows;

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows;
 using MelviRix.Message;
 using MelviRix.Test.Panel;
+using MelviRix.Test.Logic;
 using MelviRix.TestServer;
 using MelviRix.Test.Navigation;
 using MelviRix.Test.Base;

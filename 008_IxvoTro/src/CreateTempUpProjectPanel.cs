@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using MelviRix.Test.Panel;
+using MelviRix.Test.Logic;
 
 namespace IxvoTro
 {

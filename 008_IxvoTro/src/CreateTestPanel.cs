@@ -11,6 +11,7 @@ using MelviRix.TestServer;
 
 using Newtonsoft.Json.Linq;
 using MelviRix.Test.Panel;
+using MelviRix.Test.Logic;
 using MelviRix.Test.Editor;
 
 using CustomWindow;
@@ -95,7 +96,7 @@ namespace IxvoTro
                 // Copying needs a TEST node selected in the tree; its class name finds the
                 // template, and its ID is returned even when no template matches.
                 if (navigator.SelectedItem != null &&
-                      navigator.SelectedItem.Node.Type == NodeType.Test)
+                      navigator.SelectedItem.Node.Type == (long)NodeType.Test)
                 {
                     TestNode node = navigator.SelectedItem.Node as TestNode;
                     testJObject = TestConfigFile.FindTest(node.ClassName);
@@ -116,7 +117,7 @@ namespace IxvoTro
         {
             long selectedTestId = -1;
             if (navigator.SelectedItem != null &&
-                      navigator.SelectedItem.Node.Type == NodeType.Test)
+                      navigator.SelectedItem.Node.Type == (long)NodeType.Test)
             {
                 selectedTestId = navigator.SelectedItem.Node.ID;
             }
@@ -151,7 +152,7 @@ namespace IxvoTro
                     // A test is also left out when no editor work panel is registered for its
                     // class name.
                     if (canCreate)
-                        canCreate = workPanelSelector.FindWorkPanel(NodeType.Test, WorkPanelMode.Create, typeClassName) != null;
+                        canCreate = workPanelSelector.FindWorkPanel((long)NodeType.Test, WorkPanelMode.Create, typeClassName) != null;
 
                     if (canCreate)
                         TestItems.Add(nameValueItem);
@@ -204,7 +205,7 @@ namespace IxvoTro
         {
             Stack<Node> stackNode = new Stack<Node>();
 
-            while (node.Type != NodeType.Project)
+            while (node.Type != (long)NodeType.Project)
             {
                 TestDirectory dir = null;
                 if (TestServiceExecutor.Execute((client) =>
@@ -352,8 +353,8 @@ namespace IxvoTro
                 ParentID = -1,
                 Name = hostName,
                 DisplayName = "",
-                Type = NodeType.User,
-                ParentType = NodeType.Root,
+                Type = (long)NodeType.User,
+                ParentType = (long)NodeType.Root,
                 OwnerID = -1
             };
 
@@ -387,7 +388,7 @@ namespace IxvoTro
                         {
                             children.Add(new CustomItemDataModel(dir, this));
                         }
-                        else if (dir.Type == NodeType.Project)
+                        else if (dir.Type == (long)NodeType.Project)
                         {
                             children.Add(new TestManagerItemDataModel(dir, this));
                         }

@@ -15,6 +15,7 @@ using MelviRix.ZentaNex;
 using MelviRix.Test.Base;
 using MelviRix.Test.Navigation;
 using MelviRix.Test.Panel;
+using MelviRix.Test.Logic;
 using MelviRix.TestServer;
 using Xceed.Wpf.Toolkit;
 using Clipboard = System.Windows.Clipboard;
@@ -533,7 +534,7 @@ namespace IxvoTro
                     if (TestServiceExecutor.Execute((TestServiceClient client) =>
                     {
                         node = client.FindNodeByRefID(
-                            TestServerDataModel.DataModel.AppSetting.SelectedNodeId, NodeType.NotSpecified);
+                            TestServerDataModel.DataModel.AppSetting.SelectedNodeId, NodeType.None);
                     }) == ErrorCode.SUCCESS && node != null)
                     {
                         // The node returned by reference id gets its ID set to RefID before the

@@ -51,7 +51,7 @@ namespace IxvoTro
                 ButtonCreateDir.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder);
                 // A sub-item can only be created when the handler names a sub-node type greater
                 // than NO_INFO.
-                ButtonCreateSubItem.IsEnabled = handler.GetSubNodeType() > NodeType.None && handler.CanDoAction(activeNode, NodeActionType.CreateSubNode, null);
+                ButtonCreateSubItem.IsEnabled = handler.GetSubNodeType() > (long)NodeType.None && handler.CanDoAction(activeNode, NodeActionType.CreateSubNode, null);
             }
             else
             {

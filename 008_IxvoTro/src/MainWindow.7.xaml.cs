@@ -74,7 +74,7 @@ namespace IxvoTro
                                         // FirstOrDefault takes the first metric that matches. A
                                         // parameter with no matching metric keeps its current
                                         // value.
-                                        var value = ls.Where(metricItem => metricItem.ItemName.Equals(item.ParamName) && metricItem.ItemType.Equals(item.ParamType)).FirstOrDefault();
+                                        var value = ls.Where(metricItem => metricItem.Name.Equals(item.ParamName) && metricItem.ItemType.Equals(item.ParamType)).FirstOrDefault();
                                         if (value != null)
                                         {
                                             item.ParamValue = value.MeasureValue;
@@ -91,7 +91,7 @@ namespace IxvoTro
                                     var twsts = new TrendWaveStatisticTestSetting(testSetting);
                                     foreach (var item in twsts.paramSource)
                                     {
-                                        var value = ls.Where(metricItem => metricItem.ItemName.Equals(item.ParamName) && metricItem.ItemType.Equals(item.ParamType)).FirstOrDefault();
+                                        var value = ls.Where(metricItem => metricItem.Name.Equals(item.ParamName) && metricItem.ItemType.Equals(item.ParamType)).FirstOrDefault();
                                         if (value != null)
                                         {
                                             item.ParamValue = value.MeasureValue;
@@ -565,7 +565,7 @@ namespace IxvoTro
                 reportDataFolder = workFolder + "\\Report" + setting.MakeRelativeFilePath();
                 if (!Directory.Exists(reportDataFolder))
                 {
-                    this.CreateFolder(reportDataFolder);
+                    CreateFolder(reportDataFolder);
                 }
                 // This call only checks that the file service can be reached before the pictures
                 // are copied.

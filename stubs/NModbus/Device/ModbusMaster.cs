@@ -7,7 +7,7 @@ using Modbus.IO;
 
 namespace Modbus.Device
 {
-    public abstract class ModbusMaster
+    public abstract partial class ModbusMaster
     {
         private readonly ModbusTransport transport;
 
