@@ -15,9 +15,9 @@ using MelviRix.ZentaNex;
 using MelviRix.Test.Base;
 using MelviRix.Test.Navigation;
 using MelviRix.Test.Panel;
+using MelviRix.Test.Logic;
 using MelviRix.TestServer;
 using Xceed.Wpf.Toolkit;
-using CategoryManager = MelviRix.Test.Base.CategoryManager;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using Resource = IxvoTro.Properties.Resources;
@@ -534,7 +534,7 @@ namespace IxvoTro
                     if (TestServiceExecutor.Execute((TestServiceClient client) =>
                     {
                         node = client.FindNodeByRefID(
-                            TestServerDataModel.DataModel.AppSetting.SelectedNodeId, NodeType.NotSpecified);
+                            TestServerDataModel.DataModel.AppSetting.SelectedNodeId, NodeType.None);
                     }) == ErrorCode.SUCCESS && node != null)
                     {
                         // The node returned by reference id gets its ID set to RefID before the
@@ -707,7 +707,7 @@ namespace IxvoTro
                     dir.AccessableUserIDs.Add(TestServerDataModel.DataModel.CurrentUser.ID);
             }
             this.workPanelSelector.ShowPanel(TestServerDataModel.DataModel, dir, null, 
-                WorkPanelMode.EditSetting);
+                WorkPanelMode.Create);
         }
 
         private void OnCreateSubItem(object sender, RoutedEventArgs e)
@@ -719,7 +719,7 @@ namespace IxvoTro
                 if (node != null)
                 {
                     this.workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null,
-                        WorkPanelMode.EditSetting);
+                        WorkPanelMode.Create);
                 }
             }
             else if (this.activeNode.Type == (long)NodeType.Root || this.activeNode.Type == (long)NodeType.ProjectSubFolder)
@@ -743,7 +743,7 @@ namespace IxvoTro
                     node = CreateSubNode((long)NodeType.Role, "Role01");
                 if (node != null)
                     this.workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, 
-                        WorkPanelMode.EditSetting);
+                        WorkPanelMode.Create);
             }
         }
 
@@ -789,7 +789,7 @@ namespace IxvoTro
             {
                 Node node = CreateTestNode((long)NodeType.Project, testName, testName, className, simpleName, detailDescription, 0);
                 IWorkPanel panel2 = this.workPanelSelector.ShowPanel(
-                    TestServerDataModel.DataModel, node, null, WorkPanelMode.EditSetting);
+                    TestServerDataModel.DataModel, node, null, WorkPanelMode.Create);
                 if (panel2 != null && !className.Equals("TempUpProjectSetting"))
                 {
                     // Selected test items are applied only when the dialog was shown and the

@@ -12,14 +12,9 @@ using System.Windows.Threading;
 using System.Configuration;
 
 using MelviRix.Test.Base;
-using MelviRix.Test.Client;
 using MelviRix.Test.Panel;
-using MelviRix.Test.WorkPanel;
-using MelviRix.Test.MonitorPanel;
 using MelviRix.Test.Navigation;
-using MelviRix.Test.Server;
 using MelviRix.Test.Condition;
-using MelviRix.Test.Lang;
 using CustomWindow;
 
 namespace IxvoTro
@@ -48,21 +43,21 @@ namespace IxvoTro
             {
                 // View, Edit and Delete are only enabled while the work panel is in TEST mode or
                 // NONE mode.
-                ButtonView.IsEnabled = handler.CanDoAction(activeNode,NodeActionType.View, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonView.IsEnabled = handler.CanDoAction(activeNode,NodeActionType.View, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.Work || workPanelSelector.ActivePanelMode == WorkPanelMode.None);
                 // Folder nodes need PROJECT_MANAGE; test-group nodes and all other handler nodes
                 // need TEST_SUIT_MANAGE. The handler must also allow the edit.
-                ButtonEdit.IsEnabled = ((type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder)) ||(type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))||(type != NodeType.ProjectSubFolder && type != NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))) && handler.CanDoAction(activeNode, NodeActionType.Edit, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
-                ButtonDelete.IsEnabled = ((type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder)) || (type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject)) || (type != NodeType.ProjectSubFolder && type != NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))) && handler.CanDoAction(activeNode, NodeActionType.Delete, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonEdit.IsEnabled = ((type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder)) ||(type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))||(type != NodeType.ProjectSubFolder && type != NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))) && handler.CanDoAction(activeNode, NodeActionType.Edit, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.Work || workPanelSelector.ActivePanelMode == WorkPanelMode.None);
+                ButtonDelete.IsEnabled = ((type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder)) || (type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject)) || (type != NodeType.ProjectSubFolder && type != NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject))) && handler.CanDoAction(activeNode, NodeActionType.Delete, null) && (workPanelSelector.ActivePanelMode == WorkPanelMode.Work || workPanelSelector.ActivePanelMode == WorkPanelMode.None);
                 ButtonCreateDir.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder);
                 // A sub-item can only be created when the handler names a sub-node type greater
                 // than NO_INFO.
-                ButtonCreateSubItem.IsEnabled = handler.GetSubNodeType() > NodeType.None && handler.CanDoAction(activeNode, NodeActionType.CreateSubNode, null);
+                ButtonCreateSubItem.IsEnabled = handler.GetSubNodeType() > (long)NodeType.None && handler.CanDoAction(activeNode, NodeActionType.CreateSubNode, null);
             }
             else
             {
                 // Nodes without a handler: only the listed types can be viewed.
-                ButtonView.IsEnabled = (type == NodeType.ProjectSubFolder || type == NodeType.Project || type == NodeType.Bench || type == NodeType.Device || type == NodeType.Test || type == NodeType.User || type == NodeType.Role) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
-                ButtonEdit.IsEnabled = (type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder) || type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) || type == NodeType.Bench && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageBench) || type == NodeType.Device && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageDevice) || type == NodeType.Test && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageTest) || type == NodeType.User && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission) || type == NodeType.Role && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission)) && (workPanelSelector.ActivePanelMode == WorkPanelMode.TEST || workPanelSelector.ActivePanelMode == WorkPanelMode.NONE);
+                ButtonView.IsEnabled = (type == NodeType.ProjectSubFolder || type == NodeType.Project || type == NodeType.Bench || type == NodeType.Device || type == NodeType.Test || type == NodeType.User || type == NodeType.Role) && (workPanelSelector.ActivePanelMode == WorkPanelMode.Work || workPanelSelector.ActivePanelMode == WorkPanelMode.None);
+                ButtonEdit.IsEnabled = (type == NodeType.ProjectSubFolder && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder) || type == NodeType.Project && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageProject) || type == NodeType.Bench && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageBench) || type == NodeType.Device && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageDevice) || type == NodeType.Test && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageTest) || type == NodeType.User && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission) || type == NodeType.Role && TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManagePermission)) && (workPanelSelector.ActivePanelMode == WorkPanelMode.Work || workPanelSelector.ActivePanelMode == WorkPanelMode.None);
                 // Delete follows the same permission rule as Edit.
                 ButtonDelete.IsEnabled = ButtonEdit.IsEnabled;
                 ButtonCreateDir.IsEnabled = TestServerDataModel.DataModel.CurrentUser.IsPermitted(PermissionType.ManageFolder);

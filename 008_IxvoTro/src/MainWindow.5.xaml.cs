@@ -15,25 +15,12 @@ using System.Threading;
 using System.Management;
 using System.Net.Sockets;
 using CustomWindow;
-using MelviRix.Test.Manager;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Base;
 using MelviRix.Message;
 using MelviRix.Log;
 using MelviRix.Test.Logic;
-using MelviRix.Result;
-using MelviRix.Test.StandardPlugIn;
-using MelviRix.Data;
-using MelviRix.DAQTool;
-using MelviRix.Driver;
-using MelviRix.Driver.System;
-using MelviRix.Driver.TBox;
-using MelviRix.Driver.VI;
-using MelviRix.Driver.TechData;
-using MelviRix.Driver.ESensor;
-using MelviRix.Driver.FSpring;
 using MelviRix.TestServer;
-using MelviRix.Test.Conditions;
 using MelviRix.Platform;
 using MelviRix.Graph.Trend;
 
@@ -534,7 +521,7 @@ namespace IxvoTro {
         /// progress indicator is hidden when the work ends, and an error dialog appears only on
         /// failure.
         /// </summary>
-        void MakeTestReportAsync(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.MsExcel) {
+        void MakeTestReportAsync(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Word) {
             Thread thd = new Thread(delegate() {
                 ErrorCode result = MakeTestReport(runner, tempKind, projectName, reportFilePath, reportTempPath, docKind);
                 Dispatcher.BeginInvoke(new Action(() => {
@@ -560,7 +547,7 @@ namespace IxvoTro {
         /// 10 after loading, 20 after the data, 30 after pre-make, 80 after exec and 100 at the
         /// end. Each maker stage runs only if the one before it returned NoError.
         /// </summary>
-        ErrorCode MakeTestReport(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.MsExcel) {
+        ErrorCode MakeTestReport(ITestRunner runner, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Word) {
             Node projectNode = this.activeNode;
 
             TestSetting testSetting = null;
@@ -630,7 +617,7 @@ namespace IxvoTro {
         }
 
         void MakeOfflineTestReportAsync(ITestRunner runner, TestSetting testSetting,
-            TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.MsExcel) {
+            TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Word) {
             Thread thd = new Thread(delegate() {
                 ErrorCode result = MakeOfflineTestReport(runner, testSetting, tempKind, projectName, reportFilePath, reportTempPath, docKind);
                 Dispatcher.BeginInvoke(new Action(() => {

@@ -13,8 +13,6 @@ using System.Management;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Panel;
-using MelviRix.Audio;
-using MelviRix.Test.Reports;
 using MelviRix.TestServer;
 using MelviRix.Monitor;
 using MelviRix.Data.Core;
@@ -22,18 +20,13 @@ using MelviRix.Data.Provider;
 using MelviRix.Test.Condition;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Script;
-using MelviRix.Test.Server;
-using MelviRix.Crc;
 using MelviRix.FileService;
-using MelviRix.ModbusClient;
 using MelviRix.Test.Navigation;
 using System.Windows.Interop;
 using WinForms = System.Windows.Forms;
 using MelviRix.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MelviRix.UpdateSoftware;
-using MelviRix.AutoUpdate;
 using MelviRix.ReportWrapper;
 using System.Configuration;
 using System.Windows.Media;
@@ -51,7 +44,7 @@ namespace IxvoTro
         /// bar moves through 10, 20, 30, 80 and 100. Each later stage runs only while errorCode is
         /// still OK.
         /// </summary>
-        private MelviRix.Message.ErrorCode MakeOfflineTestReport(ITestRunner runner, TestSetting testSetting, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.Pdf)
+        private MelviRix.Message.ErrorCode MakeOfflineTestReport(ITestRunner runner, TestSetting testSetting, TemplateKind tempKind, string projectName, string reportFilePath, string reportTempPath, DocKind docKind = DocKind.PDF)
         {
             ErrorCode errorCode = ErrorCode.OK;
 
@@ -132,7 +125,7 @@ namespace IxvoTro
         /// progress indicator and to open and close test panels when asked to through the
         /// Dispatcher.
         /// </summary>
-        private void MakeProjectReportAsync(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.Pdf)
+        private void MakeProjectReportAsync(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.PDF)
         {
             Thread t = new Thread(new ThreadStart(delegate()
             {
@@ -177,7 +170,7 @@ namespace IxvoTro
         /// Builds the project part first. It then builds one report per sub node and attaches each
         /// as a file handle to the project maker before the final document is written.
         /// </summary>
-        private MelviRix.Message.ErrorCode MakeProjectReport(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.Pdf)
+        private MelviRix.Message.ErrorCode MakeProjectReport(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.PDF)
         {
             ReportMakerBase reportMaker = null;
             TestSetting projSetting = null;
@@ -319,7 +312,7 @@ namespace IxvoTro
         /// Builds a single project document. Each finished sub test is written as a child of
         /// root["试验"] instead of being a separate attached report.
         /// </summary>
-        private MelviRix.Message.ErrorCode MakeProjectReportAlone(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.Pdf)
+        private MelviRix.Message.ErrorCode MakeProjectReportAlone(TemplateKind tempKind, string reportFilePath, DocKind docKind = DocKind.PDF)
         {
             ReportMakerBase reportMaker = null;
             TestSetting projSetting = null;
@@ -393,7 +386,7 @@ namespace IxvoTro
                                         base.Dispatcher.Invoke(new Action(() =>
                                         {
                                             testPanel = workPanelSelector.OpenPanel(TestServerDataModel.DataModel,
-                                                testSetting, null, WorkPanelMode.Test);
+                                                testSetting, null, WorkPanelMode.Work);
 
                                             if (testPanel != null)
                                             {

@@ -12,38 +12,26 @@ using System.Threading;
 using System.ComponentModel;
 using System.Configuration;
 using Microsoft.Win32;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using MelviRix.TestServer;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Display;
-using MelviRix.Test.Statistics;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Navigation;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Condition;
 using MelviRix.Test.Script;
-using MelviRix.Common;
 using MelviRix.Message;
 using MelviRix.FileService;
-using MelviRix.Settings;
-using MelviRix.ExportService;
-using MelviRix.Report;
-using MelviRix.Support;
-using MelviRix.Upgrade;
 using MelviRix.Data.Core;
 using MelviRix.ZENTATIX.LibAlarm;
 
-using LibTestPanelDefA.Base;
 
-using MelviRix.Monitor.Wpf.Setting;
-using MelviRix.Monitor.Wpf.Packets;
 
 using MelviRix.Log;
-using MelviRix.Crypto;
 
 using CustomWindow;
 using MelviRix.Monitor;
@@ -426,11 +414,11 @@ namespace IxvoTro
                 // and from the server model otherwise.
                 if (IsTestNode((NodeType)activeNode.Type) && IsOfflineNodeSelected())
                 {
-                    workPanelSelector.ShowPanel(OfflineDataModel.DataModel, node, subNodes, WorkPanelMode.NormalMode);
+                    workPanelSelector.ShowPanel(OfflineDataModel.DataModel, node, subNodes, WorkPanelMode.Work);
                 }
                 else
                 {
-                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, subNodes, WorkPanelMode.NormalMode);
+                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, subNodes, WorkPanelMode.Work);
                 }
 
                 if (IsTestNode((NodeType)activeNode.Type))
@@ -451,9 +439,9 @@ namespace IxvoTro
                 if (activeNode.Type == (long)NodeType.SearchFolder) 
                 {
                     CreateSubNode((long)NodeType.SearchFolder, "Search001");
-                    // The Waveform panel is shown a second time in NotCacheMode, replacing the
-                    // cached panel from the call above.
-                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, WorkPanelMode.NotCacheMode);
+                    // The search panel is shown a second time, replacing the panel from the
+                    // call above.
+                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, WorkPanelMode.Work);
 
                 }
 
@@ -494,7 +482,7 @@ namespace IxvoTro
 
         private void OnDropNode(Node srcNode, Node srcParentNode, Node dstNode, Node dstParentNode, ItemDropActions action)
         {
-            if (action == ItemDropActions.Move)
+            if (action == ItemDropActions.ChangeOrder || action == ItemDropActions.ChangeProjectParent)
             {
                 Node src = srcNode;
                 Node dst = dstNode;
@@ -554,11 +542,11 @@ namespace IxvoTro
 
         private void OnPanelEvent(object sender, WorkPanelEventType eventType, object param)
         {
-            if (eventType == WorkPanelEventType.DataModified)
+            if (eventType == WorkPanelEventType.EditSave)
             {
                 navigator.UpdateDataModel(activeNode.Type, activeNode.ID, false);
             }
-            else if (eventType == WorkPanelEventType.DataCreated)
+            else if (eventType == WorkPanelEventType.CreateSave)
             {
                 // The type and ID are captured before the reload, because the node can be
                 // refreshed from the parent folder after LoadNewestData.
@@ -605,7 +593,7 @@ namespace IxvoTro
                     TabTest.IsSelected = true;
                 }
             }
-            else if (eventType == WorkPanelEventType.ListSelectionChanged)
+            else if (eventType == WorkPanelEventType.SelectNode)
             {
                 // A single Node clears the multi-selection. A list makes its first element the
                 // active node and keeps the whole list as selectedNodes. An empty list only clears
@@ -638,7 +626,7 @@ namespace IxvoTro
 
                 UpdateToolBar();
             }
-            else if (eventType == WorkPanelEventType.Traverse)
+            else if (eventType == WorkPanelEventType.TraversalNode)
             {
                 if (param != null)
                 {

@@ -1,7 +1,4 @@
 using CustomWindow;
-using LibFileService;
-using LibLog;
-using LibMessage;
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Message;
@@ -12,8 +9,6 @@ using MelviRix.Test.Navigation;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
-using Report;
-using ReportWrapper;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -853,9 +848,9 @@ namespace IxvoTro
             // falls back to Excel.
             string extension = Path.GetExtension(fileName).ToUpper();
 
-            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.EXCEL);
+            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.Word);
             if (result)
-                MakeProjectReportAsync(TemplateKind.Public, fileName, kind);
+                MakeProjectReportAsync(TemplateKind.Report, fileName, kind);
         }
 
         /// <summary>
@@ -872,9 +867,9 @@ namespace IxvoTro
             // Same as OnMakeProjectReport but with the private template.
             string extension = Path.GetExtension(fileName).ToUpper();
 
-            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.EXCEL);
+            DocKind kind = (extension == ".PDF" ? DocKind.PDF : DocKind.Word);
             if (result)
-                MakeProjectReportAsync(TemplateKind.Private, fileName, kind);
+                MakeProjectReportAsync(TemplateKind.Record, fileName, kind);
         }
     }
 }
