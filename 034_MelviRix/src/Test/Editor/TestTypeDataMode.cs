@@ -62,7 +62,7 @@ namespace MelviRix.Test.Editor
         public ObservableCollection<TestMetricItem> MetricItems { get; set; }
 
         public TestSetting Test { get; set; }
-        public MathSetting Math { get; set; }
+        public MelviRix.Math.MathSetting Math { get; set; }
         public DeviceSetting OsciDevice { get; set; }
         #endregion
 
@@ -94,7 +94,7 @@ namespace MelviRix.Test.Editor
                 this.Test.Groups[i].Name = "Group0" + Convert.ToString(i + 1);
             }
 
-            this.Math = new MathSetting();
+            this.Math = new MelviRix.Math.MathSetting();
         }
 
         public TestTypeData ConvertToData()
@@ -570,7 +570,7 @@ namespace MelviRix.Test.Editor
                 else
                 {
                     //如果没有配置通道编号，则可能是旧版本的设定文件，根据通道注释choose设备通道。
-                    devCh = dev.Channels.Where(c => c.Channel.tagComment == chSetting.chNo).FirstOrDefault();
+                    devCh = dev.Channels.Where(c => c.Channel.tagComment == chSetting.chName).FirstOrDefault();
                 }
             }
         }

@@ -26,8 +26,8 @@ namespace MelviRix.Test.Editor
 
         private List<TagInfo> measTags;
         private MathCalculation calculator;
-        private MathSetting mathSetting;
-        private MathSetting originMathSetting;
+        private MelviRix.Math.MathSetting mathSetting;
+        private MelviRix.Math.MathSetting originMathSetting;
         private string originMathSettingStr = "";
         /// <summary>
         /// Decimal place choices 0 to 6 for the combo box; the value is stored in DecimalPoint.
@@ -91,7 +91,7 @@ namespace MelviRix.Test.Editor
         /// Rebuilds the rows from the setting's tags in order; each row is built from that tag
         /// object.
         /// </summary>
-        public void Setup(MathCalculation calculator,List<TagInfo> measTags,MathSetting mathSetting)
+        public void Setup(MathCalculation calculator,List<TagInfo> measTags,MelviRix.Math.MathSetting mathSetting)
         {
             this.calculator = calculator;
             this.measTags = measTags;
