@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace MelviRix.Test.Logic
 {
     /// <summary>Reads back the lists and images that the settings keep in their ExtSetting blob.</summary>
-    public static class SerializerHelper
+    public static partial class SerializerHelper
     {
         /// <summary>
         /// A list written with TypeNameHandling.All (the check formulas keep their class); an empty

@@ -1,9 +1,5 @@
 using MelviRix.Data.Core;
-using MelviRix.EB.Core;
-using MelviRix.EB.Core.Filters;
-using MelviRix.EB.Core.Domain;
 using System.Xml.Serialization;
-using MelviRix.Format;
 
 namespace MelviRix.Test.Logic
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.IO;
 using System;
 
-using LibWpfMonitorControls;
 
 using MelviRix.Test.Base;
 using System.Collections.ObjectModel;

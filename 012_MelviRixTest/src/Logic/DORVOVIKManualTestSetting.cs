@@ -5,7 +5,6 @@ using System.Linq;
 using System.IO;
 using System;
 
-using LibWpfMonitorControls;
 
 using MelviRix.Test.Base;
 using System.ComponentModel;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MelviRix.App.General;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic.CustomFormula;
 using System;

@@ -1,4 +1,3 @@
-using LibWpfMonitorControls;
 
 namespace MelviRix.Test.Logic
 {
