@@ -213,11 +213,11 @@ namespace MelviRix.Test.Panel
                 }
                 else
                 {
-                    chInfo.min = Max - Math.Pow(10, -DecimalPoint);
+                    chInfo.min = Max - System.Math.Pow(10, -DecimalPoint);
                 }
                 if (chInfo.min >= Max)
                 {
-                    Max = Min + Math.Pow(10, -DecimalPoint);
+                    Max = Min + System.Math.Pow(10, -DecimalPoint);
                     Changed("MaxDisp");
                 }
             }
@@ -241,11 +241,11 @@ namespace MelviRix.Test.Panel
                 }
                 else
                 {
-                    chInfo.max = Min + Math.Pow(10, -DecimalPoint);
+                    chInfo.max = Min + System.Math.Pow(10, -DecimalPoint);
                 }
                 if (chInfo.max <= Min)
                 {
-                    Min = Max - Math.Pow(10, -DecimalPoint);
+                    Min = Max - System.Math.Pow(10, -DecimalPoint);
                     Changed("MinDisp");
                 }
             }

@@ -12,11 +12,8 @@ using CustomWindow;
 using MelviRix;
 using MelviRix.Log;
 using MelviRix.Message;
-using MelviRix.Concurrent;
 using MelviRix.TestServer;
 using MelviRix.Test.Condition;
-using MelviRix.Mail;
-using MelviRix.Init;
 
 namespace MelviRix.Test.Panel
 {

@@ -1,12 +1,9 @@
 using CustomWindow;
 using MelviRix.Data.Core;
-using MelviRix.Data.File;
-using MelviRix.Data.Wvf;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Panel.Monitor;
 using MelviRix.WPF.Controls;
 using System;
 using System.Windows;

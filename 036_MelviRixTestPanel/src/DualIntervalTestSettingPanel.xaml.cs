@@ -109,9 +109,9 @@ namespace MelviRix.Test.Panel
             int index = 0;
             for (int i = 0; i < intervalList.Count; i++)
             {
-                if (Math.Abs(intervalList[i] - setting.Setting.Interval) < minDiff)
+                if (System.Math.Abs(intervalList[i] - setting.Setting.Interval) < minDiff)
                 {
-                    minDiff = Math.Abs(intervalList[i] - setting.Setting.Interval);
+                    minDiff = System.Math.Abs(intervalList[i] - setting.Setting.Interval);
                     index = i;
                 }
             }
@@ -121,9 +121,9 @@ namespace MelviRix.Test.Panel
             index = 0;
             for (int i = 0; i < intervalList.Count; i++)
             {
-                if (Math.Abs(intervalList[i] - setting.DualInterval) < minDiff)
+                if (System.Math.Abs(intervalList[i] - setting.DualInterval) < minDiff)
                 {
-                    minDiff = Math.Abs(intervalList[i] - setting.DualInterval);
+                    minDiff = System.Math.Abs(intervalList[i] - setting.DualInterval);
                     index = i;
                 }
             }

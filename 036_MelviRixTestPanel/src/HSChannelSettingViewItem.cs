@@ -346,7 +346,7 @@ namespace MelviRix.Test.Panel
         /// the channel count is small enough. For example, a 1000000 maximum with 4 channels stops
         /// at 500kS/s, because 1MS/s needs 2 channels or fewer.
         /// </summary>
-        private void InitializeComboBoxItems(int maxSampleRate, int chNum, DeviceHelper.DeviceType devType = DeviceHelper.DeviceType.Unknown)
+        private void InitializeComboBoxItems(int maxSampleRate, int chNum, DeviceHelper.DeviceType devType = DeviceHelper.DeviceType.None)
         {
             #region SampleRate
 

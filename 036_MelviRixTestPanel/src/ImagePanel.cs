@@ -1,7 +1,3 @@
-using MelviRix.LibOsciController.Utility;
-using MelviRix.Test.Logic.Model;
-using MelviRix.Test.Logic.Model.ID;
-using MelviRix.Test.Script.Utility;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

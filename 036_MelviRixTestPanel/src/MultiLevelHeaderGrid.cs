@@ -1,5 +1,6 @@
 using MelviRix.Test.Logic.Model.Monitor;
 using MelviRix.Test.Panel.Common;
+using MelviRix.Controls;
 using System.Windows.Forms;
 
 namespace MelviRix.Test.Panel

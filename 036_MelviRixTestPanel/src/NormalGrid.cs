@@ -1,4 +1,5 @@
 using MelviRix.Test.Panel.Common;
+using MelviRix.Controls;
 using System.Windows.Forms;
 
 namespace MelviRix.Test.Panel

@@ -8,8 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using MelviRix.WPF.Trigger;
-using MelviRix.Base.DataModel;
 
 namespace MelviRix.Test.Panel
 {

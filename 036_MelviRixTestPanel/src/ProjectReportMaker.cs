@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using MelviRix.Test.Base;
-using MelviRix.Test.Base.Device;
 using System;
 using System.Collections.Generic;
 using System.IO;

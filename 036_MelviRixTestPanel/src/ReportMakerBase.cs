@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using MelviRix.AppParam;
 using MelviRix.Data;
 using MelviRix.ReportWrapper;
 using MelviRix.Test.Base;

@@ -1,7 +1,6 @@
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Panel.Monitor;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

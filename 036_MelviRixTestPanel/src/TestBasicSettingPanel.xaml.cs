@@ -1,4 +1,3 @@
-using Panel;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
 using System;
@@ -173,9 +172,9 @@ namespace MelviRix.Test.Panel
             int index = 0;
             for (int i = 0; i < intervalList.Count; i++)
             {
-                if (Math.Abs(intervalList[i] - setting.Interval) < minAbs)
+                if (System.Math.Abs(intervalList[i] - setting.Interval) < minAbs)
                 {
-                    minAbs = Math.Abs(intervalList[i] - setting.Interval);
+                    minAbs = System.Math.Abs(intervalList[i] - setting.Interval);
                     index = i;
                 }
             }

@@ -1,12 +1,10 @@
 using Newtonsoft.Json.Linq;
-using MelviRix.AppParam;
 using MelviRix.Controls;
 using MelviRix.Data;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.ReportWrapper;
 using MelviRix.Test.Base;
-using MelviRix.Test.Base.Device;
 using System;
 using System.IO;
 using System.Windows;

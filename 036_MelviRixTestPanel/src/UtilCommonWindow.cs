@@ -1,12 +1,8 @@
-using MelviRix.Common;
 using MelviRix.Data.Core;
 using MelviRix.Message;
-using MelviRix.Server;
-using MelviRix.Test.Server;
 using MelviRix.Test.Base;
 using MelviRix.Test.Condition;
 using MelviRix.Test.Logic;
-using MelviRix.Test.OsciCtrl;
 using System.Collections.Generic;
 using System.Windows;
 

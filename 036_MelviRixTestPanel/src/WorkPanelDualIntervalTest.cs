@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 
 using MelviRix;
-using MelviRix.RegMgrPanel;
 
 using MelviRix.Message;
 

@@ -3,7 +3,6 @@ using MelviRix.Message;
 using MelviRix.Osci;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Scripts;
 using MelviRix.TestServer;
 using Newtonsoft.Json.Linq;
 using System;

@@ -79,9 +79,9 @@ namespace MelviRix.Test.Panel
                 // Picks the nearest available interval, so a stored value that is no longer
                 // offered still selects something. With mode 0, a stored 0.001 s is closest to 0.1
                 // s and selects index 0. The first minimum wins on ties.
-                if (Math.Abs(this.intervalList[i] - setting.Interval) < minDif)
+                if (System.Math.Abs(this.intervalList[i] - setting.Interval) < minDif)
                 {
-                    minDif = Math.Abs(this.intervalList[i] - setting.Interval);
+                    minDif = System.Math.Abs(this.intervalList[i] - setting.Interval);
                     minIndex = i;
                 }
             }

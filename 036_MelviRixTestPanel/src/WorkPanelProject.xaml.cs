@@ -1,8 +1,4 @@
-using LibOsciComm;
-using LibOsciController;
-using MelviRix.ReportOut;
 using MelviRix.Test.Base;
-using MelviRix.Test.DataProvider;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Script;
 using System;
@@ -16,13 +12,9 @@ using System.ComponentModel;
 using MelviRix.Message;
 using MelviRix.TestServer;
 using Newtonsoft.Json;
-using MelviRix.Communication;
 using System.IO;
-using MelviRix.Test.TestParts.ControlPower.Transform;
-using MelviRix.Test.Algorithm;
 using Newtonsoft.Json.Linq;
 using System.Collections.ObjectModel;
-using MelviRix.Test.ArchiveReport;
 using System.Resources;
 using System.Windows.Markup;
 

@@ -10,7 +10,6 @@ using MelviRix.Data.Core;
 using MelviRix.Monitor;
 using MelviRix.Message;
 using MelviRix.Test.Base;
-using MelviRix.WPF.Controls.Base;
 using MelviRix.WPF.Controls.Monitor;
 
 using WinForm = System.Windows.Forms;

@@ -3,22 +3,10 @@ using System.Collections.Generic;
 using MelviRix.Data;
 using System.ServiceModel;
 using System.Net.Mail;
-using MelviRix.Controller;
-using MelviRix.Comm;
-using MelviRix.Test.Message;
-using MelviRix.Setting;
-using MelviRix.Gui;
-using MelviRix.DataFile;
 using MelviRix.Test.Script;
 using MelviRix.Test.Logic;
 using System.Windows;
 using static MelviRix.Test.Logic.StatisticProjectSetting;
-using static MelviRix.Test.Logic.StatisticLogic;
-using static MelviRix.Test.Logic.ScriptAnalysisLogic;
-using MelviRix.Gui.Graph;
-using MelviRix.Test.Server;
-using MelviRix.Logic;
-using MelviRix.Condition;
 
 namespace MelviRix.Test.Panel
 {

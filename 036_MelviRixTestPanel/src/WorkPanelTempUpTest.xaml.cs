@@ -607,9 +607,9 @@ namespace MelviRix.Test.Panel
             int selectedIndex = 0;
             for (int i = 0; i < intervalList.Count; i++)
             {
-                if (Math.Abs(intervalList[i] - tempUpTestSetting.Setting.Interval) < minDiff)
+                if (System.Math.Abs(intervalList[i] - tempUpTestSetting.Setting.Interval) < minDiff)
                 {
-                    minDiff = Math.Abs(intervalList[i] - tempUpTestSetting.Setting.Interval);
+                    minDiff = System.Math.Abs(intervalList[i] - tempUpTestSetting.Setting.Interval);
                     selectedIndex = i;
                 }
             }

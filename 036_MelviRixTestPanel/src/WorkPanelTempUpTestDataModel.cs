@@ -4,12 +4,10 @@ using MelviRix.TestServer;
 using MelviRix.Message;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
-using MelviRix.Data.File;
 using MelviRix.Math;
 using MelviRix.Monitor;
 using System.Collections.Generic;
 using System.IO;
-using LogRecode = MelviRix.Data.File.LogRecode;
 using System.Windows;
 
 namespace MelviRix.Test.Panel

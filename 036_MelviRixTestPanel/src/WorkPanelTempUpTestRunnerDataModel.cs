@@ -4,14 +4,12 @@ using MelviRix.TestServer;
 using MelviRix.Message;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
-using MelviRix.Data.File;
 using MelviRix.Math;
 using MelviRix.Monitor;
 using System;
 using System.Resources;
 using System.IO;
 using System.Reflection;
-using LogRecode = MelviRix.Data.File.LogRecode;
 using System.Windows;
 using Newtonsoft.Json.Linq;
 

@@ -2,7 +2,6 @@ using CustomWindow;
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Data.CSVFile;
-using MelviRix.Data.DataFile;
 using MelviRix.Data.Provider;
 using MelviRix.FileService;
 using MelviRix.Log;
@@ -1028,9 +1027,9 @@ namespace MelviRix.Test.Panel
             //統計処理の実行元はUI
             BackgroundWorker worker = new BackgroundWorker();
             IBusyIndicator indicator = null;
-            // A progress indicator is shown only above 50000 samples. Math.Abs is used so the size
+            // A progress indicator is shown only above 50000 samples. System.Math.Abs is used so the size
             // check works when the cursors are reversed; they are swapped later inside the worker.
-            if (Math.Abs(cursorB - cursorA + 1) > Convert.ToInt64(50000))
+            if (System.Math.Abs(cursorB - cursorA + 1) > Convert.ToInt64(50000))
             {
                 indicator = Application.Current.MainWindow as IBusyIndicator;
                 worker.WorkerReportsProgress = true;
@@ -1877,7 +1876,7 @@ namespace MelviRix.Test.Panel
             //使用中な置場
             int groupIndex = 0;
             int logicalChNo = 0;
-            for (int i = 0; i < Math.Min(Setting.Groups.Count, displaySetting.groups.Length); i++)
+            for (int i = 0; i < System.Math.Min(Setting.Groups.Count, displaySetting.groups.Length); i++)
             {
                 if (Setting.Groups[i] != null &&
                     Setting.Groups[i].Channels != null &&

@@ -20,7 +20,6 @@ using Newtonsoft.Json.Linq;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Data.Core;
-using MelviRix.Report.Core;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Script;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Configuration;
-using LibWVFDataFile.Base;
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Math;

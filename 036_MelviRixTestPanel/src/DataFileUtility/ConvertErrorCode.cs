@@ -1,8 +1,6 @@
-using LibWVFDataFile;
 //下3个是为写Text添用
 using System.IO.MemoryMappedFiles;
 using MelviRix.Data.Core;
-using MelviRix.Data.Util;
 using MelviRix.Osci;
 using MelviRix.Message;
 

@@ -235,7 +235,7 @@ namespace DataFileUtility
                                                     // it fills. With rate 2.5, sample 0 fills up to
                                                     // round(1.5)=2, sample 1 up to round(4)=4, so each
                                                     // input sample is repeated two or three times.
-                                                    long newPoint = (long)Math.Round((inIndex + 1) * rateOfBlockSize[iChannel] - 1);
+                                                    long newPoint = (long)System.Math.Round((inIndex + 1) * rateOfBlockSize[iChannel] - 1);
 
                                                     // The maxBlockSize bound stops rounding from writing
                                                     // past the common length; oldPoint carries over

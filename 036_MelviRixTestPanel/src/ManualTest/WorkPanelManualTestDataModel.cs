@@ -4,20 +4,14 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Controls;
 using MelviRix.Test.Base;
-using MelviRix.MeasureDevice.CO;
-using MelviRix.Test.Calculator;
 
 using MelviRix.Test.Logic;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
 using MelviRix.Message;
 
-using MelviRix.LogicTest.Model;
-using MelviRix.MeasureDevice;
-using MelviRix.TestReport;
 using MelviRix.ReportWrapper;
 using System.Configuration;
-using MelviRix.VirtualData;
 
 namespace MelviRix.Test.Panel.ManualTest
 {

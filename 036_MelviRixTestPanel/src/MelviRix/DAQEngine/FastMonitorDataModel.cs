@@ -1082,7 +1082,7 @@ public class FastMonitorDataModel : IMonitorDataModel
         {
             // Decimation factor from memory rate to file rate, e.g. a 10 µs memory interval and a
             // 100 µs file interval give 10, keeping every tenth sample.
-            rate = (int)Math.Round(this.fileDataProvider.Interval / this.memDataProvider.Interval);
+            rate = (int)System.Math.Round(this.fileDataProvider.Interval / this.memDataProvider.Interval);
             needAppend = true;
         }
         if (needAppend)

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using MelviRix.Message;
 using MelviRix.Data.Core;
-using MelviRix.Data.Util;
 using MelviRix.Osci;
 
 namespace MelviRix.Monitor

@@ -55,7 +55,7 @@ namespace MelviRix.Test.Script
         }
 
 
-        public void ExecuteScript(ref bool finished, ref List<int> metricIndexes, ref Message.Message message, object param = null)
+        public void ExecuteScript(ref bool finished, ref List<int> metricIndexes, ref Message message, object param = null)
         {
             try
             {
