@@ -74,7 +74,7 @@ namespace MelviRix.Test.Panel
 
             // RelationType lives only on this view item and is not written to OsciChSetting. The
             // panel converts it to the I/U index lists itself.
-            this.RelationType = (int)ChannelRelationType.Unused;
+            this.RelationType = (int)ChannelRelationType.None;
         }
 
         protected void OnPropertyChanged(string name)
@@ -279,7 +279,7 @@ namespace MelviRix.Test.Panel
                 }
                 else if (devType.EndsWith("PICO2000"))
                 {
-                    this.InitializeComboBoxItems(5000000, device.Channels.Count, DeviceHelper.DeviceType.Pico);
+                    this.InitializeComboBoxItems(5000000, device.Channels.Count, DeviceHelper.DeviceType.PICO2000);
                 }
                 else
                 {
@@ -372,18 +372,18 @@ namespace MelviRix.Test.Panel
             {
                 // Pico devices skip the channel-count limit for 1MS/s and above. The 2MS/s and
                 // 5MS/s options are offered only for Pico devices.
-                if (chNum <= 2 || devType == DeviceHelper.DeviceType.Pico)
+                if (chNum <= 2 || devType == DeviceHelper.DeviceType.PICO2000)
                 {
                     this.SampleRateItems.Add(new StringValuePair(1000000, "1MS/s"));
                 }
             }
 
-            if (maxSampleRate >= 2000000 && devType == DeviceHelper.DeviceType.Pico)
+            if (maxSampleRate >= 2000000 && devType == DeviceHelper.DeviceType.PICO2000)
             {
                 this.SampleRateItems.Add(new StringValuePair(2000000, "2MS/s"));
             }
 
-            if (maxSampleRate >= 5000000 && devType == DeviceHelper.DeviceType.Pico)
+            if (maxSampleRate >= 5000000 && devType == DeviceHelper.DeviceType.PICO2000)
             {
                 this.SampleRateItems.Add(new StringValuePair(5000000, "5MS/s"));
             }
@@ -497,7 +497,7 @@ namespace MelviRix.Test.Panel
             ChannelRelationViewItems = new ObservableCollection<StringValuePair>()
             {
                 #region 可開啟範圍 I1 ~ I12, U1 ~ U12
-                new StringValuePair((int)ChannelRelationType.Unused, "不使用"),
+                new StringValuePair((int)ChannelRelationType.None, "不使用"),
                 new StringValuePair((int)ChannelRelationType.I1, "I1"),
                 new StringValuePair((int)ChannelRelationType.I2, "I2"),
                 new StringValuePair((int)ChannelRelationType.I3, "I3"),

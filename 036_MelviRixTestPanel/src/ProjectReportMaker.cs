@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using MelviRix.Test.Base;
+using MelviRix.Test.Logic;
 using System;
 using System.Collections.Generic;
 using System.IO;

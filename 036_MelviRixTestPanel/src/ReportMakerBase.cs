@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using MelviRix.Data;
+using MelviRix.Test.Logic;
 using MelviRix.ReportWrapper;
 using MelviRix.Test.Base;
 using System;

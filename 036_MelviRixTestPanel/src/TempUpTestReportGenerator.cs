@@ -297,7 +297,7 @@ namespace MelviRix.Test.Panel
         {
             // Rebuilds the statistics for the same cursor range, flattening every group's channels
             // into one list in group order.
-            var dsta = new DataStatistics(testSetting, provider, cursorA, cursorB);
+            var dsta = new TempUpDataStatistics(testSetting, provider, cursorA, cursorB);
             var res = dsta.GenerateStatisticResult();
 
             //---------------------------------

@@ -63,7 +63,7 @@ namespace MelviRix.Test.Panel
         /// </summary>
         private void Setup(long cursorA = -1L, long cursorB = -1L)
         {
-            var dsta = new DataStatistics(TestSetting, Provider, cursorA, cursorB);
+            var dsta = new TempUpDataStatistics(TestSetting, Provider, cursorA, cursorB);
             var res = dsta.GenerateStatisticResult();
 
             channels = new List<TempUpTestStatisticValue>();

@@ -53,7 +53,7 @@ namespace MelviRix.Test.Panel
             {
                 // groupPanels[tabNo] is read but not used; tabNo must still be a valid index or
                 // this line throws.
-                ChannelItemTempPanel chPanel = groupPanels[tabNo];
+                IChannelSettingPanel chPanel = groupPanels[tabNo];
                 name = Resource.IDS_TestPoint + (chIndex + 1).ToString();
             }
             return name;

@@ -56,6 +56,7 @@ namespace MelviRix.Test.Panel
         OpenNode = 4,
         SelectNode = 5,
         TraversalNode = 6,
+        UpdateData = 7,
         /// <summary>
         /// Values from 100 up are for user-defined events, apart from the built-in ones below.
         /// </summary>

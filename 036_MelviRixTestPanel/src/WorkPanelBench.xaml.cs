@@ -144,7 +144,7 @@ namespace MelviRix.Test.Panel
             this.channelListView.Clear();
             foreach (DeviceChannelSetting dcs in selectedDeviceSetting.Channels)
             {
-                this.channelListView.Add(new ChannelListViewItem(dcs));
+                this.channelListView.Add(new ChannelListViewItem(dcs, false));
             }
 
         }     
@@ -158,7 +158,7 @@ namespace MelviRix.Test.Panel
         {
             if (this.panelEvent != null)
             {
-                this.panelEvent(this, WorkPanelEventType.Close);
+                this.panelEvent(this, WorkPanelEventType.Close, null);
             }
         }
 
@@ -197,7 +197,7 @@ namespace MelviRix.Test.Panel
             {
                 if (this.panelEvent != null)
                 {
-                    this.panelEvent(this, this.dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.Create : WorkPanelEventType.Update,
+                    this.panelEvent(this, this.dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave,
                         this.dataModel.Node);
                 }
             }

@@ -214,7 +214,7 @@ namespace MelviRix.Test.Panel
                     string name;
                     string ipAddr = null;
                     int portNo = 0, systemNo = 0;
-                    DeviceHelper.ParseDAQWORXAddress(this.deviceSetting.Address, ref commType, ref ipAddr, ref portNo, ref systemNo);
+                    DeviceHelper.ParseDAQWORXAddress(this.deviceSetting.Address, out commType, out ipAddr, out portNo, out systemNo);
                     name = DeviceHelper.GetDeviceTypeName(devType);
                     SetDeviceTypeComboBoxBy(name);
                     this.tbAddress.Text = ipAddr;
@@ -239,7 +239,7 @@ namespace MelviRix.Test.Panel
                     string ipAddr = null;
                     int addr = 0, interval = 0, timeout = 0, port = 0;
                     DeviceHelper.ParseModbusAddress(
-                        this.deviceSetting.Address, ref commType, ref ipAddr, ref port, ref devTypeName, ref addr, ref interval, ref timeout, ref options_01, ref options_02, ref options_03);
+                        this.deviceSetting.Address, out commType, out ipAddr, out port, out devTypeName, out addr, out interval, out timeout, out options_01, out options_02, out options_03);
 
                     SetDeviceTypeComboBoxBy(devTypeName);
                     this.tbAddress.Text = ipAddr;
@@ -253,7 +253,7 @@ namespace MelviRix.Test.Panel
                 {
                     string ipAddr = null;
                     int portNo = 0;
-                    DeviceHelper.ParseCustomAddress(this.deviceSetting.Address, ref commType, ref ipAddr, ref portNo, ref devTypeName);
+                    DeviceHelper.ParseCustomAddress(this.deviceSetting.Address, out commType, out ipAddr, out portNo, out devTypeName);
                     SetDeviceTypeComboBoxBy(devTypeName);
                     this.tbAddress.Text = ipAddr;
                     this.tbPortNo.Text = portNo.ToString();
@@ -285,7 +285,7 @@ namespace MelviRix.Test.Panel
                     string options_01 = null, options_02 = null, options_03 = null;
                     int addr = 0, interval = 0, timeout = 0;
                     DeviceHelper.ParseModbusAddress(
-                        this.deviceSetting.Address, ref commType, ref commTypeSerial, ref code, ref baudrate, ref parity, ref stopPos, ref devTypeName, ref addr, ref interval, ref timeout, ref options_01, ref options_02, ref options_03);
+                        this.deviceSetting.Address, out commType, out commTypeSerial, out code, out baudrate, out parity, out stopPos, out devTypeName, out addr, out interval, out timeout, out options_01, out options_02, out options_03);
                     SetDeviceTypeComboBoxBy(devTypeName);
                     this.tbModbusAddr.Text = addr.ToString();
                     this.cbModbusInterval.SelectedValue = interval;
@@ -296,7 +296,7 @@ namespace MelviRix.Test.Panel
                 // Custom devices
                 else if (DeviceHelper.IsCustomDevice(devType))
                 {
-                    DeviceHelper.ParseCustomAddress(this.deviceSetting.Address, ref commType, ref commTypeSerial, ref code, ref baudrate, ref parity, ref stopPos, ref devTypeName);
+                    DeviceHelper.ParseCustomAddress(this.deviceSetting.Address, out commType, out commTypeSerial, out code, out baudrate, out parity, out stopPos, out devTypeName);
                     SetDeviceTypeComboBoxBy(devTypeName);
                 }
                 else
@@ -323,7 +323,7 @@ namespace MelviRix.Test.Panel
                 {
                     string ipAddr = null;
                     int gpibAddress = 0;
-                    DeviceHelper.ParseCustomAddress(this.deviceSetting.Address, ref commType, ref ipAddr, ref gpibAddress, ref devTypeName);
+                    DeviceHelper.ParseCustomAddress(this.deviceSetting.Address, out commType, out ipAddr, out gpibAddress, out devTypeName);
                     SetDeviceTypeComboBoxBy(devTypeName);
                     this.cbGPIBAddress.SelectedValue = gpibAddress;
                 }
@@ -571,7 +571,7 @@ namespace MelviRix.Test.Panel
                     {
                         string ipAddr = null;
                         int portNo = 0, systemNo = 0;
-                        DeviceHelper.ParseDAQWORXAddress(address, ref commType, ref ipAddr, ref portNo, ref systemNo);
+                        DeviceHelper.ParseDAQWORXAddress(address, out commType, out ipAddr, out portNo, out systemNo);
 
                         string name = DeviceHelper.GetDeviceTypeName(devType);
                         SetDeviceTypeComboBoxBy(name);
@@ -588,7 +588,7 @@ namespace MelviRix.Test.Panel
                         string name = null, options_01 = null, options_02 = null, options_03 = null;
                         int addr = 0, interval = 0, timeout = 0, port = 0;
                         DeviceHelper.ParseModbusAddress(
-                            address, ref commType, ref ipAddr, ref port, ref name, ref addr, ref interval, ref timeout, ref options_01, ref options_02, ref options_03);
+                            address, out commType, out ipAddr, out port, out name, out addr, out interval, out timeout, out options_01, out options_02, out options_03);
 
                         SetDeviceTypeComboBoxBy(name);
                         this.tbAddress.Text = ipAddr;
@@ -604,7 +604,7 @@ namespace MelviRix.Test.Panel
                         string customName = null;
                         string ipAddr = null;
                         int portNo = 0;
-                        DeviceHelper.ParseCustomAddress(address, ref commType, ref ipAddr, ref portNo, ref customName);
+                        DeviceHelper.ParseCustomAddress(address, out commType, out ipAddr, out portNo, out customName);
                         SetDeviceTypeComboBoxBy(customName);
                         this.tbAddress.Text = ipAddr;
                         this.tbPortNo.Text = portNo.ToString();
@@ -638,7 +638,7 @@ namespace MelviRix.Test.Panel
                         string name = null, options_01 = null, options_02 = null, options_03 = null;
                         int addr = 0, interval = 0, timeout = 0;
                         DeviceHelper.ParseModbusAddress(
-                            address, ref commType, ref commTypeSerial, ref code, ref baudrate, ref parity, ref stopPos, ref name, ref addr, ref interval, ref timeout, ref options_01, ref options_02, ref options_03);
+                            address, out commType, out commTypeSerial, out code, out baudrate, out parity, out stopPos, out name, out addr, out interval, out timeout, out options_01, out options_02, out options_03);
 
                         SetDeviceTypeComboBoxBy(name);
                         this.tbModbusAddr.Text = addr.ToString();
@@ -651,7 +651,7 @@ namespace MelviRix.Test.Panel
                     else if (DeviceHelper.IsCustomDevice(devType))
                     {
                         string customName = null;
-                        DeviceHelper.ParseCustomAddress(address, ref commType, ref commTypeSerial, ref code, ref baudrate, ref parity, ref stopPos, ref customName);
+                        DeviceHelper.ParseCustomAddress(address, out commType, out commTypeSerial, out code, out baudrate, out parity, out stopPos, out customName);
                         SetDeviceTypeComboBoxBy(customName);
                     }
                     else
@@ -679,7 +679,7 @@ namespace MelviRix.Test.Panel
                     {
                         string ipAddr = null;
                         int gpibAddress = 0;
-                        DeviceHelper.ParseCustomAddress(address, ref commType, ref ipAddr, ref gpibAddress, ref devTypeName);
+                        DeviceHelper.ParseCustomAddress(address, out commType, out ipAddr, out gpibAddress, out devTypeName);
                         SetDeviceTypeComboBoxBy(devTypeName);
                         this.cbGPIBAddress.SelectedValue = gpibAddress;
                     }
@@ -755,7 +755,7 @@ namespace MelviRix.Test.Panel
         {
             // New settings start as an Ethernet Modbus entry. The address is built by
             // MakeModbusAddress from the literals given, and the user then edits it.
-            var deviceType = Convert.ToInt32(DeviceHelper.DeviceType.Ethernet);
+            var deviceType = Convert.ToInt32(DeviceHelper.DeviceType.Modbus);
             var address = DeviceHelper.MakeModbusAddress(
                 "Ethernet", "192.168.1.100", 34434,
                 "YOKOGAWA-GM10", 1, 1000, 10000, "", "", "");
@@ -858,7 +858,7 @@ namespace MelviRix.Test.Panel
                         this.lbPortNo.Content = Resource.IDS_PortNo;
                     }
                 }
-                else if (devType == (int)DeviceHelper.DeviceType.USB)
+                else if (devType == (int)DeviceHelper.DeviceType.PICO2000)
                 {
                     this.cbCommunicationType.SelectedValue = "USB";
                     // The USB parameter text must be in tbAddress before line 804, because
@@ -1120,7 +1120,7 @@ namespace MelviRix.Test.Panel
                     {
                         if (this.panelEvent != null)
                         {
-                            this.panelEvent(this, (this.dataModel.PanelMode == WorkPanelMode.Create) ? WorkPanelEventType.New : WorkPanelEventType.Edit, this.dataModel.Node);
+                            this.panelEvent(this, (this.dataModel.PanelMode == WorkPanelMode.Create) ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, this.dataModel.Node);
                         }
                     }
                     else

@@ -417,7 +417,7 @@ namespace MelviRix.Test.Panel
                 {
                     string address = null; int portno = 0; int systemno = 0;
                     DeviceHelper.ParseDAQWORXAddress(this.dataModel.DevSetting.Address,
-                        ref communication, ref address, ref portno, ref systemno);
+                        out communication, out address, out portno, out systemno);
 
                     string typename = DeviceHelper.GetDeviceTypeName(deviceType);
                     this.SetDeviceTypeComboBoxBy(typename);
@@ -442,8 +442,8 @@ namespace MelviRix.Test.Panel
                     string address = null; string typename = null; string option01 = null; string option02 = null; string option03 = null;
                     int port = 0; int xxpos = 0; int interval = 0; int timeout = 0;
                     DeviceHelper.ParseModbusAddress(this.dataModel.DevSetting.Address,
-                         ref communication, ref address, ref port, ref typename, ref xxpos, ref interval, ref timeout,
-                         ref option01, ref option02, ref option03);
+                         out communication, out address, out port, out typename, out xxpos, out interval, out timeout,
+                         out option01, out option02, out option03);
 
                     // For Modbus and custom devices the type name comes from the stored address,
                     // not from the numeric DeviceType.
@@ -461,7 +461,7 @@ namespace MelviRix.Test.Panel
                 {
                     // 兼容网络自定义
                     string address = null; int port = 0; string typename = null;
-                    DeviceHelper.ParseCustomAddress(this.dataModel.DevSetting.Address, ref communication, ref address, ref port, ref typename);
+                    DeviceHelper.ParseCustomAddress(this.dataModel.DevSetting.Address, out communication, out address, out port, out typename);
 
                     this.SetDeviceTypeComboBoxBy(typename);
 
@@ -495,8 +495,8 @@ namespace MelviRix.Test.Panel
                     string option01 = null; string option02 = null; string option03 = null;
                     int xxpos = 0; int interval = 0; int timeout = 0;
                     DeviceHelper.ParseModbusAddress(this.dataModel.DevSetting.Address,
-                         ref communication, ref address, ref com, ref band, ref parity, ref len, ref typename,
-                         ref xxpos, ref interval, ref timeout, ref option01, ref option02, ref option03);
+                         out communication, out address, out com, out band, out parity, out len, out typename,
+                         out xxpos, out interval, out timeout, out option01, out option02, out option03);
 
                     this.SetDeviceTypeComboBoxBy(typename);
 
@@ -510,7 +510,7 @@ namespace MelviRix.Test.Panel
                 else if (DeviceHelper.IsCustomDevice(deviceType))
                 {
                     // 兼容串口自定义
-                    DeviceHelper.ParseCustomAddress(this.dataModel.DevSetting.Address, ref communication, ref address, ref com, ref band, ref parity, ref len, ref typename);
+                    DeviceHelper.ParseCustomAddress(this.dataModel.DevSetting.Address, out communication, out address, out com, out band, out parity, out len, out typename);
 
                     this.SetDeviceTypeComboBoxBy(typename);
                 }
@@ -542,7 +542,7 @@ namespace MelviRix.Test.Panel
                 {
                     // 兼容GPIB自定义
                     string address = null; int saddr = 0;
-                    DeviceHelper.ParseCustomAddress(this.dataModel.DevSetting.Address, ref communication, ref address, ref saddr, ref typename);
+                    DeviceHelper.ParseCustomAddress(this.dataModel.DevSetting.Address, out communication, out address, out saddr, out typename);
 
                     this.SetDeviceTypeComboBoxBy(typename);
                     this.cbGPIBAddress.SelectedValue = saddr;

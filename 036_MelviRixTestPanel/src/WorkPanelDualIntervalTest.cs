@@ -14,6 +14,7 @@ using MelviRix.Message;
 using MelviRix.Test;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 
 using MelviRix.TestServer;
 
@@ -234,7 +235,7 @@ namespace MelviRix.Test.Panel
             if (error == ErrorCode.OK)
             {       // 保存成功，更新导航视图                   
                 if (panelEvent != null)
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.AddNode : WorkPanelEventType.UpdateNode, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
             }
             else
             {

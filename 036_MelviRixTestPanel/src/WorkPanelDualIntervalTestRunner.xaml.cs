@@ -8,6 +8,7 @@ using MelviRix.Message;
 using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
 using MelviRix.WPF.Controls.Monitor;
@@ -398,7 +399,7 @@ namespace MelviRix.Test.Panel {
             List<DeviceCommStatus> devStatus = dataModel.GetDeviceStatus();
             List<MelviRix.WPF.Controls.Monitor.DeviceStatus> deviceStatus = new List<MelviRix.WPF.Controls.Monitor.DeviceStatus>();
             foreach (DeviceCommStatus status in devStatus) {
-                deviceStatus.Add(status);
+                deviceStatus.Add((MelviRix.WPF.Controls.Monitor.DeviceStatus)status);
             }
 
             trendMonitor.UpdateDeviceStatus(deviceStatus);
@@ -1059,15 +1060,15 @@ namespace MelviRix.Test.Panel {
             long wCursorA = -1;
             long wCursorB = -1;
 
-            bool succeed = trendMonitor.GetSelectedDataRange(ref cursorA, ref cursorB, totalMaxDataNum);      // 实时捕获波形图下面的数据域范围
+            bool succeed = trendMonitor.GetSelectedDataRange(out cursorA, out cursorB, totalMaxDataNum);      // 实时捕获波形图下面的数据域范围
             if (succeed) {
-                succeed = dualTrendMonitor.GetSelectedDataRange(ref wCursorA, ref wCursorB, totalMaxDataNum);
+                succeed = dualTrendMonitor.GetSelectedDataRange(out wCursorA, out wCursorB, totalMaxDataNum);
             }
 
             if (succeed) {
                 Guid startGuid = Guid.NewGuid();
                 dataModel.ExportDualTrendBinary(path, wCursorA, wCursorB, startGuid, delegate () {
-                    dataModel.ExportTrendBinary(path, cursorA, cursorB, wCursorA, wCursorB, startGuid);
+                    dataModel.ExportTrendBinary(path, cursorA, cursorB, wCursorA, wCursorB, startGuid, null);
                 });
             }
         }
@@ -1091,9 +1092,9 @@ namespace MelviRix.Test.Panel {
             long wCursorA = -1;
             long wCursorB = -1;
 
-            bool succeed = trendMonitor.GetSelectedDataRange(ref cursorA, ref cursorB, totalMaxDataNum);
+            bool succeed = trendMonitor.GetSelectedDataRange(out cursorA, out cursorB, totalMaxDataNum);
             if (succeed) {
-                succeed = dualTrendMonitor.GetSelectedDataRange(ref wCursorA, ref wCursorB, totalMaxDataNum);
+                succeed = dualTrendMonitor.GetSelectedDataRange(out wCursorA, out wCursorB, totalMaxDataNum);
             }
 
             if (succeed) {
@@ -1102,7 +1103,7 @@ namespace MelviRix.Test.Panel {
                 dataModel.ExportTrendCSV(csvSetting, cursorA, cursorB, csvSetting.skipDataNum, csvSetting.stepDataNum, delegate () {
                     csvSetting.exportPath = Path.Combine(path, fileName + "-2" + ext);
                     // wTrendMonitor's data
-                    dataModel.ExportDualTrendCSV(csvSetting, wCursorA, wCursorB, csvSetting.skipDataNum, csvSetting.stepDataNum);
+                    dataModel.ExportDualTrendCSV(csvSetting, wCursorA, wCursorB, csvSetting.skipDataNum, csvSetting.stepDataNum, null);
                 });
             }
         }
@@ -1119,7 +1120,7 @@ namespace MelviRix.Test.Panel {
             if (path == "") {
                 path = Path.Combine(dataModel.WorkFolder, dataModel.Setting.MakeTrendPicFileName());
             }
-            dataModel.LoadAllDataBlock();
+            dataModel.LoadAllDataBlock(null);
 
             // save current ChannelNoConvertor and change it to another one
             ChannelNoConvertHandler oldConvertor = TagInfoUtility.ChannelNoConvertor;
@@ -1198,9 +1199,9 @@ namespace MelviRix.Test.Panel {
                     long wCursorA = -1;
                     long wCursorB = -1;
 
-                    bool succeed = trendMonitor.GetSelectedDataRange(ref cursorA, ref cursorB, totalMaxDataNum);
+                    bool succeed = trendMonitor.GetSelectedDataRange(out cursorA, out cursorB, totalMaxDataNum);
                     if (succeed) {
-                        succeed = dualTrendMonitor.GetSelectedDataRange(ref wCursorA, ref wCursorB, totalMaxDataNum);
+                        succeed = dualTrendMonitor.GetSelectedDataRange(out wCursorA, out wCursorB, totalMaxDataNum);
                     }
 
                     if (succeed) {
@@ -1223,9 +1224,9 @@ namespace MelviRix.Test.Panel {
                 long wCursorA = -1;
                 long wCursorB = -1;
 
-                bool succeed = trendMonitor.GetSelectedDataRange(ref cursorA, ref cursorB, totalMaxDataNum);
+                bool succeed = trendMonitor.GetSelectedDataRange(out cursorA, out cursorB, totalMaxDataNum);
                 if (succeed) {
-                    succeed = dualTrendMonitor.GetSelectedDataRange(ref wCursorA, ref wCursorB, totalMaxDataNum);
+                    succeed = dualTrendMonitor.GetSelectedDataRange(out wCursorA, out wCursorB, totalMaxDataNum);
                 }
 
                 if (succeed) {

@@ -237,7 +237,7 @@ namespace MelviRix.Test.Panel
                     {
                         // In View mode nothing is sent to the server, but a successful save still
                         // raises the Edit event.
-                        panelEvent.Invoke(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.Add : WorkPanelEventType.Edit, dataModel.Node);
+                        panelEvent.Invoke(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
                     }
                 }
                 else

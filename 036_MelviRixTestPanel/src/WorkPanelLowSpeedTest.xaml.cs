@@ -180,7 +180,7 @@ namespace MelviRix.Test.Panel
                 {
                     this.panelEvent(
                         this,
-                        this.dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.Add : WorkPanelEventType.Edit,
+                        this.dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave,
                         this.dataModel.Node);
                 }
             }

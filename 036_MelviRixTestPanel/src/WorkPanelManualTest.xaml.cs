@@ -187,7 +187,7 @@ namespace MelviRix.Test.Panel
                     // Create mode reports SaveCreation and Edit mode reports SaveEdition. View
                     // mode also reports SaveEdition, although no server call is made for it.
                     this.panelEvent(this, this.dataModel.PanelMode == WorkPanelMode.Create 
-                                        ? WorkPanelEventType.SaveCreation : WorkPanelEventType.SaveEdition
+                                        ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave
                                     , this.dataModel.Node);
                 }
             }

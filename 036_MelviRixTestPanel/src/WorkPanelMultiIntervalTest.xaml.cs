@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
 using MelviRix.Message;
+using MelviRix.Test.Logic;
 
 namespace MelviRix.Test.Panel
 {
@@ -257,7 +258,7 @@ namespace MelviRix.Test.Panel
             if (ret == ErrorCode.Success)
             {
                 if (panelEvent != null)
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.Create : WorkPanelEventType.Modify, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
             }
             else
                 Message.MessageDialog.ShowError(Application.Current.MainWindow, ret, this.Name);

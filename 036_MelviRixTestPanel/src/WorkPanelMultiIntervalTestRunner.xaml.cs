@@ -20,10 +20,12 @@ using MelviRix.Message;
 using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 
 namespace MelviRix.Test.Panel
 {
@@ -319,7 +321,7 @@ namespace MelviRix.Test.Panel
             List<DeviceStatus> statusList = new List<DeviceStatus>();
             foreach (DeviceCommStatus status in commStatus)
             {
-                statusList.Add(status);
+                statusList.Add((DeviceStatus)status);
             }
             trendMonitor.UpdateDeviceStatus(statusList);
         }
@@ -765,14 +767,14 @@ namespace MelviRix.Test.Panel
         private void SetupDeviceStatusList()
         {
             List<DeviceSetting> deviceInfoList = dataModel.GetDeviceInfo();
-            List<DeviceInfo> devList = new List<DeviceInfo>();
+            List<MelviRix.WPF.Controls.Monitor.DeviceInfo> devList = new List<MelviRix.WPF.Controls.Monitor.DeviceInfo>();
             foreach (DeviceSetting info in deviceInfoList)
             {
                 int typeNum = 0;
                 int.TryParse(info.DeviceType, out typeNum);
                 string type = DeviceHelper.GetDeviceTypeName(typeNum, info.Address);
                 string addr = DeviceHelper.MakeShortAdress(typeNum, info.Address);
-                devList.Add(new DeviceInfo()
+                devList.Add(new MelviRix.WPF.Controls.Monitor.DeviceInfo()
                 {
                     Name = info.Name,
                     DevType = type,

@@ -1529,7 +1529,7 @@ namespace MelviRix.Test.Panel
                                 byte[] array = null;
                                 // ReadData can shorten num2. The loop moves forward by the count
                                 // that was actually read.
-                                wVFDataFileReader.ReadData(j, i2, num2, ref num2, ref array);
+                                wVFDataFileReader.ReadData(j, i2, num2, out num2, out array);
                                 wVFFileDataProvider.AppendData(j, i2, array);
                             }
                             i2 += (long)num2;

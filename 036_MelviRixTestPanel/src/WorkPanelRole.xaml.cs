@@ -62,7 +62,7 @@ namespace MelviRix.Test.Panel
                 {
                     // Listeners are told only after a successful call. On failure the panel stays
                     // open with the user's edits intact.
-                    panelEvent(this, (dataModel.PanelMode == WorkPanelMode.Create) ? WorkPanelEventType.Create : WorkPanelEventType.Update, dataModel.Node);
+                    panelEvent(this, (dataModel.PanelMode == WorkPanelMode.Create) ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
                 }
             }
             else

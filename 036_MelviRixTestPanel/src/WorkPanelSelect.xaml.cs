@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using MelviRix.Log;
+using MelviRix.Test.Logic;
 using MelviRix.Test.Base;
 using System;
 using System.Collections.Generic;

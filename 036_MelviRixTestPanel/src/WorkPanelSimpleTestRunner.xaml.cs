@@ -7,10 +7,12 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using MelviRix.Data.Core;
+using MelviRix.Test.Logic;
 using MelviRix.Monitor;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 
 using WinForm = System.Windows.Forms;
 
@@ -94,7 +96,7 @@ namespace MelviRix.Test.Panel {
 			var statusList = new List<DeviceStatus>();
 
 			foreach (var item in deviceStatusList) {
-				statusList.Add(item);
+				statusList.Add((DeviceStatus)item);
 			}
 
 			monitorPanel.UpdateDeviceStatus(statusList);
@@ -136,7 +138,7 @@ namespace MelviRix.Test.Panel {
 
 		private void SetupDeviceStatusList() {
 			var deviceInfoList = dataModel.GetDeviceInfo();
-			var infoList = new List<DeviceInfo>();
+			var infoList = new List<MelviRix.WPF.Controls.Monitor.DeviceInfo>();
 
 			foreach (var deviceInfo in deviceInfoList) {
 				int number = 0;
@@ -145,7 +147,7 @@ namespace MelviRix.Test.Panel {
 
 				var devType = DeviceHelper.GetDeviceTypeName(number, deviceInfo.Address);
 
-				infoList.Add(new DeviceInfo() {
+				infoList.Add(new MelviRix.WPF.Controls.Monitor.DeviceInfo() {
 					Name = deviceInfo.Name,
 					DevType = devType,
 					Address = deviceInfo.Address,

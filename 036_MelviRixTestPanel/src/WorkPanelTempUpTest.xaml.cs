@@ -271,7 +271,7 @@ namespace MelviRix.Test.Panel
             {
                 if (panelEvent != null)
                 {
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.Created : WorkPanelEventType.Updated, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
                 }
             }
             else

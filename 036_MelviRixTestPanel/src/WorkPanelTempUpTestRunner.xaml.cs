@@ -166,9 +166,9 @@ namespace MelviRix.Test.Panel
             List<MelviRix.WPF.Controls.Monitor.DeviceStatus> monitorStatusList = new List<MelviRix.WPF.Controls.Monitor.DeviceStatus>();
             foreach (var elem in statusList)
             {
-                // Each test-side status is added to the monitor list through an implicit
-                // conversion between the two types.
-                monitorStatusList.Add(elem);
+                // Each test-side status is added to the monitor list through a cast between
+                // the two types (the same values).
+                monitorStatusList.Add((MelviRix.WPF.Controls.Monitor.DeviceStatus)elem);
             }
             trendMonitor.UpdateDeviceStatus(monitorStatusList);
         }

@@ -120,7 +120,7 @@ namespace MelviRix.Test.Panel
 
             if (IsStatus(RunStatus.Recording))
             {
-                StopRecord();
+                StopRecord(null);
             }
 
             // Recording is stopped before the status becomes Stopped, because StopRecord runs

@@ -22,11 +22,13 @@ using MelviRix.Message;
 using MelviRix.Data.Core;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
 using MelviRix.Monitor;
 using MelviRix.Graph.Trend;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 
 namespace MelviRix.Test.Panel
 {
@@ -197,7 +199,7 @@ namespace MelviRix.Test.Panel
             // per device, in the same order.
             foreach (var oldInfo in oldInfos)
             {
-                newInfos.Add(oldInfo);
+                newInfos.Add((DeviceStatus)oldInfo);
             }
             monitorPanel.UpdateDeviceStatus(newInfos);
         }
@@ -401,7 +403,7 @@ namespace MelviRix.Test.Panel
         private void SetupDeviceStatusList()
         {
             List<DeviceSetting> settings = dataModel.GetDeviceInfo();
-            List<DeviceInfo> list = new List<DeviceInfo>();
+            List<MelviRix.WPF.Controls.Monitor.DeviceInfo> list = new List<MelviRix.WPF.Controls.Monitor.DeviceInfo>();
             foreach (var setting in settings)
             {
                 int type = 0;
@@ -409,7 +411,7 @@ namespace MelviRix.Test.Panel
                 // shown as off until a status update arrives.
                 int.TryParse(setting.DeviceType, out type);
                 string devType = DeviceHelper.GetDeviceTypeName(type, setting.Address);
-                list.Add(new DeviceInfo
+                list.Add(new MelviRix.WPF.Controls.Monitor.DeviceInfo
                 {
                     Name = setting.Name,
                     DevType = devType,
@@ -448,7 +450,7 @@ namespace MelviRix.Test.Panel
             {
                 error = TestServiceExecutor.Execute(delegate(TestServiceClient client)
                 {
-                    TestDataSetting setting = dataModel.TSSetting.GetCompleteSetting();
+                    TestSetting setting = dataModel.TSSetting.GetCompleteSetting();
                     client.UpdateTestSilently(setting);
                 });
             }
@@ -498,7 +500,7 @@ namespace MelviRix.Test.Panel
         {
             return TestServiceExecutor.Execute(delegate(TestServiceClient client)
             {
-                TestDataSetting setting = dataModel.TSSetting.GetCompleteSetting();
+                TestSetting setting = dataModel.TSSetting.GetCompleteSetting();
                 // A normal save calls UpdateTest. A silent save calls UpdateTestSilently instead.
                 if (!silient)
                 {

@@ -6,6 +6,7 @@ using MelviRix.Math;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Script;
 
 namespace MelviRix.Test.Panel

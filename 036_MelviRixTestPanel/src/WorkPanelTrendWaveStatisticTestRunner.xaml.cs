@@ -5,9 +5,11 @@ using MelviRix.Message;
 using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -290,7 +292,7 @@ namespace MelviRix.Test.Panel
         private void SetupDeviceStatusList()
         {
             List<DeviceSetting> deviceSettings = dataModel.GetDeviceInfo();
-            List<DeviceInfo> deviceInfoListUI = new List<DeviceInfo>();
+            List<MelviRix.WPF.Controls.Monitor.DeviceInfo> deviceInfoListUI = new List<MelviRix.WPF.Controls.Monitor.DeviceInfo>();
             foreach (DeviceSetting devSetting in deviceSettings)
             {
                 // A device type that does not parse as an integer is passed on as 0. Every device
@@ -299,7 +301,7 @@ namespace MelviRix.Test.Panel
                 int.TryParse(devSetting.DeviceType, out devType);
                 string devTypeName = DeviceHelper.GetDeviceTypeName(devType, devSetting.Address);
                 deviceInfoListUI.Add(
-                    new DeviceInfo
+                    new MelviRix.WPF.Controls.Monitor.DeviceInfo
                     {
                         Name = devSetting.Name,
                         DevType = devTypeName,

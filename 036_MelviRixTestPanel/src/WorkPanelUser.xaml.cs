@@ -152,7 +152,7 @@ namespace MelviRix.Test.Panel
         {
             if (panelEvent != null)
             {
-                panelEvent(this, WorkPanelEventType.Close);
+                panelEvent(this, WorkPanelEventType.Close, null);
             }
         }
 
@@ -184,7 +184,7 @@ namespace MelviRix.Test.Panel
             {
                 if (panelEvent != null)
                 {
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.NewNode : WorkPanelEventType.UpdateNode, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
                 }
             }
             else

@@ -40,8 +40,16 @@ namespace MelviRix.WPF.Controls.Monitor
     public enum GroupMonitorType
     {
         Roll,
+        RollType = Roll,
+        GroupMonitorTypeTrend = Roll,
         Wave_1X1,
         Wave_2X2,
+        /// <summary>Trend without the test-data panel.</summary>
+        BasicType,
+        /// <summary>One trend for all groups.</summary>
+        Single,
+        /// <summary>One large trend over four small ones.</summary>
+        Single_4To1,
     }
 
     /// <summary>View of a group monitor that the client keeps between sessions (saved as JSON).</summary>
@@ -93,17 +101,21 @@ namespace MelviRix.WPF.Controls.Monitor
         public DeviceStatus Status { get; set; }
     }
 
-    /// <summary>State of a device on the device status page (the spellings callers use).</summary>
+    /// <summary>
+    /// State of a device on the device status page (the spellings callers use). The first four
+    /// have the values of the test server's DeviceCommStatus (None, Normal, Error, Retrying), which
+    /// the runners cast to this type.
+    /// </summary>
     public enum DeviceStatus
     {
-        Init,
+        Init = 0,
+        Valid = 1,
+        NORMAL = Valid,
+        DeviceOff = 2,
+        Busy = 3,
         NotCheck,
         Ready,
-        Valid,
-        NORMAL = Valid,
-        Busy,
         Stopped,
-        DeviceOff,
         kUnknown,
     }
 }

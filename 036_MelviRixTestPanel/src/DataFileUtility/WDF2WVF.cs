@@ -10,6 +10,7 @@ using MelviRix.Monitor;
 using MelviRix.Data.WVFFile;
 using System.Windows.Controls;
 using MelviRix.Message;
+using MelviRix.Test.Panel;
 namespace DataFileUtility
 {
     /// <summary>

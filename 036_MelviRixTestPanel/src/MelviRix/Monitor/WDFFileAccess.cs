@@ -268,7 +268,7 @@ namespace MelviRix.Monitor
             byte[] lpData = StructBytesConvertor.StructToBytes<WDFAccessParam64>(param);
 
             Int32 intReturn = WdfGetScaleWave64.Invoke(handle, lpData);
-            if (intReturn == (int)WDF_RESULT.WDF_OK)
+            if (intReturn == (int)WDFResultKind.WDF_OK)
             {
                 // read the returned parameter block back to get the output count
                 param = StructBytesConvertor.BytesToStruct<WDFAccessParam64>(lpData);
