@@ -45,21 +45,21 @@ namespace MelviRix.Test.Panel
                 ImageSource source;
                 // Pause is checked before plain Finished because a paused test also carries the
                 // Finished run status.
-                if ((this.Node.Status & TestStatus.RunStatusMask) == TestStatus.Running)
+                if ((this.Node.Status & TestRunStatus.RunMask) == TestRunStatus.Running)
                 {
                     // This looks up the icon brushes in the first merged dictionary only, so that
                     // dictionary must hold these keys.
                     source = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_run_16_100"]).ImageSource;
                 }
-                else if ((this.Node.Status & TestStatus.RunStatusMask) == TestStatus.Finished && (this.Node.Status & TestStatus.RunFinishStateMask) == TestStatus.Pause)
+                else if ((this.Node.Status & TestRunStatus.RunMask) == TestRunStatus.Finished && (this.Node.Status & TestRunStatus.TestPausing) == TestRunStatus.TestPausing)
                 {
                     source = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_pause_16_100"]).ImageSource;
                 }
-                else if ((this.Node.Status & TestStatus.RunStatusMask) == TestStatus.Finished)
+                else if ((this.Node.Status & TestRunStatus.RunMask) == TestRunStatus.Finished)
                 {
                     source = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_done_16_100"]).ImageSource;
                 }
-                else if ((this.Node.Status & TestStatus.RunStatusMask) == TestStatus.Error)
+                else if ((this.Node.Status & TestRunStatus.RunMask) == TestRunStatus.Abnormal)
                 {
                     source = ((ImageBrush)Application.Current.Resources.MergedDictionaries[0]["test_abnormal_16_100"]).ImageSource;
                 }

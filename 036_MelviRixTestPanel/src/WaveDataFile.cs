@@ -36,7 +36,7 @@ namespace MelviRix.Test.Panel
             // Loads into a new object and hands it out only on success, so on failure the caller
             // gets null and never a half-filled setting.
             DisplaySetting dispSetting2 = new DisplaySetting(50, DataHelper.NUM_WavePerGroup);
-            ok = DisplaySettingHelper.LoadDisplaySetting(dispSetting2, dataFilePath);
+            ok = dispSetting2.Load(dataFilePath);
             if (ok)
             {
 				dispSetting = dispSetting2;

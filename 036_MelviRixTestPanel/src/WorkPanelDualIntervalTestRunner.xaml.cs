@@ -1205,7 +1205,7 @@ namespace MelviRix.Test.Panel {
                     }
 
                     if (succeed) {
-                        int groupNoIndex = trendMonitor.SelectedMonitorGroupNo;
+                        int groupNoIndex = trendMonitor.GetActiveGroupNo();
                         // The panel is disabled while the statistics are worked out so that a
                         // second request cannot start before the callback fills in the results.
                         statisticsPanel.IsEnabled = false;
@@ -1230,7 +1230,7 @@ namespace MelviRix.Test.Panel {
                 }
 
                 if (succeed) {
-                    int groupNoIndex = trendMonitor.SelectedMonitorGroupNo;
+                    int groupNoIndex = trendMonitor.GetActiveGroupNo();
                     dataModel.GenerateStatistic(groupNoIndex, cursorA, cursorB, wCursorA, wCursorB, delegate (List<StatisticResult> results) {
                         CustomResizableDialog dlg = new CustomResizableDialog(Application.Current.MainWindow, "区间数据统计", false, statisticsPanel, null) { Width = 580 * MultiIntervalStatisticPanel.CalcValidResultNum(results), Height = 400 };
                         dlg.CloseButtonVisible = Visibility.Collapsed;

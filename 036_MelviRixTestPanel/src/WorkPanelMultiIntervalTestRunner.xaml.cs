@@ -1090,7 +1090,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == NodeType.Test;
+            return nodeType == (long)NodeType.Test;
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)

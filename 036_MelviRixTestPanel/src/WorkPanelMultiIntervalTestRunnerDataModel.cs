@@ -919,7 +919,7 @@ namespace MelviRix.Test.Panel
         {
             bool result = base.LoadDisplaySetting();
             string fileName = this.MakeWaveDataFilePath(0);
-            if (!DisplaySettingHelper.LoadDisplaySetting(this.waveDispSetting, fileName))
+            if (!this.waveDispSetting.Load(fileName))
             {
                 this.ConstructWaveDisplaySetting();
             }
@@ -933,7 +933,7 @@ namespace MelviRix.Test.Panel
             {
                 if (!string.IsNullOrEmpty(this.waveFile.CurrentFilePath))
                 {
-                    DisplaySettingHelper.SaveDisplaySetting(this.waveDispSetting, this.waveFile.CurrentFilePath);
+                    this.waveDispSetting.Save(this.waveFile.CurrentFilePath);
                 }
                 return;
             }
@@ -983,7 +983,7 @@ namespace MelviRix.Test.Panel
                 {
                     displaySetting.groups[0].cursorB = -1L;
                 }
-                DisplaySettingHelper.SaveDisplaySetting(displaySetting, fileName);
+                displaySetting.Save(fileName);
                 num2 = num3 + 1L;
             }
         }

@@ -755,7 +755,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)CommonNodeType.kTrendWavetStatisticTest;
+            return nodeType == (long)NodeType.Test;
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)

@@ -341,6 +341,8 @@ namespace MelviRix.WPF.Controls.Monitor
     public class WChannelValueControl : ChannelListControlBase
     {
         public long LastDataNo { get; private set; } = -1;
+        /// <summary>Whether the user may edit the values shown.</summary>
+        public bool Editable { get; set; } = true;
 
         public void UpdateData(bool flush)
         {
@@ -444,6 +446,12 @@ namespace MelviRix.Controls
         {
             this.RowHeadersVisible = false;
             this.AllowUserToAddRows = false;
+        }
+
+        /// <summary>Fits the grid into its container: widthRatio of the container's width, its full height.</summary>
+        public void Grid_SizeChanged(System.Drawing.Size containerSize, float widthRatio = 1)
+        {
+            this.Size = new System.Drawing.Size((int)(containerSize.Width * widthRatio), containerSize.Height);
         }
     }
 }

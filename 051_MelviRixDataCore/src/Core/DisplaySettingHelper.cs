@@ -66,6 +66,17 @@ namespace MelviRix.Data.Core
             }
         }
 
+        /// <summary>Whether group groupNo shows at least one used wave whose channel the provider holds.</summary>
+        public static bool CheckGroupChannels(IDataProvider provider, DisplaySetting setting, int groupNo)
+        {
+            foreach (WaveSetting wave in setting.groups[groupNo].waves)
+            {
+                if (wave.use && FindTag(provider, wave.logicalChNo) >= 0)
+                    return true;
+            }
+            return false;
+        }
+
         /// <summary>Index of the provider's tag for a logical channel number, or -1.</summary>
         public static int FindTag(IDataProvider provider, long logicalChNo)
         {

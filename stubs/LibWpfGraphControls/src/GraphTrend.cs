@@ -47,3 +47,23 @@ namespace MelviRix.Graph.Monitor
         public static System.Drawing.Color ScrollbarFore = System.Drawing.Color.DarkGray;
     }
 }
+
+namespace MelviRix.Graph.Trend
+{
+    /// <summary>A mark drawn on a trend; MarkValueChanged hands it over when the user edits it.</summary>
+    public class MarkBase
+    {
+        private readonly MelviRix.Data.Core.DataMark mark;
+
+        public MarkBase(MelviRix.Data.Core.DataMark mark)
+        {
+            this.mark = mark;
+        }
+
+        /// <summary>The data mark the trend shows (with the user's edits).</summary>
+        public MelviRix.Data.Core.DataMark GetDataMark()
+        {
+            return mark;
+        }
+    }
+}
