@@ -1,12 +1,8 @@
-using MelviRix.Common;
 using MelviRix.Data.Core;
 using MelviRix.Message;
-using MelviRix.Server;
-using MelviRix.Test.Server;
 using MelviRix.Test.Base;
 using MelviRix.Test.Condition;
 using MelviRix.Test.Logic;
-using MelviRix.Test.OsciCtrl;
 using System.Collections.Generic;
 using System.Windows;
 
@@ -60,6 +56,7 @@ namespace MelviRix.Test.Panel
         OpenNode = 4,
         SelectNode = 5,
         TraversalNode = 6,
+        UpdateData = 7,
         /// <summary>
         /// Values from 100 up are for user-defined events, apart from the built-in ones below.
         /// </summary>

@@ -8,13 +8,13 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 
 using MelviRix;
-using MelviRix.RegMgrPanel;
 
 using MelviRix.Message;
 
 using MelviRix.Test;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 
 using MelviRix.TestServer;
 
@@ -235,7 +235,7 @@ namespace MelviRix.Test.Panel
             if (error == ErrorCode.OK)
             {       // 保存成功，更新导航视图                   
                 if (panelEvent != null)
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.AddNode : WorkPanelEventType.UpdateNode, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
             }
             else
             {

@@ -3,7 +3,6 @@ using MelviRix.Message;
 using MelviRix.Osci;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Scripts;
 using MelviRix.TestServer;
 using Newtonsoft.Json.Linq;
 using System;
@@ -238,7 +237,7 @@ namespace MelviRix.Test.Panel
                     {
                         // In View mode nothing is sent to the server, but a successful save still
                         // raises the Edit event.
-                        panelEvent.Invoke(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.Add : WorkPanelEventType.Edit, dataModel.Node);
+                        panelEvent.Invoke(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
                     }
                 }
                 else

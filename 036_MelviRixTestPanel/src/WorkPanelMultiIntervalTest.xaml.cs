@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
 using MelviRix.Message;
+using MelviRix.Test.Logic;
 
 namespace MelviRix.Test.Panel
 {
@@ -79,9 +80,9 @@ namespace MelviRix.Test.Panel
                 // Picks the nearest available interval, so a stored value that is no longer
                 // offered still selects something. With mode 0, a stored 0.001 s is closest to 0.1
                 // s and selects index 0. The first minimum wins on ties.
-                if (Math.Abs(this.intervalList[i] - setting.Interval) < minDif)
+                if (System.Math.Abs(this.intervalList[i] - setting.Interval) < minDif)
                 {
-                    minDif = Math.Abs(this.intervalList[i] - setting.Interval);
+                    minDif = System.Math.Abs(this.intervalList[i] - setting.Interval);
                     minIndex = i;
                 }
             }
@@ -257,7 +258,7 @@ namespace MelviRix.Test.Panel
             if (ret == ErrorCode.Success)
             {
                 if (panelEvent != null)
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.Create : WorkPanelEventType.Modify, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
             }
             else
                 Message.MessageDialog.ShowError(Application.Current.MainWindow, ret, this.Name);

@@ -919,7 +919,7 @@ namespace MelviRix.Test.Panel
         {
             bool result = base.LoadDisplaySetting();
             string fileName = this.MakeWaveDataFilePath(0);
-            if (!DisplaySettingHelper.LoadDisplaySetting(this.waveDispSetting, fileName))
+            if (!this.waveDispSetting.Load(fileName))
             {
                 this.ConstructWaveDisplaySetting();
             }
@@ -933,7 +933,7 @@ namespace MelviRix.Test.Panel
             {
                 if (!string.IsNullOrEmpty(this.waveFile.CurrentFilePath))
                 {
-                    DisplaySettingHelper.SaveDisplaySetting(this.waveDispSetting, this.waveFile.CurrentFilePath);
+                    this.waveDispSetting.Save(this.waveFile.CurrentFilePath);
                 }
                 return;
             }
@@ -983,7 +983,7 @@ namespace MelviRix.Test.Panel
                 {
                     displaySetting.groups[0].cursorB = -1L;
                 }
-                DisplaySettingHelper.SaveDisplaySetting(displaySetting, fileName);
+                displaySetting.Save(fileName);
                 num2 = num3 + 1L;
             }
         }
@@ -1529,7 +1529,7 @@ namespace MelviRix.Test.Panel
                                 byte[] array = null;
                                 // ReadData can shorten num2. The loop moves forward by the count
                                 // that was actually read.
-                                wVFDataFileReader.ReadData(j, i2, num2, ref num2, ref array);
+                                wVFDataFileReader.ReadData(j, i2, num2, out num2, out array);
                                 wVFFileDataProvider.AppendData(j, i2, array);
                             }
                             i2 += (long)num2;

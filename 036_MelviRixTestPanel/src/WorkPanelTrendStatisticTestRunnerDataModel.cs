@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Configuration;
-using LibWVFDataFile.Base;
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Math;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Script;
 
 namespace MelviRix.Test.Panel
