@@ -259,7 +259,7 @@ namespace MelviRix.Test.Panel
                     string strDevType = DeviceHelper.GetDeviceTypeName(nDevType, deviceSetting.Address);
                     channelListForView.Clear();
                     errCode = TestServiceExecutor.Execute(
-                        client => client.GetChannelRefNumList(deviceSetting.ID, ref usedDict));
+                        client => client.GetChannelRefNumList(deviceSetting.ID, out usedDict));
                     foreach (var v in deviceSetting.Channels)
                     {
                         if (NeedHideChannel(v))

@@ -52,7 +52,7 @@ namespace MelviRix.Test.Panel
             // and the grid keeps its last statuses.
             ErrorCode err = TestServiceExecutor.Execute((client) =>
             {
-                client.GetDeviceRefNumList(ref refNumList);
+                client.GetDeviceRefNumList(out refNumList);
                 client.GetRunningTestList(ref testList);
             });
 

@@ -1124,7 +1124,7 @@ namespace MelviRix.Test.Panel
             {
                 /* リモートモードのDisplaySettingを読み込む */
                 byte[] data = null;
-                ret = TestServiceExecutor.Execute(delegate (TestServiceClient client) { client.GetTestDisplaySetting(Node.ID, ref data); });
+                ret = TestServiceExecutor.Execute(delegate (TestServiceClient client) { client.GetTestDisplaySetting(Node.ID, out data); });
                 if ((ret == ErrorCode.OK) && (data != null))
                 {
                     displaySetting.Parse(data);

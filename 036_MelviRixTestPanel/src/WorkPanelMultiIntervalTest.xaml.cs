@@ -404,7 +404,7 @@ namespace MelviRix.Test.Panel
             Base.TestSetting setting = null;
             ErrorCode ret = TestServer.TestServiceExecutor.Execute((client) =>
             {
-                client.OpenTest(testID, testType, ref setting);
+                client.OpenTest(testID, testType, out setting);
             });
             if (ret == ErrorCode.Success)
             {

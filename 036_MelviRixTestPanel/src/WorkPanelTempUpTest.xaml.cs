@@ -494,7 +494,7 @@ namespace MelviRix.Test.Panel
             TestSetting setting = null;
             ErrorCode error = TestServiceExecutor.Execute((TestServiceClient client) =>
             {
-                client.OpenTest(testID, testType, ref setting);
+                client.OpenTest(testID, testType, out setting);
             });
             if (error == ErrorCode.Success)
             {

@@ -136,7 +136,7 @@ namespace MelviRix.Test.Panel
                 byte[] data = null;
                 ret = TestServiceExecutor.Execute((client) =>
                 {
-                    client.GetTestDisplaySetting(Node.ID, ref data);
+                    client.GetTestDisplaySetting(Node.ID, out data);
                 });
                 // A failed or empty server reply leaves the local display setting as it was;
                 // application settings are copied over only after a successful parse.

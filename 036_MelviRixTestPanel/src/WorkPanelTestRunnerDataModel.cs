@@ -210,7 +210,7 @@ namespace MelviRix.Test.Panel
             {
                 // Offline data has no server test, so the setting and the work folder come from
                 // the offline file chosen on the server data model.
-                result = TestServiceExecutor.Execute(client => client.OpenTest(Node.ID, Node.Type, ref s));
+                result = TestServiceExecutor.Execute(client => client.OpenTest(Node.ID, Node.Type, out s));
             }
             //モバイルデータならテスト設定中のファイル名からフォルダを作業フォルダとする
             else
@@ -1433,7 +1433,7 @@ namespace MelviRix.Test.Panel
             long s = startNo;
             long e = endNo;
             MemDataProvider d = null;
-            ErrorCode errorCode = TestServiceExecutor.Execute(client => client.GetTestData(Setting.ID, ref s, ref e, ref d));
+            ErrorCode errorCode = TestServiceExecutor.Execute(client => client.GetTestData(Setting.ID, ref s, ref e, out d));
             if (errorCode == ErrorCode.Suscess)
             {
                 startNo = s;
@@ -1449,7 +1449,7 @@ namespace MelviRix.Test.Panel
             long s = startNo;
             long e = endNo;
             byte[] buf = null;
-            ErrorCode errorCode = TestServiceExecutor.Execute(client => client.GetTestRawData(Setting.ID, ref s, ref e, ref buf));
+            ErrorCode errorCode = TestServiceExecutor.Execute(client => client.GetTestRawData(Setting.ID, ref s, ref e, out buf));
             if (errorCode == ErrorCode.Suscess)
             {
                 startNo = s;
@@ -1511,7 +1511,7 @@ namespace MelviRix.Test.Panel
         public ErrorCode UpdateTestStatus()
         {
             TestRunStatus status = TestRunStatus.None;
-            ErrorCode errorCode = TestServiceExecutor.Execute(client => errorCode = client.GetTestStatus(Setting.ID, ref status));
+            ErrorCode errorCode = TestServiceExecutor.Execute(client => errorCode = client.GetTestStatus(Setting.ID, out status));
             if (errorCode == ErrorCode.Suscess)
             {
                 TestStatus = status;
@@ -1526,7 +1526,7 @@ namespace MelviRix.Test.Panel
         private ErrorCode UpdateTestAlarm()
         {
             bool hold = false;
-            ErrorCode errorCode = TestServiceExecutor.Execute(client => errorCode = client.GetTestAlarmHold(Setting.ID, ref hold));
+            ErrorCode errorCode = TestServiceExecutor.Execute(client => errorCode = client.GetTestAlarmHold(Setting.ID, out hold));
             if (errorCode == ErrorCode.Suscess)
             {
                 //警報監視中の場合、取りこぼしを防ぐため、状態を局所的に細かく保持する
@@ -1561,7 +1561,7 @@ namespace MelviRix.Test.Panel
         public ErrorCode UpdateDeviceStatusList()
         {
             List<DeviceCommStatus> statuses = null;
-            ErrorCode errorCode = TestServiceExecutor.Execute(client => client.GetTestDevState(Setting.ID, ref statuses));
+            ErrorCode errorCode = TestServiceExecutor.Execute(client => client.GetTestDevState(Setting.ID, out statuses));
             if (errorCode == ErrorCode.Suscess)
             {
                 //データに変化があった場合のみ通知

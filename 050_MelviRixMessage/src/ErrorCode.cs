@@ -84,6 +84,10 @@ namespace MelviRix.Message
         ScriptCompileError,
         ScriptInitError,
         ScriptRunError,
+        // The data engine runs as many tests as the licence allows (the trial: 10).
+        TestNumOverLimit,
+        // The test is not in a state that allows the operation (e.g. pausing a stopped test).
+        InvalidTestStatus,
 
         // Placed last: the codes above count up from 1 and stay below it.
         NoChannel = 3036,

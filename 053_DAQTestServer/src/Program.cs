@@ -60,6 +60,7 @@ namespace MelviRix.TestServer
                 host = new ServiceHost(service);
                 host.AddServiceEndpoint(typeof(ITestService), TestServiceBinding.WithoutTransactionFlow(new NetTcpBinding("TestServiceTcpBinding")), address);
                 host.Open();
+                service.StartTests();
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("DAQTestServer is running at {0}, data folder {1}.", address, config.DataFolder));
                 Console.WriteLine(string.Format("DAQTestServer is running, address:{0}, press input exit to end.", address));
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using MelviRix.Log;
 using MelviRix.Message;
+using MelviRix.Server.Base;
 using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
 

@@ -5,6 +5,7 @@ using System.ServiceModel;
 using MelviRix.Data.Engine;
 using MelviRix.Log;
 using MelviRix.Message;
+using MelviRix.Server.Base;
 using MelviRix.Test.DBAccess;
 
 namespace MelviRix.TestServer
@@ -44,6 +45,7 @@ namespace MelviRix.TestServer
         /// <summary>Closes every session (at the end of the program).</summary>
         public void Close()
         {
+            CloseTests();
             lock (sessionsSync)
             {
                 foreach (Session session in sessions.Values)

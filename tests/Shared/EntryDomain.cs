@@ -22,12 +22,18 @@ namespace Tests.Shared
             try
             {
                 domain.ExecuteAssembly(typeof(EntryDomain).Assembly.Location);
-                domain.DoCallBack(new Call { Body = body }.Run);
+                RunIn(domain, body);
             }
             finally
             {
                 AppDomain.Unload(domain);
             }
+        }
+
+        /// <summary>Runs body in a domain made like Run's (its entry assembly executed).</summary>
+        public static void RunIn(AppDomain domain, CrossAppDomainDelegate body)
+        {
+            domain.DoCallBack(new Call { Body = body }.Run);
         }
 
         /// <summary>xunit's assertion exceptions cannot cross domains; their text can.</summary>

@@ -146,7 +146,7 @@ namespace MelviRix.Test.Panel
         private bool LoadSetting(long testID, long testType, out MelviRix.Test.Base.TestSetting testSetting)
         {
             MelviRix.Test.Base.TestSetting setting = null;
-            var result = TestServiceExecutor.Execute(client => client.OpenTest(testID, testType, ref setting));
+            var result = TestServiceExecutor.Execute(client => client.OpenTest(testID, testType, out setting));
             if (result == ErrorCode.OK)
             {
                 testSetting = setting;

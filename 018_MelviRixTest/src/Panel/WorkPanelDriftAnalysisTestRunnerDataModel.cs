@@ -564,7 +564,7 @@ namespace MelviRix.Test.Panel
 				byte[] buf = null;
 				errorCode = TestServiceExecutor.Execute(delegate(TestServiceClient client)
 				{
-					client.GetTestDisplaySetting(Node.ID, ref buf);
+					client.GetTestDisplaySetting(Node.ID, out buf);
 				});
 				if (errorCode == ErrorCode.NO_ERROR && buf != null)
 				{

@@ -995,7 +995,7 @@ namespace MelviRix.Packet
 
             ErrorCode ret = executor.Execute((TestServiceClient client) =>
             {
-                client.GetTestData(param.testID, out param.startNo, out param.endNo, out provider);
+                client.GetTestData(param.testID, ref param.startNo, ref param.endNo, out provider);
             });
 
             FuncBlock result = FuncBlock.MakeBlock(block.func, block.reqNo, (int)ret, GetErrorMessage(ret));
@@ -1028,7 +1028,7 @@ namespace MelviRix.Packet
 
             ErrorCode ret = executor.Execute((TestServiceClient client) =>
             {
-                client.GetTestRawData(param.testID, out param.startNo, out param.endNo, out data);
+                client.GetTestRawData(param.testID, ref param.startNo, ref param.endNo, out data);
             });
 
             FuncBlock result = FuncBlock.MakeBlock(block.func, block.reqNo, (int)ret, GetErrorMessage(ret));

@@ -2,7 +2,7 @@ using System;
 using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
 
-namespace MelviRix.TestServer
+namespace MelviRix.Server.Base
 {
     /// <summary>
     /// One client's login: the user, and the database context that serves its calls, one call at

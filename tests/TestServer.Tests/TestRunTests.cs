@@ -1,0 +1,503 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Configuration;
+using System.Data.EntityClient;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using MelviRix.Data.Core;
+using MelviRix.Data.Engine;
+using MelviRix.Data.Provider;
+using MelviRix.Message;
+using MelviRix.Test.Base;
+using MelviRix.Test.DBAccess;
+using MelviRix.TestServer;
+using Tests.Shared;
+using Xunit;
+
+namespace TestServer.Tests
+{
+    /// <summary>
+    /// Tests run on the Simulator as the server runs them: each test runs in an EntryDomain (the
+    /// data engine loads the drivers of Drivers\ beside the entry assembly and keeps its task limit
+    /// in statics), with a new database, the data engine under the trial licence data and
+    /// TestService on a free loopback port, and works as the client program does, through
+    /// TestServiceExecutor.
+    /// </summary>
+    public class TestRunTests
+    {
+        /// <summary>
+        /// One entry domain (see EntryDomain) for every test here, made at the first and left to
+        /// the end of the process: under Mono a domain that hosted WCF cannot be unloaded safely
+        /// (the next domain crashes the runtime). Each test starts and ends its own server and
+        /// engine in it.
+        /// </summary>
+        static class ServerDomain
+        {
+            static AppDomain domain;
+
+            public static void Run(CrossAppDomainDelegate body)
+            {
+                if (domain == null)
+                {
+                    domain = AppDomain.CreateDomain("ServerDomain", null, AppDomain.CurrentDomain.SetupInformation);
+                    domain.ExecuteAssembly(typeof(EntryDomain).Assembly.Location);
+                }
+                EntryDomain.RunIn(domain, body);
+            }
+        }
+
+        /// <summary>The server of one test, started over a database and data folder in folder.</summary>
+        sealed class RunningServer
+        {
+            static string configured;
+
+            public readonly string Folder;
+            public readonly string DataFolder;
+            public readonly string ConnectionString;
+            public string Uri;
+            public DataEngine Engine;
+            TestService service;
+            ServiceHost host;
+
+            public RunningServer(string folder)
+            {
+                configured = configured ?? ConfigurationManager.ConnectionStrings["ConfigdataEntities"].ConnectionString;
+                Folder = folder;
+                DataFolder = Path.Combine(folder, "Data");
+                Directory.CreateDirectory(DataFolder);
+                EntityConnectionStringBuilder builder = new EntityConnectionStringBuilder(configured);
+                builder.ProviderConnectionString = "Data Source=" + Path.Combine(folder, "Configdata.db3");
+                ConnectionString = builder.ToString();
+                ConfigdataDatabase.CreateIfMissing(ConnectionString);
+            }
+
+            /// <summary>As DAQTestServer's Main: the engine, the service, then StartTests.</summary>
+            public void Start()
+            {
+                Engine = new DataEngine();
+                Engine.Setup(TestService.TrialEndUserName, new byte[TestService.ProductInfoLength]);
+                DeviceHelper.Setup(TestService.SupportedDevices(Engine).ToList());
+                service = new TestService(ConnectionString, new ServerConfig(DataFolder), Engine);
+                Uri = "net.tcp://localhost:" + TestServerTests.FreePort();
+                host = new ServiceHost(service);
+                host.AddServiceEndpoint(typeof(ITestService), TestServiceBinding.Create(), Uri + "/");
+                host.Open();
+                service.StartTests();
+                Assert.Equal(ErrorCode.Success, TestServerTests.Login(Uri, "admin", ""));
+            }
+
+            /// <summary>As the program ends.</summary>
+            public void Stop()
+            {
+                TestServiceExecutor.Close();
+                host.Close();
+                service.Close();
+                Engine.Finalizer();
+            }
+        }
+
+        static void Ok(Action<TestServiceClient> act)
+        {
+            Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(act));
+        }
+
+        static ErrorCode Call(Action<TestServiceClient> act)
+        {
+            return TestServiceExecutor.Execute(act);
+        }
+
+        /// <summary>Runs body with a server in a new folder, which is deleted afterwards.</summary>
+        static void WithServer(Action<RunningServer> body)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "TestRun-" + Guid.NewGuid().ToString("N"));
+            RunningServer server = new RunningServer(folder);
+            server.Start();
+            try
+            {
+                body(server);
+            }
+            finally
+            {
+                server.Stop();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// A Simulator device as the client adds it, with the channels that probing it reads
+        /// (the engine's RegisteGA10Device), stored through AddDevice and read back with the
+        /// database's channel ids.
+        /// </summary>
+        static DeviceSetting AddSimulator(RunningServer server, string name)
+        {
+            DeviceSetting device = new DeviceSetting
+            {
+                Name = name,
+                Type = (long)NodeType.Device,
+                DeviceType = DeviceHelper.DeviceTypes["Simulator"].ToString(),
+                Address = DeviceHelper.MakeCustomAddress("Ethernet", "localhost", 30000, "Simulator"),
+                Channels = new ObservableCollection<DeviceChannelSetting>(),
+            };
+            DeviceSetting probed;
+            Assert.True(server.Engine.RegisteGA10Device(device, out probed));
+            return StoreDevice(device);
+        }
+
+        static DeviceSetting StoreDevice(DeviceSetting device)
+        {
+            ObservableCollection<DeviceSetting> all = null;
+            Ok(client => client.GetDeviceList(out all));
+            TestDirectory folder = null;
+            List<TestDirectory> roots = null;
+            Ok(client => client.GetDirectoryList(0, out roots, 2052));
+            folder = roots.Single(f => f.Type == (long)NodeType.DeviceFolder);
+            device.ParentID = folder.RefID;
+            device.ParentType = folder.Type;
+            long id = -1;
+            Ok(client => client.AddDevice(device, out id));
+            DeviceSetting stored = null;
+            Ok(client => client.GetDevice(id, out stored));
+            return stored;
+        }
+
+        /// <summary>A project with one test at 0.5 s of the channels given (index into the device's channels).</summary>
+        static TestSetting AddTest(DeviceSetting device, string name, params int[] channels)
+        {
+            List<TestDirectory> roots = null;
+            Ok(client => client.GetDirectoryList(0, out roots, 2052));
+            TestDirectory projects = roots.Single(f => f.Type == (long)NodeType.ProjectFolder);
+            TestSetting project = new TestSetting { ID = -1, Name = "P", Type = (long)NodeType.Project, ParentID = projects.RefID, ParentType = projects.Type, Ext05 = "P" };
+            long projectID = -1;
+            Ok(client => client.SetProject(project, out projectID));
+            Ok(client => client.GetProject(projectID, out project));
+
+            TestGroupSetting group = new TestGroupSetting { Name = "G1" };
+            foreach (int i in channels)
+            {
+                DeviceChannelSetting channel = device.Channels[i];
+                group.Channels.Add(new TestChannelSetting { DevID = device.ID, DevChID = channel.ID, Name = channel.Channel.tagNo, Channel = channel });
+            }
+            TestSetting test = new TestSetting
+            {
+                Name = name, Type = (long)NodeType.Test, ParentID = project.RefID, ParentType = project.Type,
+                Ext05 = TestSetting.JoinSettingParam("Sample", name), Interval = 0.5, Status = TestRunStatus.Created
+            };
+            test.Groups.Add(group);
+            long id = -1;
+            Ok(client => client.AddTest(test, out id));
+            TestSetting stored = null;
+            Ok(client => client.GetTest(id, out stored));
+            return stored;
+        }
+
+        /// <summary>Polls as the runner panel does (GetTestData from one past the last scan) until count scans have come.</summary>
+        static List<MemDataProvider> ReadData(long testID, int count)
+        {
+            List<MemDataProvider> blocks = new List<MemDataProvider>();
+            long next = -1;
+            int num = 0;
+            for (int i = 0; i < 200 && num < count; i++)
+            {
+                Thread.Sleep(100);
+                long startNo = next;
+                long endNo = -1;
+                MemDataProvider data = null;
+                Ok(client => client.GetTestData(testID, ref startNo, ref endNo, out data));
+                if (data != null && endNo >= next)
+                {
+                    Assert.Equal(startNo, data.OriginNo);
+                    Assert.Equal(endNo, data.NextNo - 1);
+                    blocks.Add(data);
+                    num += data.DataNum;
+                    next = endNo + 1;
+                }
+            }
+            Assert.True(num >= count, "scans read: " + num);
+            return blocks;
+        }
+
+        static List<InstantMessage> Messages(long testID)
+        {
+            List<InstantMessage> messages = null;
+            Ok(client => client.GetInstantMessage(-1, -1, out messages));
+            return messages.Where(m => m.ObjectID == testID).ToList();
+        }
+
+        static TestRunStatus Status(long testID)
+        {
+            TestRunStatus status = TestRunStatus.None;
+            Ok(client => client.GetTestStatus(testID, out status));
+            return status;
+        }
+
+        [Fact]
+        public void TestOnTheSimulatorRunsWithMarksPauseAndStopIntoItsDataFile()
+        {
+            ServerDomain.Run(RunTestOnSimulator);
+        }
+
+        static void RunTestOnSimulator()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator(server, "Sim");
+                // CH16: a triangle rising 2 a scan within 0..100.
+                TestSetting test = AddTest(device, "T1", 15);
+
+                TestSetting opened = null;
+                Ok(client => client.OpenTest(test.ID, test.Type, out opened));
+                Assert.Equal(TestRunStatus.Created, opened.Status);
+                Ok(client => client.StartTest(test.ID));
+                Assert.Equal(TestRunStatus.Running, Status(test.ID));
+
+                List<MemDataProvider> blocks = ReadData(test.ID, 4);
+                long no = blocks[0].OriginNo;
+                foreach (MemDataProvider block in blocks)
+                {
+                    Assert.Equal(no, block.OriginNo);
+                    Assert.Equal("CH16", block.Tags.Single().tagNo);
+                    for (; no < block.NextNo; no++)
+                    {
+                        double value;
+                        DataStatus status;
+                        byte alarm;
+                        Assert.True(block.GetData(0, no, out value, out status, out alarm));
+                        Assert.InRange(value, 0, 100);
+                        Assert.Equal(0, value % 2);
+                    }
+                }
+
+                DataMark mark = new DataMark { MarkNo = -1, dataNo = no - 1, groupMask = -1, label = "here", time = DateTime.Now, dataTime = DateTime.Now };
+                Ok(client => client.AppendTestMark(test.ID, mark));
+                int startIndex = -1;
+                int endIndex = -1;
+                List<DataMark> marks = null;
+                Ok(client => client.GetTestMark(test.ID, ref startIndex, ref endIndex, ref marks));
+                Assert.Equal(0, endIndex);
+                Assert.Equal("here", marks.Single().label);
+
+                Ok(client => client.PauseTest(test.ID));
+                Assert.True(Status(test.ID).IsTestPausing());
+                Assert.Equal(ErrorCode.InvalidTestStatus, Call(client => client.PauseTest(test.ID)));
+                Ok(client => client.ResumeTest(test.ID));
+                Assert.Equal(TestRunStatus.Running, Status(test.ID));
+                ReadData(test.ID, 2);
+                List<long> active = null;
+                Ok(client => client.GetActveTestIDList(out active));
+                Assert.Equal(new[] { test.ID }, active);
+                Ok(client => client.StopTest(test.ID));
+                Assert.Equal(TestRunStatus.Finished, Status(test.ID));
+
+                TestSetting stored = null;
+                Ok(client => client.GetTest(test.ID, out stored));
+                Assert.Equal(TestRunStatus.Finished, stored.Status);
+                string path = server.DataFolder + stored.MakeTrendDataFilePath();
+                FileDataProvider file = new FileDataProvider();
+                Assert.True(file.OpenReader(path));
+                Assert.True(file.ReadInfo());
+                Assert.True(file.ReadData(file.OriginNo));
+                Assert.True(file.ReadMark(0, -1));
+                file.CloseReader();
+                Assert.Equal("CH16", file.Tags.Single().tagNo);
+                Assert.True(file.NextNo > no);
+                Assert.Equal("here", file.Marks.Single().label);
+                Assert.True(File.Exists(Path.ChangeExtension(path, ".pts")));
+
+                Assert.Equal(new[] { InstantMessageCode.SysTestStart, InstantMessageCode.SysTestPause, InstantMessageCode.SysTestResume, InstantMessageCode.SysTestEnd },
+                    Messages(test.ID).Select(m => m.Code).ToArray());
+                List<InstantMessage> sinceNow = null;
+                Ok(client => client.GetInstantMessageByTime(DateTime.Now.AddSeconds(1), out sinceNow));
+                Assert.Empty(sinceNow);
+                Ok(client => client.CloseTest(test.ID));
+            });
+        }
+
+        [Fact]
+        public void DeviceTestReadsLiveValuesAndCountsAsAReferenceUntilStopped()
+        {
+            ServerDomain.Run(DeviceTest);
+        }
+
+        static void DeviceTest()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator(server, "Sim");
+                // As 036's device panel builds it: every channel of the device, ID 0.
+                TestSetting setting = new TestSetting { ID = 0, Type = 17, Name = device.Name, Interval = 1.0, Status = TestRunStatus.Created };
+                TestGroupSetting group = new TestGroupSetting { Name = "Group1" };
+                foreach (DeviceChannelSetting channel in device.Channels.Take(20))
+                {
+                    group.Channels.Add(new TestChannelSetting { DevID = device.ID, DevChID = channel.ID, BenchID = -1, TerminalID = -1, Name = channel.Channel.tagComment, Channel = channel });
+                }
+                setting.Groups.Add(group);
+
+                long testID = 0;
+                Ok(client => client.StartTestDevice(setting, out testID));
+                Assert.True(testID < 0);
+                MemDataProvider data = ReadData(testID, 2)[0];
+                Assert.Equal(20, data.TagNum);
+
+                Dictionary<long, int> devices = null;
+                Dictionary<long, int> channels = null;
+                Ok(client => client.GetDeviceRefNumList(out devices));
+                Ok(client => client.GetChannelRefNumList(device.ID, out channels));
+                Assert.Equal(1, devices[device.ID]);
+                Assert.Equal(20, channels.Values.Count(n => n == 1));
+                List<DeviceCommStatus> states = null;
+                Ok(client => client.GetTestDevState(testID, out states));
+                Assert.Equal(DeviceCommStatus.Normal, states.Single());
+
+                Ok(client => client.StopTestDevice(testID));
+                Ok(client => client.GetDeviceRefNumList(out devices));
+                Assert.Equal(0, devices[device.ID]);
+                Assert.Equal(ErrorCode.NodeNotFound, Call(client => client.StopTestDevice(testID)));
+            });
+        }
+
+        [Fact]
+        public void TestOfADeviceThatDoesNotAnswerDoesNotStart()
+        {
+            ServerDomain.Run(UnreachableDevice);
+        }
+
+        static void UnreachableDevice()
+        {
+            WithServer(server =>
+            {
+                // A GL840 at a loopback port where nothing listens, with one channel.
+                DeviceSetting device = new DeviceSetting
+                {
+                    Name = "GL840",
+                    Type = (long)NodeType.Device,
+                    DeviceType = DeviceHelper.DeviceTypes["GRAPHTEC-GL840"].ToString(),
+                    Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", TestServerTests.FreePort(), "GRAPHTEC-GL840"),
+                    Channels = new ObservableCollection<DeviceChannelSetting> { new DeviceChannelSetting { Channel = new ChannelInfo { no = 1, tagNo = "CH1", tagComment = "CH1", type = 1 } } },
+                };
+                device = StoreDevice(device);
+                TestSetting test = AddTest(device, "T1", 0);
+
+                Assert.Equal(ErrorCode.ERR_CC_DEVICE_CONNECT_FAILED, Call(client => client.StartTest(test.ID)));
+                Assert.Equal(TestRunStatus.Created, Status(test.ID));
+                Assert.Equal(InstantMessageCode.SYST_ERR_E_NO_DEVICE, Messages(test.ID).Single().Code);
+                Dictionary<long, int> devices = null;
+                Ok(client => client.GetDeviceRefNumList(out devices));
+                Assert.Equal(0, devices[device.ID]);
+            });
+        }
+
+        [Fact]
+        public void AlarmIsHeldUntilAcknowledged()
+        {
+            ServerDomain.Run(AlarmHold);
+        }
+
+        static void AlarmHold()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator(server, "Sim");
+                // The triangle of CH16 reaches 50 within 25 scans: a high alarm there.
+                device.Channels[15].Channel.alarmTypes[0] = (short)AlarmType.Hi;
+                device.Channels[15].Channel.alarmValues[0] = 50;
+                TestSetting test = AddTest(device, "T1", 15);
+
+                Ok(client => client.StartTest(test.ID));
+                bool hold = false;
+                for (int i = 0; i < 300 && !hold; i++)
+                {
+                    Thread.Sleep(100);
+                    Ok(client => client.GetTestAlarmHold(test.ID, out hold));
+                }
+                Assert.True(hold);
+                Assert.Contains(Messages(test.ID), m => m.Code == InstantMessageCode.SYST_ERR_E_NODE_FAIL);
+
+                Ok(client => client.StopTest(test.ID));
+                Ok(client => client.GetTestAlarmHold(test.ID, out hold));
+                Assert.True(hold);
+                Ok(client => client.AckTestAlarm(test.ID));
+                Ok(client => client.GetTestAlarmHold(test.ID, out hold));
+                Assert.False(hold);
+            });
+        }
+
+        [Fact]
+        public void TrialRunsTenTestsAtOnce()
+        {
+            ServerDomain.Run(TrialLimit);
+        }
+
+        static void TrialLimit()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator(server, "Sim");
+                List<TestSetting> tests = Enumerable.Range(1, 11).Select(i => AddTest(device, "T" + i, 15)).ToList();
+                foreach (TestSetting test in tests.Take(10))
+                {
+                    Ok(client => client.StartTest(test.ID));
+                }
+                Assert.Equal(ErrorCode.TestNumOverLimit, Call(client => client.StartTest(tests[10].ID)));
+                Assert.Equal(TestRunStatus.Created, Status(tests[10].ID));
+
+                Ok(client => client.StopTest(tests[0].ID));
+                Ok(client => client.StartTest(tests[10].ID));
+                foreach (TestSetting test in tests.Skip(1))
+                {
+                    Ok(client => client.StopTest(test.ID));
+                }
+            });
+        }
+
+        [Fact]
+        public void RunningTestIsRecoveredFromItsDataFileWhenTheServerStartsAgain()
+        {
+            ServerDomain.Run(Recovery);
+        }
+
+        static void Recovery()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "TestRun-" + Guid.NewGuid().ToString("N"));
+            RunningServer server = new RunningServer(folder);
+            try
+            {
+                server.Start();
+                DeviceSetting device = AddSimulator(server, "Sim");
+                TestSetting test = AddTest(device, "T1", 15);
+                Ok(client => client.StartTest(test.ID));
+                List<MemDataProvider> before = ReadData(test.ID, 4);
+                long lastBefore = before.Last().NextNo - 1;
+                // The server ends while the test runs: its file stays, and so does Running.
+                server.Stop();
+
+                server.Start();
+                Assert.Equal(TestRunStatus.Running, Status(test.ID));
+                List<InstantMessage> messages = Messages(test.ID);
+                Assert.Equal(InstantMessageCode.SysTestResume, messages.Single().Code);
+                MemDataProvider after = ReadData(test.ID, 2)[0];
+                Assert.True(after.OriginNo > lastBefore, string.Format("{0} after {1}", after.OriginNo, lastBefore));
+                Ok(client => client.StopTest(test.ID));
+
+                TestSetting stored = null;
+                Ok(client => client.GetTest(test.ID, out stored));
+                FileDataProvider file = new FileDataProvider();
+                Assert.True(file.OpenReader(server.DataFolder + stored.MakeTrendDataFilePath()));
+                Assert.True(file.ReadInfo());
+                Assert.True(file.ReadData(file.OriginNo));
+                file.CloseReader();
+                Assert.Equal(before[0].OriginNo, file.OriginNo);
+                Assert.True(file.NextNo > after.NextNo - 1);
+                // The scans of the first run are in the file as they were read.
+                Assert.Equal(before[0].GetScanData(before[0].OriginNo), file.GetScanData(before[0].OriginNo));
+                server.Stop();
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
