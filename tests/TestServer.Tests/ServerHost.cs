@@ -16,7 +16,11 @@ namespace TestServer.Tests
     /// </summary>
     internal class ServerHost : IDisposable
     {
-        private static readonly string configured = ConfigurationManager.ConnectionStrings["ConfigdataEntities"].ConnectionString;
+        // Read from the file: under the test host the app config's connection strings are gone
+        // once the first ConfigdataEntities has been made, whichever test class made it.
+        internal static readonly string configured = ConfigurationManager.OpenMappedExeConfiguration(
+            new ExeConfigurationFileMap { ExeConfigFilename = typeof(ServerHost).Assembly.Location + ".config" },
+            ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings["ConfigdataEntities"].ConnectionString;
 
         public readonly string DataFolder;
         public readonly string Uri = "net.tcp://localhost:" + TestServerTests.FreePort();

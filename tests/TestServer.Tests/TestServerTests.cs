@@ -28,9 +28,7 @@ namespace TestServer.Tests
     /// </summary>
     public class TestServerTests : IDisposable
     {
-        // Read once: under the test host the app config's connection strings are gone once the
-        // first ConfigdataEntities has been made.
-        private static readonly string configured = ConfigurationManager.ConnectionStrings["ConfigdataEntities"].ConnectionString;
+        private static readonly string configured = ServerHost.configured;
 
         private const long PermitFolderNodeID = 5117951380561823377;
 
