@@ -93,7 +93,7 @@ namespace MelviRix.Packet
                 case FuncType.AddUser:
                     ret = AddUser(block);
                     break;
-                case FuncType.AddTempProject:
+                case FuncType.AddTempUpTest:
                     ret = AddTempUpTest(block);
                     break;
 
@@ -106,7 +106,7 @@ namespace MelviRix.Packet
                 case FuncType.EditTest:
                     ret = EditTest(block);
                     break;
-                case FuncType.EditTempProject:
+                case FuncType.EditTempUpTest:
                     ret = EditTempUpTest(block);
                     break;
 
@@ -164,7 +164,7 @@ namespace MelviRix.Packet
                 case FuncType.GetUserList:
                     ret = GetUserList(block, block.param as FuncParamGetUserList);
                     break;
-                case FuncType.SubNodes:
+                case FuncType.GetSubNodes:
                     ret = GetSubNodes(block, block.param as FuncParamGetSubNodes);
                     break;
                 case FuncType.GetTestNode:
@@ -188,7 +188,7 @@ namespace MelviRix.Packet
                 case FuncType.UpdateTestDisplaySetting:
                     ret = SetTestDisplaySetting(block, block.param as FuncParamUpdateTestDisplaySetting);
                     break;
-                case FuncType.GetChannelStatusList:
+                case FuncType.GetChannelRefNumList:
                     ret = GetChannelRefNumList(block, block.param as FuncParamGetChannelRefNumList);
                     break;
                 case FuncType.ChangeUserPassword:
@@ -203,10 +203,10 @@ namespace MelviRix.Packet
                 case FuncType.StopTestDevice:
                     ret = StopTestDevice(block, block.param as FuncParamStopTestDevice);
                     break;
-                case FuncType.GetCondition:
+                case FuncType.GetConditionList:
                     ret = GetConditionList(block, block.param as FuncParamGetConditionList);
                     break;
-                case FuncType.SetSysSetting:
+                case FuncType.SetSystemSetting:
                     ret = SetSystemSetting(block);
                     break;
                 case FuncType.ResetUserPassword:
@@ -215,7 +215,7 @@ namespace MelviRix.Packet
                 case FuncType.GetTestAlarm:
                     ret = GetTestAlarm(block);
                     break;
-                case FuncType.GetTestDevState:
+                case FuncType.GetTestDeviceStatus:
                     ret = GetTestDeviceStatus(block);
                     break;
                 case FuncType.GetInstantMessage:
@@ -762,7 +762,7 @@ namespace MelviRix.Packet
 
         protected FuncBlock GetInstantMessageByTime(FuncBlock block)
         {
-            FuncGetInstantMessageByTime param = block.param as FuncGetInstantMessageByTime;
+            FuncParamGetInstantMessageByTime param = block.param as FuncParamGetInstantMessageByTime;
             List<InstantMessage> msgList = new List<InstantMessage>();
 
             ErrorCode ret = executor.Execute((TestServiceClient client) =>
@@ -995,7 +995,7 @@ namespace MelviRix.Packet
 
             ErrorCode ret = executor.Execute((TestServiceClient client) =>
             {
-                client.GetTestData(param.testID, out param.startNo, out param.endNo, out provider);
+                client.GetTestData(param.testID, ref param.startNo, ref param.endNo, out provider);
             });
 
             FuncBlock result = FuncBlock.MakeBlock(block.func, block.reqNo, (int)ret, GetErrorMessage(ret));
@@ -1028,7 +1028,7 @@ namespace MelviRix.Packet
 
             ErrorCode ret = executor.Execute((TestServiceClient client) =>
             {
-                client.GetTestRawData(param.testID, out param.startNo, out param.endNo, out data);
+                client.GetTestRawData(param.testID, ref param.startNo, ref param.endNo, out data);
             });
 
             FuncBlock result = FuncBlock.MakeBlock(block.func, block.reqNo, (int)ret, GetErrorMessage(ret));
@@ -1876,7 +1876,7 @@ namespace MelviRix.Packet
             switch (code)
             {
                 case FileErrorCode.NotExist:
-                    ret = ErrorCode.UserNotExist;
+                    ret = ErrorCode.FileNotExist;
                     break;
                 case FileErrorCode.OpenDataFileFailed:
                     ret = ErrorCode.FailedToAccessFile;

@@ -16,9 +16,7 @@ namespace MelviRix.Packet
     using MelviRix.Packet;
     using MelviRix.Test.Base;
 
-    using MelviRix.Utility;
     using System.Data.SQLite;
-    using global::LibLog.Logging;
 
 
     /// <summary>
@@ -93,7 +91,7 @@ namespace MelviRix.Packet
                 // Step 0
                 var func = new FuncBlock()
                 {
-                    func = (long)GALDADEX_FUNC.FUNC_LOGIN,
+                    func = (int)FuncType.Login,
                     param = new FuncParamLogin
                     {
                         password = WebSuperUserPassword,
@@ -117,7 +115,7 @@ namespace MelviRix.Packet
 
                 var getDeviceList = new FuncBlock()
                 {
-                    func = (long)GALDADEX_FUNC.FUNC_GET_DEVICE_LIST,
+                    func = (int)FuncType.GetDeviceList,
                     param = new FuncParamGetDeviceList { notCheckNode = true }
                 };
 
@@ -151,7 +149,7 @@ namespace MelviRix.Packet
 
                 var getNodeRuning = new FuncBlock()
                 {
-                    func = (long)GALDADEX_FUNC.FUNC_GET_RUNNING_TEST_LIST,
+                    func = (int)FuncType.GetRunningTestList,
                     param = new FuncParamGetRunningTestList()
                 };
 
@@ -174,7 +172,7 @@ namespace MelviRix.Packet
 
                     var getIDRun = new FuncBlock()
                     {
-                        func = (long)GALDADEX_FUNC.FUNC_GET_ITEM_BY_REFID,
+                        func = (int)FuncType.GetItemByRefID,
                         param = new FuncParamGetItemByRefID
                         {
                             refId = refId,
@@ -243,7 +241,7 @@ namespace MelviRix.Packet
                 //---------------
                 var getSeverStatus = new FuncBlock()
                 {
-                    func = (long)GALDADEX_FUNC.FUNC_GET_SERVER_STATUS,
+                    func = (int)FuncType.GetServerStatus,
                     param = new FuncParamGetServerStatus()
                 };
 
@@ -286,15 +284,15 @@ namespace MelviRix.Packet
                 {
                     FuncBlock func33 = new FuncBlock()
                     {
-                        func = (long)GALDADEX_FUNC.FUNC_GET_INSTANT_MESSAGE_BY_TIME,
-                        param = new FuncGetInstantMessageByTime
+                        func = (int)FuncType.GetInstantMessageByTime,
+                        param = new FuncParamGetInstantMessageByTime
                         {
                             startTime = DateTime.Now.AddDays(-2),
                         }
                     };
                     func33 = funcHandler.DispatchBlock(func33);
 
-                    var getIMsgTime = func33.param as FuncGetInstantMessageByTime;
+                    var getIMsgTime = func33.param as FuncParamGetInstantMessageByTime;
 
                     msgList = getIMsgTime.msgList;
                 }
@@ -302,7 +300,7 @@ namespace MelviRix.Packet
                 {
                     var func33 = new FuncBlock()
                     {
-                        func = (long)GALDADEX_FUNC.FUNC_GET_INSTANT_MESSAGE,
+                        func = (int)FuncType.GetInstantMessage,
                         param = new FuncParamGetInstantMessage { startno = lastMsgno }
                     };
 
@@ -389,8 +387,8 @@ namespace MelviRix.Packet
 
                 // Logout
                 var func2 = new FuncBlock();
-                func2.func = (long)GALDADEX_FUNC.FUNC_LOGOUT;
-                funcHandler.DispatchBlock(func);
+                func2.func = (int)FuncType.Logout;
+                funcHandler.DispatchBlock(func2);
 
                 dashboradData = data;
 

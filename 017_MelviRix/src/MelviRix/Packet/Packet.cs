@@ -248,7 +248,7 @@ namespace MelviRix.Packet
     /// <summary>
     /// Gets messages from startTime onward rather than by number range.
     /// </summary>
-    public class FuncGetInstantMessageByTime : FuncParam
+    public class FuncParamGetInstantMessageByTime : FuncParam
     {
         public System.DateTime startTime;
         public List<InstantMessage> msgList;

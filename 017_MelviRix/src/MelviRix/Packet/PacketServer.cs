@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using FuncFrame;
 using System.Net.Sockets;
 using System.Net;
 

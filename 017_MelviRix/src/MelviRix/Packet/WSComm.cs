@@ -1,6 +1,5 @@
 using System;
 using Fleck;
-using FuncFrame;
 
 namespace MelviRix.Packet
 {
@@ -73,11 +72,11 @@ namespace MelviRix.Packet
                     {
                         byte[] buff = retBlock.MakePacket();
                         this.Socket.Send(buff);
-                        if (block.func == (int)FuncType.Close)
+                        if (block.func == (int)FuncType.Logout)
                         {
                             this.Close();
                         }
-                        if (block.func == (int)FuncType.OpenDevice && retBlock.ret != 0)
+                        if (block.func == (int)FuncType.Connect && retBlock.ret != 0)
                         {//Failed to connect to DAQ, close the WebSocket
                             this.Close();
                         }

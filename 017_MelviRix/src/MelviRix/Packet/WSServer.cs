@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Fleck;
-using FuncFrame;
 using System.ServiceProcess;
 using MelviRix.Log;
 using System.Diagnostics;

@@ -17,7 +17,15 @@ namespace DAQTestWebServer.Api.Dashborad
         string dbpath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"dashborad.db3");
         public DBHelper()
         {
-
+            // A new database file gets the dashboard's tables (dashborad.sql, shipped in the exe).
+            if (!File.Exists(dbpath))
+            {
+                using (var client = CreateClient())
+                using (var reader = new StreamReader(typeof(DBHelper).Assembly.GetManifestResourceStream("dashborad.sql")))
+                {
+                    client.Execute(reader.ReadToEnd());
+                }
+            }
         }
 
         SQLiteConnection CreateClient()
