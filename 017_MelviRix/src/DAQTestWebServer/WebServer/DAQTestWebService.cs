@@ -17,7 +17,7 @@ namespace DAQTestWebServer.WebServer
         /// Default root is the "web" folder beside the executable. This field is per instance, and
         /// Files may replace it from the port map.
         /// </summary>
-        string WebPath = AppDomain.CurrentDomain.BaseDirectory + "web\\";
+        string WebPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web\\");
 
         public Stream Files()
         {
@@ -28,7 +28,7 @@ namespace DAQTestWebServer.WebServer
 
             if (dict.ContainsKey(port))
             {
-                WebPath = AppDomain.CurrentDomain.BaseDirectory + dict[port] + "\\";
+                WebPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dict[port] + "\\");
             }
 
             string filePath = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.AbsolutePath;
@@ -60,7 +60,8 @@ namespace DAQTestWebServer.WebServer
             string fullPath = Path.GetFullPath(Path.Combine(rootPath, filePath));
             if (!fullPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
             {
-                throw new WebFaultException(HttpStatusCode.NotFound);
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
+                return null;
             }
 
             // FileShare.ReadWrite lets a file be read while another process has it open for
@@ -119,7 +120,6 @@ namespace DAQTestWebServer.WebServer
             return item;
         }
 
-        [WebGet(UriTemplate = "dataFile")]
         public Stream DownloadFile()
         {
             MemoryStream stream = null;
@@ -136,7 +136,8 @@ namespace DAQTestWebServer.WebServer
             }
             catch (Exception)
             {
-                throw new WebFaultException(HttpStatusCode.ResetContent);
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.ResetContent;
+                stream = null;
             }
 
             return stream;
@@ -145,7 +146,7 @@ namespace DAQTestWebServer.WebServer
         public Message GetCustomJson()
         {
             var simple = "{\"data\":[1,2,3,4,5,6]}";
-            Message response = WebOperationContext.Current.CreateTextResponse(simple);
+            Message response = TextResponse.Create(simple);
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/json; charset=utf-8";
             return response;
         }
@@ -163,7 +164,7 @@ namespace DAQTestWebServer.WebServer
 
             // A wildcard CORS header lets pages served from another origin or port call this
             // endpoint.
-            Message response = WebOperationContext.Current.CreateTextResponse(simple);
+            Message response = TextResponse.Create(simple);
             WebOperationContext.Current.OutgoingResponse.Headers.Set("Access-Control-Allow-Origin", "*");
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/json; charset=utf-8";
 
@@ -183,7 +184,7 @@ namespace DAQTestWebServer.WebServer
             //格式化 Json 資料
             var simple = JsonConvert.SerializeObject(obj);
 
-            Message response = WebOperationContext.Current.CreateTextResponse(simple);
+            Message response = TextResponse.Create(simple);
             WebOperationContext.Current.OutgoingResponse.Headers.Set("Access-Control-Allow-Origin", "*");
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/json; charset=utf-8";
 
@@ -215,7 +216,8 @@ namespace DAQTestWebServer.WebServer
             }
             catch (Exception)
             {
-                throw new WebFaultException(HttpStatusCode.ResetContent);
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.ResetContent;
+                stream = null;
             }
 
             return stream;

@@ -12,14 +12,6 @@ namespace DAQTestWebServer.WebServer
     [ServiceContract]
     public interface IWebService
     {
-        /// <summary>
-        /// The catch-all template serves static files for any path not matched by a more specific
-        /// template.
-        /// </summary>
-        [OperationContract]
-        [WebGet(UriTemplate = "*")]
-        Stream Files();
-
         [OperationContract]
         [WebGet(UriTemplate = "data?val={value}", ResponseFormat = WebMessageFormat.Json)]
         List<string> GetData(int value);
@@ -46,5 +38,13 @@ namespace DAQTestWebServer.WebServer
         [OperationContract]
         [WebGet(UriTemplate = "GetDashboradCsv?start={start}&end={end}", ResponseFormat = WebMessageFormat.Json)]
         Stream GetDashboradCsv(System.DateTime start, System.DateTime end);
+
+        /// <summary>
+        /// The catch-all template serves static files for any path not matched by a more specific
+        /// template. Declared last: Mono's WCF takes the first operation whose template matches.
+        /// </summary>
+        [OperationContract]
+        [WebGet(UriTemplate = "*")]
+        Stream Files();
     }
 }

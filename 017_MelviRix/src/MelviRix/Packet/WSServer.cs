@@ -28,6 +28,7 @@ namespace MelviRix.Packet
         Dictionary<IWebSocketConnection, WSComm> commDict = new Dictionary<IWebSocketConnection, WSComm>();
         object lockObject = new object();
         List<WebServiceHost> webHost = new List<WebServiceHost>();
+        WebSocketServer server;
 
         public WSServer(UInt16 portNo)
         {
@@ -42,6 +43,7 @@ namespace MelviRix.Packet
         }
         protected override void OnStop()
         {
+            this.server?.Dispose();
             if (this.webHost != null)
             {
                 foreach (var host in this.webHost)
@@ -72,7 +74,7 @@ namespace MelviRix.Packet
 
         public void Execute()
         {
-            var server = new WebSocketServer("ws://0.0.0.0:" + this.portNo);
+            server = new WebSocketServer("ws://0.0.0.0:" + this.portNo);
             server.RestartAfterListenError = true;
             server.Start(socket => {
                 socket.OnOpen = () =>
