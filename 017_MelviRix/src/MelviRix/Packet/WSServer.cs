@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Fleck;
-using FuncFrame;
 using System.ServiceProcess;
 using MelviRix.Log;
 using System.Diagnostics;
@@ -29,6 +28,7 @@ namespace MelviRix.Packet
         Dictionary<IWebSocketConnection, WSComm> commDict = new Dictionary<IWebSocketConnection, WSComm>();
         object lockObject = new object();
         List<WebServiceHost> webHost = new List<WebServiceHost>();
+        WebSocketServer server;
 
         public WSServer(UInt16 portNo)
         {
@@ -43,6 +43,7 @@ namespace MelviRix.Packet
         }
         protected override void OnStop()
         {
+            this.server?.Dispose();
             if (this.webHost != null)
             {
                 foreach (var host in this.webHost)
@@ -73,7 +74,7 @@ namespace MelviRix.Packet
 
         public void Execute()
         {
-            var server = new WebSocketServer("ws://0.0.0.0:" + this.portNo);
+            server = new WebSocketServer("ws://0.0.0.0:" + this.portNo);
             server.RestartAfterListenError = true;
             server.Start(socket => {
                 socket.OnOpen = () =>
