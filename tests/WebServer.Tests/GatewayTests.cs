@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Net;
 using System.Net.Http;
 using DAQTestWebServer.Api.Dashborad;
+using MelviRix.Data.Core;
+using MelviRix.Data.Provider;
 using MelviRix.Message;
 using MelviRix.Packet;
 using MelviRix.Test.Base;
@@ -56,6 +60,120 @@ namespace WebServer.Tests
                 FuncBlock login = browser.Call(FuncType.Login, new FuncParamLogin { userName = "admin", password = "wrong" });
                 Assert.Equal((int)ErrorCode.LoginFailed, login.ret);
                 Assert.Contains("(E" + (int)ErrorCode.LoginFailed + ")", login.retMsg);
+            }
+        }
+
+        private static FuncBlock LoggedIn(Browser browser)
+        {
+            browser.Call(FuncType.Connect, new FuncParamConnect());
+            FuncBlock login = browser.Call(FuncType.Login, new FuncParamLogin { userName = "admin", password = "" });
+            Assert.Equal(0, login.ret);
+            return login;
+        }
+
+        /// <summary>The scans of raw data as a browser reads them: values of the one tag, in order.</summary>
+        private static List<double> Values(List<TagInfo> tags, long startNo, byte[] data)
+        {
+            MemDataProvider provider = new MemDataProvider(tags, 1000);
+            provider.AppendData(startNo, data);
+            List<double> values = new List<double>();
+            for (long no = startNo; no < provider.NextNo; no++)
+            {
+                double value = 0;
+                ushort status = 0;
+                Assert.True(provider.GetData(0, no, ref value, ref status));
+                values.Add(value);
+            }
+            return values;
+        }
+
+        [Fact]
+        public void BrowserStartsATestAndReadsItsRealtimeData()
+        {
+            using (Browser browser = new Browser())
+            {
+                LoggedIn(browser);
+                FuncBlock open = browser.Call(FuncType.OpenTest, new FuncParamOpenTest { testID = gateway.NewTestID, testType = (long)NodeType.Test });
+                Assert.Equal(0, open.ret);
+                Assert.Equal(TestRunStatus.Created, ((FuncParamOpenTest)open.param).setting.Status);
+
+                Assert.Equal(0, browser.Call(FuncType.TestAction, new FuncParamTestAction { testID = gateway.NewTestID, actionType = TestActionType.Start }).ret);
+                FuncBlock status = browser.Call(FuncType.GetTestStatus, new FuncParamGetTestStatus { testID = gateway.NewTestID });
+                Assert.Equal(TestRunStatus.Running, ((FuncParamGetTestStatus)status.param).status);
+
+                // The page asks for the test's tags and last scan number, then for the scans.
+                FuncParamGetTestData info = null;
+                for (int i = 0; i < 100 && (info == null || info.dataNum < 3); i++)
+                {
+                    Thread.Sleep(100);
+                    FuncBlock block = browser.Call(FuncType.GetTestData, new FuncParamGetTestData { testID = gateway.NewTestID, startNo = -1, endNo = -1, status = TestRunStatus.Running });
+                    Assert.Equal(0, block.ret);
+                    info = (FuncParamGetTestData)block.param;
+                }
+                Assert.Equal("CH16", info.tags.Single().tagNo);
+                Assert.Equal(0.5, info.interval);
+                FuncBlock raw = browser.Call(FuncType.GetTestRawData, new FuncParamGetTestRawData { testID = gateway.NewTestID, startNo = 0, endNo = info.dataNum - 1, status = TestRunStatus.Running });
+                Assert.Equal(0, raw.ret);
+                FuncParamGetTestRawData scans = (FuncParamGetTestRawData)raw.param;
+                Assert.Equal(0, scans.startNo);
+                List<double> values = Values(info.tags, scans.startNo, scans.data);
+                Assert.Equal(scans.endNo + 1, values.Count);
+                Assert.True(values.Count >= 3);
+                Assert.All(values, v => Assert.True(v >= 0 && v <= 100 && v % 2 == 0, v.ToString()));
+
+                Assert.Equal(0, browser.Call(FuncType.TestAction, new FuncParamTestAction { testID = gateway.NewTestID, actionType = TestActionType.Stop }).ret);
+                status = browser.Call(FuncType.GetTestStatus, new FuncParamGetTestStatus { testID = gateway.NewTestID });
+                Assert.Equal(TestRunStatus.Finished, ((FuncParamGetTestStatus)status.param).status);
+            }
+        }
+
+        [Fact]
+        public void BrowserReadsAFinishedTestsDataFileThroughTheFileServer()
+        {
+            using (Browser browser = new Browser())
+            {
+                LoggedIn(browser);
+                FuncBlock open = browser.Call(FuncType.OpenTest, new FuncParamOpenTest { testID = gateway.FinishedTestID, testType = (long)NodeType.Test });
+                TestSetting setting = ((FuncParamOpenTest)open.param).setting;
+                Assert.Equal(TestRunStatus.Finished, setting.Status);
+                string path = setting.MakeTrendDataFilePath();
+
+                FuncBlock block = browser.Call(FuncType.GetTestData, new FuncParamGetTestData { testID = setting.ID, status = setting.Status, relativeFilePath = path });
+                Assert.Equal(0, block.ret);
+                FuncParamGetTestData info = (FuncParamGetTestData)block.param;
+                Assert.Equal("CH16", info.tags.Single().tagNo);
+                Assert.True(info.dataNum >= 3, "scans: " + info.dataNum);
+
+                FuncBlock raw = browser.Call(FuncType.GetTestRawData, new FuncParamGetTestRawData { testID = setting.ID, startNo = info.originNo, endNo = -1, status = setting.Status, relativeFilePath = path });
+                Assert.Equal(0, raw.ret);
+                FuncParamGetTestRawData scans = (FuncParamGetTestRawData)raw.param;
+                Assert.Equal(info.originNo + info.dataNum - 1, scans.endNo);
+                List<double> values = Values(info.tags, scans.startNo, scans.data);
+                Assert.Equal(info.dataNum, values.Count);
+                Assert.All(values, v => Assert.True(v >= 0 && v <= 100 && v % 2 == 0, v.ToString()));
+
+                // A file the file server does not hold comes back as its error.
+                block = browser.Call(FuncType.GetTestData, new FuncParamGetTestData { testID = setting.ID, status = setting.Status, relativeFilePath = path + ".none" });
+                Assert.Equal((int)ErrorCode.FileNotExist, block.ret);
+            }
+        }
+
+        [Fact]
+        public void BrowserReadsTheInstantMessagesOfARun()
+        {
+            using (Browser browser = new Browser())
+            {
+                LoggedIn(browser);
+                FuncBlock block = browser.Call(FuncType.GetInstantMessage, new FuncParamGetInstantMessage { startno = -1, endno = -1 });
+                Assert.Equal(0, block.ret);
+                Assert.Equal(new[] { InstantMessageCode.SysTestStart, InstantMessageCode.SysTestEnd },
+                    ((FuncParamGetInstantMessage)block.param).msgList.Where(m => m.ObjectID == gateway.FinishedTestID).Select(m => m.Code).ToArray());
+
+                block = browser.Call(FuncType.GetInstantMessageByTime, new FuncParamGetInstantMessageByTime { startTime = gateway.FinishedTestStart });
+                Assert.Equal(0, block.ret);
+                Assert.Contains(((FuncParamGetInstantMessageByTime)block.param).msgList, m => m.ObjectID == gateway.FinishedTestID && m.Code == InstantMessageCode.SysTestEnd);
+                block = browser.Call(FuncType.GetInstantMessageByTime, new FuncParamGetInstantMessageByTime { startTime = DateTime.Now.AddMinutes(1) });
+                Assert.Empty(((FuncParamGetInstantMessageByTime)block.param).msgList);
             }
         }
 
