@@ -547,6 +547,10 @@ namespace MelviRix.Data.Provider
         /// <summary>Makes the channel object of one tag; derived providers may use their own kind.</summary>
         protected virtual ChannelData CreateChannel(int tagIndex, TagInfo tag, bool statusExist, double gain, double offset)
         {
+            if (scaled)
+            {
+                return new FastChannelData(this, tagIndex, tag, statusExist, gain, offset);
+            }
             return new ChannelData(this, tagIndex, tag, statusExist, gain, offset, scaled);
         }
     }

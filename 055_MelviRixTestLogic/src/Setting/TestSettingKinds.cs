@@ -1,17 +1,64 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Text;
+using MelviRix.Osci;
 using MelviRix.Test.Base;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace MelviRix.Test.Logic
 {
-    /// <summary>Trend test with an oscilloscope (high-speed) part; its statistics are those of the trend test.</summary>
+    /// <summary>
+    /// Trend test with an oscilloscope (high-speed) part; its statistics are those of the trend
+    /// test. ExtSetting holds version 0, the trend test's HasFormula and lists, then the
+    /// oscilloscope setting (Device) as JSON, empty while there is none.
+    /// </summary>
     public class TrendWaveStatisticTestSetting : TrendStatisticTestSetting
     {
+        /// <summary>The oscilloscope's acquisition setting and channels; null until one is set up.</summary>
+        public OsciDevice Device { get; set; }
+
         public TrendWaveStatisticTestSetting() : base() { }
         public TrendWaveStatisticTestSetting(TestSetting setting) : base(setting) { }
         public TrendWaveStatisticTestSetting(JToken initData, byte[] ext) : base(initData, ext) { }
+
+        public override void StoreExtData()
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(ms);
+            bw.Write(0);
+            WriteLists(bw);
+            bw.Write(Device == null ? "" : JsonConvert.SerializeObject(Device));
+            ms.Close();
+            Setting.ExtSetting = ms.ToArray();
+        }
+
+        public override void RestoreExtData()
+        {
+            if (Setting.ExtSetting != null)
+            {
+                BinaryReader br = new BinaryReader(new MemoryStream(Setting.ExtSetting));
+                if (br.ReadInt32() == 0)
+                {
+                    ReadLists(br);
+                    Device = null;
+                    // A setting stored as a plain trend test ends after its lists.
+                    if (br.BaseStream.Position < br.BaseStream.Length)
+                    {
+                        string json = br.ReadString();
+                        if (json.Length > 0)
+                        {
+                            OsciDevice device = new OsciDevice();
+                            if (device.Parse(Encoding.UTF8.GetBytes(json)))
+                            {
+                                Device = device;
+                            }
+                        }
+                    }
+                }
+                br.Close();
+            }
+        }
     }
 
     /// <summary>Test that records at low and at high speed in turn.</summary>
