@@ -335,8 +335,8 @@ namespace MelviRix.Test.Panel
             min = 0;
             max = 100;
             // A range of 200 or 500 is taken as the span itself. Any other value is divided by
-            // 1000, so 5000 gives -5..5. This is integer division, so 1500 gives -1..1. The span
-            // is then scaled linearly with A and B.
+            // 1000, so 5000 gives -5..5 and 1500 gives -1.5..1.5. The span is then scaled
+            // linearly with A and B.
             if ((int)ch.Range == 200 || (int)ch.Range == 500)
             {
                 int rr = (int)ch.Range;
@@ -346,8 +346,8 @@ namespace MelviRix.Test.Panel
             else
             {
                 int rr = (int)ch.Range;
-                min = -rr / 1000;
-                max = rr / 1000;
+                min = -rr / 1000.0;
+                max = rr / 1000.0;
             }
             min = min * ch.A + ch.B;
             max = max * ch.A + ch.B;
