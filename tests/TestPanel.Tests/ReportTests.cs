@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelviRix.Data.Core;
+using MelviRix.Data.Provider;
+using MelviRix.Test.Base;
+using MelviRix.Test.Condition;
+using MelviRix.Test.Logic;
+using MelviRix.Test.Panel;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace TestPanel.Tests
+{
+    public class ReportTests
+    {
+        [Fact]
+        public void TemperatureRiseReportDataHoldTheStopConditionTimesAndEachGroupsStatisticRows()
+        {
+            var setting = new TempUpTestSetting();
+            setting.Setting.Interval = 1;
+            setting.StopCondition.Type = ConditionType.Time;
+            setting.StopCondition.RunTime = new TimeSpan(0, 2, 30, 0);
+            setting.Setting.Groups[0].Name = "G1";
+            setting.Setting.Groups[0].Channels.Add(new TestChannelSetting() { Name = "Ambient" });
+            setting.Setting.Groups[0].Channels.Add(new TestChannelSetting() { Name = "Coil" });
+            setting.GroupAmbients[0].TagIndexList.Add(0);
+            var channels = new List<ChannelInfo>
+            {
+                new ChannelInfo { no = 1, tagNo = "T1", unit = "℃", type = 0x404, decimalPoint = 1, min = -50, max = 200 },
+                new ChannelInfo { no = 2, tagNo = "T2", unit = "℃", type = 0x404, decimalPoint = 1, min = -50, max = 200 },
+            };
+            var origin = new DateTime(2024, 1, 1, 8, 0, 0);
+            var provider = new MemDataProvider(DataProviderHelper.MakeTags(channels), 0, origin, 1, 100, true, false);
+            double[][] scans = { new[] { 20.0, 21.0 }, new[] { 21.0, 60.0 }, new[] { 22.0, 55.0 } };
+            for (int i = 0; i < scans.Length; i++)
+            {
+                provider.AppendData(i, provider.GetChannel(0).ConvertToDataBuffer(scans[i][0], DataStatus.DataValid, 0)
+                    .Concat(provider.GetChannel(1).ConvertToDataBuffer(scans[i][1], DataStatus.DataValid, 0)).ToArray());
+            }
+            var display = new DisplaySetting(setting.Setting.Groups.Count, 2);
+            display.groups[0].use = true;
+            display.groups[0].waves[0].use = true;
+            display.groups[0].waves[1].use = true;
+            var sysData = new SystemData()
+            {
+                intervalList = new List<NameValueItem>() { new NameValueItem("1Second", 1000) },
+                deviceList = new List<NameValueItem>(),
+                benchList = new List<NameValueItem>(),
+                userList = new List<NameValueItem>(),
+            };
+            JToken obj = new JObject();
+
+            TempUpTestReportGenerator.GenerateReport(setting, display, provider, sysData, "", obj);
+
+            Assert.Equal("Run for 0 days 2 hours 30 minutes", (string)obj["停止条件"]);
+            Assert.Equal("Run 0days 2hours 30minutes", (string)obj["StopCondition"]);
+            Assert.Equal("1second", (string)obj["SampleInterval"]);
+            Assert.Equal("2024/01/01 08:00:00", (string)obj["开始时间"]);
+            Assert.Equal("2024/01/01 08:00:02", (string)obj["结束时间"]);
+            Assert.Equal("0Day 00h:00m", (string)obj["总时间"]);
+            Assert.Equal("G1", (string)obj["组名1"]);
+
+            // The group's rows: its extreme row first, then one row per shown channel.
+            JArray group = (JArray)obj["统计组1"];
+            Assert.Equal(3, group.Count);
+            Assert.Equal(60.0.ToString("F1"), (string)group[0][6]);
+            Assert.Equal("Group 1", (string)group[0][2]);
+            Assert.Equal("Coil", (string)group[2][4]);
+            Assert.Equal("Yes", (string)group[1][5]);                      // the ambient channel's mark
+            Assert.Equal(60.0.ToString("F1"), (string)group[2][6]);        // max
+            Assert.Equal((60.0 - 21.0).ToString("F1"), (string)group[2][16]); // max rise over the ambient
+            // The combined table: the group's plain header row, then its channels.
+            Assert.Equal(3, ((JArray)obj["统计数据"]).Count);
+            // A group without channels is named and left empty.
+            Assert.Empty((JArray)obj["统计组2"]);
+        }
+    }
+}
