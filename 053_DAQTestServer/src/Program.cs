@@ -1,118 +1,19 @@
-using System;
-using System.Configuration;
-using System.IO;
-using System.Linq;
-using System.ServiceModel;
-using MelviRix.Data.Engine;
-using MelviRix.Log;
-using MelviRix.Test.Base;
-using MelviRix.Test.DBAccess;
+using System.ServiceProcess;
 
 namespace MelviRix.TestServer
 {
     /// <summary>
-    /// DAQTestServer: creates the configuration database on the first start, publishes TestService
-    /// on net.tcp://&lt;HostName&gt;:&lt;PortNo&gt; (App.config; port 6000) and keeps it open until "exit"
-    /// is read or standard input ends.
+    /// DAQTestServer.exe only hosts the DAQTestServer service (DAQTestServerService) and is started
+    /// as a service: under Mono by mono-service.
     /// </summary>
     class Program
     {
         static void Main(string[] args)
         {
-            string programFolder = AppDomain.CurrentDomain.BaseDirectory;
-            LogWriter.SetSoftwareName("DAQTestServer");
-            LogWriter.SetPath(Path.Combine(programFolder, "log"), "Log.txt");
-
-            string hostName = ConfigurationManager.AppSettings["HostName"];
-            if (string.IsNullOrEmpty(hostName))
+            ServiceBase.Run(new ServiceBase[]
             {
-                hostName = "localhost";
-            }
-            string portNo = ConfigurationManager.AppSettings["PortNo"];
-            if (string.IsNullOrEmpty(portNo))
-            {
-                portNo = "6000";
-            }
-            string address = string.Format("net.tcp://{0}:{1}/", hostName, portNo);
-
-            ServiceHost host = null;
-            TestService service = null;
-            DataEngine engine = null;
-            try
-            {
-                // Read once and handed to every context (ConfigdataEntities(string)).
-                string connectionString = ConfigurationManager.ConnectionStrings["ConfigdataEntities"].ConnectionString;
-                if (ConfigdataDatabase.CreateIfMissing(connectionString))
-                {
-                    LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "The configuration database was created.");
-                }
-
-                ServerConfig config = ServerConfig.Load(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None), programFolder);
-                CreateDataFolder(config.DataFolder);
-
-                // The data engine runs as the same trial as GetServerInfo reports; it loads the
-                // driver plug-ins in Drivers\, whose devices the server's DeviceHelper then knows.
-                engine = new DataEngine();
-                engine.Setup(TestService.TrialEndUserName, new byte[TestService.ProductInfoLength]);
-                DeviceHelper.Setup(TestService.SupportedDevices(engine).ToList());
-
-                service = new TestService(connectionString, config, engine);
-                host = new ServiceHost(service);
-                host.AddServiceEndpoint(typeof(ITestService), TestServiceBinding.WithoutTransactionFlow(new NetTcpBinding("TestServiceTcpBinding")), address);
-                host.Open();
-                LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("DAQTestServer is running at {0}, data folder {1}.", address, config.DataFolder));
-                Console.WriteLine(string.Format("DAQTestServer is running, address:{0}, press input exit to end.", address));
-
-                WaitToExit();
-
-                host.Close();
-                service.Close();
-                engine.Finalizer();
-                Console.WriteLine(string.Format("DAQTestServer is stopping. address:{0}", address));
-                LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "DAQTestServer stopped.");
-            }
-            catch (Exception e)
-            {
-                if (host != null)
-                {
-                    host.Abort();
-                }
-                if (engine != null)
-                {
-                    engine.Finalizer();
-                }
-                Console.WriteLine("DAQTestServer start failed. address:{0}, Exception:{1}", address, e.Message);
-                LogWriter.Instance.WriteToLog(e);
-                Environment.ExitCode = 1;
-            }
-            LogWriter.Instance.FinalizeLog();
-        }
-
-        /// <summary>A data folder that cannot be made is reported; the server runs all the same.</summary>
-        private static void CreateDataFolder(string dataFolder)
-        {
-            try
-            {
-                Directory.CreateDirectory(dataFolder);
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine("The data folder {0} cannot be created: {1}", dataFolder, e.Message);
-                LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, string.Format("The data folder {0} cannot be created: {1}", dataFolder, e.Message));
-            }
-        }
-
-        /// <summary>Blocks until "exit" is typed in any letter case, or standard input ends.</summary>
-        private static void WaitToExit()
-        {
-            while (true)
-            {
-                string input = Console.ReadLine();
-                if (input == null || input.Trim().ToUpper() == "EXIT")
-                {
-                    break;
-                }
-            }
+                new DAQTestServerService()
+            });
         }
     }
 }

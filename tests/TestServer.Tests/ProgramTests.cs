@@ -1,8 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using System.Threading;
 using System.Xml.Linq;
 using MelviRix.Message;
 using MelviRix.Test.Base;
@@ -12,31 +14,32 @@ using Xunit;
 namespace TestServer.Tests
 {
     /// <summary>
-    /// DAQTestServer.exe as it is started: `mono DAQTestServer.exe` in a folder of its own, with the
-    /// port and data folder set in its config file.
+    /// DAQTestServer.exe as it is installed and started: its build output in DAQTestServer/ beside
+    /// the tests (where the tests' serviceControl section names it), with the port and data folder
+    /// set in its config file, started and stopped as the DAQTestServer service through the service
+    /// control stand-in (mono-service), as 016's buttons and 001 do.
     /// </summary>
     public class ProgramTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "DAQTestServer-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly string folder = Path.Combine(Bin, "DAQTestServer");
+        private readonly int port = TestServerTests.FreePort();
+        private readonly ServiceController server;
 
-        public void Dispose()
-        {
-            TestServiceExecutor.Close();
-            Directory.Delete(folder, true);
-        }
-
-        [Fact]
-        public void ServerCreatesItsDatabaseServesALoginAndEndsOnExit()
+        public ProgramTests()
         {
             // The program's own build folder, with its Drivers\ and native stand-ins.
-            string build = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "053_DAQTestServer", "bin", "Debug"));
-            foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".db3")))
+            string build = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "053_DAQTestServer", "bin", "Debug"));
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".db3") && !f.Contains("/log/")))
             {
                 string target = Path.Combine(folder, file.Substring(build.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            int port = TestServerTests.FreePort();
             string config = Path.Combine(folder, "DAQTestServer.exe.config");
             XDocument document = XDocument.Load(config);
             foreach (XElement setting in document.Root.Element("appSettings").Elements("add"))
@@ -46,44 +49,93 @@ namespace TestServer.Tests
                 if (key == "DataFolder") setting.SetAttributeValue("value", "Data");
             }
             document.Save(config);
+            server = ServiceController.GetServices().Single(s => s.ServiceName == "DAQTestServer");
+        }
 
-            ProcessStartInfo start = new ProcessStartInfo("mono", "DAQTestServer.exe")
+        public void Dispose()
+        {
+            TestServiceExecutor.Close();
+            if (server.Status == ServiceControllerStatus.Running)
             {
-                WorkingDirectory = folder,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            using (Process server = Process.Start(start))
+                server.Stop();
+                server.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            }
+            Directory.Delete(folder, true);
+        }
+
+        private string Log()
+        {
+            string log = Path.Combine(folder, "log", "Log.txt");
+            return File.Exists(log) ? File.ReadAllText(log) : "";
+        }
+
+        private static void Until(Func<bool> done, string failure)
+        {
+            DateTime until = DateTime.Now.AddSeconds(60);
+            while (!done())
             {
-                try
-                {
-                    Task<string> firstLine = server.StandardOutput.ReadLineAsync();
-                    Assert.True(firstLine.Wait(TimeSpan.FromSeconds(60)));
-                    Assert.Contains("DAQTestServer is running", firstLine.Result);
-                    Assert.True(File.Exists(Path.Combine(folder, "Configdata.db3")));
+                Assert.True(DateTime.Now < until, failure);
+                Thread.Sleep(100);
+            }
+        }
 
-                    Assert.Equal(ErrorCode.Success, TestServerTests.Login("net.tcp://localhost:" + port, "admin", ""));
-                    ServerStatus status = new ServerStatus();
-                    Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.QueryServerStatus(out status)));
-                    Assert.True(status.HardDiskFreeSpace > 0);
-                    // The data engine loaded the driver plug-ins of Drivers\ under the trial.
-                    System.Collections.ObjectModel.ObservableCollection<ModbusDeviceInfo> devices = null;
-                    Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.GetSupportedModbusDevList(out devices)));
-                    Assert.Contains(devices, d => d.description.devName == "Simulator" && d.portNo == 30000);
-                    Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.Logout()));
-
-                    server.StandardInput.WriteLine("exit");
-                    Assert.True(server.WaitForExit(30000));
-                    Assert.Equal(0, server.ExitCode);
-                }
-                finally
+        private bool IsListening()
+        {
+            try
+            {
+                using (TcpClient tcp = new TcpClient())
                 {
-                    if (!server.HasExited)
-                    {
-                        server.Kill();
-                    }
+                    tcp.Connect(IPAddress.Loopback, port);
+                    return true;
                 }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
+        public void ServiceCreatesItsDatabaseServesALoginAndStops()
+        {
+            Assert.Equal(ServiceControllerStatus.Stopped, server.Status);
+            server.Start();
+            server.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+            // mono-service names its process in the lock file before OnStart opens the port.
+            Until(IsListening, "DAQTestServer did not open its port");
+            Assert.True(File.Exists(Path.Combine(folder, "Configdata.db3")));
+
+            Assert.Equal(ErrorCode.Success, TestServerTests.Login("net.tcp://localhost:" + port, "admin", ""));
+            ServerStatus status = new ServerStatus();
+            Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.QueryServerStatus(out status)));
+            Assert.True(status.HardDiskFreeSpace > 0);
+            // The data engine loaded the driver plug-ins of Drivers\ under the trial.
+            System.Collections.ObjectModel.ObservableCollection<ModbusDeviceInfo> devices = null;
+            Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.GetSupportedModbusDevList(out devices)));
+            Assert.Contains(devices, d => d.description.devName == "Simulator" && d.portNo == 30000);
+            Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(client => client.Logout()));
+            TestServiceExecutor.Close();
+
+            server.Stop();
+            server.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            Assert.False(IsListening());
+            Assert.Contains("DAQTestServer stopped.", Log());
+        }
+
+        [Fact]
+        public void StartThatCannotOpenItsPortEndsTheService()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, port);
+            taken.Start();
+            try
+            {
+                server.Start();
+                Until(() => Log().Contains("DAQTestServer start failed."), "DAQTestServer did not fail to start");
+                server.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            }
+            finally
+            {
+                taken.Stop();
             }
         }
     }
