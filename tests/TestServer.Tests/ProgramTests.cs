@@ -14,42 +14,79 @@ using Xunit;
 namespace TestServer.Tests
 {
     /// <summary>
-    /// DAQTestServer.exe as it is installed and started: its build output in DAQTestServer/ beside
-    /// the tests (where the tests' serviceControl section names it), with the port and data folder
-    /// set in its config file, started and stopped as the DAQTestServer service through the service
-    /// control stand-in (mono-service), as 016's buttons and 001 do.
+    /// DAQTestServer.exe as it is installed: its build output in DAQTestServer/ beside the tests
+    /// (where the tests' serviceControl section names it), with the port and data folder set in its
+    /// config file, and the DAQTestServer service found through the service control stand-in. Made
+    /// once before any test of the collection runs: in this test host the config file's sections
+    /// are gone once a ConfigdataEntities has opened its connection (TestServerTests), and the
+    /// stand-in reads its services from them.
     /// </summary>
-    public class ProgramTests : IDisposable
+    public sealed class InstalledServer : IDisposable
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly string folder = Path.Combine(Bin, "DAQTestServer");
-        private readonly int port = TestServerTests.FreePort();
-        private readonly ServiceController server;
+        public readonly string Folder = Path.Combine(Bin, "DAQTestServer");
+        public readonly int Port = TestServerTests.FreePort();
+        public readonly ServiceController Service;
 
-        public ProgramTests()
+        public InstalledServer()
         {
             // The program's own build folder, with its Drivers\ and native stand-ins.
             string build = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "053_DAQTestServer", "bin", "Debug"));
-            if (Directory.Exists(folder))
+            if (Directory.Exists(Folder))
             {
-                Directory.Delete(folder, true);
+                Directory.Delete(Folder, true);
             }
             foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".db3") && !f.Contains("/log/")))
             {
-                string target = Path.Combine(folder, file.Substring(build.Length + 1));
+                string target = Path.Combine(Folder, file.Substring(build.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            string config = Path.Combine(folder, "DAQTestServer.exe.config");
+            string config = Path.Combine(Folder, "DAQTestServer.exe.config");
             XDocument document = XDocument.Load(config);
             foreach (XElement setting in document.Root.Element("appSettings").Elements("add"))
             {
                 string key = (string)setting.Attribute("key");
-                if (key == "PortNo") setting.SetAttributeValue("value", port.ToString());
+                if (key == "PortNo") setting.SetAttributeValue("value", Port.ToString());
                 if (key == "DataFolder") setting.SetAttributeValue("value", "Data");
             }
             document.Save(config);
-            server = ServiceController.GetServices().Single(s => s.ServiceName == "DAQTestServer");
+            Service = ServiceController.GetServices().Single(s => s.ServiceName == "DAQTestServer");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    [CollectionDefinition("DAQTestServer")]
+    public class DAQTestServerCollection : ICollectionFixture<InstalledServer>
+    {
+    }
+
+    /// <summary>
+    /// DAQTestServer.exe started and stopped as the DAQTestServer service through the service
+    /// control stand-in (mono-service), as 016's buttons and 001 do; each test starts without a
+    /// database or log.
+    /// </summary>
+    [Collection("DAQTestServer")]
+    public class ProgramTests : IDisposable
+    {
+        private readonly string folder;
+        private readonly int port;
+        private readonly ServiceController server;
+
+        public ProgramTests(InstalledServer installed)
+        {
+            folder = installed.Folder;
+            port = installed.Port;
+            server = installed.Service;
+            File.Delete(Path.Combine(folder, "Configdata.db3"));
+            if (Directory.Exists(Path.Combine(folder, "log")))
+            {
+                Directory.Delete(Path.Combine(folder, "log"), true);
+            }
         }
 
         public void Dispose()
@@ -60,7 +97,6 @@ namespace TestServer.Tests
                 server.Stop();
                 server.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             }
-            Directory.Delete(folder, true);
         }
 
         private string Log()

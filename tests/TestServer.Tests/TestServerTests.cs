@@ -26,6 +26,7 @@ namespace TestServer.Tests
     /// Each test gets a new database and the server's TestService hosted in this process on a free
     /// loopback port, and works as the client program does: through TestServiceExecutor.
     /// </summary>
+    [Collection("DAQTestServer")]
     public class TestServerTests : IDisposable
     {
         // Read once: under the test host the app config's connection strings are gone once the
