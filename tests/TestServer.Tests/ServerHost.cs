@@ -16,8 +16,7 @@ namespace TestServer.Tests
     /// </summary>
     internal class ServerHost : IDisposable
     {
-        // Read from the file: under the test host the app config's connection strings are gone
-        // once the first ConfigdataEntities has been made, whichever test class made it.
+        // Read from the test config file itself, whichever test class comes first.
         internal static readonly string configured = ConfigurationManager.OpenMappedExeConfiguration(
             new ExeConfigurationFileMap { ExeConfigFilename = typeof(ServerHost).Assembly.Location + ".config" },
             ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings["ConfigdataEntities"].ConnectionString;
