@@ -295,6 +295,12 @@ namespace MelviRix.WPF.Controls.Monitor
 
         public void AutoLayout() { }
         public void ZoomXAuto(bool useCursor) { ZoomXAutoUsesCursor = useCursor; }
+
+        /// <summary>Redraws the alarms and data of one of its trends between two data numbers.</summary>
+        public void DrawAlarmAndData(WTrendControl trend, long startNo, long endNo)
+        {
+            trend.DrawAlarmAndData(startNo, endNo);
+        }
     }
 
     /// <summary>Waveform monitor with a main and a sub trend.</summary>
@@ -418,6 +424,15 @@ namespace MelviRix.WPF.Controls.Monitor
             MaxGroupNum = maxGroupNum;
             MaxWaveNum = maxWaveNum;
         }
+
+        /// <summary>A panel for the display setting of the given source, with the monitors' 20 groups.</summary>
+        public DisplaySettingPanel(DataSourceType source, int maxWaveNum, int minGroupNum)
+            : this(20, maxWaveNum, minGroupNum)
+        {
+            Source = source;
+        }
+
+        public DataSourceType Source { get; private set; }
 
         public void Setup(List<IDataProvider> providers, DisplaySetting setting, LabelMode labelMode, int activeGroupNo, bool editable = true, SelectTagHandler selectTag = null)
         {

@@ -50,6 +50,15 @@ namespace MelviRix.WPF.Controls.Monitor
         Single,
         /// <summary>One large trend over four small ones.</summary>
         Single_4To1,
+        /// <summary>The layout chosen from the number of groups.</summary>
+        AutoDisplay,
+    }
+
+    /// <summary>Where the display setting a DisplaySettingPanel edits comes from.</summary>
+    public enum DataSourceType
+    {
+        /// <summary>The display setting of a running test.</summary>
+        WORK_DISPLAY_SETTING,
     }
 
     /// <summary>View of a group monitor that the client keeps between sessions (saved as JSON).</summary>

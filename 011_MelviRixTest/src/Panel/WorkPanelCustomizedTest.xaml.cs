@@ -112,7 +112,7 @@ namespace MelviRix.Test.Panel
 
         public void Close()
         {
-            if (this.dataModel.PanelMode != WorkPanelMode.Insert)
+            if (this.dataModel.PanelMode != WorkPanelMode.Create)
             {
                 // An inserted test was never opened on the server, so only Update and Display
                 // release it.
@@ -127,9 +127,9 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
         {
-            return mode == WorkPanelMode.Insert ||
-                   mode == WorkPanelMode.Update ||
-                   mode == WorkPanelMode.Display;
+            return mode == WorkPanelMode.Create ||
+                   mode == WorkPanelMode.Edit ||
+                   mode == WorkPanelMode.View;
         }
 
         public bool IsSupportedSubType(string subType)
@@ -193,14 +193,14 @@ namespace MelviRix.Test.Panel
                 long testID = -1;
                 ErrorCode ret = TestServiceExecutor.Execute(client =>
                 {
-                    if (this.dataModel.PanelMode == WorkPanelMode.Insert)
+                    if (this.dataModel.PanelMode == WorkPanelMode.Create)
                     {
                         client.AddTest(setting, out testID);
                         // The new server ID is written back to the node before the Create event
                         // hands the node to the host.
                         this.dataModel.Node.ID = testID;
                     }
-                    else if (this.dataModel.PanelMode == WorkPanelMode.Update)
+                    else if (this.dataModel.PanelMode == WorkPanelMode.Edit)
                     {
                         // A change in the channel layout, alarm presence or math setting makes the
                         // stored display layout stale, so it is removed before updating.
@@ -216,8 +216,8 @@ namespace MelviRix.Test.Panel
                 {
                     if (this.panelEvent != null)
                     {
-                        this.panelEvent(this, this.dataModel.PanelMode == WorkPanelMode.Insert ?
-                            WorkPanelEventType.Create : WorkPanelEventType.Update, this.dataModel.Node);
+                        this.panelEvent(this, this.dataModel.PanelMode == WorkPanelMode.Create ?
+                            WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, this.dataModel.Node);
                     }
                 }
                 else

@@ -83,7 +83,7 @@ namespace MelviRix.Test.Panel
                         this.dgSetting.Columns[i].Visibility = Visibility.Visible;
                         // Widths must be integers; int.Parse throws on anything else.
                         this.dgSetting.Columns[i].Width = int.Parse(widthSplit[i]);
-                        Label lbCol = DORVOVIKHelper.FindVisualChild<Label>(dgSetting, $"lbItem{(i + 1):D02}");
+                        Label lbCol = DORVOVIKHelper.FindVisualChild(dgSetting, $"lbItem{(i + 1):D02}");
                         if (lbCol != null)
                         {
                             lbCol.Content = titleSplit[i];

@@ -1,14 +1,9 @@
 using MelviRix.Test.Logic;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Script;
-using MelviRix.Format;
-using MelviRix.EB.Core;
-using MelviRix.EB.Core.Filters;
-using MelviRix.EB.Core.Domain;
 using MelviRix.Data.Core;
 using MelviRix.Log;
 using System.Collections.Concurrent;
-using MelviRix.Mapper;
 using MelviRix.TestServer;
 
 namespace MelviRix.Test.Panel

@@ -176,7 +176,7 @@ namespace MelviRix.Test.Panel
         /// 设置和显示设备的状态灯
         /// </summary>
         /// <param name="deviceInfos"></param>
-        public void SetupDeviceStatus(List<DeviceInfo> deviceInfos)
+        public void SetupDeviceStatus(List<MelviRix.WPF.Controls.Monitor.DeviceInfo> deviceInfos)
         {
             this.statusMonitor.SetupDeviceStatus(deviceInfos);
         }

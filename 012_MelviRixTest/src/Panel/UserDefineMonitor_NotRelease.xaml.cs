@@ -38,7 +38,8 @@ namespace MelviRix.Test.Panel
                 CustomWindow.CustomDialog dialog = new CustomWindow.CustomDialog(
                     Application.Current.MainWindow,
                     "图片",
-                    pPanel: panel)
+                    false,
+                    panel)
                 {
                     Width = image.Width + 25 ,
                     Height = image.Height + 72
@@ -94,7 +95,7 @@ namespace MelviRix.Test.Panel
                     Application.Current.MainWindow,
                     "输出",
                     true,
-                    pPanel: panel)
+                    panel)
                 {
                     Width = 325,
                     Height = 138

@@ -1,9 +1,9 @@
-using LibCommonTestPanel;
 using MelviRix.Message;
-using MelviRix.Test.Base.DataModel;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Base;
 using MelviRix.TestServer;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
@@ -27,6 +27,19 @@ namespace MelviRix.Test.Panel
 
             // OK follows the test name's validity, so an invalid name blocks saving.
             basicSettingPanel.TestNameValidChangedEvent += (valid) => { btnOK.IsEnabled = valid; };
+        }
+
+        public void Setup(IServerDataModel serverDataModel, Node node, List<Node> subNodes, WorkPanelMode mode, PanelEventHandler panelEvent = null)
+        {
+            string ownerName = "";
+            // The owner name is looked up for test nodes only.
+            if (node is TestNode)
+            {
+                ownerName = serverDataModel.GetUserName(((TestNode)node).OwnerID);
+            }
+
+            dataModel = new WorkPanelDORVOVIKAutoTestDataModel(serverDataModel, node, subNodes, mode, ownerName);
+            this.panelEvent = panelEvent;
         }
 
         // 패널 Open/Close
@@ -61,7 +74,7 @@ namespace MelviRix.Test.Panel
         public void Close()
         {
             // 열어본 경우 데이터 File 닫기
-            if (dataModel.PanelMode != WorkPanelMode.New)
+            if (dataModel.PanelMode != WorkPanelMode.Create)
             {
                 TestServiceExecutor.Execute(client => client.CloseTest(dataModel.Node.ID));
             }
@@ -76,9 +89,9 @@ namespace MelviRix.Test.Panel
         {
             switch (mode)
             {
-                case WorkPanelMode.New:
-                case WorkPanelMode.Modify:
-                case WorkPanelMode.Display:
+                case WorkPanelMode.Create:
+                case WorkPanelMode.Edit:
+                case WorkPanelMode.View:
                     return true;
             }
             return false;
@@ -118,14 +131,14 @@ namespace MelviRix.Test.Panel
             // 신규 저장 
             var result = TestServiceExecutor.Execute(client =>
                 {
-                    if (dataModel.PanelMode == WorkPanelMode.New)
+                    if (dataModel.PanelMode == WorkPanelMode.Create)
                     {
                         // In New mode the server assigns the ID through testID, which starts at -1
                         // and is copied onto the node so the host receives it with the New event.
                         client.AddTest(setting, out testID);
                         dataModel.Node.ID = testID;
                     }
-                    else if (dataModel.PanelMode == WorkPanelMode.Modify)
+                    else if (dataModel.PanelMode == WorkPanelMode.Edit)
                     {
                         client.UpdateTest(setting);
                     }
@@ -134,7 +147,7 @@ namespace MelviRix.Test.Panel
             if (result == ErrorCode.OK)
             {
                 if (panelEvent != null)
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.New ? WorkPanelEventType.New : WorkPanelEventType.Update, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
             }
             else
             {

@@ -1,6 +1,5 @@
 using MelviRix.Data.Core;
 using MelviRix.Log;
-using MelviRix.Security.Model;
 using MelviRix.Test.Base;
 using System.Collections.Generic;
 

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 using System;
 using System.IO;
 using System.Linq;
@@ -24,7 +25,6 @@ using System.Collections.Generic;
 using Keyboard = System.Windows.Input.Keyboard;
 using System.Diagnostics;
 using System.Reflection;
-using Resource = MelviRix.Monitor.ConstResource;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 using System.Configuration;
 
@@ -149,6 +149,19 @@ namespace  MelviRix.Test.Panel
             };
         }
 
+        public void Setup(IServerDataModel serverDataModel, Node node, List<Node> subNodes, WorkPanelMode mode, PanelEventHandler panelEvent = null)
+        {
+            dataModel = new WorkPanelDORVOVIKAutoTestRunnerDataModel(serverDataModel, node, mode);
+            dataModel.OnDataProviderReady += OnDataProviderReady;
+            dataModel.OnDataUpdated += OnDataUpdated;
+            dataModel.OnMarkUpdated += OnMarkUpdated;
+            dataModel.OnDeviceStatusChanged += OnDeviceStatusChanged;
+            dataModel.OnAlarmStatusChanged += OnAlarmStatusChanged;
+            dataModel.OnStatusChanged = OnStatusChanged;
+            dataModel.SettingChangeEvent = OnSettingChanged;
+            this.panelEvent = panelEvent;
+        }
+
         public void Open()
         {
             ErrorCode err = dataModel.OpenTest();
@@ -164,7 +177,7 @@ namespace  MelviRix.Test.Panel
             {
                 if (panelEvent != null)
                 {
-                    panelEvent.Invoke(this, WorkPanelEventType.PANEL_OPEN, null);
+                    panelEvent.Invoke(this, WorkPanelEventType.Close, null);
                 }
                 return;
             }
@@ -261,7 +274,7 @@ namespace  MelviRix.Test.Panel
         public bool IsSupportedNodeType(long nodeType)
         {
             bool supported = false;
-            if (nodeType == NodeType.Test)
+            if (nodeType == (long)NodeType.Test)
             {
                 supported = true;
             }
@@ -269,7 +282,7 @@ namespace  MelviRix.Test.Panel
         }
         public bool IsSupportedPanelMode(WorkPanelMode mode)
         {
-            return mode == WorkPanelMode.DORVOVIK_AUTO_PANEL;
+            return mode == WorkPanelMode.Work;
         }
 
         public bool IsSupportedSubType(string subType)
@@ -678,14 +691,14 @@ namespace  MelviRix.Test.Panel
         private void SetupDeviceStatusList()
         {
             List<DeviceSetting> deviceMetas = dataModel.GetDeviceInfo();
-            List<DeviceInfo> statusList = new List<DeviceInfo>();
+            List<MelviRix.WPF.Controls.Monitor.DeviceInfo> statusList = new List<MelviRix.WPF.Controls.Monitor.DeviceInfo>();
             foreach (DeviceSetting device in deviceMetas)
             {
                 int type = 0;
                 int.TryParse(device.DeviceType, out type);
                 string typeName = DeviceHelper.GetDeviceTypeName(type, device.Address);
                 string addr = DeviceHelper.MakeShortAdress(type, device.Address);
-                statusList.Add(new DeviceInfo() { Name = device.Name, DevType = typeName, Address = addr, Status = DeviceStatus.NORMAL });
+                statusList.Add(new MelviRix.WPF.Controls.Monitor.DeviceInfo() { Name = device.Name, DevType = typeName, Address = addr, Status = DeviceStatus.NORMAL });
             }
             monitorPanel.SetupDeviceStatus(statusList);
         }
@@ -759,7 +772,7 @@ namespace  MelviRix.Test.Panel
             List<MelviRix.WPF.Controls.Monitor.DeviceStatus> newStatus = new List<MelviRix.WPF.Controls.Monitor.DeviceStatus>();
             foreach (DeviceCommStatus status in statusList)
             {
-                newStatus.Add(status);
+                newStatus.Add((DeviceStatus)status);
             }
             monitorPanel.UpdateDeviceStatus(newStatus);
         }
@@ -811,7 +824,7 @@ namespace  MelviRix.Test.Panel
         {
             if (panelEvent != null)
             {
-                panelEvent.Invoke(this, WorkPanelEventType.PANEL_OPEN, null);
+                panelEvent.Invoke(this, WorkPanelEventType.Close, null);
             }
         }
         private void OnSave(object sender, RoutedEventArgs e)
@@ -1056,7 +1069,7 @@ namespace  MelviRix.Test.Panel
                 path = Path.Combine(dataModel.WorkFolder, dataModel.Setting.MakeTrendPicFileName());
             }
             // All data blocks are loaded first so the saved images cover the full trend.
-            dataModel.LoadAllDataBlock();
+            dataModel.LoadAllDataBlock(null);
             // The global channel label converter is replaced only while the images are saved and
             // then restored. An exception in between would leave it replaced.
             ChannelNoConvertHandler olConvertor = TagInfoUtility.ChannelNoConvertor;

@@ -55,6 +55,23 @@ namespace MelviRix.Test.Panel
             InitializeComponent();
         }
 
+        public void Setup(IServerDataModel serverDataModel, Node node, List<Node> subNodes, WorkPanelMode mode, PanelEventHandler panelEvent = null)
+        {
+            string ownerName = "";
+            // The owner name is looked up for test nodes only.
+            if (node is TestNode)
+            {
+                ownerName = serverDataModel.GetUserName(((TestNode)node).OwnerID);
+            }
+
+            dataModel = new WorkPanelManualTestDataModel(serverDataModel, node, subNodes, mode, ownerName);
+            dataModel.OnStatusChanged = DataModel_AutoStatusChanged;
+            dataModel.SettingChangeEvent = DataModel_SettingChanged;
+            dataModel.OnScriptMessagEvent = DataModel_ScriptMessageEvent;
+            dataModel.RunScriptErrorEvent = (sender, msg) => MessageDialog.ShowError(Application.Current.MainWindow, msg);
+            this.panelEvent = panelEvent;
+        }
+
         public void Open()
         {
             ErrorCode error = dataModel.OpenTest();
@@ -138,7 +155,7 @@ namespace MelviRix.Test.Panel
         public void Close()
         {
             // Display mode never opened a running test for editing, so CloseTest is skipped there.
-            if (dataModel.PanelMode != WorkPanelMode.Display) dataModel.CloseTest();
+            if (dataModel.PanelMode != WorkPanelMode.View) dataModel.CloseTest();
 
             if (soundPlayer != null)
             {
@@ -170,9 +187,8 @@ namespace MelviRix.Test.Panel
             switch (mode)
             {
                 case WorkPanelMode.None:
-                case WorkPanelMode.Display:
-                case WorkPanelMode.Start:
-                case WorkPanelMode.Statistic:
+                case WorkPanelMode.View:
+                case WorkPanelMode.Work:
                     supported = true;
                     break;
             }

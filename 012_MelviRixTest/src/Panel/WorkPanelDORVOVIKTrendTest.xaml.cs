@@ -30,6 +30,19 @@ namespace MelviRix.Test.Panel
 
         #region - IWorkPanel -
 
+        public void Setup(IServerDataModel serverDataModel, Node node, List<Node> subNodes, WorkPanelMode mode, PanelEventHandler panelEvent = null)
+        {
+            string ownerName = "";
+            // The owner name is looked up for test nodes only.
+            if (node is TestNode)
+            {
+                ownerName = serverDataModel.GetUserName(((TestNode)node).OwnerID);
+            }
+
+            dataModel = new WorkPanelDORVOVIKTrendTestDataModel(serverDataModel, node, subNodes, mode, ownerName);
+            this.panelEvent = panelEvent;
+        }
+
         /// <summary>
         /// 开始引导, 初始化
         /// </summary>
@@ -39,7 +52,7 @@ namespace MelviRix.Test.Panel
             // close the panel, and no sub-panel is set up.
             if (!LoadSetting(dataModel.Node.ID, dataModel.Node.Type, out setting))
             {
-                if (panelEvent != null) panelEvent(this, WorkPanelEventType.CloseRequested, null);
+                if (panelEvent != null) panelEvent(this, WorkPanelEventType.Close, null);
                 return;
             }
 
@@ -68,7 +81,7 @@ namespace MelviRix.Test.Panel
         public void Close()
         {
             // In add mode the test was never opened on the server, so there is nothing to close.
-            if (dataModel.PanelMode != WorkPanelMode.AddMode)
+            if (dataModel.PanelMode != WorkPanelMode.Create)
             {
                 TestServiceExecutor.Execute((client) => client.CloseTest(dataModel.Node.ID));
             }
@@ -79,7 +92,7 @@ namespace MelviRix.Test.Panel
         /// </summary>
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)TestNodeType.DORVOVIK_TREND_TEST;
+            return nodeType == (long)NodeType.Test;
         }
 
         /// <summary>
@@ -87,9 +100,9 @@ namespace MelviRix.Test.Panel
         /// </summary>
         public bool IsSupportedPanelMode(WorkPanelMode mode)
         {
-            return mode == WorkPanelMode.AddMode ||
-                mode == WorkPanelMode.ReadWriteMode ||
-                mode == WorkPanelMode.ShowMode;
+            return mode == WorkPanelMode.Create ||
+                mode == WorkPanelMode.Edit ||
+                mode == WorkPanelMode.View;
         }
 
         /// <summary>
@@ -109,7 +122,7 @@ namespace MelviRix.Test.Panel
 
         private void OnClose(object sender, RoutedEventArgs e)
         {
-            if (panelEvent != null) panelEvent(this, WorkPanelEventType.CloseRequested, null);
+            if (panelEvent != null) panelEvent(this, WorkPanelEventType.Close, null);
         }
 
         private void OnSave(object sender, RoutedEventArgs e)
@@ -126,13 +139,13 @@ namespace MelviRix.Test.Panel
             {
                 switch (dataModel.PanelMode)
                 {
-                    case WorkPanelMode.AddMode:
+                    case WorkPanelMode.Create:
                         client.AddTest(setting, out testID);
                         // testID is filled by AddTest's out parameter. The node takes the
                         // server-assigned ID before the Added event passes it on.
                         dataModel.Node.ID = testID;
                         break;
-                    case WorkPanelMode.ReadWriteMode:
+                    case WorkPanelMode.Edit:
                         client.UpdateTest(setting);
                         break;
                 }
@@ -140,7 +153,7 @@ namespace MelviRix.Test.Panel
 
             if (error == ErrorCode.SUCCESS)
             {
-                if (panelEvent != null) panelEvent(this, dataModel.PanelMode == WorkPanelMode.AddMode ? WorkPanelEventType.Added : WorkPanelEventType.Updated, dataModel.Node);
+                if (panelEvent != null) panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
             }
             else
                 MessageDialog.ShowError(Application.Current.MainWindow, error, Name);

@@ -8,18 +8,16 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CustomWindow;
 using Newtonsoft.Json.Linq;
-using MelviRix.Base;
 using MelviRix.Data.Core;
 using MelviRix.Log;
-using MelviRix.Log.Model;
 using MelviRix.Message;
 using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
-using MelviRix.Utility;
 using MelviRix.WPF.Controls.Monitor;
 using System.Linq;
 using System.Reflection;
@@ -154,9 +152,8 @@ namespace MelviRix.Test.Panel
             List<MelviRix.WPF.Controls.Monitor.DeviceStatus> listForPanel = new List<WPF.Controls.Monitor.DeviceStatus>();
             foreach (var item in status)
             {
-                // Each DeviceCommStatus is added as a monitor DeviceStatus through a conversion
-                // defined outside this class.
-                listForPanel.Add(item);
+                // Each DeviceCommStatus is added as a monitor DeviceStatus (the same values).
+                listForPanel.Add((MelviRix.WPF.Controls.Monitor.DeviceStatus)item);
             }
             monitorPanel.UpdateDeviceStatus(listForPanel);
 		}
@@ -177,7 +174,7 @@ namespace MelviRix.Test.Panel
 			// Project parameters are synced only after a successful save.
 			if (errCode == ErrorCode.Success && testForProjectParam)
 			{
-				panelEvent(this, WorkPanelEventType.SyncDataToProject, dataModel.TSSetting.dataSource);
+				panelEvent(this, WorkPanelEventType.UpdateData, dataModel.TSSetting.dataSource);
 			}
 		}
 
@@ -770,12 +767,12 @@ namespace MelviRix.Test.Panel
 
 		public bool IsSupportedNodeType(long nodeType)
 		{
-			return (nodeType == (long)TestNodeType.UserDefine2);
+			return (nodeType == (long)NodeType.Test);
 		}
 
 		public bool IsSupportedPanelMode(WorkPanelMode mode)
 		{
-			return mode == WorkPanelMode.TrendStatisticTestRunner;
+			return mode == WorkPanelMode.Work;
 		}
 
 		public bool IsSupportedSubType(string subType)
@@ -919,7 +916,7 @@ namespace MelviRix.Test.Panel
 				// Project parameters are synced only when both the save and the stop succeeded.
 				if (errCode == ErrorCode.Success && testForProjectParam)
 				{
-					panelEvent(this, WorkPanelEventType.SyncDataToProject, dataModel.TSSetting.dataSource);
+					panelEvent(this, WorkPanelEventType.UpdateData, dataModel.TSSetting.dataSource);
 				}
 
 			}

@@ -7,11 +7,10 @@ namespace MelviRix.Test.Panel
     using MelviRix.Data.Core;
     using MelviRix.Test.Base;
     using MelviRix.Test.Logic;
+    using MelviRix.Test.Logic.CustomFormula;
     using MelviRix.Test.Panel;
-    using MelviRix.Wpf.GraphControls.Trend;
     using MelviRix.Test.Script;
     using Script = MelviRix.Test.Script;
-    using MelviRix.Test.Script.Interface;
     using Newtonsoft.Json.Linq;
     using System.Windows;
 

@@ -1,7 +1,4 @@
 using MelviRix.Data.Core;
-using MelviRix.EB;
-using MelviRix.EB.Core;
-using MelviRix.EB.Core.Domain;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Test.Base;

@@ -181,9 +181,9 @@ namespace MelviRix.Test.Panel
         {
             // The test name is editable only in edit modes before the test finishes, while the
             // confirmer is editable only in edit modes after it finishes.
-            bool bCanEditTable = (panelMode == WorkPanelMode.EditTest || panelMode == WorkPanelMode.EditTemplate) 
+            bool bCanEditTable = (panelMode == WorkPanelMode.Edit) 
                 && (!TestRunnerStatusHelper.IsTestFinished(setting.Status));
-            cbConfirmor.IsEnabled = (panelMode == WorkPanelMode.EditTest || panelMode == WorkPanelMode.EditTemplate) 
+            cbConfirmor.IsEnabled = (panelMode == WorkPanelMode.Edit) 
                 && TestRunnerStatusHelper.IsTestFinished(setting.Status);
             tbTestName.IsEnabled = bCanEditTable;
         }

@@ -54,7 +54,7 @@ namespace MelviRix.Test.Panel
         public void Open()
         {
             // 获取、创建配置
-            if (dataModel.PanelMode == WorkPanelMode.CreateNew)
+            if (dataModel.PanelMode == WorkPanelMode.Create)
             {
                 tsSetting = CreateSetting(dataModel.Node);
             }
@@ -65,7 +65,7 @@ namespace MelviRix.Test.Panel
                 if (!LoadSetting(dataModel.Node.ID, dataModel.Node.Type, out setting) || setting == null)
                 {
                     if (panelEvent != null)
-                        panelEvent(this, WorkPanelEventType.Cancel, null);
+                        panelEvent(this, WorkPanelEventType.Close, null);
 
                     return;
                 }
@@ -118,7 +118,7 @@ namespace MelviRix.Test.Panel
 
             // Only an opened test (Edit or Display) holds a server-side open, so a new test never
             // called OpenTest and has nothing to close.
-            if (dataModel.PanelMode != WorkPanelMode.CreateNew)
+            if (dataModel.PanelMode != WorkPanelMode.Create)
             {
                 TestServiceExecutor.Execute(client =>
                 {
@@ -143,12 +143,12 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)TestObjectType.DriftAnalysisTest;
+            return nodeType == (long)NodeType.Test;
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
         {
-            return mode == WorkPanelMode.CreateNew || mode == WorkPanelMode.Edit || mode == WorkPanelMode.Display;
+            return mode == WorkPanelMode.Create || mode == WorkPanelMode.Edit || mode == WorkPanelMode.View;
         }
 
         public bool IsSupportedSubType(string subType)
@@ -165,7 +165,7 @@ namespace MelviRix.Test.Panel
         private void OnClose(object sender, RoutedEventArgs e)
         {
             if (panelEvent != null)
-                panelEvent(this, WorkPanelEventType.Cancel, null);
+                panelEvent(this, WorkPanelEventType.Close, null);
         }
 
         private void OnSave(object sender, RoutedEventArgs e)
@@ -189,7 +189,7 @@ namespace MelviRix.Test.Panel
             long testID = -1;
             ErrorCode code = TestServiceExecutor.Execute(client =>
             {
-                if (dataModel.PanelMode == WorkPanelMode.CreateNew)
+                if (dataModel.PanelMode == WorkPanelMode.Create)
                 {
                     // 设置产品大类并保存
                     setting.Ext05 = TestSetting.JoinSettingParam(new string[] { setting.Ext05, setting.Name });
@@ -223,7 +223,7 @@ namespace MelviRix.Test.Panel
             if (code == ErrorCode.Success)
             {
                 if (panelEvent != null)
-                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.CreateNew ? WorkPanelEventType.Add : WorkPanelEventType.Save, dataModel.Node);
+                    panelEvent(this, dataModel.PanelMode == WorkPanelMode.Create ? WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, dataModel.Node);
             }
             else
             {
@@ -243,7 +243,7 @@ namespace MelviRix.Test.Panel
             string[] ps = TestSetting.SplitSettingParam((node as TestNode).InnerName);
             DriftAnalysisTestSetting setting = new DriftAnalysisTestSetting();
 
-            setting.Setting.Type = (long)TestObjectType.DriftAnalysisTest;
+            setting.Setting.Type = (long)NodeType.Test;
             setting.Setting.ParentID = node.ParentID;
             setting.Setting.ParentType = node.ParentType;
             setting.Setting.DisplayName = "";
@@ -397,7 +397,7 @@ namespace MelviRix.Test.Panel
         {
             // Editing is allowed only in create or edit mode and only while the test is not
             // finished; Display mode is always read-only.
-            bool enabled = (panelMode == WorkPanelMode.CreateNew || panelMode == WorkPanelMode.Edit) && !TestRunnerStatusHelper.IsTestFinished(setting.Status);
+            bool enabled = (panelMode == WorkPanelMode.Create || panelMode == WorkPanelMode.Edit) && !TestRunnerStatusHelper.IsTestFinished(setting.Status);
 
             osciChannelSettingPanel.EnablePanel(enabled);
 

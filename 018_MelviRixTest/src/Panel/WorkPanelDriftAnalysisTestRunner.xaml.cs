@@ -980,7 +980,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
         {
-            return mode == WorkPanelMode.DriftAnalysis;
+            return mode == WorkPanelMode.Work;
         }
 
         public bool IsSupportedSubType(string subType)
