@@ -8,7 +8,6 @@ using System.Collections.ObjectModel;
 
 using Newtonsoft.Json.Linq;
 using MelviRix.Osci;
-using MelviRix.WSupport;
 using MelviRix.Message;
 using MelviRix.TestServer;
 using MelviRix.Test.Base;
@@ -43,7 +42,7 @@ namespace MelviRix.Test.Panel
         /// dereferences it without a check.
         /// </summary>
         private CustomizedTestSetting tsSetting;
-        private MathSetting mathSetting;
+        private MelviRix.Math.MathSetting mathSetting;
 
         public WorkPanelCustomizedTest()
         {
@@ -55,6 +54,19 @@ namespace MelviRix.Test.Panel
             {
                 this.btnOK.IsEnabled = valid;
             };
+        }
+
+        public void Setup(IServerDataModel serverDataModel, Node node, List<Node> subNodes, WorkPanelMode mode, PanelEventHandler panelEvent = null)
+        {
+            string ownerName = "";
+            // The owner name is looked up for test nodes only.
+            if (node is TestNode)
+            {
+                ownerName = serverDataModel.GetUserName(((TestNode)node).OwnerID);
+            }
+
+            this.dataModel = new WorkPanelTestDataModel(serverDataModel, node, subNodes, mode, ownerName);
+            this.panelEvent = panelEvent;
         }
 
         public void Open()
@@ -96,7 +108,7 @@ namespace MelviRix.Test.Panel
 
             List<TagInfo> measTags = MakeMeasTags();
             List<TagConfig> oldTags = ParseMathSetting(this.setting.Ext01);
-            this.mathSetting = new MathSetting();
+            this.mathSetting = new MelviRix.Math.MathSetting();
             // Stored math channels are copied by position into the fresh MathSetting, and extra
             // stored entries beyond its tag count are dropped.
             for (int i = 0; i < oldTags.Count && i < mathSetting.Tags.Count; i++)

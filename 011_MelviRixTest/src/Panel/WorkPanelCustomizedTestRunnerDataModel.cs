@@ -1576,7 +1576,7 @@ namespace MelviRix.Test.Panel
                     var group = displaySetting.groups[i];
                     if (!group.use)
                         continue;
-                    if (!DisplaySettingHelper.CheckGroupChannels(provider, displaySetting, i))
+                    if (!Data.DisplaySettingHelper.CheckGroupChannels(provider, displaySetting, i))
                         continue;
                     var waves = displaySetting.groups[i].waves;
                     for (int j = 0; j < waves.Length; ++j)

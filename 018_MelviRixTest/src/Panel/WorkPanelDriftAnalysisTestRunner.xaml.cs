@@ -9,9 +9,11 @@ using MelviRix.Message;
 using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Logic.CustomFormula;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -166,7 +168,7 @@ namespace MelviRix.Test.Panel
             List<DeviceCommStatus> deviceState = dataModel.GetDeviceStatus();
             List<DeviceStatus> items = new List<DeviceStatus>();
             foreach (var state in deviceState)
-                items.Add(state);
+                items.Add((DeviceStatus)state);
 
             trendMonitor.UpdateDeviceStatus(items);
         }
@@ -677,7 +679,7 @@ namespace MelviRix.Test.Panel
         {
             List<DeviceSetting> devices = dataModel.GetDeviceInfo();
 
-            List<DeviceInfo> items = new List<DeviceInfo>();
+            List<MelviRix.WPF.Controls.Monitor.DeviceInfo> items = new List<MelviRix.WPF.Controls.Monitor.DeviceInfo>();
             foreach (DeviceSetting device in devices)
             {
                 int devType = 0;
@@ -686,7 +688,7 @@ namespace MelviRix.Test.Panel
                 string deviceType = DeviceHelper.GetDeviceTypeName(devType, device.Address);
                 string address = DeviceHelper.MakeShortAdress(devType, device.Address);
 
-                items.Add(new DeviceInfo() { Name = device.Name, DevType = deviceType, Address = address, Status = DeviceStatus.Init });
+                items.Add(new MelviRix.WPF.Controls.Monitor.DeviceInfo() { Name = device.Name, DevType = deviceType, Address = address, Status = DeviceStatus.Init });
             }
             trendMonitor.SetupDeviceStatus(items);
         }
@@ -831,8 +833,8 @@ namespace MelviRix.Test.Panel
                 dataGridResult.ItemsSource = dataModel.MISetting.dataSource;
                 this.DataContext = dataModel;
 
-                if (dataModel.TestMode == MultiIntervalTestMode.WaveOnly ||
-                    dataModel.TestMode == MultiIntervalTestMode.TrendAndWave)
+                if (dataModel.TestMode == MultiIntervalTestMode.HighSpeed ||
+                    dataModel.TestMode == MultiIntervalTestMode.LowHighSpeed)
                 {
                     rdWaveMonitor.Height = new GridLength(1, GridUnitType.Star);
                     waveMonitor.Visibility = Visibility.Visible;
@@ -844,7 +846,7 @@ namespace MelviRix.Test.Panel
                     rdWaveMonitor.Height = new GridLength(0, GridUnitType.Pixel);
                     waveMonitor.Visibility = Visibility.Collapsed;
                 }
-                if (dataModel.TestMode != MultiIntervalTestMode.WaveOnly)
+                if (dataModel.TestMode != MultiIntervalTestMode.HighSpeed)
                 {
                     rdTrendMonitor.Height = new GridLength(1, GridUnitType.Star);
                     trendMonitor.Visibility = Visibility.Visible;
@@ -915,7 +917,7 @@ namespace MelviRix.Test.Panel
                         if (StatusChanged != null)
                             StatusChanged(this, null);
 
-                        if (dataModel.TestMode != MultiIntervalTestMode.TrendOnly)
+                        if (dataModel.TestMode != MultiIntervalTestMode.LowSpeed)
                         {
                             ErrorCode errorCode = dataModel.LoadWaveDataFileInfo(true);
                             if (errorCode != ErrorCode.Success)
@@ -1048,7 +1050,7 @@ namespace MelviRix.Test.Panel
                 dataModel.ResetDisplayMinMax();
             }
             //wave
-            if (result == ErrorCode.Success && dataModel.TestMode != MultiIntervalTestMode.TrendOnly)
+            if (result == ErrorCode.Success && dataModel.TestMode != MultiIntervalTestMode.LowSpeed)
             {
                 // The wave folder is cleared and its listing refreshed only after a successful
                 // start in a mode that records waves.
@@ -1078,7 +1080,7 @@ namespace MelviRix.Test.Panel
 
             // In wave-only mode the setting is marked finished here, with start and end times.
             // Other modes are stored as stopped.
-            if (dataModel.TestMode == MultiIntervalTestMode.WaveOnly)
+            if (dataModel.TestMode == MultiIntervalTestMode.HighSpeed)
             {
                 dataModel.MISetting.Setting.Status = TestRunStatus.Finished;
                 dataModel.MISetting.Setting.StartTime = testStartTime;
@@ -1181,7 +1183,7 @@ namespace MelviRix.Test.Panel
 
             bool success = true;
             int maxNum = WorkPanelDriftAnalysisTestRunnerDataModel.GetProcessDataNumCapacity();
-            if (dataModel.TestMode == MultiIntervalTestMode.TrendOnly)
+            if (dataModel.TestMode == MultiIntervalTestMode.LowSpeed)
             {
                 long cursorA, cursorB;
                 success = trendMonitor.GetSelectedDataRange(out cursorA, out cursorB, maxNum);
@@ -1189,7 +1191,7 @@ namespace MelviRix.Test.Panel
                     dataModel.ExportTrendBinary(path, cursorA, cursorB);
             }
 
-            else if (dataModel.TestMode == MultiIntervalTestMode.WaveOnly)
+            else if (dataModel.TestMode == MultiIntervalTestMode.HighSpeed)
             {
                 long cursorA, cursorB;
                 success = waveMonitor.GetSelectedDataRange(out cursorA, out cursorB, maxNum);
@@ -1227,7 +1229,7 @@ namespace MelviRix.Test.Panel
         {
             bool success = true;
             int maxNum = WorkPanelDriftAnalysisTestRunnerDataModel.GetProcessDataNumCapacity();
-            if (dataModel.TestMode == MultiIntervalTestMode.TrendOnly)
+            if (dataModel.TestMode == MultiIntervalTestMode.LowSpeed)
             {
                 long cursorA, cursorB;
                 success = trendMonitor.GetSelectedDataRange(out cursorA, out cursorB, maxNum);
@@ -1236,7 +1238,7 @@ namespace MelviRix.Test.Panel
                     dataModel.ExportTrendCSV(csvSetting, cursorA, cursorB, csvSetting.skipDataNum, csvSetting.stepDataNum);
                 }
             }
-            else if (dataModel.TestMode == MultiIntervalTestMode.WaveOnly)
+            else if (dataModel.TestMode == MultiIntervalTestMode.HighSpeed)
             {
                 long cursorA, cursorB;
                 success = waveMonitor.GetSelectedDataRange(out cursorA, out cursorB, maxNum);

@@ -206,7 +206,7 @@ namespace MelviRix.Test.Panel
 				waveDataProvider = provider;
 				if (loadDispSetting)
 				{
-					if (WaveDataFile.LoadWaveDisplaySetting(filePath, ref setting) && setting != null)
+					if (WaveDataFile.LoadWaveDisplaySetting(filePath, out setting) && setting != null)
 					{
 						waveDispSetting = setting;
 					}
@@ -244,7 +244,7 @@ namespace MelviRix.Test.Panel
 		public void GenerateStatistic(int groupNo, long cursorA, long cursorB, long wCursorA, long wCursorB, Action<List<StatisticResult>> postAction)
 		{
 			PauseUpdateData(true);
-			if (TestMode == MultiIntervalTestMode.WAVE)
+			if (TestMode == MultiIntervalTestMode.HighSpeed)
 			{
 				ExecWaveDataAction(wCursorA, wCursorB, delegate
 				{
@@ -255,7 +255,7 @@ namespace MelviRix.Test.Panel
 					});
 				});
 			}
-			else if (TestMode == MultiIntervalTestMode.TREND)
+			else if (TestMode == MultiIntervalTestMode.LowSpeed)
 			{
 				ExecAllDataAction(cursorA, cursorB, delegate
 				{
@@ -291,14 +291,14 @@ namespace MelviRix.Test.Panel
 			worker.DoWork += delegate(object s, DoWorkEventArgs args)
 			{
 				List<StatisticResult> list = new List<StatisticResult>();
-				if (TestMode == MultiIntervalTestMode.WAVE)
+				if (TestMode == MultiIntervalTestMode.HighSpeed)
 				{
 					// Total work is sample count times the number of used waves, so the progress
 					// percentage covers all channels.
 					long num2 = (wCursorB - wCursorA + 1) * waveDispSetting.groups[0].GetValidUsedWaveNum();
 					GenerateWaveStatisticSync(1, 0, wCursorA, wCursorB, 0L, num2, list, worker.ReportProgress);
 				}
-				else if (TestMode == MultiIntervalTestMode.TREND)
+				else if (TestMode == MultiIntervalTestMode.LowSpeed)
 				{
 					long num4 = (cursorB - cursorA + 1) * displaySetting.groups[groupNo].GetValidUsedWaveNum();
 					GenerateTrendStatisticSync(1, groupNo, cursorA, cursorB, 0L, num4, list, worker.ReportProgress);
@@ -331,7 +331,7 @@ namespace MelviRix.Test.Panel
 			worker.RunWorkerAsync();
 		}
 
-		public void ExportTrendCSV(CSVExportSetting csvSetting, long cursorA, long cursorB, int skipDataNum, int stepDataNum, Action postAction)
+		public void ExportTrendCSV(CSVExportSetting csvSetting, long cursorA, long cursorB, int skipDataNum, int stepDataNum, Action postAction = null)
 		{
 			ExecAllDataAction(cursorA, cursorB, delegate
 			{
@@ -339,7 +339,7 @@ namespace MelviRix.Test.Panel
 			});
 		}
 
-		public void ExportWaveCSV(CSVExportSetting csvSetting, long cursorA, long cursorB, int skipDataNum, int stepDataNum, Action postAction)
+		public void ExportWaveCSV(CSVExportSetting csvSetting, long cursorA, long cursorB, int skipDataNum, int stepDataNum, Action postAction = null)
 		{
 			ExecWaveDataAction(cursorA, cursorB, delegate
 			{
@@ -356,7 +356,7 @@ namespace MelviRix.Test.Panel
 		/// Writes the display setting (.pts) with marks rebased to cursorA and cursors cleared to
 		/// -1, then the data (.ptf) once the range is loaded.
 		/// </summary>
-		public void ExportTrendBinary(string path, long cursorA, long cursorB, Action postAction)
+		public void ExportTrendBinary(string path, long cursorA, long cursorB, Action postAction = null)
 		{
 			string path2 = Path.ChangeExtension(path, "pts");
 			DisplaySetting displaySetting = DisplaySetting.Clone(base.displaySetting, isClearMark: false);
@@ -377,7 +377,7 @@ namespace MelviRix.Test.Panel
 			});
 		}
 
-		public void ExportWaveBinary(string path, long cursorA, long cursorB, Action postAction)
+		public void ExportWaveBinary(string path, long cursorA, long cursorB, Action postAction = null)
 		{
 			string path2 = Path.ChangeExtension(path, "pts");
 			DisplaySetting displaySetting = DisplaySetting.Clone(waveDispSetting, isClearMark: false);
@@ -572,18 +572,18 @@ namespace MelviRix.Test.Panel
 					CopyAppSettingToDisplaySetting(displaySetting);
 				}
 			}
-			// IsWaveDeviceValid always returns false, so TestMode always ends up TREND.
+			// IsWaveDeviceValid always returns false, so TestMode always ends up LowSpeed (trend only).
 			if (IsWaveDeviceValid() && !IsEmptyGroupChannel())
 			{
-				TestMode = MultiIntervalTestMode.PARALLE;
+				TestMode = MultiIntervalTestMode.LowHighSpeed;
 			}
 			else if (IsWaveDeviceValid())
 			{
-				TestMode = MultiIntervalTestMode.WAVE;
+				TestMode = MultiIntervalTestMode.HighSpeed;
 			}
 			else
 			{
-				TestMode = MultiIntervalTestMode.TREND;
+				TestMode = MultiIntervalTestMode.LowSpeed;
 			}
 			return errorCode;
 		}
@@ -616,11 +616,11 @@ namespace MelviRix.Test.Panel
 			}
 			ErrorCode result = base.CloseTest();
 			FinializeVirtualProvider();
-			if (TestMode != MultiIntervalTestMode.WAVE)
+			if (TestMode != MultiIntervalTestMode.HighSpeed)
 			{
 				SaveDisplaySetting();
 			}
-			if (TestMode != MultiIntervalTestMode.TREND)
+			if (TestMode != MultiIntervalTestMode.LowSpeed)
 			{
 				SaveWaveDisplaySetting(realtime: false);
 			}
@@ -642,7 +642,7 @@ namespace MelviRix.Test.Panel
 				StartWaveDeviceMonitorAsync(delegate
 				{
 					errorCode = base.StartTest();
-					if (TestMode == MultiIntervalTestMode.WAVE)
+					if (TestMode == MultiIntervalTestMode.HighSpeed)
 					{
 						IBusyIndicator busyIndicator = Application.Current.MainWindow as IBusyIndicator;
 						busyIndicator?.HideProgressIndicator();
@@ -692,7 +692,7 @@ namespace MelviRix.Test.Panel
 
 		protected override void OnExecute()
 		{
-			if (TestMode != MultiIntervalTestMode.WAVE)
+			if (TestMode != MultiIntervalTestMode.HighSpeed)
 			{
 				base.OnExecute();
 			}
@@ -711,7 +711,7 @@ namespace MelviRix.Test.Panel
 		{
 			ErrorCode errorCode = ErrorCode.NO_ERROR;
 			provider = null;
-			if (TestMode != MultiIntervalTestMode.WAVE)
+			if (TestMode != MultiIntervalTestMode.HighSpeed)
 			{
 				errorCode = base.ConstructHistoryDataProvider(out provider);
 			}
@@ -817,7 +817,7 @@ namespace MelviRix.Test.Panel
 				result = base.LoadDisplaySetting();
 			}
 			string filePath = MakeWaveDataFilePath();
-			if (!DisplaySettingHelper.LoadDisplaySetting(waveDispSetting, filePath))
+			if (!waveDispSetting.Load(filePath))
 			{
 				ConstructWaveDisplaySetting();
 			}
@@ -886,7 +886,7 @@ namespace MelviRix.Test.Panel
 			{
 				waveDevice = waveDataModel.GetDevice();
 				DateTime time;
-				if (TestMode == MultiIntervalTestMode.WAVE)
+				if (TestMode == MultiIntervalTestMode.HighSpeed)
 				{
 					time = (DateTime)sender;
 				}
@@ -1306,7 +1306,7 @@ namespace MelviRix.Test.Panel
 								byte[] data = null;
 								// num3 is passed by ref; the reader may shorten it, and the loop
 								// advances by the count actually read.
-								wVFDataFileReader.ReadData(j, num2, num3, ref num3, ref data);
+								wVFDataFileReader.ReadData(j, num2, num3, out num3, out data);
 								((MemDataProvider)wVFFileDataProvider).AppendData(j, num2, data);
 							}
 							num2 += num3;
@@ -1462,7 +1462,7 @@ namespace MelviRix.Test.Panel
 			long start2 = start;
 			long end2 = end;
 			byte[] data2 = null;
-			ErrorCode errorCode = waveFile.ReadWaveScanData(ref start2, ref end2, ref data2);
+			ErrorCode errorCode = waveFile.ReadWaveScanData(ref start2, ref end2, out data2);
 			if (errorCode == ErrorCode.NO_ERROR)
 			{
 				start = start2;
@@ -1539,7 +1539,7 @@ namespace MelviRix.Test.Panel
 			DeviceSetting deviceSetting = GetWaveDeviceSetting();
 			if (deviceSetting != null)
 			{
-				DeviceHelper.ParseAddress(deviceSetting.Address, ref protocol, ref result, ref port);
+				DeviceHelper.ParseAddress(deviceSetting.Address, out protocol, out result, out port);
 			}
 			return result;
 		}
