@@ -168,7 +168,7 @@ namespace  MelviRix.Test.Panel
             if (err == ErrorCode.SUCCESS)
             {
                 // The DORVOVIK setting wrapper is built only after a successful open. On failure the
-                // host gets PANEL_OPEN and nothing else is loaded.
+                // host gets Close and nothing else is loaded.
                 dataModel.DORVOVIKSetting = new DORVOVIKAutoTestSetting(dataModel.Setting);
                 SetupDeviceStatusList();
                 monitorPanel.ClearTrendMonitor();

@@ -1133,7 +1133,7 @@ namespace MelviRix.Test.Panel
                 result = ErrorCode.TEST_ERROR_EMPTY_CHANNEL_GROUP;
             }
             // The start time is taken from the setting, so a resumed run keeps its original start
-            // for WaveOnly stop bookkeeping.
+            // for HighSpeed (wave only) stop bookkeeping.
             testStartTime = dataModel.Setting.StartTime;
             return result;
         }

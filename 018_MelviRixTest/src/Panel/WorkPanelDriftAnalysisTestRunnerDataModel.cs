@@ -307,7 +307,7 @@ namespace MelviRix.Test.Panel
 				{
 					long num6 = (cursorB - cursorA + 1) * displaySetting.groups[groupNo].GetValidUsedWaveNum();
 					long num8 = (wCursorB - wCursorA + 1) * waveDispSetting.groups[0].GetValidUsedWaveNum();
-					// In PARALLE mode one shared total spans both passes; the wave pass starts at
+					// In LowHighSpeed mode one shared total spans both passes; the wave pass starts at
 					// num6 so the progress bar runs on from where the trend pass ended.
 					GenerateTrendStatisticSync(1, groupNo, cursorA, cursorB, 0L, num6 + num8, list, worker.ReportProgress);
 					GenerateWaveStatisticSync(2, 0, wCursorA, wCursorB, num6, num6 + num8, list, worker.ReportProgress);
