@@ -8,7 +8,6 @@ using System.Collections.ObjectModel;
 
 using Newtonsoft.Json.Linq;
 using MelviRix.Osci;
-using MelviRix.WSupport;
 using MelviRix.Message;
 using MelviRix.TestServer;
 using MelviRix.Test.Base;
@@ -43,7 +42,7 @@ namespace MelviRix.Test.Panel
         /// dereferences it without a check.
         /// </summary>
         private CustomizedTestSetting tsSetting;
-        private MathSetting mathSetting;
+        private MelviRix.Math.MathSetting mathSetting;
 
         public WorkPanelCustomizedTest()
         {
@@ -55,6 +54,19 @@ namespace MelviRix.Test.Panel
             {
                 this.btnOK.IsEnabled = valid;
             };
+        }
+
+        public void Setup(IServerDataModel serverDataModel, Node node, List<Node> subNodes, WorkPanelMode mode, PanelEventHandler panelEvent = null)
+        {
+            string ownerName = "";
+            // The owner name is looked up for test nodes only.
+            if (node is TestNode)
+            {
+                ownerName = serverDataModel.GetUserName(((TestNode)node).OwnerID);
+            }
+
+            this.dataModel = new WorkPanelTestDataModel(serverDataModel, node, subNodes, mode, ownerName);
+            this.panelEvent = panelEvent;
         }
 
         public void Open()
@@ -96,7 +108,7 @@ namespace MelviRix.Test.Panel
 
             List<TagInfo> measTags = MakeMeasTags();
             List<TagConfig> oldTags = ParseMathSetting(this.setting.Ext01);
-            this.mathSetting = new MathSetting();
+            this.mathSetting = new MelviRix.Math.MathSetting();
             // Stored math channels are copied by position into the fresh MathSetting, and extra
             // stored entries beyond its tag count are dropped.
             for (int i = 0; i < oldTags.Count && i < mathSetting.Tags.Count; i++)
@@ -112,7 +124,7 @@ namespace MelviRix.Test.Panel
 
         public void Close()
         {
-            if (this.dataModel.PanelMode != WorkPanelMode.Insert)
+            if (this.dataModel.PanelMode != WorkPanelMode.Create)
             {
                 // An inserted test was never opened on the server, so only Update and Display
                 // release it.
@@ -127,9 +139,9 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
         {
-            return mode == WorkPanelMode.Insert ||
-                   mode == WorkPanelMode.Update ||
-                   mode == WorkPanelMode.Display;
+            return mode == WorkPanelMode.Create ||
+                   mode == WorkPanelMode.Edit ||
+                   mode == WorkPanelMode.View;
         }
 
         public bool IsSupportedSubType(string subType)
@@ -193,14 +205,14 @@ namespace MelviRix.Test.Panel
                 long testID = -1;
                 ErrorCode ret = TestServiceExecutor.Execute(client =>
                 {
-                    if (this.dataModel.PanelMode == WorkPanelMode.Insert)
+                    if (this.dataModel.PanelMode == WorkPanelMode.Create)
                     {
                         client.AddTest(setting, out testID);
                         // The new server ID is written back to the node before the Create event
                         // hands the node to the host.
                         this.dataModel.Node.ID = testID;
                     }
-                    else if (this.dataModel.PanelMode == WorkPanelMode.Update)
+                    else if (this.dataModel.PanelMode == WorkPanelMode.Edit)
                     {
                         // A change in the channel layout, alarm presence or math setting makes the
                         // stored display layout stale, so it is removed before updating.
@@ -216,8 +228,8 @@ namespace MelviRix.Test.Panel
                 {
                     if (this.panelEvent != null)
                     {
-                        this.panelEvent(this, this.dataModel.PanelMode == WorkPanelMode.Insert ?
-                            WorkPanelEventType.Create : WorkPanelEventType.Update, this.dataModel.Node);
+                        this.panelEvent(this, this.dataModel.PanelMode == WorkPanelMode.Create ?
+                            WorkPanelEventType.CreateSave : WorkPanelEventType.EditSave, this.dataModel.Node);
                     }
                 }
                 else
