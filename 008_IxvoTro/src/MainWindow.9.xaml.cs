@@ -60,7 +60,7 @@ namespace IxvoTro
         private void GetRunningTestLists()
 		{
 			List<TestNode> testList = null;
-			executor.RunHandler((TestServiceClient client) => {
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				client.GetRunningTestList(ref testList);
 			});
 		}
@@ -69,8 +69,8 @@ namespace IxvoTro
         #region Update Data
 		private void GetServerStatus()
 		{
-			ServerStatus status = ServerStatus.Idle;
-			executor.RunHandler((TestServiceClient client) => {
+			ServerStatus status = new ServerStatus();
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				client.GetServerStatus(ref status);
 			});
 		}
@@ -86,7 +86,7 @@ namespace IxvoTro
 			List<Node> nodes = null;
 			bool updated = false;
 
-			executor.RunHandler((TestServiceClient client) => {
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				errorCode = client.GetSubNodes(srcNode.ParentID, out nodes);
 				int index1 = -1;
 				int index2 = -1;
@@ -161,7 +161,7 @@ namespace IxvoTro
         {
             ErrorCode errorCode = ErrorCode.NoError;
 
-			executor.RunHandler((TestServiceClient client) => {
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				List<Node> nodes;
 				errorCode = client.GetSubNodes(dstNode.RefID, out nodes);
 				if (errorCode == ErrorCode.NoError && nodes != null && nodes.Count > 0)
@@ -203,7 +203,7 @@ namespace IxvoTro
         private void GetRunResultPath(MelviRix.Test.Base.Node node)
 		{
 			Node foundNode = null;
-			executor.RunHandler((TestServiceClient client) => {
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				client.GetNode(node.ParentID, out foundNode, 2052L);
 			});
 		}
@@ -211,15 +211,15 @@ namespace IxvoTro
 		private void GetExecPath(MelviRix.Test.Base.Node node)		
 		{
 			Node foundNode = null;
-			executor.RunHandler((TestServiceClient client) => {
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				client.GetNode(node.ParentID, out foundNode, 2052L);
 			});
 		}
 
 		private void GetServerInfo()
 		{
-			ServerInfo info = null;
-			executor.RunHandler((TestServiceClient client) => {
+			ServerInfo info = new ServerInfo();
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				client.GetServerInfo(out info);
 			});
 		}
@@ -231,22 +231,22 @@ namespace IxvoTro
 		void LoadNode()
 		{
 			Node node = null;
-			executor.RunHandler((TestServiceClient client) => {
+			TestServiceExecutor.Execute((TestServiceClient client) => {
 				client.GetNode(IxvoTro.TestServerDataModel.DataModel.AppSetting.SelectedNodeId, out node, (long)SystemSetting.Setting.GetSystemLCID());
 			});
-			NodeSelected(node, null);
+			OnSelectNode(node, null, null);
 		}
 
         private void CreateProject(Node node)
         {
-            CreateProjectFromPanel panel = new CreateProjectFromPanel();
+            CreateProjectFromPanel panel = new CreateProjectFromPanel(node);
             CustomDialog dialog = new CustomDialog(ToolButton.Ok | ToolButton.Cancel);
             dialog.SetContent(panel);
-			panel.Initialize(loginUser, null, false, IntPtr.Zero);
+			// panel.Initialize(loginUser, null, false, IntPtr.Zero): the constructor takes the folder, and the panel roots its tree at the current user when loaded.
             dialog.Title = "Create New Project ...";
             dialog.Topmost = true;
 			// OK is enabled only while a project with a positive id is selected.
-			panel.ProjectSelectionChanged += new EventHandler((s, arg) => { dialog.SetEnable(panel.GetSelectedProjectID() > 0); });
+			panel.SelectedNodeChanged += new EventHandler((s, arg) => { dialog.SetEnable(panel.GetSelectedProjectID() > 0); });
             
 			// Task 7112: don't <Ctrl+Enter> to finish Dlg.
 			dialog.CanFinishWhenEnterPressed = false;
@@ -258,18 +258,18 @@ namespace IxvoTro
                 if (panel.GetSelectedProjectID() > 0)
                 {
                     TestSetting setting;
-                    ErrorCode err = GetTestSetting(node.RefID, out setting);
+                    ErrorCode err = LoadTestSetting(node.RefID, out setting) ? ErrorCode.NoError : ErrorCode.LOAD_TEST_SETTING_FAILED;
                     Debug.Assert(setting == null);
 
                     // A new setting is created only when the node has none yet.
                     if (err == ErrorCode.NoError && setting == null)
                     {
-                        setting = new TestSetting(DataModel.DataBaseMng, activeNode as MelviRix.Test.Base.TestNode);
-                        setting.Category = NodeCategory.TestClass;
-                        setting.ClassType = ClassType.TEST_SETTING;
+                        setting = new TestSetting() { ParentID = activeNode.ID, ParentType = activeNode.Type };
+                        setting.Type = (long)NodeType.Project;
+                        setting.ClassName = nameof(TestSetting);
 
 						List<TestNode> settingList = null;
-						executor.RunHandler((TestServiceClient client) => {
+						TestServiceExecutor.Execute((TestServiceClient client) => {
 							client.GetTestList(setting.RefID, out settingList);
 						});
 
@@ -287,17 +287,17 @@ namespace IxvoTro
 							}
 						}
 
-                        ProjectInfo projectInfo = new ProjectInfo(setting);
-                        setting.Device.AppendItem(projectInfo);
-                        projectInfo.Project.Wrap(panel.GetProject());
+                        TestSetting projectInfo;
+                        LoadTestSetting(panel.GetSelectedProjectID(), out projectInfo);
+                        projectInfo.ParentID = setting.ID;
 						setting.OrderNo = settingOrderNo + 1;
 
                         // The project info is added only after its owning setting was added
                         // without error.
-                        ErrorCode rc = AddNode(setting);
+                        ErrorCode rc = SaveTestSetting(setting, out long addedID) ? ErrorCode.NoError : ErrorCode.SERVER_ADD_NODE_FAILED;
                         if (rc == ErrorCode.NoError)
                         {
-                            rc = AddNode(projectInfo);
+                            rc = SaveTestSetting(projectInfo, out addedID) ? ErrorCode.NoError : ErrorCode.SERVER_ADD_NODE_FAILED;
                         }
 					}
 				}

@@ -635,7 +635,7 @@ namespace IxvoTro
                     UnfoldTraversalNode(node);
                 }
             }
-            else if (eventType == WorkPanelEventType.UpdateTestParam)
+            else if (eventType == WorkPanelEventType.UpdateData)
             {
                 if (param != null && param is System.Collections.ObjectModel.ObservableCollection<TestMetricItem>)
                 {

@@ -12,5 +12,7 @@ namespace MelviRix.Test.Navigation
         None,
         ChangeOrder,
         ChangeProjectParent,
+        /// <summary>The client (008) handles a copy drop through the server's CopyNode; CheckDropTarget never returns it (a drag is always a move).</summary>
+        Copy,
     }
 }

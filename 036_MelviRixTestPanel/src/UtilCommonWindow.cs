@@ -61,6 +61,12 @@ namespace MelviRix.Test.Panel
         /// Values from 100 up are for user-defined events, apart from the built-in ones below.
         /// </summary>
         UserDefine = 100,
+        /// <summary>A copy of the active node was made (param: the new Node). The client handles it; no panel raises it.</summary>
+        CloneCreated = 101,
+        /// <summary>A node was created under the active one (param: the new Node). The client handles it; no panel raises it.</summary>
+        SubDataCreated = 102,
+        /// <summary>A test result is ready for the report (param: a JToken with 测试类型 and 相对位置). The client handles it; no panel raises it.</summary>
+        TestResultReady = 103,
     }
 
     /// <summary>

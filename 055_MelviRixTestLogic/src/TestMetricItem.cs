@@ -8,7 +8,7 @@ namespace MelviRix.Test.Logic
     /// One metric row of a test: the measured value, its check formula and the verdict. Grids bind
     /// to it, so every property raises PropertyChanged.
     /// </summary>
-    public class TestMetricItem : INotifyPropertyChanged
+    public partial class TestMetricItem : INotifyPropertyChanged
     {
         private string name = "";
         private string comment = "";
@@ -44,7 +44,7 @@ namespace MelviRix.Test.Logic
     }
 
     /// <summary>One named input parameter of a test (name, value text and unit).</summary>
-    public class TestParamItem : INotifyPropertyChanged
+    public partial class TestParamItem : INotifyPropertyChanged
     {
         private string paramName = "";
         private string paramValue = "";
