@@ -21,8 +21,9 @@ namespace IxvoTro
 {
     public class TestServerDataModel : IServerDataModel
     {
-        private const ushort testServerPoint = 6000;
-        private const ushort fileServerPoint = 6001;
+        // The servers' ports, from the settings TestServerPortNo and FileServerPortNo (6000 and 6001 without them).
+        private static readonly ushort testServerPoint = ushort.Parse(System.Configuration.ConfigurationManager.AppSettings["TestServerPortNo"] ?? "6000");
+        private static readonly ushort fileServerPoint = ushort.Parse(System.Configuration.ConfigurationManager.AppSettings["FileServerPortNo"] ?? "6001");
 
         private static TestServerDataModel model;
         public static TestServerDataModel DataModel
