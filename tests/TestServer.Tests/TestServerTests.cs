@@ -28,9 +28,18 @@ namespace TestServer.Tests
     /// </summary>
     public class TestServerTests : IDisposable
     {
-        // Read once: under the test host the app config's connection strings are gone once the
-        // first ConfigdataEntities has been made.
-        private static readonly string configured = ConfigurationManager.ConnectionStrings["ConfigdataEntities"].ConnectionString;
+        private static readonly string configured = ConfiguredConnectionString();
+
+        /// <summary>
+        /// The database settings of the test's App.config, read from the file: under the test host
+        /// ConfigurationManager.ConnectionStrings loses them once the first ConfigdataEntities has
+        /// been made, and the test classes run in any order.
+        /// </summary>
+        internal static string ConfiguredConnectionString()
+        {
+            ExeConfigurationFileMap map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+            return ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings["ConfigdataEntities"].ConnectionString;
+        }
 
         private const long PermitFolderNodeID = 5117951380561823377;
 
