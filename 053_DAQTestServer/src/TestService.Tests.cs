@@ -7,8 +7,10 @@ using MelviRix.Data.Provider;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Server.Base;
+using MelviRix.Server.Test;
 using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
+using MelviRix.Test.Logic;
 
 namespace MelviRix.TestServer
 {
@@ -115,10 +117,21 @@ namespace MelviRix.TestServer
             }
         }
 
-        /// <summary>The server's test for a stored setting.</summary>
+        /// <summary>
+        /// The server's test for a stored setting: 019's DriftAnalysisTest for a drift-analysis
+        /// setting (the class name 018's panel gives it), else RecoverableTest; a
+        /// temperature-rise test stops by the stop condition of its setting.
+        /// </summary>
         private RecoverableTest CreateTest(TestSetting setting)
         {
-            RecoverableTest test = new RecoverableTest(engine, config.DataFolder, null, true);
+            string className = setting != null ? setting.ClassName : "";
+            RecoverableTest test = className == "DriftAnalysisTestSetting"
+                ? new DriftAnalysisTest(engine, config.DataFolder, null, true)
+                : new RecoverableTest(engine, config.DataFolder, null, true);
+            if (className == "TempUpTestSetting")
+            {
+                test.StopCondition = new TempUpTestSetting(setting).StopCondition;
+            }
             test.MessageBox = messageBox;
             test.NewContext = () => new ConfigdataEntities(connectionString);
             return test;

@@ -12,7 +12,9 @@ using MelviRix.Data.Engine;
 using MelviRix.Data.Provider;
 using MelviRix.Message;
 using MelviRix.Test.Base;
+using MelviRix.Test.Condition;
 using MelviRix.Test.DBAccess;
+using MelviRix.Test.Logic;
 using MelviRix.TestServer;
 using Tests.Shared;
 using Xunit;
@@ -32,7 +34,9 @@ namespace TestServer.Tests
         /// One entry domain (see EntryDomain) for every test here, made at the first and left to
         /// the end of the process: under Mono a domain that hosted WCF cannot be unloaded safely
         /// (the next domain crashes the runtime). Each test starts and ends its own server and
-        /// engine in it.
+        /// engine in it. Mono's socket machinery serves the domain that first uses it, so a server
+        /// is hosted and logged in to in this (xunit's) domain first, or the other test classes'
+        /// servers here lose their connections.
         /// </summary>
         static class ServerDomain
         {
@@ -42,6 +46,9 @@ namespace TestServer.Tests
             {
                 if (domain == null)
                 {
+                    string folder = Path.Combine(Path.GetTempPath(), "TestRun-" + Guid.NewGuid().ToString("N"));
+                    new ServerHost(folder).Dispose();
+                    Directory.Delete(folder, true);
                     domain = AppDomain.CreateDomain("ServerDomain", null, AppDomain.CurrentDomain.SetupInformation);
                     domain.ExecuteAssembly(typeof(EntryDomain).Assembly.Location);
                 }
@@ -64,7 +71,7 @@ namespace TestServer.Tests
 
             public RunningServer(string folder)
             {
-                configured = configured ?? ConfigurationManager.ConnectionStrings["ConfigdataEntities"].ConnectionString;
+                configured = configured ?? TestServerTests.ConfiguredConnectionString();
                 Folder = folder;
                 DataFolder = Path.Combine(folder, "Data");
                 Directory.CreateDirectory(DataFolder);
@@ -166,6 +173,12 @@ namespace TestServer.Tests
         /// <summary>A project with one test at 0.5 s of the channels given (index into the device's channels).</summary>
         static TestSetting AddTest(DeviceSetting device, string name, params int[] channels)
         {
+            return AddTest(device, name, null, channels);
+        }
+
+        /// <summary>As AddTest, the setting made a kind of test by kind before it is stored.</summary>
+        static TestSetting AddTest(DeviceSetting device, string name, Action<TestSetting> kind, params int[] channels)
+        {
             List<TestDirectory> roots = null;
             Ok(client => client.GetDirectoryList(0, out roots, 2052));
             TestDirectory projects = roots.Single(f => f.Type == (long)NodeType.ProjectFolder);
@@ -186,6 +199,10 @@ namespace TestServer.Tests
                 Ext05 = TestSetting.JoinSettingParam("Sample", name), Interval = 0.5, Status = TestRunStatus.Created
             };
             test.Groups.Add(group);
+            if (kind != null)
+            {
+                kind(test);
+            }
             long id = -1;
             Ok(client => client.AddTest(test, out id));
             TestSetting stored = null;
@@ -193,22 +210,25 @@ namespace TestServer.Tests
             return stored;
         }
 
-        /// <summary>Polls as the runner panel does (GetTestData from one past the last scan) until count scans have come.</summary>
-        static List<MemDataProvider> ReadData(long testID, int count)
+        /// <summary>
+        /// Polls as the runner panel does (GetTestData from one past the last scan, first from
+        /// startNo) until count scans have come.
+        /// </summary>
+        static List<MemDataProvider> ReadData(long testID, int count, long startNo = -1)
         {
             List<MemDataProvider> blocks = new List<MemDataProvider>();
-            long next = -1;
+            long next = startNo;
             int num = 0;
             for (int i = 0; i < 200 && num < count; i++)
             {
                 Thread.Sleep(100);
-                long startNo = next;
+                long from = next;
                 long endNo = -1;
                 MemDataProvider data = null;
-                Ok(client => client.GetTestData(testID, ref startNo, ref endNo, out data));
+                Ok(client => client.GetTestData(testID, ref from, ref endNo, out data));
                 if (data != null && endNo >= next)
                 {
-                    Assert.Equal(startNo, data.OriginNo);
+                    Assert.Equal(from, data.OriginNo);
                     Assert.Equal(endNo, data.NextNo - 1);
                     blocks.Add(data);
                     num += data.DataNum;
@@ -280,11 +300,11 @@ namespace TestServer.Tests
                 Assert.Equal("here", marks.Single().label);
 
                 Ok(client => client.PauseTest(test.ID));
-                Assert.True(Status(test.ID).IsTestPausing());
+                Assert.True(Status(test.ID).IsTestPausing(), "pausing");
                 Assert.Equal(ErrorCode.InvalidTestStatus, Call(client => client.PauseTest(test.ID)));
                 Ok(client => client.ResumeTest(test.ID));
                 Assert.Equal(TestRunStatus.Running, Status(test.ID));
-                ReadData(test.ID, 2);
+                ReadData(test.ID, 2, no);
                 List<long> active = null;
                 Ok(client => client.GetActveTestIDList(out active));
                 Assert.Equal(new[] { test.ID }, active);
@@ -296,15 +316,15 @@ namespace TestServer.Tests
                 Assert.Equal(TestRunStatus.Finished, stored.Status);
                 string path = server.DataFolder + stored.MakeTrendDataFilePath();
                 FileDataProvider file = new FileDataProvider();
-                Assert.True(file.OpenReader(path));
-                Assert.True(file.ReadInfo());
-                Assert.True(file.ReadData(file.OriginNo));
-                Assert.True(file.ReadMark(0, -1));
+                Assert.True(file.OpenReader(path), "open " + path);
+                Assert.True(file.ReadInfo(), "info");
+                Assert.True(file.ReadData(file.OriginNo), "data");
+                Assert.True(file.ReadMark(0, -1), "marks");
                 file.CloseReader();
                 Assert.Equal("CH16", file.Tags.Single().tagNo);
-                Assert.True(file.NextNo > no);
+                Assert.True(file.NextNo > no, string.Format("{0} scans from {1}, read up to {2}", file.DataNum, file.OriginNo, no));
                 Assert.Equal("here", file.Marks.Single().label);
-                Assert.True(File.Exists(Path.ChangeExtension(path, ".pts")));
+                Assert.True(File.Exists(Path.ChangeExtension(path, ".pts")), "display setting");
 
                 Assert.Equal(new[] { InstantMessageCode.SysTestStart, InstantMessageCode.SysTestPause, InstantMessageCode.SysTestResume, InstantMessageCode.SysTestEnd },
                     Messages(test.ID).Select(m => m.Code).ToArray());
@@ -449,6 +469,92 @@ namespace TestServer.Tests
                 {
                     Ok(client => client.StopTest(test.ID));
                 }
+            });
+        }
+
+        [Fact]
+        public void TemperatureRiseTestEndsWhenItsStopConditionIsMet()
+        {
+            ServerDomain.Run(StopCondition);
+        }
+
+        static void StopCondition()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator(server, "Sim");
+                // As 036's temperature-rise panel stores it: the class name and a stop condition
+                // of 2 s of run time in the setting's extended data.
+                TestSetting test = AddTest(device, "T1", s =>
+                {
+                    TempUpTestSetting tempUp = new TempUpTestSetting(s);
+                    tempUp.StopCondition.Type = ConditionType.TimeSpecified;
+                    tempUp.StopCondition.RunTime = TimeSpan.FromSeconds(2);
+                    tempUp.StoreExtData();
+                    s.ClassName = "TempUpTestSetting";
+                }, 15);
+
+                Ok(client => client.StartTest(test.ID));
+                TestRunStatus status = TestRunStatus.Running;
+                for (int i = 0; i < 100 && status.IsTestRunning(); i++)
+                {
+                    Thread.Sleep(100);
+                    status = Status(test.ID);
+                }
+                Assert.True(status.IsTestFinished(), status.ToString());
+                Assert.True(status.IsTestStopConditionMatched(), status.ToString());
+                Assert.Equal(InstantMessageCode.SysTestEnd, Messages(test.ID).Last().Code);
+                // The server stored the end in a context of its own: the session reads it anew.
+                Ok(client => client.RefreshDBContext());
+                TestSetting stored = null;
+                Ok(client => client.GetTest(test.ID, out stored));
+                Assert.Equal(status, stored.Status);
+                Assert.True(File.Exists(server.DataFolder + stored.MakeTrendDataFilePath()));
+            });
+        }
+
+        [Fact]
+        public void DriftAnalysisTestWritesItsRawAndStatisticFiles()
+        {
+            ServerDomain.Run(DriftAnalysis);
+        }
+
+        static void DriftAnalysis()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator(server, "Sim");
+                // As 018's panel stores it: a statistic every 1 s of the 0.5 s scans.
+                TestSetting test = AddTest(device, "D1", s =>
+                {
+                    DriftAnalysisTestSetting drift = new DriftAnalysisTestSetting(s) { StatisticInterval = 1, RawFileSplitInterval = 600 };
+                    drift.StoreExtData();
+                    s.ClassName = "DriftAnalysisTestSetting";
+                }, 15);
+
+                Ok(client => client.StartTest(test.ID));
+                // The clients get the statistics: average, minimum and maximum of the channel.
+                MemDataProvider data = ReadData(test.ID, 2)[0];
+                Assert.Equal(new[] { "CH16_avg", "CH16_min", "CH16_max" }, data.Tags.Select(t => t.tagNo));
+                Ok(client => client.StopTest(test.ID));
+
+                TestSetting stored = null;
+                Ok(client => client.GetTest(test.ID, out stored));
+                string folder = server.DataFolder + stored.MakeRelativeFilePath();
+                FileDataProvider statistic = new FileDataProvider();
+                Assert.True(statistic.OpenReader(folder + stored.MakeTrendDataFileName()));
+                Assert.True(statistic.ReadInfo());
+                statistic.CloseReader();
+                Assert.Equal(3, statistic.TagNum);
+                Assert.True(statistic.FileDataNum >= 2);
+
+                string raw = Directory.GetFiles(Path.GetDirectoryName(folder + stored.MakeTrendDataFileName()), stored.ID + "-*.ptf").Single();
+                FileDataProvider rawFile = new FileDataProvider();
+                Assert.True(rawFile.OpenReader(raw));
+                Assert.True(rawFile.ReadInfo());
+                rawFile.CloseReader();
+                Assert.Equal("CH16", rawFile.Tags.Single().tagNo);
+                Assert.True(rawFile.FileDataNum >= 2 * statistic.FileDataNum);
             });
         }
 
