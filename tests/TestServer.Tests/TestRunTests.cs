@@ -71,7 +71,7 @@ namespace TestServer.Tests
 
             public RunningServer(string folder)
             {
-                configured = configured ?? TestServerTests.ConfiguredConnectionString();
+                configured = configured ?? ServerHost.configured;
                 Folder = folder;
                 DataFolder = Path.Combine(folder, "Data");
                 Directory.CreateDirectory(DataFolder);
