@@ -60,20 +60,7 @@ namespace DataEngine.Tests
             var test = new TestSetting { ID = 1, RefID = 1, Interval = 0.1, StartTime = DateTime.Now };
             test.Groups.Add(group);
 
-            Assert.True(engine.MountDevice(device));
-            Assert.Equal(1L, engine.CreateTask(TaskType.DAQTask, test, new[] { device }));
-            Assert.True(engine.Start(1));
-            long startNo = -1, endNo = -1;
-            for (int i = 0; i < 100 && endNo - startNo < 5; i++)
-            {
-                Thread.Sleep(100);
-                engine.Execute(1);
-                engine.GetDataRange(1, out startNo, out endNo);
-            }
-            engine.Stop(1);
-            Assert.Equal(DeviceCommStatus.Normal, Assert.Single(engine.GetDeviceStatus(1)));
-
-            IDataProvider data = engine.GetDataProvider(1, ref startNo, ref endNo);
+            IDataProvider data = EngineTests.RunTask(engine, device, test, 5);
             Assert.NotNull(data);
             Assert.True(data.DataNum >= 6, "scans: " + data.DataNum);
             Assert.Equal(new[] { "CH03", "CH12" }, data.Tags.Select(t => t.tagNo));

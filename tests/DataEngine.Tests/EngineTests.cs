@@ -42,6 +42,28 @@ namespace DataEngine.Tests
             return engine;
         }
 
+        /// <summary>
+        /// Mounts device, runs test as task 1 and steps it as the server's timer does until it
+        /// holds more than scans scans; stops it and returns its data.
+        /// </summary>
+        internal static IDataProvider RunTask(MelviRix.Data.Engine.DataEngine engine, DeviceSetting device, TestSetting test, int scans)
+        {
+            Assert.True(engine.MountDevice(device));
+            Assert.Equal(1L, engine.CreateTask(TaskType.DAQTask, test, new[] { device }));
+            Assert.True(engine.Start(1));
+            long startNo = -1, endNo = -1;
+            for (int i = 0; i < 100 && endNo - startNo < scans; i++)
+            {
+                Thread.Sleep(100);
+                engine.Execute(1);
+                engine.GetDataRange(1, out startNo, out endNo);
+            }
+            engine.Stop(1);
+            Assert.False(engine.IsRunning(1));
+            Assert.Equal(DeviceCommStatus.Normal, Assert.Single(engine.GetDeviceStatus(1)));
+            return engine.GetDataProvider(1, ref startNo, ref endNo);
+        }
+
         [Fact]
         public void SetupWithTrialLicenceOffersTheSimulatorAndTenTests()
         {
@@ -106,23 +128,8 @@ namespace DataEngine.Tests
             var test = new TestSetting { ID = 1, RefID = 1, Interval = 0.5, StartTime = DateTime.Now };
             test.Groups.Add(group);
 
-            Assert.True(engine.MountDevice(device));
-            Assert.Equal(1L, engine.CreateTask(TaskType.DAQTask, test, new[] { device }));
-            Assert.True(engine.Start(1));
-
             // The server's timer steps the task until it holds a few scans.
-            long startNo = -1, endNo = -1;
-            for (int i = 0; i < 100 && endNo - startNo < 3; i++)
-            {
-                Thread.Sleep(100);
-                engine.Execute(1);
-                engine.GetDataRange(1, out startNo, out endNo);
-            }
-            engine.Stop(1);
-            Assert.False(engine.IsRunning(1));
-            Assert.Equal(DeviceCommStatus.Normal, Assert.Single(engine.GetDeviceStatus(1)));
-
-            IDataProvider data = engine.GetDataProvider(1, ref startNo, ref endNo);
+            IDataProvider data = RunTask(engine, device, test, 3);
             Assert.NotNull(data);
             Assert.True(data.DataNum >= 4, "scans: " + data.DataNum);
             Assert.Equal(0.5, data.Interval);
