@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Threading;
 using MelviRix.Data.Core;
 using MelviRix.Data.Engine;
 using MelviRix.Data.Provider;
