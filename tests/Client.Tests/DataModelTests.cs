@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using IxvoTro;
+using MelviRix.Message;
+using MelviRix.Test.Base;
+using MelviRix.TestServer;
+using Xunit;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// The client's server data model (TestServerDataModel) and copy-and-paste (CloneObject)
+    /// against the test server, as the login panel and the ribbon's handlers call them; each test
+    /// runs as the client in a domain of its own (ClientServer.AsClient).
+    /// </summary>
+    public class DataModelTests : IDisposable
+    {
+        private readonly ClientServer server = new ClientServer();
+
+        public void Dispose()
+        {
+            server.Dispose();
+        }
+
+        private static ErrorCode Login(string user, string password)
+        {
+            ServerInfo info;
+            Version serverVersion, clientVersion;
+            TimeSpan diff;
+            return TestServerDataModel.DataModel.Login("localhost", user, password, DateTime.Now, out info, out serverVersion, out clientVersion, out diff);
+        }
+
+        [Fact]
+        public void LoginLoadsTheServersDataAndTheTrialItRunsAs()
+        {
+            server.AsClient(LoginLoadsTheServersDataAndTheTrialItRunsAsBody);
+        }
+
+        private static void LoginLoadsTheServersDataAndTheTrialItRunsAsBody()
+        {
+            ServerInfo info;
+            Version serverVersion, clientVersion;
+            TimeSpan diff;
+            TestServerDataModel model = TestServerDataModel.DataModel;
+            Assert.Equal(ErrorCode.Success, model.Login("localhost", "admin", "", DateTime.Now, out info, out serverVersion, out clientVersion, out diff));
+
+            Assert.Equal(clientVersion.Major, serverVersion.Major);
+            Assert.Equal("admin", model.CurrentUser.Name);
+            Assert.Contains(model.UserList, u => u.Name == "admin");
+            Assert.NotEmpty(model.RoleList);
+            Assert.NotNull(model.DeviceList);
+            Assert.NotNull(model.NavigatorRoot);
+            // The server never accepts a licence: the client is told it runs the trial.
+            Assert.Equal("", info.EndUserName);
+        }
+
+        [Fact]
+        public void PasswordChangeNeedsTheOldPasswordAndTakesEffectAtTheNextLogin()
+        {
+            server.AsClient(PasswordChangeNeedsTheOldPasswordAndTakesEffectAtTheNextLoginBody);
+        }
+
+        private static void PasswordChangeNeedsTheOldPasswordAndTakesEffectAtTheNextLoginBody()
+        {
+            TestServerDataModel model = TestServerDataModel.DataModel;
+            Assert.Equal(ErrorCode.Success, Login("admin", ""));
+
+            Assert.Equal(ErrorCode.NOT_EQUAL_WITH_NEW_PASSWORD, model.ChangePassword("", "new", "other"));
+            Assert.Equal(ErrorCode.NOT_EQUAL_WITH_CURRENT_PASSWORD, model.ChangePassword("wrong", "new", "new"));
+            Assert.Equal(ErrorCode.Success, model.ChangePassword("", "new", "new"));
+            model.Logout();
+
+            Assert.NotEqual(ErrorCode.Success, Login("admin", ""));
+            Assert.Equal(ErrorCode.Success, Login("admin", "new"));
+            Assert.Equal(ErrorCode.NOT_EQUAL_WITH_CURRENT_PASSWORD, model.ChangePassword("", "x", "x"));
+        }
+
+        [Fact]
+        public void CopiedProjectIsPastedBesideItUnderANewName()
+        {
+            server.AsClient(CopiedProjectIsPastedBesideItUnderANewNameBody);
+        }
+
+        private static void CopiedProjectIsPastedBesideItUnderANewNameBody()
+        {
+            Assert.Equal(ErrorCode.Success, Login("admin", ""));
+            List<TestDirectory> folders = null;
+            Ok(client => client.GetDirectoryList(0, out folders, 2052));
+            TestDirectory projects = folders.Single(f => f.Type == (long)NodeType.ProjectFolder);
+            // Projects stand in a folder made under the projects' root, as the navigator's OnCreateDir makes it.
+            TestDirectory folder = new TestDirectory { Name = "Folder", DisplayName = "", Type = (long)NodeType.ProjectSubFolder, ParentID = projects.RefID, ParentType = projects.Type, OwnerID = TestServerDataModel.DataModel.CurrentUser.ID, CreateTime = DateTime.Now, UpdateTime = DateTime.Now };
+            folder.AccessableUserIDs.Add(User.AllUserID);
+            long folderID = -1;
+            Ok(client => client.AddDirectory(folder, out folderID));
+            TestSetting project = new TestSetting { ID = -1, Name = "Motor", Type = (long)NodeType.Project, ParentID = folderID, ParentType = folder.Type, Ext05 = "Motor", Ext01 = "limits" };
+            long projectID = -1;
+            Ok(client => client.SetProject(project, out projectID));
+            TestSetting stored = null;
+            Ok(client => client.GetProject(projectID, out stored));
+
+            CloneObject clone = new CloneObject();
+            clone.CloneProject(stored);
+            Assert.True(clone.CanPasteExecute(stored));
+            List<Node> siblings = null;
+            Ok(client => client.GetSubNodes(folderID, out siblings));
+            NodeType pastedType;
+            long pastedID;
+            Assert.Equal(ErrorCode.Success, clone.ExecutePaste(stored, siblings, out pastedType, out pastedID));
+
+            Assert.Equal(NodeType.Project, pastedType);
+            TestSetting pasted = null;
+            Ok(client => client.GetProject(pastedID, out pasted));
+            Assert.NotEqual(projectID, pastedID);
+            Assert.NotEqual("Motor", pasted.Name);
+            Assert.StartsWith("Motor", pasted.Name);
+            Assert.Equal("limits", pasted.Ext01);
+            Assert.Equal(stored.ParentID, pasted.ParentID);
+            Ok(client => client.GetSubNodes(folderID, out siblings));
+            Assert.Equal(2, siblings.Count(n => n.Type == (long)NodeType.Project));
+        }
+
+        private static void Ok(Action<TestServiceClient> act)
+        {
+            Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(act));
+        }
+    }
+}
