@@ -16,9 +16,20 @@ namespace Tests.Shared
         {
         }
 
+        /// <summary>
+        /// Mono's CreateDomain, called from a domain other than the default one (xunit's), is not
+        /// safe from two threads at once: test classes running in parallel made one fail with a
+        /// NullReferenceException in ObjRef.get_ServerType. So domains are made one at a time.
+        /// </summary>
+        static readonly object creating = new object();
+
         public static void Run(CrossAppDomainDelegate body)
         {
-            AppDomain domain = AppDomain.CreateDomain("EntryDomain", null, AppDomain.CurrentDomain.SetupInformation);
+            AppDomain domain;
+            lock (creating)
+            {
+                domain = AppDomain.CreateDomain("EntryDomain", null, AppDomain.CurrentDomain.SetupInformation);
+            }
             try
             {
                 domain.ExecuteAssembly(typeof(EntryDomain).Assembly.Location);
