@@ -323,6 +323,9 @@ namespace MelviRix.Driver.LibDriverProxyClient
                 else
                 {
                     process.Kill();
+                    // Kill only starts the end of the process: wait for it, so the old process is
+                    // gone before a new one is started on its pipe.
+                    process.WaitForExit();
                     process.Close();
 
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Error,
