@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using MelviRix.Log;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 
@@ -17,6 +18,9 @@ namespace MelviRix.Proxy
     {
         private const int StartWaitMs = 15000;
         private const int StopWaitMs = 5000;
+        // Mono may end a process up to 60 s after Main returns: at exit it waits for each parked
+        // thread-pool worker, which a park of 5 to 60 s can keep from waking.
+        private const int RuntimeExitWaitMs = 65000;
 
         /// <summary>
         /// Starts Proxy.exe (under Mono: mono Proxy.exe port) on a free loopback port and waits until
@@ -40,6 +44,8 @@ namespace MelviRix.Proxy
                 info.CreateNoWindow = true;
                 // Proxy.exe ends on "exit" or at the end of its input, so it also ends with this process.
                 info.RedirectStandardInput = true;
+                // Its few lines (running, stopping, failure) tell StopProxy when its host has closed.
+                info.RedirectStandardOutput = true;
                 info.WorkingDirectory = Path.GetDirectoryName(exePath);
                 Process process = Process.Start(info);
 
@@ -69,7 +75,8 @@ namespace MelviRix.Proxy
         }
 
         /// <summary>
-        /// Asks the proxy to end ("exit" on its input) and kills it if it has not ended in 5 s.
+        /// Asks the proxy to end ("exit" on its input) and kills it if it has not ended in 5 s, unless
+        /// it has closed its host by then: that proxy is only waiting for its runtime to end the process.
         /// </summary>
         public static void StopProxy(ushort portNo, Process proxy)
         {
@@ -81,7 +88,7 @@ namespace MelviRix.Proxy
             {
                 proxy.StandardInput.WriteLine("exit");
                 proxy.StandardInput.Flush();
-                if (proxy.WaitForExit(StopWaitMs))
+                if (proxy.WaitForExit(StopWaitMs) || (HasClosedHost(proxy) && proxy.WaitForExit(RuntimeExitWaitMs)))
                 {
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Information,
                         string.Format("Proxy stopped. portNo:{0}", portNo));
@@ -126,6 +133,22 @@ namespace MelviRix.Proxy
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// True when Proxy.exe has written "Proxy is stopping", which it does after host.Close().
+        /// </summary>
+        private static bool HasClosedHost(Process proxy)
+        {
+            Task<string> line;
+            while ((line = proxy.StandardOutput.ReadLineAsync()).Wait(100) && line.Result != null)
+            {
+                if (line.Result.StartsWith("Proxy is stopping"))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private static bool IsListening(ushort port)
