@@ -79,6 +79,25 @@ namespace DriverProxy.Tests
             }
         }
 
+        /// <summary>
+        /// Mono still finds an exited child by its pid while a Process object of its starter lives,
+        /// so a found process counts as gone once it has exited.
+        /// </summary>
+        static bool HasExited(int pid)
+        {
+            try
+            {
+                using (var process = System.Diagnostics.Process.GetProcessById(pid))
+                {
+                    return process.HasExited;
+                }
+            }
+            catch (ArgumentException)
+            {
+                return true;
+            }
+        }
+
         static Dictionary<int, List<double>> ReadData(DeviceBase device)
         {
             DateTime dataTime; Dictionary<int, List<double>> data; bool configChanged, sessionChanged;
@@ -142,7 +161,7 @@ namespace DriverProxy.Tests
             int pid = ProxyPid(param);
             Assert.NotEqual(0, pid);
             Assert.NotEqual(stalePid, pid);
-            Assert.Throws<ArgumentException>(() => System.Diagnostics.Process.GetProcessById(stalePid));
+            Assert.True(HasExited(stalePid));
             Assert.True(device.Connect(false));
             device.Disconnect();
         }
