@@ -27,7 +27,10 @@ namespace Tests.Shared
         readonly Func<byte[], byte[]> answer;
         readonly string greeting;
         readonly List<string> commands = new List<string>();
+        /// <summary>Held while the device takes in a link or bytes, so Commands sees none half done.</summary>
+        readonly object sync = new object();
         TcpClient client;
+        volatile bool disposed;
 
         /// <summary>
         /// A device of binary requests: requestLength gives the length of the whole request at the
@@ -69,7 +72,23 @@ namespace Tests.Shared
         /// <summary>Every command received so far, in order, without its line end.</summary>
         public List<string> Commands
         {
-            get { lock (commands) return new List<string>(commands); }
+            get
+            {
+                // What a driver has sent (a last command before it closes the link) may still wait
+                // in the socket: let the device take it in first.
+                DateTime until = DateTime.Now.AddSeconds(5);
+                while (true)
+                {
+                    lock (sync)
+                    {
+                        if (!Unread() || DateTime.Now > until)
+                        {
+                            lock (commands) return new List<string>(commands);
+                        }
+                    }
+                    Thread.Sleep(10);
+                }
+            }
         }
 
         /// <summary>
@@ -92,25 +111,58 @@ namespace Tests.Shared
             return "#" + len.Length + len + Latin1.GetString(data);
         }
 
+        /// <summary>A link or bytes (or a link's end) that the device has not taken in yet.</summary>
+        bool Unread()
+        {
+            try
+            {
+                return listener.Pending() || (client != null && client.Client.Poll(0, SelectMode.SelectRead));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Waits outside the lock until the socket has something to take in.</summary>
+        void WaitReadable(Socket socket)
+        {
+            while (!socket.Poll(100000, SelectMode.SelectRead))
+            {
+                if (disposed)
+                {
+                    throw new ObjectDisposedException(GetType().Name);
+                }
+            }
+        }
+
         void Serve()
         {
             try
             {
                 while (true)
                 {
-                    using (client = listener.AcceptTcpClient())
+                    WaitReadable(listener.Server);
+                    NetworkStream stream;
+                    lock (sync)
                     {
-                        NetworkStream stream = client.GetStream();
+                        client = listener.AcceptTcpClient();
+                        stream = client.GetStream();
                         if (greeting != null)
                         {
                             byte[] hello = Latin1.GetBytes(greeting);
                             stream.Write(hello, 0, hello.Length);
                         }
-                        var received = new List<byte>();
-                        var buf = new byte[4096];
-                        int n, length;
-                        while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+                    }
+                    var received = new List<byte>();
+                    var buf = new byte[4096];
+                    int n = 1, length;
+                    while (n > 0)
+                    {
+                        WaitReadable(client.Client);
+                        lock (sync)
                         {
+                            n = stream.Read(buf, 0, buf.Length);
                             received.AddRange(new ArraySegment<byte>(buf, 0, n));
                             while (received.Count > 0 && (length = requestLength(received)) > 0)
                             {
@@ -121,6 +173,11 @@ namespace Tests.Shared
                                 {
                                     stream.Write(reply, 0, reply.Length);
                                 }
+                            }
+                            if (n == 0)
+                            {
+                                client.Close();
+                                client = null;
                             }
                         }
                     }
@@ -134,10 +191,12 @@ namespace Tests.Shared
 
         public void Dispose()
         {
+            disposed = true;
             listener.Stop();
-            if (client != null)
+            TcpClient link = client;
+            if (link != null)
             {
-                client.Close();
+                link.Close();
             }
         }
     }
