@@ -165,7 +165,9 @@ namespace ServerManager.Tests
             thread.Start();
             if (!thread.Join(TimeSpan.FromSeconds(120)))
             {
-                throw new TimeoutException("MainWnd did not finish (a message box open?)");
+                // The windows open then (a message box is one) tell where the window stands.
+                string forms = string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " \"" + f.Text + "\""));
+                throw new TimeoutException("MainWnd did not finish; open windows: " + forms);
             }
             if (error != null)
             {
