@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
+using Tests.Shared;
 
 namespace CopyFile.Tests
 {
@@ -120,17 +121,7 @@ namespace CopyFile.Tests
                 return null;
             }
             string pid = File.ReadAllText(lockFile).Trim();
-            try
-            {
-                using (Process p = Process.GetProcessById(int.Parse(pid)))
-                {
-                    return p.HasExited ? null : pid;
-                }
-            }
-            catch (ArgumentException)
-            {
-                return null;
-            }
+            return Processes.IsRunning(int.Parse(pid)) ? pid : null;
         }
 
         public static bool IsListening(int port)

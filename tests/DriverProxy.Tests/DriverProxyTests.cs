@@ -4,6 +4,7 @@ using System.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
 using MelviRix.Driver.LibDriverProxyClient;
+using Tests.Shared;
 using Xunit;
 
 namespace DriverProxy.Tests
@@ -79,25 +80,6 @@ namespace DriverProxy.Tests
             }
         }
 
-        /// <summary>
-        /// Mono still finds an exited child by its pid while a Process object of its starter lives,
-        /// so a found process counts as gone once it has exited.
-        /// </summary>
-        static bool HasExited(int pid)
-        {
-            try
-            {
-                using (var process = System.Diagnostics.Process.GetProcessById(pid))
-                {
-                    return process.HasExited;
-                }
-            }
-            catch (ArgumentException)
-            {
-                return true;
-            }
-        }
-
         static Dictionary<int, List<double>> ReadData(DeviceBase device)
         {
             DateTime dataTime; Dictionary<int, List<double>> data; bool configChanged, sessionChanged;
@@ -161,7 +143,7 @@ namespace DriverProxy.Tests
             int pid = ProxyPid(param);
             Assert.NotEqual(0, pid);
             Assert.NotEqual(stalePid, pid);
-            Assert.True(HasExited(stalePid));
+            Assert.False(Processes.IsRunning(stalePid));
             Assert.True(device.Connect(false));
             device.Disconnect();
         }

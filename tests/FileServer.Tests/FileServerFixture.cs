@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using MelviRix.FileService;
+using Tests.Shared;
 
 namespace FileServer.Tests
 {
@@ -95,13 +96,14 @@ namespace FileServer.Tests
             {
                 string pid = File.ReadAllText(lockFile).Trim();
                 Kill("", pid);
+                int id = int.Parse(pid);
                 // The service stops (OnStop) on SIGTERM; one that has not ended after 10 s is killed.
                 DateTime until = DateTime.Now.AddSeconds(10);
-                while (IsRunning(pid) && DateTime.Now < until)
+                while (Processes.IsRunning(id) && DateTime.Now < until)
                 {
                     Thread.Sleep(100);
                 }
-                if (IsRunning(pid))
+                if (Processes.IsRunning(id))
                 {
                     Kill("-9 ", pid);
                 }
@@ -114,18 +116,6 @@ namespace FileServer.Tests
             using (Process kill = Process.Start("kill", signal + pid))
             {
                 kill.WaitForExit();
-            }
-        }
-
-        private static bool IsRunning(string pid)
-        {
-            try
-            {
-                return !Process.GetProcessById(int.Parse(pid)).HasExited;
-            }
-            catch (ArgumentException)
-            {
-                return false;
             }
         }
     }

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using ZentaNexServerManager;
+using Tests.Shared;
 
 namespace ServerManager.Tests
 {
@@ -97,14 +98,7 @@ namespace ServerManager.Tests
                 return null;
             }
             string pid = File.ReadAllText(lockFile).Trim();
-            try
-            {
-                return Process.GetProcessById(int.Parse(pid)).HasExited ? null : pid;
-            }
-            catch (ArgumentException)
-            {
-                return null;
-            }
+            return Processes.IsRunning(int.Parse(pid)) ? pid : null;
         }
 
         public bool IsListening()
