@@ -42,6 +42,20 @@ namespace TestLogic.Tests
             Assert.Equal("80", Assert.Single(made.paramSource).ParamValue);
         }
 
+        // 036's WorkPanelSelector picks these kinds' editors by their devices: trend only → low-speed, trend and wave → low/high-speed.
+        [Fact]
+        public void TrendKindsNameTheDevicesTheirEditorIsChosenBy()
+        {
+            Assert.True(TestConfigFile.LoadConfig());
+            JToken trend = TestConfigFile.FindTest("TrendStatisticTestSetting");
+            JToken trendWave = TestConfigFile.FindTest("TrendWaveStatisticTestSetting");
+
+            Assert.True(TestConfigFile.IsTestHasLowSpeedDevice(trend));
+            Assert.False(TestConfigFile.IsTestHasHighSpeedDevice(trend));
+            Assert.True(TestConfigFile.IsTestHasLowSpeedDevice(trendWave));
+            Assert.True(TestConfigFile.IsTestHasHighSpeedDevice(trendWave));
+        }
+
         [Fact]
         public void CatalogueWithoutTheTestGivesNoTestAndNoSetting()
         {
