@@ -13,8 +13,8 @@ namespace CustomWindow
     }
 
     /// <summary>
-    /// Window base of the client: its own minimize, maximize and close buttons, placed in the
-    /// decorator that a derived window names with GetWindowButtonsPlaceholder.
+    /// Window base of the client, without the system's caption: its own minimize, maximize and
+    /// close buttons, placed in the decorator that a derived window names with GetWindowButtonsPlaceholder.
     /// </summary>
     public class EssentialWindow : Window
     {
@@ -26,6 +26,7 @@ namespace CustomWindow
 
         public EssentialWindow()
         {
+            this.WindowStyle = WindowStyle.None;
             btnMinimize.Click += (s, e) => this.WindowState = WindowState.Minimized;
             btnMaximize.Click += (s, e) => this.WindowState = this.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
             btnClose.Click += (s, e) => OnButtonClose_Click(s, e);
