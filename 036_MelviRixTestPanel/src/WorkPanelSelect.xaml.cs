@@ -272,18 +272,7 @@ namespace MelviRix.Test.Panel
         //------------------------------------------------------------------------------------------------------
         public IWorkPanel FindWorkPanel(long nodeType, WorkPanelMode mode, string subType)
         {
-            IWorkPanel panel = null;
-
-            foreach (IWorkPanel iPanel in workPanelList)
-            {
-                if (iPanel.IsSupportedNodeType(nodeType) == true && iPanel.IsSupportedPanelMode(mode) == true && iPanel.IsSupportedSubType(subType) == true)
-                {
-                    panel = iPanel;
-                    break;
-                }
-            }
-
-            return panel;
+            return GetWorkPanel(nodeType, mode, subType);
         }
     }
 }
