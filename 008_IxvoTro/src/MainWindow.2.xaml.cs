@@ -733,7 +733,7 @@ namespace IxvoTro
             else
             {
                 Node node = null;
-                if (this.activeNode.Type == (long)NodeType.Bench)
+                if (this.activeNode.Type == (long)NodeType.BenchFolder)
                     node = CreateSubNode((long)NodeType.Bench, "Bench01");
                 else if (this.activeNode.Type == (long)NodeType.DeviceFolder)
                     node = CreateSubNode((long)NodeType.Device, "Device01");

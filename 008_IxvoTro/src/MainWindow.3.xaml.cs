@@ -386,7 +386,7 @@ namespace IxvoTro
             if (handler == null)
             {
                 ButtonCreateDir.Visibility = (type == NodeType.ProjectFolder || type == NodeType.ProjectSubFolder) ? Visibility.Visible : Visibility.Collapsed;
-                ButtonCreateSubItem.Visibility = (type == NodeType.ProjectSubFolder || type == NodeType.Project || type == NodeType.TempupProject || type == NodeType.User || type == NodeType.OfflineData || type == NodeType.OFFLINE_DIR)
+                ButtonCreateSubItem.Visibility = (type == NodeType.ProjectSubFolder || type == NodeType.Project || type == NodeType.BenchFolder || type == NodeType.DeviceFolder || type == NodeType.UserFolder || type == NodeType.RoleFolder)
                     ? Visibility.Visible : Visibility.Collapsed;
                 int nDisableProjectReport = 0;
                 // A missing or non-numeric "DisableReport" leaves the value at 0, which keeps the
