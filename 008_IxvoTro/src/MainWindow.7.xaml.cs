@@ -751,7 +751,7 @@ namespace IxvoTro
                         // The offline test type is set before the navigator's data model is
                         // updated, and activeNode is read only after that update.
                         navigator.SetOfflineDataTestType((NodeType)testSetting.Type, testSetting.ClassName, typeParams[1]);
-                        navigator.UpdateDataModel(testSetting.Type, (long)NodeType.Root, false, "Home");
+                        navigator.UpdateDataModel(testSetting.Type, (long)NodeType.SubOffline, false, "Home");
                         UpdateGroupTestOperation((NodeType)activeNode.Type);
 
                         if (AppCmdLine.action == AppAction.ExportCSV)
