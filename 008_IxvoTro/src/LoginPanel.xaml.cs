@@ -44,8 +44,9 @@ namespace IxvoTro
             HostName = "localhost";
             UserName = "admin";
             Password = "";
-            // Defaults are set before DataContext so the first binding pass shows them.
-            this.DataContext = this;
+            // DataContext is set when the panel loads, so the bindings show the host and user that
+            // the caller sets after construction (these defaults otherwise).
+            this.Loaded += delegate { this.DataContext = this; };
         }
         private void OnPasswordChanged(object sender, RoutedEventArgs e)
         {

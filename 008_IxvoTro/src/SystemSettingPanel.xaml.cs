@@ -35,7 +35,8 @@ namespace IxvoTro
             int skinStyle;
             int.TryParse(ConfigurationManager.AppSettings["SkinStyle"], out skinStyle);
             SkinStyle = skinStyle;
-            this.DataContext = this;
+            // Bound when the panel loads: the caller sets the preferences after construction.
+            this.Loaded += delegate { this.DataContext = this; };
         }
     }
 }
