@@ -28,9 +28,10 @@ namespace MelviRix.TestServer
         }
 
         /// <summary>
-        /// Opens a session for a user whose password (MD5 of the typed text) matches. A client of
-        /// another major.minor version gets InValidSWVersion, which it shows with both versions;
-        /// diffTime is the server's clock minus the client's loginTime.
+        /// Opens a session for a user whose password (MD5 of the typed text) matches: the web
+        /// gateway's built-in user (006 User.CheckWebSuperUser), else a user of the database. A
+        /// client of another major.minor version gets InValidSWVersion, which it shows with both
+        /// versions; diffTime is the server's clock minus the client's loginTime.
         /// </summary>
         public ErrorCode Login(Version clientVersion, DateTime loginTime, string userName, byte[] password, out Version serverVersion, out TimeSpan diffTime, out Guid sessionID)
         {
@@ -48,7 +49,7 @@ namespace MelviRix.TestServer
             User user;
             try
             {
-                if (!PermissionManager.Authenticate(context, userName, password, out user))
+                if (!User.CheckWebSuperUser(userName, password, out user) && !PermissionManager.Authenticate(context, userName, password, out user))
                 {
                     context.Dispose();
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, string.Format("Login of {0} refused: unknown user or wrong password.", userName));
@@ -102,7 +103,8 @@ namespace MelviRix.TestServer
 
         /// <summary>
         /// The trial that the server runs as: no end user, all-zero product bytes, no overdue
-        /// trial; and the sessions and running tests of now.
+        /// trial; and the sessions (of normal users: not the web gateway's, 006 User.IsNormalUser)
+        /// and running tests of now.
         /// </summary>
         public ErrorCode GetServerInfo(Guid sessionID, out ServerInfo info)
         {

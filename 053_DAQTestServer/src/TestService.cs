@@ -6,6 +6,7 @@ using MelviRix.Data.Engine;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Server.Base;
+using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
 
 namespace MelviRix.TestServer
@@ -63,7 +64,7 @@ namespace MelviRix.TestServer
                 lock (sessionsSync)
                 {
                     RemoveExpiredSessions();
-                    return sessions.Count;
+                    return sessions.Values.Count(s => User.IsNormalUser(s.User.Name));
                 }
             }
         }

@@ -200,6 +200,24 @@ namespace TestServer.Tests
         }
 
         [Fact]
+        public void TheDashboardsUserOfTheDatabaseIsNoOnlineClient()
+        {
+            // 017's dashboard signs in as the web gateway's built-in user name, added on the server
+            // with a password of its own (README), so 006's CheckWebSuperUser refuses it and the
+            // database lets it in.
+            Assert.Equal(ErrorCode.Success, Login(uri, "admin", ""));
+            TestDirectory userFolder = RootFolder(NodeType.UserFolder, PermitFolderNodeID);
+            User web = new User { Name = "1CC25634-956E-4FA2-9074-8FAD29A5", Type = (long)NodeType.User, ParentID = userFolder.RefID, ParentType = userFolder.Type, Password = Md5("dashboard") };
+            long id = -1;
+            Ok(client => client.AddUser(web, out id));
+
+            Assert.Equal(ErrorCode.Success, Login(uri, web.Name, "dashboard"));
+            ServerInfo info = new ServerInfo();
+            Ok(client => client.GetServerInfo(out info));
+            Assert.Equal(1, info.OnlineClientNum);
+        }
+
+        [Fact]
         public void FolderAndProjectWithTwoTestsAreListedBack()
         {
             Assert.Equal(ErrorCode.Success, Login(uri, "admin", ""));
