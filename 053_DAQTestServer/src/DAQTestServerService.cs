@@ -69,6 +69,7 @@ namespace MelviRix.TestServer
                 host.AddServiceEndpoint(typeof(ITestService), TestServiceBinding.WithoutTransactionFlow(new NetTcpBinding("TestServiceTcpBinding")), address);
                 host.Open();
                 service.StartTests();
+                service.StartBackup();
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("DAQTestServer is running at {0}, data folder {1}.", address, config.DataFolder));
             }
             catch (Exception e)

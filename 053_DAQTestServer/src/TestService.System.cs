@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Data.EntityClient;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
@@ -64,6 +68,60 @@ namespace MelviRix.TestServer
                 config.SetBackup(setting);
                 return ErrorCode.Success;
             });
+        }
+
+        /// <summary>How often the backup timer looks whether a backup of the database is due.</summary>
+        public const int BackupTimerPeriod = 60000;
+
+        private Timer backupTimer;
+
+        /// <summary>Starts the backup timer (at the program's start; Close ends it).</summary>
+        public void StartBackup()
+        {
+            backupTimer = new Timer(state => Backup(DateTime.Now), null, 0, BackupTimerPeriod);
+        }
+
+        /// <summary>
+        /// While AutoBackup is set and a folder is given: copies the database into the folder as
+        /// Configdata_&lt;yyyyMMddHHmmss&gt;.db3, stamped with the last StartTime + n Interval days
+        /// before now, unless that copy is there, and deletes all but the newest MaxDBBackupFileNum
+        /// copies. A failure is logged.
+        /// </summary>
+        public void Backup(DateTime now)
+        {
+            BackupSetting setting = config.Backup;
+            if (!setting.AutoBackup || string.IsNullOrEmpty(setting.BackupFolder) || setting.Interval < 1 || now < setting.StartTime)
+            {
+                return;
+            }
+            try
+            {
+                string folder = LocalPath(setting.BackupFolder);
+                DateTime due = setting.StartTime.AddDays(Math.Floor((now - setting.StartTime).TotalDays / setting.Interval) * setting.Interval);
+                string copy = Path.Combine(folder, string.Format("Configdata_{0:yyyyMMddHHmmss}.db3", due));
+                if (File.Exists(copy))
+                {
+                    return;
+                }
+                Directory.CreateDirectory(folder);
+                using (SQLiteConnection source = new SQLiteConnection(new EntityConnectionStringBuilder(connectionString).ProviderConnectionString))
+                using (SQLiteConnection target = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = copy }.ToString()))
+                {
+                    source.Open();
+                    target.Open();
+                    source.BackupDatabase(target, "main", "main", -1, null, 100);
+                }
+                string[] copies = Directory.GetFiles(folder, "Configdata_*.db3").OrderBy(f => f, StringComparer.Ordinal).ToArray();
+                foreach (string old in copies.Take(copies.Length - BackupSetting.MaxDBBackupFileNum))
+                {
+                    File.Delete(old);
+                }
+                LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("The database was backed up to {0}.", copy));
+            }
+            catch (Exception ex)
+            {
+                LogWriter.Instance.WriteToLog(ex);
+            }
         }
 
         /// <summary>PathNotFound unless the folder exists on the server.</summary>

@@ -46,6 +46,10 @@ namespace MelviRix.TestServer
         /// <summary>Closes every session (at the end of the program).</summary>
         public void Close()
         {
+            if (backupTimer != null)
+            {
+                backupTimer.Dispose();
+            }
             CloseTests();
             lock (sessionsSync)
             {

@@ -218,6 +218,33 @@ namespace TestServer.Tests
         }
 
         [Fact]
+        public void AStartTimeInThePastGivesOneCopyAndAnEleventhRemovesTheOldest()
+        {
+            string backupFolder = Path.Combine(folder, "backup");
+            DateTime start = new DateTime(2024, 1, 1, 8, 0, 0);
+            Assert.Equal(ErrorCode.Success, Login(uri, "admin", ""));
+            Ok(client => client.SetBackupSetting(new BackupSetting { BackupFolder = backupFolder, StartTime = start, Interval = 2 }));
+
+            service.Backup(start.AddDays(3));
+            service.Backup(start.AddDays(3.5));
+            Assert.Equal(new[] { "Configdata_20240103080000.db3" }, Directory.GetFiles(backupFolder).Select(Path.GetFileName));
+
+            for (int day = 5; day <= 23; day += 2)
+            {
+                service.Backup(start.AddDays(day));
+            }
+            string[] copies = Directory.GetFiles(backupFolder).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+            Assert.Equal(BackupSetting.MaxDBBackupFileNum, copies.Length);
+            Assert.Equal("Configdata_20240105080000.db3", copies.First());
+            Assert.Equal("Configdata_20240123080000.db3", copies.Last());
+            using (ConfigdataEntities copy = new ConfigdataEntities(new EntityConnectionStringBuilder(configured) { ProviderConnectionString = "Data Source=" + Path.Combine(backupFolder, copies.Last()) }.ToString()))
+            {
+                User admin;
+                Assert.True(DBUser.GetItem(copy, "admin", out admin));
+            }
+        }
+
+        [Fact]
         public void FolderAndProjectWithTwoTestsAreListedBack()
         {
             Assert.Equal(ErrorCode.Success, Login(uri, "admin", ""));
