@@ -6,6 +6,7 @@ using MelviRix.Data.Engine;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Server.Base;
+using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
 
 namespace MelviRix.TestServer
@@ -45,6 +46,10 @@ namespace MelviRix.TestServer
         /// <summary>Closes every session (at the end of the program).</summary>
         public void Close()
         {
+            if (backupTimer != null)
+            {
+                backupTimer.Dispose();
+            }
             CloseTests();
             lock (sessionsSync)
             {
@@ -63,7 +68,7 @@ namespace MelviRix.TestServer
                 lock (sessionsSync)
                 {
                     RemoveExpiredSessions();
-                    return sessions.Count;
+                    return sessions.Values.Count(s => User.IsNormalUser(s.User.Name));
                 }
             }
         }
