@@ -30,18 +30,38 @@ namespace MelviRix.TestServer
             return code;
         }
 
+        /// <summary>
+        /// Stores the device as given; one without channels (as 036's device panel adds it) is
+        /// first read from the device, and is not stored when the device cannot be reached.
+        /// </summary>
         public ErrorCode AddDevice(Guid sessionID, DeviceSetting device, out long addedID)
         {
             long id = -1;
-            ErrorCode code = Run(sessionID, context => Added(DBDevice.Add(context, device, out id)));
+            ErrorCode code = Run(sessionID, context => device.Channels.Count == 0 && !ReadDevice(device)
+                ? ErrorCode.ERR_CC_DEVICE_CONNECT_FAILED : Added(DBDevice.Add(context, device, out id)));
             addedID = id;
             return code;
         }
 
-        /// <summary>Stores the device with its channels.</summary>
+        /// <summary>
+        /// Reads the device again at its address and stores it with the channels read (DBDevice's
+        /// Update keeps the stored id of a channel whose number is read again, drops the others).
+        /// </summary>
         public ErrorCode UpdateDevice(Guid sessionID, DeviceSetting device)
         {
-            return Run(sessionID, context => Saved(DBDevice.Update(context, device)));
+            return Run(sessionID, context => ReadDevice(device)
+                ? Saved(DBDevice.Update(context, device)) : ErrorCode.ERR_CC_DEVICE_CONNECT_FAILED);
+        }
+
+        /// <summary>
+        /// Connects to the device through the engine's driver and fills its channels and serial
+        /// number with what the device reports (the engine's RegisteGA10Device fills device
+        /// itself); false when the device cannot be reached.
+        /// </summary>
+        private bool ReadDevice(DeviceSetting device)
+        {
+            DeviceSetting read;
+            return engine.RegisteGA10Device(device, out read);
         }
 
         /// <summary>Stores the device without its channels.</summary>

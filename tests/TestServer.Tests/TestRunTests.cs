@@ -134,11 +134,11 @@ namespace TestServer.Tests
         }
 
         /// <summary>
-        /// A Simulator device as the client adds it, with the channels that probing it reads
-        /// (the engine's RegisteGA10Device), stored through AddDevice and read back with the
-        /// database's channel ids.
+        /// A Simulator device as 036's device panel adds it, without channels, stored through
+        /// AddDevice (which reads them from the device) and read back with the database's
+        /// channel ids.
         /// </summary>
-        static DeviceSetting AddSimulator(RunningServer server, string name)
+        static DeviceSetting AddSimulator(string name)
         {
             DeviceSetting device = new DeviceSetting
             {
@@ -148,8 +148,6 @@ namespace TestServer.Tests
                 Address = DeviceHelper.MakeCustomAddress("Ethernet", "localhost", 30000, "Simulator"),
                 Channels = new ObservableCollection<DeviceChannelSetting>(),
             };
-            DeviceSetting probed;
-            Assert.True(server.Engine.RegisteGA10Device(device, out probed));
             return StoreDevice(device);
         }
 
@@ -263,7 +261,7 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                DeviceSetting device = AddSimulator(server, "Sim");
+                DeviceSetting device = AddSimulator("Sim");
                 // CH16: a triangle rising 2 a scan within 0..100.
                 TestSetting test = AddTest(device, "T1", 15);
 
@@ -345,7 +343,7 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                DeviceSetting device = AddSimulator(server, "Sim");
+                DeviceSetting device = AddSimulator("Sim");
                 // As 036's device panel builds it: every channel of the device, ID 0.
                 TestSetting setting = new TestSetting { ID = 0, Type = 17, Name = device.Name, Interval = 1.0, Status = TestRunStatus.Created };
                 TestGroupSetting group = new TestGroupSetting { Name = "Group1" };
@@ -375,6 +373,53 @@ namespace TestServer.Tests
                 Ok(client => client.GetDeviceRefNumList(out devices));
                 Assert.Equal(0, devices[device.ID]);
                 Assert.Equal(ErrorCode.NodeNotFound, Call(client => client.StopTestDevice(testID)));
+            });
+        }
+
+        [Fact]
+        public void DeviceAddedWithoutChannelsIsReadFromTheDeviceAndReadAgainOnUpdate()
+        {
+            ServerDomain.Run(ReadDevice);
+        }
+
+        static void ReadDevice()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator("Sim");
+                Assert.Equal(Enumerable.Range(1, 60).Select(i => "CH" + i), device.Channels.Select(c => c.Channel.tagNo));
+                // 036's Update button: the channels are read again and keep their stored ids.
+                long[] ids = device.Channels.Select(c => c.ID).ToArray();
+                device.Channels.Clear();
+                Ok(client => client.UpdateDevice(device));
+                Ok(client => client.GetDevice(device.ID, out device));
+                Assert.Equal(ids, device.Channels.Select(c => c.ID));
+            });
+        }
+
+        [Fact]
+        public void DeviceThatDoesNotAnswerIsNotAdded()
+        {
+            ServerDomain.Run(UnreachableDeviceAdded);
+        }
+
+        static void UnreachableDeviceAdded()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = new DeviceSetting
+                {
+                    Name = "GL840",
+                    Type = (long)NodeType.Device,
+                    DeviceType = DeviceHelper.DeviceTypes["GRAPHTEC-GL840"].ToString(),
+                    Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", TestServerTests.FreePort(), "GRAPHTEC-GL840"),
+                    Channels = new ObservableCollection<DeviceChannelSetting>(),
+                };
+                long id = -1;
+                Assert.Equal(ErrorCode.ERR_CC_DEVICE_CONNECT_FAILED, Call(client => client.AddDevice(device, out id)));
+                ObservableCollection<DeviceSetting> all = null;
+                Ok(client => client.GetDeviceList(out all));
+                Assert.Empty(all);
             });
         }
 
@@ -419,7 +464,7 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                DeviceSetting device = AddSimulator(server, "Sim");
+                DeviceSetting device = AddSimulator("Sim");
                 // The triangle of CH16 reaches 50 within 25 scans: a high alarm there.
                 device.Channels[15].Channel.alarmTypes[0] = (short)AlarmType.Hi;
                 device.Channels[15].Channel.alarmValues[0] = 50;
@@ -454,7 +499,7 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                DeviceSetting device = AddSimulator(server, "Sim");
+                DeviceSetting device = AddSimulator("Sim");
                 List<TestSetting> tests = Enumerable.Range(1, 11).Select(i => AddTest(device, "T" + i, 15)).ToList();
                 foreach (TestSetting test in tests.Take(10))
                 {
@@ -482,7 +527,7 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                DeviceSetting device = AddSimulator(server, "Sim");
+                DeviceSetting device = AddSimulator("Sim");
                 // As 036's temperature-rise panel stores it: the class name and a stop condition
                 // of 2 s of run time in the setting's extended data.
                 TestSetting test = AddTest(device, "T1", s =>
@@ -523,7 +568,7 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                DeviceSetting device = AddSimulator(server, "Sim");
+                DeviceSetting device = AddSimulator("Sim");
                 // As 018's panel stores it: a statistic every 1 s of the 0.5 s scans.
                 TestSetting test = AddTest(device, "D1", s =>
                 {
@@ -571,7 +616,7 @@ namespace TestServer.Tests
             try
             {
                 server.Start();
-                DeviceSetting device = AddSimulator(server, "Sim");
+                DeviceSetting device = AddSimulator("Sim");
                 TestSetting test = AddTest(device, "T1", 15);
                 Ok(client => client.StartTest(test.ID));
                 List<MemDataProvider> before = ReadData(test.ID, 4);

@@ -136,7 +136,7 @@ namespace WebServer.Tests
             }
 
             /// <summary>
-            /// A Simulator device as the client adds it (the channels probing it reads) and a
+            /// A Simulator device as the client adds it (no channels: AddDevice reads them) and a
             /// project with T1 and T2 on its CH16 (a triangle rising 2 a scan within 0..100) at
             /// 0.5 s; T1 runs until it has recorded 3 scans and is stopped.
             /// </summary>
@@ -150,8 +150,6 @@ namespace WebServer.Tests
                     Address = DeviceHelper.MakeCustomAddress("Ethernet", "localhost", 30000, "Simulator"),
                     Channels = new ObservableCollection<DeviceChannelSetting>(),
                 };
-                DeviceSetting probed;
-                Assert.True(engine.RegisteGA10Device(device, out probed));
                 List<TestDirectory> roots = null;
                 Ok(client => client.GetDirectoryList(0, out roots, 1033));
                 TestDirectory devices = roots.Single(f => f.Type == (long)NodeType.DeviceFolder);
