@@ -407,20 +407,26 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                DeviceSetting device = new DeviceSetting
-                {
-                    Name = "GL840",
-                    Type = (long)NodeType.Device,
-                    DeviceType = DeviceHelper.DeviceTypes["GRAPHTEC-GL840"].ToString(),
-                    Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", TestServerTests.FreePort(), "GRAPHTEC-GL840"),
-                    Channels = new ObservableCollection<DeviceChannelSetting>(),
-                };
+                DeviceSetting device = UnreachableGL840();
                 long id = -1;
                 Assert.Equal(ErrorCode.ERR_CC_DEVICE_CONNECT_FAILED, Call(client => client.AddDevice(device, out id)));
                 ObservableCollection<DeviceSetting> all = null;
                 Ok(client => client.GetDeviceList(out all));
                 Assert.Empty(all);
             });
+        }
+
+        /// <summary>A GL840 at a loopback port where nothing listens, with the channels given.</summary>
+        static DeviceSetting UnreachableGL840(params DeviceChannelSetting[] channels)
+        {
+            return new DeviceSetting
+            {
+                Name = "GL840",
+                Type = (long)NodeType.Device,
+                DeviceType = DeviceHelper.DeviceTypes["GRAPHTEC-GL840"].ToString(),
+                Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", TestServerTests.FreePort(), "GRAPHTEC-GL840"),
+                Channels = new ObservableCollection<DeviceChannelSetting>(channels),
+            };
         }
 
         [Fact]
@@ -433,15 +439,7 @@ namespace TestServer.Tests
         {
             WithServer(server =>
             {
-                // A GL840 at a loopback port where nothing listens, with one channel.
-                DeviceSetting device = new DeviceSetting
-                {
-                    Name = "GL840",
-                    Type = (long)NodeType.Device,
-                    DeviceType = DeviceHelper.DeviceTypes["GRAPHTEC-GL840"].ToString(),
-                    Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", TestServerTests.FreePort(), "GRAPHTEC-GL840"),
-                    Channels = new ObservableCollection<DeviceChannelSetting> { new DeviceChannelSetting { Channel = new ChannelInfo { no = 1, tagNo = "CH1", tagComment = "CH1", type = 1 } } },
-                };
+                DeviceSetting device = UnreachableGL840(new DeviceChannelSetting { Channel = new ChannelInfo { no = 1, tagNo = "CH1", tagComment = "CH1", type = 1 } });
                 device = StoreDevice(device);
                 TestSetting test = AddTest(device, "T1", 0);
 
