@@ -149,8 +149,8 @@ namespace IxvoTro
 
                     string typeClassName = testObj["类名"].Value<string>();                    
 
-                    // A test is also left out when no editor work panel is found for its class
-                    // name (a registered one, or the generic one its catalogue devices give).
+                    // A test is also left out when no editor work panel is registered for its
+                    // class name.
                     if (canCreate)
                         canCreate = workPanelSelector.FindWorkPanel((long)NodeType.Test, WorkPanelMode.Create, typeClassName) != null;
 

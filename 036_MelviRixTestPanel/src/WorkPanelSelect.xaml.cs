@@ -272,7 +272,18 @@ namespace MelviRix.Test.Panel
         //------------------------------------------------------------------------------------------------------
         public IWorkPanel FindWorkPanel(long nodeType, WorkPanelMode mode, string subType)
         {
-            return GetWorkPanel(nodeType, mode, subType);
+            IWorkPanel panel = null;
+
+            foreach (IWorkPanel iPanel in workPanelList)
+            {
+                if (iPanel.IsSupportedNodeType(nodeType) == true && iPanel.IsSupportedPanelMode(mode) == true && iPanel.IsSupportedSubType(subType) == true)
+                {
+                    panel = iPanel;
+                    break;
+                }
+            }
+
+            return panel;
         }
     }
 }
