@@ -19,7 +19,7 @@ namespace Plugins.Tests
         {
             JObject catalogue = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DAQTest.json")));
             typeof(TestTypeDataMode).GetField("configJObject", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, catalogue);
-            return new TestTypeDataMode(null, "温升项目");
+            return new TestTypeDataMode(null, "统计项目");
         }
 
         [Fact]
@@ -40,9 +40,9 @@ namespace Plugins.Tests
             edited.AppendTest(edited.ConvertToData());
             Assert.True(edited.IsTestExisted("绝缘监测"));
 
-            JToken entry = TestTypeDataMode.GetTest("温升项目", "绝缘监测");
+            JToken entry = TestTypeDataMode.GetTest("统计项目", "绝缘监测");
             Assert.Equal("CustomizedTestSetting", (string)entry["类名"]);
-            var read = new TestTypeDataMode(null, "温升项目");
+            var read = new TestTypeDataMode(null, "统计项目");
             read.ConvertFromData(entry);
 
             Assert.Equal("绝缘监测", read.TestTypeName);
@@ -65,14 +65,14 @@ namespace Plugins.Tests
             editor.TestTypeName = "绝缘监测";
             editor.AppendTest(editor.ConvertToData());
 
-            Assert.False(editor.DeleteTestType("统计项目", "绝缘监测"));
-            Assert.False(editor.DeleteTestType("无此项目", "绝缘监测"));
-            Assert.True(editor.DeleteTestType("温升项目", "绝缘监测"));
-            Assert.False(editor.IsTestExisted("绝缘监测"));
-            Assert.Null(TestTypeDataMode.GetTest("温升项目", "绝缘监测"));
             Assert.False(editor.DeleteTestType("温升项目", "绝缘监测"));
+            Assert.False(editor.DeleteTestType("无此项目", "绝缘监测"));
+            Assert.True(editor.DeleteTestType("统计项目", "绝缘监测"));
+            Assert.False(editor.IsTestExisted("绝缘监测"));
+            Assert.Null(TestTypeDataMode.GetTest("统计项目", "绝缘监测"));
+            Assert.False(editor.DeleteTestType("统计项目", "绝缘监测"));
             // The other kinds of the catalogue stay.
-            Assert.NotNull(TestTypeDataMode.GetTest("温升项目", "温升试验"));
+            Assert.NotNull(TestTypeDataMode.GetTest("统计项目", "手动试验"));
         }
     }
 }

@@ -19,7 +19,9 @@ namespace TestLogic.Tests
         {
             Assert.True(TestConfigFile.LoadConfig());
             Assert.Equal(2, TestConfigFile.GetProjectNum());
-            Assert.Equal("温升项目", TestConfigFile.GetProjectName(0));
+            // 008's New makes every project of the dialog with the first entry's class, and only a
+            // statistic project creates the tests ticked there.
+            Assert.Equal("StatisticProjectSetting", (string)TestConfigFile.GetProject(0)["类名"]);
             JToken project = TestConfigFile.GetProject("统计项目");
             Assert.Equal(5, TestConfigFile.GetTestNum(project));
             Assert.Equal("TrendStatisticTestSetting", (string)TestConfigFile.GetTest(project, 0)["类名"]);
