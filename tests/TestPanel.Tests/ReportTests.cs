@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
@@ -74,6 +75,37 @@ namespace TestPanel.Tests
             Assert.Equal(3, ((JArray)obj["统计数据"]).Count);
             // A group without channels is named and left empty.
             Assert.Empty((JArray)obj["统计组2"]);
+        }
+        private class ProjectTemplate : ProjectReportMaker
+        {
+            public ProjectTemplate(TemplateKind kind) : base(kind) { }
+            public string FileName => GetProjectTemplateFileName();
+        }
+
+        // 008's MakeProjectReport: the project's report data (a project is not run), then the
+        // template its catalogue entry names under template\<project>\report|record.
+        [Fact]
+        public void AProjectGivesItsReportDataAndFindsItsReportAndRecordTemplates()
+        {
+            Assert.True(TestConfigFile.LoadConfig());
+            var sysData = new SystemData() { intervalList = new List<NameValueItem>(), userList = new List<NameValueItem>() };
+            for (int i = 0; i < TestConfigFile.GetProjectNum(); i++)
+            {
+                string name = TestConfigFile.GetProjectName(i);
+                var setting = new TestSetting() { Type = (long)NodeType.Project, InnerName = name, ClassName = (string)TestConfigFile.GetProject(i)["类名"] };
+                JToken data = new JObject();
+                Assert.True(TestSettingFactory.CreateTestSetting(setting).MakeReportData("", data, sysData));
+                foreach (TemplateKind kind in new[] { TemplateKind.Report, TemplateKind.Record })
+                {
+                    var maker = new ProjectTemplate(kind);
+                    maker.PreMakeReport(setting, data, name);
+                    Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "template", name,
+                        kind == TemplateKind.Report ? "report" : "record", maker.FileName)), name + " " + kind);
+                }
+            }
+            // A test that has not finished gives none.
+            var test = new TestSetting() { Type = (long)NodeType.Test, ClassName = "TrendStatisticTestSetting", Status = TestRunStatus.Created };
+            Assert.False(TestSettingFactory.CreateTestSetting(test).MakeReportData("", new JObject(), sysData));
         }
     }
 }

@@ -52,10 +52,13 @@ namespace MelviRix.Test.Logic
             Setting.Ext03 = "";
         }
 
-        /// <summary>The report fields every finished test gives; false while the test has not finished.</summary>
+        /// <summary>
+        /// The report fields every finished test gives; false while the test has not finished. A
+        /// project is not run: its fields are given whatever its status.
+        /// </summary>
         public virtual bool MakeReportData(string dataFolder, JToken obj, SystemData sysData)
         {
-            if (!TestRunnerStatusHelper.IsTestFinished(Setting.Status))
+            if (Setting.Type != (long)NodeType.Project && !TestRunnerStatusHelper.IsTestFinished(Setting.Status))
             {
                 return false;
             }
