@@ -76,6 +76,7 @@ namespace TestPanel.Tests
             // A group without channels is named and left empty.
             Assert.Empty((JArray)obj["统计组2"]);
         }
+
         private class ProjectTemplate : ProjectReportMaker
         {
             public ProjectTemplate(TemplateKind kind) : base(kind) { }
