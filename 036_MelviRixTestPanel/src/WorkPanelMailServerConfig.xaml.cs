@@ -28,6 +28,14 @@ namespace MelviRix.Test.Panel
             this.dataModel = new WorkPanelMailServerConfigDataModel();
             this.dataModel.Setup();
             this.DataContext = this.dataModel;
+            // PasswordBox.Password cannot be bound, so it is copied in here and read back in
+            // OnPasswordChanged.
+            this.pbPassword.Password = this.dataModel.Server.Password;
+        }
+
+        private void OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            this.dataModel.Server.Password = this.pbPassword.Password;
         }
 
         private void SendTestMsg_OnClick(object sender, RoutedEventArgs e)
