@@ -25,6 +25,8 @@ namespace MelviRix.Test.Navigation
         /// </summary>
         protected override void LoadChildren()
         {
+            childNodes.Clear();
+            children.Clear();
             List<TestDirectory> dirList = null;
             ErrorCode errorcode = TestServiceExecutor.Execute((client) =>
             {
