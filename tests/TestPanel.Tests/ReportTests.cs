@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
+using MelviRix.Message;
+using MelviRix.ReportWrapper;
 using MelviRix.Test.Base;
 using MelviRix.Test.Condition;
 using MelviRix.Test.Logic;
@@ -107,6 +110,50 @@ namespace TestPanel.Tests
             // A test that has not finished gives none.
             var test = new TestSetting() { Type = (long)NodeType.Test, ClassName = "TrendStatisticTestSetting", Status = TestRunStatus.Created };
             Assert.False(TestSettingFactory.CreateTestSetting(test).MakeReportData("", new JObject(), sysData));
+        }
+
+        // 008's MakeTestReport: a finished test's data nested under 试验 → its catalogue name, made
+        // into a report and a record by 036's test maker with the template its catalogue entry names.
+        [Fact]
+        public void AFinishedTestsReportAndRecordShowItsTesterAndStartTime()
+        {
+            Assert.True(TestConfigFile.LoadConfig());
+            var sysData = new SystemData() { intervalList = new List<NameValueItem>(), userList = new List<NameValueItem>() };
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            for (int i = 0; i < TestConfigFile.GetProjectNum(); i++)
+            {
+                for (int j = 0; j < TestConfigFile.GetTestNum(TestConfigFile.GetProject(i)); j++)
+                {
+                    JToken entry = TestConfigFile.GetTest(TestConfigFile.GetProject(i), j);
+                    var setting = new TestSetting() { Type = (long)NodeType.Test, InnerName = TestSetting.JoinSettingParam(TestConfigFile.GetProjectName(i), (string)entry["名称"]),
+                        ClassName = (string)entry["类名"], Status = TestRunStatus.Finished, Tester = "Alice", StartTime = new DateTime(2024, 1, 2, 8, 30, 0) };
+                    ITestExtendable test = TestSettingFactory.CreateTestSetting(setting);
+                    if (test == null)
+                    {
+                        continue;   // 012's kinds: that plug-in is not loaded here
+                    }
+                    string[] nms = TestSetting.SplitSettingParam(setting.InnerName);
+                    foreach (TemplateKind kind in new[] { TemplateKind.Report, TemplateKind.Record })
+                    {
+                        var maker = new TestReportMaker(kind);
+                        maker.SetReportTempPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "template", nms[0], kind == TemplateKind.Report ? "report" : "record", (string)entry["报表模板"]));
+                        var data = new JObject();
+                        var sections = new JObject() { ["试验"] = new JObject() { [nms[1]] = data } };
+                        ReportWrapper.RTInitialize(false, false);
+                        Assert.True(test.MakeReportData(folder, data, sysData));
+                        Assert.Equal(ErrorCode.None, maker.PreMakeReport(setting, sections, nms[0]));
+                        Assert.Equal(ErrorCode.None, maker.ExecMakeReport(folder));
+                        Assert.Equal(ErrorCode.None, maker.PostMakeReport(folder, DocKind.Word, false));
+                        ReportWrapper.RTFinialize();
+                        string docFolder = Path.Combine(folder, nms[1] + kind);
+                        ZipFile.ExtractToDirectory(Path.Combine(folder, maker.GetReportFileName()), docFolder);
+                        string text = File.ReadAllText(Path.Combine(docFolder, "word", "document.xml"));
+                        Assert.Contains("Tester: Alice<", text);
+                        Assert.Contains("Start: 2024/01/02 08:30:00<", text);
+                    }
+                }
+            }
+            Directory.Delete(folder, true);
         }
     }
 }
