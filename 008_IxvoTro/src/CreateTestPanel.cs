@@ -198,14 +198,14 @@ namespace IxvoTro
         }
 
         /// <summary>
-        /// Walks up from the node to its project through the server, then expands the directories
+        /// Walks up from the node to the Projects folder through the server, then expands the directories
         /// top-down; a failed call or a missing parent stops the walk early.
         /// </summary>
         void UnfoldTraversalNode(Node node)
         {
             Stack<Node> stackNode = new Stack<Node>();
 
-            while (node.Type != (long)NodeType.Project)
+            while (node.Type != (long)NodeType.ProjectFolder)
             {
                 TestDirectory dir = null;
                 if (TestServiceExecutor.Execute((client) =>
@@ -382,13 +382,13 @@ namespace IxvoTro
 
                     foreach (TestDirectory dir in dirList)
                     {
-                        // Directory types with a registered handler get a generic item; projects
-                        // without one get a test manager item; any others are not shown.
+                        // Directory types with a registered handler get a generic item; the Projects
+                        // folder without one gets a test manager item; any others are not shown.
                         if (NodeHandlerFactory.GetHandler(dir.Type) != null)
                         {
                             children.Add(new CustomItemDataModel(dir, this));
                         }
-                        else if (dir.Type == (long)NodeType.Project)
+                        else if (dir.Type == (long)NodeType.ProjectFolder)
                         {
                             children.Add(new TestManagerItemDataModel(dir, this));
                         }

@@ -4,6 +4,7 @@ using System.Linq;
 using IxvoTro;
 using MelviRix.Message;
 using MelviRix.Test.Base;
+using MelviRix.Test.Navigation;
 using MelviRix.TestServer;
 using Xunit;
 
@@ -118,6 +119,32 @@ namespace Client.Tests
             Assert.Equal(stored.ParentID, pasted.ParentID);
             Ok(client => client.GetSubNodes(folderID, out siblings));
             Assert.Equal(2, siblings.Count(n => n.Type == (long)NodeType.Project));
+        }
+
+        [Fact]
+        public void CopyDialogsTreeListsTheProjectsFolderWithItsProjects()
+        {
+            server.AsClient(CopyDialogsTreeListsTheProjectsFolderWithItsProjectsBody);
+        }
+
+        private static void CopyDialogsTreeListsTheProjectsFolderWithItsProjectsBody()
+        {
+            Assert.Equal(ErrorCode.Success, Login("admin", ""));
+            // The tree of New Project from a Copy and New Test from a Copy (CreateTestPanel).
+            NavigationItemDataModel projects = new TestRootItemDataModel("home", TestServerDataModel.DataModel.CurrentUser).Children.Single(i => i.ItemNodeType == NodeType.ProjectFolder);
+            // A project in a folder, each made under the selected item's RefID as the ribbon's New Folder and New make them.
+            TestDirectory folder = new TestDirectory { Name = "Folder", DisplayName = "", Type = (long)NodeType.ProjectSubFolder, ParentID = projects.Node.RefID, ParentType = projects.Node.Type, OwnerID = TestServerDataModel.DataModel.CurrentUser.ID, CreateTime = DateTime.Now, UpdateTime = DateTime.Now };
+            folder.AccessableUserIDs.Add(User.AllUserID);
+            long folderID = -1;
+            Ok(client => client.AddDirectory(folder, out folderID));
+            projects.IsExpanded = true;
+            NavigationItemDataModel folderItem = projects.Children.Single();
+            TestSetting project = new TestSetting { ID = -1, Name = "Motor", Type = (long)NodeType.Project, ParentID = folderItem.Node.RefID, ParentType = folder.Type, Ext05 = "Motor" };
+            long projectID = -1;
+            Ok(client => client.SetProject(project, out projectID));
+
+            folderItem.IsExpanded = true;
+            Assert.Contains(folderItem.Children, i => i.ItemNodeType == NodeType.Project && i.Name == "Motor");
         }
 
         private static void Ok(Action<TestServiceClient> act)
