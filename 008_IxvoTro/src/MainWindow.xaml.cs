@@ -440,8 +440,8 @@ namespace IxvoTro
                 {
                     CreateSubNode((long)NodeType.SearchFolder, "Search001");
                     // The search panel is shown a second time, replacing the panel from the
-                    // call above.
-                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, WorkPanelMode.Work);
+                    // call above, in View: it takes no Work mode and edits nothing.
+                    workPanelSelector.ShowPanel(TestServerDataModel.DataModel, node, null, WorkPanelMode.View);
 
                 }
 
