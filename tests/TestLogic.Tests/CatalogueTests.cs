@@ -44,6 +44,19 @@ namespace TestLogic.Tests
             Assert.Equal("80", Assert.Single(made.paramSource).ParamValue);
         }
 
+        // 008's New hands on a node named Ext05|project|test after the project's Ext05 (MainWindow_Main_.cs).
+        [Fact]
+        public void TestMadeAsNewMakesItGetsTheProjectsDataFolder()
+        {
+            Assert.True(TestConfigFile.LoadConfig());
+            var node = new TestNode() { Type = 17, ParentID = 5, Name = "趋势统计试验2", InnerName = TestSetting.JoinSettingParam("P1", "统计项目", "趋势统计试验") };
+            TestSetting setting;
+            Assert.True(TestConfigFile.CreateTestSetting(null, new TestNode() { InnerName = "统计项目" }, node, TestConfigFile.GetTest("统计项目", "趋势统计试验"), 0, out setting));
+            setting.RefID = 9;
+
+            Assert.Equal(@"\P1_5\趋势统计试验2_9\", setting.MakeRelativeFilePath());
+        }
+
         // 036's WorkPanelSelector picks these kinds' editors by their devices: trend only → low-speed, trend and wave → low/high-speed.
         [Fact]
         public void TrendKindsNameTheDevicesTheirEditorIsChosenBy()

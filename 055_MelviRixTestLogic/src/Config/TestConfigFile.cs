@@ -278,9 +278,11 @@ namespace MelviRix.Test.Logic
         /// <summary>
         /// A new test of the project from a catalogue test: the kind its "类名" names, made from its
         /// initial data, named and placed as node, with the project's product type and sample
-        /// number; a statistic project's parameter table (paramSource) replaces the test's own.
-        /// False, and no setting, when the catalogue names no known kind. serverDataModel is
-        /// the client's server data model that callers hand on; nothing of it is needed here.
+        /// number; its Ext05 (its data folder) as 036's editors set it: part 0 of node's InnerName
+        /// (Ext05|project|test, the project's Ext05 first) joined with its name; a statistic
+        /// project's parameter table (paramSource) replaces the test's own. False, and no setting,
+        /// when the catalogue names no known kind. serverDataModel is the client's server data
+        /// model that callers hand on; nothing of it is needed here.
         /// </summary>
         public static bool CreateTestSetting(object serverDataModel, TestNode projectNode, Node node, JToken testJObject, long orderNo,
             ObservableCollection<TestParamItem> paramSource, out TestSetting setting)
@@ -304,6 +306,7 @@ namespace MelviRix.Test.Logic
             s.UpdateTime = DateTime.Now;
             s.ClassName = className;
             s.InnerName = TestSetting.JoinSettingParam(projectNode.InnerName, (string)testJObject["名称"]);
+            s.Ext05 = TestSetting.JoinSettingParam(TestSetting.SplitSettingParam(((TestNode)node).InnerName)[0], s.Name);
             s.ProductType = projectNode.TestProductType ?? "";
             s.SampleNo = projectNode.TestSampleNo ?? "";
             s.Status = TestRunStatus.Created;
