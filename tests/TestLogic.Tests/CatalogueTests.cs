@@ -57,6 +57,22 @@ namespace TestLogic.Tests
             Assert.Equal(@"\P1_5\趋势统计试验2_9\", setting.MakeRelativeFilePath());
         }
 
+        // 036's trend runners (SetupScript) read these keys of their kind's entry unchecked: a missing one throws on open.
+        [Fact]
+        public void TrendEntriesHoldWhatTheirRunnersRead()
+        {
+            Assert.True(TestConfigFile.LoadConfig());
+            foreach (string kind in new[] { "TrendStatisticTestSetting", "TrendWaveStatisticTestSetting" })
+            {
+                JToken initData = TestConfigFile.GetTestInitData(TestConfigFile.FindTest(kind));
+                Assert.Equal("", initData["提示信息"].Value<string>());
+                Assert.Equal("", initData["脚本路径"].Value<string>());
+                Assert.Equal(100, initData["触发等待时间"].Value<int>());
+                // As 034's TestTypeData writes it: "This and the Following Tests" goes on.
+                Assert.True(initData["继续下个试验"].Value<bool>(), kind);
+            }
+        }
+
         // 036's WorkPanelSelector picks these kinds' editors by their devices: trend only → low-speed, trend and wave → low/high-speed.
         [Fact]
         public void TrendKindsNameTheDevicesTheirEditorIsChosenBy()
