@@ -331,12 +331,15 @@ namespace MelviRix.Server.Base
             }
         }
 
-        /// <summary>Makes a test that does not run new again (Created) with the setting given.</summary>
+        /// <summary>
+        /// Makes a test that does not run new again (Created) with the setting given; a paused
+        /// test's run ends first and its data are dropped, as Cancel drops them.
+        /// </summary>
         public ErrorCode Reset(Session session, ConfigdataEntities context, TestSetting ts)
         {
             lock (sync)
             {
-                if (acquiring)
+                if (acquiring && (!Setting.Status.IsTestPausing() || Cancel(context) != ErrorCode.Success))
                 {
                     return ErrorCode.InvalidTestStatus;
                 }

@@ -334,6 +334,30 @@ namespace TestServer.Tests
         }
 
         [Fact]
+        public void PausedTestIsResetToCreatedAndStartsAgain()
+        {
+            ServerDomain.Run(ResetPaused);
+        }
+
+        static void ResetPaused()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator("Sim");
+                TestSetting test = AddTest(device, "T1", 15);
+                Ok(client => client.StartTest(test.ID));
+                ReadData(test.ID, 2);
+                Ok(client => client.PauseTest(test.ID));
+                // 036's Cancel on a paused test asks for a reset.
+                Ok(client => client.ResetTest(test));
+                Assert.Equal(TestRunStatus.Created, Status(test.ID));
+                Ok(client => client.StartTest(test.ID));
+                ReadData(test.ID, 2);
+                Ok(client => client.StopTest(test.ID));
+            });
+        }
+
+        [Fact]
         public void DeviceTestReadsLiveValuesAndCountsAsAReferenceUntilStopped()
         {
             ServerDomain.Run(DeviceTest);
