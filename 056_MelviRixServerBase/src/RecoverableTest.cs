@@ -89,8 +89,8 @@ namespace MelviRix.Server.Base
         public string DataFolder { get; private set; }
         public TestSetting Setting { get; protected set; }
         public long ID { get { return Setting != null ? Setting.ID : -1; } }
-        /// <summary>Where the data file is written while the test runs.</summary>
-        public virtual string FileFullPath { get { return DataFolder + Setting.MakeTrendDataFilePath(); } }
+        /// <summary>Where the data file is written while the test runs, and where the clients read it then (\temp\ of DataFolder).</summary>
+        public virtual string FileFullPath { get { return DataFolder + @"\temp\" + Setting.MakeTrendDataFileName(); } }
         /// <summary>The final place of the data file, where the file server finds it.</summary>
         public string DataFilePath { get { return DataFolder + Setting.MakeTrendDataFilePath(); } }
         public string DisplaySettingPath { get { return Path.ChangeExtension(DataFilePath, ".pts"); } }

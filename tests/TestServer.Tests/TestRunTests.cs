@@ -358,6 +358,31 @@ namespace TestServer.Tests
         }
 
         [Fact]
+        public void RunningTestWritesItsDataFileUnderTempAndMovesItAtStop()
+        {
+            ServerDomain.Run(TempDataFile);
+        }
+
+        static void TempDataFile()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator("Sim");
+                TestSetting test = AddTest(device, "T1", 15);
+                Ok(client => client.StartTest(test.ID));
+                ReadData(test.ID, 2);
+                TestSetting running = null;
+                Ok(client => client.GetTest(test.ID, out running));
+                // Where 036's runner reads the older scans of a running test through the file server.
+                string temp = server.DataFolder + "\\temp\\" + running.MakeTrendDataFileName();
+                Assert.True(File.Exists(temp), temp);
+                Ok(client => client.StopTest(test.ID));
+                Assert.False(File.Exists(temp), temp);
+                Assert.True(File.Exists(server.DataFolder + running.MakeTrendDataFilePath()));
+            });
+        }
+
+        [Fact]
         public void DeviceTestReadsLiveValuesAndCountsAsAReferenceUntilStopped()
         {
             ServerDomain.Run(DeviceTest);
