@@ -119,14 +119,17 @@ namespace MelviRix.TestServer
 
         /// <summary>
         /// The server's test for a stored setting: 019's DriftAnalysisTest for a drift-analysis
-        /// setting (the class name 018's panel gives it), else RecoverableTest; a
-        /// temperature-rise test stops by the stop condition of its setting.
+        /// setting (the class name 018's panel gives it), 019's DualIntervalTest for a
+        /// dual-interval setting (036's), else RecoverableTest; a temperature-rise test stops by
+        /// the stop condition of its setting.
         /// </summary>
         private RecoverableTest CreateTest(TestSetting setting)
         {
             string className = setting != null ? setting.ClassName : "";
             RecoverableTest test = className == "DriftAnalysisTestSetting"
                 ? new DriftAnalysisTest(engine, config.DataFolder, null, true)
+                : className == "DualIntervalTestSetting"
+                ? new DualIntervalTest(engine, config.DataFolder, null, true)
                 : new RecoverableTest(engine, config.DataFolder, null, true);
             if (className == "TempUpTestSetting")
             {
@@ -370,23 +373,54 @@ namespace MelviRix.TestServer
             return code;
         }
 
-        /// <summary>The server's tests record one interval: there is no second one to give.</summary>
+        /// <summary>The second interval of a dual-interval test (DualIntervalTest), as GetTestData gives the first; other tests have none.</summary>
         public ErrorCode GetDualTestData(Guid sessionID, long testID, ref long startNo, ref long endNo, out MemDataProvider data)
         {
-            data = null;
-            return RunTest(sessionID, testID, (session, test) => ErrorCode.Success);
+            long s = startNo;
+            long e = endNo;
+            MemDataProvider result = null;
+            ErrorCode code = RunTest(sessionID, testID, (session, test) =>
+            {
+                DualIntervalTest dual = test as DualIntervalTest;
+                result = dual != null ? ToMemDataProvider(dual.GetDualData(ref s, ref e, RecoverableTest.MaxDataNumPerCall)) : null;
+                return ErrorCode.Success;
+            });
+            startNo = s;
+            endNo = e;
+            data = result;
+            return code;
         }
 
         public ErrorCode GetDualTestRawData(Guid sessionID, long testID, ref long startNo, ref long endNo, out byte[] data)
         {
-            data = null;
-            return RunTest(sessionID, testID, (session, test) => ErrorCode.Success);
+            long s = startNo;
+            long e = endNo;
+            byte[] result = null;
+            ErrorCode code = RunTest(sessionID, testID, (session, test) =>
+            {
+                DualIntervalTest dual = test as DualIntervalTest;
+                result = dual != null ? dual.GetDualRawData(ref s, ref e) : null;
+                return ErrorCode.Success;
+            });
+            startNo = s;
+            endNo = e;
+            data = result;
+            return code;
         }
 
         public ErrorCode GetDualTestAllData(Guid sessionID, long testID, out MemDataProvider data)
         {
-            data = null;
-            return RunTest(sessionID, testID, (session, test) => ErrorCode.Success);
+            long s = -1;
+            long e = -1;
+            MemDataProvider result = null;
+            ErrorCode code = RunTest(sessionID, testID, (session, test) =>
+            {
+                DualIntervalTest dual = test as DualIntervalTest;
+                result = dual != null ? ToMemDataProvider(dual.GetDualData(ref s, ref e, 0)) : null;
+                return ErrorCode.Success;
+            });
+            data = result;
+            return code;
         }
 
         public ErrorCode GetTestMark(Guid sessionID, long testID, ref int startIndex, ref int endIndex, out List<DataMark> marks)

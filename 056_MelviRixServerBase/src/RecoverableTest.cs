@@ -1032,7 +1032,7 @@ namespace MelviRix.Server.Base
             }
         }
 
-        private static bool MoveFile(string from, string to)
+        protected static bool MoveFile(string from, string to)
         {
             try
             {

@@ -209,10 +209,10 @@ namespace TestServer.Tests
         }
 
         /// <summary>
-        /// Polls as the runner panel does (GetTestData from one past the last scan, first from
-        /// startNo) until count scans have come.
+        /// Polls as the runner panel does (GetTestData, with dual GetDualTestData, from one past
+        /// the last scan, first from startNo) until count scans have come.
         /// </summary>
-        static List<MemDataProvider> ReadData(long testID, int count, long startNo = -1)
+        static List<MemDataProvider> ReadData(long testID, int count, long startNo = -1, bool dual = false)
         {
             List<MemDataProvider> blocks = new List<MemDataProvider>();
             long next = startNo;
@@ -223,7 +223,7 @@ namespace TestServer.Tests
                 long from = next;
                 long endNo = -1;
                 MemDataProvider data = null;
-                Ok(client => client.GetTestData(testID, ref from, ref endNo, out data));
+                Ok(client => { if (dual) client.GetDualTestData(testID, ref from, ref endNo, ref data); else client.GetTestData(testID, ref from, ref endNo, out data); });
                 if (data != null && endNo >= next)
                 {
                     Assert.Equal(from, data.OriginNo);
@@ -647,6 +647,47 @@ namespace TestServer.Tests
                 rawFile.CloseReader();
                 Assert.Equal("CH16", rawFile.Tags.Single().tagNo);
                 Assert.True(rawFile.FileDataNum >= 2 * statistic.FileDataNum);
+            });
+        }
+
+        [Fact]
+        public void DualIntervalTestGivesItsSecondIntervalAndLeavesBothFiles()
+        {
+            ServerDomain.Run(DualInterval);
+        }
+
+        static void DualInterval()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator("Sim");
+                // As 036's dual-interval panel stores it: a second interval of 2 s beside the 0.5 s.
+                TestSetting test = AddTest(device, "D1", s =>
+                {
+                    new DualIntervalTestSetting(s) { DualInterval = 2 }.StoreExtData();
+                    s.ClassName = "DualIntervalTestSetting";
+                }, 15);
+
+                Ok(client => client.StartTest(test.ID));
+                MemDataProvider dual = ReadData(test.ID, 2, -1, true)[0];
+                Assert.Equal(2, dual.Interval);
+                // Dual scan n is scan 4n of the data file, as 036's dual runner numbers them.
+                long no = dual.OriginNo * 4;
+                long end = no;
+                MemDataProvider data = null;
+                Ok(client => client.GetTestData(test.ID, ref no, ref end, out data));
+                Assert.Equal(data.GetScanData(no), dual.GetScanData(dual.OriginNo));
+                Ok(client => client.StopTest(test.ID));
+
+                TestSetting stored = null;
+                Ok(client => client.GetTest(test.ID, out stored));
+                Assert.True(File.Exists(server.DataFolder + stored.MakeTrendDataFilePath()));
+                FileDataProvider file = new FileDataProvider();
+                Assert.True(file.OpenReader(server.DataFolder + stored.MakeDualTrendDataFilePath()));
+                Assert.True(file.ReadInfo());
+                file.CloseReader();
+                Assert.Equal(2, file.Interval);
+                Assert.True(file.FileDataNum >= 2);
             });
         }
 
