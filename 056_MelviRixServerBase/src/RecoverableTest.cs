@@ -89,8 +89,8 @@ namespace MelviRix.Server.Base
         public string DataFolder { get; private set; }
         public TestSetting Setting { get; protected set; }
         public long ID { get { return Setting != null ? Setting.ID : -1; } }
-        /// <summary>Where the data file is written while the test runs.</summary>
-        public virtual string FileFullPath { get { return DataFolder + Setting.MakeTrendDataFilePath(); } }
+        /// <summary>Where the data file is written while the test runs, and where the clients read it then (\temp\ of DataFolder).</summary>
+        public virtual string FileFullPath { get { return DataFolder + @"\temp\" + Setting.MakeTrendDataFileName(); } }
         /// <summary>The final place of the data file, where the file server finds it.</summary>
         public string DataFilePath { get { return DataFolder + Setting.MakeTrendDataFilePath(); } }
         public string DisplaySettingPath { get { return Path.ChangeExtension(DataFilePath, ".pts"); } }
@@ -331,12 +331,15 @@ namespace MelviRix.Server.Base
             }
         }
 
-        /// <summary>Makes a test that does not run new again (Created) with the setting given.</summary>
+        /// <summary>
+        /// Makes a test that does not run new again (Created) with the setting given; a paused
+        /// test's run ends first and its data are dropped, as Cancel drops them.
+        /// </summary>
         public ErrorCode Reset(Session session, ConfigdataEntities context, TestSetting ts)
         {
             lock (sync)
             {
-                if (acquiring)
+                if (acquiring && (!Setting.Status.IsTestPausing() || Cancel(context) != ErrorCode.Success))
                 {
                     return ErrorCode.InvalidTestStatus;
                 }
@@ -1029,7 +1032,7 @@ namespace MelviRix.Server.Base
             }
         }
 
-        private static bool MoveFile(string from, string to)
+        protected static bool MoveFile(string from, string to)
         {
             try
             {
