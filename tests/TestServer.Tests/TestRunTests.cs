@@ -177,6 +177,22 @@ namespace TestServer.Tests
         /// <summary>As AddTest, the setting made a kind of test by kind before it is stored.</summary>
         static TestSetting AddTest(DeviceSetting device, string name, Action<TestSetting> kind, params int[] channels)
         {
+            TestSetting project = AddProject();
+            TestSetting test = new TestSetting
+            {
+                Name = name, Type = (long)NodeType.Test, ParentID = project.RefID, ParentType = project.Type,
+                Ext05 = TestSetting.JoinSettingParam("Sample", name), Interval = 0.5, Status = TestRunStatus.Created
+            };
+            if (kind != null)
+            {
+                kind(test);
+            }
+            return StoreTest(device, test, channels);
+        }
+
+        /// <summary>A project "P" (Ext05 "P") in the Projects folder.</summary>
+        static TestSetting AddProject()
+        {
             List<TestDirectory> roots = null;
             Ok(client => client.GetDirectoryList(0, out roots, 2052));
             TestDirectory projects = roots.Single(f => f.Type == (long)NodeType.ProjectFolder);
@@ -184,23 +200,19 @@ namespace TestServer.Tests
             long projectID = -1;
             Ok(client => client.SetProject(project, out projectID));
             Ok(client => client.GetProject(projectID, out project));
+            return project;
+        }
 
+        /// <summary>Stores test with one group of the channels given (index into the device's channels).</summary>
+        static TestSetting StoreTest(DeviceSetting device, TestSetting test, params int[] channels)
+        {
             TestGroupSetting group = new TestGroupSetting { Name = "G1" };
             foreach (int i in channels)
             {
                 DeviceChannelSetting channel = device.Channels[i];
                 group.Channels.Add(new TestChannelSetting { DevID = device.ID, DevChID = channel.ID, Name = channel.Channel.tagNo, Channel = channel });
             }
-            TestSetting test = new TestSetting
-            {
-                Name = name, Type = (long)NodeType.Test, ParentID = project.RefID, ParentType = project.Type,
-                Ext05 = TestSetting.JoinSettingParam("Sample", name), Interval = 0.5, Status = TestRunStatus.Created
-            };
             test.Groups.Add(group);
-            if (kind != null)
-            {
-                kind(test);
-            }
             long id = -1;
             Ok(client => client.AddTest(test, out id));
             TestSetting stored = null;
@@ -379,6 +391,33 @@ namespace TestServer.Tests
                 Ok(client => client.StopTest(test.ID));
                 Assert.False(File.Exists(temp), temp);
                 Assert.True(File.Exists(server.DataFolder + running.MakeTrendDataFilePath()));
+            });
+        }
+
+        [Fact]
+        public void TestMadeFromTheCatalogueAsNewMakesItStartsAndStops()
+        {
+            ServerDomain.Run(CatalogueTest);
+        }
+
+        static void CatalogueTest()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator("Sim");
+                TestSetting project = AddProject();
+                // As 008's New names the node (MainWindow_Main_.cs): Ext05|project|test.
+                TestNode node = new TestNode
+                {
+                    ID = -1, Type = (long)NodeType.Test, ParentID = project.RefID, ParentType = project.Type, Name = "趋势统计试验",
+                    ClassName = "TrendStatisticTestSetting", InnerName = TestSetting.JoinSettingParam(project.Ext05, "统计项目", "趋势统计试验"),
+                };
+                TestSetting test;
+                Assert.True(TestConfigFile.CreateTestSetting(null, new TestNode { InnerName = "统计项目" }, node, TestConfigFile.GetTest("统计项目", "趋势统计试验"), 0, out test));
+                test = StoreTest(device, test, 15);
+                Ok(client => client.StartTest(test.ID));
+                Ok(client => client.StopTest(test.ID));
+                Assert.Equal(TestRunStatus.Finished, Status(test.ID));
             });
         }
 
