@@ -147,6 +147,27 @@ namespace Client.Tests
             Assert.Contains(folderItem.Children, i => i.ItemNodeType == NodeType.Project && i.Name == "Motor");
         }
 
+        [Fact]
+        public void ReloadedAccessFolderListsUsersAndRolesOnce()
+        {
+            server.AsClient(ReloadedAccessFolderListsUsersAndRolesOnceBody);
+        }
+
+        private static void ReloadedAccessFolderListsUsersAndRolesOnceBody()
+        {
+            Assert.Equal(ErrorCode.Success, Login("admin", ""));
+            TestServerDataModel model = TestServerDataModel.DataModel;
+            NavigationItemDataModel access = model.NavigatorRoot.Children.Single(c => c.ItemNodeType == NodeType.PermitFolder);
+
+            // Unfolded, then reloaded as the navigator reloads a node (NavigationControl.UpdateDataModel).
+            access.IsExpanded = true;
+            model.NavigatorRoot.UpdateDataModel(access.Node.Type, access.Node.ID, true);
+
+            // Users and Roles, each once.
+            Assert.Equal(2, access.Children.Count);
+            Assert.Equal(2, access.ChildNodeList.Count);
+        }
+
         private static void Ok(Action<TestServiceClient> act)
         {
             Assert.Equal(ErrorCode.Success, TestServiceExecutor.Execute(act));
