@@ -133,26 +133,7 @@ namespace MelviRix.Server.Test
 		{
 			using (new ReaderLockWrapper(rwLock, GlobalSetting.LockTimeout))
 			{
-				if (!DataProviderHelper.IsDataProviderReady(dualDataProvider))
-				{
-					return null;
-				}
-				long minNo, maxNo;
-				dualDataProvider.GetDataRange(out minNo, out maxNo);
-				long s = startNo < 0 ? minNo : Math.Max(minNo, startNo);
-				long e = endNo < 0 ? maxNo : Math.Min(maxNo, endNo);
-				if (maxDataNum > 0 && e - s + 1 > maxDataNum)
-				{
-					s = e - maxDataNum + 1;
-				}
-				IDataProvider data = null;
-				if (s > e || !dualDataProvider.GetData(s, e, ref data))
-				{
-					return null;
-				}
-				startNo = data.OriginNo;
-				endNo = data.NextNo - 1;
-				return data;
+				return GetRange(dualDataProvider, 0, ref startNo, ref endNo, maxDataNum);
 			}
 		}
 
@@ -161,15 +142,7 @@ namespace MelviRix.Server.Test
 		{
 			using (new ReaderLockWrapper(rwLock, GlobalSetting.LockTimeout))
 			{
-				long s = startNo;
-				long e = endNo;
-				byte[] data = DataProviderHelper.IsDataProviderReady(dualDataProvider) ? DataProviderHelper.MakeScanData(dualDataProvider, ref s, ref e, MaxDataNumPerCall) : null;
-				if (data != null)
-				{
-					startNo = s;
-					endNo = e;
-				}
-				return data;
+				return GetRawRange(dualDataProvider, 0, ref startNo, ref endNo);
 			}
 		}
 	}

@@ -775,23 +775,31 @@ namespace MelviRix.Server.Base
             {
                 return null;
             }
-            long offset = GetRecoveredDataNo();
             using (new ReaderLockWrapper(rwLock, GlobalSetting.LockTimeout))
             {
-                if (!DataProviderHelper.IsDataProviderReady(fullDataProvider))
-                {
-                    return null;
-                }
-                long s = startNo < 0 ? -1 : startNo - offset;
-                long e = endNo < 0 ? -1 : endNo - offset;
-                byte[] data = DataProviderHelper.MakeScanData(fullDataProvider, ref s, ref e, MaxDataNumPerCall);
-                if (data != null)
-                {
-                    startNo = s + offset;
-                    endNo = e + offset;
-                }
-                return data;
+                return GetRawRange(fullDataProvider, GetRecoveredDataNo(), ref startNo, ref endNo);
             }
+        }
+
+        /// <summary>
+        /// GetRawData of source (under the reader lock), whose scan numbers are the given ones less
+        /// offset.
+        /// </summary>
+        protected static byte[] GetRawRange(IDataProvider source, long offset, ref long startNo, ref long endNo)
+        {
+            if (!DataProviderHelper.IsDataProviderReady(source))
+            {
+                return null;
+            }
+            long s = startNo < 0 ? -1 : startNo - offset;
+            long e = endNo < 0 ? -1 : endNo - offset;
+            byte[] data = DataProviderHelper.MakeScanData(source, ref s, ref e, MaxDataNumPerCall);
+            if (data != null)
+            {
+                startNo = s + offset;
+                endNo = e + offset;
+            }
+            return data;
         }
 
         /// <summary>First and last data number held in memory (-1, -1: none).</summary>
@@ -818,41 +826,48 @@ namespace MelviRix.Server.Base
                 endNo = -1;
                 return null;
             }
-            long offset = GetRecoveredDataNo();
             using (new ReaderLockWrapper(rwLock, GlobalSetting.LockTimeout))
             {
-                IDataProvider source = isMathChValid ? fullDataProvider : null;
-                if (!DataProviderHelper.IsDataProviderReady(source))
-                {
-                    return null;
-                }
-                long minNo, maxNo;
-                source.GetDataRange(out minNo, out maxNo);
-                long s = startNo < 0 ? minNo : Math.Max(minNo, startNo - offset);
-                long e = endNo < 0 ? maxNo : Math.Min(maxNo, endNo - offset);
-                if (maxDataNum > 0 && e - s + 1 > maxDataNum)
-                {
-                    s = e - maxDataNum + 1;
-                }
-                IDataProvider part = null;
-                if (s > e || !source.GetData(s, e, ref part))
-                {
-                    return null;
-                }
-                IDataProvider result = part;
-                if (offset != 0)
-                {
-                    result = new MemDataProvider(part.Tags, part.OriginNo + offset, part.OriginTime, part.Interval, part.DataNum);
-                    for (long no = part.OriginNo; no < part.NextNo; no++)
-                    {
-                        result.AppendData(no + offset, part.GetScanData(no));
-                    }
-                    result.HoldAlarm(true, part.GetAlarmInfo());
-                }
-                startNo = result.OriginNo;
-                endNo = result.NextNo - 1;
-                return result;
+                return GetRange(isMathChValid ? fullDataProvider : null, GetRecoveredDataNo(), ref startNo, ref endNo, maxDataNum);
             }
+        }
+
+        /// <summary>
+        /// The scans of source from startNo to endNo, as GetData gives them (under the reader
+        /// lock); source's scan numbers are the given ones less offset.
+        /// </summary>
+        protected static IDataProvider GetRange(IDataProvider source, long offset, ref long startNo, ref long endNo, int maxDataNum)
+        {
+            if (!DataProviderHelper.IsDataProviderReady(source))
+            {
+                return null;
+            }
+            long minNo, maxNo;
+            source.GetDataRange(out minNo, out maxNo);
+            long s = startNo < 0 ? minNo : Math.Max(minNo, startNo - offset);
+            long e = endNo < 0 ? maxNo : Math.Min(maxNo, endNo - offset);
+            if (maxDataNum > 0 && e - s + 1 > maxDataNum)
+            {
+                s = e - maxDataNum + 1;
+            }
+            IDataProvider part = null;
+            if (s > e || !source.GetData(s, e, ref part))
+            {
+                return null;
+            }
+            IDataProvider result = part;
+            if (offset != 0)
+            {
+                result = new MemDataProvider(part.Tags, part.OriginNo + offset, part.OriginTime, part.Interval, part.DataNum);
+                for (long no = part.OriginNo; no < part.NextNo; no++)
+                {
+                    result.AppendData(no + offset, part.GetScanData(no));
+                }
+                result.HoldAlarm(true, part.GetAlarmInfo());
+            }
+            startNo = result.OriginNo;
+            endNo = result.NextNo - 1;
+            return result;
         }
 
         /// <summary>Memory for the newest scans of the run, like data.</summary>
