@@ -57,6 +57,21 @@ namespace TestLogic.Tests
             Assert.Equal(@"\P1_5\趋势统计试验2_9\", setting.MakeRelativeFilePath());
         }
 
+        // 036's dual-interval editor (channel panel Setup(2, ...)) and runner (MakeDualDisplaySetting) read group 1 as the dual trend's.
+        [Fact]
+        public void DualIntervalTestMadeFromTheCatalogueHoldsTheDualTrendsGroup()
+        {
+            Assert.True(TestConfigFile.LoadConfig());
+            var node = new TestNode() { Type = 17, ParentID = 5, Name = "双周期采集试验", InnerName = TestSetting.JoinSettingParam("P1", "温升项目", "双周期采集试验") };
+            TestSetting setting;
+            Assert.True(TestConfigFile.CreateTestSetting(null, new TestNode() { InnerName = "温升项目" }, node, TestConfigFile.GetTest("温升项目", "双周期采集试验"), 0, out setting));
+
+            var opened = new DualIntervalTestSetting(setting);
+            Assert.Equal(2, opened.Setting.Groups.Count);
+            // The editor's own create path adds the second group to this one.
+            Assert.Single(new DualIntervalTestSetting().Setting.Groups);
+        }
+
         // 036's trend runners (SetupScript) read these keys of their kind's entry unchecked: a missing one throws on open.
         [Fact]
         public void TrendEntriesHoldWhatTheirRunnersRead()

@@ -87,7 +87,11 @@ namespace MelviRix.Test.Logic
 
         public DualIntervalTestSetting() : base() { }
         public DualIntervalTestSetting(TestSetting setting) : base(setting) { }
-        public DualIntervalTestSetting(JToken initData, byte[] ext) : base(initData, ext) { }
+        /// <summary>From the catalogue's initial data, with the dual trend's group beside the main one, as 036's editor creates it.</summary>
+        public DualIntervalTestSetting(JToken initData, byte[] ext) : base(initData, ext)
+        {
+            Setting.Groups.Add(new TestGroupSetting());
+        }
 
         public override void StoreExtData()
         {
