@@ -45,13 +45,19 @@ namespace TestLogic.Tests
         }
 
         // 008's New hands on a node named Ext05|project|test after the project's Ext05 (MainWindow_Main_.cs).
+        private static TestSetting MakeAsNew(string project, string test, string name)
+        {
+            Assert.True(TestConfigFile.LoadConfig());
+            var node = new TestNode() { Type = 17, ParentID = 5, Name = name, InnerName = TestSetting.JoinSettingParam("P1", project, test) };
+            TestSetting setting;
+            Assert.True(TestConfigFile.CreateTestSetting(null, new TestNode() { InnerName = project }, node, TestConfigFile.GetTest(project, test), 0, out setting));
+            return setting;
+        }
+
         [Fact]
         public void TestMadeAsNewMakesItGetsTheProjectsDataFolder()
         {
-            Assert.True(TestConfigFile.LoadConfig());
-            var node = new TestNode() { Type = 17, ParentID = 5, Name = "趋势统计试验2", InnerName = TestSetting.JoinSettingParam("P1", "统计项目", "趋势统计试验") };
-            TestSetting setting;
-            Assert.True(TestConfigFile.CreateTestSetting(null, new TestNode() { InnerName = "统计项目" }, node, TestConfigFile.GetTest("统计项目", "趋势统计试验"), 0, out setting));
+            TestSetting setting = MakeAsNew("统计项目", "趋势统计试验", "趋势统计试验2");
             setting.RefID = 9;
 
             Assert.Equal(@"\P1_5\趋势统计试验2_9\", setting.MakeRelativeFilePath());
@@ -61,12 +67,7 @@ namespace TestLogic.Tests
         [Fact]
         public void DualIntervalTestMadeFromTheCatalogueHoldsTheDualTrendsGroup()
         {
-            Assert.True(TestConfigFile.LoadConfig());
-            var node = new TestNode() { Type = 17, ParentID = 5, Name = "双周期采集试验", InnerName = TestSetting.JoinSettingParam("P1", "温升项目", "双周期采集试验") };
-            TestSetting setting;
-            Assert.True(TestConfigFile.CreateTestSetting(null, new TestNode() { InnerName = "温升项目" }, node, TestConfigFile.GetTest("温升项目", "双周期采集试验"), 0, out setting));
-
-            var opened = new DualIntervalTestSetting(setting);
+            var opened = new DualIntervalTestSetting(MakeAsNew("温升项目", "双周期采集试验", "双周期采集试验"));
             Assert.Equal(2, opened.Setting.Groups.Count);
             // The editor's own create path adds the second group to this one.
             Assert.Single(new DualIntervalTestSetting().Setting.Groups);
