@@ -238,6 +238,8 @@ namespace MelviRix.Test.Base
             FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
             BinaryReader br = new BinaryReader(fs);
             Byte[] fileData = br.ReadBytes((int)fs.Length);
+            br.Close();
+            fs.Close();
             return ParseTestSetting(fileData);
         }
 
