@@ -459,7 +459,10 @@ namespace MelviRix.Monitor
                 using (Stream s = new MemoryStream())
                 {
                     encoder.Save(s);
-                    result = Image.FromStream(s);
+                    using (Image decoded = Image.FromStream(s))
+                    {
+                        result = new Bitmap(decoded);
+                    }
 
                     using (Graphics g = Graphics.FromImage(result))
                     {
