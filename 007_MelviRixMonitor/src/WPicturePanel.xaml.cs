@@ -202,6 +202,8 @@ namespace MelviRix.Monitor
             // position. The selected tab index is used to read all of them.
             this.pictures = pictures;
             this.pictureLocalInfos = new List<PictureLocalInfo>();
+            this.picModifiedTime.Clear();
+            this.ptsModifiedTime.Clear();
             this.remoteAccessMode = remoteAccess;
             // 先清除舊圖
             this.ClearGroupPicture();
@@ -533,12 +535,14 @@ namespace MelviRix.Monitor
                     // is logged and false is returned.
                     proc.WaitForInputIdle(5000);
                     System.Threading.Thread.Sleep(delay);
+                    int waited = 0;
                     do {
                         // OpenDataFile passes this handle to DragDropAPI.DropFile.
                         appWindowHandle = proc.MainWindowHandle;
                         System.Threading.Thread.Sleep(200);
-                    } while (appWindowHandle == IntPtr.Zero);
-                    bStart = true;
+                        waited += 200;
+                    } while (appWindowHandle == IntPtr.Zero && !proc.HasExited && waited < 5000);
+                    bStart = appWindowHandle != IntPtr.Zero;
                 }
             } catch (Exception e) {
                 LogWriter.Instance.WriteToLog(e);
