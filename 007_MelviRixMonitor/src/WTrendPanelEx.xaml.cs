@@ -521,9 +521,10 @@ namespace MelviRix.Monitor
             // there after the two clamps.
             DateTime endTime = originTime + TimeSpan.FromSeconds((dataNum - 1) * interval);
 
-            // Times are clamped to the recorded span before GetDataNo. The start is raised only to
-            // OriginTime.
+            // Times are clamped to the recorded span before GetDataNo. Both are kept between
+            // OriginTime and the last sample.
             if (startDt < originTime) startDt = originTime;
+            if (startDt > endTime) startDt = endTime;
             if (endDt < originTime) endDt = originTime;
             if (endDt > endTime) endDt = endTime;
 
