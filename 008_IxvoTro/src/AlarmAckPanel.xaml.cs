@@ -51,8 +51,9 @@ namespace IxvoTro
 
         private void AlarmAckPanel_Loaded(object sender, RoutedEventArgs e)
         {
-            // Subscribed on each Loaded event, so a panel loaded again invokes the handler more
-            // than once per click.
+            // Subscribed on the first Loaded event only, so a panel loaded again invokes the
+            // handler once per click.
+            this.Loaded -= AlarmAckPanel_Loaded;
             alarmBtn.Click += (s, args) =>
             {
                 AlarmClickHandler?.Invoke();
