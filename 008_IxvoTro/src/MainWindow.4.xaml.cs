@@ -371,8 +371,9 @@ namespace IxvoTro
         private void Thumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
             Point mouseNowPosition = this.PointToScreen(Mouse.GetPosition(this));
-            double dx = mouseNowPosition.X - _mouseStartPosition.X;
-            double dy = mouseNowPosition.Y - _mouseStartPosition.Y;
+            Vector delta = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(mouseNowPosition - _mouseStartPosition);
+            double dx = delta.X;
+            double dy = delta.Y;
             if (sender == this.thumbLeftTop || sender == this.thumbLeft || sender == this.thumbLeftBottom)
             {  // 通过三个左侧拇指控件调整左侧的位置和宽度
                 // When dragging the left edge, dx is clamped so the width does not drop below
