@@ -98,11 +98,13 @@ namespace IxvoTro {
         private void LoadAppConfig() {
             workFolder = ConfigurationManager.AppSettings["WorkFolder"];
             bool isDemoMode = false;
-            // Parsing failures fall back to false or 0 because TryParse writes the default, so the
-            // 50000 initial value is lost when DataBlockSize is missing or invalid.
+            // DemoMode falls back to false when missing or invalid, and DataBlockSize keeps the
+            // 50000 initial value when missing or invalid.
             bool.TryParse(ConfigurationManager.AppSettings["DemoMode"], out isDemoMode);
             int dataBlockSize = 50000;
-            int.TryParse(ConfigurationManager.AppSettings["DataBlockSize"], out dataBlockSize);
+            int parsedBlockSize;
+            if (int.TryParse(ConfigurationManager.AppSettings["DataBlockSize"], out parsedBlockSize))
+                dataBlockSize = parsedBlockSize;
 
             TestServerDataModel.DataModel.WorkFolder = workFolder;
             TestServerDataModel.DataModel.DataBlockSize = dataBlockSize;
