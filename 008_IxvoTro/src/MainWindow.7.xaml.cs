@@ -64,7 +64,7 @@ namespace IxvoTro
                             {
                                 ret = TestServiceExecutor.Execute((client) =>
                                 {
-                                    ts = new TrendStatisticTestSetting(client.GetTestSetting(testNodes[i].ID));
+                                    testSetting = client.GetTestSetting(testNodes[i].ID);
                                 });
                                 if (ret == ErrorCode.SUCCESS && testSetting.ClassName == nameof(TrendStatisticTestSetting))
                                 {
