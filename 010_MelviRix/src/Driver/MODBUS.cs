@@ -408,13 +408,17 @@ namespace MelviRix.Driver
             int count = 0;
             foreach (var item in dataDict)
             {
-                // Dictionary keys are 1-based channel numbers. reg is not checked for null, so a
-                // channel whose write register name is absent from the register list throws here.
+                // Dictionary keys are 1-based channel numbers. A channel whose write register
+                // name is absent from the register list is skipped.
                 int chIndex = item.Key - 1;
                 double value = item.Value;
                 SMRChannel channel = deviceInfo.channels[chIndex];
                 String regName = channel.value.writeValue.registerName;
                 SMRRegister reg = deviceInfo.registers.Where(r => r.name == regName).FirstOrDefault();
+                if (reg.name == null)
+                {
+                    continue;
+                }
 
                 if (ProcessWriteData(chIndex, reg.dataType, ref value))
                 {
@@ -754,6 +758,11 @@ namespace MelviRix.Driver
                     // Integer registers store the value shifted by the decimal position. For
                     // example, 25.3 with offset 0, ratio 1 and deciPos 1 gives 253.
                     value = (value - offset) * Math.Pow(10, deciPos) / ratio;
+                    // Rounded for the integer casts that follow; double registers keep the fraction.
+                    if (dataType != DataType.DOUBLE_B && dataType != DataType.DOUBLE_L)
+                    {
+                        value = Math.Round(value, MidpointRounding.AwayFromZero);
+                    }
 
                     //translation table.
                     string regTable = channel.value.value.transTableName;
