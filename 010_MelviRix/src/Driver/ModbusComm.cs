@@ -303,14 +303,14 @@ namespace MelviRix.Driver
                     tail += regs[tail].indivisibleCount;
                 } while (tail < regs.Length && regs[head].funcCode == regs[tail].funcCode && regs[head].address + regCount == regs[tail].address);
 
-                // If the read fails, registerBuffer still holds data from an earlier read, and the
-                // copy below stores those stale words anyway.
+                // If the read fails, registerBuffer still holds data from an earlier read, so the
+                // copy below is skipped.
                 ret = ReadRegisters(regs[head].funcCode, regs[head].address, regCount, ref registerBuffer);
 
                 // The values are copied back in array order. This is only correct because regs is
                 // sorted and the run is contiguous, so index j - head matches offset j - head in
                 // the buffer.
-                for (var j = head; j < regs.Length; j++)
+                for (var j = head; ret && j < regs.Length; j++)
                 {
                     registers[regs[j]] = registerBuffer[j - head];
                     if (j - head + 1 == regCount)
