@@ -145,6 +145,11 @@ namespace MelviRix.Modbus
                     {
                         result = this.ReadTransTables(xmlDoc, devNode, ref deviceInfo.transTableNum, ref deviceInfo.transTables);
                     }
+                    if (result != 0)
+                    {
+                        LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "Error occured when parsing define file");
+                        return false;
+                    }
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "Successfully parsed xml file.");
                     return true;
                 }
@@ -371,7 +376,12 @@ namespace MelviRix.Modbus
                 if (this.GetSubNodeList(devNode, "Options/Option", ref optionNodeList) && optionNodeList != null)
                 {
                     optionNum   = optionNodeList.Count;
-                    for (int i = 0; i < optionNum; ++i)
+                    if (optionNum > options.Length)
+                    {
+                        result = 2;
+                        LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "Reading option name failed.");
+                    }
+                    for (int i = 0; result == 0 && i < optionNum; ++i)
                     {
                         XmlNode optionNode = optionNodeList.Item(i);
                         bool exist = GetNodeAttrib(optionNode, "Name", ref options[i]);
@@ -790,7 +800,7 @@ namespace MelviRix.Modbus
         }
         /// <summary>
         /// The result is 0 even when alarms fail to parse or are missing. alarmNum is the node
-        /// count, not the number of alarms read successfully.
+        /// count, capped at the array size, not the number of alarms read successfully.
         /// </summary>
         private Int32 ReadAlarms(XmlNode chNode, ref Int32 alarmNum, ref SMRChannelAlarm[] alarms)
         {
@@ -800,6 +810,10 @@ namespace MelviRix.Modbus
             if (GetSubNodeList(chNode, "Alarms/Alarm", ref alarmNodeList))
             {
                 alarmNum = alarmNodeList.Count;
+                if (alarmNum > alarms.Length)
+                {
+                    alarmNum = alarms.Length;
+                }
                 for (int i = 0; i < alarmNum; i++)
                 {
                     XmlNode alarmNode = alarmNodeList.Item(i);
