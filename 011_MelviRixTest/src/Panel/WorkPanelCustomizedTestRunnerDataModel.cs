@@ -635,9 +635,8 @@ namespace MelviRix.Test.Panel
                 // Math tag waves get logical channel numbers from 2^30 + 1 upward (1073741825,
                 // 1073741826, ...), far above the measured channel numbers that count from 0.
                 waveNo = (1 << 30) + 1;
-                // The group is looked up in Setting.Groups by the display group index, so the
-                // start slot matches only when no earlier Setting group was skipped as empty.
-                var n = Setting.Groups[groupNo].Channels.Count;
+                // The start slot is the number of waves already in use in that display group.
+                var n = displaySetting.groups[groupNo].waves.Count(w => w.use);
                 for (int i = 0; i < config.TagList.Count; ++i,++n)
                 {
                     // When a group's wave slots are full, the tags carry on from slot 0 of the
@@ -1241,7 +1240,8 @@ namespace MelviRix.Test.Panel
                 }
                 catch
                 {
-                    MessageDialog.ShowError(Application.Current.MainWindow, "没找到演示数据文件，请把演示的WVF文件(sampledata.wvf, sampledata.hdr)放到C：根目录下面。");
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                        MessageDialog.ShowError(Application.Current.MainWindow, "没找到演示数据文件，请把演示的WVF文件(sampledata.wvf, sampledata.hdr)放到C：根目录下面。")));
                 }
             };
             worker.RunWorkerCompleted += (s, args) =>
