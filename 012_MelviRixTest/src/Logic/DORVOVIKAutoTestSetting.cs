@@ -27,6 +27,7 @@ namespace MelviRix.Test.Logic
 
         public DORVOVIKAutoTestSetting(TestSetting setting) : base(setting)
         {
+            paramSource = paramSource ?? new ObservableCollection<TestParamItem>();
         }
 
         /// <summary>
