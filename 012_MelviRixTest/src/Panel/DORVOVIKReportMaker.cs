@@ -115,7 +115,7 @@ namespace MelviRix.Test.Panel
                                         arr.Insert(arr.Count, footer);
                                     }
 
-                                    if (string.IsNullOrEmpty(arr[3].ToString()))
+                                    if (arr != null && string.IsNullOrEmpty(arr[3].ToString()))
                                     {
                                         arr[3] = "-";
                                     }
@@ -146,7 +146,7 @@ namespace MelviRix.Test.Panel
                                     arr.Insert(arr.Count, footer);
                                 }
 
-                                if (string.IsNullOrEmpty(arr[3].ToString()))
+                                if (arr != null && string.IsNullOrEmpty(arr[3].ToString()))
                                 {
                                     arr[3] = "-";
                                 }
@@ -212,7 +212,7 @@ namespace MelviRix.Test.Panel
                                 var eltemnts = tempSum[j].ToArray();
                                 var tmpCh = eltemnts[0].ToObject<string>();
                                 eltemnts[2].ToObject<double>();
-                                var tmpTest = eltemnts[3].ToObject<double>();
+                                var tmpTest = eltemnts[2].ToObject<double>();
                                 // Reference value = measured value + ambient Ta reading − base
                                 // temperature. For example, measured 60, Ta 30 and base 25 give
                                 // 65.0.
