@@ -181,18 +181,18 @@ namespace MelviRix.Test.Panel
             if (data.GetDataPresent(DataFormats.Text))
             {
                 var text = (string)data.GetData(DataFormats.Text);
-                // Rows stay split on '\n' and cells on '\t'. A trailing '\r' cell on its own is
+                // Rows are split on "\r\n" or '\n' and cells on '\t'. A '\r' cell on its own is
                 // skipped.
-                var lines = text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                var lines = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 int lineIndex = 0;
                 for (int i = 0; i < this.dgSetting.SelectedItems.Count && lines.Length > 0; i++)
                 {
                     if (this.dgSetting.SelectedItems[i] is DORVOVIKRow)
                     {
-                        // Empty cells are removed by the split, so later values move left into
-                        // earlier columns.
-                        var columList = lines[lineIndex].Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                        // Empty cells are kept by the split, so each value stays in its own
+                        // column.
+                        var columList = lines[lineIndex].Split(new[] { '\t' }, StringSplitOptions.None);
                         for (int j = 0; j < columList.Length && j < 10; j++)
                         {
                             if (columList[j] != "\r")
