@@ -212,6 +212,8 @@ namespace  MelviRix.Test.Panel
                         graphPanel.SetupDefineFile(graphPanelPath);                        
                     }
                 }
+                else
+                    graphMonitorExist = false;
                 if (test["初始数据"]["测试执行器"] != null)
                 {
                     string executor = test["初始数据"]["测试执行器"].Value<string>();
@@ -236,6 +238,8 @@ namespace  MelviRix.Test.Panel
                 {
                     hideDORVOVIKPanelOnRunning = test["初始数据"]["执行时隐藏试验面板"].Value<bool>();
                 }
+                else
+                    hideDORVOVIKPanelOnRunning = false;
             }
             // Loading the form here only builds it. Values are filled on the first status update.
             panelDORVOVIKLoaded = false;
