@@ -840,7 +840,7 @@ namespace MelviRix.Test.Panel
 					// named FormulaParamNames[i]. A value that does not parse as a double becomes
 					// 0.0, so a typo in the parameter grid runs the test with zero rather than
 					// failing.
-					item.TestCheckCondition.paramList[i] = double.TryParse(param.ParamValue, out val) ? val : 0.0;
+					item.TestCheckCondition.paramList[i] = (param != null && double.TryParse(param.ParamValue, out val)) ? val : 0.0;
 				}
 			}
 
