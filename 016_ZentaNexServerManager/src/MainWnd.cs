@@ -147,8 +147,8 @@ namespace ZentaNexServerManager
 
     private void OnProgramStarted( object state, Boolean timeout )
     {
-      // Called on a thread-pool thread, yet it shows the window and reads Handle from that thread.
-      ActiveMainWindow();
+      // Called on a thread-pool thread, so the window work is passed to the UI thread.
+      BeginInvoke( new MethodInvoker( ActiveMainWindow ) );
     }
 
     private void ActiveMainWindow()
