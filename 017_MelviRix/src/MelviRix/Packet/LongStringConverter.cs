@@ -17,13 +17,14 @@ namespace MelviRix.Packet
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            // The token must be a string. A numeric token gives null here and long.Parse throws.
-            long number = long.Parse(reader.Value as string);
             if (objectType == typeof(ulong))
             {
-                // Parses as signed first, so ulong values above long.MaxValue cannot be read back.
-                return (ulong)number;
+                // Parses as unsigned, so ulong values above long.MaxValue can be read back.
+                return ulong.Parse(reader.Value as string);
             }
+
+            // The token must be a string. A numeric token gives null here and long.Parse throws.
+            long number = long.Parse(reader.Value as string);
 
             return number;
         }
