@@ -22,10 +22,17 @@ namespace MelviRix.Packet
             int recvSize = 0;
 
             length = 0;
-            bool ret = this.Receive(buf, length, headerSize, ref recvSize);
-            if (ret == true && recvSize == headerSize)
+            bool ret = true;
+            while (ret == true && length < headerSize)
             {
-                length += recvSize;
+                ret = this.Receive(buf, length, headerSize - length, ref recvSize);
+                if (ret == true)
+                {
+                    length += recvSize;
+                }
+            }
+            if (ret == true && length == headerSize)
+            {
                 endPos = BitConverter.ToInt32(buf, 0);
                 if (endPos < headerSize || endPos > buf.Length)
                 {
