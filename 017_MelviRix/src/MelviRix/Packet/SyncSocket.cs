@@ -60,7 +60,14 @@ namespace MelviRix.Packet
         {
             if (this.opened == true)
             {
-                this.socket.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    this.socket.Shutdown(SocketShutdown.Both);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
                 this.socket.Close();
                 this.socket = null;
                 this.opened = false;
