@@ -61,11 +61,11 @@ namespace MelviRix.Packet
                 this.Close();
                 return;
             }
-            if (packetLen <= this.recvLen)
+            while (packetLen <= this.recvLen)
             {
                 FuncBlock block = new FuncBlock();
 
-                if (block.ParsePacket(this.recvBuffer, this.recvLen))
+                if (block.ParsePacket(this.recvBuffer, packetLen))
                 {
                     FuncBlock retBlock = this.handler.DispatchBlock(block);
                     if (retBlock != null)
@@ -82,7 +82,19 @@ namespace MelviRix.Packet
                         }
                     }
                 }
-                this.recvLen = 0;
+                Array.Copy(this.recvBuffer, packetLen, this.recvBuffer, 0, this.recvLen - packetLen);
+                this.recvLen -= packetLen;
+                if (this.recvLen < 4)
+                {
+                    return;
+                }
+                packetLen = BitConverter.ToInt32(this.recvBuffer, 0);
+                if (packetLen < 4 || packetLen > this.recvBuffer.Length)
+                {
+                    this.recvLen = 0;
+                    this.Close();
+                    return;
+                }
             }
         }
 
