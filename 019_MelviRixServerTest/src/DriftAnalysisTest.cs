@@ -253,6 +253,7 @@ namespace MelviRix.Server.Test
 					byte[] buffer1 = new byte[scanSize * buffer1Len];
 					Array.Copy(buffer, 0, buffer1, 0, buffer1.Length);
 					fileRawDataProvider.AppendData(startNo, buffer1);
+					AppendStatisticData();
 					SplitRecordRawDataFile();
 					if (buffer2Len > 0)
 					{
