@@ -461,7 +461,7 @@ namespace MelviRix.Driver
                     }
                     else if (rangeType == "50V" || rangeType == "100V")
                     {
-                        retDouble *= 100;
+                        retDouble /= 100;
                     }
                     else
                     {
