@@ -442,7 +442,9 @@ namespace MelviRix.Driver
                     str = "POW";
                 }
 
-                result = SendValue(comm, "FUNC", str);
+                string reply;
+                result = SendOneLineString(comm, "FUNC " + str) && SendAndRecv(comm, "FUNC?", out reply)
+                    && str.Length > 0 && reply.StartsWith(str, StringComparison.OrdinalIgnoreCase);
                 // function is updated only after the device echo matched, so it follows the last
                 // confirmed write.
                 if (result == true)
@@ -473,7 +475,7 @@ namespace MelviRix.Driver
             else if (dataDict.ContainsKey(9))
             {
                 //Ch
-                string str = ((int)dataDict[9]).ToString();
+                string str = LoadChannels.ElementAtOrDefault((int)dataDict[9]) ?? "";
                 result = SendValue(comm, "CHAN", str);
             }
 
