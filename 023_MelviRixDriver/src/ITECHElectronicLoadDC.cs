@@ -468,7 +468,9 @@ namespace MelviRix.Driver
                     str = "POW";
                 }
 
-                result = SendValue(comm, "FUNC", str);
+                string reply;
+                result = SendOneLineString(comm, "FUNC " + str) && SendAndRecv(comm, "FUNC?", out reply)
+                    && str.Length > 0 && reply.StartsWith(str, StringComparison.OrdinalIgnoreCase);
                 if (result == true)
                 {
                     function = (int)dataDict[6];
