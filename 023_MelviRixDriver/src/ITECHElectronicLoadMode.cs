@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MelviRix.Data.Core;
 using MelviRix.Log;
 using System.Threading;
+using System.Globalization;
 
 namespace MelviRix.Driver
 {
@@ -242,7 +243,7 @@ namespace MelviRix.Driver
 
                 //MEAS:VOLT?
                 if (SendAndRecv(comm, "MEAS:VOLT?", out revString)
-                    && double.TryParse(revString, out convOutput))
+                    && double.TryParse(revString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out convOutput))
                 {
                     datas.Add(1, new List<double> { convOutput });
                 }
@@ -254,7 +255,7 @@ namespace MelviRix.Driver
 
                 //MEAS:CURR?
                 if (SendAndRecv(comm, "MEAS:CURR?", out revString)
-                    && double.TryParse(revString, out convOutput))
+                    && double.TryParse(revString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out convOutput))
                 {
                     datas.Add(2, new List<double> { convOutput });
                 }
@@ -266,7 +267,7 @@ namespace MelviRix.Driver
 
                 //MEAS:POW?
                 if (SendAndRecv(comm, "MEAS:POW?", out revString)
-                    && double.TryParse(revString, out convOutput))
+                    && double.TryParse(revString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out convOutput))
                 {
                     datas.Add(3, new List<double> { convOutput });
                 }
@@ -278,7 +279,7 @@ namespace MelviRix.Driver
 
                 //MEAS:POWer:PFAC?
                 if (SendAndRecv(comm, "MEAS:POWer:PFAC?", out revString)
-                    && double.TryParse(revString, out convOutput))
+                    && double.TryParse(revString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out convOutput))
                 {
                     datas.Add(4, new List<double> { convOutput });
                 }
@@ -290,7 +291,7 @@ namespace MelviRix.Driver
 
                 //INPUT?
                 if (SendAndRecv(comm, "INPUT?", out revString)
-                    && double.TryParse(revString, out convOutput))
+                    && double.TryParse(revString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out convOutput))
                 {
                     datas.Add(5, new List<double> { convOutput });
                 }
@@ -314,7 +315,7 @@ namespace MelviRix.Driver
 
                 //CURRENT?or RESistance? or VOLTage? or POWer? or SHORt?
                 if (SendAndRecv(comm, revString+"?", out revString)
-                    && double.TryParse(revString, out convOutput))
+                    && double.TryParse(revString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out convOutput))
                 {
                     datas.Add(7, new List<double> { convOutput });
                 }
@@ -410,7 +411,7 @@ namespace MelviRix.Driver
                 // The setpoint is sent in the current function's own command, taken from the FUNC?
                 // reply, so the same channel sets current, resistance, voltage or power depending
                 // on the active function.
-                string sendValue = dataDict[7].ToString();
+                string sendValue = dataDict[7].ToString(CultureInfo.InvariantCulture);
                 string funcValue;
                 if (SendAndRecv(comm, "FUNC?", out funcValue))
                 {
@@ -552,11 +553,16 @@ namespace MelviRix.Driver
                     bRslt = RecvOneLineString(comm, out recvStr);
                     if (bRslt)
                     {
-                        // The write counts as successful only when the read-back reply equals the
-                        // sent text exactly. For a mode the instrument echoes in a different form,
-                        // such as a short word sent and a long one returned, or a number with
-                        // other formatting, this is false even though the set took effect.
-                        bRslt = (dataValue == recvStr);
+                        // The write counts as successful when the read-back reply equals the
+                        // sent text exactly, or, for a non-numeric word, when the reply starts
+                        // with the sent word ignoring case (short form sent, long form returned).
+                        // A number echoed with other formatting still compares as false.
+                        double numValue;
+                        bRslt = (dataValue == recvStr)
+                            || (dataValue.Length > 0
+                                && !double.TryParse(dataValue, NumberStyles.Float, CultureInfo.InvariantCulture, out numValue)
+                                && recvStr != null
+                                && recvStr.StartsWith(dataValue, StringComparison.OrdinalIgnoreCase));
                     }
                 }
             }
