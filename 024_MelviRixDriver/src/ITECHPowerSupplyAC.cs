@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO.Ports;
+using System.Globalization;
 using MelviRix.Data.Core;
 using MelviRix.Log;
 using System.Net.Sockets;
@@ -173,8 +174,8 @@ namespace MelviRix.Driver
 
                 #region Volt
                 // The queries run in the order voltage, frequency, output. Each reply is parsed
-                // with the current culture.
-                if (SendAndRecv(comm, "VOLT?", out strValue) && double.TryParse(strValue, out dblValue))
+                // with the invariant culture.
+                if (SendAndRecv(comm, "VOLT?", out strValue) && double.TryParse(strValue, NumberStyles.Float, CultureInfo.InvariantCulture, out dblValue))
                 {
                     datas.Add(1, new List<double>() { dblValue });
                 }
@@ -186,7 +187,7 @@ namespace MelviRix.Driver
                 #endregion
 
                 #region Freq
-                if (SendAndRecv(comm, "FREQ?", out strValue) && double.TryParse(strValue, out dblValue))
+                if (SendAndRecv(comm, "FREQ?", out strValue) && double.TryParse(strValue, NumberStyles.Float, CultureInfo.InvariantCulture, out dblValue))
                 {
                     datas.Add(2, new List<double>() { dblValue });
                 }
@@ -198,7 +199,7 @@ namespace MelviRix.Driver
                 #endregion
 
                 #region Output
-                if (SendAndRecv(comm, "OUTP?", out strValue) && double.TryParse(strValue, out dblValue))
+                if (SendAndRecv(comm, "OUTP?", out strValue) && double.TryParse(strValue, NumberStyles.Float, CultureInfo.InvariantCulture, out dblValue))
                 {
                     datas.Add(3, new List<double>() { dblValue });
                 }
@@ -230,19 +231,19 @@ namespace MelviRix.Driver
 
             if (dataDict.ContainsKey(1))
             {
-                // The current culture formats this value. SendValue compares the read-back text
+                // The invariant culture formats this value. SendValue compares the read-back text
                 // against this exact string.
-                string strValue = dataDict[1].ToString();
+                string strValue = dataDict[1].ToString(CultureInfo.InvariantCulture);
                 ret = SendValue(comm, "VOLT", strValue);
             }
             else if (dataDict.ContainsKey(2))
             {
-                string strValue = dataDict[2].ToString();
+                string strValue = dataDict[2].ToString(CultureInfo.InvariantCulture);
                 ret = SendValue(comm, "FREQ", strValue);
             }
             else if (dataDict.ContainsKey(3))
             {
-                string strValue = dataDict[3].ToString();
+                string strValue = dataDict[3].ToString(CultureInfo.InvariantCulture);
                 ret = SendValue(comm, "OUTP", strValue);
             }
             if (!ret)
