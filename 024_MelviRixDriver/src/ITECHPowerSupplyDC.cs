@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.IO.Ports;
 using MelviRix.Data.Core;
 using MelviRix.Log;
@@ -172,8 +173,8 @@ namespace MelviRix.Driver
 
                 #region Volt
                 // The queries run in the order voltage, current, output. Each reply is parsed with
-                // the current culture.
-                if (SendAndRecv(comm, "VOLT?", out strValue) && double.TryParse(strValue, out dblValue))
+                // the invariant culture.
+                if (SendAndRecv(comm, "VOLT?", out strValue) && double.TryParse(strValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dblValue))
                 {
                     datas.Add(1, new List<double>() { dblValue });
                 }
@@ -185,7 +186,7 @@ namespace MelviRix.Driver
                 #endregion
 
                 #region Curr
-                if (SendAndRecv(comm, "CURR?", out strValue) && double.TryParse(strValue, out dblValue))
+                if (SendAndRecv(comm, "CURR?", out strValue) && double.TryParse(strValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dblValue))
                 {
                     datas.Add(2, new List<double>() { dblValue });
                 }
@@ -197,7 +198,7 @@ namespace MelviRix.Driver
                 #endregion
 
                 #region Output
-                if (SendAndRecv(comm, "OUTP?", out strValue) && double.TryParse(strValue, out dblValue))
+                if (SendAndRecv(comm, "OUTP?", out strValue) && double.TryParse(strValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dblValue))
                 {
                     datas.Add(3, new List<double>() { dblValue });
                 }
@@ -229,19 +230,19 @@ namespace MelviRix.Driver
 
             if (dataDict.ContainsKey(1))
             {
-                // The current culture formats this value. SendValue compares the read-back text
+                // The invariant culture formats this value. SendValue compares the read-back text
                 // against this exact string.
-                string strValue = dataDict[1].ToString();
+                string strValue = dataDict[1].ToString(CultureInfo.InvariantCulture);
                 ret = SendValue(comm, "VOLT", strValue);
             }
             else if (dataDict.ContainsKey(2))
             {
-                string strValue = dataDict[2].ToString();
+                string strValue = dataDict[2].ToString(CultureInfo.InvariantCulture);
                 ret = SendValue(comm, "CURR", strValue);
             }
             else if (dataDict.ContainsKey(3))
             {
-                string strValue = dataDict[3].ToString();
+                string strValue = dataDict[3].ToString(CultureInfo.InvariantCulture);
                 ret = SendValue(comm, "OUTP", strValue);
             }
             if (!ret)
