@@ -320,8 +320,7 @@ namespace MelviRix.Driver
 
         /// <summary>
         /// Sends a single sweep and waits for *OPC?, so trace data read afterwards belongs to this
-        /// sweep. A failed trace read adds nothing, which shifts later traces to lower channel
-        /// numbers.
+        /// sweep. A failed trace read makes the whole sweep fail.
         /// </summary>
         private bool Sweep(IComm comm, out List<double> dataList)
         {
@@ -351,6 +350,7 @@ namespace MelviRix.Driver
             }
             catch (Exception ex)
             {
+                result = false;
                 LogWriter.Instance.WriteToLog(MelviRix.Log.LogLevel.Error, string.Format("Failed to Sweep data. Exception:{0}", ex.Message));
             }
             return result;
@@ -360,9 +360,10 @@ namespace MelviRix.Driver
         {
             List<double> dataList = new List<double>();
 
-            if (SendOneLineString(tmComm, "CALC1:MEAS" + measNo + ":DATA:" + recvDataType + "?"))
+            if (!SendOneLineString(tmComm, "CALC1:MEAS" + measNo + ":DATA:" + recvDataType + "?")
+                || !RecvBlockData(tmComm, out dataList))
             {
-                RecvBlockData(tmComm, out dataList);
+                throw new Exception("Failed to read data of MEAS" + measNo + ".");
             }
             return dataList;
         }
