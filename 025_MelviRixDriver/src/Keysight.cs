@@ -165,7 +165,7 @@ namespace MelviRix.Driver
                 // The double is split at its decimal point; "3725.5" gives 1 h 2 min 5 s and 5 ms,
                 // because the fraction digits are read as an integer count of milliseconds, not as
                 // a fraction.
-                string[] temp = ChangeDataToD(result).ToString().Split('.');
+                string[] temp = ChangeDataToD(result).ToString(CultureInfo.InvariantCulture).Split('.');
                 int totalsecond = Int32.Parse(temp[0]);
                 int msecond = 0;
                 // Whole days are dropped: 90000 s becomes 3600 s, i.e. 1 h.
@@ -322,7 +322,7 @@ namespace MelviRix.Driver
                 // ParseExact throws here outside the try block, so a bad date or time reply fails
                 // the whole call instead of being logged.
                 dataTime = DateTime.ParseExact(datestr + " " + timestr, "yyyy,MM,dd HH,mm,ss.fff",
-                    CultureInfo.CurrentCulture);
+                    CultureInfo.InvariantCulture);
             }
 
             dataDict = new Dictionary<int, List<double>>();
@@ -341,7 +341,7 @@ namespace MelviRix.Driver
                     {
                         // The scan start time must be read before R? removes the readings it
                         // belongs to.
-                        dataTime = DateTime.ParseExact(scanTime, "yyyy,MM,dd,HH,mm,ss.fff", CultureInfo.CurrentCulture);
+                        dataTime = DateTime.ParseExact(scanTime, "yyyy,MM,dd,HH,mm,ss.fff", CultureInfo.InvariantCulture);
                         //valueIndex表示扫描通道对应channel里面的值, 34970A的返回结果中的每一组包含（值，相对时间，扫描通道号）,34972A的返回结果包含(值，相对时间，扫描通道号，报警标志)
                         string[] valueIndex = result.Split(',');
                         double itime = 0;
@@ -352,7 +352,7 @@ namespace MelviRix.Driver
                         {
                             if (i < valueIndex.Length - 3)
                             {
-                                itime=Double.Parse(valueIndex[i + 1]);
+                                itime=Double.Parse(valueIndex[i + 1], CultureInfo.InvariantCulture);
                                 string strdata=valueIndex[i].Split(' ')[0];
                                 double data = ChangeDataToD(strdata);
                                 // A channel seen again in later scans is overwritten, so only its
@@ -392,7 +392,7 @@ namespace MelviRix.Driver
         private double ChangeDataToD(string strData)
         {
             // Examples: "+9.90000000E+37" gives double.MaxValue, "-9.90000000E+37" gives
-            // double.MinValue, "abc" gives NaN. Parsing uses the current culture.
+            // double.MinValue, "abc" gives NaN. Parsing uses the invariant culture.
             double res = 0;
             string data = strData.Trim();
             if (data == "+9.90000000E+37")
@@ -403,7 +403,7 @@ namespace MelviRix.Driver
             {
                 return res = double.MinValue;
             }
-            else if (Double.TryParse(data, out res) == false)
+            else if (Double.TryParse(data, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out res) == false)
             {
                 return res = double.NaN;
             }
