@@ -85,11 +85,22 @@ namespace MelviRix.CAN
                 {
                     recvText += Encoding.ASCII.GetString(recvBuffer, 0, result2);
                 }
+                else if (moduleCANClient != null)
+                {
+                    // Zero bytes: the gateway has closed the connection.
+                    result = false;
+                }
             }
             catch (Exception ex)
             {
                 result = false;
-                moduleCANClient?.Disconnect(false);
+                try
+                {
+                    moduleCANClient?.Disconnect(false);
+                }
+                catch (SocketException)
+                {
+                }
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("ICPDASCANComm.Read() error happened. Exception:{0}", ex.Message));
             }
             if (result && recvText.Length > 0)
