@@ -95,6 +95,7 @@ namespace MelviRix.CAN
                 Canlib.canStatus st1 = Canlib.canBusOff(this.handle);
                 Canlib.canStatus st2 = Canlib.canClose(this.handle);
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("Canlib close channel handle:{0}, status01:{1}, status02:{2}", handle, st1, st2));
+                this.handle = -1;
             }
 
             LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "KvaserCANComm.Close().");
@@ -102,7 +103,7 @@ namespace MelviRix.CAN
 
         public bool IsOpened()
         {
-            // Close does not reset handle to -1, so this stays true after Close.
+            // Close resets handle to -1, so this is false after Close.
             return (this.handle >= 0);
         }
 
