@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Runtime.Serialization;
+using System.Globalization;
 
 namespace MelviRix.Device.CAN
 {
@@ -220,6 +221,9 @@ namespace MelviRix.Device.CAN
                 // Integer division drops partial bytes, so a 12-bit size gives 1 byte.
                 return (MessageBitSize / 8);
             }
+            private set
+            {
+            }
         }
 
 
@@ -377,15 +381,15 @@ namespace MelviRix.Device.CAN
             strs.Add(signal.BitSize.ToString()); // data length
             strs.Add(((int)signal.ValueType).ToString());  // value type
             strs.Add(((int)signal.EndianType).ToString());    // byte order(0 is Intel /1 is Motorola(Big endian)
-            // Numbers use the current culture, so a comma decimal separator would clash with the
+            // Numbers use the invariant culture, so the decimal separator never clashes with the
             // comma separator.
-            strs.Add(signal.Factor.ToString());     // Factor
-            strs.Add(signal.Offset.ToString()); // Offset
+            strs.Add(signal.Factor.ToString(CultureInfo.InvariantCulture));     // Factor
+            strs.Add(signal.Offset.ToString(CultureInfo.InvariantCulture)); // Offset
             strs.Add(message.MessageName); // message name    
             strs.Add(signal.SignalName); // signal name
             strs.Add(ConvertUnit(signal.Unit)); // Unit
-            strs.Add(signal.Maximum.ToString()); // max
-            strs.Add(signal.Minimum.ToString()); // min
+            strs.Add(signal.Maximum.ToString(CultureInfo.InvariantCulture)); // max
+            strs.Add(signal.Minimum.ToString(CultureInfo.InvariantCulture)); // min
             return string.Join(seperator, strs);
         }
 
