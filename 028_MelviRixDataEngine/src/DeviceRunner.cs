@@ -915,7 +915,7 @@ namespace MelviRix.Data.Engine
                         // Any stop-bit value other than 1 or 2 maps to one and a half stop bits.
                         param.RS232.StopBits = StopBits.OnePointFive;
                     }
-                    param.Timeout = wordOrder;
+                    param.Timeout = timeout;
 
                     param.ExtData = string.Format("{0},{1},{2},{3}", name, unit_id, timeout, wordOrder);
                     deviceName = name;
