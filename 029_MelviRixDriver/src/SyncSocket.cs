@@ -238,9 +238,8 @@ namespace MelviRix.Driver
             bool ret = Receive(buf, ref length, endMarks, headTrimChars);
             if (ret && length > 0)
             {
-                // Decodes the whole buffer, not just length bytes, so the string carries trailing
-                // NUL characters after the reply.
-                s = ASCIIEncoding.ASCII.GetString(buf);
+                // Decodes only the received length bytes of the buffer.
+                s = ASCIIEncoding.ASCII.GetString(buf, 0, length);
                 return ret;
             }
 
