@@ -78,7 +78,7 @@ namespace MelviRix.Driver.LibDriverProxyClient
                         }
                         catch (Exception)
                         {
-
+                            KillProcess();
                         }
                     }
                     else if (_proxyProcess != null)
@@ -216,6 +216,7 @@ namespace MelviRix.Driver.LibDriverProxyClient
                     // object can then be null if no new process was started.
                     processStartInfo.UseShellExecute = true;
 
+                    KillProcess();
                     _proxyProcess = Process.Start(processStartInfo);
 
                     int trials = 20;
