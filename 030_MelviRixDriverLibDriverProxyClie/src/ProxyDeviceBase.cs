@@ -87,6 +87,8 @@ namespace MelviRix.Driver.LibDriverProxyClient
                     _proxyExecutor.Dispose();
                     _proxyExecutor = null;
                 }
+
+                _needSetConfigWhenConnect = true;
             }
 
             return ret;
