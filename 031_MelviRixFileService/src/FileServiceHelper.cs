@@ -72,7 +72,7 @@ namespace MelviRix.FileService
                  // it also shows up as CommunicationWithServerError.
                  errorCode = FileServiceExecutor.Execute(delegate(FileServiceClient client)
                 {
-                    using (FileStream stream = new FileStream(localPath, FileMode.Open))
+                    using (FileStream stream = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         FileUploadMessage fmsg = new FileUploadMessage();
                         fmsg.VirtualPath = virtualPath;
