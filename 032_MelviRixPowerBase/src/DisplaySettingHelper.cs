@@ -589,13 +589,18 @@ namespace MelviRix.Power.Base
 
             int position = 0;
             string type = "";
-            // nSigmaGroup holds the index of the first sigma group, used to turn list positions
-            // into sigma letters. 0 doubles as "not yet seen", so a sigma group at index 0 is
-            // never recorded as the first.
-            int nSigmaGroup = 0;
+            // nSigmaGroup holds the index of the first sigma group in the list being built, used
+            // to turn list positions into sigma letters. -1 means "not yet seen".
+            int nSigmaGroup = -1;
 
             for (int i = 0; i < listNG.Count; i++)
             {
+                // Check for Sigma group for the 1st encounter
+                if (listNG[i].GroupName.Length == 6 && listNG[i].GroupName.Substring(0, 5) == "Sigma" && nSigmaGroup < 0)
+                {
+                    nSigmaGroup = i;
+                }
+
                 bool isNormal = false;
 
                 foreach (NormalFunctionDataModel func in listNG[i].FunctionList)
@@ -609,12 +614,6 @@ namespace MelviRix.Power.Base
 
                 if (isNormal)
                 {
-                    // Check for Sigma group for the 1st encounter
-                    if (listNG[i].GroupName.Length == 6 && listNG[i].GroupName.Substring(0, 5) == "Sigma" && nSigmaGroup == 0)
-                    {
-                        nSigmaGroup = i;
-                    }
-
                     GroupSetting group = display.groups[position++];
                     group.use = true;
                     group.groupName = listNG[i].GroupName;
@@ -680,8 +679,16 @@ namespace MelviRix.Power.Base
                 }
             }
 
+            nSigmaGroup = -1;
+
             for (int i = 0; i < listHG.Count; i++)
             {
+                // Check for Sigma group for the 1st encounter
+                if (listHG[i].GroupName.Length == 6 && listHG[i].GroupName.Substring(0, 5) == "Sigma" && nSigmaGroup < 0)
+                {
+                    nSigmaGroup = i;
+                }
+
                 bool isHarmonic = false;
 
                 foreach (HarmonicFunctionDataModel func in listHG[i].FunctionList)
@@ -697,12 +704,6 @@ namespace MelviRix.Power.Base
 
                 if (isHarmonic)
                 {
-                    // Check for Sigma group for the 1st encounter
-                    if (listHG[i].GroupName.Length == 6 && listHG[i].GroupName.Substring(0, 5) == "Sigma" && nSigmaGroup == 0)
-                    {
-                        nSigmaGroup = i;
-                    }
-
                     GroupSetting group = display.groups[position++];
                     group.use = true;
                     group.groupName = "H_" + listHG[i].GroupName;
