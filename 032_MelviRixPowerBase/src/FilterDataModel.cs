@@ -474,10 +474,10 @@ namespace MelviRix.Power.Base
         public List<double> GetCalcDataList(Int32 tagIndex, Int32 startNo, Int32 dataNum)
         {
             List<double> resultList = CalcList.GetList(tagIndex);
-            // dataNum is clamped to the list length, not to the part remaining after startNo.
-            if (dataNum > resultList.Count)
+            // dataNum is clamped to the part of the list remaining after startNo.
+            if (dataNum > resultList.Count - startNo)
             {
-                dataNum = resultList.Count;
+                dataNum = resultList.Count - startNo;
             }
             // A start at or past the end yields an empty list rather than an exception.
             if (startNo >= resultList.Count)
