@@ -951,7 +951,7 @@ namespace MelviRix.Power.Base
         /// </summary>
         public FlickSetDataModel Clone()
         {
-            return Newtonsoft.Json.JsonConvert.DeserializeObject<FlickSetDataModel>(Newtonsoft.Json.JsonConvert.SerializeObject(this));
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<FlickSetDataModel>(Newtonsoft.Json.JsonConvert.SerializeObject(this), new Newtonsoft.Json.JsonSerializerSettings { ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace });
         }
 
         /// <summary>
