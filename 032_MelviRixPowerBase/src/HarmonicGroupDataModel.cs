@@ -460,7 +460,7 @@ namespace MelviRix.Power.Base
                 else
                 {
                     this.FunctionList.Add(new HarmonicFunctionDataModel(str + ":Uk", new RecordTagsChangedEventHandler(this.RecordTagsChanged)) { FunIndex = this.FunctionList.Count, IsMultiple = true});
-                    this.FunctionList.Add(new HarmonicFunctionDataModel(str + ":Uk%", new RecordTagsChangedEventHandler(this.RecordTagsChanged)) { FunIndex = this.FunctionList.Count, IsMultiple = true, IsRecord=true});
+                    this.FunctionList.Add(new HarmonicFunctionDataModel(str + ":Uk%", new RecordTagsChangedEventHandler(this.RecordTagsChanged)) { FunIndex = this.FunctionList.Count, IsMultiple = true, IsPercent = true, IsRecord=true});
                 }
                 if (isIecMode)
                 {
