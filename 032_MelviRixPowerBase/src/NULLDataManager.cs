@@ -198,8 +198,8 @@ namespace MelviRix.Power.Base
             for (int i = 0; i < TagNum; i++)
             {
               int tNo = i;
-              // Channels whose range list is shorter than RangeIndex are skipped.
-              if (ChRangeNULLList[i].Length > RangeIndex)//未設定の場合があるためガード
+              // Channels with no range list, or one shorter than RangeIndex, are skipped.
+              if (ChRangeNULLList[i] != null && ChRangeNULLList[i].Length > RangeIndex)//未設定の場合があるためガード
               {
                 double tempvalue = 0;
                 ushort dataStatus = 0;
@@ -220,7 +220,7 @@ namespace MelviRix.Power.Base
             {
               for (int i = 0; i < TagNum; i++)
               {
-                if (ChRangeNULLList[i].Length > RangeIndex)//未設定の場合があるためガード
+                if (ChRangeNULLList[i] != null && ChRangeNULLList[i].Length > RangeIndex)//未設定の場合があるためガード
                 {
                   ChRangeNULLList[i][RangeIndex].NULLValue = tmpNullData[i] / NullAnalyzeNum;
                   // Range value is scaled by 1/1000, e.g. a range of 50000 gives 50.
@@ -233,12 +233,17 @@ namespace MelviRix.Power.Base
                     else upper /= ((elements[(i/2)].UseCurSensor == 0) ? 2: 4);     //I
                   } 
                   upper *= 0.2;//ユニットのタイプに関わらず、ユニットのレンジに対するゼロ点のエラーは0.2%以内であること
-                  // Only positive excess is capped; a value above upper is clamped to upper and
-                  // flagged.
+                  // Excess in either direction is capped; a value beyond ±upper is clamped to the
+                  // limit and flagged.
                   if (ChRangeNULLList[i][RangeIndex].NULLValue > upper)
                   {
                     ChRangeNULLList[i][RangeIndex].IsExceeded = true;
                     ChRangeNULLList[i][RangeIndex].NULLValue = upper;
+                  }
+                  else if (ChRangeNULLList[i][RangeIndex].NULLValue < -upper)
+                  {
+                    ChRangeNULLList[i][RangeIndex].IsExceeded = true;
+                    ChRangeNULLList[i][RangeIndex].NULLValue = -upper;
                   }
                 }
               }
