@@ -103,9 +103,9 @@ namespace MelviRix.Power.Base
             FunctionList.Add(new NormalFunctionDataModel(title + ":Urms", RecordTagsChanged) { FunIndex = FunctionList.Count, IsRecord = true });
             FunctionList.Add(new NormalFunctionDataModel(title + ":Umn", RecordTagsChanged) { FunIndex = FunctionList.Count });
             FunctionList.Add(new NormalFunctionDataModel(title + ":Udc", RecordTagsChanged) { FunIndex = FunctionList.Count });
-            // This item is built with a null callback, unlike its neighbours, so toggling it never
+            // This item is built with the same callback as its neighbours, so toggling it
             // raises RecordTagsChangedEvent.
-            FunctionList.Add(new NormalFunctionDataModel(title + ":Uac", null) { FunIndex = FunctionList.Count });
+            FunctionList.Add(new NormalFunctionDataModel(title + ":Uac", RecordTagsChanged) { FunIndex = FunctionList.Count });
             FunctionList.Add(new NormalFunctionDataModel(title + ":Irms", RecordTagsChanged) { FunIndex = FunctionList.Count, IsRecord = true });
             FunctionList.Add(new NormalFunctionDataModel(title + ":Imn", RecordTagsChanged) { FunIndex = FunctionList.Count });
             FunctionList.Add(new NormalFunctionDataModel(title + ":Idc", RecordTagsChanged) { FunIndex = FunctionList.Count });
