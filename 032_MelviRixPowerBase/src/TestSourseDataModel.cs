@@ -240,11 +240,12 @@ namespace MelviRix.Power.Base
                 // above stopped early.
                 for (int i = 0; i < TagNum; i++)
                 {
-                    foreach (ZeroPointInfo z in filterData.GetZeroPointsList(i, startNo, (int)(endNo - startNo + 1)))
+                    int c = (elementsNoList[i / 2] - 1) * 2 + i % 2;
+                    foreach (ZeroPointInfo z in filterData.GetZeroPointsList(c, startNo, (int)(endNo - startNo + 1)))
                     {
                         ZeroPoints[i].Add(z);
                     }
-                    foreach (RealZeroInfo z in filterData.GetRealZeroPointsList(i, startNo, (int)(endNo - startNo + 1)))
+                    foreach (RealZeroInfo z in filterData.GetRealZeroPointsList(c, startNo, (int)(endNo - startNo + 1)))
                     {
                         RealZeroPoints[i].Add(z);
                     }
