@@ -484,7 +484,7 @@ namespace MelviRix.Power.Base
         /// <returns></returns>
         public VirtualFlickTestDataModel Clone()
         {
-            // RatedP is not copied, so the clone has the constructor default of 100000. BaseParam
+            // RatedP is copied along with RatedU. BaseParam
             // goes through its setter, which raises PropertyChanged on the new instance that has
             // no subscribers.
             return new VirtualFlickTestDataModel()
@@ -493,6 +493,7 @@ namespace MelviRix.Power.Base
                 xfic = this.xfic,
                 rfic = this.rfic,
                 rate = this.rate,
+                RatedP = this.RatedP,
                 RatedU = this.RatedU,
                 BaseParam = this.BaseParam
             };
