@@ -42,7 +42,7 @@ namespace MelviRix.Test.DBAccess
                 catch (Exception e) { LogWriter.Instance.WriteToLog(e); }
 
                 // Terminals are written only after the bench save succeeded; a failure in this
-                // second save is logged but does not change the returned result.
+                // second save is logged and makes the method return false.
                 if ((isSucceed) && (setting.Terminals != null))
                 {
                     foreach (BenchTerminalSetting terminalSetting in setting.Terminals)
@@ -59,7 +59,7 @@ namespace MelviRix.Test.DBAccess
                     }
 
                     try { context.SaveChanges(); }
-                    catch (Exception e) { LogWriter.Instance.WriteToLog(e); }
+                    catch (Exception e) { LogWriter.Instance.WriteToLog(e); isSucceed = false; }
                 }
             }
 
@@ -259,7 +259,7 @@ namespace MelviRix.Test.DBAccess
                     }
 
                     try { context.SaveChanges(); }
-                    catch (Exception e) { LogWriter.Instance.WriteToLog(e); }
+                    catch (Exception e) { LogWriter.Instance.WriteToLog(e); isSucceed = false; }
                 }
             }
 
