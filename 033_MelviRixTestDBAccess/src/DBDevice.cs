@@ -55,13 +55,14 @@ namespace MelviRix.Test.DBAccess
                         }
                         try
                         {
-                            // A failure here is only logged: the device stays saved and Add still
-                            // returns true, with possibly none of its channels stored.
+                            // A failure here is logged and Add returns false, though the device
+                            // stays saved.
                             context.SaveChanges();
                         }
                         catch (Exception ex)
                         {
                             LogWriter.Instance.WriteToLog(ex);
+                            ret = false;
                         }
                     }
                 }
@@ -114,6 +115,10 @@ namespace MelviRix.Test.DBAccess
 
             using (WriterLockWrapper rw = new WriterLockWrapper(DBLocker.rwLock, 60*1000))
             {
+                if (!context.TBDevice.Any(d => d.id == setting.ID && d.id > 0))
+                {
+                    return ret;
+                }
                 var devChannelList = context.TBChannel.Where(c => c.deviceId == setting.ID).ToList();
 
                 // Channel numbers the caller still wants; any stored channel whose number is
@@ -157,8 +162,8 @@ namespace MelviRix.Test.DBAccess
                         context.TBChannel.AddObject(dev_channel);
                     }
                 }
-                // Channel changes are only staged up to here; if the device row is missing,
-                // SaveChanges is never called and they stay pending in the context.
+                // Channel changes are only staged up to here; a missing device row returns
+                // before any of them is staged.
                 TBDevice dev = context.TBDevice.Where(d=>d.id == setting.ID).SingleOrDefault();
                 if(null != dev && dev.id>0)
                 {
@@ -319,6 +324,7 @@ namespace MelviRix.Test.DBAccess
                         if (setting.Channels != null)
                         {
                             //把其中的通道插入
+                            List<TBChannel> addedChannels = new List<TBChannel>();
                             foreach (DeviceChannelSetting channel in setting.Channels)
                             {
                                 TBChannel dev_channel = new TBChannel();
@@ -327,16 +333,19 @@ namespace MelviRix.Test.DBAccess
                                 channel.DevID = device.id;
                                 DataConvertor.Convert(channel, dev_channel);
                                 context.TBChannel.AddObject(dev_channel);
+                                addedChannels.Add(dev_channel);
                             }
                             try
                             {
-                                // As in Add, a failed channel save is only logged and the result
-                                // stays true.
+                                // As in Add, a failed channel save is logged and the result is
+                                // false; the unsaved channels are detached from the context.
                                 context.SaveChanges();
                             }
                             catch (Exception ex)
                             {
                                 LogWriter.Instance.WriteToLog(ex);
+                                addedChannels.ForEach(context.Detach);
+                                ret = false;
                             }
                         }
                     }
