@@ -231,6 +231,7 @@ namespace MelviRix.Test.DBAccess
                     }
                     catch (Exception exp)
                     {
+                        result = false;
                         LogWriter.Instance.WriteToLog(exp);
                     }
                 }
