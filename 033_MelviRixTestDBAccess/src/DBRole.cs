@@ -240,12 +240,13 @@ namespace MelviRix.Test.DBAccess
                     try
                     {
                         // Success means exactly one row was written; an exception is logged and
-                        // leaves the result from DBNode.Insert in place.
+                        // counts as a failure.
                         isSuccessed = (context.SaveChanges() == 1);
                     }
                     catch (Exception ex)
                     {
                         LogWriter.Instance.WriteToLog(ex);
+                        isSuccessed = false;
                     }
 
                     foreach (var p in role.Permissions)
