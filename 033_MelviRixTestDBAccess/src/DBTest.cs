@@ -58,9 +58,11 @@ namespace MelviRix.Test.DBAccess
             using (new WriterLockWrapper(DBLocker.rwLock, 60000))
             {
                 TestNode node;
-                // GetItem leaves node null for an unknown id, so node.RefID then throws a
-                // NullReferenceException instead of returning a result.
-                GetItem(context, id, out node);
+                // GetItem leaves node null for an unknown id, so Error is returned at once.
+                if (!GetItem(context, id, out node))
+                {
+                    return DBDeleteResult.Error;
+                }
                 var queryList =
                     from t in context.TBTest
                     join n in context.TBNode on t.nodeId equals n.id
@@ -175,8 +177,8 @@ namespace MelviRix.Test.DBAccess
         /// </summary>
         public static bool Update(ConfigdataEntities context, TestSetting setting)
         {
-            // Starts as true, so a SaveChanges exception is logged but still returns true.
-            bool ret = true;
+            // Starts as false, so a SaveChanges exception is logged and returns false.
+            bool ret = false;
 
             using (new WriterLockWrapper(DBLocker.rwLock, 60000))
             {
