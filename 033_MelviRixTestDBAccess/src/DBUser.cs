@@ -287,26 +287,31 @@ namespace MelviRix.Test.DBAccess
                     catch (Exception exp)
                     {
                         LogWriter.Instance.WriteToLog(exp);
+                        result = false;
                     }
 
-                    // Role links are added even if the user save failed or threw. result reflects
-                    // only the first save.
-                    foreach (Role role in user.Roles)
+                    // Role links are added only if the user save succeeded. result reflects
+                    // both saves.
+                    if (result)
                     {
-                        TBUserRole us = new TBUserRole();
-                        us.id = DBGuid.MakeId();
-                        us.UserID = tbData.id;
-                        us.RoleID = role.ID;
-                        context.TBUserRole.AddObject(us);
-                    }
-                    
-                    try
-                    {
-                        context.SaveChanges();
-                    }
-                    catch (Exception exp)
-                    {
-                        LogWriter.Instance.WriteToLog(exp);
+                        foreach (Role role in user.Roles)
+                        {
+                            TBUserRole us = new TBUserRole();
+                            us.id = DBGuid.MakeId();
+                            us.UserID = tbData.id;
+                            us.RoleID = role.ID;
+                            context.TBUserRole.AddObject(us);
+                        }
+                        
+                        try
+                        {
+                            context.SaveChanges();
+                        }
+                        catch (Exception exp)
+                        {
+                            LogWriter.Instance.WriteToLog(exp);
+                            result = false;
+                        }
                     }
                 }
             }
