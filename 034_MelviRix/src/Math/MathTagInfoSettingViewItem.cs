@@ -117,11 +117,11 @@ namespace MelviRix.Math
                     tag.tagInfo.channelInfo.max = Min + System.Math.Pow(10.0, -DecimalPoint);
                 }
 
-                // Same fallback as in Min, but here Min is pulled down; the two setters call each
-                // other only when the step does not change the value.
+                // Same fallback as in Min, but here Min is pulled down by writing its field
+                // directly, so this setter does not call back into Min.
                 if (tag.tagInfo.channelInfo.max <= Min)
                 {
-                    Min = Max - System.Math.Pow(10.0, -DecimalPoint);
+                    tag.tagInfo.channelInfo.min = Max - System.Math.Pow(10.0, -DecimalPoint);
                     Changed("MinDisp");
                 }
             }
