@@ -453,9 +453,8 @@ namespace MelviRix.Test.Panel
                         }
                     }
                     ChannelNo = ChannelLabelMaker.MakeDevChannelLabel((uint)(testChannelSetting.Terminal.Channel.Channel.no));
-                    // TerminalName is set to the matched bench name, not to the terminal's own
-                    // name.
-                    TerminalName = BenchName;
+                    // TerminalName is set to the terminal's own name.
+                    TerminalName = testChannelSetting.Terminal.TerminalName;
                     TerminalNo = testChannelSetting.Terminal.TerminalNo;
                     benchTerminalSetting = testChannelSetting.Terminal;
                     TagNo = testChannelSetting.Terminal.Channel.Channel.tagNo;
