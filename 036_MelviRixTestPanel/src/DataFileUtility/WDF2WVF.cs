@@ -99,7 +99,16 @@ namespace DataFileUtility
                     {
                         // Runs on a worker thread; the result must be a ConvertErrorCode because
                         // the completion handler casts it.
-                        args.Result = this.Convert(work, srcFile, dstFile);
+                        try
+                        {
+                            args.Result = this.Convert(work, srcFile, dstFile);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Error to convert, src:{0}, dst:{1}, exception:{2}", srcFile, dstFile, ex.Message));
+                            CloseReader();
+                            args.Result = ConvertErrorCode.OpenFileFailed;
+                        }
                     };
                     work.ProgressChanged += (sender, e) =>
                     {
@@ -204,8 +213,8 @@ namespace DataFileUtility
                             using (BinaryWriter writer = new BinaryWriter(fs))
                             {
                                 WDFResultKind err = WDFResultKind.WDF_OK;
-                                // Stops at the first read error; ret stays None in that case, so
-                                // the header is still written for the channels counted so far.
+                                // Stops at the first read error; ret is then set to a failure, so
+                                // no header is written.
                                 for (int iChannel = 0; iChannel < devInfo.tagInfos.Count && err == WDFResultKind.WDF_OK; ++iChannel)
                                 {
                                     // Sample byte size comes from the type string set in ReadInfo;
@@ -267,6 +276,7 @@ namespace DataFileUtility
                                         else
                                         {
                                             LogWriter.Instance.WriteToLog(EventLogEntryType.Error, "Error occured when read wdf file:" + srcFile + ", " + err.ToString());
+                                            ret = ConvertErrorCode.OpenFileFailed;
                                         }
                                     }
                                     // Rounding can leave the tail short of maxBlockSize; the last
@@ -631,6 +641,7 @@ namespace DataFileUtility
                         wdfResult = (WDFResultKind)FA.API.WdfGetVMinData(handle, i, blockNo, ref minData);
                     }
 
+                    if (wdfResult == WDFResultKind.WDF_OK)
                     deviceInfo.tagInfos.Add(
                         new WVFTagInfoEx()
                         {
