@@ -600,6 +600,10 @@ new List<NameValuePair<string>>
                             // selected row, including the first one, and whichever runs out first
                             // ends the loop. Trailing CR, LF and spaces are trimmed so Windows
                             // line endings do not end up in names.
+                            if (str.EndsWith("\n"))
+                            {
+                                str = str.Substring(0, str.Length - 1);
+                            }
                             string[] strs = str.Split('\n');
                             for (int i = 0; i < this.dgTestGroup.SelectedItems.Count && i < strs.Length; i++)
                             {
