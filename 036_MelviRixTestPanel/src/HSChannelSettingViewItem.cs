@@ -288,7 +288,7 @@ namespace MelviRix.Test.Panel
             }
             else
             {
-                this.InitializeComboBoxItems(100000, device.Channels.Count);
+                this.InitializeComboBoxItems(100000, device != null ? device.Channels.Count : 0);
             }
 
             // Rebuilds the grid rows from the device's channels. Each new row starts with
@@ -528,13 +528,14 @@ namespace MelviRix.Test.Panel
             #endregion
         }
 
-        /// <summary> 拿掉列舉名稱開頭的三個字元. </summary>
+        /// <summary> 拿掉列舉名稱開頭的五個字元. </summary>
         /// <param name="type">電壓範圍列舉值.</param>
         /// <returns>使用者看得懂的字串.</returns>
         private static string ExtractRangeTypeString(RangeType type)
         {
-            string typeStr = type.ToString();
-            return typeStr.Substring(3, typeStr.Length - 3);
+            // ToString may give an RT_ name of the same value, so the value's first "Range" name is used.
+            string typeStr = System.Array.Find(System.Enum.GetNames(typeof(RangeType)), n => n.StartsWith("Range") && System.Enum.Parse(typeof(RangeType), n).Equals(type));
+            return typeStr.Substring(5, typeStr.Length - 5);
         }
 
         #region Event
