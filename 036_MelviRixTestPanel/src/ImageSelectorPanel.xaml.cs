@@ -55,6 +55,7 @@ namespace MelviRix.Test.Panel
                 {
                     MemoryStream imagestream = new MemoryStream();
                     selectedImage.Save(imagestream, DigImg.ImageFormat.Png);
+                    imagestream.Position = 0;
 
                     ImageSourceConverter imgsc = new ImageSourceConverter();
                     imageShowCtrl.Source = (ImageSource)imgsc.ConvertFrom(imagestream);
