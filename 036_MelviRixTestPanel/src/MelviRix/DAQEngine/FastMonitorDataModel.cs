@@ -247,6 +247,7 @@ public class FastMonitorDataModel : IMonitorDataModel
         // Recomputed here because the split length can differ per recording.
         this.splitDataNum = this.fileSampleRate * 1000 * splitDataMinutes * 60;
         this.dataFileNo = 1;
+        this.lvrtTagIndexs = new List<int>();
         this.DataFileFullPath = fullFilePath;
         var ok = true;
         // Recording from a stopped state starts monitoring first; a failure there leaves the
@@ -255,7 +256,8 @@ public class FastMonitorDataModel : IMonitorDataModel
         {
             ok = this.StartMonitor();
         }
-        if (ok)
+        // Until the first scan builds the memory buffer, that scan starts the recording itself.
+        if (ok && this.memDataProvider != null)
         {
             lock (this.lockObject)
             {
@@ -446,6 +448,13 @@ public class FastMonitorDataModel : IMonitorDataModel
         // An active recording path restarts recording at sample 0 in the rebuilt buffer.
         if (!string.IsNullOrEmpty(DataFileFullPath))
         {
+            if (this.IsStatus(RunStatus.Recording) && this.fileDataProvider != null)
+            {
+                CloseDataFileAsync(this.fileDataProvider, () =>
+                {
+                    this.OnDataSplitEvent?.Invoke(false, null);
+                });
+            }
             this.StartRecord(this.DataFileFullPath, 0, splitDataMinutes);
         }
     }
@@ -952,9 +961,6 @@ public class FastMonitorDataModel : IMonitorDataModel
             tempList.Add(data[2 * i + 1]);
         }
         this.fileDataProvider.AppendData(chIndex, this.recordDataNo, tempList.ToArray());
-        // The next append for this channel continues at the file's next number; since channels run
-        // in parallel tasks they share this field.
-        this.recordDataNo = this.fileDataProvider.NextNo;
     }
 
     private void UpdateDataOnScan()
@@ -1009,9 +1015,9 @@ public class FastMonitorDataModel : IMonitorDataModel
                 // memory numbering after a PC-time resync, so with NextNo 1000 and diffDataNum 300
                 // the read starts at device sample 1300.
                 if (startNo < this.memDataProvider.NextNo + this.diffDataNum) startNo = memDataProvider.NextNo + this.diffDataNum; 
-                // Clamp the read so one scan never passes the last sample of the current split
-                // file; the rest is fetched on a later scan after the split.
-                if (endNo > this.recordStartNo + this.splitDataNum - 1 + this.diffDataNum) endNo = this.recordStartNo + splitDataNum - 1 + this.diffDataNum;
+                // While recording, clamp the read so one scan never passes the last sample of the
+                // current split file; the rest is fetched on a later scan after the split.
+                if (this.IsStatus(RunStatus.Recording) && endNo > this.recordStartNo + this.splitDataNum - 1 + this.diffDataNum) endNo = this.recordStartNo + splitDataNum - 1 + this.diffDataNum;
 
                 var chDatas = new byte[memDataProvider.TagNum][];
 
@@ -1101,6 +1107,9 @@ public class FastMonitorDataModel : IMonitorDataModel
             // Wait for every channel so the caller's lock covers the whole write and a split never
             // starts on a half-written scan.
             System.Threading.Tasks.Task.WaitAll(tasks);
+            // The next scan's appends continue at the file's next number; it is set once all
+            // channels are written, since the parallel tasks share this field.
+            this.recordDataNo = this.fileDataProvider.NextNo;
             for (var i = 0; i < tasks.Length; i++)
             {
                 tasks[i].Dispose();
