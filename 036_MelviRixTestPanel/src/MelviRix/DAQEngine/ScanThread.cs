@@ -19,6 +19,7 @@ namespace MelviRix.DAQEngine
         private AutoResetEvent newActionEvent;
         private AutoResetEvent actionFinishedEvent;
         private Action insertAction;
+        private Exception actionException;
         /// <summary>
         /// 扫描间隔，默认为1s
         /// </summary>
@@ -75,12 +76,19 @@ namespace MelviRix.DAQEngine
                 // Stop holds this same lock while it waits, so an action is never handed over
                 // during shutdown. Once exit is set, the action is dropped without running until
                 // the next Start.
-                if (!exit)
+                if (!exit && thread != null && thread.IsAlive)
                 {
                     insertAction = action;
                     newActionEvent.Set();//激活执行线程，转入独占线程执行
                     actionFinishedEvent.WaitOne();//等待执行线程执行完成
                     insertAction = null;
+                    // An exception of the action is thrown here, in the caller, as if it had run inline.
+                    Exception error = actionException;
+                    actionException = null;
+                    if (error != null)
+                    {
+                        throw error;
+                    }
                 }
             }
         }
@@ -132,7 +140,15 @@ namespace MelviRix.DAQEngine
                 if(insertAccess && insertAction!=null)
                 {
                     //当前同步动作存在则优先执行，若不存在则等待直到下一次采样过程再启动采样到达触发
-                    insertAction();
+                    try
+                    {
+                        insertAction();
+                    }
+                    catch (Exception e)
+                    {
+                        // Handed to the SyncExecute caller, so the loop thread goes on.
+                        actionException = e;
+                    }
                     // Releases the SyncExecute caller, which is blocked until this point.
                     actionFinishedEvent.Set();
                 }
