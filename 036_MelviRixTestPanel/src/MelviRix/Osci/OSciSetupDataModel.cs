@@ -250,14 +250,15 @@ namespace MelviRix.Osci
         }
 
         /// <summary>
-        /// Drops the first three characters of the enum name, e.g. "Range200uV" becomes "200uV" and
-        /// "Range1" becomes "1"; every RangeType name used must therefore keep a three-character
+        /// Drops the first five characters of the enum name, e.g. "Range200uV" becomes "200uV" and
+        /// "Range1" becomes "1"; every RangeType name used must therefore keep a five-character
         /// lead before the shown text.
         /// </summary>
         private static string ExtractRangeTypeString(RangeType type)
         {
-            string text = type.ToString();
-            return text.Substring(3, text.Length - 3);
+            // ToString may give an RT_ name of the same value, so the value's first "Range" name is used.
+            string text = System.Array.Find(System.Enum.GetNames(typeof(RangeType)), n => n.StartsWith("Range") && System.Enum.Parse(typeof(RangeType), n).Equals(type));
+            return text.Substring(5, text.Length - 5);
         }
         #endregion
     }
