@@ -101,6 +101,10 @@ namespace MelviRix.Test.Panel
 
             string reportHeaderFile = GetTemplatePath() + reportTableHeaderFileName;
 
+            List<IntPtr> inputFiles = new List<IntPtr>();
+            inputFiles.Add(reportHandler);
+            inputFiles.AddRange(testReportFiles);
+
             bool bSucceed = true;
             try
             {
@@ -111,19 +115,14 @@ namespace MelviRix.Test.Panel
 
                 // inputFiles[0] is the merge target: the header when it opened, otherwise
                 // reportHandler.
-                List<IntPtr> inputFiles = new List<IntPtr>();
-
                 if (File.Exists(reportHeaderFile))
                 {
                     IntPtr headerFile = ReportWrapper.ReportWrapper.RTOpen(reportHeaderFile, "", "");
                     if(headerFile != IntPtr.Zero)
                     {
-                        inputFiles.Add(headerFile);
+                        inputFiles.Insert(0, headerFile);
                     }
                 }
-
-                inputFiles.Add(reportHandler);
-                inputFiles.AddRange(testReportFiles);
 
                 // With only the project report there is nothing to merge, and the first document
                 // is saved as is.
@@ -151,12 +150,15 @@ namespace MelviRix.Test.Panel
                     }
                 }
 
-                // Closing stops at the first failure, and nothing is closed when an earlier step
-                // failed, so those handles stay open.
-                for (int i = 0; i < inputFiles.Count && bSucceed; i++)
+                // Every handle is closed, whatever the outcome of the earlier steps.
+                bool bClosed = true;
+                while (inputFiles.Count > 0)
                 {
-                    bSucceed = ReportWrapper.ReportWrapper.RTClose(inputFiles[i]);
+                    IntPtr file = inputFiles[0];
+                    inputFiles.RemoveAt(0);
+                    bClosed = ReportWrapper.ReportWrapper.RTClose(file) && bClosed;
                 }
+                bSucceed = bSucceed && bClosed;
 
                 if(bSucceed && openFile)
                 {
@@ -168,6 +170,20 @@ namespace MelviRix.Test.Panel
                 bSucceed = false;
 
                 LogWriter.Instance.WriteToLog(ex);
+            }
+            finally
+            {
+                foreach (IntPtr file in inputFiles)
+                {
+                    try
+                    {
+                        ReportWrapper.ReportWrapper.RTClose(file);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogWriter.Instance.WriteToLog(ex);
+                    }
+                }
             }
             
             return bSucceed ? ErrorCode.None : ErrorCode.ReportMakeFail;
