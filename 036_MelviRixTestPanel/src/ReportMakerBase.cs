@@ -184,9 +184,9 @@ namespace MelviRix.Test.Panel
                 SetReportRefDataPath();
 
                 reportHandler = ReportWrapper.ReportWrapper.RTOpen(templateFilePath, "", resFilePath);
-                // If the template fails to open, bSucceed stays true and reportHandler stays Zero,
-                // so a later step receives an empty handle.
-                if (reportHandler != IntPtr.Zero)
+                // If the template fails to open, reportHandler stays Zero and the call returns false.
+                bSucceed = reportHandler != IntPtr.Zero;
+                if (bSucceed)
                 {
                     bSucceed = ReportWrapper.ReportWrapper.RTReplace(reportHandler, true);
                 }
