@@ -104,6 +104,7 @@ namespace MelviRix.Test.Panel
             showTimer = new System.Windows.Forms.Timer();
             showTimer.Interval = 1000;
             showTimer.Tick += ShowTimer_Tick;
+            this.Closed += (s, e) => { scriptMessage.dialogClosed = true; showTimer.Stop(); };
 
             // for refreshing the view
             this.DataContext = this;
@@ -157,8 +158,8 @@ namespace MelviRix.Test.Panel
         }
 
         /// <summary>
-        /// Every way of closing goes through here, so dialogClosed is set and the timer stops
-        /// before the window closes.
+        /// The buttons and the countdown close through here, so dialogClosed is set and the timer stops
+        /// before the window closes. Other ways of closing are handled by the Closed handler.
         /// </summary>
         public void HideDialog()
         {
