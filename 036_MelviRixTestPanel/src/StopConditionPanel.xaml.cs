@@ -187,9 +187,9 @@ namespace MelviRix.Test.Panel
 
 			StopCondition.Type = ConditionType.RUN_WITH_TIME_LIMIT;
 			StopCondition.RunTime = new TimeSpan(
-				(int)(tbDay.Value.Value),
-				(int)(tbHour.Value.Value),
-				(int)(tbMinute.Value.Value),
+				(int)(tbDay.Value ?? 0),
+				(int)(tbHour.Value ?? 0),
+				(int)(tbMinute.Value ?? 0),
 				0);
 
 		}
@@ -206,16 +206,16 @@ namespace MelviRix.Test.Panel
 			StopCondition.Type = ConditionType.RUN_WITHOUT_TIME_LIMIT;
 			StopCondition.SampleTimePercent = System.Convert.ToInt32(tbPercent.Text);
 			StopCondition.RunTime = new TimeSpan(
-				(int)(tbDay.Value.Value),
-				(int)(tbHour.Value.Value),
-				(int)(tbMinute.Value.Value),
+				(int)(tbDay.Value ?? 0),
+				(int)(tbHour.Value ?? 0),
+				(int)(tbMinute.Value ?? 0),
 				0);
 		}
 
 		/// <summary>
 		/// Builds a temporary setting from the controls so the read-only parameter text tracks
 		/// unsaved edits. StopCondition itself is not changed here. The time-limit branch reads the
-		/// day, hour and minute fields as text, so it throws if one of them is empty or fractional.
+		/// day, hour and minute fields as text, and an empty or non-integer field counts as zero.
 		/// </summary>
 		private void UpdateParameters()
 		{
@@ -224,9 +224,9 @@ namespace MelviRix.Test.Panel
 			{
 				setting.Type = ConditionType.RUN_WITH_TIME_LIMIT;
 				setting.RunTime = new TimeSpan(
-					System.Convert.ToInt32(tbDay.Text),
-					System.Convert.ToInt32(tbHour.Text),
-					System.Convert.ToInt32(tbMinute.Text),
+					ToIntOrZero(tbDay.Text),
+					ToIntOrZero(tbHour.Text),
+					ToIntOrZero(tbMinute.Text),
 					0);
 				setting.SampleDataNum = System.Convert.ToInt32(tbDataNumWithTimeLimit.Text);
 				setting.SampleDataInterval = 60 * System.Convert.ToInt32(tbIntervalWithTimeLimit.Text);
@@ -254,6 +254,12 @@ namespace MelviRix.Test.Panel
 			}
 
 			tbParameter.Text = ConditionParameterMaker.MakeConditionParameter(setting);
+		}
+
+		private static int ToIntOrZero(string text)
+		{
+			int value;
+			return int.TryParse(text, out value) ? value : 0;
 		}
 
 		private void OnNumericUpDownMouseUp(object sender, MouseButtonEventArgs e)
