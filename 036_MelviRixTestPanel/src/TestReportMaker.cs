@@ -96,8 +96,8 @@ namespace MelviRix.Test.Panel
                     File.Delete(reportFilePath);
                 }
 
-                // If the header file exists but fails to open, nothing is saved, yet bSucceed
-                // stays true and the missing file is reported when opening.
+                // If the header file exists but fails to open, nothing is saved and the report
+                // is marked as failed.
                 if (File.Exists(reportHeaderFile))
                 {
                     IntPtr headerFile = ReportWrapper.ReportWrapper.RTOpen(reportHeaderFile, "", "");
@@ -123,6 +123,10 @@ namespace MelviRix.Test.Panel
 
                         // The header is closed whether the save succeeded or not.
                         ReportWrapper.ReportWrapper.RTClose(headerFile);
+                    }
+                    else
+                    {
+                        bSucceed = false;
                     }
                 }
                 else
