@@ -204,7 +204,7 @@ namespace MelviRix.Test.Panel
                 {
                     num = waveBlockDataSize;
                 }
-                int readNum;
+                int readNum = 0;
 
                 WVFDeviceInfo devInfo;
                 ok = waveFileReader.GetDeviceInfo(out devInfo);
@@ -231,7 +231,7 @@ namespace MelviRix.Test.Panel
                         {
                             Array.Copy(data2[i], 0, data, chDataLen * i, chDataLen);
                         }
-                        endNo = startNo + num - 1;
+                        endNo = startNo + readNum - 1;
                     }
                 }
 
