@@ -93,10 +93,10 @@ namespace MelviRix.Test.Panel
         private void Row_DoubleClick(object sender, RoutedEventArgs e)
         {
             // Double-click is read from the current selection; with no selection userInfo is null
-            // and the handler throws.
+            // and no event is raised.
             UserInfo userInfo = this.dgUserList.SelectedItem as UserInfo;
 
-            if (panelEvent != null)
+            if (panelEvent != null && userInfo != null)
             {
                 panelEvent(this, WorkPanelEventType.OpenNode, userInfo.Node);
             }
