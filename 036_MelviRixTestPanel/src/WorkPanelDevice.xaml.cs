@@ -61,6 +61,7 @@ namespace MelviRix.Test.Panel
 
             List<string> commTypes = new List<string>();
             commTypes.Add("RS-232C");
+            commTypes.Add("RS-422/RS-485");
             this.cbSerialCommunicationType.ItemsSource = commTypes;
 
             Dictionary<string, int> bauds = new Dictionary<string, int>();
