@@ -218,8 +218,9 @@ namespace MelviRix.Test.Panel
                     {
                         long id = -1;
                         // When a test is created, its name is joined into Ext05 after the task
-                        // number that CreateSetting stored there.
-                        setting.Ext05 = TestSetting.JoinSettingParam(setting.Ext05, setting.Name);
+                        // number that CreateSetting took from the node's InnerName.
+                        string[] strs = TestSetting.SplitSettingParam((dataModel.Node as TestNode).InnerName);
+                        setting.Ext05 = TestSetting.JoinSettingParam(strs.Length > 0 ? strs[0] : "", setting.Name);
                         client.AddTest(setting, out id);
 
                         // 更新节点ID 
