@@ -165,7 +165,8 @@ namespace MelviRix.Test.Panel
 					// This runs inside the server call and only in Create mode, so Ext05 is
 					// rebuilt right before AddTest. The test name it joins comes from
 					// ConvertFrameToData, which ran just before.
-					manualTestSetting.Setting.Ext05 = manualTestSetting.Setting.Ext05 + TestSetting.JoinSettingParam(manualTestSetting.Setting.Ext05, manualTestSetting.Setting.Name);
+					var param = TestSetting.SplitSettingParam(((TestNode)this.dataModel.Node).InnerName);
+					manualTestSetting.Setting.Ext05 = TestSetting.JoinSettingParam(param.Length > 0 ? param[0] : "", manualTestSetting.Setting.Name);
 
                     client.AddTest(manualTestSetting.GetCompleteSetting(), out testID);
                     // The new ID is written back to the node. The SaveCreation event then carries
