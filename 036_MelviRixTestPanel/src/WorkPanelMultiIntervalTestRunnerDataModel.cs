@@ -756,9 +756,8 @@ namespace MelviRix.Test.Panel
                         {
                             // The size of the display provider is RecordTime × SampleRate, capped
                             // at 30,000,000 samples. For example, 600 × 100000 = 60,000,000 is cut
-                            // down to 30,000,000. The cast to int comes before the cap, so the
-                            // product has to fit in an int.
-                            int num = (int)(((TrendWaveStatisticTestSetting)this.setting).Device.RecordTime * ((TrendWaveStatisticTestSetting)this.setting).Device.SampleRate);
+                            // down to 30,000,000. The cap is applied before the cast to int.
+                            int num = (int)System.Math.Min(((TrendWaveStatisticTestSetting)this.setting).Device.RecordTime * ((TrendWaveStatisticTestSetting)this.setting).Device.SampleRate, 30000000L);
                             if (num > 30000000)
                             {
                                 num = 30000000;
