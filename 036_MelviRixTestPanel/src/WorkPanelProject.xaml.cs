@@ -68,7 +68,12 @@ namespace MelviRix.Test.Panel
             }
             else
             {
-                LoadSetting(node.ID, out setting);
+                if (!LoadSetting(node.ID, out setting) || setting == null)
+                {
+                    this.tbProjectName.Text = "";
+                    this.btnOK.IsEnabled = false;
+                    return;
+                }
             }
             this.dataModel = new WorkPanelProjectDataModel(serverDataModel, node, subNodes, mode, setting, ownerName);
             this.panelEvent = panelEvent;
@@ -197,6 +202,18 @@ namespace MelviRix.Test.Panel
                     // The project name is made filename-safe before it is sent.
                     this.dataModel.Setting.Name = FileHelper.GetSafeFilename(this.dataModel.Setting.Name);
                     client.AddTest(this.dataModel.Setting, out addedID);
+                }
+                else if (this.dataModel.PanelMode == WorkPanelMode.Edit)
+                {
+                    this.dataModel.Setting.Name = FileHelper.GetSafeFilename(this.dataModel.Setting.Name);
+                    client.UpdateProject(this.dataModel.Setting);
+                }
+            });
+            if (errorCode == ErrorCode.Success)
+            {
+                if (this.dataModel.PanelMode == WorkPanelMode.Create)
+                {
+                    this.dataModel.Node.ID = addedID;
                     // The child tests need the project ID returned by AddTest, so they are created
                     // only after the project itself is added.
                     this.CreateAllTestNodeAsync(addedID, delegate
@@ -207,29 +224,9 @@ namespace MelviRix.Test.Panel
                         }
                     });
                 }
-                else if (this.dataModel.PanelMode == WorkPanelMode.Edit)
+                else if (this.panelEvent != null && this.dataModel.PanelMode == WorkPanelMode.Edit)
                 {
-                    this.dataModel.Setting.Name = FileHelper.GetSafeFilename(this.dataModel.Setting.Name);
-                    client.UpdateProject(this.dataModel.Setting);
-                    if (this.panelEvent != null)
-                    {
-                        this.panelEvent(this, WorkPanelEventType.EditSave, null);
-                    }
-                }
-            });
-            if (errorCode == ErrorCode.Success)
-            {
-                if (this.panelEvent != null)
-                {
-                    if (this.dataModel.PanelMode == WorkPanelMode.Create)
-                    {
-                        this.dataModel.Node.ID = addedID;
-                        this.panelEvent(this, WorkPanelEventType.CreateSave, this.dataModel.Node);
-                    }
-                    else if (this.dataModel.PanelMode == WorkPanelMode.Edit)
-                    {
-                        this.panelEvent(this, WorkPanelEventType.EditSave, null);
-                    }
+                    this.panelEvent(this, WorkPanelEventType.EditSave, null);
                 }
             }
             else
@@ -406,7 +403,10 @@ namespace MelviRix.Test.Panel
                         TestSetting nodeSet;
                         if (this.CreateTestSetting(node, testJson, orderNo, out nodeSet))
                         {
-                            this.SaveTestSetting(nodeSet, out testID);
+                            if (!this.SaveTestSetting(nodeSet, out testID))
+                            {
+                                throw new InvalidOperationException(Resource.IDS_CreateTest + "[" + testName + "]");
+                            }
                             // Order numbers step by 1000 and only advance when a setting was
                             // built. orderNo / 1000 therefore also counts the tests saved so far.
                             orderNo += 1000L;
@@ -434,6 +434,10 @@ namespace MelviRix.Test.Panel
                 if (busyIndicator != null)
                 {
                     busyIndicator.HideProgressIndicator();
+                }
+                if (args.Error != null)
+                {
+                    MessageBox.Show(Application.Current.MainWindow, args.Error.Message);
                 }
                 if (postAction != null)
                 {
