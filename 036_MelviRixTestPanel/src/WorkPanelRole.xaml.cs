@@ -130,7 +130,13 @@ namespace MelviRix.Test.Panel
             }
             else
             {
-                LoadRole(dataModel.Node.ID, out roleEditing);
+                if (!LoadRole(dataModel.Node.ID, out roleEditing))
+                {
+                    tbRoleName.Text = "";
+                    btnOK.IsEnabled = false;
+                    OnClose(this, null);
+                    return;
+                }
             }
 
             //Load permission list
