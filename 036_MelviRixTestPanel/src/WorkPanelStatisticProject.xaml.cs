@@ -256,7 +256,6 @@ namespace MelviRix.Test.Panel
                 if (dataModel.PanelMode == WorkPanelMode.Create)
                 {
                     dataModel.Node.ID = addedID;
-                    panelEvent.Invoke(this, WorkPanelEventType.CreateSave, dataModel.Node);
                 }
                 else if (dataModel.PanelMode == WorkPanelMode.Edit)
                 {
@@ -588,6 +587,10 @@ namespace MelviRix.Test.Panel
                 {
                     busyIndicator.HideProgressIndicator();
                 }
+                if (args.Error != null)
+                {
+                    System.Windows.MessageBox.Show(Application.Current.MainWindow, args.Error.Message);
+                }
                 if (postAction != null)
                 {
                     postAction.Invoke();
@@ -687,8 +690,12 @@ namespace MelviRix.Test.Panel
         private void comboSampleLevel_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             int temp = DefaultSampleLevel;
-            // SelectedValue is dereferenced without a check. This handler is attached only in Open
+            // Nothing is reloaded while no level is selected. This handler is attached only in Open
             // and removed in Close.
+            if (comboSampleLevel.SelectedValue == null)
+            {
+                return;
+            }
             dataModel.StatisticProjSetting.SampleLevel = Int32.TryParse(comboSampleLevel.SelectedValue.ToString(), out temp) ? temp : DefaultSampleLevel;
 
             dataModel.StatisticProjSetting.paramSource = TestConfigFile.GetSampleLevelTable(TestConfigFile.GetProject(dataModel.Setting.InnerName), dataModel.StatisticProjSetting.SampleLevel);
