@@ -54,9 +54,15 @@ namespace MelviRix.Test.Panel
             }
             else
             {
-                // In Edit and View modes a failed or empty load leaves prjSetting null, and the
-                // data model is then built with a null setting.
-                LoadSetting(node.ID, out prjSetting);
+                // In Edit and View modes a failed or empty load leaves the panel without a data
+                // model, and saving stays disabled.
+                if (!LoadSetting(node.ID, out prjSetting) || prjSetting == null)
+                {
+                    this.panelEvent = panelEvent;
+                    this.DataContext = null;
+                    this.btnOK.IsEnabled = false;
+                    return;
+                }
             }
 
             this.dataModel = new WorkPanelProjectDataModel(serverDataModel, node, subNodes, mode, prjSetting, projectOwner);
@@ -196,9 +202,7 @@ namespace MelviRix.Test.Panel
             }
 
             long addedID = -1;
-            // The lambda raises CreateSave or EditSave itself, and the success branch below raises
-            // it again, so listeners see each save event twice; the Create event from inside the
-            // lambda also carries the node before its ID is set.
+            // The success branch below raises CreateSave or EditSave once the save has finished.
             ErrorCode err = TestServiceExecutor.Execute((client) =>
             {
                 if (this.dataModel.PanelMode == WorkPanelMode.Create)
@@ -208,19 +212,11 @@ namespace MelviRix.Test.Panel
                     this.dataModel.Setting.Name = FileHelper.GetSafeFilename(this.dataModel.Setting.Name);
                     this.dataModel.Setting.Ext05 = this.dataModel.Setting.Name;
                     client.AddTest(this.dataModel.Setting, out addedID);
-                    if (this.panelEvent != null)
-                    {
-                        this.panelEvent(this, WorkPanelEventType.CreateSave, this.dataModel.Node);
-                    }
                 }
                 else if (this.dataModel.PanelMode == WorkPanelMode.Edit)
                 {
                     this.dataModel.Setting.Name = FileHelper.GetSafeFilename(this.dataModel.Setting.Name);
                     client.UpdateProject(this.dataModel.Setting);
-                    if (this.panelEvent != null)
-                    {
-                        this.panelEvent(this, WorkPanelEventType.EditSave, null);
-                    }
                 }
             });
 
