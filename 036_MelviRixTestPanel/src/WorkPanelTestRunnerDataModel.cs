@@ -2186,7 +2186,7 @@ namespace MelviRix.Test.Panel
                     {
                         reqStart = start;
                         reqEnd = startNo - 1;
-                        ret = OnReqBlockDataFromFile(sender, ref reqStart, ref reqEnd, out fileData);
+                        ret = OnReqBlockDataFromFile(sender, ref reqStart, ref reqEnd, out fileData) && fileData != null;
                         if (ret)
                         {
                             data = new byte[buffer.Length + fileData.Length];
