@@ -22,8 +22,8 @@ namespace MelviRix.Test.Panel
         /// </summary>
         private long originNo = 0;
         /// <summary>
-        /// Count of points generated so far per channel; grows by 1000 each active tick and is only
-        /// reset with the object.
+        /// Count of points generated so far per channel; grows by 1000 each active tick and is
+        /// reset whenever the monitor provider is rebuilt.
         /// </summary>
         private long dataNum = 0;
         private int tagNum = 10;
@@ -83,8 +83,9 @@ namespace MelviRix.Test.Panel
         {
             SetStatus(RunStatus.Monitoring);
             // The monitor provider is rebuilt on every start, so data shown before a stop is not
-            // carried over, while dataNum keeps counting.
+            // carried over, and dataNum restarts with it.
             memDataProvider = CreateMemDataProvider();
+            dataNum = 0;
 
             if (memDataProvider != null)
             {
