@@ -281,6 +281,7 @@ namespace MelviRix.Test.Panel
             CopyAppSettingToDisplaySetting(displaySetting);
 
             int group = 0;
+            int lastGroup = -1;
             int chNo = 0;
             for (int i = 0; i < Setting.Groups.Count; ++i)
             {
@@ -290,6 +291,7 @@ namespace MelviRix.Test.Panel
                     // Display groups are packed with no gaps. Empty setting groups are skipped and
                     // take no display slot.
                     GroupSetting gds = displaySetting.groups[group++];
+                    lastGroup = i;
                     gds.groupName = Setting.Groups[i].Name;
                     gds.zoneMode = 1;
                     gds.dataPerLine = 1;
@@ -362,14 +364,18 @@ namespace MelviRix.Test.Panel
             {
                 // Step back to the last group that was filled, so the calculated channels go into
                 // the free slots after its measured channels. If every group was skipped as empty,
-                // this gives -1 and the index below fails.
-                --group;
+                // the calculated channels start at slot 0 of the first display group.
+                int ch = 0;
+                if (lastGroup >= 0)
+                {
+                    --group;
+                    ch = Setting.Groups[lastGroup].Channels.Count;
+                }
                 // Calculated channels are numbered upward from 0x40000001, which keeps them apart
                 // from the measured channels numbered upward from 0.
                 chNo = 0x40000001;
-                // This counts the channels of Setting.Groups[group], which is the last filled
-                // display group only when no setting group before it was skipped as empty.
-                int ch = Setting.Groups[group].Channels.Count;
+                // The channel count above is taken from the last filled setting group, which
+                // fills the last filled display group.
                 for (int i = 0; i < mathConfig.TagList.Count; ++i)
                 {
                     // When a display group has no free slot left, the next calculated channel
