@@ -422,8 +422,8 @@ namespace MelviRix.Test.Panel
                     busyIndicator.HideBusyIndicator();
 
                 // Anything other than a boolean true, including an exception in DoWork, which
-                // leaves Result null, is treated as a read failure.
-                if (args.Result != null && args.Result is bool && (bool)args.Result == true)
+                // is reported through Error, is treated as a read failure.
+                if (args.Error == null && args.Result != null && args.Result is bool && (bool)args.Result == true)
                 {
                     this.TriggerDataNo = triggerDataNo;
 
@@ -485,7 +485,8 @@ namespace MelviRix.Test.Panel
                 }
                 catch
                 {
-                    MessageDialog.ShowError(Application.Current.MainWindow, "没找到演示数据文件，请把演示的WVF文件(sampledata.wvf, sampledata.hdr)放到C：根目录下面。");
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                        MessageDialog.ShowError(Application.Current.MainWindow, "没找到演示数据文件，请把演示的WVF文件(sampledata.wvf, sampledata.hdr)放到C：根目录下面。")));
                 }
             });
 
