@@ -3,6 +3,7 @@ using MelviRix.Driver;
 using MelviRix.Log;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace MagnaPowerLoad
@@ -193,7 +194,7 @@ namespace MagnaPowerLoad
                 string response = "";
                 {
                     double value;
-                    if (SendAndRecv(comm, "MEAS:VOLT?", out response) && double.TryParse(response, out value))
+                    if (SendAndRecv(comm, "MEAS:VOLT?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         datas.Add(1, new List<double>() { value });
                     }
@@ -203,7 +204,7 @@ namespace MagnaPowerLoad
                         hasError = true;
                     }
 
-                    if (SendAndRecv(comm, "MEAS:CURR?", out response) && double.TryParse(response, out value))
+                    if (SendAndRecv(comm, "MEAS:CURR?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         datas.Add(2, new List<double>() { value });
                     }
@@ -213,7 +214,7 @@ namespace MagnaPowerLoad
                         hasError = true;
                     }
 
-                    if (SendAndRecv(comm, "MEAS:POW?", out response) && double.TryParse(response, out value))
+                    if (SendAndRecv(comm, "MEAS:POW?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         datas.Add(3, new List<double>() { value });
                     }
@@ -223,7 +224,7 @@ namespace MagnaPowerLoad
                         hasError = true;
                     }
 
-                    if (SendAndRecv(comm, "MEAS:RES?", out response) && double.TryParse(response, out value))
+                    if (SendAndRecv(comm, "MEAS:RES?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         datas.Add(4, new List<double>() { value });
                     }
@@ -266,7 +267,7 @@ namespace MagnaPowerLoad
                             default:
                                 break;
                         }
-                        if (SendAndRecv(comm, temp + "?", out response) && double.TryParse(response, out value))
+                        if (SendAndRecv(comm, temp + "?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                         {
                             datas.Add(6, new List<double>() { value });
                         }
@@ -320,7 +321,7 @@ namespace MagnaPowerLoad
             }
             else if (dataDict.ContainsKey(6))
             {
-                string value = dataDict[6].ToString();
+                string value = dataDict[6].ToString(CultureInfo.InvariantCulture);
                 string response;
                 // The current control mode decides which setpoint command receives the value. An
                 // unrecognised reply is passed through unchanged as the command name.
@@ -468,7 +469,7 @@ namespace MagnaPowerLoad
                         // The setpoint counts as confirmed when the read-back is within 1 of the
                         // sent value, e.g. 10 sent and 10.4 read back passes. double.Parse throws
                         // on a non-numeric reply.
-                        isCheckExpectedValue = (Math.Abs(double.Parse(dataValue) - double.Parse(response)) < 1);
+                        isCheckExpectedValue = (Math.Abs(double.Parse(dataValue, CultureInfo.InvariantCulture) - double.Parse(response, CultureInfo.InvariantCulture)) < 1);
                     }
                 }
             }
