@@ -258,6 +258,8 @@ namespace MelviRix.Driver
                     double value = 0;
                     int status = 1;
                     s = executor.Execute(p => p.measGetDataDA100(0, ch.no, ref value, ref status));
+                    if (!s)
+                        status = 0;
                     // Status 32767 and 32769 become the double extremes, which mark over-range and
                     // under-range. Any other status except 1 gives NaN.
                     if (status == 32767)
