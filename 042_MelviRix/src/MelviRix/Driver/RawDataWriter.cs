@@ -89,6 +89,7 @@ namespace MelviRix.Driver
                     fileWriter.WriteLine(data);
                     // Flushes the writer through to disk per line so a crash loses at most the
                     // current line.
+                    fileWriter.Flush();
                     fileStream.Flush(true);
 
                     this._writtenLineNum += 1;
