@@ -127,7 +127,7 @@ namespace MelviRix.Driver
                         return t.SignalName == signal.SignalName;
                     });
 
-                    // Unmatched send signals keep chNo 0, which later indexes element -1.
+                    // Unmatched send signals keep chNo 0 and are skipped by the write tick.
                     if(chIndex >= 0)
                     {
                         signal.chNo = chIndex + 1;
@@ -471,7 +471,7 @@ namespace MelviRix.Driver
                         {
                             // Due once Interval ms have passed since the last send, measured on
                             // scheduled tick times.
-                            if ((time - sing.LastSendTime).TotalMilliseconds >= sing.Interval)
+                            if (sing.chNo > 0 && (time - sing.LastSendTime).TotalMilliseconds >= sing.Interval)
                             {
                                 // 判断是否有新的值写入
                                 double cmdValue = double.NaN;
