@@ -99,11 +99,11 @@ namespace TalbeVan.CAN
             {
                 convertedValue = double.NaN;
             }
-            else if (value.ToString() == "9.91E+37")
+            else if (value.ToString(System.Globalization.CultureInfo.InvariantCulture) == "9.91E+37")
             {
                 convertedValue = double.MaxValue;
             }
-            else if (value.ToString() == "-9.91E+37")
+            else if (value.ToString(System.Globalization.CultureInfo.InvariantCulture) == "-9.91E+37")
             {
                 convertedValue = double.MinValue;
             }
