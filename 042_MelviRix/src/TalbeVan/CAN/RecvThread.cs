@@ -27,6 +27,12 @@ namespace TalbeVan.CAN
 
 		public void Start()
 		{
+            // A worker told to stop without waiting is allowed to finish before a new one starts.
+            if (thread != null && exit && thread != Thread.CurrentThread)
+            {
+                thread.Join();
+            }
+
             // A second Start while the thread is still running does nothing.
             if (thread == null || !thread.IsAlive)
             {
@@ -53,9 +59,9 @@ namespace TalbeVan.CAN
                 exit = true;
                 if (wait)
                 {
-                    stopEvent.WaitOne();
+                    thread.Join();
+                    thread = null;
                 }
-                thread = null;
 			}
 		}
 
