@@ -49,6 +49,12 @@ namespace TalbeVan.CAN
             // The lock serializes Start, Stop and SyncExecute so they never interleave.
             lock (lockObject)
             {
+                // A loop told to exit without waiting may still be inside a tick; let it finish.
+                if (thread != null && exit)
+                {
+                    thread.Join();
+                }
+
                 if (thread == null || !thread.IsAlive)
                 {
                     startScanTime = DateTime.Now;
@@ -70,7 +76,7 @@ namespace TalbeVan.CAN
 		{
             lock (lockObject)
             {
-                if (thread != null && thread.IsAlive)
+                if (thread != null && thread.IsAlive && !exit)
                 {
                     if (wait)
                     {
@@ -81,9 +87,8 @@ namespace TalbeVan.CAN
                     if (wait)
                     {
                         stopEvent.WaitOne();
+                        thread = null;
                     }
-
-                    thread = null;
                 }
             }
 		}
@@ -96,7 +101,7 @@ namespace TalbeVan.CAN
         {
             lock (lockObject)
             {
-                if (!exit)
+                if (!exit && thread != null && thread.IsAlive)
                 {
                     insertAction = action;
                     newActionEvent.Set();
