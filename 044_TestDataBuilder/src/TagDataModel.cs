@@ -311,16 +311,18 @@ namespace TestDataBuilder
                 if (PhaseType == EnumPhaseType.方波)
                 {
                     if (OffSet < 0)
-                        OffSet = 100 - OffSet;
+                        OffSet = 100 + OffSet;
 
                     // When the offset passes the duty cycle, generation starts on the low level.
                     if (OffSet > PWM)
                         IsHigh = false;
+                    else
+                        IsHigh = true;
 
                     int cycleDataNum = (int)Math.Ceiling(SampleRate / Freq);
                     // The square-wave counter starts partway into a level in proportion to OffSet.
                     // For example, 2000 points per cycle with OffSet 25 gives CycleDataNo = 500.
-                    CycleDataNo = (int)Math.Ceiling(cycleDataNum * OffSet / 100);
+                    CycleDataNo = (int)Math.Ceiling(cycleDataNum * (OffSet > PWM ? OffSet - PWM : OffSet) / 100);
                 }
             }
         }
@@ -494,25 +496,27 @@ namespace TestDataBuilder
         {
             List<double> listDatas = new List<double>();
             // Samples per level are PWM percent of one period. For example, 50% at 100000 Hz and
-            // 50 Hz gives 1000 samples. The high and low levels both use this same count.
+            // 50 Hz gives 1000 samples. The low level uses the remaining percent of the period.
             int pointNum = (int)Math.Ceiling(PWM * SampleRate / freq / 100);
+            int lowPointNum = (int)Math.Ceiling((100 - PWM) * SampleRate / freq / 100);
             // The levels are ±MVal in sample units, so Scale must be set by SetInfo before this is
             // called.
             double highValue = MVal / Scale;
             double lowValue = -MVal / Scale;
             for (int i = 0; i < dataNum; i++)
             {
-                if (CycleDataNo < pointNum)
+                int levelNum = IsHigh ? pointNum : lowPointNum;
+                if (CycleDataNo < levelNum)
                 {
                     if (IsHigh)
                         listDatas.Add(highValue);
                     else
                         listDatas.Add(lowValue);
                 }
-                else if (CycleDataNo == pointNum)
+                else if (CycleDataNo >= levelNum)
                 {
-                    // Reaching pointNum flips the level and restarts the count, and that sample is
-                    // written at the new level.
+                    // Reaching the level's count flips the level and restarts the count, and that
+                    // sample is written at the new level.
                     IsHigh = !IsHigh;
                     CycleDataNo = 0;
                     if (IsHigh)
