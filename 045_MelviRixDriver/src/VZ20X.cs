@@ -68,7 +68,7 @@ namespace MelviRix.Driver
 	                success = _modbus.Login(extParams[1], extParams[3]);
 	                if (!success)
 	                {
-	                    LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Login failed in VZ20X.Connect(), param:{0}", _commParam.ExtData));
+	                    LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Login failed in VZ20X.Connect(), user:{0}", extParams[1]));
 	                }
 
 	                // Set time and Sync time
@@ -143,7 +143,7 @@ namespace MelviRix.Driver
                 else
                 {
                 	success = false;
-                	LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Login parameter is wrong in VZ20X.Connect(), param:{0}", _commParam.ExtData));
+                	LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Login parameter is wrong in VZ20X.Connect(), field count:{0}", extParams.Length));
                 }
                 
                 if (!success)
@@ -440,9 +440,12 @@ namespace MelviRix.Driver
 		                            }
 		                        }
 
-		                        // Counts only the samples kept. When a batch was partly trimmed
-		                        // this is less than its full length.
-		                        _nextDataTime = startTime.AddMilliseconds(_interval.TotalMilliseconds * dataNum);
+		                        // Moves past the last block of the batch. When every block was
+		                        // trimmed the expected time stays as it was.
+		                        if (dataNum > 0)
+		                        {
+		                            _nextDataTime = startTime.AddMilliseconds(_interval.TotalMilliseconds * dataBlocks.Length);
+		                        }
 		                    }
 		                    else
 		                    {
