@@ -292,7 +292,7 @@ namespace ZLG
                     List<int> sendMsgID = new List<int>();
                     // Keys are 1-based channel numbers and are read as canSignalList[key-1]. A NaN
                     // value disables sending for that channel.
-                    foreach (var data in dataCmdDict)
+                    foreach (var data in dataCmdDict.ToList())
                     {
                         if (!Double.IsNaN(data.Value))
                         {
@@ -363,7 +363,7 @@ namespace ZLG
                                             dataCmdDict[data.Key] = Convert.ToDouble(maxvv);
                                         }
                                     }
-                                    sig.SignalValue = Convert.ToSingle(data.Value);
+                                    sig.SignalValue = Convert.ToSingle(dataCmdDict[data.Key]);
                                     invCmdDict[sig.SignalName].LastSendTime = time;
                                 }
                             }
