@@ -81,9 +81,10 @@ namespace ZLG
                     fileWriter.WriteLine(data);
                     // Flush(true) pushes each line through to the disk, so a crash loses at most
                     // the current line.
+                    fileWriter.Flush();
                     fileStream.Flush(true);
-                    _writtenLineNum++;
                 }
+                _writtenLineNum++;
             }
             catch (Exception ex)
             {
@@ -124,6 +125,8 @@ namespace ZLG
             catch (Exception ex)
             {
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, string.Format("RawDataWriter::Open {0} file failed. Exception:{1}", fileName, ex));
+                fileWriter = null;
+                fileStream = null;
             }
         }
     }
