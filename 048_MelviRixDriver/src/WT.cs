@@ -116,7 +116,7 @@ namespace MelviRix.Driver
 
         public bool Disconnect(IComm comm)
         {
-            return _handler.Disconnect();
+            return _handler != null && _handler.Disconnect();
         }
 
         public bool GetDriverInfo(out string[] devTypes, out UInt16[] portNos, out string configUrl, out int id)
