@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 namespace MelviRix.Driver 
 {
@@ -187,7 +188,7 @@ namespace MelviRix.Driver
             }
             else
             {
-                double.TryParse(strValue, out value);
+                double.TryParse(strValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
             }
             return value;
         }
