@@ -475,6 +475,26 @@ namespace MelviRix.Driver
                             eReturn = (WTCmdResults)(cmd.commandGroup);
                         }
                         break;
+                    case 9400:                  // 谐波测量 关
+                        if (cmd.strSettedVal == "0")
+                        {
+                            eReturn = WTCmdResults.SET_OK;
+                        }
+                        else
+                        {
+                            eReturn = (WTCmdResults)(cmd.commandGroup + 1);
+                        }
+                        break;
+                    case 9401:                  // 谐波测量 开
+                        if (cmd.strSettedVal == "1")
+                        {
+                            eReturn = WTCmdResults.SET_OK;
+                        }
+                        else
+                        {
+                            eReturn = (WTCmdResults)(cmd.commandGroup);
+                        }
+                        break;
                     // float.Parse throws on a reply that is not numeric and uses the current
                     // culture. A mismatching value is looked up in uCodeTable, giving 9900 +
                     // lSetCode. For example, a readback of 0.5 gives 9904, the same code that
@@ -513,6 +533,7 @@ namespace MelviRix.Driver
 
             Int32 remain = cmd.commandValue % 1000;
             cmd.commandType = remain;
+            cmd.codeIndex = remain;
 
             if (cmd.commandType == uRangeStart)     // 电压自动
             {
@@ -689,7 +710,7 @@ namespace MelviRix.Driver
             }
             else if (cmd.commandType > iRangeStart && cmd.commandType < iRangeEnd)//电流
             {
-                if (cmd.strSettedVal.StartsWith("EXT"))
+                if (!cmd.strSettedVal.StartsWith("EXT"))
                 {
                     float fCurVal = float.Parse(cmd.strSettedVal);
                     if (fCurVal == eCodeTable[cmd.codeIndex].fSetValue)
@@ -1025,7 +1046,7 @@ namespace MelviRix.Driver
         };
 
         //测试周期
-        protected Int32  uCodeTableLength = 10;
+        protected Int32  uCodeTableLength = 9;
         /// <summary>
         /// lSetCode is the row index plus 1, so 9900 + lSetCode matches the code 9901–9909 that
         /// requests that row.
