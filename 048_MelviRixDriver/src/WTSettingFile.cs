@@ -74,6 +74,7 @@ namespace MelviRix.Driver
             {
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, String.Format("Failed to load WT define file[{0}], Exception:{1}!",
                     path, ex.Message));
+                setting = null;
             }
 
             return setting;
