@@ -28,9 +28,9 @@ namespace MelviRix.Test.Panel
         /// <param name="e"></param>
         private void Row_DoubleClick(object sender, RoutedEventArgs e)
         {
-            // If no row is selected, foderInfo is null and reading Node throws.
+            // If no row is selected, foderInfo is null and no event is raised.
             FolderInfo foderInfo = this.dgFolderList.SelectedItem as FolderInfo;
-            if (this.panelEvent != null)
+            if (this.panelEvent != null && foderInfo != null)
             {
                 // 画面イベント
                 this.panelEvent(this, WorkPanelEventType.OpenNode, foderInfo.Node);
