@@ -25,12 +25,12 @@ namespace MelviRix.Test.Panel
         }
 
         /// <summary>
-        /// If nothing is selected, testInfo is null and reading its Node throws.
+        /// If nothing is selected, testInfo is null and no event is raised.
         /// </summary>
         private void Row_DoubleClick(object sender, RoutedEventArgs e)
         {
             TestInfo testInfo = this.dgTestList.SelectedItem as TestInfo;
-            if (this.panelEvent != null)
+            if (this.panelEvent != null && testInfo != null)
             {
                 this.panelEvent(this, WorkPanelEventType.OpenNode, testInfo.Node);
             }
