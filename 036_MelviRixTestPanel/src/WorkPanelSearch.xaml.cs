@@ -115,7 +115,7 @@ namespace MelviRix.Test.Panel
 
             // Opens a result only when its Access text is non-empty. That text is set only for
             // rows the current user may view.
-            if (panelEvent != null && info.Visitable != "")
+            if (panelEvent != null && info != null && info.Visitable != "")
             {
                 panelEvent(this, WorkPanelEventType.TraversalNode, info.Node);
             }
