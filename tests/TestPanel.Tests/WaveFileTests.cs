@@ -84,5 +84,44 @@ namespace TestPanel.Tests
                 }
             }
         }
+
+        /// <summary>A read asked past the last point ends at the last point, as the data read does.</summary>
+        [Fact]
+        public void ReadPastTheLastPointEndsAtTheLastPoint()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "TestPanelWave_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var device = new OsciDevice() { SampleRate = 1000 };
+                device.Channels.Add(new OsciChannel { ChNo = 1, ChLabel = "U", Range = RangeType.RT_1500V, Scale = 0.001 });
+                List<TagInfo> tags = device.Channels.Select((c, i) => WaveDataFile.Convert(i, c)).ToList();
+                var recorder = new WVFFileDataProvider(tags, 0, new DateTime(2024, 1, 1), 0.001, 100, new List<double> { 0.001 }, new List<double> { 0 });
+                string path = Path.Combine(folder, "wave.wvf");
+                recorder.OpenWriter(path, Path.Combine(folder, "work"));
+                ((FastChannelData)recorder.GetChannel(0)).AppendData(0, Enumerable.Range(0, 10).Select(n => (short)n).ToList());
+                recorder.CloseWriter();
+
+                var file = new WaveDataFile();
+                List<TagInfo> read;
+                long originNo;
+                DateTime originTime;
+                double interval;
+                int dataNum;
+                List<double> readScales, readOffsets;
+                Assert.Equal(ErrorCode.Success, file.ReadWaveDataFileInfo(path, device, out read, out originNo, out originTime, out interval, out dataNum, out readScales, out readOffsets));
+                long from = 8, to = 20;
+                byte[] data;
+                Assert.Equal(ErrorCode.Success, file.ReadWaveScanData(ref from, ref to, out data));
+                Assert.Equal(9, to);
+                Assert.Equal(4, data.Length);
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
     }
 }
