@@ -55,6 +55,10 @@ namespace MelviRix.Test.Panel
 
         public void Open()
         {
+            if (dataModel == null)
+            {
+                return;
+            }
             paramGrid.ItemsSource = (IEnumerable)dataModel.StatisticProjSetting.paramSource;
             comboSampleLevel.ItemsSource = (IEnumerable)dataModel.SampleLevels;
             comboSampleType.ItemsSource = (IEnumerable)dataModel.SampleTypes;
@@ -83,7 +87,12 @@ namespace MelviRix.Test.Panel
             }
             else
             {
-                LoadSetting(node.ID, out setting);
+                if (!LoadSetting(node.ID, out setting) || setting == null)
+                {
+                    tbProjectName.Text = "";
+                    btnOK.IsEnabled = false;
+                    return;
+                }
             }
 
             dataModel = new WorkPanelStatisticProjectDataModel(serverDataModel, node, subNodes, mode, setting, createUserName);
