@@ -566,7 +566,10 @@ namespace MelviRix.Test.Panel
                         testNode = CreateTestNode(TestNodeType, testName, extData, className, projectID);
                         if (this.CreateTestSetting(project, testNode, fieldInfo, 0, out setting))
                         {
-                            SaveTestSetting(setting, out testID);
+                            if (!SaveTestSetting(setting, out testID))
+                            {
+                                throw new InvalidOperationException(Resource.IDS_CreateTest + "[" + testName + "]");
+                            }
                             createdTestCount++;
                         }
                         // Progress is measured against every test in the configuration, not only
@@ -588,8 +591,8 @@ namespace MelviRix.Test.Panel
                     busyIndicator.UpdateProgressIndicator(e.ProgressPercentage, str);
                 }
             };
-            // This runs after every selected test has been tried, whether or not each one saved,
-            // so postAction sees the project with its test entries already created.
+            // This runs after every selected test has been tried or one failed to save, so
+            // postAction sees the project with its test entries already created.
             work.RunWorkerCompleted += (s, args) =>
             {
                 if (busyIndicator != null)
