@@ -211,10 +211,11 @@ namespace MelviRix.Test.Panel
                 // still reports UpdateNode when the executor returns OK.
                 if (dataModel.PanelMode == WorkPanelMode.Create)
                 {                       // 创建实验
-                    // Only on create, the test name is appended to Ext05 right before AddTest, so
-                    // the stored value carries both the prefix taken from InnerName and the name
-                    // as the user finally entered it.
-                    tsSetting.Setting.Ext05 = TestSetting.JoinSettingParam(new string[] { tsSetting.Setting.Ext05, tsSetting.Setting.Name });                    
+                    // Only on create, the test name is joined to the prefix taken from InnerName
+                    // right before AddTest, so the stored value carries both the prefix and the
+                    // name as the user finally entered it, also when a failed save is retried.
+                    string[] splitRst = TestSetting.SplitSettingParam(((TestNode)dataModel.Node).InnerName);
+                    tsSetting.Setting.Ext05 = TestSetting.JoinSettingParam(new string[] { splitRst.Length == 0 ? "" : splitRst[0], tsSetting.Setting.Name });                    
                     client.AddTest(tsSetting.GetCompleteSetting(), out testID);
                     // AddTest fills testID; the node takes this ID so the AddNode
                     // event raised below refers to the server's new test. If the call fails the
