@@ -233,8 +233,10 @@ namespace MelviRix.Test.Panel
             {
                 if (dataModel.PanelMode == WorkPanelMode.Create)
                 {
-                    // On create, the setting name is appended to Ext05 before the test is added.
-                    setting.Ext05 = Base.TestSetting.JoinSettingParam(new string[] { setting.Ext05, setting.Name });
+                    // On create, the setting name is joined to the InnerName prefix before the
+                    // test is added.
+                    string[] arrName = Base.TestSetting.SplitSettingParam(((Base.TestNode)dataModel.Node).InnerName);
+                    setting.Ext05 = Base.TestSetting.JoinSettingParam(new string[] { arrName.Length > 0 ? arrName[0] : "", setting.Name });
                     client.AddTest(setting, out testID);
                     dataModel.Node.ID = testID;
                 }
