@@ -252,7 +252,8 @@ namespace MelviRix.Test.Panel
                     // On create, the test name is appended to the Ext05 prefix that CreateSetting
                     // took from the node's InnerName. The server fills testID and the node takes
                     // it, so the Created event carries the new ID.
-                    tempUpTestSetting.Setting.Ext05 = TestSetting.JoinSettingParam(new string[] { tempUpTestSetting.Setting.Ext05, tempUpTestSetting.Setting.Name });
+                    string[] param = TestSetting.SplitSettingParam(((TestNode)dataModel.Node).InnerName);
+                    tempUpTestSetting.Setting.Ext05 = TestSetting.JoinSettingParam(new string[] { param.Length != 0 ? param[0] : "", tempUpTestSetting.Setting.Name });
                     client.AddTest(tempUpTestSetting.GetCompleteSetting(), out testID);
                     dataModel.Node.ID = testID;
                     return;
