@@ -37,10 +37,11 @@ namespace MelviRix.Test.Logic
         public DORVOVIKTrendTestSetting(MelviRix.Test.Base.TestSetting setting)
         {
             this.Setting = setting;
+            this.dataSource = new ObservableCollection<MelviRix.Test.Logic.TestMetricItem>();
+            this.paramSource = new ObservableCollection<MelviRix.Test.Logic.TestParamItem>();
 
-            // HasFormula stays false and both collections stay null when ExtSetting is null or its
-            // version tag is not 0. ResetStatusInfo and MakeReportData would then fail on the null
-            // dataSource.
+            // HasFormula stays false and both collections stay empty when ExtSetting is null or its
+            // version tag is not 0.
             this.RestoreExtData();
         }
 
