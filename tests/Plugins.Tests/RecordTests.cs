@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Panel;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -209,6 +210,31 @@ namespace Plugins.Tests
             read.dataSource[1].TestResult = "不合格";
             Assert.True(read.MakeReportData(Path.GetTempPath(), report, new SystemData()));
             Assert.Equal("不合格", (string)report["测试结论"]);
+        }
+
+        [Fact]
+        public void RecordsWithoutStoredExtensionDataMakeTheirReports()
+        {
+            var auto = new DORVOVIKAutoTestSetting(new TestSetting());
+            Assert.True(auto.MakeReportData(Path.GetTempPath(), new JObject(), new SystemData()));
+
+            var trend = new DORVOVIKTrendTestSetting(new TestSetting { Status = TestRunStatus.Finished });
+            Assert.True(trend.MakeReportData(Path.GetTempPath(), new JObject(), new SystemData()));
+        }
+
+        [Fact]
+        public void TheReferenceTemperaturesOfANormalTemperatureRiseTestAreTheMeasuredValuesShiftedByTa()
+        {
+            JObject data = JObject.Parse(@"{ ""试验"": { ""正常温升测试"": {
+                ""基准温度"": 25, ""测试信息"": ""S1"",
+                ""设定信息"": [ [ ""是"", ""Ta"" ] ],
+                ""温度通道汇总"": [ [ ""Ta"", ""环境"", 30, 0 ], [ ""T1"", ""绕组"", 60, 0 ] ] } } }");
+
+            new DORVOVIKReportMaker(TemplateKind.Report).PreMakeReport(new TestSetting(), data, "");
+
+            JToken rows = data["试验"]["正常温升测试"]["温度通道汇总"];
+            Assert.Equal("参考", (string)rows[0][3]);
+            Assert.Equal("65.0", (string)rows[1][3]);
         }
 
         private static byte[] Photo()
