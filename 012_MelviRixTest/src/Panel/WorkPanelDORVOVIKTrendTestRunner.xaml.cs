@@ -478,6 +478,8 @@ namespace MelviRix.Test.Panel
 						graphPanel.SetupDefineFile(graphFile);
 					}
 				}
+				else
+					graphMonitorExist = false;
 			}
 		}
 
