@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Threading;
 
@@ -282,7 +283,7 @@ namespace MelviRix.Driver
                 string str = "";
                 double tempDouble = double.NaN;
 
-                if (SendAndRecv(comm, "MEAS:VOLT?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, "MEAS:VOLT?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {   
                     // volt読込成功
                     datas.Add(1, new List<double>() { tempDouble });
@@ -293,7 +294,7 @@ namespace MelviRix.Driver
                     result = false;
                 }
 
-                if (SendAndRecv(comm, "MEAS:CURR?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, "MEAS:CURR?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {   
                     // curr読込成功
                     datas.Add(2, new List<double>() { tempDouble });
@@ -304,7 +305,7 @@ namespace MelviRix.Driver
                     result = false;
                 }
 
-                if (SendAndRecv(comm, "FETC:POW?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, "FETC:POW?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {   
                     // pow読込成功
                     datas.Add(3, new List<double>() { tempDouble });
@@ -320,7 +321,7 @@ namespace MelviRix.Driver
                 datas.Add(4, new List<double>() { double.NaN });
 
 
-                if (SendAndRecv(comm, "INPUT?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, "INPUT?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {   
                     // inp読込成功
                     datas.Add(5, new List<double>() { tempDouble });
@@ -346,7 +347,7 @@ namespace MelviRix.Driver
                 // str still holds the FUNC? reply, for example "CURRent", so this sends "CURRent?"
                 // to read the setpoint of the active mode. The trim keeps the query on one line.
                 // This step must stay directly after FUNC?.
-                if (SendAndRecv(comm, str.Trim(trimChars) + "?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, str.Trim(trimChars) + "?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {   
                     // loadVal読込成功
                     datas.Add(7, new List<double>() { tempDouble });
@@ -456,7 +457,7 @@ namespace MelviRix.Driver
             else if (dataDict.ContainsKey(7))
             {
                 //Value
-                string str = dataDict[7].ToString();
+                string str = dataDict[7].ToString(CultureInfo.InvariantCulture);
                 string nowFunc;
                 // The setpoint command is the mode name the device reports, for example "CURRent
                 // 2.5". If FUNC? fails, nothing is sent and result stays false.
