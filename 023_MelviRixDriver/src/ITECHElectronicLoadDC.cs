@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Threading;
 
@@ -318,7 +319,7 @@ namespace MelviRix.Driver
                 string str = "";
                 double tempDouble = double.NaN;
 
-                if (SendAndRecv(comm, "MEAS:VOLT?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, "MEAS:VOLT?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {
                     //volt success
                     datas.Add(1, new List<double>() { tempDouble });
@@ -329,7 +330,7 @@ namespace MelviRix.Driver
                     result = false;
                 }
 
-                if (SendAndRecv(comm, "MEAS:CURR?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, "MEAS:CURR?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {
                     // curr success
                     datas.Add(2, new List<double>() { tempDouble });
@@ -342,7 +343,7 @@ namespace MelviRix.Driver
 
                 // measCommand is chosen in Login from the identity reply. Before any successful
                 // Login it is "MEAS".
-                if (SendAndRecv(comm, measCommand + ":POW?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, measCommand + ":POW?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {
                     // pow success
                     datas.Add(3, new List<double>() { tempDouble });
@@ -356,7 +357,7 @@ namespace MelviRix.Driver
                 datas.Add(4, new List<double>() { double.NaN });
 
 
-                if (SendAndRecv(comm, "INPUT?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, "INPUT?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {
                     // inp success
                     datas.Add(5, new List<double>() { tempDouble });
@@ -381,7 +382,7 @@ namespace MelviRix.Driver
 
                 // str is the already trimmed FUNC? reply, so this sends, for example, "CURRent?"
                 // to read the active setpoint. It relies on the FUNC? step just above.
-                if (SendAndRecv(comm, str + "?", out str) && Double.TryParse(str, out tempDouble))
+                if (SendAndRecv(comm, str + "?", out str) && Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempDouble))
                 {
                     // loadVal success
                     datas.Add(7, new List<double>() { tempDouble });
@@ -480,7 +481,7 @@ namespace MelviRix.Driver
             else if (dataDict.ContainsKey(7))
             {
                 //Value
-                string str = dataDict[7].ToString();
+                string str = dataDict[7].ToString(CultureInfo.InvariantCulture);
                 string nowFunc;
                 // The setpoint is written under the mode name the device reports, for example
                 // "CURRent 2.5". This version sends no protection clear afterwards.
