@@ -276,8 +276,7 @@ namespace MelviRix.Driver
                     int valid = 0;
                     int status = 1;
                     // Status overrides the valid flag: a value with valid != 1 but status 32767
-                    // still becomes MaxValue. If the transport call fails, the raw initial 0 is
-                    // stored.
+                    // still becomes MaxValue. If the transport call fails, NaN is stored.
                     s = executor.Execute(p => p.measGetDataMX100(ch.no, ref value, ref valid, ref status));
                     if (s)
                     {
@@ -297,6 +296,10 @@ namespace MelviRix.Driver
                         {
                             value = Double.NaN;
                         }
+                    }
+                    else
+                    {
+                        value = Double.NaN;
                     }
                     // Throws on duplicate channel numbers, so _channels must not repeat ch.no.
                     dataDict.Add(ch.no, new List<double>() { value });
