@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Net.Sockets;
 using System.Collections.Generic;
+using System.Globalization;
 using MelviRix.Log;
 
 namespace MelviRix.Driver
@@ -495,14 +496,14 @@ namespace MelviRix.Driver
                             eReturn = (WTCmdResults)(cmd.commandGroup);
                         }
                         break;
-                    // float.Parse throws on a reply that is not numeric and uses the current
+                    // float.Parse throws on a reply that is not numeric and uses the invariant
                     // culture. A mismatching value is looked up in uCodeTable, giving 9900 +
                     // lSetCode. For example, a readback of 0.5 gives 9904, the same code that
                     // requests 500ms. The result is 0 when the value is not found.
                     default:
                         if (cmd.commandValue >= 9901 && cmd.commandValue <= 9909)
                         {
-                            float fCurVal = float.Parse(cmd.strSettedVal);
+                            float fCurVal = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                             if (fCurVal == uCodeTable[cmd.codeIndex].fSetValue)
                             {
                                 eReturn = WTCmdResults.SET_OK;
@@ -698,7 +699,7 @@ namespace MelviRix.Driver
             }
             else if (cmd.commandType > uRangeStart && cmd.commandType < uRangeEnd)//电压
             {
-                float fCurVal = float.Parse(cmd.strSettedVal);
+                float fCurVal = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                 if (fCurVal == eCodeTable[cmd.codeIndex].fSetValue)
                 {
                     eReturn = WTCmdResults.SET_OK;
@@ -712,7 +713,7 @@ namespace MelviRix.Driver
             {
                 if (!cmd.strSettedVal.StartsWith("EXT"))
                 {
-                    float fCurVal = float.Parse(cmd.strSettedVal);
+                    float fCurVal = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                     if (fCurVal == eCodeTable[cmd.codeIndex].fSetValue)
                     {
                         eReturn = WTCmdResults.SET_OK;
@@ -726,7 +727,7 @@ namespace MelviRix.Driver
                 {
                     // Only the part after the first comma is parsed as the range value.
                     Int32 pos = cmd.strSettedVal.IndexOf(',');
-                    float fCurVal = float.Parse(cmd.strSettedVal.Substring(pos + 1));
+                    float fCurVal = float.Parse(cmd.strSettedVal.Substring(pos + 1), CultureInfo.InvariantCulture);
                     eReturn = GetCodeIndexByValue(eCodeTable, cmd.commandGroup, fCurVal, eiRangeStart, eiRangeEnd);
                 }
             }
@@ -735,7 +736,7 @@ namespace MelviRix.Driver
                 if (cmd.strSettedVal.StartsWith("EXT"))
                 {
                     Int32 pos = cmd.strSettedVal.IndexOf(',');
-                    float fCurVal = float.Parse(cmd.strSettedVal.Substring(pos + 1));
+                    float fCurVal = float.Parse(cmd.strSettedVal.Substring(pos + 1), CultureInfo.InvariantCulture);
                     if (fCurVal == eCodeTable[cmd.codeIndex].fSetValue)
                     {
                         eReturn = WTCmdResults.SET_OK;
@@ -747,7 +748,7 @@ namespace MelviRix.Driver
                 }
                 else
                 {
-                    float fCurVal = float.Parse(cmd.strSettedVal);
+                    float fCurVal = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                     eReturn = GetCodeIndexByValue(eCodeTable, cmd.commandGroup, fCurVal, iRangeStart, iRangeEnd);
                 }
             }
@@ -774,7 +775,7 @@ namespace MelviRix.Driver
             }
             else if (cmd.commandType > mSpeedStart && cmd.commandType < mSpeedEnd)//转速
             {
-                float fCurVal = float.Parse(cmd.strSettedVal);
+                float fCurVal = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                 if (fCurVal == mCodeTable[cmd.codeIndex].fSetValue)
                 {
                     eReturn = WTCmdResults.SET_OK;
@@ -786,7 +787,7 @@ namespace MelviRix.Driver
             }
             else if (cmd.commandType > mTorqueStart && cmd.commandType < mTorqueEnd)//转矩
             {
-                float fCurVal = float.Parse(cmd.strSettedVal);
+                float fCurVal = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                 if (fCurVal == mCodeTable[cmd.codeIndex].fSetValue)
                 {
                     eReturn = WTCmdResults.SET_OK;
@@ -1105,8 +1106,8 @@ namespace MelviRix.Driver
             {
                 Index = Int32.Parse(substrings[0]);
                 this.Unit = substrings[1];
-                this.Min = Double.Parse(substrings[2]);
-                this.Max = Double.Parse(substrings[3]);
+                this.Min = Double.Parse(substrings[2], CultureInfo.InvariantCulture);
+                this.Max = Double.Parse(substrings[3], CultureInfo.InvariantCulture);
                 this.Func = substrings[8];
                 if (substrings.Length > 9)
                 {
