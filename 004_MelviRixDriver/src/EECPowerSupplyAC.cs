@@ -2,6 +2,7 @@ using MelviRix.Data.Core;
 using MelviRix.Log;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace MelviRix.Driver
@@ -121,7 +122,7 @@ namespace MelviRix.Driver
                 // failure.
                 if (SendAndRecvOneLine(comm, @"VOLT?", out result))
                 {
-                    if (double.TryParse(result, out double data))
+                    if (double.TryParse(result, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double data))
                     {
                         datas.Add(1, new List<double> { data });
                     }
@@ -141,7 +142,7 @@ namespace MelviRix.Driver
 
                 if (SendAndRecvOneLine(comm, @"FREQ?", out result))
                 {
-                    if (double.TryParse(result, out double data))
+                    if (double.TryParse(result, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double data))
                     {
                         datas.Add(2, new List<double> { data });
                     }
@@ -183,11 +184,11 @@ namespace MelviRix.Driver
             // the same dictionary are ignored.
             if (dataDict.ContainsKey(1))
             {
-                res = SendCommand(comm, $"VOLT {dataDict[1]}");
+                res = SendCommand(comm, FormattableString.Invariant($"VOLT {dataDict[1]}"));
             }
             else if (dataDict.ContainsKey(2))
             {
-                res = SendCommand(comm, $"FREQ {dataDict[2]}");
+                res = SendCommand(comm, FormattableString.Invariant($"FREQ {dataDict[2]}"));
             }
             else if (dataDict.ContainsKey(3))
             {
