@@ -2,6 +2,7 @@ using MelviRix.Data.Core;
 using MelviRix.Log;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace MelviRix.Driver
@@ -278,7 +279,7 @@ namespace MelviRix.Driver
                             {
                                 string dataStr = line.Substring(line.Length - 12, 12);
                                 double data = 0.0;
-                                double.TryParse(dataStr, out data);
+                                double.TryParse(dataStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out data);
                                 // Add throws if the same channel number appears twice in one
                                 // response.
                                 dataDict.Add(chNo, new List<double> { data });
