@@ -70,6 +70,22 @@ namespace DriversA.Tests
         }
 
         [Fact]
+        public void ScalesThe50VAnd100VRangesDown()
+        {
+            short[] counts = { 4000, 4000, 0, 0, 0, 0, 0, 0, 0, 0 };
+            using (var device = new ScriptedDevice(c =>
+                c == ":AMP:CH1:RANG?" ? ":AMP:CH1:RANG 50V\r\n" :
+                c == ":AMP:CH2:RANG?" ? ":AMP:CH2:RANG 100V\r\n" :
+                Logger(c, ch => "DC", counts)))
+            {
+                DeviceJob job = DeviceJob.Run(new GL840(), Param(device));
+
+                // 50V: 4000/4/100; 100V: 4000/2/100.
+                Assert.Equal(new[] { 10.0, 20.0 }, new[] { job.Data[1][0], job.Data[2][0] });
+            }
+        }
+
+        [Fact]
         public void KeepsReadingLinesAfterABlockAndStopsAtAnUnsupportedInput()
         {
             short[] counts = new short[10];

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using MelviRix.Driver;
 using Tests.Shared;
 using Xunit;
@@ -42,6 +44,30 @@ namespace DriversA.Tests
                 Assert.Equal(1, supply.WriteData(new Dictionary<int, double> { { 2, 12.5 } }));
                 supply.Disconnect();
                 Assert.Contains(second + " 12.5", device.Commands);
+            }
+        }
+
+        [Theory]
+        [InlineData(typeof(ITECHPowerSupplyAC), "ITECH Ltd., IT7326, 600123, 1.02", "FREQ")]
+        [InlineData(typeof(ITECHPowerSupplyDC), "ITECH Ltd.,IT6512,600456,1.05", "CURR")]
+        public void ReadsAndSendsDotDecimalsOnACommaDecimalHost(Type driverType, string idn, string second)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var device = new ScriptedDevice(Supply(idn, second, "50", v => v)))
+                {
+                    DeviceJob job = DeviceJob.Connect((IDeviceComm)Activator.CreateInstance(driverType), device.Param());
+                    Assert.Equal(220.5, job.Data[1][0]);
+                    Assert.Equal(1, job.Device.WriteData(new Dictionary<int, double> { { 2, 12.5 } }));
+                    Assert.Contains(second + " 12.5", device.Commands);
+                    job.Device.Disconnect();
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
