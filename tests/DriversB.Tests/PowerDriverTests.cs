@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using MagnaPowerLoad;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
@@ -117,6 +119,70 @@ namespace DriversB.Tests
                 Assert.Equal(new[] { 2.0, 12.0 }, new[] { job.Data[6][0], job.Data[7][0] });
                 Assert.True(job.Device.Disconnect());
                 Assert.Equal(new[] { "SYST:REM", "SYST:LOC" }, dev.Commands.FindAll(c => c.StartsWith("SYST:")));
+            }
+        }
+
+        [Fact]
+        public void ITECHElectronicLoadCHWritesBackTheChannelItReads()
+        {
+            using (var dev = ItechLoad("ITECH Ltd., IT8702+8732, 800001, 1.0"))
+            {
+                var job = DeviceJob.Connect(new ITECHElectronicLoadCH(), dev.Param());
+                // CHAN 3 reads as 1, its place in 1/3/5/7; writing 1 selects channel 3 again.
+                Assert.Equal(1, job.Device.WriteData(Write(9, job.Data[9][0])));
+                Assert.Contains("CHAN 3", dev.Commands);
+                Assert.True(job.Device.Disconnect());
+            }
+        }
+
+        /// <summary>
+        /// A real ITECH load answers FUNC? in the long form, whichever form set the function.
+        /// </summary>
+        [Theory]
+        [InlineData(typeof(ITECHElectronicLoadCH), "ITECH Ltd., IT8702+8732, 800001, 1.0")]
+        [InlineData(typeof(ITECHElectronicLoadDC), "ITECH Ltd., IT8511+, 600001, 1.0")]
+        [InlineData(typeof(ITECHElectronicLoadMode), "ITECH Ltd., IT8615, 700001, 1.0")]
+        public void AnITECHLoadTakesTheLongFormOfTheFunctionItSet(Type driverType, string identity)
+        {
+            string func = "CURRent";
+            using (var dev = new ScriptedDevice(command =>
+            {
+                if (command == "*IDN?") return identity + "\n";
+                if (command == "FUNC?") return func + "\n";
+                if (command == "FUNC VOLT") func = "VOLTage";
+                return null;
+            }))
+            {
+                var device = new DeviceBase();
+                device.Setup(dev.Param(), (IDeviceComm)Activator.CreateInstance(driverType), new List<ChannelInfo>());
+                Assert.True(device.Connect(false));
+                Assert.Equal(1, device.WriteData(Write(6, 2)));
+                device.Disconnect();
+            }
+        }
+
+        [Theory]
+        [InlineData(typeof(ITECHElectronicLoadCH), "ITECH Ltd., IT8702+8732, 800001, 1.0")]
+        [InlineData(typeof(ITECHElectronicLoadDC), "ITECH Ltd., IT8511+, 600001, 1.0")]
+        [InlineData(typeof(ITECHElectronicLoadMode), "ITECH Ltd., IT8615, 700001, 1.0")]
+        public void AnITECHLoadReadsAndSendsDotDecimalsOnACommaDecimalHost(Type driverType, string identity)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var dev = ItechLoad(identity))
+                {
+                    var job = DeviceJob.Connect((IDeviceComm)Activator.CreateInstance(driverType), dev.Param());
+                    Assert.Equal(new[] { 12.5, 2.0, 25.0 }, new[] { job.Data[1][0], job.Data[2][0], job.Data[3][0] });
+                    job.Device.WriteData(Write(7, 2.5));
+                    Assert.Contains("CURRent 2.5", dev.Commands);
+                    job.Device.Disconnect();
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

@@ -103,6 +103,34 @@ namespace DriversB.Tests
             }
         }
 
+        [Fact]
+        public void WTConfirmsAVoltageRangeAndTakesAnUpdateRateOutsideItsTableAsAnError()
+        {
+            using (var dev = new ScriptedDevice(command =>
+                command == "*IDN?" ? "YOKOGAWA,WT1806,91K000001,F1.01\n"
+                : command == ":NUMeric:VALue?" ? ScriptedDevice.Block(Floats(true, 230.1f, 4.5f, 1035.4f)) + "\n"
+                : command == ":VOLTage:RANGE:ELEMent1?" ? "6\n"
+                : command == ":RATE?" ? "3\n"
+                : null))
+            {
+                var param = dev.Param(DefineFile("WT1800"), CommType.VXI11Auto);
+                var first = DeviceJob.Connect(new WT(), param);
+                first.Device.Disconnect();
+                var job = DeviceJob.Connect(new WT(), dev.Param(param.ExtData, CommType.VXI11Auto), first.Channels);
+
+                // 1003: element 1 to the 6 V range, which the analyser reads back.
+                Assert.Equal(1, job.Device.WriteData(new Dictionary<int, double> { { 4, 1003 } }));
+                Assert.True(job.Read());
+                Assert.Equal(1.0, job.Data[5][0]);
+
+                // 9906 asks for 2 s; 3 s is no rate of the table, so the result is SET_ERR (0).
+                Assert.Equal(1, job.Device.WriteData(new Dictionary<int, double> { { 4, 9906 } }));
+                Assert.True(job.Read());
+                Assert.Equal(0.0, job.Data[5][0]);
+                job.Device.Disconnect();
+            }
+        }
+
         public void Dispose()
         {
             if (Directory.Exists(folder))
