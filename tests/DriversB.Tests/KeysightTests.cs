@@ -99,5 +99,38 @@ namespace DriversB.Tests
                 Assert.True(job.Device.Disconnect());
             }
         }
+
+        [Fact]
+        public void E5080BFailsASweepWhoseSecondTraceCannotBeRead()
+        {
+            bool failTrace2 = false;
+            using (var dev = new ScriptedDevice(command =>
+            {
+                if (command == "*IDN?")
+                {
+                    return "Keysight Technologies,E5080B,MY12345678,A.15.20.07\n";
+                }
+                if (command.EndsWith("*OPC?"))
+                {
+                    return "1\n";
+                }
+                if (command.EndsWith(":DATA:FDATA?"))
+                {
+                    return failTrace2 && command.StartsWith("CALC1:MEAS2") ? "E\n" : ScriptedDevice.Block(new byte[50 * 4]) + "\n";
+                }
+                return null;
+            }))
+            {
+                var param = dev.Param();
+                param.Ethernet.Host = "127.0.0.1:" + dev.Port;
+                param.Ethernet.Port = 2000;
+                var job = DeviceJob.Connect(new E5080B(), param);
+                // Traces 3 and 4 must not move down to the channels of trace 2.
+                failTrace2 = true;
+                Assert.False(job.Read());
+                Assert.Empty(job.Data);
+                job.Device.Disconnect();
+            }
+        }
     }
 }
