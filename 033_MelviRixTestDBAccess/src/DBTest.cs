@@ -667,6 +667,7 @@ namespace MelviRix.Test.DBAccess
                 catch (Exception e)
                 {
                     LogWriter.Instance.WriteToLog(e);
+                    ret = false;
                 }
             }
 
