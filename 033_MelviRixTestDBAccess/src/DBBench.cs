@@ -245,7 +245,7 @@ namespace MelviRix.Test.DBAccess
                 {
                     isSucceed = (context.SaveChanges() == 1);
                 }
-                catch (Exception e) { LogWriter.Instance.WriteToLog(e); }
+                catch (Exception e) { LogWriter.Instance.WriteToLog(e); isSucceed = false; }
 
                 if ((isSucceed) && (setting.Terminals != null))
                 {
