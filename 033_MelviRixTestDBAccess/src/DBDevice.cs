@@ -317,6 +317,7 @@ namespace MelviRix.Test.DBAccess
                     catch (Exception ex)
                     {
                         LogWriter.Instance.WriteToLog(ex);
+                        ret = false;
                     }
 
                     if (ret)
