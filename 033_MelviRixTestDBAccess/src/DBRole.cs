@@ -259,8 +259,8 @@ namespace MelviRix.Test.DBAccess
                         };
                         context.TBRolePermit.AddObject(rp);
                     }
-                    // A failure while saving the permission links is only logged and does not
-                    // change the returned result.
+                    // A failure while saving the permission links is logged and counts as a
+                    // failure.
                     try
                     {
                         context.SaveChanges();
@@ -268,6 +268,7 @@ namespace MelviRix.Test.DBAccess
                     catch (Exception ex)
                     {
                         LogWriter.Instance.WriteToLog(ex);
+                        isSuccessed = false;
                     }
                 }
             }
