@@ -131,6 +131,26 @@ namespace DriverProxy.Tests
         }
 
         [Fact]
+        public void ConnectAfterAFailedConnectStartsANewProxyWithTheCachedConfig()
+        {
+            CommParam param = NewParam();
+            DeviceBase device = new DeviceBase();
+            device.Setup(param, new SimulatorProxy(), Channels());
+            // The proxy ends before the first connect: its replacement has no driver, so that
+            // connect fails and the proxy is dropped.
+            using (System.Diagnostics.Process proxy = System.Diagnostics.Process.GetProcessById(ProxyPid(param)))
+            {
+                proxy.Kill();
+                proxy.WaitForExit();
+            }
+            Assert.False(device.Connect(false));
+
+            Assert.True(device.Connect(true));
+            Assert.Equal(new[] { 1, 2, 3 }, ReadData(device).Keys.OrderBy(k => k));
+            device.Disconnect();
+        }
+
+        [Fact]
         public void ANewProxyDriverReplacesTheProxyAlreadyOnItsPipe()
         {
             CommParam param = NewParam();
