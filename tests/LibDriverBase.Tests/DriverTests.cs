@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
 using Tests.Shared;
@@ -84,6 +87,31 @@ namespace LibDriverBase.Tests
             Assert.InRange(reads[2][11][0], 0, 100);
             Assert.Equal(new[] { 96.0, 98.0, 100.0 }, reads.ConvertAll(r => r[16][0]));
             Assert.All(reads, r => Assert.Equal(0.0, r[60][0]));
+        }
+
+        [Fact]
+        public void RecvStringGivesTheReplyWithoutTheRestOfItsBuffer()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var comm = new SyncSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 2000, new CommParam());
+                Assert.True(comm.Open());
+                using (TcpClient instrument = listener.AcceptTcpClient())
+                {
+                    byte[] reply = Encoding.ASCII.GetBytes("1.5\n");
+                    instrument.GetStream().Write(reply, 0, reply.Length);
+                    string s;
+                    Assert.True(comm.RecvString(out s, new byte[] { 0x0A }));
+                    Assert.Equal("1.5\n", s);
+                }
+                comm.Close();
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
