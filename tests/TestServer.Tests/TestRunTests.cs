@@ -690,6 +690,43 @@ namespace TestServer.Tests
         }
 
         [Fact]
+        public void DriftAnalysisStatisticsKeepTheScansBeforeARawFileSplit()
+        {
+            ServerDomain.Run(DriftAnalysisSplit);
+        }
+
+        static void DriftAnalysisSplit()
+        {
+            WithServer(server =>
+            {
+                DeviceSetting device = AddSimulator("Sim");
+                // A new raw file every 2 s and a statistic every 1 s of CH1, random within 0..100.
+                TestSetting test = AddTest(device, "D1", s =>
+                {
+                    DriftAnalysisTestSetting drift = new DriftAnalysisTestSetting(s) { StatisticInterval = 1, RawFileSplitInterval = 2 };
+                    drift.StoreExtData();
+                    s.ClassName = "DriftAnalysisTestSetting";
+                }, 0);
+
+                Ok(client => client.StartTest(test.ID));
+                List<MemDataProvider> blocks = ReadData(test.ID, 6);
+                Ok(client => client.StopTest(test.ID));
+                // A scan read from the new raw file, where it is not, would count as 0.
+                foreach (MemDataProvider data in blocks)
+                {
+                    for (long n = data.OriginNo; n < data.NextNo; n++)
+                    {
+                        double min;
+                        DataStatus status;
+                        byte alarm;
+                        Assert.True(data.GetData(1, n, out min, out status, out alarm));
+                        Assert.True(min > 0, "minimum of statistic " + n + ": " + min);
+                    }
+                }
+            });
+        }
+
+        [Fact]
         public void DualIntervalTestGivesItsSecondIntervalAndLeavesBothFiles()
         {
             ServerDomain.Run(DualInterval);
