@@ -91,9 +91,8 @@ namespace MelviRix.Driver
                     // current line.
                     fileWriter.Flush();
                     fileStream.Flush(true);
-
-                    this._writtenLineNum += 1;
                 }
+                this._writtenLineNum += 1;
             }
             catch (Exception ex)
             {
@@ -130,8 +129,7 @@ namespace MelviRix.Driver
                 {
                     System.IO.File.Delete(fileName);
                 }
-                // On failure the old writer stays closed and later writes throw into the logged
-                // catch.
+                // On failure Write skips lines until the next roll.
                 fileStream = System.IO.File.Open(fileName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
                 fileWriter = new System.IO.StreamWriter(fileStream);
             }
@@ -139,6 +137,8 @@ namespace MelviRix.Driver
             {
                 Log.LogWriter.Instance.WriteToLog(Log.EventLogEntryType.ERROR,
                     string.Format("RawDataWriter::Open {0} file failed. Exception:{1}", fileName, ex));
+                fileWriter = null;
+                fileStream = null;
             }
         }
     }
