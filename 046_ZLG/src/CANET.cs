@@ -354,8 +354,8 @@ namespace ZLG
                                         && sigmax.SignalValue != Single.MinValue
                                         && sigmax.SignalValue != Single.MaxValue
                                         && !Single.IsNaN(sigmax.SignalValue)
-                                        && sigmax.SignalValue.ToString() != "9.91E+37"
-                                        && sigmax.SignalValue.ToString() != "-9.91E+37")
+                                        && sigmax.SignalValue.ToString(System.Globalization.CultureInfo.InvariantCulture) != "9.91E+37"
+                                        && sigmax.SignalValue.ToString(System.Globalization.CultureInfo.InvariantCulture) != "-9.91E+37")
                                     {
                                         float maxvv = (float)sigmax.SignalValue;
                                         if (maxvv < data.Value)
@@ -605,11 +605,11 @@ namespace ZLG
                 {
                     value = double.NaN;
                 }
-                else if(signal.SignalValue.ToString() == "9.91E+37")
+                else if(signal.SignalValue.ToString(System.Globalization.CultureInfo.InvariantCulture) == "9.91E+37")
                 {
                     value = Double.MaxValue;
                 }
-                else if (signal.SignalValue.ToString() == "-9.91E+37")
+                else if (signal.SignalValue.ToString(System.Globalization.CultureInfo.InvariantCulture) == "-9.91E+37")
                 {
                     value = Double.MinValue;
                 }
