@@ -7,6 +7,7 @@ using MelviRix.CAN;
 using MelviRix.Device.CAN;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using System.Globalization;
 
 namespace MelviRix.CAN
 {
@@ -324,14 +325,14 @@ namespace MelviRix.CAN
                                 signal.EndianType= ParseCANEndianType(signalElement.Element("ByteOrder").Value);
                                 signal.ValueType = ParseCANValueType(signalElement.Element("ValueType").Value);
                                 signal.Unit = signalElement.Element("Unit").Value;                           
-                                signal.Factor = double.Parse(signalElement.Element("Factor").Value);
-                                signal.Offset = double.Parse(signalElement.Element("Offset").Value);
+                                signal.Factor = double.Parse(signalElement.Element("Factor").Value, CultureInfo.InvariantCulture);
+                                signal.Offset = double.Parse(signalElement.Element("Offset").Value, CultureInfo.InvariantCulture);
                                 double minimum = -1000, maximum = 1000.0;
                                 // TryParse writes 0 on failure, so the -1000/1000 defaults never
                                 // survive a bad value; only the ±1E+31 values are replaced by
                                 // ±1000.
-                                double.TryParse(signalElement.Element("Minimum").Value, out minimum);
-                                double.TryParse(signalElement.Element("Maximum").Value, out maximum);
+                                double.TryParse(signalElement.Element("Minimum").Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out minimum);
+                                double.TryParse(signalElement.Element("Maximum").Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out maximum);
                                 signal.Minimum = (minimum == (-1 * 1E+31) ? -1000.0 : minimum );
                                 signal.Maximum = (maximum == 1E+31 ? 1000.0 : maximum);
                                 signal.SigLoadNo = int.Parse(signalElement.Element("SIGLoadNo").Value);
