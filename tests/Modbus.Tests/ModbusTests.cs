@@ -187,6 +187,42 @@ namespace Modbus.Tests
         }
 
         [Fact]
+        public void AChannelWithoutAWriteRegisterIsNotWritten()
+        {
+            string registers = DefineFile.Reg("PV", 3, 40001, "INT16") + DefineFile.Reg("W1", 3, 40011, "INT16");
+            string channels = DefineFile.Ch("ReadOnly", "<Value Register=\"PV\"/>")
+                + DefineFile.Ch("Set", "<Value Register=\"PV\"><Write Register=\"W1\"/></Value>");
+            using (var file = new DefineFile("TCP", registers, channels))
+            using (var slave = new ModbusSlave("TCP", 7))
+            {
+                Put(slave.Holding, 0, 0);
+                var session = new Session(slave, file);
+                Assert.True(session.ReadChannels());
+
+                Assert.Equal(1, session.Device.WriteData(new Dictionary<int, double> { { 1, 5 }, { 2, 7 } }));
+                Assert.Equal(new[] { new byte[] { 6, 0, 10, 0, 7 } }, slave.Requests.Where(r => r[0] == 6 || r[0] == 16));
+            }
+        }
+
+        [Fact]
+        public void AWrittenDecimalValueIsRoundedToTheNearestCount()
+        {
+            string registers = DefineFile.Reg("PV", 3, 40001, "INT16") + DefineFile.Reg("W1", 3, 40011, "INT16");
+            string channels = DefineFile.Ch("Set", "<Value Register=\"PV\"><Write Register=\"W1\"/></Value>", "DecimalPos=\"2\" Unit=\"u\" Min=\"0\" Max=\"1\"");
+            using (var file = new DefineFile("TCP", registers, channels))
+            using (var slave = new ModbusSlave("TCP", 7))
+            {
+                Put(slave.Holding, 0, 0);
+                var session = new Session(slave, file);
+                Assert.True(session.ReadChannels());
+
+                // 0.29 * 100 is 28.999999999999996 in floating point; the device gets 29.
+                Assert.Equal(1, session.Device.WriteData(new Dictionary<int, double> { { 1, 0.29 } }));
+                Assert.Contains(slave.Requests, r => r.SequenceEqual(new byte[] { 6, 0, 10, 0, 29 }));
+            }
+        }
+
+        [Fact]
         public void DriverInfoListsDefineFilesWithTheirPort()
         {
             using (var file = new DefineFile("TCP", DefineFile.Reg("PV", 3, 40001, "INT16"), DefineFile.Ch("A", "<Value Register=\"PV\"/>")))
