@@ -232,21 +232,34 @@ namespace WebServer.Tests
         public FuncBlock Call(FuncType func, FuncParam param)
         {
             FuncBlock block = new FuncBlock { func = (int)func, reqNo = ++reqNo, param = param };
-            byte[] packet = block.MakePacket();
-            socket.SendAsync(new ArraySegment<byte>(packet), WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
+            Send(block.MakePacket());
+            FuncBlock answer = Receive();
+            Assert.Equal(block.reqNo, answer.reqNo);
+            return answer;
+        }
 
+        /// <summary>One binary message, which may hold several packets.</summary>
+        public void Send(byte[] message)
+        {
+            socket.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
+        }
+
+        /// <summary>The next reply packet; fails when none comes within 10 s.</summary>
+        public FuncBlock Receive()
+        {
             MemoryStream reply = new MemoryStream();
             byte[] buffer = new byte[65536];
             WebSocketReceiveResult result;
             do
             {
-                result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result;
+                var receive = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                Assert.True(receive.Wait(10000), "no reply");
+                result = receive.Result;
                 reply.Write(buffer, 0, result.Count);
             }
             while (!result.EndOfMessage);
             FuncBlock answer = new FuncBlock();
             Assert.True(answer.ParsePacket(reply.ToArray(), (int)reply.Length));
-            Assert.Equal(block.reqNo, answer.reqNo);
             return answer;
         }
 

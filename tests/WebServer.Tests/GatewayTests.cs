@@ -63,6 +63,19 @@ namespace WebServer.Tests
             }
         }
 
+        [Fact]
+        public void TwoPacketsInOneMessageAreBothAnswered()
+        {
+            using (Browser browser = new Browser())
+            {
+                LoggedIn(browser);
+                byte[] first = new FuncBlock { func = (int)FuncType.KeepAlive, reqNo = 101 }.MakePacket();
+                byte[] second = new FuncBlock { func = (int)FuncType.KeepAlive, reqNo = 102 }.MakePacket();
+                browser.Send(first.Concat(second).ToArray());
+                Assert.Equal(new[] { 101, 102 }, new[] { browser.Receive().reqNo, browser.Receive().reqNo });
+            }
+        }
+
         private static FuncBlock LoggedIn(Browser browser)
         {
             browser.Call(FuncType.Connect, new FuncParamConnect());
