@@ -127,6 +127,28 @@ namespace CANDrivers.Tests
         }
 
         [Fact]
+        public void ASendSignalMissingFromTheSymbolFileDoesNotStopTheOthers()
+        {
+            File.WriteAllText(settingPath,
+                "{ \"配置\": [ { \"通道名\": \"Missing\", \"循环发送间隔\": 100 }, { \"通道名\": \"Life\", \"循环发送间隔\": 100, \"心跳\": true } ] }");
+            using (var gateway = new ScriptedDevice(10003))
+            {
+                var device = new DeviceBase();
+                Assert.True(device.Setup(Param(gateway.Host, 200, deviceType), new SyreLio(), new List<ChannelInfo>()));
+                Assert.True(device.Connect(false));
+                try
+                {
+                    Assert.Contains("t300101", gateway.ReadLinesUntil(l => l == "t300101"));
+                }
+                finally
+                {
+                    gateway.Dispose();
+                    device.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
         public void ASymbolFileNamedKvaserSelectsTheKvaserChannelGivenAsHost()
         {
             string kvaserType = "kvaser" + deviceType;
