@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MelviRix.CAN;
 using MelviRix.Device.CAN;
 using Xunit;
@@ -83,6 +85,34 @@ namespace CAN.Tests
             finally
             {
                 processor.Finish();
+            }
+        }
+
+        [Fact]
+        public void UnderACommaDecimalCultureAFractionalFactorReachesTheConverterUnchanged()
+        {
+            string path = WriteSymbolFile(Group("Drive", 0x200, 32, new[] { Signal("Level", 0, 8, "Little", "Unsigned", "0.5", "10") }));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            var processor = new CANDataProcessor();
+            try
+            {
+                CANAdapterSetting setting;
+                List<CANSignalSetting> signals;
+                Assert.True(processor.Setup(path, out setting, out signals));
+                signals[0].SignalValue = 60;
+                uint id;
+                byte[] data;
+                byte len;
+                processor.GetCANMsg(signals[0], out id, out data, out len);
+                List<CANSignalSetting> decoded;
+                Assert.True(processor.ParseCANMsg(id, data, len, out decoded));
+                Assert.Equal(40f, decoded.Single().SignalValue);
+            }
+            finally
+            {
+                processor.Finish();
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
