@@ -58,6 +58,22 @@ namespace CANDrivers.Tests
         }
 
         [Fact]
+        public void ICPDASCommReadFailsOnceTheGatewayHasHungUp()
+        {
+            var comm = new ICPDASCANComm();
+            using (var gateway = new ScriptedDevice(10003))
+            {
+                Assert.True(comm.Open(gateway.Host));
+                gateway.Send("t1001DC\r");
+            }
+            List<CANFrame> frames;
+            Assert.True(comm.Read(out frames));
+            Assert.False(comm.Read(out frames));
+            Assert.False(comm.Read(out frames));
+            comm.Close();
+        }
+
+        [Fact]
         public void KvaserCommFrameWrittenOnOneVirtualChannelIsReadOnTheOther()
         {
             var sender = new KvaserCANComm();
