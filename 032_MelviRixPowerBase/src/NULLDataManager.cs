@@ -40,6 +40,7 @@ namespace MelviRix.Power.Base
           retVal = NullStatus.OK;
           foreach (ChannelRangeNULLValueItem[] items in ChRangeNULLList)
           {
+            if (items == null) continue;
             foreach(ChannelRangeNULLValueItem item in items)
             {
               if(item.IsExceeded)
