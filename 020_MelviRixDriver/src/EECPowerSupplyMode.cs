@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using MelviRix.Log;
@@ -204,7 +205,7 @@ namespace MelviRix.Driver
                 string outStr = "";
                 double val;
                 //Power_Volt
-                if (SendAndRecvOneLine(comm, "TDVOLT?", out outStr) && double.TryParse(outStr, out val))
+                if (SendAndRecvOneLine(comm, "TDVOLT?", out outStr) && double.TryParse(outStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                 {
                     datas.Add(1, new List<double>() { val });
                 }
@@ -214,7 +215,7 @@ namespace MelviRix.Driver
                     ret = false;
                 }
                 //Power_FreqOrCurr
-                if (SendAndRecvOneLine(comm, "TD" + parameterCommand + "?", out outStr) && double.TryParse(outStr, out val))
+                if (SendAndRecvOneLine(comm, "TD" + parameterCommand + "?", out outStr) && double.TryParse(outStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                 {
                     datas.Add(2, new List<double>() { val });
                 }
@@ -226,7 +227,7 @@ namespace MelviRix.Driver
                 //Power_Output
                 datas.Add(3, new List<double>() { double.NaN });
                 //Power_Mode
-                if (SendAndRecvOneLine(comm, "OM?", out outStr) && double.TryParse(outStr, out val))
+                if (SendAndRecvOneLine(comm, "OM?", out outStr) && double.TryParse(outStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                 {
                     datas.Add(4, new List<double>() { val });
                 }
@@ -258,11 +259,11 @@ namespace MelviRix.Driver
             // entries in the same dictionary are ignored.
             if (dataDict.ContainsKey(1))
             {
-                isOK = SendCommand(comm, string.Format("VOLT {0}", dataDict[1]));
+                isOK = SendCommand(comm, string.Format(CultureInfo.InvariantCulture, "VOLT {0}", dataDict[1]));
             }
             else if (dataDict.ContainsKey(2))
             {
-                isOK = SendCommand(comm, parameterCommand + " " + dataDict[2]);
+                isOK = SendCommand(comm, parameterCommand + " " + dataDict[2].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(3))
             {
