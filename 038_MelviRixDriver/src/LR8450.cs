@@ -2,6 +2,7 @@ using MelviRix.Data.Core;
 using MelviRix.Log;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -358,7 +359,7 @@ namespace MelviRix.Driver
             // interval at 1 second.
             if (response.Contains("E"))
             {
-                double.TryParse(response,out interval);
+                double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out interval);
             }
         }
 
@@ -471,7 +472,7 @@ namespace MelviRix.Driver
                                         var rsp = response.Split(new string[] { "," }, StringSplitOptions.None);
                                         if (rsp.Length == 2 && rsp[0] == chs[c])
                                         {
-                                            range = Convert.ToDouble(rsp[1]);
+                                            range = Convert.ToDouble(rsp[1], CultureInfo.InvariantCulture);
 
                                             // Range code 15 in voltage mode is handled as a 1–5 V
                                             // span with a 10 V conversion range.
@@ -575,9 +576,9 @@ namespace MelviRix.Driver
                                                     // entry.
                                                     var scals = response.Split(new string[] { ";" }, StringSplitOptions.None);
                                                     var scasl = scals[0].Split(new string[] { "," }, StringSplitOptions.None);
-                                                    chAD[scasl[0]].Scale = Convert.ToDouble(scasl[1]);
+                                                    chAD[scasl[0]].Scale = Convert.ToDouble(scasl[1], CultureInfo.InvariantCulture);
                                                     var offsets = scals[1].Split(new string[] { "," }, StringSplitOptions.None);
-                                                    chAD[scasl[0]].OffSet = Convert.ToDouble(offsets[1]);
+                                                    chAD[scasl[0]].OffSet = Convert.ToDouble(offsets[1], CultureInfo.InvariantCulture);
 
                                                     request = string.Format(":SCALing:Unit? {0};", chs[c]);
                                                     bret = SendAndRecvOneLine(comm, request, out response);
@@ -656,7 +657,7 @@ namespace MelviRix.Driver
         //10進数得取得
         static int GetNumberOfDecimalPlaces(double decimalV)
         {
-            string[] w = Convert.ToDecimal(decimalV).ToString().Split(new char[] { '.' });
+            string[] w = Convert.ToDecimal(decimalV).ToString(CultureInfo.InvariantCulture).Split(new char[] { '.' });
             if (w.Length == 2)
             {
                 if (w[1].Length > 0)
