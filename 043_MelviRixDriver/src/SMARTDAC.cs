@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -209,7 +210,7 @@ namespace MelviRix.Driver
                     // The value is the last 14 characters. If it fails to parse, 0 is stored.
                     string dataStr = line.Substring(line.Length - 14, 14);
                     double data = 0;
-                    double.TryParse(dataStr, out data);
+                    double.TryParse(dataStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out data);
                     // Add throws on a duplicate channel number. Two reply lines that convert to
                     // the same number would therefore abort the read.
                     dataDict.Add(channelNo, new List<double>() { data });
