@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using MelviRix.Driver;
 using Tests.Shared;
 using Xunit;
@@ -59,6 +61,28 @@ namespace DriversA.Tests
                 Assert.Equal(new[] { ":HEADer?", ":HEADer OFF", ":STATUS?", ":Stop;:Stop;*WAI", ":Start;*OPC?", "*OPT?" },
                     device.Commands.GetRange(0, 6));
                 Assert.Equal(":MEMory:GETReal", device.Commands[device.Commands.FindIndex(c => c == "*IDN?") - 1]);
+            }
+        }
+
+        [Fact]
+        public void ReadsDotDecimalsOnACommaDecimalHost()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var device = new ScriptedDevice(c => Logger(c, "5000,4000,100,-2000")))
+                {
+                    DeviceJob job = DeviceJob.Run(new LR8450(), device.Param());
+                    Assert.Equal(TimeSpan.FromMilliseconds(500), job.Interval);
+                    Assert.Equal(new[] { 4, 3, 3, 4 }, job.Channels.ConvertAll(c => c.decimalPoint));
+                    Assert.Equal(new[] { 10, 0.1, 4001.5, 10 }, job.Channels.ConvertAll(c => c.max));
+                    Assert.Equal(21.5, job.Data[203][0], 9);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
 using Tests.Shared;
@@ -60,6 +62,25 @@ namespace DriversA.Tests
                 Assert.True(double.IsNaN(job.Data[0x4200000C][0]));
                 Assert.Equal("CLogin,'user','uid','pass'", device.Commands[0]);
                 Assert.Equal("CLogout", device.Commands[device.Commands.Count - 1]);
+            }
+        }
+
+        [Fact]
+        public void ReadsDotDecimalValuesOnACommaDecimalHost()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var device = new ScriptedDevice(c => Recorder(c, Channels), "E1,402:1:0\r\n"))
+                {
+                    DeviceJob job = DeviceJob.Run(new SMARTDAC(), device.Param(Login));
+                    Assert.Equal(1.234567, job.Data[1][0], 9);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
