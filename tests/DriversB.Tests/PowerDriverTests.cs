@@ -72,6 +72,36 @@ namespace DriversB.Tests
             }
         }
 
+        [Fact]
+        public void EECPowerSupplyModeReadsAndSendsDotDecimalsOnACommaDecimalHost()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var dev = new ScriptedDevice(new Dictionary<string, string>
+                {
+                    { "*IDN?", "EXTECH ELECTRONICS. LTD.,EAB-160,0,1.00\n" },
+                    { "TDVOLT?", "230.5\n" },
+                    { "TDCURR?", "1.25\n" },
+                    { "OM?", "1\n" },
+                    { "VOLT 115.5", "\x06\n" },
+                    { "CURR 2.5", "\x06\n" },
+                }))
+                {
+                    var job = DeviceJob.Connect(new EECPowerSupplyMode(), dev.Param());
+                    Assert.Equal(new[] { 230.5, 1.25, double.NaN, 1 }, job.Values());
+                    Assert.Equal(1, job.Device.WriteData(Write(1, 115.5)));
+                    Assert.Equal(1, job.Device.WriteData(Write(2, 2.5)));
+                    job.Device.Disconnect();
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         /// <summary>
         /// An ITECH load: measurements, INPUT, FUNC (long form, as the load answers) with the
         /// setpoint of the active function, CHAN and SYST:MODE; FUNC, INPUT and SYST:MODE can be set.
