@@ -922,14 +922,14 @@ namespace MelviRix.Test.Panel
             foreach(var item in this.dataModel.TSSetting.dataSource)
             {
                 // Each formula parameter takes its value from the parameter row with the same
-                // name. A value that cannot be parsed becomes 0. A missing parameter row, or a row
-                // with no formula, throws here.
+                // name. A value that cannot be parsed, or a missing parameter row, becomes 0. A row
+                // with no formula throws here.
                 for (int i = 0; i < item.FormulaParamNames.Count; ++i)
                 {
                     string paramName = item.FormulaParamNames[i];
                     TestParamItem paramRef = this.dataModel.TSSetting.paramSource.Where(p => p.ParamName == paramName).FirstOrDefault();
                     double paramValue = 0;
-                    item.TestCheckCondition.paramList[i] = double.TryParse(paramRef.ParamValue, out paramValue)?paramValue:0;
+                    item.TestCheckCondition.paramList[i] = (paramRef != null && double.TryParse(paramRef.ParamValue, out paramValue))?paramValue:0;
                 }
             }
 
