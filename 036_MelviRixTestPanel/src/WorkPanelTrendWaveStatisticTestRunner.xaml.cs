@@ -942,7 +942,7 @@ namespace MelviRix.Test.Panel
                     double d = 0;
                     // paramList is filled by position, matching FormulaParamNames. A value that
                     // does not parse as a double becomes 0.
-                    item.TestCheckCondition.paramList[i] = double.TryParse(paramItem.ParamValue, out d) ? d : 0;
+                    item.TestCheckCondition.paramList[i] = (paramItem != null && double.TryParse(paramItem.ParamValue, out d)) ? d : 0;
                 }
             }
 
