@@ -245,7 +245,7 @@ namespace MelviRix.Test.Panel
                 }
                 if (chInfo.max <= Min)
                 {
-                    Min = Max - System.Math.Pow(10, -DecimalPoint);
+                    chInfo.min = Max - System.Math.Pow(10, -DecimalPoint);
                     Changed("MinDisp");
                 }
             }
