@@ -192,7 +192,8 @@ namespace MelviRix.Test.Panel
                 if (dataModel.PanelMode == WorkPanelMode.Create)
                 {
                     // 设置产品大类并保存
-                    setting.Ext05 = TestSetting.JoinSettingParam(new string[] { setting.Ext05, setting.Name });
+                    string[] ps = TestSetting.SplitSettingParam((dataModel.Node as TestNode).InnerName);
+                    setting.Ext05 = TestSetting.JoinSettingParam(new string[] { ps.Length > 0 ? ps[0] : "", setting.Name });
                     client.AddTest(setting, out testID);
                     // The ID returned by the server is copied onto the tree node so the Add event
                     // carries it.
