@@ -84,7 +84,8 @@ namespace MelviRix.Power.Base
         return "1000V(2000V)";
       }
 
-      str = str.Substring(3, str.Length - 3);
+      // ToString may give a Range name of the same value, so the value's RT_ name is used.
+      str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? str).Substring(3);
 
       int offset = str.Length - 1;
       string unit = "V";
@@ -157,7 +158,8 @@ namespace MelviRix.Power.Base
         return "1.5V";
       }
 
-      str = str.Substring(3, str.Length - 3);
+      // ToString may give a Range name of the same value, so the value's RT_ name is used.
+      str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? str).Substring(3);
       return str;
     }
 
@@ -174,7 +176,8 @@ namespace MelviRix.Power.Base
         return str;
       }
 
-      str = str.Substring(3, str.Length - 3);
+      // ToString may give a Range name of the same value, so the value's RT_ name is used.
+      str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? str).Substring(3);
 
       int offset = str.Length - 1;
       string unit = "V";
@@ -372,7 +375,8 @@ namespace MelviRix.Power.Base
       }
       string middleStr = "";
 
-      result = result.Substring(3, result.Length - 3);
+      // ToString may give a Range name of the same value, so the value's RT_ name is used.
+      result = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals((RangeType)iRange)) ?? result).Substring(3);
 
       if (type == 0) //EK_T
       {
@@ -401,7 +405,8 @@ namespace MelviRix.Power.Base
       {
         return result;
       }
-      result = result.Substring(3, result.Length - 3);
+      // ToString may give a Range name of the same value, so the value's RT_ name is used.
+      result = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? result).Substring(3);
       return result.Replace("_", ".");
     }
 
@@ -1196,7 +1201,8 @@ namespace MelviRix.Power.Base
         if (rangeType != RangeType.NoRange)
         {
           string str = rangeType.ToString();
-          str = str.Substring(3, str.Length - 3);
+          // ToString may give a Range name of the same value, so the value's RT_ name is used.
+          str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(rangeType)) ?? str).Substring(3);
           //去下划线
           str = str.Replace("_", ".").Replace("V", "");
           if (str.EndsWith("m"))
