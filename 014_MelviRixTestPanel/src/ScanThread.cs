@@ -16,6 +16,7 @@ namespace MelviRix.Test.Panel
         AutoResetEvent newActionEvent;
         AutoResetEvent actionFinishedEvent;
         Action insertAction;
+        Exception actionException;
 
         public TimeSpan Interval { get; set; }
 
@@ -74,12 +75,18 @@ namespace MelviRix.Test.Panel
         {
             lock (lockObject)
             {
-                if (!exit)
+                if (!exit && thread != null && thread.IsAlive)
                 {
                     insertAction = action;
                     newActionEvent.Set();
                     actionFinishedEvent.WaitOne();
                     insertAction = null;
+                    Exception error = actionException;
+                    actionException = null;
+                    if (error != null)
+                    {
+                        throw error;
+                    }
                 }
             }
         }
@@ -118,7 +125,14 @@ namespace MelviRix.Test.Panel
 
                 if (test && insertAction != null)
                 {
-                    insertAction();
+                    try
+                    {
+                        insertAction();
+                    }
+                    catch (Exception e)
+                    {
+                        actionException = e;
+                    }
                     actionFinishedEvent.Set();
                 }
             }
