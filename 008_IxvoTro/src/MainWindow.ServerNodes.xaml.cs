@@ -248,7 +248,7 @@ namespace IxvoTro
 			// OK is enabled only while a project with a positive id is selected.
 			panel.SelectedNodeChanged += new EventHandler((s, arg) => { dialog.SetEnable(panel.GetSelectedProjectID() > 0); });
             
-			// Task 7112: don't <Ctrl+Enter> to finish Dlg.
+			// Don't <Ctrl+Enter> to finish Dlg.
 			dialog.CanFinishWhenEnterPressed = false;
 			dialog.CanFinishFromChildWhenEnterPressed = false;
             // GetValueOrDefault turns a null dialog result into false, so closing the window
