@@ -211,7 +211,6 @@ namespace MelviRix.Test.Panel
                             {
                                 var eltemnts = tempSum[j].ToArray();
                                 var tmpCh = eltemnts[0].ToObject<string>();
-                                eltemnts[2].ToObject<double>();
                                 var tmpTest = eltemnts[2].ToObject<double>();
                                 // Reference value = measured value + ambient Ta reading − base
                                 // temperature. For example, measured 60, Ta 30 and base 25 give
