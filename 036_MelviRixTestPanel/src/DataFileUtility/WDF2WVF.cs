@@ -642,19 +642,21 @@ namespace DataFileUtility
                     }
 
                     if (wdfResult == WDFResultKind.WDF_OK)
-                    deviceInfo.tagInfos.Add(
-                        new WVFTagInfoEx()
-                        {
-                            name = name[i].ToString(),
-                            vResolution = vResolution,
-                            vOffset = vOffset,
-                            vUnit = vUnit[i].ToString(),
-                            blockSize = (int)pointNum,
-                            vDataType = MakeVDataTypeString(dataType),
-                            hRawResolution = hRawResolution,
-                            vMaxData = (int)maxData,
-                            vMinData = (int)minData,
-                        });
+                    {
+                        deviceInfo.tagInfos.Add(
+                            new WVFTagInfoEx()
+                            {
+                                name = name[i].ToString(),
+                                vResolution = vResolution,
+                                vOffset = vOffset,
+                                vUnit = vUnit[i].ToString(),
+                                blockSize = (int)pointNum,
+                                vDataType = MakeVDataTypeString(dataType),
+                                hRawResolution = hRawResolution,
+                                vMaxData = (int)maxData,
+                                vMinData = (int)minData,
+                            });
+                    }
 
                     // The device horizontal unit is taken from the first trace; this runs on every
                     // loop but always reads index 0.
