@@ -214,7 +214,6 @@ namespace MelviRix.Test.Panel
                 using (var ms = new MemoryStream())
                 {
                     enc.Save(ms);
-                    ms.ToArray();
 
                     using (var image = Image.FromStream(ms))
                     {
