@@ -32,12 +32,12 @@ namespace CopyFile.Tests
             {
                 Directory.Delete(Root, true);
             }
-            XDocument config = Install("053_DAQTestServer", "DAQTestServer");
+            XDocument config = Install("DAQTestServer", "DAQTestServer");
             Setting(config, "PortNo", TestServerPort.ToString());
             Setting(config, "DataFolder", "Data");
             config.Save(Path.Combine(Root, "DAQTestServer", "DAQTestServer.exe.config"));
 
-            config = Install("015_MelviRix", "DAQTestFileServer");
+            config = Install("DAQTestFileServer", "DAQTestFileServer");
             Setting(config, "DataFolder", Path.Combine(Root, "FileServerData"));
             config.Descendants("endpoint").Single().SetAttributeValue("address", "net.tcp://localhost:" + FileServerPort);
             config.Save(Path.Combine(Root, "DAQTestFileServer", "DAQTestFileServer.exe.config"));

@@ -31,7 +31,7 @@ namespace TestServer.Tests
         public InstalledServer()
         {
             // The program's own build folder, with its Drivers\ and native stand-ins.
-            string build = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "053_DAQTestServer", "bin", "Debug"));
+            string build = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", "DAQTestServer", "bin", "Debug"));
             if (Directory.Exists(Folder))
             {
                 Directory.Delete(Folder, true);
