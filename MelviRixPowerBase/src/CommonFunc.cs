@@ -68,6 +68,15 @@ namespace MelviRix.Power.Base
     }
 
     /// <summary>
+    /// The RT_ name of a range value, else fallback: ToString may give a Range name of the same
+    /// value.
+    /// </summary>
+    private static string RTName(RangeType type, string fallback)
+    {
+      return Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? fallback;
+    }
+
+    /// <summary>
     /// DL上的量程显示，需要考虑乘以0.6获取真实值
     /// </summary>
     public static string ExtractDLURangeTypeString(RangeType type)
@@ -84,8 +93,7 @@ namespace MelviRix.Power.Base
         return "1000V(2000V)";
       }
 
-      // ToString may give a Range name of the same value, so the value's RT_ name is used.
-      str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? str).Substring(3);
+      str = RTName(type, str).Substring(3);
 
       int offset = str.Length - 1;
       string unit = "V";
@@ -158,8 +166,7 @@ namespace MelviRix.Power.Base
         return "1.5V";
       }
 
-      // ToString may give a Range name of the same value, so the value's RT_ name is used.
-      str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? str).Substring(3);
+      str = RTName(type, str).Substring(3);
       return str;
     }
 
@@ -176,8 +183,7 @@ namespace MelviRix.Power.Base
         return str;
       }
 
-      // ToString may give a Range name of the same value, so the value's RT_ name is used.
-      str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? str).Substring(3);
+      str = RTName(type, str).Substring(3);
 
       int offset = str.Length - 1;
       string unit = "V";
@@ -375,8 +381,7 @@ namespace MelviRix.Power.Base
       }
       string middleStr = "";
 
-      // ToString may give a Range name of the same value, so the value's RT_ name is used.
-      result = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals((RangeType)iRange)) ?? result).Substring(3);
+      result = RTName((RangeType)iRange, result).Substring(3);
 
       if (type == 0) //EK_T
       {
@@ -405,8 +410,7 @@ namespace MelviRix.Power.Base
       {
         return result;
       }
-      // ToString may give a Range name of the same value, so the value's RT_ name is used.
-      result = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(type)) ?? result).Substring(3);
+      result = RTName(type, result).Substring(3);
       return result.Replace("_", ".");
     }
 
@@ -1201,8 +1205,7 @@ namespace MelviRix.Power.Base
         if (rangeType != RangeType.NoRange)
         {
           string str = rangeType.ToString();
-          // ToString may give a Range name of the same value, so the value's RT_ name is used.
-          str = (Array.Find(Enum.GetNames(typeof(RangeType)), n => n.StartsWith("RT_") && Enum.Parse(typeof(RangeType), n).Equals(rangeType)) ?? str).Substring(3);
+          str = RTName(rangeType, str).Substring(3);
           //去下划线
           str = str.Replace("_", ".").Replace("V", "");
           if (str.EndsWith("m"))
