@@ -65,15 +65,17 @@ namespace MelviRix.Test.Base
         }
 
         private const String WebSuperUserName = "1CC25634-956E-4FA2-9074-8FAD29A5";
-        private const String WebSuperUserPassword = "WEB_SUPER_USER_PASSWORD";
 
         public static Boolean CheckWebSuperUser(String userName, Byte[] password, out User u)
         {
             u = null;
-            Boolean webSuper = userName == WebSuperUserName;
+            // The password is the WebSuperUserPassword setting of the program's config (the test
+            // server's); without it the built-in user does not exist.
+            String webSuperUserPassword = System.Configuration.ConfigurationManager.AppSettings["WebSuperUserPassword"];
+            Boolean webSuper = userName == WebSuperUserName && !String.IsNullOrEmpty(webSuperUserPassword);
             if (webSuper)
             {
-                Byte[] pwdCmp = System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.Default.GetBytes(WebSuperUserPassword));
+                Byte[] pwdCmp = System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.Default.GetBytes(webSuperUserPassword));
                 webSuper = password.SequenceEqual(pwdCmp);
                 if (webSuper)
                 {

@@ -2,6 +2,8 @@ using System;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using MelviRix.Test.Base;
 using Xunit;
 
@@ -69,6 +71,16 @@ namespace TestBase.Tests
             Assert.Null(u);
             Assert.False(User.CheckWebSuperUser("admin", new byte[16], out u));
             Assert.True(User.IsNormalUser("admin"));
+        }
+
+        [Fact]
+        public void TheWebSuperUserTakesThePasswordOfTheSetting()
+        {
+            // WebSuperUserPassword of this project's App.config.
+            User u;
+            Assert.True(User.CheckWebSuperUser("1CC25634-956E-4FA2-9074-8FAD29A5", MD5.Create().ComputeHash(Encoding.Default.GetBytes("web-password")), out u));
+            Assert.True(u.IsAdmin);
+            Assert.False(User.IsNormalUser(u.Name));
         }
     }
 
