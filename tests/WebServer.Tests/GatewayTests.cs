@@ -172,6 +172,30 @@ namespace WebServer.Tests
         }
 
         [Fact]
+        public void BrowserExportsAFinishedTestsDataFileAndReadsItFromTheDataFolderOnly()
+        {
+            using (Browser browser = new Browser())
+            {
+                string dataFolder = ((FuncParamLogin)LoggedIn(browser).param).sysSetting.DataFolder;
+                FuncBlock export = browser.Call(FuncType.ExportBinary, new FuncParamExportBinary { testID = gateway.FinishedTestID, dataFolder = dataFolder });
+                Assert.Equal(0, export.ret);
+                FuncParamExportBinary binary = (FuncParamExportBinary)export.param;
+
+                FuncBlock file = browser.Call(FuncType.GetDataFile, new FuncParamGetDataFile { filePath = binary.binFilePath, maxSize = binary.binFileSize });
+                Assert.Equal(0, file.ret);
+                Assert.Equal(File.ReadAllBytes(binary.binFilePath), ((FuncParamGetDataFile)file.param).data);
+                Assert.True(((FuncParamGetDataFile)file.param).finished);
+
+                // A file beside the test server's database, outside its data folder.
+                string other = Path.Combine(gateway.Folder, "other.txt");
+                File.WriteAllText(other, "other");
+                file = browser.Call(FuncType.GetDataFile, new FuncParamGetDataFile { filePath = other, maxSize = 100 });
+                Assert.Equal((int)ErrorCode.FileNotExist, file.ret);
+                Assert.Null(((FuncParamGetDataFile)file.param).data);
+            }
+        }
+
+        [Fact]
         public void BrowserReadsTheInstantMessagesOfARun()
         {
             using (Browser browser = new Browser())
