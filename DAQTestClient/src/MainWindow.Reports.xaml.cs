@@ -321,8 +321,8 @@ namespace IxvoTro
                 client.GetProject(activeNode.ID, out projSetting);
             });
 
-            MelviRix.Test.Base.SystemData sysData = this.MakeSystemData(TestServerDataModel.DataModel, projSetting.Name);
-            var dataFolder = MakeReportDataFolder(projSetting);
+            MelviRix.Test.Base.SystemData sysData = error == ErrorCode.OK ? this.MakeSystemData(TestServerDataModel.DataModel, projSetting.Name) : null;
+            var dataFolder = error == ErrorCode.OK ? MakeReportDataFolder(projSetting) : null;
 
             App.SetCallDllDirectory();
             ReportWrapper.RTInitialize(false, false);
