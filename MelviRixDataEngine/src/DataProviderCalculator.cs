@@ -81,14 +81,16 @@ namespace MelviRix.Data.Engine
             for (long i = dataNo; i < srcProvider.NextNo; i++)
             {
                 int chScanPos = 0;
+                int dstScanPos = 0;
 
-                // The scan is patched in place and appended as it is, so pass-through channels
-                // keep their original bytes.
+                // The scan is built in the destination's layout: pass-through channels keep their
+                // original bytes, recomputed channels take their destination type's size.
                 byte[] srcDataScan = srcProvider.GetScanData(i);
 
                 for (int j = 0; j < srcProvider.TagNum; j++)
                 {
                     int scanSize = srcProvider.GetChannel(j).GetScanSize();
+                    int dstScanSize = dstProvider.GetChannel(j).GetScanSize();
 
                     if (calcChList[j])
                     {
@@ -99,16 +101,19 @@ namespace MelviRix.Data.Engine
 
                         CalcScaling(j, ref dvalue, ref status);
 
-                        // Written at the source channel's scan size; this must match the 2-byte
-                        // status plus the payload size of the destination data type.
-                        System.Array.Copy(MakeScanData(dstProvider.Tags[j].dataType, scanSize, dvalue, status), 0,
-                            srcDataScan, chScanPos, scanSize);
+                        System.Array.Copy(MakeScanData(dstProvider.Tags[j].dataType, dstScanSize, dvalue, status), 0,
+                            dstDataScan, dstScanPos, dstScanSize);
+                    }
+                    else
+                    {
+                        System.Array.Copy(srcDataScan, chScanPos, dstDataScan, dstScanPos, scanSize);
                     }
 
                     chScanPos += scanSize;
+                    dstScanPos += dstScanSize;
                 }
 
-                dstProvider.AppendData(i, srcDataScan);
+                dstProvider.AppendData(i, dstDataScan);
             }
 
             // Marks every scan up to NextNo as done, so the next call only processes new scans.

@@ -178,5 +178,31 @@ namespace DataEngine.Tests
             Assert.Equal(DataStatus.DataInvalid, statuses[3]);
             Assert.True(dst.GetChannel(1).GetAlarmHold());
         }
+
+        [Fact]
+        public void CalculatorWritesRecomputedInt16AndDoubleChannelsAsFloatsAndKeepsTheNextChannel()
+        {
+            // Source scans: int16 (4 bytes), double (10 bytes), int32 (6 bytes); the first two are
+            // scaled and so become floats (6 bytes each).
+            var group = new TestGroupSetting();
+            group.Channels.Add(new TestChannelSetting { Channel = new DeviceChannelSetting { Channel = Channel(1, 258) }, Scaling = true, A = 2, B = 1 });
+            group.Channels.Add(new TestChannelSetting { Channel = new DeviceChannelSetting { Channel = Channel(2, 1032) }, Scaling = true, A = 1, B = 0.5 });
+            group.Channels.Add(new TestChannelSetting { Channel = new DeviceChannelSetting { Channel = Channel(3, 260, 1) } });
+            var test = new TestSetting();
+            test.Groups.Add(group);
+
+            var src = Device(DateTime.Now, 1.0, Channel(1, 258), Channel(2, 1032), Channel(3, 260, 1));
+            Append(src, 10, 2.25, 12.3);
+            Append(src, -3, 4.75, -7.1);
+
+            var calculator = new DataProviderCalculator();
+            IDataProvider dst = calculator.Setup(src, test);
+            calculator.Calculate();
+
+            Assert.Equal(new[] { 1028, 1028, 260 }, dst.Tags.Select(t => (int)t.dataType));
+            Assert.Equal(new double[] { 21, -5 }, Values(dst, 0));
+            Assert.Equal(new double[] { 2.75, 5.25 }, Values(dst, 1));
+            Assert.Equal(new[] { 12.3, -7.1 }, Values(dst, 2));
+        }
     }
 }
