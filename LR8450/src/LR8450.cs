@@ -686,8 +686,11 @@ namespace MelviRix.Driver
             // A fresh 200 KB buffer is allocated on every receive.
             _recvBuffer = new byte[_bufSize];
             bool bret = comm.Receive(_recvBuffer, 0, _bufSize, ref size);
-            // The block is decoded but never handed back; response stays null.
             string resptxt = Encoding.GetEncoding("shift-jis").GetString(_recvBuffer, 0, size);
+            if (bret)
+            {
+                response = _recvBuffer.Take(size).ToArray();
+            }
             
             return bret;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
+using MelviRix.Data.Core;
 using MelviRix.Driver;
 using Tests.Shared;
 using Xunit;
@@ -83,6 +84,20 @@ namespace DriversA.Tests
             finally
             {
                 Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ReadBlockReturnsTheBytesReceived()
+        {
+            using (var device = new ScriptedDevice(c => c == ":MEMory:GETReal?" ? "#14\u0001\u0002\u00fe\u00ff" : null))
+            {
+                CommParam param = device.Param();
+                var comm = new SyncSocket(param.Ethernet.Host, param.Ethernet.Port, param.Timeout, param);
+                Assert.True(comm.Open());
+                Assert.Equal(new byte[] { (byte)'#', (byte)'1', (byte)'4', 1, 2, 0xfe, 0xff },
+                    new LR8450().ReadBlock(comm, ":MEMory:GETReal?"));
+                comm.Close();
             }
         }
 
