@@ -213,7 +213,7 @@ namespace MelviRix.Test.Panel {
                 }, trendIndex);
             };
 
-            dualTrendMonitor.ShowTrendEvent = OnDataUpdated;
+            dualTrendMonitor.ShowTrendEvent = OnDualDataUpdated;
 
             dualTrendMonitor.CursorChangedEvent = delegate (object s, long cursorA, long cursorB) {
                 IDataProvider trendProvider = trendMonitor.GetDataProvider();
