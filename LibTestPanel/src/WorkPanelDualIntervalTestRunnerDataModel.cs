@@ -1305,26 +1305,25 @@ namespace MelviRix.Test.Panel
                     ret = GetDualTestRawData(Setting.ID, ref startNo, ref endNo, out buffer);
                     if (ret == ErrorCode.OK)
                     {
-                        // endNo from the server is kept in temp because the gap fill below
-                        // overwrites endNo and startNo with the file range.
                         long temp = endNo;
                         // When the server skipped rows since the last pull, for example
                         // dualReadDataNo 100 and server data starting at 150, rows 100 to 149 are
-                        // read from the file and put in front of the server bytes. If that file
-                        // read fails, only the server bytes are kept, but startNo and endNo still
-                        // describe the file gap, so the append loop below walks that range.
+                        // read from the file and put in front of the server bytes, and startNo
+                        // moves back to 100. If that file read fails, only the server bytes are
+                        // kept and startNo stays at the server's first row.
                         if (startNo > dualReadDataNo)
                         {
-                            endNo = startNo - 1;
-                            startNo = dualReadDataNo;
+                            long fileEndNo = startNo - 1;
+                            long fileStartNo = dualReadDataNo;
                             // Read Data from File;
                             byte[] fileBuffer = null;
-                            if (OnReqDualBlockDataFromFile(this, ref startNo, ref endNo, out fileBuffer))
+                            if (OnReqDualBlockDataFromFile(this, ref fileStartNo, ref fileEndNo, out fileBuffer))
                             {
                                 byte[] bak = buffer;
                                 buffer = new byte[bak.Length + fileBuffer.Length];
                                 Array.Copy(fileBuffer, 0, buffer, 0, fileBuffer.Length);
                                 Array.Copy(bak, 0, buffer, fileBuffer.Length, bak.Length);
+                                startNo = fileStartNo;
                             }
                         }
 
