@@ -1327,12 +1327,12 @@ namespace MelviRix.Test.Panel
                             }
                         }
 
-                        // The read position moves past the server's last row even when the gap
-                        // fill failed, so the same gap is not asked for again.
-                        dualReadDataNo = temp + 1;
-
                         if (buffer != null && buffer.Length > 0)
                         {
+                            // The read position moves past the server's last row even when the gap
+                            // fill failed, so the same gap is not asked for again; an answer
+                            // without rows (endNo -1) leaves it where it is.
+                            dualReadDataNo = temp + 1;
                             int index = 0;
                             // Each AppendData call consumes one row from the buffer and moves
                             // index forward; the loop also stops when the buffer runs out, so a
