@@ -519,7 +519,7 @@ namespace MelviRix.Test.Panel
                     ret = DeviceCommStatus.Normal;
                     break;
                 case CommStatus.Ready:
-                    ret = DeviceCommStatus.None;
+                    ret = DeviceCommStatus.Normal;
                     break;
                 default:
                     ret = DeviceCommStatus.None;
