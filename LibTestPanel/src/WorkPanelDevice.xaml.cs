@@ -503,8 +503,9 @@ namespace MelviRix.Test.Panel
             this.deviceSetting.UserName = this.tbUserName.Text;
             this.deviceSetting.UserID = this.tbUserID.Text;
             this.deviceSetting.Password = this.pbPassword.Password;
-            this.deviceSetting.CheckTime = this.dpCheckTime.SelectedDate.Value;
-            this.deviceSetting.ValidTime = this.dpValidTime.SelectedDate.Value;
+            // An empty picker keeps the stored date.
+            this.deviceSetting.CheckTime = this.dpCheckTime.SelectedDate ?? this.deviceSetting.CheckTime;
+            this.deviceSetting.ValidTime = this.dpValidTime.SelectedDate ?? this.deviceSetting.ValidTime;
             this.deviceSetting.Comment = this.tbComment.Text;
             // CreateTime is reset to the current time on every save.
             this.deviceSetting.CreateTime = DateTime.Now;
@@ -1241,8 +1242,8 @@ namespace MelviRix.Test.Panel
 
         private void OnSelectDateChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Nothing is checked while either picker is empty. ConvertFrameToData reads both
-            // SelectedDate values, so both must be set before saving.
+            // Nothing is checked while either picker is empty. ConvertFrameToData keeps the stored
+            // date for an empty picker.
             if ((this.dpCheckTime.SelectedDate == null) || (this.dpValidTime.SelectedDate == null))
             {
                 return;
