@@ -294,6 +294,7 @@ namespace MelviRix.Test.Panel
                 // stops at a test item or when no directory is returned.
                 while (node.Type != (long)NodeType.ProjectFolder)
                 {
+                    dir = null;
                     TestServiceExecutor.Execute((client) =>
                     {
                         client.GetDirectoryByNodeID(node.ParentID, ref dir);
