@@ -8,6 +8,23 @@ namespace MelviRix.FileService
 {
     public class FileServiceHelper
     {
+        /// <summary>
+        /// True when path names basePath or a file or folder inside it (015's FileServiceImpl keeps
+        /// its paths in the data folder with it, 017's get-data-file its files).
+        /// </summary>
+        public static bool IsWithin(string basePath, string path)
+        {
+            char[] separators = new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            // Trailing separators are trimmed so "D:\Data\" and "D:\Data" compare equal; an empty
+            // path resolves to the current directory.
+            string baseFull = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath).TrimEnd(separators);
+            string full = Path.GetFullPath(string.IsNullOrEmpty(path) ? "." : path).TrimEnd(separators);
+            // The separator after the base keeps "D:\Data2" from counting as inside "D:\Data";
+            // ".." segments are resolved by GetFullPath before the test.
+            return full.Equals(baseFull, StringComparison.OrdinalIgnoreCase)
+                || full.StartsWith(baseFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        }
+
         public static FileErrorCode DownloadFile(string virtualPath, string localPath)
         {
                 Stream downloadStream = null;
