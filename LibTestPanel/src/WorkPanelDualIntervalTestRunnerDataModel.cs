@@ -1305,7 +1305,6 @@ namespace MelviRix.Test.Panel
                     ret = GetDualTestRawData(Setting.ID, ref startNo, ref endNo, out buffer);
                     if (ret == ErrorCode.OK)
                     {
-                        long temp = endNo;
                         // When the server skipped rows since the last pull, for example
                         // dualReadDataNo 100 and server data starting at 150, rows 100 to 149 are
                         // read from the file and put in front of the server bytes, and startNo
@@ -1332,7 +1331,7 @@ namespace MelviRix.Test.Panel
                             // The read position moves past the server's last row even when the gap
                             // fill failed, so the same gap is not asked for again; an answer
                             // without rows (endNo -1) leaves it where it is.
-                            dualReadDataNo = temp + 1;
+                            dualReadDataNo = endNo + 1;
                             int index = 0;
                             // Each AppendData call consumes one row from the buffer and moves
                             // index forward; the loop also stops when the buffer runs out, so a
