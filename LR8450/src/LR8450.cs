@@ -19,6 +19,7 @@ namespace MelviRix.Driver
 
         Dictionary<string, ScaleAD> chAD = new Dictionary<string, ScaleAD>();
         List<string> activeUnits = new List<string>();
+        Dictionary<string, string[]> unitChs = new Dictionary<string, string[]>();
 
         // NaN対応
         const int NoDataValue = 32765;
@@ -51,8 +52,8 @@ namespace MelviRix.Driver
             // to return "1".
             if (ret) ret = StartMonitor(comm);
 
-            // This fills _devchs and also rebuilds activeUnits and chAD, which ReadData depends
-            // on, so it must run before any ReadData call.
+            // This fills _devchs and also rebuilds activeUnits, unitChs and chAD, which ReadData
+            // depends on, so it must run before any ReadData call.
             if (ret) ret = ReadChannelInfo(comm, out _devchs);
 
             // GETReal is sent without reading a reply, so if the device answers, the unread line
@@ -171,8 +172,6 @@ namespace MelviRix.Driver
             string response = "";
             string requestList = "";
 
-            int devChIndex = 0;
-
             requestList = "";
             foreach (var ch in activeUnits)
             {
@@ -188,8 +187,10 @@ namespace MelviRix.Driver
                 for (int di = 0; di < rsp.Length; di++)
                 {
                     // A unit with no stored channels answers NO_STORAGE and contributes no entries
-                    // to _devchs, so it is skipped without moving devChIndex.
-                    if (rsp[di].ToUpper() == "NO_STORAGE")
+                    // to _devchs, so it is skipped. So is a unit whose channel list was not read
+                    // (it answered UNKNOWN).
+                    string[] tags;
+                    if (rsp[di].ToUpper() == "NO_STORAGE" || !unitChs.TryGetValue(activeUnits[di], out tags))
                     {
                         continue;
                     }
@@ -197,13 +198,11 @@ namespace MelviRix.Driver
                     var rsps = rsp[di].Split(new string[] { "," }, StringSplitOptions.None);
                     for (int i = 0; i < rsps.Length; i++)
                     {
-                        // Each comma-separated value maps positionally onto _devchs, which
-                        // ReadChannelInfo filled in unit order with the same per-unit channel
-                        // lists, so both loops must walk units and channels in that order.
-                        // devChIndex advances even for channels not in _channels, keeping the
-                        // position in step.
-                        ChannelInfo ch = _channels.Where(c => c.no == _devchs[devChIndex].no).FirstOrDefault(); 
-                        devChIndex++;
+                        // Each comma-separated value belongs to the tag at the same position in
+                        // the unit's channel list (TVRCH?), which still holds the channels that
+                        // ReadChannelInfo dropped; a value counts only when its tag is in _devchs.
+                        ChannelInfo dev = _devchs.Where(d => d.tagNo == tags[i]).FirstOrDefault();
+                        ChannelInfo ch = dev == null ? null : _channels.Where(c => c.no == dev.no).FirstOrDefault();
                         if (ch == null)
                         {
                             // 対象外
@@ -368,6 +367,7 @@ namespace MelviRix.Driver
             chList = new List<ChannelInfo>();
             activeUnits = new List<string>();
             chAD = new Dictionary<string, ScaleAD>();
+            unitChs = new Dictionary<string, string[]>();
             bool bret = false;
 
             string response;
@@ -399,8 +399,8 @@ namespace MelviRix.Driver
                 {
                     string requestMsg = ":UNIT:IDN? " + activeUnits[unit];
                     bret = SendAndRecvOneLine(comm, requestMsg, out response);
-                    // Units answering UNKNOWN, or with no storage channels, add nothing to chList
-                    // or chAD.
+                    // Units answering UNKNOWN, or with no storage channels, add nothing to chList,
+                    // chAD or unitChs.
                     if (bret && response.Length > 0 && response.ToUpper() != "UNKNOWN")
                     {
                         requestMsg = ":MEMory:TVRCH? " + activeUnits[unit];
@@ -408,6 +408,7 @@ namespace MelviRix.Driver
                         if (bret && response.ToUpper() != "NO_STORAGE_CH")
                         {
                             var chs = response.Split(new string[] { "," }, StringSplitOptions.None);
+                            unitChs.Add(activeUnits[unit], chs);
                             for (int c = 0; c < chs.Length; c++)
                             {
                                 string request;

@@ -102,6 +102,21 @@ namespace DriversA.Tests
         }
 
         [Fact]
+        public void SkipsTheValuesOfChannelsDroppedWhileReadingChannels()
+        {
+            // CH2_2's mode query goes unanswered, so CH2_2 and the unit's later channels are dropped.
+            using (var device = new ScriptedDevice(c => c == ":UNIT:INMOde? CH2_2" ? null : Logger(c, "5000,4000,100,-2000")))
+            {
+                CommParam param = device.Param();
+                param.Timeout = 500;
+                DeviceJob job = DeviceJob.Run(new LR8450(), param);
+                Assert.Equal(new[] { 201 }, job.Channels.ConvertAll(c => c.no));
+                Assert.Equal(new[] { 201 }, job.Data.Keys);
+                Assert.Equal(2.5, job.Data[201][0], 9);
+            }
+        }
+
+        [Fact]
         public void ReportsSpecialCountsAndFailsWhenMeasuringDoesNotStart()
         {
             // No data and burn-out are NaN, over and under range the largest and smallest double.
