@@ -437,8 +437,8 @@ namespace MelviRix.Driver
                                         if (rsp.Length == 2 && rsp[0] == chs[c])
                                         {
                                             measMode = rsp[1].ToUpper();
-                                            // Unknown modes keep the default unit V but get no AD
-                                            // entry below, since AD stays 0.
+                                            // Unknown modes get no AD entry below, since AD stays
+                                            // 0, and the channel is dropped.
                                             string unitStr="V";
                                             switch (measMode)
                                             {
@@ -529,6 +529,7 @@ namespace MelviRix.Driver
                                                 AD = 20000;
                                                 break;
                                         }
+                                        if (AD == 0.0) continue;
 
                                         // chAD is keyed by tag. A duplicate tag would throw here.
                                         // ReadData indexes it with ch.tagNo, so every channel kept

@@ -117,6 +117,18 @@ namespace DriversA.Tests
         }
 
         [Fact]
+        public void DropsAChannelInAModeItDoesNotKnowAndReadsTheOthers()
+        {
+            using (var device = new ScriptedDevice(c => c == ":UNIT:INMOde? CH2_2" ? "CH2_2,CURRENT\r\n" : Logger(c, "5000,4000,100,-2000")))
+            {
+                DeviceJob job = DeviceJob.Run(new LR8450(), device.Param());
+                Assert.Equal(new[] { 201, 203, 204 }, job.Channels.ConvertAll(c => c.no));
+                Assert.Equal(new[] { 2.5, 21.5, -1 }, new[] { job.Data[201][0], job.Data[203][0], job.Data[204][0] });
+                Assert.False(job.Data.ContainsKey(202));
+            }
+        }
+
+        [Fact]
         public void ReportsSpecialCountsAndFailsWhenMeasuringDoesNotStart()
         {
             // No data and burn-out are NaN, over and under range the largest and smallest double.
