@@ -601,9 +601,9 @@ namespace MelviRix.Driver
                                         // With scaling off, Scale = 1 and OffSet = 0, so the
                                         // limits become ±Range and replace the ones set above.
                                         // This includes the 1–5 V case, which becomes ±10. Change
-                                        // is not applied, so milli-unit channels keep limits in
-                                        // base units.
-                                        var srange = chAD[chs[c]].Range * chAD[chs[c]].Scale;
+                                        // is applied as for the readings, so milli-unit channels
+                                        // get limits in milli-units.
+                                        var srange = chAD[chs[c]].Range * chAD[chs[c]].Scale * chAD[chs[c]].Change;
                                         ch.max = srange + chAD[chs[c]].OffSet;
                                         ch.min = -srange + chAD[chs[c]].OffSet;
                                     }

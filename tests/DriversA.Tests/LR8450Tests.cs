@@ -52,7 +52,7 @@ namespace DriversA.Tests
                 Assert.Equal(new[] { 201, 202, 203, 204 }, job.Channels.ConvertAll(c => c.no));
                 Assert.Equal(new[] { "V", "mV", "μA", "V" }, job.Channels.ConvertAll(c => c.unit));
                 Assert.Equal(new[] { 4, 3, 3, 4 }, job.Channels.ConvertAll(c => c.decimalPoint));
-                Assert.Equal(new[] { 10, 0.1, 4001.5, 10 }, job.Channels.ConvertAll(c => c.max));
+                Assert.Equal(new[] { 10, 100, 4001.5, 10 }, job.Channels.ConvertAll(c => c.max));
                 Assert.Equal(-3998.5, job.Channels[2].min);
                 // count × range/20000 (× 1000 for mV) × scale + offset
                 Assert.Equal(2.5, job.Data[201][0], 9);
@@ -62,6 +62,18 @@ namespace DriversA.Tests
                 Assert.Equal(new[] { ":HEADer?", ":HEADer OFF", ":STATUS?", ":Stop;:Stop;*WAI", ":Start;*OPC?", "*OPT?" },
                     device.Commands.GetRange(0, 6));
                 Assert.Equal(":MEMory:GETReal", device.Commands[device.Commands.FindIndex(c => c == "*IDN?") - 1]);
+            }
+        }
+
+        [Fact]
+        public void GivesAMilliUnitChannelItsLimitsInMilliUnits()
+        {
+            using (var device = new ScriptedDevice(c => Logger(c, "5000,20000,100,-2000")))
+            {
+                DeviceJob job = DeviceJob.Run(new LR8450(), device.Param());
+                Assert.Equal("mV", job.Channels[1].unit);
+                Assert.Equal(new[] { -100.0, 100.0 }, new[] { job.Channels[1].min, job.Channels[1].max });
+                Assert.Equal(100, job.Data[202][0], 9);
             }
         }
 
@@ -77,7 +89,7 @@ namespace DriversA.Tests
                     DeviceJob job = DeviceJob.Run(new LR8450(), device.Param());
                     Assert.Equal(TimeSpan.FromMilliseconds(500), job.Interval);
                     Assert.Equal(new[] { 4, 3, 3, 4 }, job.Channels.ConvertAll(c => c.decimalPoint));
-                    Assert.Equal(new[] { 10, 0.1, 4001.5, 10 }, job.Channels.ConvertAll(c => c.max));
+                    Assert.Equal(new[] { 10, 100, 4001.5, 10 }, job.Channels.ConvertAll(c => c.max));
                     Assert.Equal(21.5, job.Data[203][0], 9);
                 }
             }
