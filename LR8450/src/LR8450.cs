@@ -781,12 +781,13 @@ namespace MelviRix.Driver
                 if (StopMonitor(comm))
                 {
                     // *OPC? may answer after a delay. The loop keeps reading until a non-empty
-                    // line arrives, with no upper limit. Only "1" counts as started.
+                    // line arrives, or until a read fails (the link dropped or nothing came
+                    // within the timeout). Only "1" counts as started.
                     string watval = Read(comm, ":Start;*OPC?");
                     Thread.Sleep(5);
                     while (watval == "")
                     {
-                        ReceiveLine(comm, out watval);
+                        if (!ReceiveLine(comm, out watval)) break;
                         if (watval == "")
                         {
                             Thread.Sleep(5);

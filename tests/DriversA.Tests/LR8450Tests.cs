@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
+using System.Threading.Tasks;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
 using Tests.Shared;
@@ -156,6 +157,22 @@ namespace DriversA.Tests
                 var logger = new DeviceBase();
                 logger.Setup(device.Param(), new LR8450(), null);
                 Assert.False(logger.Connect(false));
+                Assert.DoesNotContain("*OPT?", device.Commands);
+            }
+        }
+
+        [Fact]
+        public void FailsToConnectWhenTheStartIsNeverConfirmed()
+        {
+            using (var device = new ScriptedDevice(c => c == ":Start;*OPC?" ? null : Logger(c, "")))
+            {
+                CommParam param = device.Param();
+                param.Timeout = 500;
+                var logger = new DeviceBase();
+                logger.Setup(param, new LR8450(), null);
+                Task<bool> connect = Task.Run(() => logger.Connect(false));
+                Assert.True(connect.Wait(10000));
+                Assert.False(connect.Result);
                 Assert.DoesNotContain("*OPT?", device.Commands);
             }
         }
