@@ -310,7 +310,8 @@ namespace IxvoTro
                     error = TestServiceExecutor.Execute(delegate(TestServiceClient client)
                     {
                         TestSetting project = null;
-                        if (client.GetProject(activeNode.ID, out project) == ErrorCode.SUCCESS)
+                        // The project is the one the setting goes under: ParentID names its node.
+                        if (client.GetItemByRefID(this.cloneTestSetting.ParentID, out project) == ErrorCode.SUCCESS)
                         {
                             TestSetting cloneTestSetting = test.GetCompleteSetting();
                             // Ext05 is built from the project and the new name, so the setting is

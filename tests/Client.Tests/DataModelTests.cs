@@ -4,6 +4,7 @@ using System.Linq;
 using IxvoTro;
 using MelviRix.Message;
 using MelviRix.Test.Base;
+using MelviRix.Test.Logic;
 using MelviRix.Test.Navigation;
 using MelviRix.TestServer;
 using Xunit;
@@ -119,6 +120,56 @@ namespace Client.Tests
             Assert.Equal(stored.ParentID, pasted.ParentID);
             Ok(client => client.GetSubNodes(folderID, out siblings));
             Assert.Equal(2, siblings.Count(n => n.Type == (long)NodeType.Project));
+        }
+
+        [Fact]
+        public void CopiedTestPastedOnATestTakesItsProjectsDataFolder()
+        {
+            server.AsClient(CopiedTestPastedOnATestTakesItsProjectsDataFolderBody);
+        }
+
+        private static void CopiedTestPastedOnATestTakesItsProjectsDataFolderBody()
+        {
+            Assert.Equal(ErrorCode.Success, Login("admin", ""));
+            List<TestDirectory> folders = null;
+            Ok(client => client.GetDirectoryList(0, out folders, 2052));
+            TestDirectory projects = folders.Single(f => f.Type == (long)NodeType.ProjectFolder);
+            TestDirectory folder = new TestDirectory { Name = "Folder", DisplayName = "", Type = (long)NodeType.ProjectSubFolder, ParentID = projects.RefID, ParentType = projects.Type, OwnerID = TestServerDataModel.DataModel.CurrentUser.ID, CreateTime = DateTime.Now, UpdateTime = DateTime.Now };
+            folder.AccessableUserIDs.Add(User.AllUserID);
+            long folderID = -1;
+            Ok(client => client.AddDirectory(folder, out folderID));
+            TestSetting project = new TestSetting { ID = -1, Name = "Motor", Type = (long)NodeType.Project, ParentID = folderID, ParentType = folder.Type, Ext05 = "Motor" };
+            long projectID = -1;
+            Ok(client => client.SetProject(project, out projectID));
+            Ok(client => client.GetProject(projectID, out project));
+            // A test made from the catalogue under the project's node, as 008's New makes it (Ext05 "Motor|Run").
+            TestNode node = new TestNode
+            {
+                ID = -1, Type = (long)NodeType.Test, ParentID = project.RefID, ParentType = project.Type, Name = "Run",
+                ClassName = "TrendStatisticTestSetting", InnerName = TestSetting.JoinSettingParam(project.Ext05, "统计项目", "趋势统计试验"),
+            };
+            TestSetting test;
+            Assert.True(TestConfigFile.CreateTestSetting(null, new TestNode { InnerName = "统计项目" }, node, TestConfigFile.GetTest("统计项目", "趋势统计试验"), 0, out test));
+            long testID = -1;
+            Ok(client => client.AddTest(test, out testID));
+            TestSetting stored = null;
+            Ok(client => client.GetProject(testID, out stored));
+
+            // The copy a test panel gives (CloneTestSetting), pasted with the test as the active node.
+            CloneObject clone = new CloneObject();
+            clone.cloneTestSetting = stored.CloneTest();
+            Assert.True(clone.CanPasteExecute(stored));
+            List<Node> siblings = null;
+            Ok(client => client.GetSubNodes(project.RefID, out siblings));
+            NodeType pastedType;
+            long pastedID;
+            Assert.Equal(ErrorCode.Success, clone.ExecutePaste(stored, siblings, out pastedType, out pastedID));
+
+            TestSetting pasted = null;
+            Ok(client => client.GetProject(pastedID, out pasted));
+            Assert.Equal(project.RefID, pasted.ParentID);
+            Assert.NotEqual("Run", pasted.Name);
+            Assert.Equal("Motor|" + pasted.Name, pasted.Ext05);
         }
 
         [Fact]
