@@ -244,7 +244,7 @@ namespace IxvoTro
             // make project final report file
             if (error == ErrorCode.OK && reportMaker != null)
             {
-                reportMaker.PostMakeReport(dataFolder, docKind, true);
+                error = reportMaker.PostMakeReport(dataFolder, docKind, true);
             }
 
             ReportWrapper.RTFinialize();
