@@ -503,7 +503,7 @@ namespace IxvoTro
             if (error == ErrorCode.OK && reportMaker != null)
             {
                 // make project final report file
-                reportMaker.PostMakeReport(dataFolder, docKind, true);
+                error = reportMaker.PostMakeReport(dataFolder, docKind, true);
             }
 
             ReportWrapper.RTFinialize();
