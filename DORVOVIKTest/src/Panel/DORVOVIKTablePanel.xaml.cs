@@ -182,7 +182,7 @@ namespace MelviRix.Test.Panel
             {
                 var text = (string)data.GetData(DataFormats.Text);
                 // Rows are split on "\r\n" or '\n' and cells on '\t'. A '\r' cell on its own is
-                // skipped.
+                // skipped, and so is a cell of a read-only column, as the copy button skips it.
                 var lines = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 int lineIndex = 0;
@@ -195,7 +195,7 @@ namespace MelviRix.Test.Panel
                         var columList = lines[lineIndex].Split(new[] { '\t' }, StringSplitOptions.None);
                         for (int j = 0; j < columList.Length && j < 10; j++)
                         {
-                            if (columList[j] != "\r")
+                            if (columList[j] != "\r" && this.dgSetting.Columns[j].IsReadOnly == false)
                             {
                                 string key = $"s{(j + 1):D02}";
                                 var row = this.dgSetting.SelectedItems[i] as DORVOVIKRow;
