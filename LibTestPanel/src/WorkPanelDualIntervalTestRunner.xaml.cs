@@ -896,9 +896,11 @@ namespace MelviRix.Test.Panel {
 
         public void Close() {
             trendMonitor.Stop();
+            dualTrendMonitor.Stop();
             dataModel.CloseTest();
             UpdateTestStatus(TestRunStatus.Created);
             trendMonitor.Reset();
+            dualTrendMonitor.Reset();
 
             if (statisticsPanel != null) {
                 statisticsPanel.CloseDialog();
