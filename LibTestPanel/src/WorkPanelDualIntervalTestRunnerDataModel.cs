@@ -677,7 +677,7 @@ namespace MelviRix.Test.Panel
 
             // A finished test reads the final dual trend file; a running test reads its copy under
             // the temp folder. Any other state leaves the path empty and no read is attempted,
-            // which still returns true because the result stays OK with no data.
+            // so no data comes back and false is returned.
             if (IsTestFinished())
             {
                 virtualPath = MakeDualDataFileRelativePath();
@@ -733,9 +733,10 @@ namespace MelviRix.Test.Panel
                 }
             }
 
-            // IncompleteData counts as success so a partly written file still yields the rows it
-            // has, but start, end and data are only updated on OK.
-            return result == ErrorCode.OK || result == ErrorCode.IncompleteData;
+            // Start, end and data are only updated on OK, so an IncompleteData result, like a
+            // state with no file to read, leaves data null and returns false: callers use the data
+            // whenever true comes back.
+            return (result == ErrorCode.OK || result == ErrorCode.IncompleteData) && data != null;
         }
 
         /// <summary>
