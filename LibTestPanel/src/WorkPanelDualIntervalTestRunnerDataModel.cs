@@ -133,8 +133,8 @@ namespace MelviRix.Test.Panel
         public void GenerateStatistic(int groupNo, long cursorA, long cursorB, long wCursorA, long wCursorB, Action<List<StatisticResult>> postAction)
         {
             // Data updates are paused until every needed block of both providers is loaded and the
-            // statistics are done. They are resumed only in the final callback, so if a load fails
-            // or is cancelled and that callback never runs, updates stay paused.
+            // statistics are done. They are resumed in the final callback, or by the load itself
+            // when it fails; a load is cancelled only when the test closes, which stops updates.
             PauseUpdateData(true);
             ExecAllDataAction(cursorA, cursorB, delegate
             {
@@ -400,6 +400,8 @@ namespace MelviRix.Test.Panel
                             {
                                 if (!succeed)
                                 {
+                                    // The action will not run, so updates paused for it go on.
+                                    PauseUpdateData(false);
                                     // The error dialog is skipped when an error dialog with the
                                     // same title is already open, so several failed blocks show
                                     // one message.
@@ -1516,6 +1518,8 @@ namespace MelviRix.Test.Panel
                             {
                                 if (!succeed)
                                 {
+                                    // The action will not run, so updates paused for it go on.
+                                    PauseUpdateData(false);
                                     bool opened = false;
                                     string title = ResourceHelper.Helper.GetString("IDS_Error");
                                     for (int i = 0; i < Application.Current.Windows.Count && !opened; ++i)
