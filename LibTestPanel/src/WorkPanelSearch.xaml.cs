@@ -221,7 +221,15 @@ namespace MelviRix.Test.Panel
                 if (totalNum % numPerPage > 0)
                     allPageNum++;
 
-                // Caps the shown page at one past the last page.
+                // A page past the last one, after a larger page size or fewer hits, came back
+                // empty, so the last page is fetched and shown instead.
+                if (pageNo > allPageNum && allPageNum > 0)
+                {
+                    SearchTest(allPageNum);
+                    return;
+                }
+
+                // With no hits, caps the shown page at one past the last page.
                 if (pageNo > allPageNum + 1)
                 {
                     pageNo = allPageNum + 1;
