@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using MelviRix.DAQEngine;
+using MelviRix.Data.Provider;
+using MelviRix.Data.WVFFile;
 using MelviRix.Osci;
 using TestDataBuilder;
 using Xunit;
@@ -16,7 +18,19 @@ namespace TestPanel.Tests
     /// </summary>
     public class FastMonitorTests
     {
-        private static FastMonitorDataModel MakeModel(string folder)
+        private class Recorder : FastMonitorDataModel
+        {
+            public void HoldMonitoring()
+            {
+                this.SetStatus(RunStatus.Monitoring);
+            }
+
+            public MemDataProvider Memory { get { return this.memDataProvider; } }
+
+            public WVFFileDataProvider File { get { return this.fileDataProvider; } }
+        }
+
+        private static FastMonitorDataModel MakeModel(string folder, FastMonitorDataModel model = null)
         {
             TestDataBuilderDataModel generator = TestDataBuilderDataModel.Instance;
             generator.IsTestModel = true;
@@ -31,7 +45,7 @@ namespace TestPanel.Tests
             var comm = new TestDataComm();
             comm.ReceiveSetting(null);
 
-            var model = new FastMonitorDataModel();
+            model = model ?? new FastMonitorDataModel();
             model.Setup("", OsciDeviceType.TestData, folder, 50, 1, 1);
             model.UpdateDevice(comm.Device);
             return model;
@@ -80,6 +94,39 @@ namespace TestPanel.Tests
                 model.StopRecord(() => closed.Set());
                 Assert.True(closed.WaitOne(15000));
                 Assert.True(File.Exists(path));
+            }
+            finally
+            {
+                model.StopMonitor();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void RecordingFromAnEarlierSampleKeepsTheSamplesWhoseNumberIsAMultipleOfTheDecimation()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "TestPanelFast_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var model = new Recorder();
+            MakeModel(folder, model);
+            string path = Path.Combine(folder, "wave_1.wvf");
+            try
+            {
+                Assert.True(model.StartMonitor());
+                Assert.True(WaitFor(() => model.Memory != null && model.Memory.NextNo > 3000));
+                model.StopMonitor();
+                model.HoldMonitoring();
+                // Memory samples 1234 on go into the file at 1 in 100: samples 1300, 1400, ...
+                Assert.True(model.StartRecord(path, 1234, 1));
+                Assert.True(model.File.GetData(0, 0, 9, out byte[] kept));
+                for (int i = 0; i < 10; i++)
+                {
+                    Assert.True(model.Memory.GetData(0, 1300 + 100 * i, 1300 + 100 * i, out byte[] sample));
+                    Assert.Equal(sample, new[] { kept[2 * i], kept[2 * i + 1] });
+                }
+                var closed = new ManualResetEvent(false);
+                model.StopRecord(() => closed.Set());
+                Assert.True(closed.WaitOne(15000));
             }
             finally
             {

@@ -949,9 +949,9 @@ public class FastMonitorDataModel : IMonitorDataModel
     {
         var unit = 2; // 1sample=2bytes
         // Pick samples whose absolute number is a multiple of rate, so the kept samples line up
-        // across scans; e.g. rate 10 and startNo 1234 give startIndex 4, that is sample 1238 is
+        // across scans; e.g. rate 10 and startNo 1234 give startIndex 6, that is sample 1240 is
         // the first taken.
-        var startIndex = (int)(startNo % rate);
+        var startIndex = (int)((rate - startNo % rate) % rate);
         var tempList = new List<byte>();
         // Stop at the end of the requested range or of the buffer, whichever comes first, so a
         // short buffer can't be overrun.
