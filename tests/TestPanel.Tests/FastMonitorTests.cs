@@ -14,7 +14,8 @@ namespace TestPanel.Tests
 {
     /// <summary>
     /// FastMonitorDataModel on 044's simulated oscilloscope (one channel, 100 kS/s), with a file
-    /// rate of 1 kS/s and one-minute files, so one file holds 60000 memory samples.
+    /// rate of 1 kS/s and one-minute files, so one file holds 60000 file samples, that is 6000000
+    /// memory samples.
     /// </summary>
     public class FastMonitorTests
     {
@@ -94,6 +95,30 @@ namespace TestPanel.Tests
                 model.StopRecord(() => closed.Set());
                 Assert.True(closed.WaitOne(15000));
                 Assert.True(File.Exists(path));
+            }
+            finally
+            {
+                model.StopMonitor();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void RecordingAtALowerFileRateKeepsWritingPast60000MemorySamples()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "TestPanelFast_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            FastMonitorDataModel model = MakeModel(folder);
+            string path = Path.Combine(folder, "wave_1.wvf");
+            try
+            {
+                Assert.True(model.StartRecord(path, 0, 1));
+                // 1200 file samples are 120000 memory samples, twice the file's 60000 samples
+                // wrongly taken as memory samples.
+                Assert.True(WaitFor(() => model.IsRecording() && model.GetRecordDataNum() > 1200));
+                var closed = new ManualResetEvent(false);
+                model.StopRecord(() => closed.Set());
+                Assert.True(closed.WaitOne(15000));
             }
             finally
             {

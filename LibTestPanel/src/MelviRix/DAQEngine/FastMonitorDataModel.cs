@@ -831,8 +831,9 @@ public class FastMonitorDataModel : IMonitorDataModel
         {
             LogWriter.Instance.WriteToLog(EventLogEntryType.Information,
                 $"SplitDataFile, StartNo:{this.recordStartNo}, DataNum:{this.fileDataProvider.DataNum}, FileName:{this.RecordingFileFullPath}");
-            // The new file starts right after the last sample of the old one in memory numbering.
-            this.recordStartNo += this.fileDataProvider.NextNo;
+            // The new file starts right after the last sample of the old one in memory numbering;
+            // each file sample stands for the decimation's count of memory samples.
+            this.recordStartNo += this.fileDataProvider.NextNo * (long)System.Math.Round(this.fileDataProvider.Interval / this.memDataProvider.Interval);
             this.recordDataNo = 0;
 
             var provider = this.fileDataProvider;
@@ -1016,8 +1017,10 @@ public class FastMonitorDataModel : IMonitorDataModel
                 // the read starts at device sample 1300.
                 if (startNo < this.memDataProvider.NextNo + this.diffDataNum) startNo = memDataProvider.NextNo + this.diffDataNum; 
                 // While recording, clamp the read so one scan never passes the last sample of the
-                // current split file; the rest is fetched on a later scan after the split.
-                if (this.IsStatus(RunStatus.Recording) && endNo > this.recordStartNo + this.splitDataNum - 1 + this.diffDataNum) endNo = this.recordStartNo + splitDataNum - 1 + this.diffDataNum;
+                // current split file, whose splitDataNum file samples span splitDataNum times the
+                // decimation memory samples; the rest is fetched on a later scan after the split.
+                var splitMemNum = this.splitDataNum * (long)System.Math.Round(1.0 / (this.fileSampleRate * 1000) / this.memDataProvider.Interval);
+                if (this.IsStatus(RunStatus.Recording) && endNo > this.recordStartNo + splitMemNum - 1 + this.diffDataNum) endNo = this.recordStartNo + splitMemNum - 1 + this.diffDataNum;
 
                 var chDatas = new byte[memDataProvider.TagNum][];
 
