@@ -89,6 +89,9 @@ namespace MelviRix.Test.Panel
             {
                 if (!LoadSetting(node.ID, out setting) || setting == null)
                 {
+                    // The shared panel drops the previous project's model, so Open and Save
+                    // cannot work on it.
+                    dataModel = null;
                     tbProjectName.Text = "";
                     btnOK.IsEnabled = false;
                     return;
@@ -687,10 +690,10 @@ namespace MelviRix.Test.Panel
                                         tbProjectName.SelectionStart = oldSelectionStart;
                                     }));
             }  
-            // OK is enabled only while the name, once reduced to safe filename characters, still
-            // has at least one character. An empty name or one made only of removed characters
-            // keeps Save disabled.
-            btnOK.IsEnabled = (validName.Length > 0);
+            // OK is enabled only while a project is loaded and the name, once reduced to safe
+            // filename characters, still has at least one character. An empty name or one made
+            // only of removed characters keeps Save disabled.
+            btnOK.IsEnabled = (validName.Length > 0 && dataModel != null);
         }
 
         #endregion
