@@ -70,6 +70,9 @@ namespace MelviRix.Test.Panel
             {
                 if (!LoadSetting(node.ID, out setting) || setting == null)
                 {
+                    // The shared panel drops the previous project's model, so Save cannot work
+                    // on it.
+                    this.dataModel = null;
                     this.tbProjectName.Text = "";
                     this.btnOK.IsEnabled = false;
                     return;
@@ -495,9 +498,9 @@ namespace MelviRix.Test.Panel
 
         private void tbProject_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // OK is enabled only while the project name is non-empty. Setup triggers this through
-            // ConvertDataToFrame.
-            this.btnOK.IsEnabled = (this.tbProjectName.Text.Length != 0);
+            // OK is enabled only while a project is loaded and its name is non-empty. Setup
+            // triggers this through ConvertDataToFrame.
+            this.btnOK.IsEnabled = (this.tbProjectName.Text.Length != 0 && this.dataModel != null);
         }
     }
 }

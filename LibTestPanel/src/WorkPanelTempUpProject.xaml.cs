@@ -59,6 +59,7 @@ namespace MelviRix.Test.Panel
                 if (!LoadSetting(node.ID, out prjSetting) || prjSetting == null)
                 {
                     this.panelEvent = panelEvent;
+                    this.dataModel = null;
                     this.DataContext = null;
                     this.btnOK.IsEnabled = false;
                     return;
@@ -315,8 +316,7 @@ namespace MelviRix.Test.Panel
                 setting = null;
             }
 
-            // The return value is ignored by Setup; a success with a null project still gives a
-            // null setting.
+            // Setup treats a failure, and a success with a null project, as a failed load.
             return (err == ErrorCode.R_SUCCESS);
         }
 
@@ -343,8 +343,9 @@ namespace MelviRix.Test.Panel
 
         private void tbProject_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // An empty name disables OK, so a save with a blank name can't be started from here.
-            this.btnOK.IsEnabled = this.tbProject.Text.Length > 0;
+            // An empty name, or no loaded project, disables OK, so such a save can't be started
+            // from here.
+            this.btnOK.IsEnabled = this.tbProject.Text.Length > 0 && this.dataModel != null;
         }
 
     }
