@@ -337,6 +337,7 @@ namespace MelviRix.Power.Base
                 {
                     this.MaxFreq = 10000;
                     //没找到可用的周波点
+                    this.ZeroPointsCnt = 0;
                 }
                 else
                 {
@@ -421,13 +422,17 @@ namespace MelviRix.Power.Base
             if (this.ZeroPointsCnt > 2)
             {
                 // Every second crossing is one cycle start: 7 crossings give 4 starts. With 2 or
-                // fewer the previous StartPoints and count are kept.
+                // fewer there is no start (StartPointsCnt 0).
                 this.StartPointsCnt = (this.ZeroPointsCnt + 1) / 2;
                 StartPoints = new long[this.StartPointsCnt];
                 for (int i = 0; i < this.StartPointsCnt; i++)
                 {
                     StartPoints[i] = this.ZeroPoints[i * 2];
                 }
+            }
+            else
+            {
+                this.StartPointsCnt = 0;
             }
 
             StartDataNo = startNo;
