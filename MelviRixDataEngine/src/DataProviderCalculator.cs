@@ -46,6 +46,15 @@ namespace MelviRix.Data.Engine
                 SetupCh(setting, i, provider);
 
                 TagInfo tag = provider.Tags[i].Clone() as TagInfo;
+
+                // A tag past the test's channels has no device channel and passes through
+                // unchanged.
+                if (i >= devChList.Count)
+                {
+                    tags.Add(tag);
+                    continue;
+                }
+
                 ChannelInfo chInfo = devChList[i].Channel;
 
                 tag.decimalPoint = (short)chInfo.decimalPoint;
@@ -92,7 +101,7 @@ namespace MelviRix.Data.Engine
                     int scanSize = srcProvider.GetChannel(j).GetScanSize();
                     int dstScanSize = dstProvider.GetChannel(j).GetScanSize();
 
-                    if (calcChList[j])
+                    if (j < calcChList.Count && calcChList[j])
                     {
                         double dvalue = 0;
                         ushort status = 0;

@@ -204,5 +204,29 @@ namespace DataEngine.Tests
             Assert.Equal(new double[] { 2.75, 5.25 }, Values(dst, 1));
             Assert.Equal(new[] { 12.3, -7.1 }, Values(dst, 2));
         }
+
+        [Fact]
+        public void CalculatorPassesATagBeyondTheTestsChannelsThrough()
+        {
+            // The source has a second tag (double, 1 decimal) that the test's one channel (scaled
+            // 2x) does not name.
+            var group = new TestGroupSetting();
+            group.Channels.Add(new TestChannelSetting { Channel = new DeviceChannelSetting { Channel = Channel(1) }, Scaling = true, A = 2, B = 0 });
+            var test = new TestSetting();
+            test.Groups.Add(group);
+
+            var src = Device(DateTime.Now, 1.0, Channel(1), Channel(2, 1032, 1));
+            Append(src, 10, 2.5);
+            Append(src, 20, -4.5);
+
+            var calculator = new DataProviderCalculator();
+            IDataProvider dst = calculator.Setup(src, test);
+            calculator.Calculate();
+
+            Assert.Equal(new[] { 1028, 1032 }, dst.Tags.Select(t => (int)t.dataType));
+            Assert.Equal(1, dst.Tags[1].channelInfo.decimalPoint);
+            Assert.Equal(new double[] { 20, 40 }, Values(dst, 0));
+            Assert.Equal(new[] { 2.5, -4.5 }, Values(dst, 1));
+        }
     }
 }
