@@ -214,6 +214,48 @@ namespace WebServer.Tests
             }
         }
 
+        /// <summary>One dashboard refresh on a thread of its own, as each run of the job is.</summary>
+        private static DashboradData Refresh()
+        {
+            DashboradData data = null;
+            Thread thread = new Thread(() => data = HttpApi.RefreshData());
+            thread.Start();
+            thread.Join();
+            return data;
+        }
+
+        [Fact]
+        public void DashboardStoresEachAlarmOnceAndTheAlarmsOfLaterRefreshes()
+        {
+            Refresh();
+            using (Browser browser = new Browser())
+            {
+                LoggedIn(browser);
+                // T3 on T1's channel, run and stopped after the first refresh: its end is a new alarm.
+                TestSetting t1 = ((FuncParamOpenTest)browser.Call(FuncType.OpenTest, new FuncParamOpenTest { testID = gateway.FinishedTestID, testType = (long)NodeType.Test }).param).setting;
+                TestChannelSetting channel = t1.Groups[0].Channels[0];
+                TestGroupSetting group = new TestGroupSetting { Name = "G1" };
+                group.Channels.Add(new TestChannelSetting { DevID = channel.DevID, DevChID = channel.DevChID, Name = channel.Name, Channel = channel.Channel });
+                TestSetting t3 = new TestSetting
+                {
+                    Name = "T3", Type = (long)NodeType.Test, ParentID = t1.ParentID, ParentType = t1.ParentType,
+                    Ext05 = TestSetting.JoinSettingParam("Sample", "T3"), Interval = 0.5, Status = TestRunStatus.Created
+                };
+                t3.Groups.Add(group);
+                FuncBlock add = browser.Call(FuncType.AddTest, new FuncParamAddTest { test = t3 });
+                Assert.Equal(0, add.ret);
+                long id = ((FuncParamAddTest)add.param).test.ID;
+                Assert.Equal(0, browser.Call(FuncType.TestAction, new FuncParamTestAction { testID = id, actionType = TestActionType.Start }).ret);
+                Assert.Equal(0, browser.Call(FuncType.TestAction, new FuncParamTestAction { testID = id, actionType = TestActionType.Stop }).ret);
+            }
+
+            Refresh();
+            DashboradData data = Refresh();
+            Assert.Null(data.LastError);
+            Assert.Single(data.server.warning, w => w.msg == "T1: finished");
+            Assert.Single(data.server.warning, w => w.msg == "T3: finished");
+        }
+
         [Fact]
         public void DashboardIsServedAfterTheStatisticsJobHasRun()
         {

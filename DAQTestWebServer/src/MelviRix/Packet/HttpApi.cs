@@ -279,8 +279,8 @@ namespace MelviRix.Packet
 
                
                 // If nothing is stored yet, fall back to messages from the last two days.
-                // Otherwise fetch by message number from lastMsgno.
-                if (lastMsgno <= 0)
+                // Otherwise fetch by message number, the newest included, from past lastMsgno.
+                if (lastMsgno < 0)
                 {
                     FuncBlock func33 = new FuncBlock()
                     {
@@ -301,7 +301,7 @@ namespace MelviRix.Packet
                     var func33 = new FuncBlock()
                     {
                         func = (int)FuncType.GetInstantMessage,
-                        param = new FuncParamGetInstantMessage { startno = lastMsgno }
+                        param = new FuncParamGetInstantMessage { startno = lastMsgno + 1, endno = -1 }
                     };
 
                     func33 = funcHandler.DispatchBlock(func33);
@@ -316,10 +316,12 @@ namespace MelviRix.Packet
                     msgList = new List<InstantMessage>();
                 }
                 // Only node failure, test finished, licence invalid and no-device messages are
-                // stored as alarms.
+                // stored as alarms; lastMsgno follows the highest stored, so the next refresh
+                // fetches only newer messages.
                 msgList.Where(t => t.Code == InstantMessageCode.SYST_ERR_E_NODE_FAIL || t.Code == InstantMessageCode.SYST_INFO_2_TEST_FINISH || t.Code == InstantMessageCode.SYST_ERR_3_LICENSE_INVALID || t.Code == InstantMessageCode.SYST_ERR_E_NO_DEVICE).OrderByDescending(t=>t.MessageNo).ToList().ForEach(t =>
                 {
                     dbHelper.Insert(new alarmInfo { msgInfo = t.GetDisplayMessage(), msgNo = t.MessageNo, msgTime = t.Time });
+                    lastMsgno = Math.Max(lastMsgno, t.MessageNo);
                 });
 
 
