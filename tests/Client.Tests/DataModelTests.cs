@@ -87,15 +87,8 @@ namespace Client.Tests
         private static void CopiedProjectIsPastedBesideItUnderANewNameBody()
         {
             Assert.Equal(ErrorCode.Success, Login("admin", ""));
-            List<TestDirectory> folders = null;
-            Ok(client => client.GetDirectoryList(0, out folders, 2052));
-            TestDirectory projects = folders.Single(f => f.Type == (long)NodeType.ProjectFolder);
-            // Projects stand in a folder made under the projects' root, as the navigator's OnCreateDir makes it.
-            TestDirectory folder = new TestDirectory { Name = "Folder", DisplayName = "", Type = (long)NodeType.ProjectSubFolder, ParentID = projects.RefID, ParentType = projects.Type, OwnerID = TestServerDataModel.DataModel.CurrentUser.ID, CreateTime = DateTime.Now, UpdateTime = DateTime.Now };
-            folder.AccessableUserIDs.Add(User.AllUserID);
-            long folderID = -1;
-            Ok(client => client.AddDirectory(folder, out folderID));
-            TestSetting project = new TestSetting { ID = -1, Name = "Motor", Type = (long)NodeType.Project, ParentID = folderID, ParentType = folder.Type, Ext05 = "Motor", Ext01 = "limits" };
+            long folderID = AddProjectSubFolder();
+            TestSetting project = new TestSetting { ID = -1, Name = "Motor", Type = (long)NodeType.Project, ParentID = folderID, ParentType = (long)NodeType.ProjectSubFolder, Ext05 = "Motor", Ext01 = "limits" };
             long projectID = -1;
             Ok(client => client.SetProject(project, out projectID));
             TestSetting stored = null;
@@ -131,14 +124,8 @@ namespace Client.Tests
         private static void CopiedTestPastedOnATestTakesItsProjectsDataFolderBody()
         {
             Assert.Equal(ErrorCode.Success, Login("admin", ""));
-            List<TestDirectory> folders = null;
-            Ok(client => client.GetDirectoryList(0, out folders, 2052));
-            TestDirectory projects = folders.Single(f => f.Type == (long)NodeType.ProjectFolder);
-            TestDirectory folder = new TestDirectory { Name = "Folder", DisplayName = "", Type = (long)NodeType.ProjectSubFolder, ParentID = projects.RefID, ParentType = projects.Type, OwnerID = TestServerDataModel.DataModel.CurrentUser.ID, CreateTime = DateTime.Now, UpdateTime = DateTime.Now };
-            folder.AccessableUserIDs.Add(User.AllUserID);
-            long folderID = -1;
-            Ok(client => client.AddDirectory(folder, out folderID));
-            TestSetting project = new TestSetting { ID = -1, Name = "Motor", Type = (long)NodeType.Project, ParentID = folderID, ParentType = folder.Type, Ext05 = "Motor" };
+            long folderID = AddProjectSubFolder();
+            TestSetting project = new TestSetting { ID = -1, Name = "Motor", Type = (long)NodeType.Project, ParentID = folderID, ParentType = (long)NodeType.ProjectSubFolder, Ext05 = "Motor" };
             long projectID = -1;
             Ok(client => client.SetProject(project, out projectID));
             Ok(client => client.GetProject(projectID, out project));
@@ -217,6 +204,22 @@ namespace Client.Tests
             // Users and Roles, each once.
             Assert.Equal(2, access.Children.Count);
             Assert.Equal(2, access.ChildNodeList.Count);
+        }
+
+        /// <summary>
+        /// A folder made under the projects' root, as the navigator's OnCreateDir makes it (projects
+        /// stand in such a folder); returns its id.
+        /// </summary>
+        private static long AddProjectSubFolder()
+        {
+            List<TestDirectory> folders = null;
+            Ok(client => client.GetDirectoryList(0, out folders, 2052));
+            TestDirectory projects = folders.Single(f => f.Type == (long)NodeType.ProjectFolder);
+            TestDirectory folder = new TestDirectory { Name = "Folder", DisplayName = "", Type = (long)NodeType.ProjectSubFolder, ParentID = projects.RefID, ParentType = projects.Type, OwnerID = TestServerDataModel.DataModel.CurrentUser.ID, CreateTime = DateTime.Now, UpdateTime = DateTime.Now };
+            folder.AccessableUserIDs.Add(User.AllUserID);
+            long folderID = -1;
+            Ok(client => client.AddDirectory(folder, out folderID));
+            return folderID;
         }
 
         private static void Ok(Action<TestServiceClient> act)
